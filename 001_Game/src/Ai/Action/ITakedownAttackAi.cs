@@ -1,0 +1,10 @@
+namespace Game.Ai.Action
+{
+	/// <summary>
+	/// Lets the takedown action report its state to the owning AI.
+	/// </summary>
+	internal interface ITakedownAttackAi
+	{
+		ActionType CurrentAction { set; }
+	}
+}

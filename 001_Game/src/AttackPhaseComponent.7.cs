@@ -1,0 +1,629 @@
+using Ixtarex.Engine;
+using Ixtarex.Sequences;
+using Ixtarex.Util;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Game
+{
+	partial class AttackPhaseComponent : Ixtarex.Engine.Component
+	{
+		public bool DestroyNonObjective()
+		{
+			// Only targets in the attack phase during deploy or battle can be destroyed; in any
+			// other phase this returns false.
+			if (base.Scene.GetGlobalComponent<PhaseComponent>().CurrentPhase == PhaseComponent.Phase.Attack && (this.CurrentBattlePhase == AttackPhaseComponent.BattlePhase.Deploy || this.CurrentBattlePhase == AttackPhaseComponent.BattlePhase.DuelDeploy || this.CurrentBattlePhase == AttackPhaseComponent.BattlePhase.Battle))
+			{
+				// The objectives are the buildings and enemies that belong to the current winning
+				// condition.
+				List<Ixtarex.Engine.GameObject> missionObjectives = (from x in this.GetBuildingsToDestroy(this.WinningCondition)
+				select x.GameObject).Concat(from x in this.GetEnemiesToDefeat(this.WinningCondition)
+				select x.GameObject).ToList<Ixtarex.Engine.GameObject>();
+				// The target is the first health object whose trigger groups point at an
+				// objective, taken in order of highest world Z first. It must also have no team or
+				// be on the defending team.
+				HealthComponent target = (from x in base.Scene.EnumerateActiveComponents<HealthComponent>()
+				where x.GameObject.Components.OfType<TriggerComponent>().SelectMany((TriggerComponent z) => z.Groups).Any((TriggerGroupComponent w) => missionObjectives.Contains(w.GameObject))
+				orderby -x.GameObject.WorldPosition.Z
+				select x).FirstOrDefault(delegate(HealthComponent x)
+				{
+					ITeam team = x.GameObject.Components.FirstOrDefault((Ixtarex.Engine.Component c) => c is ITeam) as ITeam;
+					return team == null || team.IsDefensive;
+				});
+				if (target != null)
+				{
+					// The invincibility count is cleared first so that Kill is not blocked by a
+					// temporary shield.
+					target.TemporaryInvincibilityCount = 0;
+					target.Kill();
+					return true;
+				}
+			}
+			return false;
+		}
+
+		public override void OnPostStart()
+		{
+			base.OnPostStart();
+			if (base.Scene.GetGlobalComponent<PhaseComponent>().CurrentPhase == PhaseComponent.Phase.Attack)
+			{
+				if (base.Scene.GetGlobalComponent<PhaseComponent>().IsScouting)
+				{
+					this.CurrentBattlePhase = AttackPhaseComponent.BattlePhase.Scout;
+					if (this.hud != null)
+					{
+						this.hud.DispatchEvent("ON_MODE_CHANGE", new yt<int>(HUDComponent.HudMode.Scout.ToInt()));
+					}
+					if (!base.Scene.Headless)
+					{
+						this.hideTroopsScout = true;
+						this.UpdateScoutingAttackOverlay();
+					}
+				}
+				else
+				{
+					if (base.Scene.GetGlobalComponent<PhaseComponent>().IsVisiting)
+					{
+						this.CurrentBattlePhase = AttackPhaseComponent.BattlePhase.Visit;
+						if (this.hud != null)
+						{
+							this.hud.DispatchEvent("ON_MODE_CHANGE", new yt<int>(HUDComponent.HudMode.Visit.ToInt()));
+						}
+					}
+					else
+					{
+						this.StartAttack(false);
+					}
+				}
+				this.InitializeHeroHUD();
+			}
+			// The PvP activity records attacker details for the local player. The second record is
+			// made only when an opponent player exists, yet it still takes the local player's card
+			// deck.
+			if (this.IsPVP)
+			{
+				PlayerProfileComponent component = base.Scene.GetPlayer(false).GetComponent<PlayerProfileComponent>();
+				this.activity = new PlayerProfileComponent.Activity();
+				this.activity.AttackerName = component.PlayerName;
+				this.activity.AttackerCredential = component.Credential;
+				this.activity.AttackerKeepLevel = component.LastKnownKeepLevel;
+				this.activity.MomentOfAttack = base.Scene.Commander.TimeStamp;
+				CardDeckComponent component2 = base.Scene.GetPlayer(false).GetComponent<CardDeckComponent>();
+				this.activity.CardsNumber = component2.CardDeck.Count;
+				this.activity.CardsLevel = component2.GetCardLevel(null);
+				// When there is no opponent, attackActivity stays null, and RegisterInitialTroops
+				// then records nothing for PvP.
+				if (base.Scene.GetPlayer(true) != null)
+				{
+					PlayerProfileComponent component3 = base.Scene.GetPlayer(true).GetComponent<PlayerProfileComponent>();
+					this.attackActivity = new PlayerProfileComponent.Activity();
+					this.attackActivity.AttackerName = component3.PlayerName;
+					this.attackActivity.AttackerCredential = component3.Credential;
+					this.attackActivity.AttackerKeepLevel = component3.KeepLevel;
+					this.attackActivity.MomentOfAttack = base.Scene.Commander.TimeStamp;
+					this.attackActivity.CardsNumber = component2.CardDeck.Count;
+					this.attackActivity.CardsLevel = component2.GetCardLevel(null);
+				}
+			}
+			if (this.IsGuildRaid)
+			{
+				ClanComponent component4 = base.Scene.GetPlayer(false).GetComponent<ClanComponent>();
+				if (component4 != null)
+				{
+					PlayerProfileComponent component5 = base.Scene.GetPlayer(false).GetComponent<PlayerProfileComponent>();
+					component4.raidActivity = new ClanComponent.RaidActivity();
+					component4.raidActivity.AttackerName = component5.PlayerName;
+					component4.raidActivity.AttackerCredential = component5.Credential;
+					component4.raidActivity.AttackerKeepLevel = component5.LastKnownKeepLevel;
+					component4.raidActivity.MomentOfAttack = base.Scene.Commander.TimeStamp;
+					CardDeckComponent component6 = base.Scene.GetPlayer(false).GetComponent<CardDeckComponent>();
+					component4.raidActivity.CardsNumber = component6.CardDeck.Count;
+					component4.raidActivity.CardsLevel = component6.GetCardLevel(null);
+				}
+			}
+			// Every active deploy node is subscribed here, so nodes that become active later are
+			// not subscribed.
+			foreach (DeployNodeComponent current in base.Scene.EnumerateActiveComponents<DeployNodeComponent>())
+			{
+				current.OnRespawnEvent += new EventHandler<DeployNodeComponent.RespawnEventArgs>(this.deployNode_OnRespawnEvent);
+			}
+			this.CalculateRespawnAfterBattleInfo();
+		}
+
+		public void InitializeHeroHUD()
+		{
+			this.currentHero = this.objectTracker.AttackingSoldiers.FirstOrDefault((Ixtarex.Engine.GameObject x) => x.GetComponent<HeroComponent>() != null);
+			if (this.hud != null)
+			{
+				Ixtarex.Engine.GameObject petObject = this.objectTracker.AttackingSoldiers.FirstOrDefault((Ixtarex.Engine.GameObject x) => x.GetComponent<AttackPetComponent>() != null);
+				AttackPetComponent attackPetComponent = (petObject != null) ? petObject.GetComponent<AttackPetComponent>() : null;
+				string icon = (this.currentHero != null && !this.currentHero.GetComponent<SoldierComponent>().IsDefensive) ? this.currentHero.GetComponent<SoldierComponent>().GetIcon() : "";
+				// The pet icon is shown only when the pet belongs to the hero that was found.
+				string icon2 = (attackPetComponent != null && attackPetComponent.Master == this.currentHero) ? attackPetComponent.GetIcon() : "";
+				// The defending client in a duel gets a null icon payload, which clears the hero
+				// icon, in place of the attacker's icons.
+				if (this.IsPVPDuel && base.Scene.Synchronization.IsDefendingClient)
+				{
+					this.hud.DispatchEvent("SET_HERO_ICON", null);
+					return;
+				}
+				this.hud.DispatchEvent("SET_HERO_ICON", new acu<string, string>(icon, icon2));
+			}
+		}
+
+		public PlayerProfileComponent.Activity.Unit RegisterInitialTroops(bool isHero, bool isPet, int unitId, string unitSkinId, int unitLevel, int numberOfTroops)
+		{
+			// Both activity records must exist. The same Unit instance is shared by the two
+			// records, so a change through one shows in the other.
+			if (this.IsPVP && this.activity != null && this.attackActivity != null)
+			{
+				if (isHero)
+				{
+					PlayerProfileComponent.Activity.Unit unit = new PlayerProfileComponent.Activity.Unit();
+					unit.ID = unitId;
+					unit.SkinID = unitSkinId;
+					unit.Level = unitLevel;
+					unit.Quantity = numberOfTroops;
+					this.activity.Hero = unit;
+					this.attackActivity.Hero = unit;
+					return unit;
+				}
+				if (isPet)
+				{
+					PlayerProfileComponent.Activity.Unit unit2 = new PlayerProfileComponent.Activity.Unit();
+					unit2.ID = unitId;
+					unit2.SkinID = unitSkinId;
+					unit2.Level = unitLevel;
+					unit2.Quantity = numberOfTroops;
+					this.activity.Pet = unit2;
+					this.attackActivity.Pet = unit2;
+					return unit2;
+				}
+				PlayerProfileComponent.Activity.Unit unit3 = new PlayerProfileComponent.Activity.Unit();
+				unit3.ID = unitId;
+				unit3.SkinID = unitSkinId;
+				unit3.Level = unitLevel;
+				unit3.Quantity = numberOfTroops;
+				this.activity.Army.Add(unit3);
+				this.attackActivity.Army.Add(unit3);
+				return unit3;
+			}
+			else
+			{
+				// Clan raid troops are only recorded once OnPostStart has created raidActivity.
+				// Otherwise this returns null.
+				if (this.IsGuildRaid)
+				{
+					ClanComponent component = base.Scene.GetPlayer(false).GetComponent<ClanComponent>();
+					if (component != null && component.raidActivity != null)
+					{
+						if (isHero)
+						{
+							PlayerProfileComponent.Activity.Unit unit4 = new PlayerProfileComponent.Activity.Unit();
+							unit4.ID = unitId;
+							unit4.SkinID = unitSkinId;
+							unit4.Level = unitLevel;
+							unit4.Quantity = numberOfTroops;
+							component.raidActivity.Hero = unit4;
+							return unit4;
+						}
+						if (isPet)
+						{
+							PlayerProfileComponent.Activity.Unit unit5 = new PlayerProfileComponent.Activity.Unit();
+							unit5.ID = unitId;
+							unit5.SkinID = unitSkinId;
+							unit5.Level = unitLevel;
+							unit5.Quantity = numberOfTroops;
+							component.raidActivity.Pet = unit5;
+							return unit5;
+						}
+						PlayerProfileComponent.Activity.Unit unit6 = new PlayerProfileComponent.Activity.Unit();
+						unit6.ID = unitId;
+						unit6.SkinID = unitSkinId;
+						unit6.Level = unitLevel;
+						unit6.Quantity = numberOfTroops;
+						component.raidActivity.Army.Add(unit6);
+						return unit6;
+					}
+				}
+				return null;
+			}
+		}
+
+		public void NativeAttackFromScoutMode()
+		{
+			if (!HasTroops())
+			{
+				return;
+			}
+			ClanComponent component = base.Scene.GetPlayer(false).GetComponent<ClanComponent>();
+			// Clan raids have a cooldown. While time remains, an error with the wait time is shown
+			// and the attack is not started.
+			if (this.IsGuildRaid && component.ClanRaidManager.HasActiveRaid)
+			{
+				TimeSpan raidCannotAttackUntil = component.ClanRaidManager.ActiveRaid.GetRaidCannotAttackUntil(base.Scene);
+				if (raidCannotAttackUntil.TotalSeconds > 0.0)
+				{
+					if (this.hud != null)
+					{
+						Ixtarex.Engine.Time time = Ixtarex.Engine.Time.FromSeconds((float)raidCannotAttackUntil.TotalSeconds);
+						this.hud.DispatchEvent("SHOW_ERROR_MESSAGE", new ww<string, bool>(LocalizationManager.FormatString("menu.CrystalRaid_WaitTime", new object[]
+						{
+							Game.Components.Utils.DateTimeUtil.FormatTime(time, true)
+						}), true));
+					}
+					return;
+				}
+			}
+			PlayerProfileComponent playerProfile = (base.Scene.GetPlayer(false) != null) ? base.Scene.GetPlayer(false).GetComponent<PlayerProfileComponent>() : null;
+			CurrencyManagerComponent component2 = base.GetComponent<CurrencyManagerComponent>();
+			component2.HasCurrency(playerProfile.AttackCostCurrency, out var missingCurrencies, playerProfile.GameObject, false);
+			// The listener is registered before the popup is shown so that the popup's answer is
+			// always caught. Each path clears it after firing once, either in this callback or
+			// just below when no popup appears.
+			this.popupListener = this.hud.AddEventListener("PAYGEM_POPUP_PROMPT", new Action<Dictionary<string, object>>(delegate(Dictionary<string, object> cbArgs)
+			{
+				if ((bool)cbArgs["continue"])
+				{
+					this.FadeToAttackFromScoutMode();
+				}
+				this.hud.RemoveEventListener(this.popupListener);
+				this.popupListener = null;
+			}));
+			// The attack goes ahead immediately when there is no profile or when the popup reports
+			// that it was not shown, for example when nothing is missing.
+			if (playerProfile == null || !this.hud.ShowPayAttackCostPopup(missingCurrencies))
+			{
+				this.FadeToAttackFromScoutMode();
+				this.hud.RemoveEventListener(this.popupListener);
+				this.popupListener = null;
+			}
+		}
+
+		public void FadeToAttackFromScoutMode()
+		{
+			FaderManagerComponent globalComponent = base.Scene.GetGlobalComponent<FaderManagerComponent>();
+			if (globalComponent != null)
+			{
+				globalComponent.FadeThenDoAction(FaderManagerComponent.Fade.Out, delegate
+				{
+					this.StartAttackFromScout();
+				});
+				return;
+			}
+			this.StartAttackFromScout();
+		}
+
+		[RPC]
+		public bool StartAttackFromScout()
+		{
+			PlayerProfileComponent playerProfileComponent = (base.Scene.GetPlayer(false) != null) ? base.Scene.GetPlayer(false).GetComponent<PlayerProfileComponent>() : null;
+			if ((playerProfileComponent != null && !playerProfileComponent.CanPayAttackCost(playerProfileComponent.AttackCostCurrency)) || !this.HasTroops())
+			{
+				return false;
+			}
+			// A client with no opponent player goes straight to AttackFromScout instead of sending
+			// a command. The call still returns false, so callers should not read false as meaning
+			// the attack was refused.
+			if (!this.IsGuildRaid && base.Scene.Synchronization.IsClient && base.Scene.GetPlayer(true) == null)
+			{
+				this.AttackFromScout();
+				return false;
+			}
+			// A clan raid on the client starts the next raid mission instead of attacking this
+			// level. An index of -1 means no raid is left, and nothing starts.
+			if (this.IsGuildRaid && base.Scene.Synchronization.IsClient)
+			{
+				int nextRaidIndex = playerProfileComponent.GetNextRaidIndex(base.Scene.CurrentLevelPath);
+				if (nextRaidIndex != -1)
+				{
+					playerProfileComponent.StartRaidMission(nextRaidIndex, false);
+				}
+				return false;
+			}
+			if (!base.Scene.GetGlobalComponent<PhaseComponent>().IsScouting)
+			{
+				return false;
+			}
+			// The rest of this method runs only when Command succeeds; on failure nothing is
+			// flagged and no timer starts.
+			if (!this.Command("StartAttackFromScout", new object[0]))
+			{
+				return false;
+			}
+			ProfileComponent globalComponent = base.Scene.GetGlobalComponent<ProfileComponent>();
+			if (globalComponent != null)
+			{
+				globalComponent.AttackedFromScout = true;
+				this.AttackedFromScout = true;
+			}
+			GlobalTrackingComponent globalComponent2 = base.Scene.GetGlobalComponent<GlobalTrackingComponent>();
+			if (globalComponent2 != null)
+			{
+				globalComponent2.StartAttackLoadingTimer(false);
+			}
+			if (this.redirection != null)
+			{
+				this.redirection.ReturnToWorldMap.WasScoutingOrVisiting = false;
+			}
+			// On the server in live PvP, the attack does not begin here. It waits for the opponent
+			// profile lock request to complete, which then drives NotifyClientToStartAttack.
+			if (base.Scene.Synchronization.IsServer && !globalComponent.InReplayMode && this.IsPVP)
+			{
+				base.Scene.GamePortal.RequestCompleted += new GamePortalComponent.RequestCompletedFunction(this.GamePortal_RequestCompleted);
+				GamePortalRequest request = new GamePortalRequest("GSLockOpponentProfile");
+				base.Scene.GamePortal.SendRequest(request);
+			}
+			return true;
+		}
+
+		private bool HasTroops()
+		{
+			PlayerProfileComponent playerProfileComponent = (base.Scene.GetPlayer(false) != null) ? base.Scene.GetPlayer(false).GetComponent<PlayerProfileComponent>() : null;
+			bool result = playerProfileComponent.HasTroopsCheck(false, true);
+			if (result)
+			{
+				SinglePlayerMapsComponent component = base.GetComponent<SinglePlayerMapsComponent>();
+				// Only a map listed in the single-player maps can demand a hero; when it does, the
+				// troop check alone is not enough and at least one deploy node must be able to
+				// deploy a hero type.
+				SinglePlayerMapsComponent.MapInfo mapInfo = component.Maps.FirstOrDefault((SinglePlayerMapsComponent.MapInfo x) => x.MapFile == base.Scene.CurrentLevelPath);
+				if (mapInfo != null)
+				{
+					bool flag = base.Scene.EnumerateActiveComponents<DeployNodeComponent>().Any((DeployNodeComponent x) => this.troopsType.IsHero(x.TroopType) && x.CanDeploy);
+					if (mapInfo.RequireHero && !flag && this.hud != null)
+					{
+						this.hud.ShowErrorMessage("menu.NoHeroSelect");
+					}
+					// When the map needs no hero this passes through as true, because the troop
+					// check already succeeded to reach here.
+					return !mapInfo.RequireHero || flag;
+				}
+			}
+			return result;
+		}
+
+		private void GamePortal_RequestCompleted(GamePortalRequest request)
+		{
+			if (request.Request == "GSLockOpponentProfile")
+			{
+				// The handler unsubscribes itself on the first matching response, so a lock
+				// request that fails leaves the attack not started and the handler not subscribed.
+				base.Scene.GamePortal.RequestCompleted -= new GamePortalComponent.RequestCompletedFunction(this.GamePortal_RequestCompleted);
+				// Only a zero response code counts as success. The client is told to start first
+				// and the lock flag is set afterwards.
+				if (request.ResponseCode == 0)
+				{
+					this.NotifyClientToStartAttack();
+					this.profileLockAcquired = true;
+				}
+			}
+		}
+
+		[RPC]
+		private bool NotifyClientToStartAttack()
+		{
+			if (!this.RPC("NotifyClientToStartAttack", new object[0]))
+			{
+				return false;
+			}
+			this.AttackFromScout();
+			return true;
+		}
+
+		[RPC]
+		public bool AttackFromScout()
+		{
+			if (!base.Scene.GetGlobalComponent<PhaseComponent>().IsScouting)
+			{
+				return false;
+			}
+			PlayerProfileComponent playerProfileComponent = (base.Scene.GetPlayer(false) != null) ? base.Scene.GetPlayer(false).GetComponent<PlayerProfileComponent>() : null;
+			if ((playerProfileComponent != null && !playerProfileComponent.CanPayAttackCost(playerProfileComponent.AttackCostCurrency)) || !this.HasTroops())
+			{
+				return false;
+			}
+			// In a live PvP match the server must not start the attack until the opponent profile
+			// lock has been acquired; replays skip this wait.
+			if (this.IsPVP && !base.Scene.GetGlobalComponent<PhaseComponent>().IsInReplay && base.Scene.IsServer() && !this.profileLockAcquired)
+			{
+				return false;
+			}
+			if (!this.Command("AttackFromScout", new object[0]))
+			{
+				return false;
+			}
+			ProfileComponent globalComponent = base.Scene.GetGlobalComponent<ProfileComponent>();
+			if (globalComponent != null)
+			{
+				globalComponent.AttackedFromScout = true;
+				this.AttackedFromScout = true;
+			}
+			// Scouting ends before the attack starts, so a repeat call fails the IsScouting check
+			// above.
+			base.Scene.GetGlobalComponent<PhaseComponent>().EndScouting();
+			Action cont = delegate
+			{
+				this.StartAttack(true);
+			};
+			GlobalTrackingComponent globalComponent2 = base.Scene.GetGlobalComponent<GlobalTrackingComponent>();
+			if (globalComponent2 != null)
+			{
+				globalComponent2.ConnectAction_Phase = PhaseComponent.Phase.Attack;
+			}
+			// Replays start at once; live attacks first load the queued pools and then start.
+			if (base.Scene.GetGlobalComponent<PhaseComponent>().IsInReplay)
+			{
+				cont();
+			}
+			else
+			{
+				base.Scene.StartLoadQueuedPools(cont);
+			}
+			return true;
+		}
+
+		private void StartAttack(bool fromScout)
+		{
+			// Attack cost is charged by default; a pending replay flag switches this off once and
+			// then resets, though only when a HUD exists.
+			this.shouldPayAttackCost = true;
+			if (this.hud != null)
+			{
+				Ixtarex.Engine.RecordingManager.TryStartRecordBattle(this.IsPVPDuel);
+				this.hud.DispatchEvent("HIDE_WORLD_MAP", new wy());
+				if (!this.isInReplay)
+				{
+					if (this.IsPVPDuel && base.Scene.Synchronization.IsDefendingClient)
+					{
+						this.hud.DispatchEvent("ON_MODE_CHANGE", new yt<int>(HUDComponent.HudMode.Defence.ToInt()), true);
+					}
+					else
+					{
+						this.hud.DispatchEvent("ON_MODE_CHANGE", new yt<int>(HUDComponent.HudMode.Attack.ToInt()), true);
+					}
+				}
+				if (AttackPhaseComponent.isReplay)
+				{
+					this.shouldPayAttackCost = false;
+					AttackPhaseComponent.isReplay = false;
+				}
+			}
+			// In a duel only the server moves to the Fade phase. Clients signal readiness at the
+			// end of this method instead.
+			if (!this.IsPVPDuel || base.Scene.IsServer())
+			{
+				this.CurrentBattlePhase = AttackPhaseComponent.BattlePhase.Fade;
+			}
+			this.numRespawns = 0;
+			this.maxRespawns = 0;
+			this.hudRespawns = 0;
+			this.numBricks = 0;
+			this.maxBricks = 0;
+			this.hudBricks = 0;
+			if (fromScout)
+			{
+				if (this.hud != null)
+				{
+					FaderManagerComponent globalComponent = base.Scene.GetGlobalComponent<FaderManagerComponent>();
+					if (globalComponent != null)
+					{
+						globalComponent.FadeThenDoAction(FaderManagerComponent.Fade.In, null);
+					}
+				}
+				// This brings back the troop glow, particles and meshes that were hidden while
+				// scouting.
+				if (this.hideTroopsScout)
+				{
+					this.objectTracker.AttackingSoldiers.ForEach(delegate(Ixtarex.Engine.GameObject x)
+					{
+						HeroComponent heroComponent = x.GetComponent<HeroComponent>();
+						if (heroComponent != null)
+						{
+							heroComponent.HideHeroGlow(false);
+						}
+						x.AllComponents.OfType<Ixtarex.Engine.ParticleSystemComponent>().ForEach(delegate(Ixtarex.Engine.ParticleSystemComponent y)
+						{
+							y.Enabled = true;
+						});
+						x.AllComponents.OfType<Ixtarex.Engine.MeshComponent>().ForEach(delegate(Ixtarex.Engine.MeshComponent y)
+						{
+							y.Enabled = true;
+						});
+					});
+					this.hideTroopsScout = false;
+				}
+				(from x in base.Scene.EnumerateActiveComponents<DeployNodeComponent>()
+				select x).ForEach(delegate(DeployNodeComponent x)
+				{
+					x.InitializeNode();
+				});
+				(from x in base.Scene.Root.AllComponents.OfType<CameraControlsComponent>()
+				select x).ForEach(delegate(CameraControlsComponent x)
+				{
+					x.InitializeActive();
+				});
+			}
+			// Only non-duel battles record a local start time; duels report readiness instead of
+			// timing locally.
+			if (!this.IsPVPDuel)
+			{
+				this.battleStartTimeStamp = System.DateTime.Now;
+				return;
+			}
+			base.Scene.Synchronization.SendClientIsReady();
+		}
+
+		private float NativeGetRetreatButtonHoldDuration()
+		{
+			return this.RetreatButtonHoldingDuration.Seconds;
+		}
+
+		private void NativeUpdateRespawnCount()
+		{
+			this.UpdateRespawnHud();
+		}
+
+		private void NativeUpdateReviveCount()
+		{
+			this.UpdateBrickHud();
+		}
+
+		private Dictionary<string, object> NativeGetArmyStatus()
+		{
+			Dictionary<string, object> dictionary = new Dictionary<string, object>();
+			TrainingGroundComponent[] array = base.Scene.EnumerateActiveComponents<TrainingGroundComponent>().ToArray<TrainingGroundComponent>();
+			TrainingGroundComponent trainingGroundComponent = array.FirstOrDefault((TrainingGroundComponent x) => x.GetComponent<HeroPodiumComponent>() != null);
+			bool flag = trainingGroundComponent != null && trainingGroundComponent.NumberTroopsBuilt > 0;
+			dictionary["hero"] = new acv<bool, string>(flag, flag ? this.troopsType.GetTroopInfos(trainingGroundComponent.CurrentSoldierType).GetIconForSkin(trainingGroundComponent.CurrentSoldierSkin) : "");
+			TrainingGroundComponent[] troopTrainingGrounds = TrainingGroundComponent.GetTroopTrainingGrounds(array).ToArray<TrainingGroundComponent>();
+			// Troop status is 0 when every training ground is empty, 2 when every one is full, and
+			// 1 otherwise. With no troop grounds at all, All returns true and the result is 0.
+			int value = 1;
+			if (troopTrainingGrounds.All((TrainingGroundComponent x) => x.Empty))
+			{
+				value = 0;
+			}
+			else
+			{
+				if (troopTrainingGrounds.All((TrainingGroundComponent x) => x.Full))
+				{
+					value = 2;
+				}
+			}
+			dictionary["troops"] = new acw<int>(value);
+			Ixtarex.Engine.GameObject player = base.Scene.GetPlayer(false);
+			CardDeckComponent cardDeckComponent = (player != null) ? player.GetComponent<CardDeckComponent>() : null;
+			int num = (cardDeckComponent != null) ? cardDeckComponent.CardDeck.Count : 0;
+			int num2 = (cardDeckComponent != null) ? cardDeckComponent.MaximumCardsInDeck : 0;
+			// The fill ratio of the deck drives the colour. For example, 3 of 10 cards gives 0.3,
+			// shown in red. A ratio up to 0.67 is orange and anything above that is white. A zero
+			// maximum gives a ratio of 0, which is red.
+			float num3 = (num2 > 0) ? ((float)num / (float)num2) : 0f;
+			Ixtarex.Engine.Color color = Ixtarex.Engine.Color.White;
+			if (num3 <= 0.33f)
+			{
+				color = Ixtarex.Engine.Color.Red;
+			}
+			else
+			{
+				if (num3 <= 0.67f)
+				{
+					color = Ixtarex.Engine.Color.Orange;
+				}
+			}
+			dictionary["cards"] = new wv<string>(string.Concat(new object[]
+			{
+				"<font color='",
+				((Ixtarex.Engine.Color32)color).ToUInt((Ixtarex.Engine.PixelFormat)26),
+				"'>",
+				num,
+				"/",
+				num2,
+				"</font>"
+			}));
+			return dictionary;
+		}
+	}
+}

@@ -1,0 +1,30 @@
+using System;
+using Ixtarex.Engine;
+
+
+namespace Game
+{
+    /// <summary>
+    /// Gold storage; Type is fixed and assignments are ignored.
+    /// </summary>
+    [Component("Game Specific/Resources/Gold Storage")]
+    [KeepInHeadlessMode(true)]
+    class GoldStorageComponent : ResourceStorageComponent
+    {
+        public override ResourcesComponent.ResourceType Type
+        {
+            get { return ResourcesComponent.ResourceType.Gold; } 
+            set { }
+        }
+
+        /// <summary>
+        /// Overridden only to attach the Storage parameter attribute; behaviour is the base one.
+        /// </summary>
+        [DisplayableParameter(ParameterHandlerComponent.Selectors.Storage)]
+        public override int Capacity
+        {
+            get { return base.Capacity; }
+            set { base.Capacity = value; }
+        }
+    }
+}

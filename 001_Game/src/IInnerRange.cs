@@ -1,0 +1,10 @@
+namespace Game
+{
+    /// <summary>
+    /// Inner radius used by touch range display.
+    /// </summary>
+    interface IInnerRange
+    {
+        float InnerRange { get; }
+    }
+}

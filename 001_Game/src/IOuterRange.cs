@@ -1,0 +1,10 @@
+namespace Game
+{
+    /// <summary>
+    /// Outer radius used by touch range display.
+    /// </summary>
+    interface IOuterRange
+    {
+        float OuterRange { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Game
+{
+    /// <summary>
+    /// Whether a stun may be applied.
+    /// </summary>
+    interface IStunnable
+    {
+        bool CanStun { get; }
+    }
+}

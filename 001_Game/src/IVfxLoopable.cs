@@ -1,0 +1,11 @@
+namespace Game
+{
+    /// <summary>
+    /// Controls looping and jumps to the loop animation.
+    /// </summary>
+    interface IVfxLoopable
+    {
+        bool LoopEnabled { set; }
+        void PlayLoopAnim();
+    }
+}

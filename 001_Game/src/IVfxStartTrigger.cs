@@ -1,0 +1,10 @@
+namespace Game
+{
+    /// <summary>
+    /// Asks an effect to start.
+    /// </summary>
+    interface IVfxStartTrigger
+    {
+        void TriggerStart();
+    }
+}

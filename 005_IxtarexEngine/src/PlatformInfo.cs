@@ -1,0 +1,32 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Ixtarex.Engine
+{
+    /// <summary>
+    /// Static platform queries answered entirely by the native layer.
+    /// </summary>
+    public class PlatformInfo
+    {
+        [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
+        static extern IntPtr PlatformInfo_GetPushTransportMode();
+        public static string GetPushTransportMode()
+        {
+            string result = null;
+            result = Marshal.PtrToStringAnsi(PlatformInfo_GetPushTransportMode());
+            return result;
+        }
+        [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.U1)]
+        static extern bool PlatformInfo_HasEnoughDiskSpace();
+        /// <summary>
+        /// The disk space threshold is decided on the native side. This only reports pass or fail.
+        /// </summary>
+        public static bool HasEnoughDiskSpace()
+        {
+            bool result = false;
+            result = PlatformInfo_HasEnoughDiskSpace();
+            return result;
+        }
+    }
+}
