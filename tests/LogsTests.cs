@@ -1,0 +1,68 @@
+using System.Linq;
+using Ixtarex;
+using Ixtarex.Logs;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+	public class LogsTests
+	{
+		[Fact]
+		public void EntryPassingTheLevelFilterReachesEveryLoggerWithItsCategory()
+		{
+			var memory = new MemoryLogger();
+			string seen = null;
+			System.Action<LogEntry> onWarning = e => seen = e.Message;
+			Log.Settings.AddLogger(memory);
+			Log.Settings.Events.Warning += onWarning;
+			try
+			{
+				Log.DisableAllLogCategoryFilter();
+				Log.SetLogCategoryFilter("warning ERROR");
+				Log.Warning("unit {0} lost", (LogCategory)"Battle", 7);
+				Log.Info("filtered out");
+				Log.Error("bad {0}");
+
+				var entries = memory.Entries.ToList();
+				Assert.Equal(new[] { "unit 7 lost", "Format exception while logging 'bad {0}'" }, entries.Select(e => e.Message));
+				Assert.Equal("Battle", entries[0].Category);
+				Assert.Equal("unit 7 lost", seen);
+			}
+			finally
+			{
+				Log.Settings.Events.Warning -= onWarning;
+				Log.Settings.RemoveLogger(memory);
+				Log.EnableAllLogCategoryFilter();
+			}
+		}
+
+		[Fact]
+		public void FilterRules()
+		{
+			var memory = new MemoryLogger();
+			Log.Settings.AddLogger(memory);
+			try
+			{
+				Log.DisableAllLogCategoryFilter();
+				Log.SetLogCategoryFilter("debug");
+				Log.EnableLogCategory(LogLevel.Info);
+				Log.DisableLogCategory(LogLevel.Debug);
+				Log.Debug("dropped");
+				Log.Info("kept");
+				// A format error lowers Debug to Warning, which is not enabled.
+				Log.EnableLogCategory(LogLevel.Debug);
+				Log.Debug("{oops}");
+				Assert.Equal(new[] { "kept" }, memory.Entries.Select(e => e.Message));
+				Assert.Equal(LogLevel.Warning, Log.GetLogLevelFromString("WARNING"));
+				Assert.Equal(LogLevel.None, Log.GetLogLevelFromString("nonsense"));
+			}
+			finally
+			{
+				Log.Settings.RemoveLogger(memory);
+				Log.EnableAllLogCategoryFilter();
+			}
+		}
+	}
+}
