@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Ixtarex.Engine;
 using Ixtarex.Util;
-using JsonWrapper = JsonFx.Json.JsonReader;
+using JsonReader = JsonFx.Json.JsonReader;
 using Game.Components;
 using Game.Components.Utils;
 

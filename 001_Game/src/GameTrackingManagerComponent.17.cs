@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 
-using Soomla.Store;
 using MonoTouch;
 using Ixtarex.Engine;
 using Ixtarex.Util.Timers;

@@ -22,7 +22,6 @@ using Game.Components.Gacha;
 using Game.Components.HUD.Shop.FTUE;
 using Game.Components.GameLogic;
 using Game.Components.Investments;
-using JsonFx.Serialization;
 using Game.Kingdom;
 using Game.Components.HeroesMenu2;
 using Game.Components.Monetization;

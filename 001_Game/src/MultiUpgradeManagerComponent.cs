@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using JsonFx.Serialization;
 using System.Collections.Generic;
 using System.Linq;
 using Ixtarex.Engine;

@@ -3,8 +3,6 @@ using Ixtarex.Engine.Database;
 using Ixtarex.Logs;
 using Ixtarex.Sequences;
 using Ixtarex.Util;
-using JsonFx.Json.Resolvers;
-using JsonFx.Json.Serialization;
 using Game.Components;
 using System;
 using System.Collections.Generic;

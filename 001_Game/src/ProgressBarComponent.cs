@@ -33,7 +33,6 @@ using Game.Components.Navigation;
 using Game.Components.HUD.Collath;
 using Game.Components.Store;
 using JsonFx.Json;
-using JsonFx.Serialization;
 using Ixtarex.Engine;
 using Ixtarex.Util;
 using Ixtarex.RocketShip.ClientLib.Session;

@@ -71,7 +71,7 @@ namespace Ixtarex.Engine
         public float CurrentTime
         {
             get { return time.Seconds; }
-            set { time = Ixtarex.Util.Time.FromSeconds(value); }
+            set { time = Time.FromSeconds(value); }
         }
 
         public float TimeSpeed { get; set; }

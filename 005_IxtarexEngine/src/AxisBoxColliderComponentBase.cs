@@ -53,7 +53,7 @@ namespace Ixtarex.Engine
             }
         }
 		
-		[Util.Verb("Set as Empty")]
+		[Ixtarex.Util.Verb("Set as Empty")]
 		public void Empty()
 		{
 			AxisBox = AxisBox3.Empty;

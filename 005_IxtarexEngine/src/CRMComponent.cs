@@ -7,8 +7,6 @@ using System.Runtime.InteropServices;
 using JsonFx.Json;
 
 using MonoTouch;
-using Ixtarex.RobotUnity;
-using Ixtarex.RobotUnity.Store;
 
 namespace Ixtarex.Engine
 {

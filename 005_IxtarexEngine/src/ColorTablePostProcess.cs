@@ -1,4 +1,3 @@
-using Ixtarex.Util.Json;
 using Ixtarex.Util;
 
 

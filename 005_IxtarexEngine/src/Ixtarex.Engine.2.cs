@@ -294,35 +294,6 @@ namespace Ixtarex.Engine {
         void AttachComponent(Component component);
     }
 
-    public interface IMaterialParameter {
-
-        void SetValue(float value);
-
-        void SetValue(Vector2 value);
-
-        void SetValue(Vector3 value);
-
-        void SetValue(Texture value);
-
-        void SetValue(Color value);
-
-        void SetValue (Color32 value);
-
-        float GetFloat();
-
-        Vector2 GetVector2();
-
-        Vector3 GetVector3();
-
-        Color GetColor ();
-
-        Color32 GetColor32 ();
-
-        Texture GetTexture ();
-
-        bool IsValid { get; }
-    }
-
     public interface IMeshPart {
 
         void SetVertices(Array vertices);

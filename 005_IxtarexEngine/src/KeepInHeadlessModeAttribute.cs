@@ -10,13 +10,13 @@ namespace Ixtarex.Engine
   public class KeepInHeadlessModeAttribute : Attribute
   {
     /// <summary>
-    /// Set only by the constructor, so every use states its choice explicitly.
+    /// Set only by the constructor; the attribute written without an argument keeps the component.
     /// </summary>
     public bool Keep { get; private set; }
 
-    public KeepInHeadlessModeAttribute(bool keep)
+    public KeepInHeadlessModeAttribute(bool value = true)
     {
-      Keep = keep;
+      Keep = value;
     }
   }
 }

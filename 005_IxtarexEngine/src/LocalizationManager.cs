@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Globalization;
 using System.Collections.Generic;
 using System.Text;
-using Ixtarex.Marmalade;
 
 namespace Ixtarex.Engine
 {

@@ -355,6 +355,11 @@ namespace Ixtarex.Engine
 			InitSelf(MeshComponent_Construct());
 		}
 
+		/// <summary>
+		/// The native object pointer, as the wrappers below pass it.
+		/// </summary>
+		public IntPtr Self { get { return ((INativeReference)this).Self; } }
+
 		public void BindToNewSceneNodeCube(IntPtr gameObject)
 		{
 			MeshComponent_BindToNewSceneNodeCube(Self, gameObject);

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
-using Ixtarex.Engine.CommandFramework;
 using Ixtarex.Util;
 using JsonFx;
 

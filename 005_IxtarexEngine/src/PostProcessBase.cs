@@ -1,5 +1,4 @@
 using System;
-using Ixtarex.Util.Json;
 
 namespace Ixtarex.Engine
 {

@@ -2,8 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using glitch.common;
-using glitch.video;
+using static glitch.video;
 
 namespace Ixtarex.Engine
 {

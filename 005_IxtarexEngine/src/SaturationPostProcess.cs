@@ -1,4 +1,3 @@
-using Ixtarex.Util.Json;
 
 namespace Ixtarex.Engine
 {

@@ -15,10 +15,6 @@ using MonoTouch;
 
 namespace Ixtarex.Engine
 {
-	//--------------------------------------------------------------
-	public delegate void ChildItemDelegate(GameObjectListItemArgs e);
-	public delegate void ComponentItemDelegate(ComponentListItemArgs e);
-
     //--------------------------------------------------------------
     [Scriptable]
 	public class Scene : IRoutedEventNode, IDisposable, INativeReference

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System;
 
 using Ixtarex.Logs;
-using Ixtarex.Activation;
 
 namespace Ixtarex.Engine
 {

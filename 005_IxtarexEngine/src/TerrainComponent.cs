@@ -40,7 +40,7 @@ namespace Ixtarex.Engine
 			}
 		}
 
-		[Util.FileName("Raw File", "*.raw")]
+		[Ixtarex.Util.FileName("Raw File", "*.raw")]
 		public string HeightMapFile
 		{
 			get

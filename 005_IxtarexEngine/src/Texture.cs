@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.IO;
-using glitch.video;
+using static glitch.video;
 
 namespace Ixtarex.Engine
 {
@@ -536,7 +536,7 @@ namespace Ixtarex.Engine
             {
                 // The array stays pinned only for the length of the native call, so the native
                 // side must copy the data before it returns.
-                using (var ptr = new Util.PinnedPointer(pixels))
+                using (var ptr = new Ixtarex.Util.PinnedPointer(pixels))
                     Texture.SetPixels_private(texture.Handle, level, (IntPtr)ptr);
             }
         }

@@ -1,4 +1,4 @@
-using glitch.video;
+using static glitch.video;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,0 +1,4 @@
+namespace Ixtarex.Sequences
+{
+    public delegate void StateChangedDelegate(object sender, StateChangedEventArgs e);
+}
