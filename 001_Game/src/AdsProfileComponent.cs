@@ -1,4 +1,3 @@
-using Game.Components.Database;
 using Game.Components.Utils;
 using System;
 using System.Collections.Generic;

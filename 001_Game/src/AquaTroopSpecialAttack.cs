@@ -7,6 +7,7 @@ namespace Game
     using Ixtarex.Util;
     using System.Linq;
     using System.ComponentModel;
+    using Component = Ixtarex.Engine.Component;
 
     /// <summary>
     /// Gives an attacking troop a timed bubble, parented to it, that takes the damage meant for the

@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using Ixtarex.Engine;
 using Game.Ai;
-using Ixtarex.Engine.Utility.Noise;
 using Ixtarex.Sequences;
-using Behaviour = Ixtarex.Engine.Behaviour;
 using Component = Ixtarex.Engine.Component;
 
 namespace Game {

@@ -8,12 +8,27 @@ namespace Game
     {
         public partial class OnArmyPreviewArgs : EventArgs
         {
+            String ddp;
+            Int32 ddq, ddr, dds, ddu;
+            String ddt;
             public String ScenePlayed { get => ddp; set => ddp = value; }
             public Int32 OpponentKeepLevel { get => ddq; set => ddq = value; }
             public Int32 OpponentMedalCount { get => ddr; set => ddr = value; }
             public Int32 OpponentPlayerLevel { get => dds; set => dds = value; }
             public String HeroId { get => ddt; set => ddt = value; }
             public Int32 EmptyTroopSlots { get => ddu; set => ddu = value; }
+        }
+
+        /// <summary>
+        /// The button the player left the army preview with, sent by the menu as "result" with
+        /// ON_ARMY_PREVIEW_RESULT.
+        /// </summary>
+        public enum OnArmyPreviewResult
+        {
+            Attack = 0,
+            Back = 1,
+            Cancel = 2,
+            Revenge = 3,
         }
 
         public enum BattlePhase

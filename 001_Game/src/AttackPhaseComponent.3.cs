@@ -323,7 +323,7 @@ namespace Game
                 // invalid, or during a reconnect, so no frames are queued that the server would
                 // not accept.
                 if (Scene.Synchronization.IsAttackingClient &&
-                    CurrentBattlePhase != BattlePhase.Inactive && CurrentBattlePhase != BattlePhase.DuelResults && Scene.Synchronization.State != SynchronizationComponent.SyncState.Invalid && !Scene.RoomClient.Reconnecting)
+                    CurrentBattlePhase != BattlePhase.None && CurrentBattlePhase != BattlePhase.DuelResults && Scene.Synchronization.State != SynchronizationComponent.SyncState.Invalid && !Scene.RoomClient.Reconnecting)
                 {
                     Scene.Commander.AddCommand(new RPC("PVPDuelForwardFrameRPC", Scene.Synchronization));
                 }

@@ -293,7 +293,7 @@ namespace Game
 		{
 			await Task.Delay(seconds * 1000);
 
-			ForceBattleEnd(true);
+			ForceBattleEnd(true, false, -1);
 			
 		}
 

@@ -20,7 +20,6 @@ namespace Game
 	{		
 		#region Variables
 
-		public enum WinningScenario { DestroyTheKeep, DestroyAllBuildings, DestroyAllBuildingType, DefeatTheBarbarian, DefeatTheSorceress }
 
 		#endregion
 

@@ -11,7 +11,7 @@ namespace Game
     partial class AttackPhaseComponent: Component
     {
         /// <summary>
-        /// This builds the army preview dictionary for the menu and raises cum with tracking
+        /// This builds the army preview dictionary for the menu and raises OnArmyPreview with tracking
         /// details. In Build missions it reads the live training grounds, and otherwise it reads
         /// the ArmyManagerComponent snapshot.
         /// </summary>
@@ -226,7 +226,7 @@ namespace Game
 
             // The tracking arguments are built only when a listener is attached. The mode depends
             // on the string in args["type"].
-            if (cum != null) {
+            if (onArmyPreview != null) {
                 viewArgs.IsRevenge = args.ContainsKey("isRevenge");
 
                 viewArgs.IsScout = args.ContainsKey("isScout") ? (bool)args["isScout"] : false;
@@ -360,23 +360,10 @@ namespace Game
                     viewArgs.ScenePlayed = args["scene"] as string;
                 }
 
-                cum(this, viewArgs);
+                onArmyPreview(this, viewArgs);
             }
 
             return returnValue;
-        }
-
-        private class OnArmyPreviewArgs : EventArgs
-        {
-            public string HeroId{ set; get; }
-            public bool IsRevenge{ set; get; }
-            public string ScenePlayed { get; set; }
-            public int OpponentPlayerLevel { get; set; }
-            public int OpponentKeepLevel { get; set; }
-            public GameTrackingManagerComponent.GameMode GameMode { get; set; }
-            public int OpponentMedalCount { get; set; }
-            public int EmptyTroopSlots { get; set; }
-            public bool IsScout { get; set; }
         }
 
         private bool NativeMoveToCamps() {

@@ -210,8 +210,8 @@ namespace Game
 		void OnAttackingSoldierDeath(GameObject deadSoldier)
 		{
 			// Listeners hear about every attacker death before any defeat check runs.
-			if (cuh != null)
-				cuh( this, EventArgs.Empty );
+			if (OnAttackingUnitDeath != null)
+				OnAttackingUnitDeath( this, EventArgs.Empty );
 			// A dead hero clears the tracked hero and sets the health ratio to -1, so the next
 			// health update is never taken as unchanged. The HUD shows 0 percent.
 			if(deadSoldier.GetComponent<HeroComponent>() != null)

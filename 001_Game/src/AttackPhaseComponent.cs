@@ -89,24 +89,12 @@ namespace Game
         /// </summary>
         public float ReviveLifePercentage { get; set; } = 0.5f;
         public float RespawnFeedbackSpawnDelay { get; set; } = 0.5f;
-        public enum WinningScenario
-        {
-            /// <summary>
-            /// Stored values are numeric, so new scenarios belong at the end; inserting one would
-            /// shift the meaning of existing data.
-            /// </summary>
-            AllBuildings = 0,
-            MainBuilding,
-            BuildingType,
-            HeroType,
-            Obelisk,
-        }
         /// <summary>
-        /// Defaults to AllBuildings, the enum's zero value, when not set.
+        /// Defaults to DestroyTheKeep, the enum's zero value, when not set.
         /// </summary>
         public WinningScenario WinningCondition { get; set; }
         /// <summary>
-        /// Paired with WinningCondition, whose BuildingType scenario names which template's
+        /// Paired with WinningCondition, whose DestroyAllBuildingType scenario names which template's
         /// buildings decide the battle.
         /// </summary>
         public Template WinningBuildingType { get; set; }

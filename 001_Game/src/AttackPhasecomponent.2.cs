@@ -692,8 +692,8 @@ namespace Game
         [DoNotSerialize]
         public List<NodeToRespawnTroopsAfterBattle> NodesToRespawnTroopsAfterBattle
         {
-            get { return cxh; }
-            set { cxh = value; }
+            get { return nodesToRespawnTroopsAfterBattle; }
+            set { nodesToRespawnTroopsAfterBattle = value; }
         }
 
         /// <summary>
@@ -751,6 +751,15 @@ namespace Game
         #endregion
 
         private EventHandler<OnArmyPreviewArgs> onArmyPreview = null;
+        // Backing fields of the events and properties declared in this class's files.
+        private EventHandler<EventArgs> cui;
+        private EventHandler cuj;
+        private EventHandler<OnBattleFinishedArgs> cuk, cul;
+        private bool cwr, cws, cwx, cxd, cxe, cxf, cxg;
+        private Vector3 cwt, cwv, cww;
+        private float cwu, cxi;
+        private string cwy;
+        private int cwz, cxa, cxb, cxc;
         private bool isPVPDuel = false;
         public event EventHandler<OnArmyPreviewArgs> OnArmyPreview
         {

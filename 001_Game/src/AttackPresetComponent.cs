@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Ixtarex.Engine;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 using Ixtarex.Util;
 
 namespace Game

@@ -2,10 +2,6 @@ namespace Game
 {
     using System.Collections.Generic;
     using Ixtarex.Engine;
-    using Ixtarex.Engine.Building;
-    using Ixtarex.Engine.Troops;
-    using Ixtarex.Engine.UI;
-    using Ixtarex.Engine.Weapons;
     using Ixtarex.Logs;
     using Ixtarex.Util;
 

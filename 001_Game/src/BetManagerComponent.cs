@@ -4,15 +4,9 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using Game.Components.Utils;
-using Ixtarex.Astd.Components;
-using Ixtarex.Astd.Components.Callbacks;
-using Ixtarex.Astd.Components.ConstantTables;
-using Ixtarex.Astd.Components.FlashApiProtocol;
 using Ixtarex.Engine;
-using Ixtarex.Engine.Database;
-using Ixtarex.Gfx;
+using static Ixtarex.Engine.Database;
 using Ixtarex.Logs;
-using Ixtarex.RackSpace2.Utils.Events;
 using Ixtarex.Sequences;
 using Ixtarex.Util;
 

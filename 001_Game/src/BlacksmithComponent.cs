@@ -3,14 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using GameMath;
 using Ixtarex.Util;
-using Game.Components.Animation;
 using System.IO;
 using Game.Components.Utils;
-using Game.Components.Constructors;
-using Game.Components.Sequences;
-using Ixtarex.Logs.MetricsManager.Interop;
 
 namespace Game
 {

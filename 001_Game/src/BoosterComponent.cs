@@ -1,11 +1,9 @@
-using Game.Components.Display.GameObjectExtentions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ixtarex.Engine;
 using Ixtarex.Sequences;
 using Game.Components.Utils;
-using Ixtarex.Engine.EditorTools;
 using JsonFx.Json;
 using System.Globalization;
 

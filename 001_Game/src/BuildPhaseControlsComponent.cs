@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ixtarex.Engine;
-using Ixtarex.Engine.Base;
 using Ixtarex.Sequences;
 using System.ComponentModel;
 

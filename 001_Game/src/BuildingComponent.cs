@@ -50,7 +50,6 @@ namespace Game
         private const int AttackLocationSamples = 16;
 
         private bool isBuilt = true;
-        private bool started;
         private Rect? obstructedArea;
         private HealthComponent health;
         private UpgradeComponent upgrade;
@@ -412,7 +411,7 @@ namespace Game
         /// Gives the attacker a spot within range of the border that no other attacker holds,
         /// the nearest to it; it keeps the spot until ReleaseAttackLocation.
         /// </summary>
-        public Vector3 ReserveBestAttackLocation(SoldierComponent attacker, float range)
+        internal Vector3 ReserveBestAttackLocation(SoldierComponent attacker, float range)
         {
             ReleaseAttackLocation(attacker);
 
@@ -443,7 +442,7 @@ namespace Game
             return best;
         }
 
-        public void ReleaseAttackLocation(SoldierComponent attacker)
+        internal void ReleaseAttackLocation(SoldierComponent attacker)
         {
             reservedAttackLocations.Remove(attacker);
         }
@@ -475,7 +474,6 @@ namespace Game
             if (IsBuilt || (upgrade != null && upgrade.Upgrading))
                 UpdateObstruction(true);
 
-            started = true;
         }
 
         public override void OnStop()
@@ -493,7 +491,6 @@ namespace Game
             UpdateObstruction(false);
             EndStun();
             reservedAttackLocations.Clear();
-            started = false;
         }
 
         public override void OnConstantUpdate()
@@ -549,8 +546,7 @@ namespace Game
             LastValidPosition = GameObject.WorldPosition;
             if (Scene != null && Scene.Commander != null)
                 BuildDate = Scene.Commander.TimeStamp;
-            if (started || obstructedArea != null)
-                UpdateObstruction(true);
+            UpdateObstruction(true);
 
             if (!wasBuilt && BuildingBuilt != null)
                 BuildingBuilt(this);
@@ -654,6 +650,21 @@ namespace Game
             var colorTableHandler = GameObject.AllComponents.OfType<ColorTableHandlerComponent>().FirstOrDefault();
             if (freezeColorTable != null && colorTableHandler != null)
                 colorTableHandler.PushColorTable(freezeColorTable, Time.FromSeconds(duration), ColorTableHandlerComponent.TransitionType.Smooth);
+        }
+
+        /// <summary>
+        /// Stops the building until ScriptedUnfreeze.
+        /// </summary>
+        public void ScriptedFreeze()
+        {
+            foreach (var slow in GameObject.Components.OfType<ISlowDown>())
+                slow.SlowDown(SpeedModifier.ScriptedFreeze, 0f, null);
+        }
+
+        public void ScriptedUnfreeze()
+        {
+            foreach (var slow in GameObject.Components.OfType<ISlowDown>())
+                slow.EndSlowDown(SpeedModifier.ScriptedFreeze, 0f);
         }
 
         #region Reconstruction

@@ -4,6 +4,7 @@ using Ixtarex.Engine;
 using Ixtarex.Util;
 using System.Linq;
 using System.ComponentModel;  //for browsable attribute
+using Component = Ixtarex.Engine.Component;
 
 namespace Game
 {

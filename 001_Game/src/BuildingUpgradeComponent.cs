@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Game.Mgc;
 using Ixtarex.Engine;
 using Ixtarex.Logs;
 using Ixtarex.Util;

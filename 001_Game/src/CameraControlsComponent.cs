@@ -3,7 +3,6 @@ using System.Linq;
 using JsonFx.Json;
 using Ixtarex.Engine;
 using Ixtarex.Sequences;
-using Logger;
 
 namespace Game
 {

@@ -7,6 +7,7 @@ using JsonFx;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 using System.Globalization;
 using System.Linq;
 

@@ -1,5 +1,4 @@
 using Ixtarex.Engine;
-using Ixtarex.Engine.Components;
 using System.Collections.Generic;
 
 namespace Game

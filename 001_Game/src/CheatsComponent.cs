@@ -1,7 +1,6 @@
 namespace Game
 {
     using Ixtarex.Engine;
-    using Ixtarex.Engine.UI;
     using Ixtarex.Util;
     using System;
     using System.Collections.Generic;

@@ -23,6 +23,21 @@ namespace Game
             HudRequest,
             GiftsRequest
         }
+        /// <summary>
+        /// The guild setting or status the menu reports as changed, sent as "id" to
+        /// NativeGuildStatusChange.
+        /// </summary>
+        enum ClanStatusEnum
+        {
+            Approval,
+            Privacy,
+            HelpRequiredSlider,
+            HelpRequiredText,
+            ExclusiveRegionSlider,
+            ClanDescription,
+            RemovedFromClan,
+            Disband
+        }
         public enum GuildPerk
         {
             /// <summary>

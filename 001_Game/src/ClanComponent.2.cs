@@ -506,12 +506,6 @@ namespace Game
         public event EventHandler<SeasonArgs> OnSeasonEnded;
         [Scriptable]
         public event EventHandler<SeasonArgs> OnSeasonChangesReceived;
-        public delegate void OnClanActionFunction(ClanAction action, int successful, int rank, int rings, int mapPieces);
-        public delegate void OnClanEarnedRingsFunction(int successful, int rank, int oldRings, int newRings);
-        public delegate void OnClanEarnedMapPiecesFunction(int successful, int rank, int mapPiecesEarned);
-        public delegate void OnClanCurrencySpentFunction(int guildShopRingCost, int guildShopHCCost, int guildShopSCCost);
-        public delegate void OnRaidsCurrencySpentFunction();
-        public delegate void OnClanSeasonEndRewardsFunction(int successful, int rank, int rings, int mapPieces, int medals, int blackMedals, int hcEarned, bool raidsInvolved, ForgottenCityEvent.DifficultyEnum raidDifficulty);
         public event OnClanActionFunction OnClanAction;
         public event OnClanEarnedRingsFunction OnClanEarnedRings;
         public event OnClanEarnedMapPiecesFunction OnClanEarnedMapPieces;

@@ -568,7 +568,7 @@ namespace Game
 				}
 				PreviousSeason = ActiveSeason;
 				ActiveSeason = null;
-				if (dwk != null) dwk(this, new SeasonArgs() {IsNew = false, Season = PreviousSeason});
+				if (OnSeasonEnded != null) OnSeasonEnded(this, new SeasonArgs() {IsNew = false, Season = PreviousSeason});
 			}
 
 			// Rewards from the previous season that have not been claimed are claimed
@@ -598,7 +598,7 @@ namespace Game
 					isNew = true;
 				}
 				if (triggerEvent) {
-					if (dwl != null) dwl(this, new SeasonArgs() {Season = ActiveSeason, IsNew = isNew});
+					if (OnSeasonChangesReceived != null) OnSeasonChangesReceived(this, new SeasonArgs() {Season = ActiveSeason, IsNew = isNew});
 				}
 			}
 		}

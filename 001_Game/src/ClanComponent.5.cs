@@ -105,7 +105,7 @@ namespace Game
                         // answers; any non-empty status shows the loading state and reloads my
                         // guild. The handle is kept in popupListener, so each new popup replaces
                         // the previous one.
-                        popupListener = hud.AddEventListener("PROMOTE_TO_GENERAL", info =>
+                        popupListener = hud.AddEventListener("PROMOTE_TO_GENERAL", (Dictionary<string, object> info) =>
                         {
                            JsonReader reader = new JsonReader(info.ToJson());
                            string status = reader.GetStringValue( "status");
@@ -126,7 +126,7 @@ namespace Game
                     {
                         // Same flow as the co-leader promotion, but the popup uses the
                         // "PROMOTE_TO_MASTER" tag and the member-promotion text.
-                        popupListener = hud.AddEventListener("PROMOTE_TO_MASTER", info =>
+                        popupListener = hud.AddEventListener("PROMOTE_TO_MASTER", (Dictionary<string, object> info) =>
                         {
                             JsonReader reader = new JsonReader(info.ToJson());
                             string status = reader.GetStringValue( "status");
@@ -143,7 +143,7 @@ namespace Game
                 case "id_demote":
                     // Unlike the promote cases, demote and kick do not check hud for null before
                     // use.
-                    popupListener = hud.AddEventListener("DEMOTE_MEMBER", info =>
+                    popupListener = hud.AddEventListener("DEMOTE_MEMBER", (Dictionary<string, object> info) =>
                     {
                        JsonReader reader = new JsonReader(info.ToJson());
                        string status = reader.GetStringValue( "status");
@@ -157,7 +157,7 @@ namespace Game
                     hud.DispatchEvent("SHOW_CONFIRM_SINGLEBUTTON", new { tag = "DEMOTE_MEMBER", description = LocalizationManager.FormatString("menu.DemotedToMemberDescription", rankingOfferiorDemote.Name), title = LocalizationManager.ResolveStringId("menu.DemotedToMemberTitle"), buttonText = LocalizationManager.ResolveStringId("menu.DemotedToMemberButton") });
                     break;
                 case "id_kick":
-                    popupListener = hud.AddEventListener("KICK_MEMBER", info =>
+                    popupListener = hud.AddEventListener("KICK_MEMBER", (Dictionary<string, object> info) =>
                     {
                        JsonReader reader = new JsonReader(info.ToJson());
                        string status = reader.GetStringValue( "status");
@@ -219,7 +219,7 @@ namespace Game
                                 hud.DispatchEvent("HIDE_LOADING_PENDING", null);
                             }
                             // This listener is added without the hud null check made just above.
-                            popupListener = hud.AddEventListener("CONFIRM_JOIN_GUILD", info =>
+                            popupListener = hud.AddEventListener("CONFIRM_JOIN_GUILD", (Dictionary<string, object> info) =>
                             {
                                 JsonReader reader = new JsonReader(info.ToJson());
                                 string status = reader.GetStringValue( "status");
@@ -440,7 +440,7 @@ namespace Game
 	        // Like the other RPCs here, a false result from the command check stops the call. Only
 	        // the server writes the pieces to the database, but the local guild copy is updated on
 	        // every side.
-	        if (!CheatCommand(this, "CheatGiveMapPieces", new object[] { mapPieces })) {
+	        if (!ComponentExtentionsCheat.CheatCommand(this, "CheatGiveMapPieces", new object[] { mapPieces })) {
 	            return false;
 	        }
 	        if (GameObject.Scene.IsServer())
@@ -458,7 +458,7 @@ namespace Game
 	    
 	    [RPC]
 	    public bool CheatDestroyZombies() {
-	        if (!CheatCommand(this, "CheatDestroyZombies"))
+	        if (!ComponentExtentionsCheat.CheatCommand(this, "CheatDestroyZombies"))
 	        {
 	            return false;
 	        }
@@ -478,7 +478,7 @@ namespace Game
         {
             // The request goes to the backend only on the server. The handler is added on every
             // send, so GamePortal_RequestCompleted must handle each completion it receives.
-            if (!Command(this, "ClaimGuildGift", new object[] { giftId } ))
+            if (!ComponentExtentions.Command(this, "ClaimGuildGift", new object[] { giftId } ))
 	        {
                 return false;
             }
@@ -499,7 +499,7 @@ namespace Game
             if (!HasPerk(GuildPerk.PerkBoat))
                 return false;
 
-		    if (!Command(this, "JoinClan", new object[] { id })) {
+		    if (!ComponentExtentions.Command(this, "JoinClan", new object[] { id })) {
 			    return false;
 		    }
 		    if (Scene.IsServer()) {
@@ -677,7 +677,7 @@ namespace Game
         [RPC]
 	    public bool AcceptGuildRequest(string id, string credential, bool accepted)
 	    {
-		    if (!Command(this, "AcceptGuildRequest", new object[] { id, credential, accepted })) {
+		    if (!ComponentExtentions.Command(this, "AcceptGuildRequest", new object[] { id, credential, accepted })) {
 			    return false;
 		    }
 		    if (Scene.IsServer()) {
@@ -702,7 +702,7 @@ namespace Game
 	    [RPC]
 	    public bool SetTroopDonationNotificationShown(bool shown = true)
 	    {
-		    if (!Command(this, "SetTroopDonationNotificationShown", new object[] { shown })) {
+		    if (!ComponentExtentions.Command(this, "SetTroopDonationNotificationShown", new object[] { shown })) {
 			    return false;
 		    }
             GuildBoatComponent guildBoat = GameObject.Scene.EnumerateActiveComponents<GuildBoatComponent>().FirstOrDefault();

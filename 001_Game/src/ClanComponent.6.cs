@@ -137,7 +137,7 @@ namespace Game
         [RPC]
         public bool LeaveCurrentClan()
         {
-            if (!this.Command())
+            if (!this.Command("LeaveCurrentClan"))
                 return false;
 
             // Only the server talks to the game portal. Clients clear their leaderboard cache,
@@ -191,7 +191,7 @@ namespace Game
                 }
                 return false;
             }
-            else if (this.Command(id, myClan, forceGetGuild, checkBoatUpgrade, customRequestType))
+            else if (this.Command("GetGuildById", id, myClan, forceGetGuild, checkBoatUpgrade, customRequestType))
             {
                 // The id stays in the in-progress set until the response handler removes it, so
                 // later calls for this id are blocked on clients until then.
@@ -218,7 +218,7 @@ namespace Game
         public void DeletePendingRequestsCommand()
         {
             // This path is limited to cheat commands.
-            if (!this.CheatCommand())
+            if (!this.CheatCommand("DeletePendingRequestsCommand"))
                 return;
 
             if (Scene.IsServer())
@@ -244,7 +244,7 @@ namespace Game
             if ((Scene.Commander.TimeStamp - lastTimePendingRequestRetrieved).TotalSeconds < MyGuildCacheInvalidationDelay)
                 return false;
 
-            if (!this.Command())
+            if (!this.Command("GetPendingRequests"))
                 return false;
 
             if (Scene.IsServer())
@@ -267,7 +267,7 @@ namespace Game
             if (!HasPerk(GuildPerk.PerkBoat) || !CanPayClanCreationCost())
                 return false;
 
-            if (!this.Command(clanName, clanDescription, ownerApproved, minimumKeepLevel, minimumMedalCount, emblemColor, emblemPattern, emblemIcon))
+            if (!this.Command("SendClanCreationRequestToGamePortal", clanName, clanDescription, ownerApproved, minimumKeepLevel, minimumMedalCount, emblemColor, emblemPattern, emblemIcon))
                 return false;
 
             if (Scene.IsServer())
@@ -303,7 +303,7 @@ namespace Game
         [RPC]
         bool NotifyClientEditClanComplete(bool result)
         {
-            if (!this.RPC(result))
+            if (!this.RPC("NotifyClientEditClanComplete", result))
                 return false;
 
             if (hud != null)
@@ -319,7 +319,7 @@ namespace Game
         {
             // The RPC call forwards the result to clients; the HUD handling below runs only where
             // a HUD is present.
-            if (!this.RPC(success))
+            if (!this.RPC("NotifyClientStartRaidComplete", success))
                 return false;
 
             if (hud != null)
@@ -347,7 +347,7 @@ namespace Game
         [RPC]
         public bool EditClan(string clanDescription, bool ownerApproved, int minimumKeepLevel, int minimumMedalCount, int emblemColor, int emblemPattern, int emblemIcon, string pinnedChatMessage)
         {
-            if (!this.Command(clanDescription, ownerApproved, minimumKeepLevel, minimumMedalCount, emblemColor, emblemPattern, emblemIcon, pinnedChatMessage))
+            if (!this.Command("EditClan", clanDescription, ownerApproved, minimumKeepLevel, minimumMedalCount, emblemColor, emblemPattern, emblemIcon, pinnedChatMessage))
                 return false;
 
             if (Scene.IsServer())
@@ -390,7 +390,7 @@ namespace Game
         [RPC]
         private bool ClanCreationServerOKForPayment()
         {
-            if (!this.RPC())
+            if (!this.RPC("ClanCreationServerOKForPayment"))
                 return false;
 
             // Player created a clan, now withdraw the resource/currency from his inventory.
@@ -402,7 +402,7 @@ namespace Game
         [RPC]
         private bool PayClanCreationCost()
         {
-            if (!this.Command())
+            if (!this.Command("PayClanCreationCost"))
                 return false;
 
             var currencyManager = GameplaySceneExtentions.GetGameplay(Scene).GetComponent<CurrencyManagerComponent>();
@@ -470,8 +470,8 @@ namespace Game
             // Runs only after a successful payment; a failed gem check returns before this point.
             SetTroopDonationNotificationShown(false);
 
-            if (dwp != null)
-                dwp(this, new ClanCurrencySpentArgs(currencyType, missingResource, requestedResource, gemsToConsume));
+            if (OnClanCurrencySpent != null)
+                OnClanCurrencySpent(this, new ClanCurrencySpentArgs(currencyType, missingResource, requestedResource, gemsToConsume));
 
             return true;
         }
@@ -593,7 +593,7 @@ namespace Game
         [RPC]
         public bool RaidInfoUpdate(string response)
         {
-            if (!this.RPC(response))
+            if (!this.RPC("RaidInfoUpdate", response))
                 return false;
 
             // The server only forwards the update; clients apply the raid data, and only when the
@@ -615,7 +615,7 @@ namespace Game
         [RPC]
         public bool GuildInfoUpdate(string response)
         {
-            if (!this.RPC(response))
+            if (!this.RPC("GuildInfoUpdate", response))
                 return false;
 
             if (!Scene.IsServer())

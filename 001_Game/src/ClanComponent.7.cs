@@ -479,11 +479,11 @@ namespace Game
                                               pendingRequests = pendingRequests, can_donate_ring = HasPerk(GuildPerk.PerkDonateTroops), show_donate_clan_notif = boatComponent != null ? boatComponent.ShowDonateTroopsNotif: false, has_been_upgraded = hasBeenUpgrded, has_boat_lvl = hasBoatLvl, mapPieces = clan.MapPieces, pinnedMessage = new { text = clan.PinnedChatMessage.Message, date = clan.PinnedChatMessage.GetStringTimestamp(Scene) }});
                     }
 
-                    if (dwm != null)
+                    if (OnClanAction != null)
                     {
                         // Listeners receive RefreshPerSession after every non-null clan view that
                         // has a HUD.
-                        dwm(this, new ClanActionArgs(clan, ClanActionArgs.ClanActionType.RefreshPerSession, "", "", null));
+                        OnClanAction(this, new ClanActionArgs(clan, ClanActionArgs.ClanActionType.RefreshPerSession, "", "", null));
                     }
                 }
             }
@@ -497,8 +497,8 @@ namespace Game
                 return;
 
             Rings += ringsToAdd;
-            if (dwn != null)
-                dwn(this, new ClanEarnedItemsArgs(ringsToAdd, fromCCGifts));
+            if (OnClanEarnedRings != null)
+                OnClanEarnedRings(this, new ClanEarnedItemsArgs(ringsToAdd, fromCCGifts));
 
             var tracking = Scene.GetGlobalComponent<GameServerTrackingComponent>();
             if (Scene.IsServer() && tracking != null)
@@ -537,8 +537,8 @@ namespace Game
             if (!CanCollectMapPieces)
                 return;
 
-            if (dwo != null)
-                dwo(this, new ClanEarnedItemsArgs(mapPiecesToAdd, false));
+            if (OnClanEarnedMapPieces != null)
+                OnClanEarnedMapPieces(this, new ClanEarnedItemsArgs(mapPiecesToAdd, false));
 
             if (fromRewards)
             {

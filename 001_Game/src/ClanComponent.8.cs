@@ -236,15 +236,15 @@ namespace Game
                                 break;
                             case "gamePortalExceptions.ProfileNotInClanError":
                             // Both exceptions clear the local guild, but only a kick raises the
-                            // KickedOut action to dwm listeners.
+                            // KickedOut action to OnClanAction listeners.
                             case "gamePortalExceptions.KickedFromClanError":
-                                if (dwm != null)
+                                if (OnClanAction != null)
                                 {
                                     if (json["exceptionLocId"].ToString() == "gamePortalExceptions.KickedFromClanError")
                                     {
                                         // Raised before MyGuild is cleared below, so handlers
                                         // still receive the guild the player was removed from.
-                                        dwm(this, new ClanActionArgs(MyGuild, ClanActionArgs.ClanActionType.KickedOut, "", ""));
+                                        OnClanAction(this, new ClanActionArgs(MyGuild, ClanActionArgs.ClanActionType.KickedOut, "", ""));
                                     }
                                 }
                                 // Leave the chat room while MyGuild still holds the id needed to
@@ -661,6 +661,10 @@ namespace Game
 
 			return true;
 		}
+
+        // Backing fields of RaidActivityFeed and raidActivity.
+        private List<RaidActivity> dxm;
+        private RaidActivity dxn;
 
         [Browsable(false)]
         public List<RaidActivity> RaidActivityFeed

@@ -165,11 +165,11 @@ namespace Game
 			{
 				ClanRaidManager.ProcessRaidDataInformation(new JsonValue(raidInfos), true);
 				ClanRefreshed();
-				if (RaidsCurrencySpent != null)
+				if (OnRaidsCurrencySpent != null)
 				{
 					if (requestResponseCode == 0)
 					{
-						RaidsCurrencySpent(this, new RaidsCurrencySpentArgs((int)raidInfos["mapCost"]));
+						OnRaidsCurrencySpent(this, new RaidsCurrencySpentArgs((int)raidInfos["mapCost"]));
 					}
 				}
 			}

@@ -488,7 +488,7 @@ namespace Game
 		{
 			// RPC returns false on the side that only forwards the call; the body below runs where
 			// the call is received.
-			if (!RPC("ClaimGiftRequestReady",giftId,responseCode)) return false;
+			if (!this.RPC("ClaimGiftRequestReady",giftId,responseCode)) return false;
 
 			if(responseCode == (int)GamePortalExceptions.Success)
 			{
@@ -509,7 +509,7 @@ namespace Game
 		[RPC]
 		public bool NotifyClientResetSentRequest()
 		{
-			if (!RPC("NotifyClientResetSentRequest")) return false;
+			if (!this.RPC("NotifyClientResetSentRequest")) return false;
 
 			//Don't modify the server
 			if(!Scene.IsServer())
@@ -523,14 +523,14 @@ namespace Game
 		[RPC]
 		public bool LeaveClanCompleted(bool success)
 		{
-			if (!RPC("LeaveClanCompleted",success)) return false;
+			if (!this.RPC("LeaveClanCompleted",success)) return false;
 
 			//Don't modify the server
 			if(!Scene.IsServer() && success)
 			{
-				if(dwm != null)
+				if(OnClanAction != null)
 				{
-					dwm(this, new ClanActionArgs(MyGuild,ClanActionArgs.ClanActionType.Leave,"","",null));
+					OnClanAction(this, new ClanActionArgs(MyGuild,ClanActionArgs.ClanActionType.Leave,"","",null));
 				}
 
 				Id = "";
@@ -554,7 +554,7 @@ namespace Game
 		public bool GetClanCompleted(bool success, string clan, string requests, bool myClan,
 		                             int requestType = 0, bool isEditClan = false, bool checkBoatUpgrade = false)
 		{
-			if (!RPC("GetClanCompleted",success,clan,requests,myClan,requestType,isEditClan,checkBoatUpgrade)) return false;
+			if (!this.RPC("GetClanCompleted",success,clan,requests,myClan,requestType,isEditClan,checkBoatUpgrade)) return false;
 
 			//data arrived correctly
 			if(success)
@@ -587,11 +587,11 @@ namespace Game
 					// below.
 					int previousRank = Rank;
 
-					if(!Scene.IsServer() && dwm != null && isEditClan)
+					if(!Scene.IsServer() && OnClanAction != null && isEditClan)
 					{
 						// The edit event gets the new clan first and the previous MyGuild last,
 						// before MyGuild is replaced.
-						dwm(this, new ClanActionArgs(new Clan(this, clanDict, requestsDict, true),ClanActionArgs.ClanActionType.Edit,"","",MyGuild));
+						OnClanAction(this, new ClanActionArgs(new Clan(this, clanDict, requestsDict, true),ClanActionArgs.ClanActionType.Edit,"","",MyGuild));
 					}
 
 					MyGuild = new Clan(this, clanDict, requestsDict, true);
@@ -671,7 +671,7 @@ namespace Game
 		{
 			// Sent as a command so the flag is set where the state is kept, and the chat
 			// notification is shown once.
-			if (!Command("SetJoinedGuildNotificationShown")) return false;
+			if (!this.Command("SetJoinedGuildNotificationShown")) return false;
 			
 			JoinedGuildNotifShown = true;
 
@@ -681,7 +681,7 @@ namespace Game
 		[RPC]
 		public bool JoinClanCompleted(bool success, string clan, bool created)
 		{
-			if (!RPC("JoinClanCompleted",success,clan,created)) return false;
+			if (!this.RPC("JoinClanCompleted",success,clan,created)) return false;
 
 			//Don't modify the server
 			if(!Scene.IsServer())
@@ -726,9 +726,9 @@ namespace Game
 						// Creating a clan ends any pending join request.
 						PendingRequest = null;
 					
-						if(dwm != null && success)
+						if(OnClanAction != null && success)
 						{
-							dwm(this, new ClanActionArgs(MyGuild,ClanActionArgs.ClanActionType.Create,"","",null));
+							OnClanAction(this, new ClanActionArgs(MyGuild,ClanActionArgs.ClanActionType.Create,"","",null));
 						}
 						hud.DispatchEvent("GUILD_CREATE_RESULT", new { success });
 						hud.DispatchEvent("GUILD_DATA_CHANGE", null);
@@ -750,9 +750,9 @@ namespace Game
 					{
 						hud.DispatchEvent("GUILD_JOIN_RESULT", new { success });
 
-						if(dwm != null && success)
+						if(OnClanAction != null && success)
 						{
-							dwm(this, new ClanActionArgs(MyGuild,ClanActionArgs.ClanActionType.Join,"","",null));
+							OnClanAction(this, new ClanActionArgs(MyGuild,ClanActionArgs.ClanActionType.Join,"","",null));
 						}
 
 						if(success)

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 using System.Linq;
 using Ixtarex.Engine;
 

@@ -6,7 +6,6 @@ using Game.Components;
 using Game.Components.Utils;
 using Ixtarex.Engine;
 using Ixtarex.Util;
-using SoldierComponent = Game.Components.SoldierComponent;
 
 namespace Game
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Ixtarex.Engine;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 
 namespace Game
 {

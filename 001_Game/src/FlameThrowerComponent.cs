@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 using Ixtarex.Engine;
 using System.Linq;
 using Ixtarex.Util;

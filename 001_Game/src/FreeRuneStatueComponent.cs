@@ -3,7 +3,7 @@ using System.Linq;
 using System.ComponentModel;
 using System.Collections.Generic;
 using Ixtarex.Engine;
-using Ixtarex.Engine.Database;
+using static Ixtarex.Engine.Database;
 using Ixtarex.Util;
 
 using Table = Ixtarex.Engine.Database.Table;

@@ -23,7 +23,7 @@ namespace Game
             var clan = Scene.GetPlayer().GetComponent<ClanComponent>();
             bool isGuild = clan != null && clan.HasGuild();
 
-            RewardsAndCurrenciesReceived("MONKEY_MISSION", ExtractRewards(rewards, filterWPS: true, baseRewardDivider:true, allowVoucher:true, booleanForGuild:isGuild), null, RewardStatus.Reward_Received);
+            RewardsAndCurrenciesReceived("MONKEY_MISSION", ExtractRewards(rewards, true, true, true, isGuild), null, RewardStatus.Reward_Received);
         }
         
         /// <summary>

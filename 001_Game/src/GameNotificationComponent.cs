@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Game;
 using Ixtarex.Engine;
+using Random = System.Random;
 using Ixtarex.Util;
 using Ixtarex.Logs;
 using Game.Components.Utils;

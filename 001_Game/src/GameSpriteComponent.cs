@@ -1,5 +1,6 @@
 using System;
 using Ixtarex.Engine;
+using Random = System.Random;
 using Ixtarex.Sequences;
 using JsonFx.Json;
 using Ixtarex.Util;

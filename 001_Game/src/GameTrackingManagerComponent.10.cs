@@ -91,11 +91,11 @@ namespace Game
                 CurrencySpent(action, upgradeCosts, buildingComponent.ItemNameTrackingId, 1, cost, boost, buildingComponent.BuildingIndex, args.Upgrade.Level + (args.Instant ? 1 : 0), args.Instant ? 0 : args.GemsPaid, null, boost);
 
                 // At level 0 the building does not exist yet, so this counts as building it new.
-                BuildAction actionToTrack = args.Upgrade.Level == 0 ? BuildAction.BUILD_NEW : BuildAction.UPGRADE_BUILDING;
+                BuildAction actionToTrack = args.Upgrade.Level == 0 ? BuildAction.PLACE_NEW_BUILDING : BuildAction.UPGRADE_BUILDING;
                 // A zero or negative upgrade time completes immediately, so it is logged as
                 // INSTANT even when no gems were spent.
-                ActionStatus statusToTrack = (args.Instant || args.Upgrade.NextUpgradeTime <= ConstantTime.Zero) ? ActionStatus.INSTANT : ActionStatus.START;
-                TimerType timerTypeToTrack = (boost > 0 || buildTimeReductionRune.IsBoost) ? TimerType.BOOST : (args.Instant ? TimerType.GEM_SKIP : TimerType.NORMAL);
+                ActionStatus statusToTrack = (args.Instant || args.Upgrade.NextUpgradeTime <= ConstantTime.Zero) ? ActionStatus.INSTANT : ActionStatus.STARTED;
+                TimerType timerTypeToTrack = (boost > 0 || buildTimeReductionRune.IsBoost) ? TimerType.PROMO_ACCELERATED : (args.Instant ? TimerType.SPEED_UP_USING_GEMS : TimerType.NORMAL);
 
                 // use lastUpgradeListBuildingTapped to know if we used the UpgradeList to do the next upgrade. using 'mission' category.
                 int missionNumber = 0;
@@ -135,8 +135,8 @@ namespace Game
                     // unlike the building branch.
                     CurrencySpent(action, upgradeCosts, heroInfo.Hero.TrackingName, 1, cost, boost, 0, args.Upgrade.Level, args.Instant ? 0 : args.GemsPaid, null, 0);
 
-                    var timerTypeToTrack = boost > 0 || buildTimeReductionRune.IsBoost ? TimerType.BOOST : (args.Instant ? TimerType.GEM_SKIP : TimerType.NORMAL);
-                    TrackBuildPhaseInteraction(BuildAction.UPGRADE_HERO, args.Instant ? ActionStatus.INSTANT : ActionStatus.START, timerTypeToTrack, heroInfo.Hero.TrackingName, heroInfo.Hero.TrackingCategory,
+                    var timerTypeToTrack = boost > 0 || buildTimeReductionRune.IsBoost ? TimerType.PROMO_ACCELERATED : (args.Instant ? TimerType.SPEED_UP_USING_GEMS : TimerType.NORMAL);
+                    TrackBuildPhaseInteraction(BuildAction.UPGRADE_HERO, args.Instant ? ActionStatus.INSTANT : ActionStatus.STARTED, timerTypeToTrack, heroInfo.Hero.TrackingName, heroInfo.Hero.TrackingCategory,
                         0, args.Upgrade.Level + 1, "UNUSED", 0);
                 }
             }
@@ -181,8 +181,8 @@ namespace Game
                             else if(isHero)
                                 actionToTrack = BuildAction.UPGRADE_HERO;
 
-                            TrackBuildPhaseInteraction(actionToTrack, args.Instant ? ActionStatus.INSTANT : ActionStatus.START,
-                                (boost > 0  || buildTimeReductionRune.IsBoost) ? TimerType.BOOST : (args.Instant ? TimerType.GEM_SKIP : TimerType.NORMAL), name, type, 0, args.Upgrade.Level + 1, "UNUSED", 0);
+                            TrackBuildPhaseInteraction(actionToTrack, args.Instant ? ActionStatus.INSTANT : ActionStatus.STARTED,
+                                (boost > 0  || buildTimeReductionRune.IsBoost) ? TimerType.PROMO_ACCELERATED : (args.Instant ? TimerType.SPEED_UP_USING_GEMS : TimerType.NORMAL), name, type, 0, args.Upgrade.Level + 1, "UNUSED", 0);
                         }
                     }
                     else if (troopInfo is BlacksmithComponent.TrapInfo)
@@ -199,8 +199,8 @@ namespace Game
 
                         if (args.Upgrade.NextUpgradeTime > ConstantTime.Zero)
                         {
-                            TrackBuildPhaseInteraction(BuildAction.UPGRADE_BUILDING, args.Instant ? ActionStatus.INSTANT : ActionStatus.START,
-                                (boost > 0  || buildTimeReductionRune.IsBoost) ? TimerType.BOOST : (args.Instant ? TimerType.GEM_SKIP : TimerType.NORMAL), name, type, 0, args.Upgrade.Level + 1, "UNUSED", 0);
+                            TrackBuildPhaseInteraction(BuildAction.UPGRADE_BUILDING, args.Instant ? ActionStatus.INSTANT : ActionStatus.STARTED,
+                                (boost > 0  || buildTimeReductionRune.IsBoost) ? TimerType.PROMO_ACCELERATED : (args.Instant ? TimerType.SPEED_UP_USING_GEMS : TimerType.NORMAL), name, type, 0, args.Upgrade.Level + 1, "UNUSED", 0);
                         }
                     }
                     else if (troopInfo is VanguardBlacksmithComponent.BuildingInfo)
@@ -218,8 +218,8 @@ namespace Game
                         if (args.Upgrade.NextUpgradeTime > ConstantTime.Zero)
                         {
 
-                            TrackBuildPhaseInteraction(BuildAction.UPGRADE_BUILDING, args.Instant ? ActionStatus.INSTANT : ActionStatus.START,
-                                (boost > 0  || buildTimeReductionRune.IsBoost) ? TimerType.BOOST : (args.Instant ? TimerType.GEM_SKIP : TimerType.NORMAL), name, type, 0, args.Upgrade.Level + 1, "UNUSED", 0);
+                            TrackBuildPhaseInteraction(BuildAction.UPGRADE_BUILDING, args.Instant ? ActionStatus.INSTANT : ActionStatus.STARTED,
+                                (boost > 0  || buildTimeReductionRune.IsBoost) ? TimerType.PROMO_ACCELERATED : (args.Instant ? TimerType.SPEED_UP_USING_GEMS : TimerType.NORMAL), name, type, 0, args.Upgrade.Level + 1, "UNUSED", 0);
                         }
                     }
                     else if (troopInfo is VanguardBlacksmithComponent.CardInfo)
@@ -237,8 +237,8 @@ namespace Game
 
                         if (args.Upgrade.NextUpgradeTime > ConstantTime.Zero)
                         {
-                            TrackBuildPhaseInteraction(BuildAction.UPGRADE_CARD, args.Instant ? ActionStatus.INSTANT : ActionStatus.START,
-                                (boost > 0  || buildTimeReductionRune.IsBoost) ? TimerType.BOOST : (args.Instant ? TimerType.GEM_SKIP : TimerType.NORMAL), name, type, 0, args.Upgrade.Level + 1, "UNUSED", 0);
+                            TrackBuildPhaseInteraction(BuildAction.UPGRADE_CARD, args.Instant ? ActionStatus.INSTANT : ActionStatus.STARTED,
+                                (boost > 0  || buildTimeReductionRune.IsBoost) ? TimerType.PROMO_ACCELERATED : (args.Instant ? TimerType.SPEED_UP_USING_GEMS : TimerType.NORMAL), name, type, 0, args.Upgrade.Level + 1, "UNUSED", 0);
                         }
                     }
 
@@ -420,12 +420,13 @@ namespace Game
             }
 
             // Precedence: an active boost rune comes first, then a gift skip (both count as
-            // BOOST), then a free gem skip (INSTANT), then a paid gem skip (GEM_SKIP), and
+            // PROMO_ACCELERATED), then a free gem skip (FREE_SKIP), then a paid gem skip
+            // (SPEED_UP_USING_GEMS), and
             // otherwise NORMAL.
-            TimerType timerTypeToTrack = boostRune.IsBoost ? TimerType.BOOST :
-                (args.TimerSkipping.Method == TimerSkippingMethod.SkipGift ? TimerType.BOOST :
-                ((args.TimerSkipping.Method == TimerSkippingMethod.Gems && args.TimerSkipping.Cost == 0) ? TimerType.INSTANT :
-                (args.TimerSkipping.Method == TimerSkippingMethod.Gems ? TimerType.GEM_SKIP : TimerType.NORMAL)));
+            TimerType timerTypeToTrack = boostRune.IsBoost ? TimerType.PROMO_ACCELERATED :
+                (args.TimerSkipping.Method == TimerSkippingMethod.SkipGift ? TimerType.PROMO_ACCELERATED :
+                ((args.TimerSkipping.Method == TimerSkippingMethod.Gems && args.TimerSkipping.Cost == 0) ? TimerType.FREE_SKIP :
+                (args.TimerSkipping.Method == TimerSkippingMethod.Gems ? TimerType.SPEED_UP_USING_GEMS : TimerType.NORMAL)));
             if (track)
             {
                 TrackBuildPhaseInteraction(actionToTrack, statusToTrack, timerTypeToTrack, name, type, 0, level, "UNUSED", 0);

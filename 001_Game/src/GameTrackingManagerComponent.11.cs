@@ -49,7 +49,7 @@ namespace Game
 					comp.ItemCategoryTrackingId, comp.ItemNameTrackingId, (int)(((baseComponent.NextUpgradeTime - baseComponent.TimeRemaining) /
 						baseComponent.NextUpgradeTime) * 100), clonedRefundableAmounts, baseComponent.Level);
 
-				TrackBuildPhaseInteraction(baseComponent.Level == 0 ? BuildAction.PLACE_BUILDING : BuildAction.UPGRADE_BUILDING,
+				TrackBuildPhaseInteraction(baseComponent.Level == 0 ? BuildAction.PLACE_NEW_BUILDING : BuildAction.UPGRADE_BUILDING,
 					ActionStatus.CANCELLED,
 										rune.IsBoost ? TimerType.PROMO_ACCELERATED : TimerType.NORMAL,
 					comp.ItemNameTrackingId, comp.ItemCategoryTrackingId, comp.BuildingIndex, baseComponent.Level);
@@ -113,7 +113,7 @@ namespace Game
 
 			// Pets get their own build action here, even though their refund is tracked with empty
 			// ids.
-			TrackBuildPhaseInteraction(upgradingInfo is BlacksmithComponent.PetInfo ? BuildAction.CANCEL_PET_UPGRADE : BuildAction.CANCEL_TROOP_UPGRADE,
+			TrackBuildPhaseInteraction(upgradingInfo is BlacksmithComponent.PetInfo ? BuildAction.UPGRADE_SPIRIT : BuildAction.UPGRADE_TROOPS,
 				ActionStatus.CANCELLED,
 				rune.IsBoost ? TimerType.PROMO_ACCELERATED : TimerType.NORMAL, itemName, category,
 				0, assetUpgradeComponent.Level);
@@ -180,7 +180,7 @@ namespace Game
 			if (args.SwitchTroops)
 			{
 				actionName = args.IsHero ? "HERO_SWITCH" : "CANCEL_TROOPS_SWITCH";
-				trackingBuildAction = args.IsHero ? BuildAction.HERO_SWITCH : BuildAction.CANCEL_SWITCH_TROOPS;
+				trackingBuildAction = args.IsHero ? BuildAction.SWITCH_HERO : BuildAction.SWITCH_TROOPS;
 			}
 			else if (args.ReinforceAll)
 			{
@@ -194,7 +194,7 @@ namespace Game
 				if (args.NumberOfTroopsAtTrainingStart == 0)
 				{
 					actionName = args.IsHero ? "CANCEL_HERO_SUMMON" : "CANCEL_TROOPS_TRAIN";
-					trackingBuildAction = args.IsHero ? BuildAction.CANCEL_SUMMON_HERO : BuildAction.CANCEL_TRAIN_TROOPS;
+					trackingBuildAction = args.IsHero ? BuildAction.SUMMON_HERO : BuildAction.TRAIN_TROOPS;
 				}
 				else
 				{
@@ -425,7 +425,7 @@ namespace Game
 						timerType = TimerType.PROMO_ACCELERATED;
 					}
 
-					TrackBuildPhaseInteraction(upgrade.Level == 1 ? BuildAction.PLACE_BUILDING : BuildAction.UPGRADE_BUILDING,
+					TrackBuildPhaseInteraction(upgrade.Level == 1 ? BuildAction.PLACE_NEW_BUILDING : BuildAction.UPGRADE_BUILDING,
 						ActionStatus.COMPLETED, timerType,
 						buildingComponent.ItemNameTrackingId, buildingComponent.ItemCategoryTrackingId, buildingComponent.BuildingIndex, upgrade.Level);
 				}

@@ -22,8 +22,8 @@ namespace Game
 		/// </summary>
 		public static event BITrackingManager.TrackNotificationFunction _TrackNotificationCallbackEvent
 		{
-			add { fgn += value; }
-			remove { fgn -= value; }
+			add { notificationTracker += value; }
+			remove { notificationTracker -= value; }
 		}
 
 		#endregion
@@ -33,15 +33,15 @@ namespace Game
 		[MonoTouch.MonoPInvokeCallback( typeof( BITrackingManager.TrackNotificationFunction ) )]
 		static void _TrackNotificationNativeCallback( bool isOpened, string elementName )
 		{
-			if ( null != fgn )
-				fgn( isOpened, elementName );
+			if ( null != notificationTracker )
+				notificationTracker( isOpened, elementName );
 		}
 
 		private void OnTrackNotifications( bool isOpened, string elementName )
 		{
 			// Only the element named "push_notification" is treated as a push notification. Every
 			// other name is a regular notification.
-			ScreenType screenType = elementName == "push_notification" ? ScreenType.PushNotification : ScreenType.Notification;
+			ScreenType screenType = elementName == "push_notification" ? ScreenType.PushNotification : ScreenType.Popup;
 			if ( isOpened )
 				SetLocation( elementName, screenType );
 			else
@@ -50,11 +50,11 @@ namespace Game
 		#endregion
 
 		#region Private members
-		public string WelcomeScreenRedirect { get { return fgy; } private set { fgy = value; } }
+		public string WelcomeScreenRedirect { get { return pendingTrackingText; } private set { pendingTrackingText = value; } }
 
-		private int OnTapCount { get { return fgz; } set { fgz = value; } }
+		private int OnTapCount { get { return pendingTrackingValue; } set { pendingTrackingValue = value; } }
 
-		private bool IsOnlyOneBuildingAtTheTimePopupActive { get { return fha; } set { fha = value; } }
+		private bool IsOnlyOneBuildingAtTheTimePopupActive { get { return pendingTrackingFlag; } set { pendingTrackingFlag = value; } }
 
 		private void SetCurrentMenuOnBackground( string screenName )
 		{
@@ -197,7 +197,7 @@ namespace Game
 			}
 
 			// send pending BuildPhase resource updates
-			TrackBuildPhaseInteraction( rewardStatus == RewardStatus.Reward_Received ? BuildAction.XP_MED : BuildAction.SELL, ActionStatus.INSTANT, TimerType.NORMAL );
+			TrackBuildPhaseInteraction( rewardStatus == RewardStatus.Reward_Received ? BuildAction.CLAIM_LOOT_CHEST : BuildAction.EARN_LOOT_CHEST, ActionStatus.INSTANT, TimerType.NORMAL );
 		}
 
 		void LootChestsComponent_OnCollectRewards( object sender, LootChestsComponent.CollectRewardsArgs args )

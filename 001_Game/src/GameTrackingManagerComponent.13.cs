@@ -11,8 +11,8 @@ namespace Game
         #region Native calls
         public static event Ixtarex.Engine.BITrackingManager.TrackWelcomeScreenRedirectionFunction _TrackWSRedirectionCallbackEvent
         {
-            add { fgo += value; }
-            remove { fgo -= value; }
+            add { welcomeScreenRedirectionTracker += value; }
+            remove { welcomeScreenRedirectionTracker -= value; }
         }
 
         /// <summary>
@@ -23,9 +23,9 @@ namespace Game
         private static void _TrackTrackWSRedirectionNativeCallback(string menuName, string itemID, bool isDirectPurchase)
         {
             // When no handler is attached, the native call is ignored.
-            if (fgo != null)
+            if (welcomeScreenRedirectionTracker != null)
             {
-                fgo(menuName, itemID, isDirectPurchase);
+                welcomeScreenRedirectionTracker(menuName, itemID, isDirectPurchase);
             }
         }
 
@@ -37,16 +37,16 @@ namespace Game
 
         public static event Ixtarex.Engine.BITrackingManager.TrackNotificationLaunchResumeFunction _TrackNotificationLaunchResumeCallbackEvent
         {
-            add { fgp += value; }
-            remove { fgp -= value; }
+            add { notificationLaunchResumeTracker += value; }
+            remove { notificationLaunchResumeTracker -= value; }
         }
 
         [MonoTouch.MonoPInvokeCallback(typeof(Ixtarex.Engine.BITrackingManager.TrackNotificationLaunchResumeFunction))]
         private static void _TrackNotificationLaunchResumeNativeCallback(bool isLaunch, bool hasButton)
         {
-            if (fgp != null)
+            if (notificationLaunchResumeTracker != null)
             {
-                fgp(isLaunch, hasButton);
+                notificationLaunchResumeTracker(isLaunch, hasButton);
             }
         }
 
@@ -54,7 +54,7 @@ namespace Game
         {
             // Launch and resume are told apart only by the screen type. The location name is the
             // same for both.
-            SetLocation("push_notification", isLaunch ? ScreenType.NotificationLaunch : ScreenType.NotificationResume, false, false, hasButton);
+            SetLocation("push_notification", isLaunch ? ScreenType.PushNotificationLaunch : ScreenType.PushNotificationResume, false, false, hasButton);
         }
 
         [MonoTouch.MonoPInvokeCallback(typeof(Ixtarex.Engine.BITrackingManager.GetPlayerNicknameActiveFunction))]
@@ -508,13 +508,13 @@ namespace Game
             if (battle.LootedRessources != null && battle.LootedRessources.BattleRewards != null)
             {
                 // Both reward sets below are reported as received in PVPDuel mode.
-                var rewards = ExtractRewards(battle.LootedRessources.BattleRewards, applyVipBoost: true, applyTurbo: true, applyXPBoost: true, battle: true);               
+                var rewards = ExtractRewards(battle.LootedRessources.BattleRewards, true, true, true, true);               
                 RewardsAndCurrenciesReceived("LIVE_PVP", rewards, GameMode.PVPDuel, GameTrackingManagerComponent.RewardStatus.Reward_Received, null, 0u);
             }
 
             if (battle.BetRewards != null)
             {
-                var rewards = ExtractRewards(battle.BetRewards, applyVipBoost: true, applyTurbo: true, applyXPBoost: true, battle: true);
+                var rewards = ExtractRewards(battle.BetRewards, true, true, true, true);
                 RewardsAndCurrenciesReceived("BET", rewards, GameMode.PVPDuel, GameTrackingManagerComponent.RewardStatus.Reward_Received, null, 0u);
             }
         }

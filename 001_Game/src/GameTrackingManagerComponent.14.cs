@@ -247,7 +247,7 @@ namespace Game
             });
         }
 
-        public void TrackBuildPhaseInteraction(BuildAction action, ActionStatus status, TimerType timer, string itemNameId, string itemCategId, int itemIndex, int itemLevel, string cardCrafterTracking = "UNUSED", int upgradeListIndex = 0)
+        public void TrackBuildPhaseInteraction(BuildAction action, ActionStatus status, TimerType timer, string itemNameId = "", string itemCategId = "", int itemIndex = 0, int itemLevel = 0, string cardCrafterTracking = "UNUSED", int upgradeListIndex = 0)
         {
             uint itemNameTrackingId = BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", itemNameId);
             uint itemCategTrackingId = BITrackingManager.GetTrackingId("TRACKING_ITEM_CATEGORY", itemCategId);

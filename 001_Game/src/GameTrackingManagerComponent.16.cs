@@ -3,7 +3,6 @@ using Ixtarex.Engine;
 
 namespace Game
 {
-    [Ixtarex.Engine.Component("Game Specific/Meta/Game Tracking Manager", false)]
     partial class GameTrackingManagerComponent : Ixtarex.Engine.Component
     {
         /// <summary>

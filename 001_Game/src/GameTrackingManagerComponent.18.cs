@@ -8,6 +8,7 @@ namespace Game
     {
         public partial class DefenseTrackingInfos
         {
+            int fjp, fjq, fjr, fjs, fjt, fju, fjv, fjw, fjx;
             public int NumCannonTower { get => fjp; set => fjp = value; }
             public int NumExplosiveBarrel { get => fjq; set => fjq = value; }
             public int NumFlameThrower { get => fjr; set => fjr = value; }

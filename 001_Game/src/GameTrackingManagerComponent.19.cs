@@ -4,7 +4,6 @@ namespace Game
     using Ixtarex.Engine;
     using System.Linq;
 
-    [Ixtarex.Engine.ComponentAttribute("Game Specific/Meta/Game Tracking Manager", false)]
     partial class GameTrackingManagerComponent : Ixtarex.Engine.Component
     {
         /// <summary>

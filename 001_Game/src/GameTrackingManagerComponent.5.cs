@@ -8,8 +8,8 @@ namespace Game
 	{
 		GuildBoatComponent.GuildTroopInfoArgs TroopInfosGuildBoat
 		{
-			set { fgx = value; }
-			get { return fgx; }
+			set { pendingGuildTroopInfo = value; }
+			get { return pendingGuildTroopInfo; }
 		}
 		/// <summary>
 		/// Reports a guild boat interaction, along with the player's ring total and rank, which
@@ -171,7 +171,7 @@ namespace Game
 			int buildingIndex = guildBoat.GetComponent<BuildingComponent>().BuildingIndex;
 
 			// Level 1 means the boat was just bought, and any higher level means an upgrade.
-			TrackBuildPhaseInteraction(level == 1 ? BuildAction.BUY_GUILD_BOAT : BuildAction.UPGRADE_GUILD_BOAT, ActionStatus.COMPLETED, timerType, 
+			TrackBuildPhaseInteraction(level == 1 ? BuildAction.PLACE_NEW_BUILDING : BuildAction.UPGRADE_BUILDING, ActionStatus.COMPLETED, timerType, 
 				"GUILD_BOAT", "", buildingIndex, level);
 		}
 	}

@@ -9,7 +9,7 @@ namespace Game
         {
             // The guild flag is always true for the rune statue, unlike GoblinRewardsReceived,
             // which checks guild membership.
-            RewardsAndCurrenciesReceived("PRODUCTION_BUILDING_COLLECT", ExtractRewards(e.Rewards, filterWPS: true, baseRewardDivider:true, allowVoucher:true, booleanForGuild:true), null, RewardStatus.Reward_Received);
+            RewardsAndCurrenciesReceived("PRODUCTION_BUILDING_COLLECT", ExtractRewards(e.Rewards, true, true, true, true), null, RewardStatus.Reward_Received);
         }
 	}
 }

@@ -325,7 +325,7 @@ namespace Game
 
             var runeComponent = GetComponent<RuneComponent>();
             var boostRune = runeComponent.GetRune(RuneComponent.Type.ReduceCardCrafting);
-            var timerType = boostRune.IsBoost ? TimerType.BOOST : TimerType.NORMAL;
+            var timerType = boostRune.IsBoost ? TimerType.PROMO_ACCELERATED : TimerType.NORMAL;
 
             // Vanguard crafts are reported as COMPLETED, and all other crafts as INSTANT.
             var actionStatus = args.IsVanguardCrafting ? ActionStatus.COMPLETED : ActionStatus.INSTANT;
@@ -412,10 +412,10 @@ namespace Game
 
                 var runeComponent = GetComponent<RuneComponent>();
                 var boostRune = runeComponent.GetRune(args.IsHero ? RuneComponent.Type.ReduceHeroTrain : RuneComponent.Type.ReduceTroopTrain);
-                var timerType = boostRune.IsBoost ? TimerType.BOOST : TimerType.NORMAL;
+                var timerType = boostRune.IsBoost ? TimerType.PROMO_ACCELERATED : TimerType.NORMAL;
 
                 // An automatic spirit summon keeps its own build action. Every other start is
-                // reclassified from the event flags, and pets get SUMMON_PET instead of the troop
+                // reclassified from the event flags, and pets get SUMMON_SPIRIT_ATTACK instead of the troop
                 // action.
                 if (buildAction != BuildAction.AUTOMATIC_SUMMON_SPIRIT)
                 {
@@ -425,11 +425,11 @@ namespace Game
                     }
                     else if (args.SwitchTroops)
                     {
-                        buildAction = args.IsHero ? BuildAction.SWITCH_HERO : troopsType.IsPet(troopInfos.Id) ? BuildAction.SUMMON_PET : BuildAction.SWITCH_TROOPS;
+                        buildAction = args.IsHero ? BuildAction.SWITCH_HERO : troopsType.IsPet(troopInfos.Id) ? BuildAction.SUMMON_SPIRIT_ATTACK : BuildAction.SWITCH_TROOPS;
                     }
                     else if (args.CurrentNumberOfTroops == 0)
                     {
-                        buildAction = args.IsHero ? BuildAction.SUMMON_HERO : troopsType.IsPet(troopInfos.Id) ? BuildAction.SUMMON_PET : BuildAction.TRAIN_TROOPS;
+                        buildAction = args.IsHero ? BuildAction.SUMMON_HERO : troopsType.IsPet(troopInfos.Id) ? BuildAction.SUMMON_SPIRIT_ATTACK : BuildAction.TRAIN_TROOPS;
                     }
                     else
                     {
@@ -507,10 +507,10 @@ namespace Game
 
                 var runeComponent = GetComponent<RuneComponent>();
                 var boostRune = runeComponent.GetRune(args.IsHero ? RuneComponent.Type.ReduceHeroTrain : RuneComponent.Type.ReduceTroopTrain);
-                // A boost rune takes priority, then a skip that cost nothing counts as FREE, then
-                // any other skip counts as SKIP.
-                var timerType = boostRune.IsBoost ? TimerType.BOOST : 
-                    (args.TimerSkipping.Skipped && args.TimerSkipping.Cost == 0) ? TimerType.FREE : args.TimerSkipping.Skipped ? TimerType.SKIP : TimerType.NORMAL;
+                // A boost rune takes priority, then a skip that cost nothing counts as FREE_SKIP, then
+                // any other skip counts as SPEED_UP_USING_GEMS.
+                var timerType = boostRune.IsBoost ? TimerType.PROMO_ACCELERATED : 
+                    (args.TimerSkipping.Skipped && args.TimerSkipping.Cost == 0) ? TimerType.FREE_SKIP : args.TimerSkipping.Skipped ? TimerType.SPEED_UP_USING_GEMS : TimerType.NORMAL;
 
                 TrackBuildPhaseInteraction(buildAction, actionStatus, timerType, itemName, troopInfos.TrackingCategory, args.TrainingGround != null ? args.TrainingGround.NodeIndex + 1 : 0, troopInfos.Level, "UNUSED");
             }

@@ -12,8 +12,8 @@ namespace Game
 		 */
 	    public static event Action<JsonValue> _TrackSocialMessageCallbackEvent
 	    {
-	        add { fgm += value; }
-	        remove { fgm -= value; }
+	        add { trackingEventHandler += value; }
+	        remove { trackingEventHandler -= value; }
 	    }
 
 		/*
@@ -24,8 +24,8 @@ namespace Game
         {
             // The native JSON string is parsed before it is raised to listeners. With no
             // subscribers, the callback is ignored.
-            if (fgm != null)
-                fgm(JsonValue.FromJSONString(jsonData));
+            if (trackingEventHandler != null)
+                trackingEventHandler(JsonValue.FromJSONString(jsonData));
         }
     }
 }

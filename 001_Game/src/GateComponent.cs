@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 using System.Linq;
 using Game.Components.Utils;
 using Ixtarex.Engine;
@@ -11,7 +12,7 @@ using Ixtarex.Util;
 
 namespace Game
 {
-[Component("Game Specific/Buildings/Gate", hasInspectorPropertiesAtDesignTime = false)]
+[Component("Game Specific/Buildings/Gate", false)]
 [KeepInHeadlessMode]
 class GateComponent : Component
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 using System.Linq;
 
 using Ixtarex.Engine;

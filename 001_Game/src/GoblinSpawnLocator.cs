@@ -128,7 +128,7 @@ namespace Game
 			}
 		}
 		public Template GoblinTemplate { get; set; }
-		[Util.Sound]
+		[Sound]
 		public string MonkeyIdleSound { get; set; }
 		public int MonkeySoundIntervalSeconds { get; set; }
 

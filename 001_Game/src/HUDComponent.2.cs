@@ -245,6 +245,11 @@ namespace Game
 		{
 			return Scene.CRM.IsGeolocationEnabled;
 		}
+		public void DispatchEvent(string eventID)
+		{
+			DispatchEvent(eventID, null);
+		}
+
 		public override void DispatchEvent(string eventID, object data)
 		{
 			// Events raised while the commander is executing a frame or during a redirection go

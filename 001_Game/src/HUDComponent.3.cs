@@ -138,7 +138,15 @@ namespace Game
 		}
 
 
-		public void ShowTextHint(string Text, int Seconds, int Side, string Image, bool SkipForceHide)
+		/// <summary>
+		/// Colour of a text hint, passed as the side argument of ShowTextHint.
+		/// </summary>
+		public enum HUDTextHintColor
+		{
+			RED = 3,
+		}
+
+		public void ShowTextHint(string Text, int Seconds, int Side, string Image = null, bool SkipForceHide = false)
 		{
 			DispatchEvent("SHOW_TEXT_HINT", new {txt = Text, sec = Seconds, side = Side, img = Image, skip = SkipForceHide } );
 		}

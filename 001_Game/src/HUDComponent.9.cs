@@ -10,7 +10,6 @@ using DBCom = Ixtarex.Engine.Database.Community;
 
 namespace Game
 {
-    [Component("Game Specific/HUD/HUD", false), Scriptable]
     partial class HUDComponent : MenuComponent
     {
         public enum HudItem

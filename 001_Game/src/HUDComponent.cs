@@ -136,10 +136,6 @@ namespace Game
 
         private object restartGameOkButtonListener;
 
-        /// <summary>
-        /// Handlers take no arguments. Subscribers get no sender or event data.
-        /// </summary>
-        public delegate void OnReloadSceneFromSocialFunction();
         public event OnReloadSceneFromSocialFunction OnReloadSceneFromSocial;
 
         private object playedBeforeBtnClickedListener;

@@ -85,8 +85,8 @@ namespace Game
         -HealingAmount,
         HealingRadius,
         HealingRatioAtRadius,
-        damageLocationParticleEffect: HealingProjectileImpactFX,
-        overrideDestination: projectileDestination
+        damageVfx: HealingProjectileImpactFX,
+        visualStartPosition: projectileDestination
       ));
       // Cosmetic effects are spawned only when a scene is rendered; headless runs skip them.
       if (!Scene.Headless && AttackProjectileSpawnVfx != null)

@@ -6,6 +6,7 @@ using Ixtarex.Sequences;
 using Ixtarex.Util;
 using Game.Ai;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 
 namespace Game
 {

@@ -4,6 +4,7 @@ namespace Game
     using System.Collections.Generic;
     using System.Linq;
     using Ixtarex.Engine;
+    using Random = System.Random;
     using Ixtarex.Util;
     using Game.Ai;
     using Game.Ai.Action;

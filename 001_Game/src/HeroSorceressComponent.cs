@@ -34,7 +34,7 @@ namespace Game
     Template beamVfx;
 
 
-    [Sound]
+    [Ixtarex.Util.Sound]
     public string BeamSFX { get; set; }
     public SoundEmitter beamEmitter;
 

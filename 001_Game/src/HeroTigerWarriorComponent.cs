@@ -51,7 +51,7 @@ namespace Game
       }
     }
 
-    [Sound]
+    [Ixtarex.Util.Sound]
     public string PierceSFX
     {
       get;
@@ -180,7 +180,7 @@ namespace Game
 
       if (!Scene.Headless && vfxHandler != null && AltAttackVFX != null)
       {
-        vfxHandler.Add(AltAttackVFX, Time.FromSeconds(AltAttackDuration), boneName: AltAttackVFXBoneName);
+        vfxHandler.Add(AltAttackVFX, Time.FromSeconds(AltAttackDuration), attachmentName: AltAttackVFXBoneName);
       }
     }
 

@@ -5,8 +5,6 @@ namespace Game
     using System.Linq;
     using JsonFx.Json;
     using Ixtarex.Engine;
-    using Game.Data;
-    using Game.Networking;
     
     [KeepInHeadlessMode(true)]
     [Ixtarex.Engine.Component("Game Specific/Troops/Hero Water Elemental", false)]

@@ -3,7 +3,7 @@ namespace Game
     /// <summary>
     /// Outer radius used by touch range display.
     /// </summary>
-    interface IOuterRange
+    public interface IOuterRange
     {
         float OuterRange { get; }
     }

@@ -2,6 +2,7 @@ namespace Game
 {
 	using Ixtarex.Engine;
 	using System.ComponentModel;
+	using Component = Ixtarex.Engine.Component;
 
 	[ComponentAttribute("Game Specific/Id", false)]
 	public class IdComponent : Component

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Ixtarex.Engine;
-using Ixtarex.Engine.AI;
 using Ixtarex.Sequences;
 using Ixtarex.Util;
 

@@ -28,7 +28,7 @@ namespace Game
 			Value = 1f;
 		}
 
-		public void AddModifier(T type, float value, ConstantTime? duration, Action OnStop = null)
+		public void AddModifier(T type, float value, ConstantTime? duration = null, Action OnStop = null)
 		{
 			// A modifier with the same type and value is merged, not added. Because Value is
 			// unchanged, no recompute is needed.

@@ -93,9 +93,9 @@ namespace Game
         /// <summary>
         /// Pre-pooled in OnCreate so the first shots in battle do not have to create these objects.
         /// </summary>
-        [PrePoolAttack(count: 4, inheritance: 10)]
+        [PrePoolAttack(4, 10)]
         public Template ProjectileVisual { get; set; }
-        [PrePoolAttack(count: 4, inheritance: 10)]
+        [PrePoolAttack(4, 10)]
         public Template FiringVFX { get; set; }
         [Sound] public string FiringSFX { get; set; }
         public Template DamageVFX { get; set; }
@@ -263,7 +263,7 @@ namespace Game
                             if (timer >= updateDelay && !isInCooldown)
                             {
                                 // If a forcible target is set, we want to always target it.
-                                var target = ForcedTarget.Get(GameObject.WorldPosition, RangeInnerRadius, RangeOuterRadius, outerRangeIgnoreDefensive: !IsDefensive);
+                                var target = ForcedTarget.Get(GameObject.WorldPosition, RangeInnerRadius, RangeOuterRadius, targetIsDefensive: !IsDefensive);
 
                                 // otherwise, we'll acquire one
                                 if (target == null)
@@ -432,22 +432,21 @@ namespace Game
             var targetOrigin = visual.WorldPosition;
             projectileManager.ThrowProjectile(
                 new ProjectileManagerComponent.TargetProjectile(
-                    source: GameObject,
-                    position: pos,
-                    visual: ProjectileVisual,
-                    targetPosition: null, // Mortar shoots at a random spot, this overrides the scatter on the projectile itself (which we don't want since we influence the target location)
+                    thrower: GameObject,
+                    firepoint: pos,
+                    visualTemplate: ProjectileVisual,
+                    target: null, // Mortar shoots at a random spot, so no target object: no scatter is added on a building
                     isDefensive: IsDefensive,
-                    origin: DamageOrigin.Mortar,
-                    speed: ProjectileSpeed,
-                    speedTrajectoryHeightRatio: ProjectileTrajectoryHeightRatio,
-                    damage: (Damage * AttackModifierStack.Value),
+                    damageOrigin: DamageOrigin.Mortar,
+                    projectileSpeed: ProjectileSpeed,
+                    projectileHeightRatio: ProjectileTrajectoryHeightRatio,
+                    projectileDamage: (Damage * AttackModifierStack.Value),
                     damageRadius: DamageRadius,
                     damageRatioAtRadius: DamageRatioAtRadius,
-                    sfx: DamageSFX,
-                    vfx: DamageVFX,
-                    targetOffset: targetOffset,
-                    targetOrigin: targetOrigin,
-                    followTarget: null)
+                    projectileSound: DamageSFX,
+                    damageVfx: DamageVFX,
+                    targetPosition: targetOffset,
+                    visualStartPosition: targetOrigin)
              );
             if (!Scene.Headless)
             {

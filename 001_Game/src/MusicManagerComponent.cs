@@ -81,7 +81,7 @@ namespace Game
         /// Remembered so the results music can tell a loss after retreat or surrender from a plain
         /// loss.
         /// </summary>
-        private Ixtarex.Engine.AttackPhaseComponent.BattlePhase lastBattlePhase = Ixtarex.Engine.AttackPhaseComponent.BattlePhase.None;
+        private AttackPhaseComponent.BattlePhase lastBattlePhase = AttackPhaseComponent.BattlePhase.None;
 
         private bool currentlyInManualMode = false;
 
@@ -94,7 +94,7 @@ namespace Game
             base.OnStart();
 
             currentMusicChangeStateOnStop = "";
-            lastBattlePhase = Ixtarex.Engine.AttackPhaseComponent.BattlePhase.None;
+            lastBattlePhase = AttackPhaseComponent.BattlePhase.None;
 
             phase = GetComponent<PhaseComponent>();
 
@@ -120,7 +120,7 @@ namespace Game
         {
             base.OnStop();
 
-            lastBattlePhase = Ixtarex.Engine.AttackPhaseComponent.BattlePhase.None;
+            lastBattlePhase = AttackPhaseComponent.BattlePhase.None;
 
             Ixtarex.Engine.VoxManager.StopMusic();
 
@@ -456,7 +456,7 @@ namespace Game
 
                                 // A loss that followed a retreat or surrender gets its own track;
                                 // any other loss uses the plain lose track.
-                                if (lastBattlePhase == Ixtarex.Engine.AttackPhaseComponent.BattlePhase.Retreat || lastBattlePhase == Ixtarex.Engine.AttackPhaseComponent.BattlePhase.Surrender)
+                                if (lastBattlePhase == AttackPhaseComponent.BattlePhase.Retreat || lastBattlePhase == AttackPhaseComponent.BattlePhase.Surrender)
                                     result = options != null && options.RetreatLoosePhaseMusic != null ? options.RetreatLoosePhaseMusic : DefaultRetreatLoosePhaseMusic;
                                 else
                                     result = options != null && options.ResultLoseMusic != null ? options.ResultLoseMusic : DefaultResultLoseMusic;

@@ -2,12 +2,6 @@ using Ixtarex.Engine;
 
 namespace Game
 {
-    // fields that need to be set
-    public interface IOuterRange
-    {
-        float OuterRange { get; set; }
-    }
-
     // method that need to be called
     public static partial class ComponentExtentions
     {

@@ -1,7 +1,5 @@
 using Ixtarex.Engine;
-using Ixtarex.Engine.RoomClient;
 using Ixtarex.Util;
-using SoldierComponent = Game.Components.SoldierComponent;
 
 namespace Game
 {

@@ -2,10 +2,6 @@ namespace Game
 {
     using Ixtarex;
     using Ixtarex.Engine;
-    using Ixtarex.Engine.Amazon.Leaderboard;
-    using Ixtarex.Engine.AppLevel;
-    using Ixtarex.Engine.Audio;
-    using Ixtarex.Engine.Marketing;
     using Ixtarex.Logs;
     using Ixtarex.Util;
     using JsonFx.Json;
@@ -14,7 +10,6 @@ namespace Game
     using System.IO;
     using System.Linq;
     using System.Linq.Expressions;
-    using System.Runtime.Remoting.Messaging;
     using Ixtarex.Sequences;
 
     [Component("Game Specific/Meta/Path Animator", false), Scriptable]

@@ -2,7 +2,6 @@ namespace Game
 {
     using Ixtarex;
     using Ixtarex.Engine;
-    using Ixtarex.Engine.AppLevel;
     using Ixtarex.Logs;
     using Ixtarex.Util;
     using JsonFx.Json;

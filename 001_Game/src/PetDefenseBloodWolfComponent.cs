@@ -98,7 +98,7 @@ namespace Game
 
         public CurseEffect StartCurse(AttackTarget target)
         {
-            var newCurse = new CurseEffect(target, CurseStrength, 1, curseColorTable, CurseVFX, withOutline: true);
+            var newCurse = new CurseEffect(target, CurseStrength, 1, curseColorTable, CurseVFX);
             // Subscribes before starting, so a death always clears the curse and the handler.
             newCurse.Target.HealthComp.OnDeathEvent += HealthComp_OnDeathEvent;
             newCurse.StartCurse();

@@ -1,5 +1,4 @@
 using System.Linq;
-using Utils;
 using Ixtarex.Engine;
 using Ixtarex.Logs;
 using Ixtarex.Util;

@@ -3,23 +3,9 @@ namespace Game
     using Ixtarex;
     using Ixtarex.Logs;
     using Ixtarex.Util;
-    using Ixtarex.Engine.Database;
-    using Ixtarex.Engine.Audio;
+    using static Ixtarex.Engine.Database;
     using Ixtarex.Engine;
-    using Ixtarex.Engine.UI;
-    using Ixtarex.Engine.Interaction;
-    using Ixtarex.Native.Android;
-    using Ixtarex.Engine.Loader;
-    using Ixtarex.Engine.Loader.Condition;
-    using Ixtarex.Engine.CoreComponents;
     using Ixtarex.Sequences;
-    using Ixtarex.Engine.Native.iOS;
-    using Ixtarex.Engine.Native.Android;
-    using Ixtarex.Engine.Native;
-    using Ixtarex.Engine.AppLevel;
-    using Ixtarex.Engine.Animations;
-    using Ixtarex.Engine.Cameras;
-    using Ixtarex.Engine.Services;
 
     /// <summary>
     /// Holds the build and attack music sound names; starting and stopping do nothing here.

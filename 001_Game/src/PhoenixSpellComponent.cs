@@ -255,9 +255,9 @@ namespace Game
                     , AttackProjectileHeightRatio + AttackProjectileHeightRatioVariation * ((float)Scene.Commander.Random.NextDouble() - 0.5f)
                     , DamagePerHit, DamageRadius
                     , damageRatioAtRadius: DamageRatioAtRadius
-                    , attackSound: AttackSound
-                    , damageFX: (AttackProjectileDamageFX ?? HitMark)
-                    , destinationReferential: Vector3.Zero, startPosition: fireZone);
+                    , projectileSound: AttackSound
+                    , damageVfx: (AttackProjectileDamageFX ?? HitMark)
+                    , targetPosition: Vector3.Zero, visualStartPosition: fireZone);
 
                     // The projectile is recorded before it is thrown, so a destruction event
                     // raised during the throw can still find it.

@@ -419,7 +419,7 @@ namespace Game
             }
 			else if (attackPhase.IsPVP || attackPhase.IsFriendMission)
             {
-				playerProfileComponentTracking.Mode = attackPhase.IsPVP && !attackPhase.IsFriendMission ? GameTrackingManagerComponent.GameMode.PVP : GameTrackingManagerComponent.GameMode.Friendly;
+				playerProfileComponentTracking.Mode = attackPhase.IsPVP && !attackPhase.IsFriendMission ? GameTrackingManagerComponent.GameMode.PVP : GameTrackingManagerComponent.GameMode.PVPFriends;
 
 				if (playerProfileComponentTracking.Trigger == GameTrackingManagerComponent.AttackTrigger.Revenge)
 				{
@@ -558,7 +558,7 @@ namespace Game
 			}
 			playerProfileComponentTracking.HeroLevel = heroNode != null ? TroopsTypeComponent.GetTroopInfos(heroNode.TroopType).Level : 0;
 			playerProfileComponentTracking.HeroName = chosenHeroName;
-			playerProfileComponentTracking.HeroStatus = heroNode != null ? (heroNode.GetRemainingUnitsCount() + heroNode.GetRespawnedUnitsAfterBattleCount() > 0 ? GameTrackingManagerComponent.HeroStatus.Alive : GameTrackingManagerComponent.HeroStatus.Dead) : GameTrackingManagerComponent.HeroStatus.Dead;
+			playerProfileComponentTracking.HeroStatus = heroNode != null ? (heroNode.GetRemainingUnitsCount() + heroNode.GetRespawnedUnitsAfterBattleCount() > 0 ? GameTrackingManagerComponent.HeroStatus.Alive : GameTrackingManagerComponent.HeroStatus.Killed) : GameTrackingManagerComponent.HeroStatus.Killed;
 
             var cardManager = Scene.GetGameplay().GetComponent<CardManagerComponent>();
             playerProfileComponentTracking.CardsStatus = new List<GameTrackingManagerComponent.BattleCardTrackingInfos>();

@@ -10,9 +10,6 @@ using System.Collections.Concurrent;
 
 namespace Game
 {
-    [KeepInHeadlessMode(true)]
-    [Component("Game Specific/Meta/Player Profile", false)]
-    [Scriptable]
     partial class PlayerProfileComponent : PropertyTableComponent
     {
 

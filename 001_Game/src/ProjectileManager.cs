@@ -61,7 +61,7 @@ namespace Game {
             /// </summary>
             public TargetProjectile(GameObject thrower, Vector3 firepoint, Template visualTemplate, GameObject target,
                                     bool isDefensive, DamageOrigin damageOrigin, 
-                                    float projectileSpeed, float projectileHeightRatio, float projectileDamage, float damageRadius, float damageRatioAtRadius = 1.0f,
+                                    float projectileSpeed, float projectileHeightRatio, float projectileDamage, float damageRadius = 0f, float damageRatioAtRadius = 1.0f,
                                     string projectileSound = null, Template damageVfx = null, Vector3 targetPosition = new Vector3(), Vector3? visualStartPosition = null,
                                     Action<GameObject> effectOnTarget = null)
                               : base(thrower, visualStartPosition.HasValue ? visualStartPosition.Value : firepoint, visualTemplate) {

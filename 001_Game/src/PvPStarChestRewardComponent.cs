@@ -6,14 +6,8 @@ using Game;
 using Game.Components;
 using Util = Ixtarex.Util;
 using DateTime = System.DateTime;
-using Bulk = Game.Components.Bulk;
 using Database = Ixtarex.Engine.Database;
-using Ixtarex.Logs.Runtime;
 using System.Globalization;
-using Game.Components.Buildings;
-using Game.Destruction;
-using Game.Components.HUD;
-using Game.Battle.Actions;
 
 namespace Game
 {

@@ -1,12 +1,7 @@
 using Game;
-using Game.Battle.Actions;
-using Game.Comm;
 using Game.Components;
 using Game.Components.Utils;
-using Game.Events;
-using Game.Net;
 using Ixtarex.Engine;
-using Ixtarex.Logs.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,6 +2,7 @@ namespace Game
 {
 	using System;
 	using System.ComponentModel;
+	using Component = Ixtarex.Engine.Component;
 	using Ixtarex.Engine;
 	using Ixtarex.Util;
 

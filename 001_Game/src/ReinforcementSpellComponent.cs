@@ -4,7 +4,6 @@ using System.Linq;
 using Ixtarex.Engine;
 using Ixtarex.Logs;
 using Ixtarex.Util;
-using Ixtarex.Util.Events;
 
 namespace Game
 {

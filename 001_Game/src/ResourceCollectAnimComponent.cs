@@ -1,5 +1,6 @@
 using System;
 using Ixtarex.Engine;
+using Random = System.Random;
 
 namespace Game
 {

@@ -3,6 +3,7 @@ namespace Game
     using System;
 
     using Ixtarex.Engine;
+    using Random = System.Random;
 
     /// <summary>
     /// Animation of a resource flying out in parabolic trajectory after a building was destroyed (and the resources looted)

@@ -2,7 +2,7 @@ using Ixtarex.Engine;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Ixtarex.Games.WOTR_V3.Util;
+using Component = Ixtarex.Engine.Component;
 
 namespace Game
 {

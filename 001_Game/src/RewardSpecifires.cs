@@ -304,7 +304,7 @@ namespace Game
         /// Checks the card's rarity, where RewardInfos.IsRare checks its category. For named cards
         /// the two can disagree.
         /// </summary>
-        public bool IsUltimateCard(Scene scene)
+        public bool IsUltimateCard(Ixtarex.Engine.Scene scene)
         {
             if(type == RandomType.R_Legendary)
             {

@@ -144,7 +144,7 @@ namespace Game
 				}
 			}
 
-			m_building = Scene.Root.AddGameObject(BuildingTemplate, spawnPosition: GameObject.WorldPosition);
+			m_building = Scene.Root.AddGameObject(BuildingTemplate, position: GameObject.WorldPosition);
 
 			buildingHealth = m_building.GetComponent<HealthComponent>();
 			buildingHealth.OnDeathEvent += Health_OnDeathEvent;

@@ -5,7 +5,7 @@ using Ixtarex.Sequences;
 
 namespace Game
 {
-	[Component("Game Specific/Scene Update", overrideable: false)]
+	[Component("Game Specific/Scene Update", false)]
 	[KeepInHeadlessMode(true)]
 	class SceneUpdateComponent : Component
 	{

@@ -3,8 +3,6 @@
 using System;
 using System.Linq;
 using Ixtarex.Engine;
-using Ixtarex.Engine.Graphics;
-using Ixtarex.Engine.Sequences;
 using Ixtarex.Logs;
 using Ixtarex.Util;
 
@@ -260,9 +258,9 @@ namespace Game
                     {
                         GameObject forcedTarget = ForcedTarget.Get(
                             GameObject.WorldPosition,
-                            forward: 0,
-                            range: AttackRange,
-                            defensiveFilter: IsDefensive == false);
+                            minRange: 0,
+                            maxRange: AttackRange,
+                            targetIsDefensive: IsDefensive == false);
 
                         // A forced target overrides normal selection and skips the candidate
                         // check, even if the previous target is still in range.
@@ -305,8 +303,8 @@ namespace Game
                                 ProjectileSpeed,
                                 ProjectileTrajectoryHeightRatio,
                                 AttackDamage * AttackModifierStack.Value,
-                                damageSFX: DamageSFX,
-                                damageVFX: DamageVFX));
+                                projectileSound: DamageSFX,
+                                damageVfx: DamageVFX));
 
                             if (!Scene.Headless)
                             {

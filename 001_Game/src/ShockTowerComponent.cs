@@ -2,6 +2,7 @@ using System;
 using Ixtarex.Engine;
 using Ixtarex.Util;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 using System.Linq;
 
 

@@ -7,7 +7,7 @@ namespace Game
 	using Ixtarex.Sequences;
 
 	[KeepInHeadlessMode(true)]
-	[Component("Game Specific/Skins", overrideable: false)]
+	[Component("Game Specific/Skins", false)]
 	class SkinComponent : TemplateInstancerComponent
 	{
 		SoldierComponent soldier;

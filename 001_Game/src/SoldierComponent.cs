@@ -1,4 +1,5 @@
 using Ixtarex.Engine;
+using Random = System.Random;
 using Ixtarex.Sequences;
 using Ixtarex.Util;
 using JsonFx.Json;

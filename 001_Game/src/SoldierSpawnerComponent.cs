@@ -2,6 +2,7 @@ using Ixtarex.Engine;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 using System.Linq;
 
 namespace Game
@@ -78,7 +79,7 @@ namespace Game
         [DisplayableParameter("CommandRange")]
         public float OuterRange { get; set; }
 
-        Func<int, int> soldierCostFunc = GamePathfindingComponent.MakeCostFunc();
+        Func<int, int> soldierCostFunc = GamePathfindingComponent.MakeCostFunc(0, -1, -1, -1, -1);
         protected HealthComponent health;
         protected AttackPhaseComponent attackPhase;
         ObjectTrackerComponent objectTracker;

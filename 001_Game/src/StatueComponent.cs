@@ -1,7 +1,8 @@
 using System;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 using Ixtarex.Engine;
-using Ixtarex.Engine.Database;
+using static Ixtarex.Engine.Database;
 using Ixtarex.Util;
 
 using Time = Ixtarex.Engine.Time;

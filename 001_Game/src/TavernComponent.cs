@@ -4,7 +4,7 @@ using System.Linq;
 using System.Globalization;
 using Ixtarex.Sequences;
 using Ixtarex.Engine;
-using Ixtarex.Engine.Database;
+using static Ixtarex.Engine.Database;
 
 namespace Game
 {

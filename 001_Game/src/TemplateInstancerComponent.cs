@@ -2,6 +2,7 @@ using Ixtarex.Engine;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 using System.Linq;
 
 namespace Game

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 using Game.Ai;
 using Ixtarex.Engine;
 using System;

@@ -1,7 +1,6 @@
 using Ixtarex.Util;
 using Ixtarex.Engine;
 using System;
-using util;
 
 namespace Game
 {
@@ -55,7 +54,7 @@ namespace Game
         public SpeedModifierStack SpeedModifierStack { get; private set; }
 
         [DoNotSerialize]
-        public ModifierStack<Ai.AttackModifier> AttackModifierStack { get; private set; }
+        public ModifierStack<AttackModifier> AttackModifierStack { get; private set; }
 
         [System.ComponentModel.Browsable(false)]
         [DoNotSerialize]
@@ -74,7 +73,7 @@ namespace Game
         public TowerTroopComponent()
         {
             SpeedModifierStack = new SpeedModifierStack();
-            AttackModifierStack = new ModifierStack<Ai.AttackModifier>();
+            AttackModifierStack = new ModifierStack<AttackModifier>();
         }
 
         protected override void OnCreate()
@@ -269,13 +268,13 @@ namespace Game
 
         #region ISlowDown Members
 
-        public void SlowDown(Ai.SpeedModifier type, float speed, ConstantTime? duration)
+        public void SlowDown(SpeedModifier type, float speed, ConstantTime? duration)
         {
             // Slows combine in the stack, and its Value scales timers and animation speed.
             SpeedModifierStack.AddModifier(type, speed, duration);
         }
 
-        public void EndSlowDown(Ai.SpeedModifier type, float speed)
+        public void EndSlowDown(SpeedModifier type, float speed)
         {
             SpeedModifierStack.RemoveModifier(type, speed);
         }
@@ -290,12 +289,12 @@ namespace Game
         /// </summary>
         public bool Powerable { get { return true; } }
 
-        public void PowerUp(Ai.AttackModifier type, float powerUpValue)
+        public void PowerUp(AttackModifier type, float powerUpValue)
         {
             AttackModifierStack.AddModifier(type, powerUpValue, null);
         }
 
-        public void PowerDown(Ai.AttackModifier type, float powerUpValue)
+        public void PowerDown(AttackModifier type, float powerUpValue)
         {
             AttackModifierStack.RemoveModifier(type, powerUpValue);
         }

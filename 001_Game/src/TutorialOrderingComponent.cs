@@ -1,26 +1,12 @@
 using System;
 using System.Collections.Generic;
 
-using Ixtarex.Game.Tools;
 using Ixtarex.Engine;
 using Ixtarex.Sequences;
-using Game.Components.GameLogic;
 using Ixtarex.Util;
-using Game.Kingdom.StateHandler;
-using Game.Kingdom.Data.Response;
-using Game.Kingdom;
-using Ixtarex.RocketShip.ClientLib;
-using Ixtarex.RocketShip.ClientLib.Session;
-using Game.Components.City;
 using JsonFx.Json;
-using Game.Components.HUD.Utils;
 using System.Collections;
-using Game.Components.City.TroopLab;
 using Game.Components.Utils;
-using Game.Kingdom.Configuration;
-using Game.Kingdom.StateHandler.Actions;
-using Game.Components.Collath;
-using Ixtarex.Engine.Timers;
 
 namespace Game
 {

@@ -1,5 +1,6 @@
 using Ixtarex.Engine;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 
 namespace Game
 {

@@ -7,7 +7,6 @@ using Ixtarex.Logs;
 using Ixtarex.Util;
 
 using Ixtarex.Engine;
-using Ixtarex.Engine.Zone;
 using Table = Ixtarex.Engine.Database.Table;
 using Ixtarex.Sequences;
 

@@ -5,7 +5,7 @@ namespace Game
     using Ixtarex.Engine;
     using System;
 
-    [Component("Game Specific/Buildings/Vanguard Card Crafter", allowMultiple = false)]
+    [Component("Game Specific/Buildings/Vanguard Card Crafter", false)]
     [KeepInHeadlessMode(true)]
     internal class VanguardCardCrafterComponent : CardCrafterComponent, IVanguardDataUser
     {

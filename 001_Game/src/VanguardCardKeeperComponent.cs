@@ -3,7 +3,7 @@ namespace Game
     using Ixtarex.Engine;
 
     [KeepInHeadlessMode(true)]
-    [Component("Game Specific/Buildings/Vanguard Card Keeper", allowMultiple = false)]
+    [Component("Game Specific/Buildings/Vanguard Card Keeper", false)]
     internal class VanguardCardKeeperComponent : CardKeeperComponent
     {
         public int MaximumCardsInDefenseDeck { get; set; }

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ixtarex.Engine;
-using Ixtarex.Engine.Generators;
 using Ixtarex.Sequences;
 using Game.Components.Utils;
 using System.Globalization;
-using Ixtarex.Sequences.Extentions;
-using Ixtarex.Engine.Extentions;
 
 namespace Game
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 using System.Linq;
 using Ixtarex.Engine;
 using Game;
@@ -64,7 +65,7 @@ namespace Game
                 Scene.Root.AddGameObject(GustVFX, GameObject.WorldPosition);
             }
         }
-        private static Func<int, int> ValidAreaCostFunc = GamePathfindingComponent.MakeCostFunc(cost: -1, initial: -1, sea: -1, lake: -1, unbuildable: -1);
+        private static Func<int, int> ValidAreaCostFunc = GamePathfindingComponent.MakeCostFunc(-1, -1, -1, -1, -1);
         private static Func<int, int> ValidAreaFlyingCostFunc = GamePathfindingComponent.MakeFlyingCostFunc();
 
         public override void OnConstantUpdate()
@@ -124,7 +125,7 @@ namespace Game
                 // Progress is clamped to [0,1], so a long final tick cannot overshoot EndPosition.
                 var pos = Vector3.Lerp(got.StartPosition, got.EndPosition, (got.Duration.Seconds / KnockbackDuration).Clamp01());
 
-                if (pathfinding.IsPositionValid(pos, cost: got.Troop.GetComponent<SoldierComponent>().Flying ? ValidAreaFlyingCostFunc : ValidAreaCostFunc))
+                if (pathfinding.IsPositionValid(pos, costFunc: got.Troop.GetComponent<SoldierComponent>().Flying ? ValidAreaFlyingCostFunc : ValidAreaCostFunc))
                 {
                     got.Troop.WorldPosition = pos;
                     got.Troop.GetComponent<PathfindingAgentComponent>().SetPosition(pos);

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 using Ixtarex.Engine;
-using Ixtarex.Sequences.Nodes.Part2;
 using Ixtarex.Util;
 
 namespace Game

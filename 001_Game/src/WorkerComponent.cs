@@ -1,8 +1,10 @@
 using System;
 using System.ComponentModel;
+using Component = Ixtarex.Engine.Component;
 using System.Linq;
 using System.Collections.Generic;
 using Ixtarex.Engine;
+using Random = System.Random;
 using Ixtarex.Util;
 using Game;
 

@@ -188,8 +188,8 @@ namespace Ixtarex.Engine
         string GetActivePopupId()
         {
             IntPtr v = GetActivePopupId_private();
-            string r = v.NativeStringToString();
-            v.DestroyNativeString();
+            string r = MoreMarshal.NativeStringToString(v);
+            MoreMarshal.DestroyNativeString(v);
             return r;
         }
 

@@ -14,7 +14,11 @@ namespace Ixtarex.Engine
 		public static readonly Angle Zero;
 
 		public float Radians { get { return radians; } }
-		public float Degrees { get { return (float)(radians * 180 / Math.PI); } }
+		public float Degrees
+		{
+			get { return (float)(radians * 180 / Math.PI); }
+			set { radians = (float)(value * Math.PI / 180); }
+		}
 
 		public static Angle FromRadians(float radians)
 		{
@@ -78,6 +82,7 @@ namespace Ixtarex.Engine
 		public static Angle operator *(Angle lhs, float rhs) { return FromRadians(lhs.radians * rhs); }
 		public static Angle operator *(float lhs, Angle rhs) { return FromRadians(lhs * rhs.radians); }
 		public static Angle operator /(Angle lhs, float rhs) { return FromRadians(lhs.radians / rhs); }
+		public static float operator /(Angle lhs, Angle rhs) { return lhs.radians / rhs.radians; }
 
 		public static bool operator ==(Angle lhs, Angle rhs) { return lhs.radians == rhs.radians; }
 		public static bool operator !=(Angle lhs, Angle rhs) { return lhs.radians != rhs.radians; }

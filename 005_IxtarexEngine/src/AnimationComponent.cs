@@ -43,11 +43,11 @@ namespace Ixtarex.Engine
                     Tracks[i] = new AnimationTrack();
             }
 
-            // In Test play mode the clock follows the scene's delta time; otherwise it follows the
+            // While playing, the clock follows the scene's delta time; otherwise it follows the
             // application's delta time.
             if (started)
             {
-                if(GameApplication.Instance.PlayMode == PlayMode.Test)
+                if(GameApplication.Instance.PlayMode == GameApplication.PlayModeType.Playing)
                     time += Scene.DeltaTime;
                 else
                     time += GameApplication.Instance.ApplicationDeltaTime;

@@ -27,7 +27,7 @@ namespace Ixtarex.Engine
 
 				// Checks run in this order, so a user who is both connected to an SNS and banned
 				// gets DisallowedAlreadyConnectedToSns; only the first matching rule is reported.
-				Outcome 	= ( MainConnectedSnsId != SocialComponent.ConnectedSnsIds.NONE					) ? Status.DisallowedAlreadyConnectedToSns			:
+				Outcome 	= ( MainConnectedSnsId != SocialComponent.ConnectedSnsIds.NOT_CONNECTED				) ? Status.DisallowedAlreadyConnectedToSns			:
 							  ( theSocialComponent.IsAnonymousSharingAlreadyActivated()						) ? Status.DisallowedAnonymousSharingAlreadyActivated	:
 							  ( theSocialComponent.IsUserBanned()											) ? Status.DisallowedBannedUser							:
 								Status.Allowed;

@@ -54,6 +54,32 @@ namespace Ixtarex.Engine
 			return new AxisBox3(Min(a.MinEdge, b.MinEdge), Max(a.MaxEdge, b.MaxEdge));
 		}
 
+		/// <summary>
+		/// The eight corners.
+		/// </summary>
+		public Vector3[] Points
+		{
+			get
+			{
+				Vector3[] points = new Vector3[8];
+				for (int i = 0; i < 8; i++)
+				{
+					points[i] = new Vector3((i & 1) == 0 ? MinEdge.X : MaxEdge.X, (i & 2) == 0 ? MinEdge.Y : MaxEdge.Y, (i & 4) == 0 ? MinEdge.Z : MaxEdge.Z);
+				}
+				return points;
+			}
+		}
+
+		/// <summary>
+		/// Scales the extent per axis about the center. E.g. a scale of (2, 2, 2) doubles each side.
+		/// </summary>
+		public AxisBox3 Scale(Vector3 scale)
+		{
+			Vector3 center = Center;
+			Vector3 half = Extent * 0.5f * scale;
+			return FromPoints(center - half, center + half);
+		}
+
 		public AxisBox3 Translate(Vector3 offset)
 		{
 			return new AxisBox3(MinEdge + offset, MaxEdge + offset);

@@ -59,8 +59,8 @@ namespace Ixtarex.Engine
                     bdaeTmp.Sealed = data.GetPropertyAsBool("sealed");
                     bdaeTmp.DontLoadInLowDetail = data.GetPropertyAsBool("dontLoadInLowDetail");
                     var nativeStr = data.GetPropertyAsNativeString("bdaeCategory");
-                    var category = Tools.MoreMarshal.NativeStringToString(nativeStr);
-                    Tools.MoreMarshal.DestroyNativeString(nativeStr);
+                    var category = MoreMarshal.NativeStringToString(nativeStr);
+                    MoreMarshal.DestroyNativeString(nativeStr);
                     // Only the hash is stored. Low detail categories are later matched by
                     // comparing string hash codes, which depend on the runtime and so cannot be
                     // persisted.

@@ -21,7 +21,7 @@ namespace Ixtarex.Engine
 			}
 			set { 
 				position = value;
-				this.GameObject.WorldPosition = position;
+				this.GameObject.WorldPosition = (Vector3)position;
 			}
 		}
 
@@ -32,7 +32,7 @@ namespace Ixtarex.Engine
 			}
 			set { 
 				rotation = value;
-				this.GameObject.WorldRotation = rotation;
+				this.GameObject.WorldRotation = (Quaternion)rotation;
 			}
 		}
 	}

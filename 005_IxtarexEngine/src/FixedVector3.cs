@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace Ixtarex.Engine
 {
 	/// <summary>
-	/// Fixed-point 3D vector, same axes as Vector3 (Y up, Z front, X left). Members that divide
+	/// Fixed-point 3D vector, same axes as Vector3 (X right, Y up, Z front). Members that divide
 	/// by Length need a non-zero vector.
 	/// </summary>
 	[DebuggerDisplayAttribute("({X}, {Y}, {Z})")]
@@ -28,8 +28,8 @@ namespace Ixtarex.Engine
 			One		= new FixedVector3(Fix.One, Fix.One, Fix.One);
 			Up		= new FixedVector3(Fix.Zero, Fix.One, Fix.Zero);
 			Down	= new FixedVector3(Fix.Zero, -Fix.One, Fix.Zero);
-			Right	= new FixedVector3(-Fix.One, Fix.Zero, Fix.Zero);
-			Left	= new FixedVector3(Fix.One, Fix.Zero, Fix.Zero);
+			Right	= new FixedVector3(Fix.One, Fix.Zero, Fix.Zero);
+			Left	= new FixedVector3(-Fix.One, Fix.Zero, Fix.Zero);
 			Front	= new FixedVector3(Fix.Zero, Fix.Zero, Fix.One);
 			Back	= new FixedVector3(Fix.Zero, Fix.Zero, -Fix.One);
 		}

@@ -188,19 +188,19 @@ namespace Ixtarex.Engine
             switch (logLevel)
             {
                 case Logger.LogLevel.Fatal:
-                    Log.Fatal(category, "{0}", log);
+                    Log.Fatal("{0}", new LogCategory(category), log);
                     break;
                 case Logger.LogLevel.Error:
-                    Log.Error(category, "{0}", log);
+                    Log.Error("{0}", new LogCategory(category), log);
                     break;
                 case Logger.LogLevel.Warning:
-                    Log.Warning(category, "{0}", log);
+                    Log.Warning("{0}", new LogCategory(category), log);
                     break;
                 case Logger.LogLevel.Info:
-                    Log.Info(category, "{0}", log);
+                    Log.Info("{0}", new LogCategory(category), log);
                     break;
                 case Logger.LogLevel.Debug:
-                    Log.Debug(category, "{0}", log);
+                    Log.Debug("{0}", new LogCategory(category), log);
                     break;
             }
         }
@@ -1117,6 +1117,14 @@ namespace Ixtarex.Engine
 			GameApplication_OpenTALROLINDebugger(((INativeReference)this).Self);
 		}
 		
+
+        /// <summary>
+        /// Glue state bits for AddGlueState and RemoveGlueState, the bits of GlueGameState.
+        /// </summary>
+        public static class GlueState
+        {
+            public const int LoadingScene = (int)GlueGameState.GAME_LOADING;
+        }
 
         [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
         private static extern void GameApplication_AddGlueState(IntPtr /* struct NativeGameApplication * */ self, int state);

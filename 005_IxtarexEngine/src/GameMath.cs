@@ -33,6 +33,8 @@ namespace Ixtarex.Engine
 		/// t is not clamped: values outside [0, 1] extrapolate.
 		/// </summary>
 		public static float Lerp(float a, float b, float t) { return a + (b - a) * t; }
+		public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { return a + (b - a) * t; }
+		public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { return a + (b - a) * t; }
 		public static float Sign(float v) { return Math.Sign(v); }
 		public static float Floor(float v) { return (float)Math.Floor(v); }
 		/// <summary>
@@ -40,7 +42,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static float Round(float v) { return (float)Math.Round(v, MidpointRounding.AwayFromZero); }
 		public static int FloorInt(float v) { return (int)Math.Floor(v); }
-		public static int CeilInt(float v) { return (int)Math.Ceiling(v); }
+		public static int CeilInt(this float v) { return (int)Math.Ceiling(v); }
 		public static int RoundInt(this float v) { return (int)Math.Round(v, MidpointRounding.AwayFromZero); }
 		public static float Sqrt(float v) { return (float)Math.Sqrt(v); }
 		public static float Pow(float x, float y) { return (float)Math.Pow(x, y); }

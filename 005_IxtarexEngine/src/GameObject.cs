@@ -2826,6 +2826,47 @@ private static extern void GameObject_OffsetFromCamera(IntPtr self, float offset
 			return go;
 		}
 
+		/// <summary>
+		/// Reads one node of the pre-order list written by GetSceneNodes_private, where each entry
+		/// is followed by the subtrees of its ChildrenCount children, and moves ptr past that
+		/// subtree. When go is null the node is a game object node and a child game object of
+		/// parent is created for it; otherwise the node is go's own. Game object nodes below become
+		/// child game objects, other nodes become components of the game object they sit under.
+		/// </summary>
+		private static unsafe void CreateGameObjectFromSceneNode(ref GameObject go, SceneNodeInfo** ptr, GameObject parent)
+		{
+			SceneNodeInfo info = **ptr;
+			(*ptr)++;
+
+			if (go == null)
+			{
+				go = new GameObject(parent.Scene, info.Handle);
+				go.Parent = parent;
+			}
+
+			CreateSceneNodeChildren(go, info.ChildrenCount, ptr);
+		}
+
+		private static unsafe void CreateSceneNodeChildren(GameObject go, int childrenCount, SceneNodeInfo** ptr)
+		{
+			for (int i = 0; i < childrenCount; i++)
+			{
+				SceneNodeInfo child = **ptr;
+				if (child.Type == SceneNodeType.GameObject)
+				{
+					GameObject childObject = null;
+					CreateGameObjectFromSceneNode(ref childObject, ptr, go);
+				}
+				else
+				{
+					(*ptr)++;
+					CreateComponentFromSceneNode(child, go);
+					// Nodes under a component node still belong to the same game object.
+					CreateSceneNodeChildren(go, child.ChildrenCount, ptr);
+				}
+			}
+		}
+
 		private static void CreateComponentFromSceneNode(SceneNodeInfo sceneNodesInfo, GameObject gameObject)
 		{
 			// The native handle is passed as the component's constructor argument.

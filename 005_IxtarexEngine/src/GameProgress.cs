@@ -36,6 +36,14 @@ namespace Ixtarex.Engine
     public partial class ChildProgress : ActionProgress<float>
     {
         /// <summary>
+        /// Reports offset + value * scale to the parent for each value reported here.
+        /// </summary>
+        public ChildProgress(IProgress<float> parent, float offset, float scale)
+            : base(value => parent.Report(offset + value * scale))
+        {
+        }
+
+        /// <summary>
         /// Creates a child process if a parent exists, or just returns null if not.
         /// This function is useful for performance, because it is sometimes heavy to create
         /// progress objects where you don't really need them (when parent is null).

@@ -132,6 +132,11 @@ namespace Ixtarex.Engine {
         ForceUnpooled = 16, 
 
         SuspendCreate = 32, 
+
+        /// <summary>
+        /// Set on the objects a template creates while it is being loaded.
+        /// </summary>
+        LoadedFromTemplate = 64,
     }
 
     public enum CurveInterpolation  {
@@ -145,6 +150,10 @@ namespace Ixtarex.Engine {
         SmootherStep,
 
         Cubic,
+
+        Lerp = Linear,
+
+        Smooth = SmoothStep,
     }
 
     public struct CurveKey {

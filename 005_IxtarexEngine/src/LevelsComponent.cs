@@ -19,7 +19,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public string GetLevelName(int i)
 		{
-			return Path.GetFileNameWithoutExtension(Levels[i]);
+			return System.IO.Path.GetFileNameWithoutExtension(Levels[i]);
 		}
 	}
 

@@ -16,5 +16,19 @@ namespace Ixtarex.Engine
 			Start = start;
 			End = end;
 		}
+
+		/// <summary>
+		/// The point of the segment nearest to p.
+		/// </summary>
+		public Vector2 NearestPointToLine(Vector2 p)
+		{
+			Vector2 d = End - Start;
+			float lengthSq = d.LengthSq;
+			if (lengthSq == 0)
+			{
+				return Start;
+			}
+			return Start + d * GameMath.Clamp01((p - Start).Dot(d) / lengthSq);
+		}
 	}
 }

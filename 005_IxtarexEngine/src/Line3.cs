@@ -21,7 +21,7 @@ namespace Ixtarex.Engine
 		public float Length { get { return (End - Start).Length; } }
 
 		/// <summary>
-		/// The point of the infinite line through Start and End nearest to p.
+		/// The point of the segment nearest to p.
 		/// </summary>
 		public Vector3 NearestPointToLine(Vector3 p)
 		{
@@ -31,11 +31,11 @@ namespace Ixtarex.Engine
 			{
 				return Start;
 			}
-			return Start + d * ((p - Start).Dot(d) / lengthSq);
+			return Start + d * GameMath.Clamp01((p - Start).Dot(d) / lengthSq);
 		}
 
 		/// <summary>
-		/// Squared distance from p to the infinite line through Start and End.
+		/// Squared distance from p to the segment.
 		/// </summary>
 		public float DistanceSqToPoint(Vector3 p)
 		{

@@ -36,7 +36,11 @@ namespace Ixtarex.Engine
 			DotNetHostsNative,
 			FormsHostsNative,
 			/// <summary>
-			/// Explicit -1 keeps this value apart from the three real modes, which take 0, 1 and 2.
+			/// The Android activity (Java) hosts the native loop; the native side is given 3.
+			/// </summary>
+			JAVA,
+			/// <summary>
+			/// Explicit -1 keeps this value apart from the real modes, which take 0 to 3.
 			/// </summary>
 			NotStarted = -1,
 		}

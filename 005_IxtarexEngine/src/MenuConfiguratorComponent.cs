@@ -341,6 +341,63 @@ namespace Ixtarex.Engine
 			}
 		}
 
+		/// <summary>
+		/// Fills the native font parameter struct for a virtual font: the concrete font chosen for
+		/// the current language and the size (a "*" language entry serves any language), and the
+		/// metrics of the FontParam of the same name (zero when there is none). Returns 1 when the
+		/// virtual font has a matching concrete font, 0 otherwise and nativeStruct is left as is.
+		/// </summary>
+		public int GetFontParams(string name, int size, System.IntPtr nativeStruct)
+		{
+			if (name == null || nativeStruct == System.IntPtr.Zero)
+				return 0;
+
+			string language = LocalizationManager.GetLanguageName();
+			string concreteName = null;
+			foreach (var virtualFont in VirtualFonts)
+			{
+				if (virtualFont.VirtualName != name || virtualFont.ConcreteFonts == null)
+					continue;
+				foreach (var concreteFont in virtualFont.ConcreteFonts)
+				{
+					if (concreteFont.IsMatch(language, size))
+					{
+						concreteName = concreteFont.ConcreteName;
+						break;
+					}
+					if (concreteName == null && concreteFont.IsMatch(WILDCARD_STR, size))
+						concreteName = concreteFont.ConcreteName;
+				}
+				break;
+			}
+			if (string.IsNullOrEmpty(concreteName))
+				return 0;
+
+			var fontParams = new FontParamsMarshall();
+			foreach (var fontParam in FontParams)
+			{
+				if (fontParam.Name == name)
+				{
+					fontParams.height = fontParam.Height;
+					fontParams.ascent = fontParam.Ascent;
+					fontParams.descent = fontParam.Descent;
+					fontParams.size = fontParam.Size;
+					fontParams.disableEffects = fontParam.DisableEffects;
+					break;
+				}
+			}
+			Marshal.StructureToPtr(fontParams, nativeStruct, false);
+
+			// The name goes into the 256-byte buffer as a zero-terminated ANSI string, cut to 255
+			// bytes.
+			byte[] nameBytes = System.Text.Encoding.ASCII.GetBytes(concreteName);
+			int length = System.Math.Min(nameBytes.Length, 255);
+			System.IntPtr namePointer = nativeStruct + (int)Marshal.OffsetOf(typeof(FontParamsMarshall), "concreteFontName");
+			Marshal.Copy(nameBytes, 0, namePointer, length);
+			Marshal.WriteByte(namePointer, length, 0);
+			return 1;
+		}
+
 		#endregion
 		
 		private static readonly string WILDCARD_STR = "*";

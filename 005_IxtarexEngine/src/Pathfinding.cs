@@ -208,7 +208,7 @@ namespace Ixtarex.Engine
             ResetSearch();
         }
 
-        public Reachability ComputePath(Vector3 startPos, Vector3 endPos, Path? path, Func<int, int> costFunc, float maxDistance)
+        public Reachability ComputePath(Vector3 startPos, Vector3 endPos, Path? path, Func<int, int> costFunc, float maxDistance = float.MaxValue)
         {
             Indices startIndices = _grid.WorldToTilePosition(startPos);
             Indices endIndices = _grid.WorldToTilePosition(endPos);

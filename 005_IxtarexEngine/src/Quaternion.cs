@@ -77,7 +77,8 @@ namespace Ixtarex.Engine
 		}
 
 		/// <summary>
-		/// Rotation of angle about axis, right-hand rule. Unit length only if the axis is.
+		/// Rotation of angle about axis; a positive angle about Up turns Front to Right. Unit length
+		/// only if the axis is.
 		/// </summary>
 		public static Quaternion FromAngleAxis(Angle angle, Vector3 axis)
 		{
@@ -139,7 +140,7 @@ namespace Ixtarex.Engine
 		}
 
 		/// <summary>
-		/// Yaw about Up (positive turns right, hence the -yaw), then pitch about Right.
+		/// Pitch about Right, then yaw about Up (by -yaw, so a positive yaw turns Front to Left).
 		/// </summary>
 		public static Quaternion FromYawPitch(Angle yaw, Angle pitch)
 		{

@@ -71,7 +71,8 @@ namespace Ixtarex.Engine
 		public enum ConnectionState {
 			Disconnected,
 			Connected,
-			Error
+			Error,
+			Connecting
 		};
 		
 		public enum ClientModeType {

@@ -720,7 +720,7 @@ namespace Ixtarex.Engine
 				loadingScene(this, null);
 			}
 			InputManager.ShowKeyboard(false);
-			GameApplication.Instance.AddGlueState(GlueState.LoadingScene);
+			GameApplication.Instance.AddGlueState(GameApplication.GlueState.LoadingScene);
 
             GameApplication.Instance.RenderFilterMask |= GameApplication.RenderFilter.Scene3D.ToInt();
 		}
@@ -731,7 +731,7 @@ namespace Ixtarex.Engine
 			{
 				loadedScene(this, null);
 			}
-			GameApplication.Instance.RemoveGlueState(GlueState.LoadingScene);
+			GameApplication.Instance.RemoveGlueState(GameApplication.GlueState.LoadingScene);
 			InputManager.Reset();
 			GameApplication.Instance.SkipRenderFrames = 2;
 

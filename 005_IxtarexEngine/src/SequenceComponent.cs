@@ -70,7 +70,7 @@ namespace Ixtarex.Engine
                 if(!TalrolinStream.Exists(SequencePath)) return;
             	using (var stream = AssetStream.Open(SequencePath, false))
                 {
-                    sequence = SequenceLoader.FromStream(stream, host, true, false, false, true, Path.GetFullPath(Path.Combine(GameApplication.Instance.DataPath, SequencePath)) );         	
+                    sequence = SequenceLoader.FromStream(stream, host, true, false, false, true, System.IO.Path.GetFullPath(System.IO.Path.Combine(GameApplication.Instance.DataPath, SequencePath)) );         	
                 }
                 host.SetSequence(sequence);
             }

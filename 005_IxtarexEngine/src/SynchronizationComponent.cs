@@ -285,7 +285,7 @@ namespace Ixtarex.Engine
 
 		public bool SendPacket(NetworkPacket packet, RoomClient client = null, NetworkComponent.PacketType type = NetworkComponent.PacketType.Reliable, Protocol protocol = Protocol.AUTO)
 		{
-			if ((network == null || !network.Enabled || network.State == NetworkComponent.ConnectionState.Disconnected) || protocol == Protocol.TCP)
+			if ((network == null || !network.Enabled || network.State == NetworkComponent.StateType.NotStarted) || protocol == Protocol.TCP)
 			{
 				if (IsServer && roomServer != null)
 					return roomServer.SendPacket(packet, client);

@@ -227,20 +227,20 @@ internal static class GameLog {
     [System.Diagnostics.Conditional("ENABLE_LOGGER")]
     public static void AddLoggers() {
         consoleLogger = new Ixtarex.Logs.ConsoleLogger();
-        Ixtarex.Logs.Log.Settings.AddLogger(consoleLogger);
+        Ixtarex.Log.Settings.AddLogger(consoleLogger);
         deviceLogger = new DeviceLogger();
-        Ixtarex.Logs.Log.Settings.AddLogger(deviceLogger);
+        Ixtarex.Log.Settings.AddLogger(deviceLogger);
 
         qaLogger = new QAAutomationLogger();
-        Ixtarex.Logs.Log.Settings.AddLogger(qaLogger);
+        Ixtarex.Log.Settings.AddLogger(qaLogger);
     }
 
     [System.Diagnostics.Conditional("ENABLE_LOGGER")]
     public static void RemoveLoggers() {
-        Ixtarex.Logs.Log.Settings.RemoveLogger(consoleLogger);
-        Ixtarex.Logs.Log.Settings.RemoveLogger(qaLogger);
+        Ixtarex.Log.Settings.RemoveLogger(consoleLogger);
+        Ixtarex.Log.Settings.RemoveLogger(qaLogger);
         // syslogLogger is removed only when it has been set.
-        if(syslogLogger!=null) Ixtarex.Logs.Log.Settings.RemoveLogger(syslogLogger);
+        if(syslogLogger!=null) Ixtarex.Log.Settings.RemoveLogger(syslogLogger);
     }
 }
 }

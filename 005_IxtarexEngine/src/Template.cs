@@ -26,7 +26,7 @@ namespace Ixtarex.Engine
 
 		public static IResource LoadResource(string resourceName)
 		{
-			return FromFile(resourceName);
+			return FromFile(resourceName).GetTemplateFromBase();
 		}
 
 		public string ResourceName
@@ -396,7 +396,7 @@ namespace Ixtarex.Engine
 
 				if (!ShouldAutoBreak(scene))
 				{
-					instance.AddGameObjectFromRef(newGo, goRef);
+					instance.AddGameObjectFromRef(newGo, goRef, false);
 				}
 
 				foreach (var prop in goRef.Properties)
@@ -422,7 +422,7 @@ namespace Ixtarex.Engine
 				}
 				if (!ShouldAutoBreak(scene))
 				{
-					instance.AddGameObjectFromRef(newGo, goRef);
+					instance.AddGameObjectFromRef(newGo, goRef, false);
 				}
 				givenGameObjects.Add(newGo);
 			}
@@ -2420,7 +2420,7 @@ namespace Ixtarex.Engine
 			public delegate void ConvertValueToRidDelegate(SerializedProperty prop);
 			public delegate void ConvertRidToValueDelegate(string linkPath, Stack<BasePropertySetter> setters);
 
-			public SerializedProperty(BasePropertySetter setter, Type type, SerializedProperty parent)
+			public SerializedProperty(BasePropertySetter setter, Type type, SerializedProperty parent = null)
 			{
 				this.PropertySetter = setter;
 				PropertyType = type;
@@ -2442,7 +2442,7 @@ namespace Ixtarex.Engine
 				}
 			}
 
-			public void SetValue(object value, ConvertValueToRidDelegate del)
+			public void SetValue(object value, ConvertValueToRidDelegate del = null)
 			{
 				// A sequence of sub-properties is appended to any existing list, and each item is
 				// re-parented to this property.
@@ -2583,7 +2583,7 @@ namespace Ixtarex.Engine
 				}
 				if (MoreReflection.ImplementsInterface(PropertyType, genericListType))
 				{
-					var list = SuperActivator.CreateInstance(PropertyType) as IList;
+					var newList = SuperActivator.CreateInstance(PropertyType) as IList;
 					var type = PropertyType.GetGenericArguments()[0];
 					var oldList = PropertyValue as List<SerializedProperty>;
 					if (oldList != null)
@@ -2592,11 +2592,11 @@ namespace Ixtarex.Engine
 						{
 							var value = oldList[i];
 							setters.Push(new ListPropertySetter(i, type));
-							list.Add(value.GetValue(del, setters));
+							newList.Add(value.GetValue(del, setters));
 							setters.Pop();
 						}
 					}
-					return list;
+					return newList;
 				}
 				if (MoreReflection.ImplementsInterface(PropertyType, genericDictType))
 				{

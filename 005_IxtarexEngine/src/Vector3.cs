@@ -5,8 +5,8 @@ using System.Runtime.InteropServices;
 namespace Ixtarex.Engine
 {
 	/// <summary>
-	/// 3D vector of three floats, laid out as the native engine expects (x, y, z). Y is up, Z is
-	/// front and X points left, so Right is (-1, 0, 0) = Front × Up.
+	/// 3D vector of three floats, laid out as the native engine expects (x, y, z). The axes are
+	/// left-handed: X right, Y up, Z front.
 	/// </summary>
 	[DebuggerDisplayAttribute("({X}, {Y}, {Z})")]
 	[StructLayout(LayoutKind.Sequential)]
@@ -20,8 +20,8 @@ namespace Ixtarex.Engine
 		public static readonly Vector3 One = new Vector3(1, 1, 1);
 		public static readonly Vector3 Up = new Vector3(0, 1, 0);
 		public static readonly Vector3 Down = new Vector3(0, -1, 0);
-		public static readonly Vector3 Right = new Vector3(-1, 0, 0);
-		public static readonly Vector3 Left = new Vector3(1, 0, 0);
+		public static readonly Vector3 Right = new Vector3(1, 0, 0);
+		public static readonly Vector3 Left = new Vector3(-1, 0, 0);
 		public static readonly Vector3 Front = new Vector3(0, 0, 1);
 		public static readonly Vector3 Back = new Vector3(0, 0, -1);
 
@@ -155,9 +155,9 @@ namespace Ixtarex.Engine
 		}
 
 		/// <summary>
-		/// Signed angle in (-pi, pi] that turns from about axis (right-hand rule) to reach to,
-		/// both seen in the plane normal to axis. Rotating from by the result about axis gives
-		/// the direction of to: e.g. from Front to Left about Up is +90 degrees.
+		/// Signed angle in (-pi, pi] from from to to, both seen in the plane normal to axis.
+		/// Quaternion.FromAngleAxis(result, axis) turns the direction of from into that of to:
+		/// e.g. from Front to Right about Up is +90 degrees.
 		/// </summary>
 		public static Angle AngleAroundAxis(Vector3 from, Vector3 to, Vector3 axis)
 		{

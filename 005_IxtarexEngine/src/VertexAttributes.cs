@@ -1,8 +1,9 @@
 namespace Ixtarex.Engine
 {
 	/// <summary>
-	/// First and LastTexture alias Position and Texture13. Count counts only the real attributes,
-	/// because those aliases and Unknown do not advance the numbering.
+	/// First and LastTexture alias Position and Texture13; TextureCoordinate0, TextureCoordinate13
+	/// and PrimaryColor alias Texture0, Texture13 and Color0. Count counts only the real
+	/// attributes, because those aliases and Unknown do not advance the numbering.
 	/// </summary>
 	public enum VertexAttributes
 	{
@@ -39,6 +40,9 @@ namespace Ixtarex.Engine
 		Count,
 		First = 0,
 		LastTexture = 14,
+		TextureCoordinate0 = Texture0,
+		TextureCoordinate13 = Texture13,
+		PrimaryColor = Color0,
 		Unknown = -1
 	}
 }

@@ -3,7 +3,7 @@
 # Reads every [DllImport("nativeengine")] declaration of 005_IxtarexEngine and 001_Game and writes
 # one C function per entry point with the C signature its declaration marshals to. Entry points
 # written by hand in nativeengine.c (lines starting with "EXPORT") are skipped.
-# Generated behaviour: *_Construct returns a new handle, *_Destruct drops the handle's stored values,
+# Generated behaviour: *_Construct returns a new handle (and logs it), *_Destruct drops the handle's stored values,
 # Get/Is + Set pairs store and return values per handle, everything else does nothing and returns 0.
 # Run: python3 stubs/nativeengine/generate.py   (from anywhere)
 import glob, os, re
@@ -122,7 +122,7 @@ for name in sorted(decls):
     if name.endswith('_Destruct') and instance:
         body = 'ne_forget(self);'
     elif name.endswith('_Construct') and ret == 'void*':
-        body = 'return ne_new_handle();'
+        body = 'return ne_construct("%s");' % name[:-len('_Construct')]
     elif kind == 'Set' and len(rest) == 1:
         vt, vn = rest[0]
         getter = decls.get('%s_Get%s' % (cls, prop)) or decls.get('%s_Is%s' % (cls, prop))

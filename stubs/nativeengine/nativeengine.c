@@ -9,6 +9,7 @@
 #include <errno.h>
 #include <math.h>
 #include <pthread.h>
+#include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -182,10 +183,23 @@ EXPORT void Logger_SetLogFunction(void *logFunction)
 	log_fn = (log_function)logFunction;
 }
 
-static void ne_log(const char *text)
+static void ne_log(const char *format, ...)
 {
-	if (log_fn)
-		log_fn(3 /* Info */, "nativeengine", text);
+	char text[1024];
+	va_list args;
+	if (!log_fn)
+		return;
+	va_start(args, format);
+	vsnprintf(text, sizeof(text), format, args);
+	va_end(args);
+	log_fn(3 /* Info */, "nativeengine", text);
+}
+
+void *ne_construct(const char *className)
+{
+	void *h = ne_new_handle();
+	ne_log("created native %s %p", className, h);
+	return h;
 }
 
 /* ---- paths ---- */
@@ -290,6 +304,7 @@ EXPORT void *TalrolinStream_private_Construct(const char *relativePath, int type
 		}
 		s->f = fopen(path, modes[type]);
 	}
+	ne_log("%s %s", s->f ? "opened" : "cannot open", path);
 	return s;
 }
 
@@ -377,7 +392,11 @@ EXPORT unsigned char TalrolinStream_private_Exists(const char *path)
 	char full[4096];
 	struct stat st;
 	resolve(full, sizeof(full), path ? path : "", 1);
-	return stat(full, &st) == 0;
+	if (stat(full, &st) != 0)
+		return 0;
+	if (S_ISREG(st.st_mode))
+		ne_log("found %s", full);
+	return 1;
 }
 
 /* no zip packs are mounted: the data is read from the folder */
@@ -536,11 +555,13 @@ EXPORT void *GameApplication_Construct(void *update, void *enterBackground, void
 	data_path[strcspn(data_path, ";")] = 0;
 	update_scene = (update_scene_function)update;
 	application = self;
+	ne_set_int(self, "GameApplication_PlayMode_private", 4 /* Stopped, until the engine starts playing */);
 	return self;
 }
 
 EXPORT void GameApplication_Destruct(void *self)
 {
+	ne_log("GameApplication destroyed");
 	ne_forget(self);
 	if (self == application) {
 		application = NULL;
@@ -548,13 +569,18 @@ EXPORT void GameApplication_Destruct(void *self)
 	}
 }
 
+static int frames_run, frames_updated;
+
 /* one frame; the frame time follows the application's framerate limit */
 static double frame(void)
 {
 	double limit = application ? ne_get_num(application, "GameApplication_FramerateLimit") : 0;
 	double dt = limit > 0 ? 1.0 / limit : 1.0 / 30;
-	if (update_scene)
-		update_scene(dt);
+	int updated = update_scene && update_scene(dt);
+	frames_run++;
+	frames_updated += updated != 0;
+	if (frames_run == 1 || frames_run % 30 == 0)
+		ne_log("frame %d: UpdateScene(%.4f s) %s", frames_run, dt, updated ? "updated the scene" : "did not update the scene");
 	return dt;
 }
 
@@ -568,8 +594,8 @@ static double now(void)
 EXPORT int MainLoop_Start(int argc, const char **argv, int startMode, void *onStarted)
 {
 	size_t size = 1;
-	char *arguments, text[128];
-	int i, frames = 0;
+	char *arguments;
+	int i;
 	double next;
 
 	for (i = 0; i < argc; i++)
@@ -587,14 +613,18 @@ EXPORT int MainLoop_Start(int argc, const char **argv, int startMode, void *onSt
 	mode = startMode;
 	started = 1;
 	stop_requested = 0;
+	frames_run = frames_updated = 0;
 	((on_started_function)onStarted)(arguments);
+	for (i = 0; arguments[i]; i++)
+		if (arguments[i] == '\n')
+			arguments[i] = ' ';
+	ne_log("MainLoop_Start (mode %d): OnStarted ran with arguments %s", startMode, arguments);
 	free(arguments);
 
 	next = now();
-	while (!stop_requested && (frame_limit == 0 || frames < frame_limit)) {
+	while (!stop_requested && (frame_limit == 0 || frames_run < frame_limit)) {
 		double dt = frame();
 		struct timespec wait;
-		frames++;
 		next += dt;
 		if (next > now()) {
 			double d = next - now();
@@ -604,11 +634,11 @@ EXPORT int MainLoop_Start(int argc, const char **argv, int startMode, void *onSt
 		}
 	}
 
-	snprintf(text, sizeof(text), "main loop stopped after %d frames", frames);
-	ne_log(text);
+	ne_log("main loop stopped after %d frames (%d updated the scene), calling OnEnded", frames_run, frames_updated);
 	started = 0;
 	if (on_ended)
 		on_ended();
+	ne_log("OnEnded returned");
 	return 0;
 }
 

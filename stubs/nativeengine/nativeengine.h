@@ -12,6 +12,8 @@ typedef struct { int drawCalls, triangles, fps; } ne_renderstats;
 
 /* a new unique non-zero handle */
 void *ne_new_handle(void);
+/* a new handle for a native object of the named class, logged through the engine's log */
+void *ne_construct(const char *className);
 /* drops every value stored for a handle */
 void ne_forget(void *handle);
 

@@ -43,7 +43,7 @@ EXPORT void ASCharacter_SetRotation(void* self, float angle) { ne_set_num(self, 
 EXPORT void ASCharacter_SetScale(void* self, void* scale) { ne_set_bytes(self, "ASCharacter_Scale", scale, 8); }
 EXPORT void ASCharacter_SetText(void* self, const char* text) { ne_set_str(self, "ASCharacter_Text", text); }
 EXPORT void ASCharacter_Stop(void* self) { }
-EXPORT void* ASValue_Construct(void* owner) { return ne_new_handle(); }
+EXPORT void* ASValue_Construct(void* owner) { return ne_construct("ASValue"); }
 EXPORT void ASValue_Destruct(void* self) { ne_forget(self); }
 EXPORT void* ASValue_GetArrayElement_private(void* self, int index) { return 0; }
 EXPORT int ASValue_GetArraySize(void* self) { return (int)(intptr_t)ne_get_int(self, "ASValue_ArraySize"); }
@@ -68,7 +68,7 @@ EXPORT void ASValue_SetFloat(void* self, float value) { ne_set_num(self, "ASValu
 EXPORT void ASValue_SetInt(void* self, int value) { ne_set_int(self, "ASValue_Int", (int64_t)(intptr_t)value); }
 EXPORT void ASValue_SetString(void* self, const char* value) { ne_set_str(self, "ASValue_String", value); }
 EXPORT void ASValue_SetUInt(void* self, unsigned int value) { ne_set_int(self, "ASValue_UInt", (int64_t)(intptr_t)value); }
-EXPORT void* AdsComponent_Construct(void* onAdsReward, void* onVideoAdsButtonUpdated, void* onResignIncentivizedVideo) { return ne_new_handle(); }
+EXPORT void* AdsComponent_Construct(void* onAdsReward, void* onVideoAdsButtonUpdated, void* onResignIncentivizedVideo) { return ne_construct("AdsComponent"); }
 EXPORT void AdsComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT void AdsComponent_EnableAdsType_private(void* self, int adsType, unsigned char action) { }
 EXPORT void* AdsComponent_GetActivePopupId_private(void* self) { return (void*)ne_get_str(self, "AdsComponent_ActivePopupId_private"); }
@@ -82,7 +82,7 @@ EXPORT void AdsComponent_SetAdsEnabled(void* self, unsigned char enabled) { ne_s
 EXPORT void AdsComponent_SetAge_private(void* self, int age, const char* gender, unsigned char doRequest) { }
 EXPORT void AdsComponent_ShowFreeCash_private(void* self) { }
 EXPORT void AnimatorComponent_Activate_private(void* self, void* gameObject) { }
-EXPORT void* AnimatorComponent_Construct(void) { return ne_new_handle(); }
+EXPORT void* AnimatorComponent_Construct(void) { return ne_construct("AnimatorComponent"); }
 EXPORT void AnimatorComponent_CreateRootContext(void* self, void* gameObject, const char* actorName) { }
 EXPORT void AnimatorComponent_Deactivate_private(void* self) { }
 EXPORT void AnimatorComponent_Destruct(void* self) { ne_forget(self); }
@@ -95,7 +95,7 @@ EXPORT void AnimatorComponent_SetIntValue(void* self, int variableIndex, int val
 EXPORT void AnimatorComponent_SetStateMachine(void* self, const char* stateMachine) { ne_set_str(self, "AnimatorComponent_StateMachine", stateMachine); }
 EXPORT void AnimatorComponent_SetVector3Value(void* self, int variableIndex, void* value) { }
 EXPORT void AnimatorComponent_UnloadAnimationPackage(void* self) { }
-EXPORT void* BillboardComponent_Construct(void) { return ne_new_handle(); }
+EXPORT void* BillboardComponent_Construct(void) { return ne_construct("BillboardComponent"); }
 EXPORT int BillboardComponent_GetBillboardOrientation(void* self) { return (int)(intptr_t)ne_get_int(self, "BillboardComponent_BillboardOrientation"); }
 EXPORT int BillboardComponent_GetBillboardType(void* self) { return (int)(intptr_t)ne_get_int(self, "BillboardComponent_BillboardType"); }
 EXPORT void BillboardComponent_GetFront(void* self, void* ret) { ne_get_bytes(self, "BillboardComponent_Front", ret); }
@@ -107,7 +107,7 @@ EXPORT void BillboardComponent_SetUp(void* self, void* up) { }
 EXPORT void CRMComponent_AddPointCut_private(void* self, const char* location, const char* dataJson, unsigned char enableTriggerLog) { }
 EXPORT unsigned char CRMComponent_AreIAPLimitationsActive(void* self) { return 0; }
 EXPORT void* CRMComponent_CheckForGameVersionUpdate(void* self) { return 0; }
-EXPORT void* CRMComponent_Construct(int instance, void* onCRMReady, void* onPointCutAction, void* onTriggerPointCut, void* onIAPBuy, void* onRedirectEvent, void* onIAPFail, void* onIAPUnavailable, void* onIAPBuyRequestResponse, void* onMustRefreshConfig) { return ne_new_handle(); }
+EXPORT void* CRMComponent_Construct(int instance, void* onCRMReady, void* onPointCutAction, void* onTriggerPointCut, void* onIAPBuy, void* onRedirectEvent, void* onIAPFail, void* onIAPUnavailable, void* onIAPBuyRequestResponse, void* onMustRefreshConfig) { return ne_construct("CRMComponent"); }
 EXPORT void CRMComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT void CRMComponent_ForceHidePopUp(void* self) { }
 EXPORT void* CRMComponent_GetClientId(void* self) { return (void*)ne_get_str(self, "CRMComponent_ClientId"); }
@@ -124,7 +124,7 @@ EXPORT void CRMComponent_SetCRMConfig_private(void* self, const char* newCRMConf
 EXPORT void CRMComponent_SetDataCenter(void* self, const char* dataCenterName, const char* dataCenterCountry) { }
 EXPORT void CRMComponent_SetVersionUpdateStatus(void* self, const char* status) { ne_set_str(self, "CRMComponent_VersionUpdateStatus", status); }
 EXPORT void CRMComponent_SetVersionUpdateStatusMessage(void* self, const char* newMessage) { ne_set_str(self, "CRMComponent_VersionUpdateStatusMessage", newMessage); }
-EXPORT void* CameraComponent_Construct(void) { return ne_new_handle(); }
+EXPORT void* CameraComponent_Construct(void) { return ne_construct("CameraComponent"); }
 EXPORT float CameraComponent_GetAspectRatio(void* self) { return (float)ne_get_num(self, "CameraComponent_AspectRatio"); }
 EXPORT unsigned char CameraComponent_GetClear(void* self) { return (unsigned char)(intptr_t)ne_get_int(self, "CameraComponent_Clear"); }
 EXPORT void CameraComponent_GetClearColor(void* self, void* ret) { ne_get_bytes(self, "CameraComponent_ClearColor", ret); }
@@ -151,13 +151,13 @@ EXPORT void CameraComponent_WorldToScreen(void* self, void* worldPosition, void*
 EXPORT void CameraComponent_WorldToScreenRatio(void* self, void* worldPosition, void* ret) { }
 EXPORT void CameraComponent_WorldToScreenRatio0(void* self, void* worldPosition, void* screenDisplacement, void* ret) { }
 EXPORT void ColorTableComposerComponent_Compose(void* target, void* sources, void* weights, int count) { }
-EXPORT void* CrossPromoComponent_Construct(int instance, void* onMatchAppsLists) { return ne_new_handle(); }
+EXPORT void* CrossPromoComponent_Construct(int instance, void* onMatchAppsLists) { return ne_construct("CrossPromoComponent"); }
 EXPORT void CrossPromoComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT void CrossPromoComponent_SetAppListEnhancedGame(void* self, const char* enhancedGameAppList) { ne_set_str(self, "CrossPromoComponent_AppListEnhancedGame", enhancedGameAppList); }
 EXPORT void DeviceLogger_Destruct(void* self) { ne_forget(self); }
 EXPORT void DeviceLogger_Log(const char* log) { }
 EXPORT void EmbeddedAnimatorComponent_Activate_private(void* self) { }
-EXPORT void* EmbeddedAnimatorComponent_Construct(void) { return ne_new_handle(); }
+EXPORT void* EmbeddedAnimatorComponent_Construct(void) { return ne_construct("EmbeddedAnimatorComponent"); }
 EXPORT void EmbeddedAnimatorComponent_Deactivate_private(void* self) { }
 EXPORT void EmbeddedAnimatorComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT int EmbeddedAnimatorComponent_GetClipCount(void* self) { return (int)(intptr_t)ne_get_int(self, "EmbeddedAnimatorComponent_ClipCount"); }
@@ -182,13 +182,13 @@ EXPORT void EmbeddedAnimatorComponent_SetTransitionLength(void* self, float leng
 EXPORT void EmbeddedAnimatorComponent_UpdateBlending(void* self, float deltaTimeMs) { }
 EXPORT void* FileSystemDLC_GetClientId(void) { return (void*)ne_get_str(0, "FileSystemDLC_ClientId"); }
 EXPORT void FileSystemDLC_SetDownloadFunction(void* downloadFunction) { ne_set_int(0, "FileSystemDLC_DownloadFunction", (int64_t)(intptr_t)downloadFunction); }
-EXPORT void* FriendsComponent_Construct(int instance, void* onFriendListReady) { return ne_new_handle(); }
+EXPORT void* FriendsComponent_Construct(int instance, void* onFriendListReady) { return ne_construct("FriendsComponent"); }
 EXPORT void FriendsComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT unsigned char FriendsComponent_IsFriend(void* self, const char* credential) { return 0; }
 EXPORT void FriendsComponent_SendFacebookGameRequest(void* self) { }
 EXPORT int GUIComponent_AddLabel(void* self, const char* text) { return 0; }
 EXPORT int GUIComponent_AddList(void* self, const char* title, void* onSelected, const char** lines, int lineCount, int columns) { return 0; }
-EXPORT void* GUIComponent_Construct(void) { return ne_new_handle(); }
+EXPORT void* GUIComponent_Construct(void) { return ne_construct("GUIComponent"); }
 EXPORT void GUIComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT void GUIComponent_RemoveLabel(void* self, int id) { }
 EXPORT void GUIComponent_RemoveList(void* self, int id) { }
@@ -257,7 +257,7 @@ EXPORT void GameObject_SetNativeSceneNodePropertyInt_private(void* sceneNode, co
 EXPORT void GameObject_SetNativeSceneNodePropertyQuaternion_private(void* sceneNode, const char* name, void* value) { }
 EXPORT void GameObject_SetNativeSceneNodePropertyVector3_private(void* sceneNode, const char* name, void* value) { }
 EXPORT void GameObject_SetSceneNodeUserData(void* self, void* userData) { ne_set_int(self, "GameObject_SceneNodeUserData", (int64_t)(intptr_t)userData); }
-EXPORT void* GamePortalComponent_Construct(int instance, void* onRequestCompleted, unsigned char isServer) { return ne_new_handle(); }
+EXPORT void* GamePortalComponent_Construct(int instance, void* onRequestCompleted, unsigned char isServer) { return ne_construct("GamePortalComponent"); }
 EXPORT void GamePortalComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT void GamePortalComponent_InitGamePortalComponent(void* self, const char* clientID, const char* pid, const char* dataCenter) { }
 EXPORT void GamePortalComponent_RefreshProxy(void* self, unsigned char useProxy) { }
@@ -265,7 +265,7 @@ EXPORT void GamePortalComponent_SendRequest(void* self, void* request) { }
 EXPORT void GamePortalComponent_UpdateGamePortal(void* self) { }
 EXPORT void GamePortalRequest_AddArgument(void* self, const char* key, const char* value) { }
 EXPORT void GamePortalRequest_AddArgument0(void* self, const char* key, const char* value, unsigned char escape) { }
-EXPORT void* GamePortalRequest_Construct(const char* request) { return ne_new_handle(); }
+EXPORT void* GamePortalRequest_Construct(const char* request) { return ne_construct("GamePortalRequest"); }
 EXPORT void GamePortalRequest_Destruct(void* self) { ne_forget(self); }
 EXPORT unsigned char GamePortalRequest_GetAccessTokenRequired(void* self) { return (unsigned char)(intptr_t)ne_get_int(self, "GamePortalRequest_AccessTokenRequired"); }
 EXPORT void* GamePortalRequest_GetArgument(void* self, const char* key) { return (void*)""; }
@@ -286,14 +286,14 @@ EXPORT void GamePortalRequest_SetSendSessionRequired(void* self, unsigned char i
 EXPORT void GamePortalRequest_SetSession(void* self, const char* session) { ne_set_str(self, "GamePortalRequest_Session", session); }
 EXPORT void GamePortalRequest_SetType(void* self, int type) { ne_set_int(self, "GamePortalRequest_Type", (int64_t)(intptr_t)type); }
 EXPORT void GameView_CaptureScreen_private(void* self) { }
-EXPORT void* GameView_Construct(void* hwnd) { return ne_new_handle(); }
+EXPORT void* GameView_Construct(void* hwnd) { return ne_construct("GameView"); }
 EXPORT void GameView_Destruct(void* self) { ne_forget(self); }
 EXPORT unsigned char GameView_GetPostProcessEnabled(void* self) { return (unsigned char)(intptr_t)ne_get_int(self, "GameView_PostProcessEnabled"); }
 EXPORT ne_renderstats GameView_GetRenderStats(void* self) { ne_renderstats r = {0}; return r; }
 EXPORT void GameView_GetSize(void* self, void* ret) { ne_get_bytes(self, "GameView_Size", ret); }
 EXPORT void GameView_Render(void* self, void* camera, unsigned char drawDebug, unsigned char drawEditorOnly) { }
 EXPORT void GameView_SetPostProcessEnabled(void* self, unsigned char value) { ne_set_int(self, "GameView_PostProcessEnabled", (int64_t)(intptr_t)value); }
-EXPORT void* GroundSpriteComponent_Construct(void) { return ne_new_handle(); }
+EXPORT void* GroundSpriteComponent_Construct(void) { return ne_construct("GroundSpriteComponent"); }
 EXPORT unsigned char HttpTrackingRequestManager_IsDataCenterSet(void) { return (unsigned char)(intptr_t)ne_get_int(0, "HttpTrackingRequestManager_DataCenterSet"); }
 EXPORT void HttpTrackingRequestManager_SetInitialParameters(const char* dataCenter, const char* clientId, const char* serverIP) { }
 EXPORT void HttpTrackingRequestManager_SetIsServer(unsigned char isServer) { ne_set_int(0, "HttpTrackingRequestManager_IsServer", (int64_t)(intptr_t)isServer); }
@@ -301,7 +301,7 @@ EXPORT void LobbyComponent_CancelRoomSearch(void* self) { }
 EXPORT void LobbyComponent_ConnectToLobby(void* self, const char* roomInfo, unsigned char isAutomatch) { }
 EXPORT void LobbyComponent_ConnectToLobby0(void* self, const char* host, int port) { }
 EXPORT void LobbyComponent_ConnectToServer(void* self, const char* roomHost, int roomPort) { }
-EXPORT void* LobbyComponent_Construct(int instance, void* onQuitGame, void* onConnecToGSFunction, void* onRoomFull, void* onConnectionState, void* onUpdateCanJoinRoom, void* onNeedEncryptAccessToken, void* onNeedCredential) { return ne_new_handle(); }
+EXPORT void* LobbyComponent_Construct(int instance, void* onQuitGame, void* onConnecToGSFunction, void* onRoomFull, void* onConnectionState, void* onUpdateCanJoinRoom, void* onNeedEncryptAccessToken, void* onNeedCredential) { return ne_construct("LobbyComponent"); }
 EXPORT void LobbyComponent_DeleteRoom(void* self) { }
 EXPORT void LobbyComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT void LobbyComponent_DisconnectFromLobby(void* self) { }
@@ -381,7 +381,7 @@ EXPORT void Material_SetValueVector2_private(void* material, int id, void* value
 EXPORT void Material_SetValueVector3_private(void* material, int id, void* value) { }
 EXPORT void MenuComponent_Activate_private(void* self) { }
 EXPORT unsigned char MenuComponent_AddEventListener_private(void* self, const char* eventName, int delegateHandle) { return 0; }
-EXPORT void* MenuComponent_Construct(void) { return ne_new_handle(); }
+EXPORT void* MenuComponent_Construct(void) { return ne_construct("MenuComponent"); }
 EXPORT void MenuComponent_Deactivate_private(void* self) { }
 EXPORT void MenuComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT void MenuComponent_DispatchEventFromASValue_private(void* self, const char* eventID, void* data) { }
@@ -427,13 +427,13 @@ EXPORT void MenuManager_SetPushZip(void* pushZipProc) { ne_set_int(0, "MenuManag
 EXPORT void MenuManager_ShowFlashFlatBars(void) { }
 EXPORT unsigned char MeshColliderComponent_CanCreateFrom_private(void* sceneNode) { return 0; }
 EXPORT void MeshColliderComponent_CollideWithLine(void* self, void* line, void* ret) { }
-EXPORT void* MeshColliderComponent_Construct(void* meshNode) { return ne_new_handle(); }
+EXPORT void* MeshColliderComponent_Construct(void* meshNode) { return ne_construct("MeshColliderComponent"); }
 EXPORT void MeshColliderComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT void MeshColliderComponent_GetCenter(void* self, void* ret) { ne_get_bytes(self, "MeshColliderComponent_Center", ret); }
 EXPORT void MeshComponent_BindToNewSceneNodeCube(void* self, void* gameObject) { }
 EXPORT void MeshComponent_BindToNewSceneNodeSphere(void* self, void* gameObject) { }
 EXPORT void MeshComponent_Clear_private(void* self) { }
-EXPORT void* MeshComponent_Construct(void) { return ne_new_handle(); }
+EXPORT void* MeshComponent_Construct(void) { return ne_construct("MeshComponent"); }
 EXPORT int MeshComponent_CreateMeshPart_private(void* self, int primitive, int vertexCount, int indexCount, void* vertexDescriptor, void* material) { return 0; }
 EXPORT void MeshComponent_CreateNativeMaterialsFromExistingGlitchMaterials(void* self, void* callback) { }
 EXPORT unsigned char MeshComponent_GetCastShadow(void* self) { return (unsigned char)(intptr_t)ne_get_int(self, "MeshComponent_CastShadow"); }
@@ -456,12 +456,12 @@ EXPORT void MeshComponent_SetReceiveShadow(void* self, unsigned char value) { ne
 EXPORT void MeshComponent_SetTechniqueModifierEnable(void* self, const char* techniqueModifier, unsigned char enable) { }
 EXPORT void MeshComponent_SetVertexData_private(void* self, int bufferIndex, void* data, int dataSize) { }
 EXPORT void MeshComponent_UpdateBoundingBox(void* self) { }
-EXPORT void* MessageComponent_Construct(int instance, void* onAlertMessageSecure, void* onAlertError) { return ne_new_handle(); }
+EXPORT void* MessageComponent_Construct(int instance, void* onAlertMessageSecure, void* onAlertError) { return ne_construct("MessageComponent"); }
 EXPORT void MessageComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT unsigned char MessageComponent_IsKairosEnabled(void* self) { return (unsigned char)(intptr_t)ne_get_int(self, "MessageComponent_KairosEnabled"); }
 EXPORT void MoreMarshal_Destruct(void* self) { ne_forget(self); }
 EXPORT void* NativeMaterial_Clone(void* self) { return (void*)""; }
-EXPORT void* NativeMaterial_Construct(void* glitchMaterial) { return ne_new_handle(); }
+EXPORT void* NativeMaterial_Construct(void* glitchMaterial) { return ne_construct("NativeMaterial"); }
 EXPORT void NativeMaterial_Destruct(void* self) { ne_forget(self); }
 EXPORT void* NativeMaterial_GetDebugName(void* self) { return (void*)ne_get_str(self, "NativeMaterial_DebugName"); }
 EXPORT int NativeMaterial_GetParameterID(void* self, const char* name) { return 0; }
@@ -470,7 +470,7 @@ EXPORT void NativeMaterial_SetParameterValue(void* self, int parameterID, int va
 EXPORT void NativeMaterial_SetParameterValue0(void* self, int parameterID, float value) { }
 EXPORT void NativeMaterial_SetParameterValue1(void* self, int parameterID, void* value) { }
 EXPORT void NativeMaterial_SetParameterValue2(void* self, int parameterID, void* value) { }
-EXPORT void* NetworkComponent_Construct(int instance, void* OnConnected, void* OnDisconnected, void* OnPacketReceived) { return ne_new_handle(); }
+EXPORT void* NetworkComponent_Construct(int instance, void* OnConnected, void* OnDisconnected, void* OnPacketReceived) { return ne_construct("NetworkComponent"); }
 EXPORT void NetworkComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT unsigned char NetworkComponent_Disconnect(void* self, int peerId) { return 0; }
 EXPORT unsigned char NetworkComponent_DisconnectThenShutdown(void* self) { return 0; }
@@ -525,7 +525,7 @@ EXPORT void* PerformanceProfileTraits_GetGraphicsVariantFromId(int whichGraphics
 EXPORT unsigned char PerformanceProfileTraits_IsDeviceSupportingDetailedGraphics(void) { return (unsigned char)(intptr_t)ne_get_int(0, "PerformanceProfileTraits_DeviceSupportingDetailedGraphics"); }
 EXPORT void PlanarShadowComponent_AddOccluder_private(void* self, void* mesh) { }
 EXPORT void PlanarShadowComponent_ClearOccluders_private(void* self) { }
-EXPORT void* PlanarShadowComponent_Construct(void) { return ne_new_handle(); }
+EXPORT void* PlanarShadowComponent_Construct(void) { return ne_construct("PlanarShadowComponent"); }
 EXPORT void PlanarShadowComponent_GetPlaneNormal(void* self, void* ret) { ne_get_bytes(self, "PlanarShadowComponent_PlaneNormal", ret); }
 EXPORT void PlanarShadowComponent_GetPlaneOffset(void* self, void* ret) { ne_get_bytes(self, "PlanarShadowComponent_PlaneOffset", ret); }
 EXPORT void PlanarShadowComponent_GetShadowColor(void* self, void* ret) { ne_get_bytes(self, "PlanarShadowComponent_ShadowColor", ret); }
@@ -540,14 +540,14 @@ EXPORT void PlanarShadowComponent_SetUseSpritifier(void* self, unsigned char use
 EXPORT void PlanarShadowComponent_Update_private(void* self) { }
 EXPORT void* PlatformInfo_GetPushTransportMode(void) { return (void*)ne_get_str(0, "PlatformInfo_PushTransportMode"); }
 EXPORT unsigned char PlatformInfo_HasEnoughDiskSpace(void) { return 0; }
-EXPORT void* PositionSmootherComponent_Construct(void) { return ne_new_handle(); }
+EXPORT void* PositionSmootherComponent_Construct(void) { return ne_construct("PositionSmootherComponent"); }
 EXPORT void PositionSmootherComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT void PositionSmootherComponent_OnPostUpdate(void* self, void* gameObject, float deltaTime, float constantDeltaTime, unsigned char smoothRotation) { }
 EXPORT void PositionSmootherComponent_OnStart(void* self, void* gameObject) { }
 EXPORT void PostProcessManager_PopRenderTarget_private(void) { }
 EXPORT void PostProcessManager_PushRenderTarget_private(void* target) { }
 EXPORT void QAAutomationComponent_AddLogMsg(void* self, const char* msg) { }
-EXPORT void* QAAutomationComponent_Construct(int instance, void* askForInfoCallBack) { return ne_new_handle(); }
+EXPORT void* QAAutomationComponent_Construct(int instance, void* askForInfoCallBack) { return ne_construct("QAAutomationComponent"); }
 EXPORT void QAAutomationComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT void QAAutomationComponent_DownloadEnded(void* self, const char* dlcName, unsigned char success) { }
 EXPORT void QAAutomationComponent_DownloadStarted(void* self, const char* dlcName, int sizeType, int dlcType) { }
@@ -586,7 +586,23 @@ EXPORT int RenderTarget_GetWidth_private(void* target) { return 0; }
 EXPORT void RenderTarget_Release_private(void* target) { }
 EXPORT void RenderTarget_SetDebugName_private(void* target, const char* value) { }
 EXPORT void RenderTarget_SetViewport_private(void* target, void* rect) { }
-EXPORT void* RoomClient_Construct(unsigned int clientid, int inSocket, const char* credential, int state, void* onStateWillChange) { return ne_new_handle(); }
+EXPORT void RoomClientComponent_AddListener(void* self, const char* token) { }
+EXPORT void RoomClientComponent_ClearHost(void* self) { }
+EXPORT void RoomClientComponent_ConnectToServer(void* self, const char* roomInfo, int roomType) { }
+EXPORT void* RoomClientComponent_Construct(int instance, void* onDataReceived, void* onStateChanged, void* onServiceData, void* onInternetAvailability) { return ne_construct("RoomClientComponent"); }
+EXPORT void RoomClientComponent_Destruct(void* self) { ne_forget(self); }
+EXPORT void RoomClientComponent_Disconnect(void* self) { }
+EXPORT void* RoomClientComponent_GetCredential(void* self) { return (void*)ne_get_str(self, "RoomClientComponent_Credential"); }
+EXPORT void* RoomClientComponent_GetHost(void* self) { return (void*)ne_get_str(self, "RoomClientComponent_Host"); }
+EXPORT void* RoomClientComponent_GetServerSession(void* self) { return (void*)ne_get_str(self, "RoomClientComponent_ServerSession"); }
+EXPORT void RoomClientComponent_Login(void* self) { }
+EXPORT void RoomClientComponent_RemoveListener(void* self, const char* token) { }
+EXPORT unsigned char RoomClientComponent_SendPacket(void* self, void* data, int dataLength) { return 0; }
+EXPORT void RoomClientComponent_Shutdown(void* self) { }
+EXPORT void RoomClientComponent_StartClient(void* self, int mode, int port, const char* localServerIp) { }
+EXPORT void RoomClientComponent_TestInternetAvailability(void* self) { }
+EXPORT void RoomClientComponent_UpdateClient(void* self) { }
+EXPORT void* RoomClient_Construct(unsigned int clientid, int inSocket, const char* credential, int state, void* onStateWillChange) { return ne_construct("RoomClient"); }
 EXPORT void RoomClient_Destruct(void* self) { ne_forget(self); }
 EXPORT unsigned int RoomClient_GetClientId(void* self) { return (unsigned int)(intptr_t)ne_get_int(self, "RoomClient_ClientId"); }
 EXPORT int RoomClient_GetClientMode(void* self) { return (int)(intptr_t)ne_get_int(self, "RoomClient_ClientMode"); }
@@ -604,7 +620,7 @@ EXPORT void RoomClient_SetSocket(void* self, int socket) { ne_set_int(self, "Roo
 EXPORT void RoomClient_SetState(void* self, int state) { ne_set_int(self, "RoomClient_State", (int64_t)(intptr_t)state); }
 EXPORT unsigned char RoomServerComponent_AddClient_private(void* self, void* client) { return 0; }
 EXPORT unsigned char RoomServerComponent_CloseConnection(void* self, void* client) { return 0; }
-EXPORT void* RoomServerComponent_Construct(int instance, void* onDataReceived) { return ne_new_handle(); }
+EXPORT void* RoomServerComponent_Construct(int instance, void* onDataReceived) { return ne_construct("RoomServerComponent"); }
 EXPORT void RoomServerComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT int RoomServerComponent_GetRoomCurrentType(void* self) { return (int)(intptr_t)ne_get_int(self, "RoomServerComponent_RoomCurrentType"); }
 EXPORT void* RoomServerComponent_GetServerKey(void* self) { return (void*)ne_get_str(self, "RoomServerComponent_ServerKey"); }
@@ -616,7 +632,7 @@ EXPORT void RoomServerComponent_UpdateServer(void* self) { }
 EXPORT void SceneNodeComponent_Activate_private(void* self) { }
 EXPORT void SceneNodeComponent_BindToExistingSceneNode(void* self, void* sceneNode) { }
 EXPORT void SceneNodeComponent_BindToNewSceneNode(void* self, void* gameObject) { }
-EXPORT void* SceneNodeComponent_Construct(void) { return ne_new_handle(); }
+EXPORT void* SceneNodeComponent_Construct(void) { return ne_construct("SceneNodeComponent"); }
 EXPORT void SceneNodeComponent_Deactivate_private(void* self) { }
 EXPORT void SceneNodeComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT float SceneNodeComponent_GetCameraOffset(void* self) { return (float)ne_get_num(self, "SceneNodeComponent_CameraOffset"); }
@@ -628,14 +644,14 @@ EXPORT void SceneNodeComponent_SetCameraOffset(void* self, float cameraOffset) {
 EXPORT void SceneNodeComponent_SetRenderingLayer(void* self, int value) { ne_set_int(self, "SceneNodeComponent_RenderingLayer", (int64_t)(intptr_t)value); }
 EXPORT unsigned char SceneNodeUserData_AddLayer(void* self, int layer) { return 0; }
 EXPORT void SceneNodeUserData_ClearLayers(void* self) { }
-EXPORT void* SceneNodeUserData_Construct(void) { return ne_new_handle(); }
+EXPORT void* SceneNodeUserData_Construct(void) { return ne_construct("SceneNodeUserData"); }
 EXPORT void SceneNodeUserData_Destruct(void* self) { ne_forget(self); }
 EXPORT void* SceneNodeUserData_Get(void* self) { return 0; }
 EXPORT int SceneNodeUserData_GetLayer(void* self, int layerIndex) { return 0; }
 EXPORT int SceneNodeUserData_GetLayerCount(void* self) { return (int)(intptr_t)ne_get_int(self, "SceneNodeUserData_LayerCount"); }
 EXPORT void SceneNodeUserData_RemoveLayer(void* self, int layer) { }
 EXPORT unsigned char SceneNodeUserData_SetLayer(void* self, int layerIndex, int layer) { return 0; }
-EXPORT void* Scene_Construct(void) { return ne_new_handle(); }
+EXPORT void* Scene_Construct(void) { return ne_construct("Scene"); }
 EXPORT void Scene_Destruct(void* self) { ne_forget(self); }
 EXPORT unsigned char Scene_GetTransparentBatchingEnable(void* self) { return (unsigned char)(intptr_t)ne_get_int(self, "Scene_TransparentBatchingEnable"); }
 EXPORT unsigned char Scene_IsRootVisible_private(void* self, void* gameObject) { return 0; }
@@ -658,7 +674,7 @@ EXPORT void SocialComponent_CheckFacebookOpenUrl(void* self) { }
 EXPORT void SocialComponent_ClearLeaderboardCache(void* self) { }
 EXPORT void SocialComponent_CompleteGameCenterAchievement_private(void* self, const char* achievementID) { }
 EXPORT void SocialComponent_CompleteGooglePlusAchievement_private(void* self, const char* achievementID) { }
-EXPORT void* SocialComponent_Construct(int instance, void* onFederationConflict, void* onSocialLoginStateChange, void* onGotAchievement, void* onSNSConflict, void* onSendChatMessage, void* onAnonymousTransferCodeReady, void* onAccessTokenFromTransferCodeReady, void* onAnonymousSharingActivationReady) { return ne_new_handle(); }
+EXPORT void* SocialComponent_Construct(int instance, void* onFederationConflict, void* onSocialLoginStateChange, void* onGotAchievement, void* onSNSConflict, void* onSendChatMessage, void* onAnonymousTransferCodeReady, void* onAccessTokenFromTransferCodeReady, void* onAnonymousSharingActivationReady) { return ne_construct("SocialComponent"); }
 EXPORT void SocialComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT void* SocialComponent_GetCurrentSocialNetwork_private(void* self) { return (void*)(intptr_t)ne_get_int(self, "SocialComponent_CurrentSocialNetwork_private"); }
 EXPORT void* SocialComponent_GetDebugInfoAccounts(void* self) { return (void*)ne_get_str(self, "SocialComponent_DebugInfoAccounts"); }
@@ -687,14 +703,14 @@ EXPORT void SocialComponent_SendAnonymousSharingActivationRequest(void* self, co
 EXPORT void SocialComponent_SendAnonymousTranferCodeRequest(void* self) { }
 EXPORT void SocialComponent_SocialReady_private(void* self) { }
 EXPORT void* SocialComponent_getRealIDinGoogleServer(void* self, const char* achievementID) { return (void*)""; }
-EXPORT void* SoundAmbience_Construct(const char* label, void* position) { return ne_new_handle(); }
+EXPORT void* SoundAmbience_Construct(const char* label, void* position) { return ne_construct("SoundAmbience"); }
 EXPORT void SoundAmbience_Destruct(void* self) { ne_forget(self); }
 EXPORT void SoundAmbience_Pause(void* self) { }
 EXPORT void SoundAmbience_Play(void* self) { }
 EXPORT void SoundAmbience_Resume(void* self) { }
 EXPORT void SoundAmbience_SetPosition(void* self, void* position) { ne_set_int(self, "SoundAmbience_Position", (int64_t)(intptr_t)position); }
 EXPORT void SoundAmbience_Stop(void* self) { }
-EXPORT void* SoundEmitter_Construct(const char* label, void* position, float refDistance, float maxDistance, const char* group, void* onEmitterStateChanged, const char* debugStr) { return ne_new_handle(); }
+EXPORT void* SoundEmitter_Construct(const char* label, void* position, float refDistance, float maxDistance, const char* group, void* onEmitterStateChanged, const char* debugStr) { return ne_construct("SoundEmitter"); }
 EXPORT void SoundEmitter_Destruct(void* self) { ne_forget(self); }
 EXPORT unsigned char SoundEmitter_IsPlaying(void* self) { return (unsigned char)(intptr_t)ne_get_int(self, "SoundEmitter_Playing"); }
 EXPORT unsigned char SoundEmitter_IsValid(void* self) { return (unsigned char)(intptr_t)ne_get_int(self, "SoundEmitter_Valid"); }
@@ -706,7 +722,7 @@ EXPORT void SoundEmitter_SetVXNState(void* self, const char* state) { ne_set_str
 EXPORT void SoundEmitter_Stop_private(void* self, float fadeTime) { }
 EXPORT void Sprite3DComponent_AddMesh_private(void* self, void* meshComponent) { }
 EXPORT void Sprite3DComponent_ClearMeshes_private(void* self) { }
-EXPORT void* Sprite3DComponent_Construct(void) { return ne_new_handle(); }
+EXPORT void* Sprite3DComponent_Construct(void) { return ne_construct("Sprite3DComponent"); }
 EXPORT int Sprite3DComponent_CreatePartMeshBuffer_private(void* self, void* callback) { return 0; }
 EXPORT float Sprite3DComponent_GetCameraDistanceOffset(void* self) { return (float)ne_get_num(self, "Sprite3DComponent_CameraDistanceOffset"); }
 EXPORT unsigned char Sprite3DComponent_GetEnableSupersampling(void* self) { return (unsigned char)(intptr_t)ne_get_int(self, "Sprite3DComponent_EnableSupersampling"); }
@@ -725,6 +741,13 @@ EXPORT void Sprite3DComponent_SetShadowColor(void* self, void* color) { ne_set_b
 EXPORT void Sprite3DComponent_SetShadowRenderingLayer(void* self, int renderingLayer) { ne_set_int(self, "Sprite3DComponent_ShadowRenderingLayer", (int64_t)(intptr_t)renderingLayer); }
 EXPORT void Sprite3DComponent_SetThickness(void* self, float thickness) { ne_set_num(self, "Sprite3DComponent_Thickness", thickness); }
 EXPORT void Sprite3DComponent_Update(void* self) { }
+EXPORT void SpriteComponent_ClearFrame(void* self) { }
+EXPORT void* SpriteComponent_Construct(void) { return ne_construct("SpriteComponent"); }
+EXPORT float SpriteComponent_GetCameraDistanceOffset(void* self) { return (float)ne_get_num(self, "SpriteComponent_CameraDistanceOffset"); }
+EXPORT float SpriteComponent_GetScale(void* self) { return (float)ne_get_num(self, "SpriteComponent_Scale"); }
+EXPORT void SpriteComponent_SetCameraDistanceOffset(void* self, float value) { ne_set_num(self, "SpriteComponent_CameraDistanceOffset", value); }
+EXPORT void SpriteComponent_SetFrame(void* self, void* frameTextures, int frameTextureCount, float offsetX, float offsetY) { }
+EXPORT void SpriteComponent_SetScale(void* self, float value) { ne_set_num(self, "SpriteComponent_Scale", value); }
 EXPORT void SpriteManager_ApplyFrameTextureToMaterial_private(void* glitchMaterial, int frameTextureIndex) { }
 EXPORT void SpriteManager_ComposeFrameTextures(void* renderTarget, void* frameTextureIndices, int frameTextureIndexCount, unsigned char center, float scaleToFitX, float scaleToFitY) { }
 EXPORT int SpriteManager_CreateFrameTexture_private(const char* path) { return 0; }
@@ -737,7 +760,7 @@ EXPORT void SpriteManager_LoadAtlas_private(const char* text, const char* direct
 EXPORT void SpriteManager_SetDepthOffset(float value) { ne_set_num(0, "SpriteManager_DepthOffset", value); }
 EXPORT void SpriteManager_SetMipmapBias(float value) { ne_set_num(0, "SpriteManager_MipmapBias", value); }
 EXPORT void SpriteManager_UnloadAllTextures_private(void) { }
-EXPORT void* SyslogLogger_Construct(void) { return ne_new_handle(); }
+EXPORT void* SyslogLogger_Construct(void) { return ne_construct("SyslogLogger"); }
 EXPORT void SyslogLogger_Destruct(void* self) { ne_forget(self); }
 EXPORT void SyslogLogger_OpenSyslog(const char* ident) { }
 EXPORT void SyslogLogger_Syslog(int priority, const char* log) { }
@@ -746,7 +769,7 @@ EXPORT void TalrolinStream_private_PushZipSearchPathFront(const char* relativePa
 EXPORT void TalrolinStream_private_PushZipSearchPathFront0(const char* relativePath) { }
 EXPORT unsigned char TalrolinStream_private_RemoveZipSearchPath(const char* relativePath, int type) { return 0; }
 EXPORT void TalrolinStream_private_SetFileChangedFunction(void* self, void* function) { ne_set_int(self, "TalrolinStream_private_FileChangedFunction", (int64_t)(intptr_t)function); }
-EXPORT void* TalrolinXtraData_Construct(const char* path) { return ne_new_handle(); }
+EXPORT void* TalrolinXtraData_Construct(const char* path) { return ne_construct("TalrolinXtraData"); }
 EXPORT void TalrolinXtraData_Destruct(void* self) { ne_forget(self); }
 EXPORT unsigned char TalrolinXtraData_GetPropertyAsBool(void* self, const char* name) { return 0; }
 EXPORT float TalrolinXtraData_GetPropertyAsFloat(void* self, const char* name) { return 0; }

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Ixtarex.Engine;
-using Ixtarex.Engine.Maths;
 
 namespace Game.Ai.Action
 {

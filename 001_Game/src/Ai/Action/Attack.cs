@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Game.Logic;
 using Ixtarex.Engine;
 
 namespace Game.Ai.Action

@@ -1,4 +1,3 @@
-using Game.Logic;
 using Ixtarex.Engine;
 
 namespace Game.Ai.Action

@@ -1,5 +1,4 @@
 using System;
-using Game.Logic;
 using Ixtarex.Engine;
 
 namespace Game.Ai.Action

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Game.Logic;
 using Ixtarex.Engine;
 using Ixtarex.Util;
 

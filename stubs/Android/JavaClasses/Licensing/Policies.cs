@@ -83,7 +83,8 @@ namespace JavaClasses.Licensing
 	/// The rules that ServerManagedPolicy and APKExpansionPolicy share. A LICENSED response is valid until its
 	/// validity timestamp (extra VT, else one minute); after a RETRY response access stays allowed for a minute
 	/// of grace, then while the retry period (extra GT) lasts or the retries (extra GR) are not used up;
-	/// NOT_LICENSED denies. The state is kept in the application's preferences, obfuscated.
+	/// NOT_LICENSED, and a policy that has processed no response yet, deny. The state is kept in the
+	/// application's preferences, obfuscated.
 	/// </summary>
 	internal abstract class ServerPolicy : JavaObject
 	{
@@ -168,7 +169,8 @@ namespace JavaClasses.Licensing
 			long now = Now();
 			if (lastResponse == PolicyCodes.LICENSED)
 				return now <= validityTimestamp;
-			if (lastResponse == PolicyCodes.RETRY) {
+			// RETRY with no retry counted is the state before any response: nothing allows access yet.
+			if (lastResponse == PolicyCodes.RETRY && retryCount > 0) {
 				if (now < lastResponseTime + MillisPerMinute)
 					return true;
 				return now <= retryUntil || retryCount <= maxRetries;
