@@ -137,26 +137,34 @@ namespace Tests
 
 		#region Building footprint and build rules
 		/// <summary>
-		/// A gameplay object with a 10 x 10 buildable area of 1-unit tiles (cells 0..9).
+		/// The build area's tile size (its default); positions below are given in tiles.
+		/// </summary>
+		const float Tile = 5f;
+
+		static Vector3 At(float x, float z)
+		{
+			return new Vector3(x * Tile, 0f, z * Tile);
+		}
+
+		/// <summary>
+		/// A gameplay object with a 10 x 10 buildable area (cells 0..9).
 		/// </summary>
 		static Scene NewBase()
 		{
 			var scene = new Scene(true);
 			var area = NewObject(scene, "Gameplay").AddComponent<BuildAreaStatusComponent>();
-			area.TileSize = 1f;
-			using (area.BeginUpdate())
-			{
-				for (int x = 0; x < 10; ++x)
-					for (int y = 0; y < 10; ++y)
-						area.Field[x, y] = BuildAreaStatus.Buildable;
-			}
+			area.BeginUpdate();
+			for (int x = 0; x < 10; ++x)
+				for (int y = 0; y < 10; ++y)
+					area.Field[x, y] = BuildAreaStatus.Buildable;
+			area.EndUpdate();
 			return scene;
 		}
 
 		static BuildingComponent NewBuilding(Scene scene, float x, float z, bool built)
 		{
 			var go = NewObject(scene);
-			go.WorldPosition = new Vector3(x, 0f, z);
+			go.WorldPosition = At(x, z);
 			var building = go.AddComponent<BuildingComponent>();
 			building.Size = new Vector2(2f, 2f);
 			building.IsBuilt = false;
@@ -170,12 +178,12 @@ namespace Tests
 		{
 			var building = NewBuilding(NewBase(), 5f, 5f, false);
 
-			Rect rect = building.GetRect(new Vector3(3f, 0f, 7f));
+			Rect rect = building.GetRect(At(3f, 7f));
 
-			Assert.Equal(2f, rect.X);
-			Assert.Equal(6f, rect.Y);
-			Assert.Equal(2f, rect.Width);
-			Assert.Equal(2f, rect.Height);
+			Assert.Equal(2f * Tile, rect.X);
+			Assert.Equal(6f * Tile, rect.Y);
+			Assert.Equal(2f * Tile, rect.Width);
+			Assert.Equal(2f * Tile, rect.Height);
 		}
 
 		[Theory]
@@ -190,7 +198,7 @@ namespace Tests
 			NewBuilding(scene, 5f, 5f, true);
 			var preview = NewBuilding(scene, 1f, 1f, false);
 
-			Assert.Equal(valid, preview.IsPositionValid(new Vector3(x, 0f, z)));
+			Assert.Equal(valid, preview.IsPositionValid(At(x, z)));
 		}
 
 		[Fact]
@@ -200,14 +208,14 @@ namespace Tests
 			var building = NewBuilding(scene, 3f, 3f, true);
 			NewBuilding(scene, 7f, 7f, true);
 
-			Assert.True(building.Move(new Vector3(4f, 0f, 3f)));
-			Assert.False(building.Move(new Vector3(6f, 0f, 7f)));
-			Assert.Equal(new Vector3(4f, 0f, 3f), building.GameObject.WorldPosition);
-			Assert.Equal(new Vector3(4f, 0f, 3f), building.LastValidPosition);
+			Assert.True(building.Move(At(4f, 3f)));
+			Assert.False(building.Move(At(6f, 7f)));
+			Assert.Equal(At(4f, 3f), building.GameObject.WorldPosition);
+			Assert.Equal(At(4f, 3f), building.LastValidPosition);
 
 			// The old place is free again once the building has left it.
 			var preview = NewBuilding(scene, 1f, 8f, false);
-			Assert.True(preview.IsPositionValid(new Vector3(2f, 0f, 2f)));
+			Assert.True(preview.IsPositionValid(At(2f, 2f)));
 		}
 
 		[Fact]
@@ -223,7 +231,7 @@ namespace Tests
 
 			Assert.True(building.IsBuilt);
 			Assert.Equal(1, built);
-			Assert.False(NewBuilding(scene, 1f, 1f, false).IsPositionValid(new Vector3(5f, 0f, 5f)));
+			Assert.False(NewBuilding(scene, 1f, 1f, false).IsPositionValid(At(5f, 5f)));
 		}
 
 		[Fact]
@@ -240,7 +248,7 @@ namespace Tests
 
 			Assert.True(building.IsDestroyed);
 			Assert.Same(building, destroyed);
-			Assert.True(NewBuilding(scene, 1f, 1f, false).IsPositionValid(new Vector3(5f, 0f, 5f)));
+			Assert.True(NewBuilding(scene, 1f, 1f, false).IsPositionValid(At(5f, 5f)));
 		}
 		#endregion
 	}

@@ -627,7 +627,7 @@ namespace Game
 					buildingsToUpgradeCount += upgradeList.NumUpgradableBuildings;
 				}
 
-				hud.DispatchEvent ("UPDATE_ACHIEVEMENT_NOTIF", new acc<string, bool> (buildingsToUpgradeCount > 0 ? buildingsToUpgradeCount.ToString () : "", newCompletedAchievements), true);
+				hud.DispatchEvent ("UPDATE_ACHIEVEMENT_NOTIF", new MultiReturn<string, bool> (buildingsToUpgradeCount > 0 ? buildingsToUpgradeCount.ToString () : "", newCompletedAchievements), true);
 			};
 
 			if (newCompletedAchievements && !blockAchievementSound) {
@@ -652,13 +652,13 @@ namespace Game
 
 				achievement.SetAsClaimed ();
 
-				Scene.CRM.UnlockAchievement (id, autoAchievementTracking: true);
+				Scene.CRM.UnlockAchievement (id, firstTime: true);
 
 				var rewards = new List<Reward> ();
 				// Every claim grants XPReward as "Xp" plus RewardAmount of the spreadsheet
 				// RewardType.
-				rewards.AddRange (Reward.CreateRewards (achievement.XPReward, "Xp", RewardSound: "", rewardFrom: Reward.FromType.Loot, scene: Scene));
-				rewards.AddRange (Reward.CreateRewards (achievement.RewardAmount, achievement.RewardType, RewardSound: "", rewardFrom: Reward.FromType.Loot, scene: Scene));
+				rewards.AddRange (Reward.CreateRewards (achievement.XPReward, "Xp", "", Reward.FromType.Loot, Scene));
+				rewards.AddRange (Reward.CreateRewards (achievement.RewardAmount, achievement.RewardType, "", Reward.FromType.Loot, Scene));
 
 				foreach (var reward in rewards) {
 					reward.Claim (Scene);
@@ -737,7 +737,7 @@ namespace Game
 				// -1.
 				int index = categories.IndexOf (achievement.Category);
 
-				achievementsPacked [index].Add (new acd<string, string, string, int, string, int, int, int> (achievement.ID, achievement.Name, 
+				achievementsPacked [index].Add (new MultiReturn<string, string, string, int, string, int, int, int> (achievement.ID, achievement.Name, 
 					achievement.Objective, ((int)achievement.State), achievement.RewardType, achievement.RewardAmount, 
 					achievement.CurrentValue, achievement.CompletionThreshold));
 			}
@@ -747,7 +747,7 @@ namespace Game
 				// ones displayed. For example, two unclaimed tiers in one group count 2.
 				var completedAchievementCount = achievementsToConsider.Count (x => x.Category == categories [i] && x.IsCompleted && !x.IsClaimed);
 				totalCompletedAchievements += completedAchievementCount;
-				achievementsList.Add (new zx<string, int> ("menu.Achivment" + categories [i].ToString (), completedAchievementCount));
+				achievementsList.Add (new MultiReturn<string, int> ("menu.Achivment" + categories [i].ToString (), completedAchievementCount));
 			}
 
 			if (opening) {
@@ -767,7 +767,7 @@ namespace Game
 					unlockNotification.SetPopupBlocking (true);
 				}
 			}
-			return new ace<List<List<object>>, List<object>,int> (achievementsPacked, achievementsList, totalCompletedAchievements);
+			return new MultiReturn<List<List<object>>, List<object>,int> (achievementsPacked, achievementsList, totalCompletedAchievements);
 		}
 
 		void AchievementMenuClosed (object obj)

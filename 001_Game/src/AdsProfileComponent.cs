@@ -625,7 +625,7 @@ namespace Game
 
                     var remainingTime = RemainingTime.Value;
 
-                    return DateTimeUtil.FormatTime(Time.FromSeconds((float)remainingTime.TotalSeconds), shortFormat: true);
+                    return DateTimeUtil.FormatTime(Time.FromSeconds((float)remainingTime.TotalSeconds), true);
                 }
             }
             

@@ -357,7 +357,7 @@ namespace Game
 							// Chain-only casts use InitialRange for the first jump since there is
 							// no struck building to start from.
 							var realRange = this.DoChainOnly && this.numBounces == 0 ? this.InitialRange : this.ReboundRange;
-							var allTargets = objectTracker.GetAll(this.TargetObjects, start.Position, realRange, ObjectTrackerComponent.ExcludeFilter.NoHero | (numBounces == 0 ? this.ExcludeOnFirstHit : 0));
+							var allTargets = objectTracker.GetAll(this.TargetObjects, start.Position, realRange, (numBounces == 0 ? this.ExcludeOnFirstHit : 0));
 							// Already-hit objects are skipped so a chain never strikes the same
 							// target twice; a zero direction (first jump) disables the angle
 							// limit.

@@ -223,7 +223,7 @@ namespace Game
 						}
 
 						// Only the attacking client can use these feature
-						if (tryBuildingControl && Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.AttackingClient)
+						if (tryBuildingControl && Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Attacking)
 						{
 							var buildingHit = Scene.LineIntersectCenterWeighted(touchLine, buildingLayer);
 						

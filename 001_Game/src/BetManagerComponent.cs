@@ -764,10 +764,10 @@ namespace Game
                 CountdownTimer -= Scene.ConstantDeltaTime;
 
                 // Get opponent BetManager
-                var serverPlayer = (GameObject == Scene.GetPlayer(isDefender: false));
+                var serverPlayer = (GameObject == Scene.GetPlayer(opponent: false));
                 // The local player is the attacker when it is not the defender, so this looks up
                 // the other player's component.
-                var serverPlayerObject = Scene.GetPlayer(isDefender: serverPlayer);
+                var serverPlayerObject = Scene.GetPlayer(opponent: serverPlayer);
                 var serverBetManager = serverPlayerObject?.GetComponent<BetManagerComponent>();
 
                 var isServerBetAccepted = serverBetManager?.IsBetActive ?? false;

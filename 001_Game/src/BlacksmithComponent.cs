@@ -211,7 +211,7 @@ namespace Game
             {
                var upgrade= asset.Asset.GetComponent<UpgradeComponent>();
                
-                Time time = upgrade.NextUpgradeTime;
+                Time time = (Time)upgrade.NextUpgradeTime;
                 string backgroundIcon = GetAssetIcon(asset);
                 // With the timestamp the bar resumes from the saved upgrade start instead of
                 // starting at the full time.
@@ -569,7 +569,7 @@ namespace Game
                 UpgradeConditions failingConditions = UpgradeConditions.None;
                 AssetUpgradeComponent upgrade = troop.Asset.GetComponent<AssetUpgradeComponent>();
                 var id = troop.Troop;
-                var neededBarrackLevel = upgrade.GetValue("BarrackLevelRequired", 1);
+                var neededBarrackLevel = upgrade.GetValue<int>("BarrackLevelRequired", 1);
                 object listToSend = null;
                 var nextUpgradeCost =new List<object>(upgrade.NextCost.Count);
                 foreach(var cost in upgrade.NextCost)
@@ -609,7 +609,7 @@ namespace Game
                 UpgradeConditions failingConditions = UpgradeConditions.None;
                 BuildingComponent boostedTrap = trap.Trap.GetComponent<BuildingComponent>();
                 AssetUpgradeComponent upgrade = trap.Asset.GetComponent<AssetUpgradeComponent>();
-                var neededBarrackLevel = upgrade.GetValue("BarrackLevelRequired", 1);
+                var neededBarrackLevel = upgrade.GetValue<int>("BarrackLevelRequired", 1);
                 bool isBaseTrap=false;
                 object listToSend=null;
                 var nextUpgradeCost = new List<object>(upgrade.NextCost.Count);
@@ -716,7 +716,7 @@ namespace Game
             // the cancel and complete events send the full relative path.
             if (!string.IsNullOrEmpty(blacksmithArgs.AssetName))
             {
-                blacksmithArgs.AssetName = Path.GetFileNameWithoutExtension(blacksmithArgs.AssetName);
+                blacksmithArgs.AssetName = System.IO.Path.GetFileNameWithoutExtension(blacksmithArgs.AssetName);
             }
 
             RaiseEvent(AnyUpgradeStartedEvent, blacksmithArgs);

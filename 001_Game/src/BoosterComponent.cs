@@ -269,7 +269,7 @@ namespace Game
         [RPC]
         bool FirstTimeMenuEnterCmd()
         {
-            if (!ComponentExtentions.Command(this, "FirstTimeMenuEnterCmd", new object[0]))
+            if (!this.Command("FirstTimeMenuEnterCmd", new object[0]))
             {
                 return false;
             }
@@ -280,7 +280,7 @@ namespace Game
         [RPC]
         bool FirstTimeMenuExitCmd()
         {
-            if (!ComponentExtentions.Command(this, "FirstTimeMenuExitCmd", new object[0]))
+            if (!this.Command("FirstTimeMenuExitCmd", new object[0]))
             {
                 return false;
             }
@@ -484,8 +484,8 @@ namespace Game
             }
 
             // Rows are ordered soonest-expiring first.
-            List<Quadruple<string, string, string, string>> toReturn = data.Values.OrderBy(x => x.timer)
-                .Select(x => new Quadruple<string, string, string, string>(x.rune, x.image, x.time, x.detail)).ToList();
+            List<MultiReturn<string, string, string, string>> toReturn = data.Values.OrderBy(x => x.timer)
+                .Select(x => new MultiReturn<string, string, string, string>(x.rune, x.image, x.time, x.detail)).ToList();
             return toReturn;
         }
 
@@ -548,7 +548,7 @@ namespace Game
                     }
                 }
             }
-            return new Triple<string, string, string>(title, detail, appliesTo);
+            return new MultiReturn<string, string, string>(title, detail, appliesTo);
         }
 
         /// <summary>
@@ -781,8 +781,8 @@ namespace Game
                 // with either no tutorial running or the "BOOSTERS" one. The payload also says
                 // whether a source object was given.
                 globalhud.DispatchEvent("UPDATE_RESOURCES", 
-                    new NewEnvelope<NewTriple<int, bool, bool>>(
-                        new NewTriple<int, bool, bool>(
+                    new MultiReturn<MultiReturn<int, bool, bool>>(
+                        new MultiReturn<int, bool, bool>(
                             boostersCount,
                             Scene.GetGlobalComponent<PhaseComponent>().CurrentPhase == PhaseComponent.Phase.Build
                                     && globalhud.CanTapFreemiumBarButtons
@@ -907,7 +907,7 @@ namespace Game
         [RPC]
         public bool SetTutorialEnded()
         {
-            if (!ComponentExtentions.Command(this, "SetTutorialEnded", new object[0]))
+            if (!this.Command("SetTutorialEnded", new object[0]))
             {
                 return false;
             }
@@ -1020,7 +1020,7 @@ namespace Game
                 i < 0 || i >= PendingBoosters.Count)
                 return false;
 
-            if (!ComponentExtentions.Command(this, "ActivateBooster", new object[] { i }))
+            if (!this.Command("ActivateBooster", new object[] { i }))
             {
                 return false;
             }

@@ -414,5 +414,30 @@ namespace Game
 		}
 
 		#endregion
+
+		/// <summary>
+		/// Starts a batch of field changes that ends (EndUpdate) when the returned scope is
+		/// disposed.
+		/// </summary>
+		new IDisposable BeginUpdate()
+		{
+			base.BeginUpdate();
+			return new UpdateScope(this);
+		}
+
+		class UpdateScope : IDisposable
+		{
+			readonly BuildAreaStatusComponent owner;
+
+			public UpdateScope(BuildAreaStatusComponent owner)
+			{
+				this.owner = owner;
+			}
+
+			public void Dispose()
+			{
+				owner.EndUpdate();
+			}
+		}
 	}
 }

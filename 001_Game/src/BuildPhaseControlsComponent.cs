@@ -282,7 +282,7 @@ namespace Game
 					{
 						// The flag is true when a target remains selected after this tap,
 						// otherwise whether a locked ground or chest reacted.
-						hud.DispatchEvent("TAP_NO_DRAG", new yomi.Message<bool>(Target != null ? true: selectedSwitch));
+						hud.DispatchEvent("TAP_NO_DRAG", new MultiReturn<bool>(Target != null ? true: selectedSwitch));
 						var upgradeComponent = TargetObject != null ? TargetObject.GetComponent<UpgradeComponent>() : null;
 
 						if (upgradeComponent != null)

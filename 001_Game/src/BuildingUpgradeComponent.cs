@@ -240,7 +240,7 @@ namespace Game
 			// A progress bar is restored for an upgrade still running when the scene starts, but
 			// only in the build phase.
 			if (Upgrading && Scene.GetGlobalComponent<PhaseComponent>().CurrentPhase == PhaseComponent.Phase.Build && progressBar != null)
-				progressBar.ShowProgressBar(GameObject, UpgradeTimeStamp, NextUpgradeTime);
+				progressBar.ShowProgressBar(GameObject, UpgradeTimeStamp, (Time)NextUpgradeTime);
 
 			if (hud != null)
 			{
@@ -499,7 +499,7 @@ namespace Game
 				    progressBar != null &&
 				    (!useInstantGems && NextUpgradeTime != ConstantTime.Zero))
 				{
-					progressBar.ShowProgressBar(GameObject, NextUpgradeTime);
+					progressBar.ShowProgressBar(GameObject, (Time)NextUpgradeTime);
 				}
 
 				// Cost is the full price, and Paid is what was actually taken in resources after
@@ -867,12 +867,12 @@ namespace Game
 					((m as SpriteComponent).GetAnimation2DSet().Id == upgradeComponent.BuildingName));
 				// The sprites are sorted by camera distance offset, and Aggregate then puts each
 				// sprite in front of the earlier ones, so the farthest-offset sprite comes first.
-				var sortedSprites = sprites.OrderBy(sprite => (sprite as Engine.SpriteComponent).CameraDistanceOffset);
+				var sortedSprites = sprites.OrderBy(sprite => (sprite as Ixtarex.Engine.SpriteComponent).CameraDistanceOffset);
 
 				string sprites_string = sortedSprites.Aggregate("", (x, y) =>
 				{
-					string set = (y as Engine.SpriteComponent).Animation2DSet;
-					string anim = (y as Engine.SpriteComponent).Animation;
+					string set = (y as Ixtarex.Engine.SpriteComponent).Animation2DSet;
+					string anim = (y as Ixtarex.Engine.SpriteComponent).Animation;
 					string s_parameter = this.table.Fields.FirstOrDefault(z => z.EndsWith(y.GameObject.Name + ":GameSprite.Animation2DSet"));
 					if (!string.IsNullOrEmpty(s_parameter))
 					{

@@ -186,7 +186,7 @@ namespace Game
 				HUDComponent hud = gameplay.GetComponent<HUDComponent>();
 				if (hud != null)
 				{
-					hud.DispatchEvent("TOGGLE_INPUT_DEBUGGING", new EventValue<bool>(showDebugLabel));
+					hud.DispatchEvent("TOGGLE_INPUT_DEBUGGING", new MultiReturn<bool>(showDebugLabel));
 				}
 			}
 		}

@@ -906,7 +906,7 @@ namespace Game
                     break;
             }
 
-            crafrtingCurrencies = currencyManager.AddCurrency(crafrtingCurrencies, null, storeAll: true); // Cancel crafting we give back all currencies even if it overflow.
+            crafrtingCurrencies = currencyManager.AddCurrency(crafrtingCurrencies, null); // Cancel crafting gives the currencies back, as far as the storages have room.
 
             Scene.RaiseEvent(OnCardsCraftingCancelledEvent, new CardCraftingCancelledEventArgs {
                 Type = CurrentCraftingPack,
@@ -1038,7 +1038,7 @@ namespace Game
                                 break;
                         }
 
-                        progressBar.ShowProgressBar(GameObject, CraftingTimeRemaining, progressBarIcon);
+                        progressBar.ShowProgressBar(GameObject, (Time)CraftingTimeRemaining, progressBarIcon);
                     }
                     else if ((Crafting == false || (CraftingTimeRemaining < ConstantTime.Zero)) && progressBar.Progressing)
                     {

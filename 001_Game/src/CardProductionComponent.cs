@@ -162,8 +162,8 @@ namespace Game
             {
                 if (bubble == null)
                 {
-                    bubble = hud.CreateFloatingElement<ArgumentTuple<int, int, float, float, float, bool, bool> >("SHOW_RESOURCE_BUBBLE",
-                        GetComponent<IdComponent>().ComponentId, new ArgumentTuple<int, int, float, float, float, bool, bool>(GetComponent<IdComponent>().ComponentId,
+                    bubble = hud.CreateFloatingElement<MultiReturn<int, int, float, float, float, bool, bool> >("SHOW_RESOURCE_BUBBLE",
+                        GetComponent<IdComponent>().ComponentId, new MultiReturn<int, int, float, float, float, bool, bool>(GetComponent<IdComponent>().ComponentId,
                         (int)HUDComponent.CounterLogo.Card, position.X, position.Y, hud.GetElementScale(hud.ScaleResourceCollectBubble), true, (cardDeck != null && cardDeck.CollectionFull)));
                 }
                 else

@@ -140,7 +140,7 @@ namespace Game
             // Damage stuff around
             objectTracker.GetAll(TrackedObject.All, explosionPoint, CatapultRadius)
                 .ToList()
-                .ExplosionDamage(explosionPoint, CatapultDamage, CatapultRadius, CatapultDamageRatioAtRadius);
+                .ExplosionDamage(explosionPoint, CatapultDamage, CatapultRadius, CatapultDamageRatioAtRadius, false, DamageOrigin.Card);
 
             // Damage peasants around
             if (population != null)

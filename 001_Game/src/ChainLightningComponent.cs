@@ -234,7 +234,7 @@ namespace Game
 							var range = (DoChainOnly && numBounces == 0) ? InitialRange : ReboundRange;
 
 							var allObjs = objectTracker.GetAll(TargetObjects, start.Position, range,
-																				ObjectTrackerComponent.ExcludeFilter.AlreadyHit | (numBounces == 0 ? ExcludeOnFirstHit : ObjectTrackerComponent.ExcludeFilter.None));
+																				(numBounces == 0 ? ExcludeOnFirstHit : ObjectTrackerComponent.ExcludeFilter.None));
 
 							var objs = allObjs.Where(x => x.GetComponent<BuildingComponent>() == null
 																		 || (x.GetComponent<BuildingComponent>().BuildingType != BuildingComponent.Category.Trap

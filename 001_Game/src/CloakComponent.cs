@@ -83,7 +83,7 @@ namespace Game {
             fadableMeshes.AddRange(GameObject.AllActiveComponents.OfType<MeshComponent>());
 
             // In playback the overlay alpha is forced to 0.
-            if(Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Playback) {
+            if(Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Spectator) {
                 CloakAlpha = 0f;
             }
         }

@@ -207,7 +207,7 @@ namespace Game
 
 				// Troops sent against a building do not subscribe to DestinationReached. They stay
 				// commanded until the spell ends.
-				Command(x => x.AttackTarget(targetBuilding.GameObject, force: false, CanOverrideForcedTarget));
+				Command(x => x.AttackTarget(targetBuilding.GameObject, heroControl: false, CanOverrideForcedTarget));
 			}
 			else
 			{

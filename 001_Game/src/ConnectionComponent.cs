@@ -52,9 +52,9 @@ namespace Game
                     menu = Scene.GetGameplay().GetComponent<HUDComponent>();
                 }
                 
-                if(Scene.Root.GetChildByName("Notification", sendEventsToDestroyed: false) != null)
+                if(Scene.Root.GetChildByName("Notification", false) != null)
                 {
-                    menu = Scene.Root.GetChildByName("Notification", sendEventsToDestroyed: false).GetComponent<MenuComponent>();
+                    menu = Scene.Root.GetChildByName("Notification", false).GetComponent<MenuComponent>();
                 }
 
                 if (menu == null)
@@ -217,7 +217,7 @@ namespace Game
 
         private void CustomerCare(Dictionary<string, object> result)
         {
-            MenuManager.IGBShowCustomerCare();
+            MenuManager.IGBShowCustomerCare(1);
 
             acceptErrorMessage = true;
             Menu.RemoveEventListener((Action<Dictionary<string, object>>)CustomerCare);
@@ -328,7 +328,7 @@ namespace Game
             // acceptErrorMessage, so a repeated ban response is tracked once per call.
             if (type == MessageType.Banned)
             {
-                BITrackingManager.TrackBanEvent();
+                BITrackingManager.TrackBanEvent(true);
             }
         }
 

@@ -104,7 +104,7 @@ namespace Game
 
             // The host always gets the specific feedback, whatever FeedbackType is set to. Only
             // the host spawns the idle defender effect.
-            if (Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Host)
+            if (Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Normal)
             {
                 cachedFeedback = AttackerFeedbackType.Specific;
 

@@ -14,7 +14,7 @@ namespace Game
 	/// </summary>
 	[KeepInHeadlessMode(true)]
 	[Component("Game Specific/Troops/Deploy Node")]
-	public class DeployNodeComponent : Component
+	class DeployNodeComponent : Component
 	{
 		public class RespawnEventArgs : EventArgs
 		{
@@ -380,7 +380,7 @@ namespace Game
 
 		private GameObject CreateTroop(Template template, string skin)
 		{
-			GameObject go = Scene.Root.AddGameObject(template, options: CreateOptions.DeferFinishCreate);
+			GameObject go = Scene.Root.AddGameObject(template, options: CreateOptions.SuspendCreate);
 
 			var soldier = go.GetComponent<SoldierComponent>();
 			if (soldier != null)

@@ -351,7 +351,7 @@ namespace Game
                         {
                             // Fades the post effect from its present value down to 0 over 0.5 s,
                             // continuing from the current time.
-                            PostEffectTransition = new Transition(PostEffectTransition.CurrentTime, PostEffectTransition.Value, 0.0f, Transition.Smoothing.None, Transition.Smoothing.None, 0.5f);
+                            PostEffectTransition = new Transition(PostEffectTransition.CurrentTime, PostEffectTransition.Value, 0.0f, Transition.Smoothing.Linear, Transition.Smoothing.Linear, 0.5f);
                             state = State.Ending;
                         }
                     }

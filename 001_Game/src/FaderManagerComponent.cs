@@ -187,7 +187,7 @@ namespace Game
 				{
 					// Burn sends a one-frame fade out and then shows the loading menu, while its
 					// own timer keeps counting BurnSeconds.
-					HUDComponent.DispatchEvent("FADE_OUT", new BoxedValue<int>(1));
+					HUDComponent.DispatchEvent("FADE_OUT", new MultiReturn<int>(1));
 					GameApplication.Instance.ShowLoadingMenuInScene(Scene);
 				}
 				else
@@ -196,7 +196,7 @@ namespace Game
 					// gives 15 frames and 0.51 s gives 16.
 					int numberOfFrames = GameMath.CeilInt(30f * floatTimer.Seconds); //FPS		
 					var eventName = fadeType == Fade.In ? "FADE_IN" : "FADE_OUT";
-					HUDComponent.DispatchEvent(eventName, new BoxedValue<int>(numberOfFrames));
+					HUDComponent.DispatchEvent(eventName, new MultiReturn<int>(numberOfFrames));
 				}
 			}
 		}

@@ -94,7 +94,7 @@ namespace Game
             int chance = 0;
             // If Chance is missing or does not convert, the result is 0, so that reward is never
             // picked.
-            Ixtarex.Engine.Database.TryConvert<int>(reward[table.GetFieldIndex("Chance")], out chance);
+            Ixtarex.Engine.Database.TryConvert<int>(reward[table.GetFieldIndex("Chance")], ref chance);
             return chance;
         }
 
@@ -170,10 +170,10 @@ namespace Game
                     }
 
                
-                    xt<int, int, float, float, float, bool> data = new xt<int, int, float, float, float, bool>(GetComponent<IdComponent>().ComponentId, bubbleType, screenPos.X, screenPos.Y, scale, true);
+                    MultiReturn<int, int, float, float, float, bool> data = new MultiReturn<int, int, float, float, float, bool>(GetComponent<IdComponent>().ComponentId, bubbleType, screenPos.X, screenPos.Y, scale, true);
                     if (bubble == null)
                     {
-                        bubble = hud.CreateFloatingElement<xt<int /*id*/, int /*type*/, float /*x*/, float /*y*/, float /*scale*/, bool /*show*/>>("SHOW_RESOURCE_BUBBLE", GetComponent<IdComponent>().ComponentId, data);
+                        bubble = hud.CreateFloatingElement<MultiReturn<int /*id*/, int /*type*/, float /*x*/, float /*y*/, float /*scale*/, bool /*show*/>>("SHOW_RESOURCE_BUBBLE", GetComponent<IdComponent>().ComponentId, data);
                     }
                     else
                     {

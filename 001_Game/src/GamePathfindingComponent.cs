@@ -257,7 +257,7 @@ namespace Game
 			return pathfinder.IsLineWakable(from, to, costFunc);
 		}
 
-		public float PathLength(Vector3 from, Vector3 to, Func<int, int> costFunc, float maxDistance)
+		public float PathLength(Vector3 from, Vector3 to, Func<int, int> costFunc, float maxDistance = float.MaxValue)
 		{
 			if(NeedToBeOnSameIsland(costFunc))
 			{
@@ -435,7 +435,7 @@ namespace Game
 					showGrid = false;
 					break;
 				case 1:
-					var go = this.Scene.Root.AddGameObject("AiMesh");
+					var go = this.Scene.Root.AddGameObject(name: "AiMesh");
 					this.debugMesh = go.AddComponent<GridMeshComponent>();
 					showIslands = false;
 					RebuildMesh();
@@ -473,7 +473,7 @@ namespace Game
 			// Zones are bit flags, so log2 of the zone value picks its colour; zone 0 is drawn
 			// clear.
 			if(!showIslands)
-				this.debugMesh.RebuildMesh((i, j) => { return this.grid.GetTileZone(i, j) > 0 ? zoneColors[GameMath.RoundInt(GameMath.Log(this.grid.GetTileZone(i, j), 2))] : Color.Clear; });
+				this.debugMesh.RebuildMesh((i, j) => { return this.grid.GetTileZone(i, j) > 0 ? zoneColors[GameMath.RoundInt(GameMath.Log(this.grid.GetTileZone(i, j)) / GameMath.Log(2))] : Color.Clear; });
 			else
 				this.debugMesh.RebuildMesh((i, j) => { return zoneColors[GameMath.Abs(pathfinder.GetIsland(i, j)) % zoneColors.Length]; });
 			dirty = false;

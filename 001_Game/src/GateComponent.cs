@@ -88,7 +88,7 @@ class GateComponent : Component
 	}
 
 
-	void upgrade_UpgradeConfirmed(IRoutedEventNode sender, BuildingUpgradeComponent.UpgradeConfirmedEventArgs e)
+	void upgrade_UpgradeConfirmed(object sender, BuildingUpgradeComponent.UpgradeConfirmedEventArgs e)
 	{
 		// An upgrade can change the towers, so archers are spawned again without effects.
 		UpdateArchers(false);

@@ -92,7 +92,7 @@ namespace Game
 		[RPC]
 		public bool SetIsOnWorldMap(bool isOnWorldMap)
 		{
-			if(!Command("SetIsOnWorldMap", isOnWorldMap))
+			if(!this.Command("SetIsOnWorldMap", isOnWorldMap))
 				return false;
 			
 			IsOnWorldMap = isOnWorldMap;
@@ -257,7 +257,7 @@ namespace Game
 		[RPC]
 		private bool SpawnGoblinCommand()
 		{
-			if(!Command("SpawnGoblinCommand"))
+			if(!this.Command("SpawnGoblinCommand"))
 				return false;
 
 			// Readiness is checked again here, since conditions may have changed between the

@@ -439,7 +439,7 @@ namespace Game
             this.HideTroopDonationFeedback();
         }
 
-        private void upgrade_UpgradeCompleted(IRoutedEventNode sender, UpgradeCompletedEventArgs e)
+        private void upgrade_UpgradeCompleted(object sender, UpgradeCompletedEventArgs e)
         {
             // Only handle building component of this game object
             if (e.Source as UpgradeComponent != this.upgrade) return;
@@ -1112,7 +1112,7 @@ namespace Game
                     user.RequestTroops = null;
                 }
 
-                this.clanComponent.GetGuildById(this.clanComponent.Id);
+                this.clanComponent.GetGuildById(this.clanComponent.Id, true);
             }
             else
             {

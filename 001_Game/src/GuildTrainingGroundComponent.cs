@@ -53,6 +53,29 @@ namespace Game
             spawnVfxPlayed = false;
         }
 
+        /// <summary>
+        /// Sets whether the troops in the camp come back to it after a battle.
+        /// </summary>
+        public void SetTroopsWillReturn(bool willReturn)
+        {
+            foreach (var troop in troops)
+            {
+                var soldier = troop.GetComponent<SoldierComponent>();
+                if (soldier != null)
+                    soldier.WillReturnAfterBattle = willReturn;
+            }
+        }
+
+        public void SetTroopsAsDonated(bool donated)
+        {
+            foreach (var troop in troops)
+            {
+                var soldier = troop.GetComponent<SoldierComponent>();
+                if (soldier != null)
+                    soldier.Donated = donated;
+            }
+        }
+
         [RPC]
         public bool ClearGuildCamp()
         {

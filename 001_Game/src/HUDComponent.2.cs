@@ -569,16 +569,56 @@ namespace Game
 			constructor.BuildingBuilding += constructor_BuildingBuilding;
 
 			// These interceptions route the named native calls to the managed methods here.
-			OverrideNativeFunction("NativeGoToWorldMap", new Action<bool>(NativeGoToWorldMap), intercept: true);
-			OverrideNativeFunction("NativeFormatChatTime", new Func<uint, string>(NativeFormatChatTime), intercept: true);
-			OverrideNativeFunction("NativeRefreshRessources", new Action(NativeRefreshRessources), intercept: true);
-			OverrideNativeFunction("NativeRefreshRessourcesIAP", new Action(NativeRefreshRessourcesIAP), intercept: true);
+			OverrideNativeFunction("NativeGoToWorldMap", new Action<bool>(NativeGoToWorldMap));
+			OverrideNativeFunction("NativeFormatChatTime", new Func<uint, string>(NativeFormatChatTime));
+			OverrideNativeFunction("NativeRefreshRessources", new Action(NativeRefreshRessources));
+			OverrideNativeFunction("NativeRefreshRessourcesIAP", new Action(NativeRefreshRessourcesIAP));
 
-			OverrideNativeFunction("NativePrepareLoadingMenuCapture", new Action(NativePrepareLoadingMenuCapture), intercept: true);
-			OverrideNativeFunction("NativeGetPromoIcon", new Action(NativeGetPromoIcon), intercept: true);
-			OverrideNativeFunction("NativePromoIconRedirect", new Action(NativePromoIconRedirect), intercept: true);
+			OverrideNativeFunction("NativePrepareLoadingMenuCapture", new Action(NativePrepareLoadingMenuCapture));
+			OverrideNativeFunction("NativeGetPromoIcon", new Action(NativeGetPromoIcon));
+			OverrideNativeFunction("NativePromoIconRedirect", new Action(NativePromoIconRedirect));
 
-			OverrideNativeFunction("NativeIsGeolocationEnabled", new Func<bool>(NativeIsGeolocationEnabled), intercept: true);
+			OverrideNativeFunction("NativeIsGeolocationEnabled", new Func<bool>(NativeIsGeolocationEnabled));
+			// The remaining functions the menu calls by name.
+			OverrideNativeFunction("NativeShowSponsorSendButtons", new Func<bool>(NativeShowSponsorSendButtons));
+			OverrideNativeFunction("NativeOfflineGetAllItems", new Func<IEnumerable<object>>(NativeOfflineGetAllItems));
+			OverrideNativeFunction("NativeOfflineGetVanguardChestStore", new Func<IEnumerable<object>>(NativeOfflineGetVanguardChestStore));
+			OverrideNativeFunction("NativeOfflineGetIconForBooster", new Func<string, string>(NativeOfflineGetIconForBooster));
+			OverrideNativeFunction("NativeGetResourceQuantity", new Func<string, int, object>(NativeGetResourceQuantity));
+			OverrideNativeFunction("NativeAreAdsActive", new Func<bool>(NativeAreAdsActive));
+			OverrideNativeFunction("NativeMenuChatOpen", new Func<object>(NativeMenuChatOpen));
+			OverrideNativeFunction("NativeMenuChatClose", new Action(NativeMenuChatClose));
+			OverrideNativeFunction("NativeIsLivePvPActive", new Func<bool>(NativeIsLivePvPActive));
+			OverrideNativeFunction("NativeGetIAPCampaignName", new Func<string>(NativeGetIAPCampaignName));
+			OverrideNativeFunction("NativeGetParentalInfo", new Func<object>(NativeGetParentalInfo));
+			OverrideNativeFunction("NativeGetPlatformId", new Func<int>(NativeGetPlatformId));
+			OverrideNativeFunction("NativeReplayTimeLeft", new Func<string>(NativeReplayTimeLeft));
+			OverrideNativeFunction("NativeReleaseTouchInput", new Func<int, bool>(NativeReleaseTouchInput));
+			OverrideNativeFunction("NativeFlashStealAllTouches", new Func<bool>(NativeFlashStealAllTouches));
+			OverrideNativeFunction("NativeGoToDeployNodes", new Func<bool>(NativeGoToDeployNodes));
+			OverrideNativeFunction("NativeGoToHero", new Func<bool>(NativeGoToHero));
+			OverrideNativeFunction("NativeOnResolveLoginConflict", new Action<string>(NativeOnResolveLoginConflict));
+			OverrideNativeFunction("NativeGetRecordingKitSupported", new Func<bool>(NativeGetRecordingKitSupported));
+			OverrideNativeFunction("NativeGetRecordNextPvpBattleStatus", new Func<bool>(NativeGetRecordNextPvpBattleStatus));
+			OverrideNativeFunction("NativeStartRecording", new Action(NativeStartRecording));
+			OverrideNativeFunction("NativeStopRecording", new Action(NativeStopRecording));
+			OverrideNativeFunction("NativeIsRecording", new Func<bool>(NativeIsRecording));
+			OverrideNativeFunction("NativeToggleRecordNextPvpBattle", new Action(NativeToggleRecordNextPvpBattle));
+			OverrideNativeFunction("NativeCancelLivePVPMatchmaking", new Action(NativeCancelLivePVPMatchmaking));
+			OverrideNativeFunction("NativeCreateBuilding", new Func<int, object, bool>(NativeCreateBuilding));
+			OverrideNativeFunction("NativeConfirmBuildingPlacement", new Func<bool>(NativeConfirmBuildingPlacement));
+			OverrideNativeFunction("NativeCancelBuildingPlacement", new Func<bool>(NativeCancelBuildingPlacement));
+			OverrideNativeFunction("NativeGetItemInfos", new Func<string, int, object>(NativeGetItemInfos));
+			OverrideNativeFunction("NativeGetLanguageList", new Func<object>(NativeGetLanguageList));
+			OverrideNativeFunction("NativeGetBuildingsList", new Func<object>(NativeGetBuildingsList));
+			OverrideNativeFunction("NativeBuildingButtonReleased", new Func<int, bool>(NativeBuildingButtonReleased));
+			OverrideNativeFunction("NativeRetreatFromBattle", new Func<bool>(NativeRetreatFromBattle));
+			OverrideNativeFunction("NativeSkipAllTroopTimers", new Func<bool>(NativeSkipAllTroopTimers));
+			OverrideNativeFunction("NativeIsDeveloper", new Func<bool>(NativeIsDeveloper));
+			OverrideNativeFunction("NativeIsInMaintenance", new Func<int, bool>(NativeIsInMaintenance));
+			OverrideNativeFunction("NativeGetCheats", new Func<object[]>(NativeGetCheats));
+			OverrideNativeFunction("NativeToggleCheat", new Func<string, bool>(NativeToggleCheat));
+			OverrideNativeFunction("NativeNotifyBuy", new Action<Dictionary<string, object>>(NativeNotifyBuy));
 
 			AddEventListener("IAP_MENU_PUSHED", new Action<Dictionary<string, object>>(this.OnIAPMenuOpen));
 			AddEventListener("CANCEL_DECK_MENU", new Action<Dictionary<string, object>>(this.CancelDeckChanges));

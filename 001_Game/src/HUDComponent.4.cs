@@ -148,13 +148,13 @@ namespace Game
 			if (args.Source is UpgradeComponent)
 			{
 				UpgradeComponent upgrade = args.Source as UpgradeComponent;
-				// Level 0 at upgrade start means a new construction, so chy reports a building
+				// Level 0 at upgrade start means a new construction, so BuildingStartedBuilding reports a building
 				// being placed, not an upgrade.
 				if (upgrade.Level == 0)
 				{
-					if (this.chy != null)
+					if (this.BuildingStartedBuilding != null)
 					{
-						this.chy(this, new HUDComponent.BuildingEventArgs() { Building = upgrade.GameObject, BuildingName = upgrade.GetComponent<BuildingComponent>().BuildingName });
+						this.BuildingStartedBuilding(this, new HUDComponent.BuildingEventArgs() { Building = upgrade.GameObject, BuildingName = upgrade.GetComponent<BuildingComponent>().BuildingName });
 					}
 				}
 			}
@@ -215,9 +215,9 @@ namespace Game
 				KeepComponent keepComponent = upgrade.GetComponent<KeepComponent>();
 				if (keepComponent != null)
 				{
-					if (this.chp != null)
+					if (this.OnKeepLevelChanged != null)
 					{
-						this.chp(this, new HUDComponent.KeepLevelChangedArgs() { Upgrade = upgrade });
+						this.OnKeepLevelChanged(this, new HUDComponent.KeepLevelChangedArgs() { Upgrade = upgrade });
 					}
 				}
 			}
@@ -259,6 +259,30 @@ namespace Game
 			if (this.cie != null)
 			{
 				this.cie(this, args);
+			}
+		}
+
+		private void CardCrafterComponent_OnCardsCraftingStarted(object sender, CardCraftingStartedEventArgs args)
+		{
+			if (this.cij != null)
+			{
+				this.cij(this, args);
+			}
+		}
+
+		private void CardCrafterComponent_OnCardsCrafted(object sender, CardCraftedEventArgs args)
+		{
+			if (this.cik != null)
+			{
+				this.cik(this, args);
+			}
+		}
+
+		private void CardCrafterComponent_OnCardsCollected(object sender, CardCraftingCollectedEventArgs args)
+		{
+			if (this.cil != null)
+			{
+				this.cil(this, args);
 			}
 		}
 
@@ -557,12 +581,12 @@ namespace Game
 			{
 				this.ShowTimeLimit();
 			}
-			// chw fires once. The flag stays set while nobody is subscribed, so the event goes out
+			// OnEnterName fires once. The flag stays set while nobody is subscribed, so the event goes out
 			// on the first update that has a listener.
-			if (this.dispatchOnEnterName && this.chw != null)
+			if (this.dispatchOnEnterName && this.OnEnterName != null)
 			{
 				this.dispatchOnEnterName = false;
-				this.chw(this, EventArgs.Empty);
+				this.OnEnterName(this, EventArgs.Empty);
 			}
 
 			// The gem refresh is deferred until a profile exists; the flag stays set until then.

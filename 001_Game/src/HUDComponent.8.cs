@@ -10,6 +10,14 @@ namespace Game
     partial class HUDComponent : MenuComponent
     {
         #region Fields
+        // Backing fields of the events below that declare their own add and remove.
+        private EventHandler<BuildingEventArgs> chz, cia, cib;
+        private EventHandler<TrainingGroundComponent.TrainingEventArgs> cic, cid, cie;
+        private EventHandler<BlacksmithComponent.UpgradeEventArgs> cif, cig;
+        private EventHandler<HeroAltarComponent.UpgradeEventArgs> cih, cii;
+        private EventHandler<CardCraftingEventArgs> cij, cik, cil;
+        private EventHandler cim;
+        private EventHandler<TutoStepArgs> cin;
         /// <summary>
         /// All possible scripting events for fancy simple_engine_functions integration
         /// </summary>

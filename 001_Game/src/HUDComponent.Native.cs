@@ -123,8 +123,8 @@ namespace Game
 			
 			// Listeners are notified before the construction spawns, so they see the building name
 			// while no instance exists yet.
-			if (chn != null)
-				chn(this, new BuildingEventArgs() { BuildingName = buildingPrefab.Name });
+			if (OnConstructionSpawned != null)
+				OnConstructionSpawned(this, new BuildingEventArgs() { BuildingName = buildingPrefab.Name });
 			
 			GameObject buildingInstance = constructor.SpawnConstruction(buildingId, !b_locatedBuilding ? null : new Vector3?(spawnPos));
 
@@ -150,8 +150,8 @@ namespace Game
 		public bool NativeCancelBuildingPlacement()
 		{
 			// The cancel event is raised before the constructor discards the pending building.
-			if (cho != null)
-				cho(this, EventArgs.Empty);
+			if (OnConstructionCanceled != null)
+				OnConstructionCanceled(this, EventArgs.Empty);
 
 			VoxManager.PlaySound(this.BuildCancelSound);
 			constructor.Cancel(true);
@@ -784,8 +784,8 @@ namespace Game
 								else
 								{
 									constructor.SetupWallBuilder(comp);
-									if (chn != null)
-										chn(this, new BuildingEventArgs() { BuildingName = constructor.GetTowerPrototype().GameObject.Name });
+									if (OnConstructionSpawned != null)
+										OnConstructionSpawned(this, new BuildingEventArgs() { BuildingName = constructor.GetTowerPrototype().GameObject.Name });
 								}
 							}
 						}
@@ -975,8 +975,8 @@ namespace Game
 		
 		private bool NativeRetreatFromBattle()
 		{
-			if (this.chm != null)
-				this.chm(base.GameObject, EventArgs.Empty);
+			if (this.OnRetreat != null)
+				this.OnRetreat(base.GameObject, EventArgs.Empty);
 
 			return true;
 		}

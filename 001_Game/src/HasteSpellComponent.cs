@@ -84,7 +84,7 @@ namespace Game
                     this.Scene.Root.AddGameObject(this.HasteVfx, this.GameObject.WorldPosition);
             }
 
-			this.overlays = new SelectionOverlay(() => new PulsedOverlay(this.HasteGlowColor, this.HasteGlowMultiply, this.HasteGlowPulseDuration));
+			this.overlays = new SelectionOverlay(() => new PulsedOverlay(this.HasteGlowColor, this.HasteGlowMultiply, this.HasteGlowPulseDuration, 0.5f));
 
 			// Targets are chosen only once, at start; soldiers entering the radius later are not
 			// hasted.

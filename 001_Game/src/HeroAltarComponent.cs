@@ -197,7 +197,7 @@ namespace Game
 						CannotUpgrade = cannotUpgrade,
 						Conditions = GetUnlockConditionsString(failingConditions, upgrade, level),
 						Costs = costs,
-						UpgradeTime = rune.GetBoostedUpgradeTime(upgrade, RuneComponent.Type.ReduceHeroUpgrade, out isTimeReduced).FormatTime(),
+						UpgradeTime = DateTimeUtil.FormatTime(rune.GetBoostedUpgradeTime(upgrade, RuneComponent.Type.ReduceHeroUpgrade, out isTimeReduced)),
 						TimeReduced = isTimeReduced
 					});
                 }
@@ -252,7 +252,7 @@ namespace Game
                         UpgradeConditions.ChapterCompleted |
                         UpgradeConditions.GuildWarshipLevelRequired |
                         UpgradeConditions.VIPLevelRequired,
-                        out failingConditions, throwRequirementEvents: false))
+                        out failingConditions))
                     {
                         if (upgrade.Upgrading)
                         {
@@ -406,7 +406,7 @@ namespace Game
                         UpgradeConditions.ChapterCompleted |
                         UpgradeConditions.GuildWarshipLevelRequired |
                         UpgradeConditions.VIPLevelRequired,
-                        out failingConditions, throwRequirementEvents: false))
+                        out failingConditions))
                     {
                         currentHud.ShowErrorMessage(GetUnlockConditionsString(failingConditions, upgrade));
                     }

@@ -204,7 +204,7 @@ namespace Game
             }
         }
 
-        static Func<int, int> ValidAreaCostFunc = GamePathfindingComponent.MakeCostFunc();
+        static Func<int, int> ValidAreaCostFunc = GamePathfindingComponent.MakeCostFunc(-1, -1, -1, -1, -1);
         bool stopRespawn = false;
 
         /// <summary>

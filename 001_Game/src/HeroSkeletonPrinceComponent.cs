@@ -343,7 +343,7 @@ namespace Game
             Target.HealthComp.DamageModifiers.AddModifier(DamageModifier.Curse, DamageBonus);
 
             //Apply attack speed reduction
-            Target.GameObject.Components.Where(c => c is ISlowDown).ForEach(x => (x as ISlowDown).SlowDown(SpeedModifier.Curse, SpeedReduction));
+            Target.GameObject.Components.Where(c => c is ISlowDown).ForEach(x => (x as ISlowDown).SlowDown(SpeedModifier.Curse, SpeedReduction, null));
 
             if(!Target.GameObject.Scene.Headless)
             {

@@ -343,6 +343,21 @@ namespace Game
 			return true;
 		}
 
+		/// <summary>
+		/// Places, one per step, each building the boosted keep still allows, at a random valid
+		/// spot (one without a spot is left out). Yields the number of updates to wait before the
+		/// next step, and -1 once everything is placed.
+		/// </summary>
+		IEnumerable<int> ExpandCityStep()
+		{
+			foreach ( int buildingId in GetBuildableBuildingsId() )
+			{
+				BuildAtRandomPosition( buildingId );
+				yield return 1;
+			}
+			yield return -1;
+		}
+
 		bool BuildAtRandomPosition( int buildingId )
 		{
 			BuildingComponent building = constructor.Constructions[buildingId].GetComponent<BuildingComponent>();

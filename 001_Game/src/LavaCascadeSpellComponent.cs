@@ -368,7 +368,7 @@ namespace Game
         {
             // The casting emitter is released only once it reports that it is ready to dispose.
             // That same moment also lets the lava loop begin.
-            if (e.State == Ixtarex.Engine.SoundEmitter.SoundEmitterStateType.ReadyToDispose)
+            if (e.State == Ixtarex.Engine.SoundEmitter.SoundEmitterStateType.Stopped)
             {
                 // cleanup
                 castingEmitter.StateChanged -= castingEmitter_StateChanged;

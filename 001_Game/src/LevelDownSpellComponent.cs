@@ -314,7 +314,7 @@ namespace Game
 
         private List<GameObject> GetTargets(Vector3 castPosition, ObjectTrackerComponent objectTracker, float radius, int numMax = 1)
         {
-            var buildingList = objectTracker.GetBuildingsInRange(castPosition, radius);
+            var buildingList = objectTracker.GetBuildingsInRange(castPosition, radius, true, true);
             var takeoverList = buildingList.Where(x => CanTakeover(x));
 
             // Sorted by squared distance to the spell object, which gives the same order as true

@@ -499,7 +499,7 @@ namespace Game
             // the chance column.
             currentLootChestTier = tier;
 
-            List<Reward> rewards = GetRandomRewards(numberOfRewards);
+            List<Reward> rewards = GetRandomRewards(numberOfRewards, true);
             LootChest chest = LootChest.Create(Scene, origin);
 
             foreach (Reward reward in rewards)
@@ -554,7 +554,7 @@ namespace Game
         public bool AddLootChestWithRewardList(List<Reward> rewards, String origin = null, LootChestType type = LootChestType.Normal,
             bool showCollectLater = true, bool showNotification = true, String trackingDetails = null, String raidId = null)
         {
-            rewards = ValidateRewardList(rewards);
+            rewards = ValidateRewardList(rewards, false);
 
             // Unlock rewards are claimed right away and are not put in the chest
             rewards = rewards.Where(x =>
@@ -944,7 +944,7 @@ namespace Game
 
         public void AddVIPLevelUpLootChest(List<Reward> rewards)
         {
-            rewards = ValidateRewardList(rewards);
+            rewards = ValidateRewardList(rewards, false);
 
             LootChest vipLevelUpLootChest = Chests.FirstOrDefault(x => x.ChestType == LootChestType.VIPLevelUp);
 
@@ -972,7 +972,7 @@ namespace Game
 
         public void AddLevelUpLootChest(List<Reward> rewards, int gemReward)
         {
-            rewards = ValidateRewardList(rewards);
+            rewards = ValidateRewardList(rewards, false);
 
             LootChest levelUpLootChest = Chests.FirstOrDefault(x => x.ChestType == LootChestType.LevelUp);
 

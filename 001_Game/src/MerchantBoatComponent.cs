@@ -41,7 +41,7 @@ namespace Game
             {
                 // Bubble taps arrive through this native hook, so every bubble tap reaches this
                 // handler until OnStop removes the override.
-                hud.OverrideNativeFunction("NativeGuildBubbleReleased", new Func<int, bool>(NativeGuildBubbleReleased), fallbackOnSquishyFunction: false);
+                hud.OverrideNativeFunction("NativeGuildBubbleReleased", new Func<int, bool>(NativeGuildBubbleReleased), false);
             }
         }
 
@@ -128,7 +128,7 @@ namespace Game
                 return;
 
             // The same event with a false flag hides the bubble for this id.
-            hud.DispatchEvent("SHOW_RESOURCE_BUBBLE", new Wrapped<int, bool>(GetComponent<IdComponent>().ComponentId, false));
+            hud.DispatchEvent("SHOW_RESOURCE_BUBBLE", new MultiReturn<int, bool>(GetComponent<IdComponent>().ComponentId, false));
         }
 
         public void ShowBubble()
@@ -139,7 +139,7 @@ namespace Game
             Vector2 screenPos = Scene.MainCamera.WorldToScreenRatio(GameObject.WorldPosition + GetComponent<BuildingComponent>().BubbleOffset);
             // The 23 selects the bubble kind; the visible flag is off while the selected building
             // is moving.
-            hud.DispatchEvent("SHOW_RESOURCE_BUBBLE", new Wrapped<int, int, float, float, float, bool, bool>(GetComponent<IdComponent>().ComponentId, 23, screenPos.X, screenPos.Y, hud.GetElementScale(hud.ScaleUpgradeCompletedBubble), !(buildControls != null && buildControls.Target != null && buildControls.Target.TargetBuildingPlacement.IsMoving), false));
+            hud.DispatchEvent("SHOW_RESOURCE_BUBBLE", new MultiReturn<int, int, float, float, float, bool, bool>(GetComponent<IdComponent>().ComponentId, 23, screenPos.X, screenPos.Y, hud.GetElementScale(hud.ScaleUpgradeCompletedBubble), !(buildControls != null && buildControls.Target != null && buildControls.Target.TargetBuildingPlacement.IsMoving), false));
         }
     }
 }

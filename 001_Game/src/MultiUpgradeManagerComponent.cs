@@ -266,7 +266,7 @@ namespace Game
 			HUDComponent hud = Scene.GetGameplay().GetComponent<HUDComponent>();
 			if (hud != null)
 			{
-				hud.DispatchEvent("SHOW_RESOURCE_BUBBLE", new wd<int, bool>(GetComponent<IdComponent>().ComponentId, false));
+				hud.DispatchEvent("SHOW_RESOURCE_BUBBLE", new MultiReturn<int, bool>(GetComponent<IdComponent>().ComponentId, false));
 
 				ShowUpgradeCompletedBubble = false;
 			}
@@ -282,7 +282,7 @@ namespace Game
 				
 				var res = Scene.MainCamera.WorldToScreenRatio(GameObject.WorldPosition + GetComponent<BuildingComponent>().BubbleOffset);
 
-				hud.DispatchEvent("SHOW_RESOURCE_BUBBLE", new we<int, string, float, float, float, bool, bool>(GetComponent<IdComponent>().ComponentId, GetAssetIcon(upgradeToBeConfirmed),
+				hud.DispatchEvent("SHOW_RESOURCE_BUBBLE", new MultiReturn<int, string, float, float, float, bool, bool>(GetComponent<IdComponent>().ComponentId, GetAssetIcon(upgradeToBeConfirmed),
 					res.X, res.Y, hud.GetElementScale(hud.ScaleUpgradeCompletedBubble), 
 				    buildphasecontrols == null || buildphasecontrols.Target == null || buildphasecontrols.Target.TargetBuildingPlacement.IsMoving == false, false));
 			}
@@ -303,7 +303,7 @@ namespace Game
 				if (bubble == null)
 				{
 	            	var buildingId = GetComponent<IdComponent>().ComponentId;
-	            	var parms = new wf<int, string, float, float, float, bool>(buildingId, ForgeBubbleStringId, res.X, res.Y, realscale, true);
+	            	var parms = new MultiReturn<int, string, float, float, float, bool>(buildingId, ForgeBubbleStringId, res.X, res.Y, realscale, true);
 					bubble = hud.CreateFloatingElement("SHOW_INFO_BUBBLE", buildingId, parms);
 				}
 				else
@@ -498,7 +498,7 @@ namespace Game
 			var upgradeword_noun = LocalizationManager.ResolveStringId("menu.UpgradeWord_Noun");
 			var assetname = LocalizationManager.ResolveStringId(GetDisplayName(Assets.FirstOrDefault(x => x.Asset.GetComponent<UpgradeComponent>().Upgrading)));
             string message = LocalizationManager.FormatString("menu.CancelActionConfirm", upgradeword_noun, assetname);
-            hud.DispatchEvent("SHOW_CONFIRM_SINGLEBUTTON", new wg<string, string, string>("CANCEL_UPGRADE_PROMPT", message, title));
+            hud.DispatchEvent("SHOW_CONFIRM_SINGLEBUTTON", new MultiReturn<string, string, string>("CANCEL_UPGRADE_PROMPT", message, title));
         }
 		
 		public virtual void Cancel(AssetInfo info)

@@ -423,6 +423,17 @@ namespace Game
             return result;
         }
 
+        /// <summary>
+        /// Live buildings of the side opposite the source within range, resources included. A
+        /// source without an ITeam component counts as defensive.
+        /// </summary>
+        public GameObject[] GetOtherPlayerBuildingsInOuterRange(GameObject source, float outerRange)
+        {
+            var team = source.Components.FirstOrDefault(x => x is ITeam) as ITeam;
+            bool sourceIsDefensive = team != null ? team.IsDefensive : true;
+            return GetBuildingsInRange(source.WorldPosition, outerRange, !sourceIsDefensive, true).ToArray();
+        }
+
         public IEnumerable<GameObject> GetBuildingsInRange(Vector3 pos, float range, bool defensive, bool resources)
         {
             pos.Y = 0f;
@@ -596,6 +607,7 @@ namespace Game
         [Flags]
         public enum ExcludeFilter
         {
+            None = 0,
             NonDeployed = 1 << 0,	// excludes all non-deployed objects such as soldiers in broken squads
             NonReachable = 1 << 1,	// excludes all objects whose path is blocked by walls or barricades
             Cloacked = 1 << 2,		// excludes all cloaked soldiers

@@ -53,7 +53,7 @@ namespace Game
             {
                 // An effect with an end trigger is left to finish and remove itself; otherwise it
                 // is destroyed at once.
-                var vfx = vfxObject.Components.FirstOrDefault(x => x is Ixtarex.Engine.IVfxEndTrigger) as IVfxEndTrigger;
+                var vfx = vfxObject.Components.FirstOrDefault(x => x is IVfxEndTrigger) as IVfxEndTrigger;
                 if (vfx != null) vfx.TriggerEnd();
                 else vfxObject.Destroy();
             }

@@ -161,7 +161,7 @@ namespace Game
 					HUDComponent component5 = GameplaySceneExtentions.GetGameplay(base.Scene).GetComponent<HUDComponent>();
 					if (component5 != null)
 					{
-						component5.DispatchEvent("SHOW_ERROR_MESSAGE", new wv<string>("menu.NotEnoughCrowns"));
+						component5.DispatchEvent("SHOW_ERROR_MESSAGE", new MultiReturn<string>("menu.NotEnoughCrowns"));
 					}
 				}
 			}

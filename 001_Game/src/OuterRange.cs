@@ -11,7 +11,7 @@ namespace Game
         /// </summary>
         public static GameObject[] GetObjectsInOuterRange<T>(this T src) where T : Component, IOuterRange
         {
-            var tracker = src.GameObject.Scene.Root.FindFirstChildByName("Gameplay").GetComponent<ObjectTrackerComponent>();
+            var tracker = src.GameObject.Scene.Root.GetChildByName("Gameplay").GetComponent<ObjectTrackerComponent>();
             return tracker.GetOtherPlayerBuildingsInOuterRange(src.GameObject, src.OuterRange);
         }
     }

@@ -31,7 +31,7 @@ namespace Game
 		protected override void OnCreate()
 		{
 			base.OnCreate();
-			this.PrePool();
+			PoolHelper.PrePool(this);
 		}
 
 		public override void OnPostStart()
@@ -42,7 +42,7 @@ namespace Game
 				AttackPhaseComponent attackPhase = Scene.GetGameplay().GetComponent<AttackPhaseComponent>();
 				// The highlight and the health handlers are set up only when all of these hold, so
 				// the death and revive handlers may run with no effect present.
-				if (CanBeControlled && attackPhase != null && attackPhase.IsPVPDuel && Scene.RoomClient.ClientModeType == ClientModeType.Defender)
+				if (CanBeControlled && attackPhase != null && attackPhase.IsPVPDuel && Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Defending)
 				{
 					if(health != null)
 					{

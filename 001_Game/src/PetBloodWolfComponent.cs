@@ -102,7 +102,7 @@ namespace Game
             {
                 // The overlay fades in over FadeInDurationSecs each time a new threshold is
                 // reached.
-                m_overlay = new SimpleOverlay(Color.Black, 1f, 1f, FadeInDurationSecs);
+                m_overlay = new SimpleOverlay(Color.Black, 1f, 1f, FadeInDurationSecs, FadeInDurationSecs);
 
                 var overlayHandler = GetComponent<ColorOverlayHandlerComponent>();
                 if (overlayHandler != null)

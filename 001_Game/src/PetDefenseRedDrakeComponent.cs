@@ -116,7 +116,7 @@ namespace Game
                 // Damage goes to the opposing side of the pet within AttackRange.
                 var targetHealths = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingUnits : TrackedObject.DefendingPlayerUnits,
                     GameObject.WorldPosition, AttackRange,
-                    CanTargetFlyingUnits ? ObjectTrackerComponent.ExcludeFilter.FlyingUnits : ObjectTrackerComponent.ExcludeFilter.None
+                    CanTargetFlyingUnits ? ObjectTrackerComponent.ExcludeFilter.Flying : ObjectTrackerComponent.ExcludeFilter.None
                     ).Select(x => x.GetComponent<HealthComponent>()).ToList();
 
                 foreach (HealthComponent targetHealth in targetHealths)

@@ -175,12 +175,12 @@ namespace Game
             if (CollectingTemplates == null)
             {
                 CollectingTemplates = new Dictionary<string, BaseTemplate>();
-                CollectingTemplates.Add("FireOrb", Template.FromFile("Templates/VFX/Pets/Orb_Fire_Collecting2D_FX_00.template"));
-                CollectingTemplates.Add("WaterOrb", Template.FromFile("Templates/VFX/Pets/Orb_Water_Collecting2D_FX_00.template"));
-                CollectingTemplates.Add("RockOrb", Template.FromFile("Templates/VFX/Pets/Orb_Earth_Collecting2D_FX_00.template"));
-                CollectingTemplates.Add("WindOrb", Template.FromFile("Templates/VFX/Pets/Orb_Wind_Collecting2D_FX_00.template"));
-                CollectingTemplates.Add("LightOrb", Template.FromFile("Templates/VFX/Pets/Orb_Light_Collecting2D_FX_00.template"));
-                CollectingTemplates.Add("DarkOrb", Template.FromFile("Templates/VFX/Pets/Orb_Dark_Collecting2D_FX_00.template"));
+                CollectingTemplates.Add("FireOrb", BaseTemplate.FromFile("Templates/VFX/Pets/Orb_Fire_Collecting2D_FX_00.template"));
+                CollectingTemplates.Add("WaterOrb", BaseTemplate.FromFile("Templates/VFX/Pets/Orb_Water_Collecting2D_FX_00.template"));
+                CollectingTemplates.Add("RockOrb", BaseTemplate.FromFile("Templates/VFX/Pets/Orb_Earth_Collecting2D_FX_00.template"));
+                CollectingTemplates.Add("WindOrb", BaseTemplate.FromFile("Templates/VFX/Pets/Orb_Wind_Collecting2D_FX_00.template"));
+                CollectingTemplates.Add("LightOrb", BaseTemplate.FromFile("Templates/VFX/Pets/Orb_Light_Collecting2D_FX_00.template"));
+                CollectingTemplates.Add("DarkOrb", BaseTemplate.FromFile("Templates/VFX/Pets/Orb_Dark_Collecting2D_FX_00.template"));
             }
         }
 
@@ -433,12 +433,12 @@ namespace Game
 
         public object NativeGetAllOrbsCount()
         {
-            return new List<object>() { new aim<string, int>("RockOrb", GetOrbs("RockOrb"))
-            ,new aim<string, int>("WaterOrb", GetOrbs("WaterOrb"))
-            ,new aim<string, int>("FireOrb", GetOrbs("FireOrb"))
-            ,new aim<string, int>("WindOrb", GetOrbs("WindOrb"))
-            ,new aim<string, int>("LightOrb", GetOrbs("LightOrb"))
-            ,new aim<string, int>("DarkOrb", GetOrbs("DarkOrb"))};
+            return new List<object>() { new KeyValuePair<string, int>("RockOrb", GetOrbs("RockOrb"))
+            ,new KeyValuePair<string, int>("WaterOrb", GetOrbs("WaterOrb"))
+            ,new KeyValuePair<string, int>("FireOrb", GetOrbs("FireOrb"))
+            ,new KeyValuePair<string, int>("WindOrb", GetOrbs("WindOrb"))
+            ,new KeyValuePair<string, int>("LightOrb", GetOrbs("LightOrb"))
+            ,new KeyValuePair<string, int>("DarkOrb", GetOrbs("DarkOrb"))};
         }
     }
 }

@@ -65,8 +65,8 @@ namespace Game
                     {
                         // Air units are excluded only when the pet can target flying units, as the
                         // flag is passed straight to the tracker's exclude filter.
-                        ObjectTrackerComponent.ExcludeFilter targetFlags = CanTargetFlyingUnits ? ObjectTrackerComponent.ExcludeFilter.AirUnits : ObjectTrackerComponent.ExcludeFilter.None;
-                        ObjectTrackerComponent.ExcludeFilter excludeSoldiers = ObjectTrackerComponent.ExcludeFilter.Enemy;
+                        ObjectTrackerComponent.ExcludeFilter targetFlags = CanTargetFlyingUnits ? ObjectTrackerComponent.ExcludeFilter.Flying : ObjectTrackerComponent.ExcludeFilter.None;
+                        ObjectTrackerComponent.ExcludeFilter excludeSoldiers = ObjectTrackerComponent.ExcludeFilter.None;
                         GameObject newTarget = objectTracker.GetClosest(TrackedObject.AttackingSoldierOrBuilding,
                                                                             GameObject.WorldPosition, 0f, AttackRange,
                                                                             excludeSoldiers | targetFlags);

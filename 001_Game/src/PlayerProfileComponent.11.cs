@@ -23,7 +23,7 @@ namespace Game
 
             if (!CanPayAttackCost(attackCost)) return false;
 
-            if (!Command("AttackPvPOpponentDuel", opponentCredential)) return false;
+            if (!this.Command("AttackPvPOpponentDuel", opponentCredential)) return false;
 
             string map = BuildScene;
             // A client that is not connected to the room cannot use BuildScene for a multiplayer
@@ -64,7 +64,7 @@ namespace Game
             // Maintenance is checked before Command, so no command is issued while vanguard is
             // under maintenance.
             if (MaintenanceEvent.CheckForMaintenance(this.Scene, MaintenanceEvent.Maintenancable.Vanguard)) { return false; }
-            if (!Command("GoToVanguardBuildPhase")) return false;
+            if (!this.Command("GoToVanguardBuildPhase")) return false;
 
             // The build-phase information is saved before LoadMission switches the scene away from
             // it.
@@ -394,7 +394,7 @@ namespace Game
             // An empty credential is rejected before any command is sent.
             if (string.IsNullOrEmpty(credential)) return false;
 
-            if (!Command("VisitPvPPlayer", credential))
+            if (!this.Command("VisitPvPPlayer", credential))
             {
                 return false;
             }
@@ -483,11 +483,11 @@ namespace Game
 
         public void NativeEnterBuildMode()
         {
-            // A handler subscribed to edl takes over the return completely, and no fade or scene
+            // A handler subscribed to OnShowResultScreenEnded takes over the return completely, and no fade or scene
             // change happens here.
-            if (edl != null)
+            if (OnShowResultScreenEnded != null)
             {
-                edl(this, EventArgs.Empty);  // I only call edl if it != null so I don't need to specify any args ( EventArgs.Empty )
+                OnShowResultScreenEnded(this, EventArgs.Empty);  // I only call OnShowResultScreenEnded if it != null so I don't need to specify any args ( EventArgs.Empty )
             }
             else
             {
@@ -523,9 +523,9 @@ namespace Game
 
         public void NativeEnterBuildModeFromReplay()
         {
-            if (edl != null)
+            if (OnShowResultScreenEnded != null)
             {
-                edl(this, EventArgs.Empty);
+                OnShowResultScreenEnded(this, EventArgs.Empty);
             }
             else
             {
@@ -545,7 +545,7 @@ namespace Game
         [RPC]
         public bool EnterBuildMode()
         {
-            if (!Command("EnterBuildMode"))
+            if (!this.Command("EnterBuildMode"))
             {
                 return false;
             }
@@ -572,7 +572,7 @@ namespace Game
         public bool EnterBuildModeFromReplay()
         {
             // This path goes through RPC rather than Command.
-            if (!RPC("EnterBuildModeFromReplay"))
+            if (!this.RPC("EnterBuildModeFromReplay"))
             {
                 return false;
             }

@@ -88,9 +88,9 @@ namespace Game
 			if (sendLastTutorialStepReached > 0)
 			{
 				sendLastTutorialStepReached--;
-				if (sendLastTutorialStepReached == 0 && edn != null)
+				if (sendLastTutorialStepReached == 0 && OnLastTutorialStepReached != null)
 				{
-					edn(this, new PlayerProfileComponent.TutorialStepReachEventsArgs
+					OnLastTutorialStepReached(this, new PlayerProfileComponent.TutorialStepReachEventsArgs
 					{
 						LastStep = LastTutorialStepReached
 					});
@@ -127,18 +127,18 @@ namespace Game
 				{
 					FirstConnectionTime = Scene.Commander.TimeStamp;
 					TriggeredFirstTimeUserScene = true;
-					if (edd != null)
+					if (OnEnterUserSceneFirstTime != null)
 					{
-						edd(this, EventArgs.Empty);
+						OnEnterUserSceneFirstTime(this, EventArgs.Empty);
 					}
 				}
 
 				if (!TriggeredDefenseDefeatFirstTime && NumberOfFailedDefenses > 0)
 				{
 					TriggeredDefenseDefeatFirstTime = true;
-					if (edm != null)
+					if (OnFirstDefenseDefeat != null)
 					{
-						edm(this, EventArgs.Empty);
+						OnFirstDefenseDefeat(this, EventArgs.Empty);
 					}
 				}
 
@@ -184,9 +184,9 @@ namespace Game
 				// since the last check.
 				if (TrackLastPveWonIndex < NumberOfPvEBattlesWon)
 				{
-					if (edc != null)
+					if (OnPveBattleIndexChanged != null)
 					{
-						edc(this, EventArgs.Empty);
+						OnPveBattleIndexChanged(this, EventArgs.Empty);
 					}
 					TrackLastPveWonIndex = NumberOfPvEBattlesWon;
 				}
@@ -221,7 +221,7 @@ namespace Game
 		private bool RefreshTLEList()
 		{
 			// Server only
-			if (!Command("RefreshTLEList")) return false;
+			if (!this.Command("RefreshTLEList")) return false;
 
 			InitActiveTLEList();
 
@@ -237,7 +237,7 @@ namespace Game
 		private bool EnableGeolocationCommand()
 		{
 			// Server only
-			if (!Command("EnableGeolocationCommand")) return false;
+			if (!this.Command("EnableGeolocationCommand")) return false;
 
 			IsLocationEnabled = true;
 
@@ -529,7 +529,7 @@ namespace Game
 			// Range check happens before Command so the RPC is not sent for an invalid or already
 			// claimed index. A negative index is not checked here.
 			if (index >= ActivityFeed.Count || ActivityFeed[index].RewardsClaimed) return false;
-			if (!Command("ClaimActivityFeedRewards", index, useCardTemporaryStorage)) return false;
+			if (!this.Command("ClaimActivityFeedRewards", index, useCardTemporaryStorage)) return false;
 
 			var cardManager = Scene.GetGameplay().GetComponent<CardManagerComponent>();
 			if (useCardTemporaryStorage)
@@ -542,9 +542,9 @@ namespace Game
 				reward.Claim(Scene, GameObject);
 			}
 
-			if(edb != null)
+			if(onActivityFeedRewardCollected != null)
 			{
-				edb(this, new PlayerProfileComponent.ActivityFeedRewardCollectedArgs { Rewards = ActivityFeed[index].Rewards });
+				onActivityFeedRewardCollected(this, new PlayerProfileComponent.ActivityFeedRewardCollectedArgs { Rewards = ActivityFeed[index].Rewards });
 			}
 
 			// Set only after every reward has been claimed and listeners have been notified.
@@ -557,7 +557,7 @@ namespace Game
 		[RPC]
 		private bool SetAllActivitiesAsSeen()
 		{
-			if (!Command("SetAllActivitiesAsSeen")) return false;
+			if (!this.Command("SetAllActivitiesAsSeen")) return false;
 
 			foreach (Activity tmpActivity in this.ActivityFeed)
 			{
@@ -585,7 +585,7 @@ namespace Game
 		[RPC]
 		public bool CheatActivityFeed()
 		{
-			if (!CheatCommand("CheatActivityFeed")) return false;
+			if (!this.CheatCommand("CheatActivityFeed")) return false;
 
 			Activity testActivity = new Activity();
 			testActivity.AttackerName = "Evil king";

@@ -242,8 +242,8 @@ namespace Game
 
         public List<GameTrackingManagerComponent.BattleCompletedTrackingInfos> OldBattlesTrackingInfos
         {
-            get { return ejm; }
-            set { ejm = value; }
+            get { return battleCompletedInfos; }
+            set { battleCompletedInfos = value; }
         }
 
         /// <summary>

@@ -192,8 +192,8 @@ namespace Game
 		[Browsable(false)]
 		public List<ActiveTleStatus> ActiveTles
 		{
-			get { return ehn; }
-			set { ehn = value; }
+			get { return activeTleStatus; }
+			set { activeTleStatus = value; }
 		}
 
 		public string CurrentTLEId

@@ -157,9 +157,9 @@ namespace Game
 			{
 				SetTriggeredQuestMenuOpenedFirstTime(true);
 
-				if (ede != null)
+				if (OnQuestMenuOpenedFirstTime != null)
 				{
-					ede(this, EventArgs.Empty);
+					OnQuestMenuOpenedFirstTime(this, EventArgs.Empty);
 				}
 			}
 		}
@@ -170,9 +170,9 @@ namespace Game
 			{
 				SetTriggeredQuestMenuClosedFirstTime(true);
 
-				if (edf != null)
+				if (OnQuestMenuClosedFirstTime != null)
 				{
-					edf(this, EventArgs.Empty);
+					OnQuestMenuClosedFirstTime(this, EventArgs.Empty);
 				}
 			}
 		}
@@ -183,9 +183,9 @@ namespace Game
 			{
 				SetTriggeredMapViewOpenedFirstTime(true);
 
-				if (edg != null)
+				if (OnMapViewOpenedFirstTime != null)
 				{
-					edg(this, EventArgs.Empty);
+					OnMapViewOpenedFirstTime(this, EventArgs.Empty);
 				}
 			}
 		}
@@ -196,9 +196,9 @@ namespace Game
 			{
 				SetTriggeredMapViewClosedFirstTime(true);
 
-				if (edh != null)
+				if (OnMapViewClosedFirstTime != null)
 				{
-					edh(this, EventArgs.Empty);
+					OnMapViewClosedFirstTime(this, EventArgs.Empty);
 				}
 			}
 		}
@@ -209,9 +209,9 @@ namespace Game
 			{
 				SetTriggeredCardKeeperOpenedFirstTime(true);
 
-				if (edi != null)
+				if (OnCardKeeperOpenedFirstTime != null)
 				{
-					edi(this, EventArgs.Empty);
+					OnCardKeeperOpenedFirstTime(this, EventArgs.Empty);
 				}
 			}
 		}
@@ -222,9 +222,9 @@ namespace Game
 			{
 				SetTriggeredCardKeeperClosedFirstTime(true);
 
-				if (edj != null)
+				if (OnCardKeeperClosedFirstTime != null)
 				{
-					edj(this, EventArgs.Empty);
+					OnCardKeeperClosedFirstTime(this, EventArgs.Empty);
 				}
 			}
 		}
@@ -234,9 +234,9 @@ namespace Game
 		/// </summary>
 		public void CardCrafterOpened()
 		{
-			if (edk != null)
+			if (OnCardCrafterOpened != null)
 			{
-				edk(this, EventArgs.Empty);
+				OnCardCrafterOpened(this, EventArgs.Empty);
 			}
 		}
 		//-----------------------------------
@@ -618,11 +618,11 @@ namespace Game
 		{
 			add
 			{
-				edw += value;
+				onPlayerNameSet += value;
 			}
 			remove
 			{
-				edw -= value;
+				onPlayerNameSet -= value;
 			}
 		}
 
@@ -756,9 +756,9 @@ namespace Game
 				// before PlayerName is overwritten.
 				if (playerName != null && !playerName.Equals(PlayerName))
 				{
-					if(edw != null)
+					if(onPlayerNameSet != null)
                     {
-						edw.Invoke(this, new PlayerNameSetArgs(playerName, PlayerName, fromConsume));
+						onPlayerNameSet.Invoke(this, new PlayerNameSetArgs(playerName, PlayerName, fromConsume));
                     }
 				}
 				PlayerName = playerName;

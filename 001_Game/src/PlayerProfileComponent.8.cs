@@ -31,9 +31,9 @@ namespace Game
                  // past its end counts as not yet opened, so the event fires once per chapter.
                  if(TriggeredChapterMapOpenedFirstTime.Count <= chapterID || !TriggeredChapterMapOpenedFirstTime[chapterID]){
                     SetChapterMapOpenedFirstTime(chapterID);
-                    if (edo != null)
+                    if (OnChapterMapViewOpenedFirstTime != null)
                     {
-                        edo(this, new ChapterMapViewOpened() { ChapterID = chapterID});
+                        OnChapterMapViewOpenedFirstTime(this, new ChapterMapViewOpened() { ChapterID = chapterID});
                     }
                  }
 
@@ -192,7 +192,7 @@ namespace Game
             
             // The command has to be accepted before any state changes. If it is refused, nothing
             // below runs.
-            if (!Command("StartMission", chapterID, missionID, scouting))
+            if (!this.Command("StartMission", chapterID, missionID, scouting))
                 return false;
 
 
@@ -334,7 +334,7 @@ namespace Game
             }
 
 
-            if (!Command("StartRaidMission", missionIndex, scouting))
+            if (!this.Command("StartRaidMission", missionIndex, scouting))
                 return false;
             
             try

@@ -282,8 +282,8 @@ namespace Game
 
         public event OnIAPRewardsCollectedFunction OnIAPRewardsCollected
         {
-            add { eda += value; }
-            remove { eda -= value; }
+            add { onIAPRewardsCollected += value; }
+            remove { onIAPRewardsCollected -= value; }
         }
 
         public bool CanBeImmediatelyCollected(string name)
@@ -428,9 +428,9 @@ namespace Game
             {
                 // This event fires before the gem rewards are appended, so its listeners never see
                 // gems.
-                if( eda != null && rewards.Count > 0 )
+                if( onIAPRewardsCollected != null && rewards.Count > 0 )
                 {
-                    eda(this, new IAPRewardsCollectedArgs(){Rewards = rewards});
+                    onIAPRewardsCollected(this, new IAPRewardsCollectedArgs(){Rewards = rewards});
                 }
             }
 
@@ -451,7 +451,7 @@ namespace Game
             {
                 // The summary is raised only if gems changed or at least one other item gave a
                 // reward.
-                if ((newGems != 0 || totalNew.Count() > 0) && ecw != null)
+                if ((newGems != 0 || totalNew.Count() > 0) && onPaymentComplete != null)
                 {
                     var resultDic = new Dictionary<string, int>();
                     foreach (var reward in rewards.Where(x => !Reward.IsGuildGift(x.Name)))
@@ -468,7 +468,7 @@ namespace Game
                         }
                     }
 
-                    ecw(resultDic);
+                    onPaymentComplete(resultDic);
                 }
             }
 
@@ -719,8 +719,8 @@ namespace Game
 
         public event OnActivityFeedRewardCollectedFunction OnActivityFeedRewardCollected
         {
-            add { edb += value; }
-            remove { edb -= value; }
+            add { onActivityFeedRewardCollected += value; }
+            remove { onActivityFeedRewardCollected -= value; }
         }
 
         public int CurrentRevenge

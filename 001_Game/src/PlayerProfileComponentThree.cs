@@ -415,5 +415,51 @@ namespace Game
         private int LastChatFilter;
 
         #endregion
+
+        // Backing fields of the events and properties declared in this class's files.
+        private EventHandler<Dictionary<string, int>> ecx;
+        private EventHandler<string> ecy;
+        private EventHandler ecz, eed;
+        private EventHandler<TLEArgs> edp, edq, edr, eds;
+        private EventHandler<JokerCardArgs> edt;
+        private EventHandler<ChapterFinishedArgs> edu;
+        private EventHandler<ChapterMissionEventArgs> edv;
+        private EventHandler<LevelUpEventArgs> edx;
+        private EventHandler<ProgressEventArgs> edy, edz, eea;
+        private EventHandler<WorldMapFeatureUnlockedEventArgs> eeb, eec;
+        private float eej, ejc;
+        private int eek, eel, eem, een, eeo, ees, eeu, eez, efh, efi, efo, ehr, ehu, ehv, ehx, ehy, ehz, eia, eib, eic, eid, eie, eja, ejd, eje, ejf, ejg, ejh, eji, ejj, ejk, ejl;
+        private bool eep, eeq, eer, eet, ehl, ehm, eht, eix, eiy, eiz, ejb;
+        private List<Opponent> eev, eew;
+        private List<string> eex, efc, eiw;
+        private Opponent eey;
+        private Dictionary<string, int> efa, efb;
+        private List<Activity> efd, efe, eff;
+        private DateTime efg, efj;
+        private List<int> efk, efl, eik, eim;
+        private string efm, efn, eho, ehp, ehq, ehs, ehw;
+        private XpResource eif;
+        private WorldMapFeatures eig, eih, eii;
+        private GameTrackingManagerComponent.GameMode eij;
+        private List<BattleRewards> eil;
+        private List<CurrencyAmount> ein;
+
+        /// <summary>
+        /// Progress on each campaign map, keyed by map file.
+        /// </summary>
+        public Dictionary<string, MapProgression> SinglePlayerProgression { get { return worldMapProgressions; } set { worldMapProgressions = value; } }
+        /// <summary>
+        /// Progress on each challenge map, keyed by map file.
+        /// </summary>
+        public Dictionary<string, ChallengeMapProgression> ChallengeMapsProgression { get { return challengeMapProgressions; } set { challengeMapProgressions = value; } }
+        /// <summary>
+        /// Resources looted over all battles, one entry per resource type: gold, wood, stone, iron.
+        /// </summary>
+        public List<int> TotalLootedResources { get; set; }
+        /// <summary>
+        /// Map file of the last campaign map played, and of the map the last victory unlocked.
+        /// </summary>
+        public string LastPlayed { get; set; }
+        public string NewlyUnlocked { get; set; }
     }
 }

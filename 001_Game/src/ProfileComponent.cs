@@ -184,7 +184,7 @@ namespace Game
 			}
 
 			ClientMode = type;
-			Scene.RoomClient.ClientModeType = type;
+			Scene.RoomClient.ClientModeType = (RoomClient.ClientModeType)type;
 			return true;
 		}
 
@@ -372,7 +372,7 @@ namespace Game
 		{
 			string pvpName = PvpName;
 			// Create directory if it doesn't exist
-			string dirname = Path.GetDirectoryName(GameApplication.GetAbsolutePath(string.Format("Scenes/PVP/{0}/", pvpName)));
+			string dirname = System.IO.Path.GetDirectoryName(GameApplication.GetAbsolutePath(string.Format("Scenes/PVP/{0}/", pvpName)));
 			if (dirname.Length > 0 && !Directory.Exists(dirname))
 			{
 				Directory.CreateDirectory(dirname);
@@ -1179,7 +1179,7 @@ namespace Game
 
 				if (Scene.GetGameplay().GetComponent<HUDComponent>() != null)
 				{
-					Scene.GetGameplay().GetComponent<HUDComponent>().DispatchEvent("FADE_OUT", new Pair<int>(1));
+					Scene.GetGameplay().GetComponent<HUDComponent>().DispatchEvent("FADE_OUT", new MultiReturn<int>(1));
 					var gamePadControllerComponent = Scene.GetGlobalComponent<GamePadControllerComponent>();
 					if (gamePadControllerComponent != null)
 					{

@@ -203,7 +203,7 @@ namespace Game
 		/// <summary>
 		/// Begin has to be assigned before Duration, because Duration computes end from begin.
 		/// </summary>
-		public void ShowProgressBar(GameObject target, DateTime begin, Time duration, string icon, float iconScale)
+		public void ShowProgressBar(GameObject target, DateTime begin, Time duration, string icon, float iconScale = 1.0f)
 		{
 			Target = target;
 			Enabled = true;

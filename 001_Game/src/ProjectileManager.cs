@@ -73,7 +73,7 @@ namespace Game {
                 Vector3 targetPos = target == null ? targetPosition : target.WorldPosition;
                 float distance = (targetPos - startingPosition).Length;
                 logicTimeLeft = ConstantTime.FromSeconds(distance / projectileSpeed);
-                visualTimeLeft = TotalTime = logicTimeLeft;
+                visualTimeLeft = TotalTime = (Time)logicTimeLeft;
                 ProjectileDamage = projectileDamage;
                 this.isDefensive = isDefensive;
                 this.damageOrigin = damageOrigin;
@@ -320,7 +320,7 @@ namespace Game {
             this.logicStart = logicStart;
             end = target.WorldPosition;
             logicTimeLeft = flightDuration;
-            totalFlightDuration = visualTimeLeft = flightDuration;
+            totalFlightDuration = visualTimeLeft = (Time)flightDuration;
             this.damage = damage;
             this.isDefensive = isDefensive;
             this.damageOrigin = damageOrigin;

@@ -179,8 +179,8 @@ internal class PvPStarChestRewardComponent : RewardTableComponent
         // HUD hooks are wired only for the local player's object. OnStop removes them under the
         // same condition.
         if (GameObject == Scene.GetPlayer() && hud != null) {
-            hud.OverrideNativeFunction("NativeGetPVPChestProgress", new Func<object>(NativeGetPVPChestProgress), forComponent: true);
-            hud.OverrideNativeFunction("NativeGetPVPChestTimer", new Func<object>(NativeGetPVPChestTimer), forComponent: true);
+            hud.OverrideNativeFunction("NativeGetPVPChestProgress", new Func<object>(NativeGetPVPChestProgress), true);
+            hud.OverrideNativeFunction("NativeGetPVPChestTimer", new Func<object>(NativeGetPVPChestTimer), true);
             PvPChestFillEndListener = hud.AddEventListener("PVP_CHEST_FILL_END", new Action<Dictionary<string, object>>(ClaimRewards));
 	    }
     }
@@ -257,7 +257,7 @@ internal class PvPStarChestRewardComponent : RewardTableComponent
 
     protected override int GetChance(object[] reward, Database.Table table) {
         int chance = 0;
-        Database.TryConvert(reward[table.GetFieldIndex("ChanceTier" + chestTier)], out chance);
+        Database.TryConvert(reward[table.GetFieldIndex("ChanceTier" + chestTier)], ref chance);
         return chance;
     }
 
@@ -313,7 +313,7 @@ internal class PvPStarChestRewardComponent : RewardTableComponent
 			PvPStars = 0;
         }
 
-        lootChestsComponent.AddLootChestWithRewardList(PreparedRewards, type: LootChestsComponent.LootChestType.PvPStar, canTimeout: true, isCollected: true);
+        lootChestsComponent.AddLootChestWithRewardList(PreparedRewards, type: LootChestsComponent.LootChestType.PvPStar);
 
         var hud = Scene.GetGameplay().GetComponent<HUDComponent>();
         if (hud != null)

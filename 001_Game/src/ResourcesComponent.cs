@@ -289,7 +289,7 @@ namespace Game
 
             if (Scene.GetGlobalComponent<PhaseComponent>().CurrentPhase == PhaseComponent.Phase.Attack)
             {
-                GameplayComponent gameplay = Scene.GetGameplay();
+                GameObject gameplay = Scene.GetGameplay();
                 gameplay.GetComponent<AttackPhaseComponent>().OnBattlePhaseChange += AttackPhase_OnBattlePhaseChange;
             }
         }

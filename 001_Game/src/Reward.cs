@@ -542,7 +542,7 @@ namespace Game
                         // A card reset empties both the collection and the deck and ignores Qty.
                         cc.CardCollection.Clear();
                         cc.CardDeck.Clear();
-                        cc.UpdateHUD();
+                        cc.UpdateHUD(false);
                         break;
 					default:
 					{

@@ -124,7 +124,7 @@ namespace Game
 		[RPC]
 		void CreateRootCageSpell()
 		{
-			if (!Command("CreateRootCageSpell"))
+			if (!this.Command("CreateRootCageSpell"))
 				return;
 			
 			// Subscribed only once the cage is actually created, so OnStop's unsubscribe must
@@ -248,7 +248,7 @@ namespace Game
 				SoldierComponent soldier = u.GetComponent<SoldierComponent>();
 				if (soldier != null)
 				{
-					soldier.EndSlowDown(SpeedModifier.RootCage);
+					soldier.EndSlowDown(SpeedModifier.RootCage, 0.0f);
 				}
 			}
 			m_targetUnits.Clear();

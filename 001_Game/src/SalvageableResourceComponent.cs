@@ -115,7 +115,7 @@ namespace Game
                 if (hud != null)
                 {
                     string message = LocalizationManager.FormatString(buildPhase.SalvageKeepLevelRequiredMsgId, KeepLevelRequired);
-                    hud.DispatchEvent("SHOW_ERROR_MESSAGE", Single.Create(message));
+                    hud.DispatchEvent("SHOW_ERROR_MESSAGE", MultiReturn.Create(message));
                 }
             }
         }
@@ -153,7 +153,7 @@ namespace Game
 
                     Vector2 pos = Scene.MainCamera.WorldToScreenRatio(GetComponent<BuildingComponent>().FloorAxisBox.MinEdge);
 
-                    hud.DispatchEvent("SHOW_OPTIONS_PANEL", Quintuple.Create(
+                    hud.DispatchEvent("SHOW_OPTIONS_PANEL", MultiReturn.Create(
                         GetComponent<IdComponent>().ComponentId,
                         true,
                         pos.X,
@@ -231,7 +231,7 @@ namespace Game
             {
                 if (missingResources[i] > 0)
                 {
-                    data.Add(Pair.Create(resources.GetResource((ResourcesComponent.ResourceType)i).Name, Single.Create(missingResources[i])));
+                    data.Add(Pair.Create(resources.GetResource((ResourcesComponent.ResourceType)i).Name, MultiReturn.Create(missingResources[i])));
                 }
             }
             hud.AddEventListener("PAYGEM_POPUP_PROMPT", (Action<Dictionary<string, object>>)ConfirmSalvageWithGems);

@@ -459,17 +459,17 @@ namespace Game
         /// The charge effect is hidden during an upgrade. It returns when the upgrade completes or
         /// is cancelled and StartCharging spawns it again.
         /// </summary>
-        void upgrade_UpgradeStarted(IRoutedEventNode sender, UpgradeEventArgs e)
+        void upgrade_UpgradeStarted(object sender, UpgradeEventArgs e)
         {
             RemoveChargeVfx();
         }
 
-        void upgrade_UpgradeStopped(IRoutedEventNode sender, UpgradeCompletedEventArgs e)
+        void upgrade_UpgradeStopped(object sender, UpgradeCompletedEventArgs e)
         {
             OnUpgradeStopped();
         }
 
-        void upgrade_UpgradeCancelled(IRoutedEventNode sender, UpgradeEventArgs e)
+        void upgrade_UpgradeCancelled(object sender, UpgradeEventArgs e)
         {
             OnUpgradeStopped();
         }

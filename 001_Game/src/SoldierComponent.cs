@@ -786,7 +786,7 @@ namespace Game
 					{
 						// Active bonuses compound multiplicatively: bonuses of 0.1 and 0.2 give
 						// 1.1 × 1.2 = 1.32, not 1.3.
-						commanderProfile.Bonus.Where(x => x.BonusType == BonusInfo.Type.UnitDamage && x.IsActive(Scene.Commander.TimeStamp)).ForEach(x => DamageBonusMultiplier *= 1f + x.Multiplier);
+						commanderProfile.Bonus.Where(x => x.BonusType == StatueBonusType.PVEDamageBoost && x.IsActive(Scene.Commander.TimeStamp)).ForEach(x => DamageBonusMultiplier *= 1f + x.Multiplier);
 					}
 				}
 			}
@@ -1525,7 +1525,7 @@ namespace Game
 			bool isAttack = phase != null && phase.CurrentPhase == PhaseComponent.Phase.Attack;
 			if (colorTable != null)
 			{
-				if (attackPhase != null && attackPhase.IsPVPDuel && Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Duel)
+				if (attackPhase != null && attackPhase.IsPVPDuel && Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Defending)
 				{
 					// In a PVP duel, the local client's defenders use the player table and
 					// attackers use the enemy table.

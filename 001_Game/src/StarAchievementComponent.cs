@@ -92,7 +92,7 @@ namespace Game
                     if ( goal.Func() )
                     {
                         goal.Achieved = true;
-                        hud.DispatchEvent("SHOW_OBJECTIVE_STAR", new IntentMessage<string>(goal.MsgId) );
+                        hud.DispatchEvent("SHOW_OBJECTIVE_STAR", new MultiReturn<string>(goal.MsgId) );
                     }
                 }
             }

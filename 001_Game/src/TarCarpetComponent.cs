@@ -90,7 +90,7 @@ namespace Game
                 // Effects and sound are skipped when headless, so destroyTrigger and emitter stay
                 // null there; the end step checks both for null.
                 if (!Scene.Headless) {
-                    SceneLayer sceneLayer = Scene.Root;
+                    GameObject sceneLayer = Scene.Root;
 
                     if (TarVfxTemplate != null)
                         destroyTrigger = (IVfxEndTrigger) sceneLayer.AddGameObject (TarVfxTemplate, GameObject.WorldPosition).Components.FirstOrDefault (x => x is IVfxEndTrigger);

@@ -648,7 +648,7 @@ namespace Game
         protected override int GetChance(object[] reward, Table table)
         {
             int chance = 0;
-            Table.TryConvert<int>(reward[table.GetFieldIndex(prizesNames[(int)iPrizeType])], out chance);
+            Database.TryConvert<int>(reward[table.GetFieldIndex(prizesNames[(int)iPrizeType])], ref chance);
             return chance;
         }
 
@@ -784,7 +784,7 @@ namespace Game
 			}
 
 			// Achievements
-			PlayerProfileSceneExtentions.GetPlayer(Scene, false).GetComponent<AchievementComponent>().RefreshAchievement();
+			PlayerProfileSceneExtentions.GetPlayer(Scene, false).GetComponent<AchievementComponent>().RefreshAchievement(false);
 
 			// Update player stats
 			var profile = PlayerProfileSceneExtentions.GetPlayer(Scene, false).GetComponent<PlayerProfileComponent>();

@@ -30,7 +30,7 @@ namespace Game
         protected override void OnCreate()
         {
             base.OnCreate();
-            this.PrePool();
+            PoolHelper.PrePool(this);
         }
 
         public void Setup(int numExplosions, float areaDimension)

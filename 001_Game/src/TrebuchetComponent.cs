@@ -34,7 +34,7 @@ namespace Game
 		/// Shown at each landing point; none in headless mode.
 		/// </summary>
 		public Template ImpactTemplate { get; set; }
-		[Util.SoundAttribute]
+		[Ixtarex.Util.Sound]
 		public string ShotSfx { get; set; }
 
 		[DoNotSerialize]
@@ -123,7 +123,7 @@ namespace Game
 			}
 
 			if (!Scene.Headless && ImpactTemplate != null)
-				Scene.Root.AddGameObject(ImpactTemplate, target, flags: CreateOptions.Temporary);
+				Scene.Root.AddGameObject(ImpactTemplate, target);
 		}
 	}
 }

@@ -160,9 +160,9 @@ namespace Game
 			// were spawned.
 			if (Trebuchets.All((TrebuchetComponent x) => x.IsDone))
 			{
-				// The fade-out transition is built only once: after replacement its EndValue is 0,
+				// The fade-out transition is built only once: after replacement its Value1 is 0,
 				// so later ticks keep advancing the same transition instead of rebuilding it.
-				if (PostEffectTransition != null && PostEffectTransition.EndValue != 0f)
+				if (PostEffectTransition != null && PostEffectTransition.Value1 != 0f)
 				{
 					// The fade-out starts from the current dimming value and takes 0.5 s to reach
 					// 0, so a fade-in cut short by an early finish does not jump.

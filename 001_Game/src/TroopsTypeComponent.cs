@@ -66,7 +66,7 @@ namespace Game
                 {
                     SoldierComponent soldier = Template.GetExampleInstance().RootObject.GetComponent<SoldierComponent>();
                     AssetUpgradeComponent upgrade = soldier.GetComponent<AssetUpgradeComponent>();
-                    return upgrade.GetFailingConditionString(conditionsForLocked);
+                    return upgrade.GetFailingConditionString(conditionsForLocked, 1);
                 }
             }
 
@@ -515,7 +515,7 @@ namespace Game
                     //if level 1 then we are looking at an unlocked troop. Otherwise, we're checking that we meet the requirements
                     info.Locked = upgrade.Level == 1 ? !upgrade.CanUpgradeToLevel(UpgradeConditions.KeepLevelRequired | UpgradeConditions.BlacksmithLevelRequired
                         | UpgradeConditions.BarrackLevelRequired | UpgradeConditions.AltarLevelRequired
-                        | UpgradeConditions.ChapterCompleted | UpgradeConditions.ItemInInventory | UpgradeConditions.GuildWarshipLevelRequired | UpgradeConditions.VIPLevelRequired, out conditionsForLocked) : false;
+                        | UpgradeConditions.ChapterCompleted | UpgradeConditions.ItemInInventory | UpgradeConditions.GuildWarshipLevelRequired | UpgradeConditions.VIPLevelRequired, out conditionsForLocked, 1) : false;
 
                     info.conditionsForLocked = conditionsForLocked;
                 }

@@ -53,7 +53,7 @@ namespace Game
 			queuedTutorials.Enqueue(new Tuple<string, MethodBlock.EventOut>(tutorialName, end));
 			if(hud != null)
 			{
-				hud.DispatchEvent("ON_TUTORIAL", new ValueWrapper<bool>(true));
+				hud.DispatchEvent("ON_TUTORIAL", new MultiReturn<bool>(true));
 			}
 		}
 
@@ -70,7 +70,7 @@ namespace Game
 				if (hud != null && queuedTutorials.Count == 0)
 				{
 					hud.NativeRefreshRessources();
-					hud.DispatchEvent("ON_TUTORIAL", new ValueWrapper<bool>(false));
+					hud.DispatchEvent("ON_TUTORIAL", new MultiReturn<bool>(false));
 				}
 			}
 		}

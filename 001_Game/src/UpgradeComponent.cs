@@ -155,14 +155,13 @@ namespace Game
 			UpgradingFailedConditionId = "menu.UpgradeInProgress";
 		}
 		
-		public T GetValue<T>(string field, int level, T defaultValue)
+		public T GetValue<T>(string field, int level, T defaultValue = default(T))
 		{
-			// The row is found by matching the Level column. defaultValue must be non-null,
-			// because its runtime type picks the conversion.
+			// The row is found by matching the Level column; T picks the conversion.
 			object cell = table!=null ? table.GetCellByFieldValue<int>("Level", level, field) : null;
 			if (cell!=null)
 			{
-				object value = Database.ForceConvert(defaultValue.GetType(), cell);
+				object value = Database.ForceConvert(typeof(T), cell);
 				if (value!=null)
 					return (T)value;
 			}

@@ -343,7 +343,7 @@ namespace Game
 								Rewards = new List<RewardTableComponent.RewardRow.RewardDescription>() { 
 									new RewardTableComponent.RewardRow.RewardDescription( 
 										rewardType, 
-										whalesTable.GetCellByFieldValue<int>("Level", i, "Amount" + suffix).ForceConvert<int>(), 
+										Database.ForceConvert<int>(whalesTable.GetCellByFieldValue<int>("Level", i, "Amount" + suffix)), 
 										(whalesTable.GetCellByFieldValue<int>("Level", i, "CardRarity" + suffix) as string).Trim(),
 										(whalesTable.GetCellByFieldValue<int>("Level", i, "CardType" + suffix) as string).Trim(), 
 										(whalesTable.GetCellByFieldValue<int>("Level", i, "CardID" + suffix) as string).Trim()
@@ -512,7 +512,7 @@ namespace Game
 				
 				int chestsToGive = possibleChests - NumberOfMaxLevelChestsGiven;
 				
-				hudc.DispatchEvent("UPDATE_VIP_NOTIF", new zj<int>(chestsToGive), true);
+				hudc.DispatchEvent("UPDATE_VIP_NOTIF", new MultiReturn<int>(chestsToGive), true);
 			}
 		}
 		
@@ -553,7 +553,7 @@ namespace Game
 				PhaseComponent phaseComponent = Scene.GetGlobalComponent<PhaseComponent>();
 				bool canClickShop = (phaseComponent.CurrentPhase == PhaseComponent.Phase.Build) && hud.ShouldFreemiumBarButtonsBeClickable && IsPerkUnlocked("RuneShop");
 
-				hud.DispatchEvent("UPDATE_RESOURCES", new ajm<zf<int, int, bool, bool>>(new zf<int, int, bool, bool>(Crowns, Crowns, delayAnimation, canClickShop)));
+				hud.DispatchEvent("UPDATE_RESOURCES", new MultiReturn<MultiReturn<int, int, bool, bool>>(new MultiReturn<int, int, bool, bool>(Crowns, Crowns, delayAnimation, canClickShop)));
 			}
 		}
 		

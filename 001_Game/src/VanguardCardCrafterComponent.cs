@@ -37,13 +37,13 @@ namespace Game
 
             switch (CurrentCraftingPack)
             {
-                case (int)CraftingPackType.Regular:
+                case (int)CraftingType.Regular:
                     attackCards = RegularPackNumberOfAttackCards;
                     break;
-                case (int)CraftingPackType.Ultimate:
+                case (int)CraftingType.Ultimate:
                     attackCards = UltimatePackNumberOfAttackCards;
                     break;
-                case (int)CraftingPackType.Boosted:
+                case (int)CraftingType.Boosted:
                     attackCards = BoostedPackNumberOfAttackCards;
                     break;
             }

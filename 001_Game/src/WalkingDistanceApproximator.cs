@@ -109,7 +109,7 @@ namespace Game
 						else if(currentPos.DistanceSq(targetPos) >= MaxDistSq || pathfinding.IsPathClear(currentPos, targetPos, costFunc))
 							distancesSq[index][target] = -1;
 						else
-							distancesSq[index][target] = GameMath.Pow(pathfinding.PathLength(currentPos, targetPos, costFunc), 2);
+							distancesSq[index][target] = GameMath.Pow(pathfinding.PathLength(currentPos, targetPos, costFunc, float.MaxValue), 2);
 					}
 					else
 					{
@@ -162,7 +162,7 @@ namespace Game
 
 		private void CreateDebugMesh(Scene scene)
 		{
-			var go = scene.Root.AddGameObject("WalkableMesh");
+			var go = scene.Root.AddGameObject(name: "WalkableMesh");
 			this.debugMesh = go.AddComponent<GridMeshComponent>();
 			this.debugMesh.Area = new Rect(origin.X, origin.Z, SizeI * TileSize, NumTiles / SizeI * TileSize);
 			this.debugMesh.TileSize = TileSize;

@@ -81,55 +81,55 @@ namespace Game
 		public Template DeathVfx { get; set; } = null;
 
 		/// <summary>
-		/// Cost functions return -1 for cells that must be refused. This one accepts only free
-		/// cells and is used to test where a worker may stand or stop.
+		/// Cost functions return -1 for cells that must be refused. This one accepts only open
+		/// ground and narrow streets and is used to test where a worker may stand or stop.
 		/// </summary>
 		private readonly Func<int, int> validPositionFunc =
 			GamePathfindingComponent.MakeCostFunc(
-				freeCost: 0,
-				unwalkableCost: -1,
-				monsterCost: -1,
-				buildingExcludedCost: -1,
-				buildingWallCost: -1
+				narrowCost: 0,
+				wallCost: -1,
+				buildingCost: -1,
+				wallTowerCost: -1,
+				barricadeCost: -1
 			);
 
 		/// <summary>
-		/// Normal walking: a path may cross unwalkable cells (cost 5) or building walls (cost 10)
-		/// at a price, but never monsters or excluded building cells.
+		/// Normal walking: a path may cross walls (cost 5) or barricades (cost 10) at a price, but
+		/// never buildings or wall towers.
 		/// </summary>
 		private readonly Func<int, int> walkToFunc =
 			GamePathfindingComponent.MakeCostFunc(
-				freeCost: 1,
-				unwalkableCost: 5,
-				monsterCost: -1,
-				buildingExcludedCost: -1,
-				buildingWallCost: 10
+				narrowCost: 1,
+				wallCost: 5,
+				buildingCost: -1,
+				wallTowerCost: -1,
+				barricadeCost: 10
 			);
 
 		/// <summary>
-		/// Same as walkToFunc except monster cells cost 2 instead of being refused, so a fleeing
-		/// worker can still path through attackers to reach shelter.
+		/// Same as walkToFunc except building cells cost 2 instead of being refused, so a fleeing
+		/// worker can path into a building to reach shelter.
 		/// </summary>
 		private readonly Func<int, int> hideIntoFunc =
 			GamePathfindingComponent.MakeCostFunc(
-				freeCost: 1,
-				unwalkableCost: 5,
-				monsterCost: 2,
-				buildingExcludedCost: -1,
-				buildingWallCost: 10
+				narrowCost: 1,
+				wallCost: 5,
+				buildingCost: 2,
+				wallTowerCost: -1,
+				barricadeCost: 10
 			);
 
 		/// <summary>
-		/// Like validPositionFunc but also accepts unwalkable cells at cost 0, so a worker already
-		/// walking is not pushed aside just for crossing them.
+		/// Like validPositionFunc but also accepts walls at cost 0, so a worker already walking is
+		/// not pushed aside just for crossing them.
 		/// </summary>
 		private readonly Func<int, int> validWalkPositionFunc =
 			GamePathfindingComponent.MakeCostFunc(
-				freeCost: 0,
-				unwalkableCost: 0,
-				monsterCost: -1,
-				buildingExcludedCost: -1,
-				buildingWallCost: -1
+				narrowCost: 0,
+				wallCost: 0,
+				buildingCost: -1,
+				wallTowerCost: -1,
+				barricadeCost: -1
 			);
 
 		private float MinBuildingMoveDistance = 20;
@@ -463,15 +463,15 @@ namespace Game
 
 			// Finds the position with the least amount of other peasants around it,
 			// if we find none, then give a point on the building perimeter
-			var finalRes = possiblePositions.MaxByOrDefault(x =>
+			var finalRes = possiblePositions.Count == 0 ? building.LerpPerimeter((float)random.NextDouble()) : possiblePositions.MaxByOrDefault(x =>
 			{
 				// The nearest other peasant is found; with no others, the default is this worker
 				// itself, which still gives a distance.
 				var other = population.AllPeasants.Where(p => p != this.GameObject)
-				  .MinByOrDefault(p => p.WorldPosition.DistanceSq(x), this.GameObject);
+				  .MinByOrDefault(p => p.WorldPosition.DistanceSq(x)) ?? this.GameObject;
 
 				return other.WorldPosition.DistanceSq(x);
-			}, building.LerpPerimeter((float)random.NextDouble()));
+			});
 
 			return finalRes;
 		}

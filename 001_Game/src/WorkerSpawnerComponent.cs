@@ -111,12 +111,12 @@ namespace Game
 			ClearWorkers();
 		}
 
-		void UpgradeCancelled(IRoutedEventNode sender, UpgradeEventArgs e)
+		void UpgradeCancelled(object sender, UpgradeEventArgs e)
 		{
 			ForceSpawn();
 		}
 
-		void UpgradeCompleted(IRoutedEventNode sender, UpgradeCompletedEventArgs e)
+		void UpgradeCompleted(object sender, UpgradeCompletedEventArgs e)
 		{
 			ForceSpawn();
 		}

@@ -158,7 +158,7 @@ namespace Game
 
             // The overlay is built lazily through a factory, one SimpleOverlay per selected
             // object.
-            selectionOverlay = new SelectionOverlay(() => new SimpleOverlay(OverlayColor, OverlayMultiply));
+            selectionOverlay = new SelectionOverlay(() => new SimpleOverlay(OverlayColor, OverlayMultiply, 1f, 0.25f, 0.25f));
         }
 
         Template GetVfx(GameObject go)

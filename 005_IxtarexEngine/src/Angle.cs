@@ -84,15 +84,6 @@ namespace Ixtarex.Engine
 		public static Angle operator /(Angle lhs, float rhs) { return FromRadians(lhs.radians / rhs); }
 		public static float operator /(Angle lhs, Angle rhs) { return lhs.radians / rhs.radians; }
 
-		public static bool operator ==(Angle lhs, Angle rhs) { return lhs.radians == rhs.radians; }
-		public static bool operator !=(Angle lhs, Angle rhs) { return lhs.radians != rhs.radians; }
-		public static bool operator <(Angle lhs, Angle rhs) { return lhs.radians < rhs.radians; }
-		public static bool operator >(Angle lhs, Angle rhs) { return lhs.radians > rhs.radians; }
-		public static bool operator <=(Angle lhs, Angle rhs) { return lhs.radians <= rhs.radians; }
-		public static bool operator >=(Angle lhs, Angle rhs) { return lhs.radians >= rhs.radians; }
-
-		public override bool Equals(object obj) { return obj is Angle && this == (Angle)obj; }
-		public override int GetHashCode() { return radians.GetHashCode(); }
 		public override string ToString() { return Degrees + " deg"; }
 	}
 }

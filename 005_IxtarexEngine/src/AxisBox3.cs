@@ -86,14 +86,6 @@ namespace Ixtarex.Engine
 		}
 
 		/// <summary>
-		/// Inclusive on all faces.
-		/// </summary>
-		public bool Contains(Vector3 p)
-		{
-			return p.X >= MinEdge.X && p.Y >= MinEdge.Y && p.Z >= MinEdge.Z && p.X <= MaxEdge.X && p.Y <= MaxEdge.Y && p.Z <= MaxEdge.Z;
-		}
-
-		/// <summary>
 		/// Slab test of the infinite line through line.Start and line.End. On a hit, p0 and p1 are
 		/// where the line enters and leaves the box, in the order from Start to End.
 		/// </summary>

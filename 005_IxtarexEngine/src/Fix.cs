@@ -27,8 +27,6 @@ namespace Ixtarex.Engine
 		/// The smallest step, 1/65536.
 		/// </summary>
 		public static readonly Fix Epsilon = FromRaw(1);
-		public static readonly Fix MaxValue = FromRaw(long.MaxValue);
-		public static readonly Fix MinValue = FromRaw(long.MinValue);
 
 		public static Fix FromRaw(long raw)
 		{
@@ -87,14 +85,8 @@ namespace Ixtarex.Engine
 		/// <summary>
 		/// Rounded to the nearest step, halves away from zero.
 		/// </summary>
-		public static explicit operator Fix(float v) { return (Fix)(double)v; }
-		public static explicit operator Fix(double v) { return FromRaw((long)Math.Round(v * OneRaw, MidpointRounding.AwayFromZero)); }
+		public static explicit operator Fix(float v) { return FromRaw((long)Math.Round((double)v * OneRaw, MidpointRounding.AwayFromZero)); }
 		public static explicit operator float(Fix v) { return (float)((double)v.Raw / OneRaw); }
-		public static explicit operator double(Fix v) { return (double)v.Raw / OneRaw; }
-		/// <summary>
-		/// Truncates toward zero, like a float to int cast.
-		/// </summary>
-		public static explicit operator int(Fix v) { return (int)(v.Raw / OneRaw); }
 
 		public int CompareTo(Fix other) { return Raw.CompareTo(other.Raw); }
 		public int CompareTo(object obj) { return obj is Fix ? CompareTo((Fix)obj) : 1; }

@@ -10,9 +10,6 @@ namespace Ixtarex.Engine
 	{
 		public Fix radians;
 
-		public static readonly FixedAngle Zero;
-
-		public Fix Radians { get { return radians; } }
 		public Fix Degrees { get { return radians * (Fix)180 / GameMath.PiFixed; } }
 
 		public static FixedAngle FromRadians(Fix radians)
@@ -63,19 +60,5 @@ namespace Ixtarex.Engine
 		public static FixedAngle operator +(FixedAngle lhs, FixedAngle rhs) { return FromRadians(lhs.radians + rhs.radians); }
 		public static FixedAngle operator -(FixedAngle lhs, FixedAngle rhs) { return FromRadians(lhs.radians - rhs.radians); }
 		public static FixedAngle operator *(FixedAngle lhs, Fix rhs) { return FromRadians(lhs.radians * rhs); }
-		public static FixedAngle operator *(Fix lhs, FixedAngle rhs) { return FromRadians(lhs * rhs.radians); }
-		public static FixedAngle operator /(FixedAngle lhs, Fix rhs) { return FromRadians(lhs.radians / rhs); }
-
-		public static bool operator ==(FixedAngle lhs, FixedAngle rhs) { return lhs.radians == rhs.radians; }
-		public static bool operator !=(FixedAngle lhs, FixedAngle rhs) { return lhs.radians != rhs.radians; }
-		public static bool operator <(FixedAngle lhs, FixedAngle rhs) { return lhs.radians < rhs.radians; }
-		public static bool operator >(FixedAngle lhs, FixedAngle rhs) { return lhs.radians > rhs.radians; }
-
-		public override bool Equals(object obj) { return obj is FixedAngle && this == (FixedAngle)obj; }
-		public override int GetHashCode() { return radians.GetHashCode(); }
-		public override string ToString() { return Degrees + " deg"; }
-
-		public static explicit operator Angle(FixedAngle a) { return Angle.FromRadians((float)a.radians); }
-		public static explicit operator FixedAngle(Angle a) { return FromRadians((Fix)a.Radians); }
 	}
 }

@@ -13,25 +13,15 @@ namespace Ixtarex.Engine
 		public Fix Y;
 		public Fix Z;
 
-		public static readonly FixedVector3 Zero;
-		public static readonly FixedVector3 One;
 		public static readonly FixedVector3 Up;
-		public static readonly FixedVector3 Down;
 		public static readonly FixedVector3 Right;
-		public static readonly FixedVector3 Left;
 		public static readonly FixedVector3 Front;
-		public static readonly FixedVector3 Back;
 
 		static FixedVector3()
 		{
-			Zero	= new FixedVector3(Fix.Zero, Fix.Zero, Fix.Zero);
-			One		= new FixedVector3(Fix.One, Fix.One, Fix.One);
 			Up		= new FixedVector3(Fix.Zero, Fix.One, Fix.Zero);
-			Down	= new FixedVector3(Fix.Zero, -Fix.One, Fix.Zero);
 			Right	= new FixedVector3(Fix.One, Fix.Zero, Fix.Zero);
-			Left	= new FixedVector3(-Fix.One, Fix.Zero, Fix.Zero);
 			Front	= new FixedVector3(Fix.Zero, Fix.Zero, Fix.One);
-			Back	= new FixedVector3(Fix.Zero, Fix.Zero, -Fix.One);
 		}
 
 		public FixedVector3(Fix x, Fix y, Fix z) : this()
@@ -43,33 +33,13 @@ namespace Ixtarex.Engine
 
 		public Fix Length { get { return GameMath.Sqrt(LengthSq); } }
 		public Fix LengthSq { get { return X * X + Y * Y + Z * Z; } }
-		public bool IsZero { get { return X == Fix.Zero && Y == Fix.Zero && Z == Fix.Zero; } }
 
-		public static bool operator ==(FixedVector3 lhs, FixedVector3 rhs) { return lhs.X == rhs.X && lhs.Y == rhs.Y && lhs.Z == rhs.Z; }
-		public static bool operator !=(FixedVector3 lhs, FixedVector3 rhs) { return !(lhs == rhs); }
 		public static FixedVector3 operator +(FixedVector3 lhs, FixedVector3 rhs) { return new FixedVector3(lhs.X + rhs.X, lhs.Y + rhs.Y, lhs.Z + rhs.Z); }
-		public static FixedVector3 operator -(FixedVector3 lhs, FixedVector3 rhs) { return new FixedVector3(lhs.X - rhs.X, lhs.Y - rhs.Y, lhs.Z - rhs.Z); }
-		public static FixedVector3 operator -(FixedVector3 v) { return new FixedVector3(-v.X, -v.Y, -v.Z); }
 		public static FixedVector3 operator *(FixedVector3 lhs, Fix rhs) { return new FixedVector3(lhs.X * rhs, lhs.Y * rhs, lhs.Z * rhs); }
-		public static FixedVector3 operator *(Fix lhs, FixedVector3 rhs) { return new FixedVector3(lhs * rhs.X, lhs * rhs.Y, lhs * rhs.Z); }
-		public static FixedVector3 operator /(FixedVector3 lhs, Fix rhs) { return new FixedVector3(lhs.X / rhs, lhs.Y / rhs, lhs.Z / rhs); }
-
-		public override bool Equals(object obj) { return obj is FixedVector3 && this == (FixedVector3)obj; }
-		public bool Equals(FixedVector3 v) { return this == v; }
-
-		public override int GetHashCode()
-		{
-			int hash = 17;
-			hash = hash * 23 + X.GetHashCode();
-			hash = hash * 23 + Y.GetHashCode();
-			hash = hash * 23 + Z.GetHashCode();
-			return hash;
-		}
 
 		public override string ToString() { return string.Concat("(", X, ", ", Y, ", ", Z, ")"); }
 
 		public static explicit operator Vector3(FixedVector3 v) { return new Vector3((float)v.X, (float)v.Y, (float)v.Z); }
-		public static explicit operator FixedVector3(Vector3 v) { return new FixedVector3((Fix)v.X, (Fix)v.Y, (Fix)v.Z); }
 
 		public void Set(Fix x, Fix y, Fix z)
 		{
@@ -86,12 +56,6 @@ namespace Ixtarex.Engine
 			Z /= length;
 		}
 
-		public FixedVector3 GetNormalized()
-		{
-			Fix length = Length;
-			return new FixedVector3(X / length, Y / length, Z / length);
-		}
-
 		public Fix Dot(FixedVector3 rhs) { return X * rhs.X + Y * rhs.Y + Z * rhs.Z; }
 
 		public FixedVector3 Cross(FixedVector3 rhs)
@@ -104,13 +68,5 @@ namespace Ixtarex.Engine
 			// The clamp keeps rounding from pushing the cosine outside the domain of Acos.
 			return GameMath.Acos(GameMath.Clamp(Dot(rhs) / (Length * rhs.Length), -Fix.One, Fix.One));
 		}
-
-		public static Fix Distance(FixedVector3 lhs, FixedVector3 rhs) { return (lhs - rhs).Length; }
-		public static Fix DistanceSq(FixedVector3 lhs, FixedVector3 rhs) { return (lhs - rhs).LengthSq; }
-
-		/// <summary>
-		/// t is not clamped: values outside [0, 1] extrapolate.
-		/// </summary>
-		public static FixedVector3 Lerp(FixedVector3 lhs, FixedVector3 rhs, Fix t) { return (Fix.One - t) * lhs + t * rhs; }
 	}
 }

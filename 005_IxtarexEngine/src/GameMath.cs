@@ -67,7 +67,6 @@ namespace Ixtarex.Engine
 		public static float Sin(Angle a) { return (float)Math.Sin(a.Radians); }
 		public static float Cos(Angle a) { return (float)Math.Cos(a.Radians); }
 		public static float Tan(Angle a) { return (float)Math.Tan(a.Radians); }
-		public static Angle Asin(float v) { return Angle.FromRadians((float)Math.Asin(v)); }
 		public static Angle Acos(float v) { return Angle.FromRadians((float)Math.Acos(v)); }
 		public static Angle Atan2(float y, float x) { return Angle.FromRadians((float)Math.Atan2(y, x)); }
 		#endregion

@@ -276,7 +276,7 @@ namespace Ixtarex.Engine
 
 		public GridField<T> Field
 		{
-			get { return field; }
+			get { return this.field; }
 		}
 
 		/// <summary>

@@ -18,8 +18,6 @@ namespace Ixtarex.Engine
 			End = end;
 		}
 
-		public float Length { get { return (End - Start).Length; } }
-
 		/// <summary>
 		/// The point of the segment nearest to p.
 		/// </summary>

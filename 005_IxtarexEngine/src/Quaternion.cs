@@ -106,7 +106,7 @@ namespace Ixtarex.Engine
 		/// <summary>
 		/// Euler angles in degrees, the inverse of FromEulerDeg.
 		/// </summary>
-		public Vector3 ToEulerDeg()
+		Vector3 ToEulerDeg()
 		{
 			// Terms of the equivalent rotation matrix, each already doubled.
 			float xx = 2 * X * X, yy = 2 * Y * Y, zz = 2 * Z * Z;
@@ -162,14 +162,6 @@ namespace Ixtarex.Engine
 				pitch = (Angle.FromDegrees(180) + pitch).Normalize(AngleNormalizeMode.AroundZero);
 				yaw = (Angle.FromDegrees(180) - yaw).Normalize(AngleNormalizeMode.AroundZero);
 			}
-		}
-
-		/// <summary>
-		/// The conjugate, which is the inverse of a unit quaternion.
-		/// </summary>
-		public Quaternion Inverse()
-		{
-			return new Quaternion(-X, -Y, -Z, W);
 		}
 
 		/// <summary>

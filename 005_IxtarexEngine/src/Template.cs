@@ -445,7 +445,7 @@ namespace Ixtarex.Engine
 						gameObjectsById.TryGetValue(goProp.PropertyValue as string, out compGo);
 						if (compGo != null)
 						{
-							var newComp = compGo.AddComponent(cRef.ComponentType, headless);
+							var newComp = compGo.AddComponent(cRef.ComponentType, headless, null);
 							if (newComp != null)
 							{
 								if (!ShouldAutoBreak(scene))

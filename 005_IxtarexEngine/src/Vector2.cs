@@ -27,22 +27,12 @@ namespace Ixtarex.Engine
 		public float LengthSq { get { return X * X + Y * Y; } }
 		public bool IsZero { get { return X == 0 && Y == 0; } }
 
-		public static bool operator ==(Vector2 lhs, Vector2 rhs) { return lhs.X == rhs.X && lhs.Y == rhs.Y; }
-		public static bool operator !=(Vector2 lhs, Vector2 rhs) { return !(lhs == rhs); }
 		public static Vector2 operator +(Vector2 lhs, Vector2 rhs) { return new Vector2(lhs.X + rhs.X, lhs.Y + rhs.Y); }
 		public static Vector2 operator -(Vector2 lhs, Vector2 rhs) { return new Vector2(lhs.X - rhs.X, lhs.Y - rhs.Y); }
-		public static Vector2 operator -(Vector2 v) { return new Vector2(-v.X, -v.Y); }
 		public static Vector2 operator *(Vector2 lhs, float rhs) { return new Vector2(lhs.X * rhs, lhs.Y * rhs); }
 		public static Vector2 operator *(float lhs, Vector2 rhs) { return new Vector2(lhs * rhs.X, lhs * rhs.Y); }
-		/// <summary>
-		/// Componentwise product and quotient, not a dot product.
-		/// </summary>
-		public static Vector2 operator *(Vector2 lhs, Vector2 rhs) { return new Vector2(lhs.X * rhs.X, lhs.Y * rhs.Y); }
 		public static Vector2 operator /(Vector2 lhs, float rhs) { return new Vector2(lhs.X / rhs, lhs.Y / rhs); }
-		public static Vector2 operator /(Vector2 lhs, Vector2 rhs) { return new Vector2(lhs.X / rhs.X, lhs.Y / rhs.Y); }
 
-		public override bool Equals(object obj) { return obj is Vector2 && this == (Vector2)obj; }
-		public override int GetHashCode() { return X.GetHashCode() * 23 + Y.GetHashCode(); }
 		public override string ToString() { return string.Concat("(", X, ", ", Y, ")"); }
 
 		/// <summary>
@@ -53,12 +43,6 @@ namespace Ixtarex.Engine
 			float length = Length;
 			X /= length;
 			Y /= length;
-		}
-
-		public Vector2 GetNormalized()
-		{
-			float length = Length;
-			return new Vector2(X / length, Y / length);
 		}
 
 		/// <summary>

@@ -100,7 +100,6 @@ namespace Ixtarex.Engine
 		}
 
 		public float Dot(Vector3 rhs) { return X * rhs.X + Y * rhs.Y + Z * rhs.Z; }
-		public static float Dot(Vector3 lhs, Vector3 rhs) { return lhs.Dot(rhs); }
 
 		public Vector3 Cross(Vector3 rhs)
 		{

@@ -55,7 +55,7 @@ def ctype(t, marshal, where):
 
 decls = {}
 for f, s in code.items():
-    for m in re.finditer(r'\[\s*DllImport\s*\(([^)]*)\)\s*\]', s):
+    for m in re.finditer(r'\[\s*(?:System\.Runtime\.InteropServices\.)?DllImport(?:Attribute)?\s*\(([^)]*)\)\s*\]', s):
         if 'nativeengine' not in m.group(1) and 'Native.DllName' not in m.group(1):
             continue
         body = ' '.join(s[m.end():s.index(';', m.end())].split())

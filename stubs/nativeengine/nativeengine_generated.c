@@ -95,6 +95,82 @@ EXPORT void AnimatorComponent_SetIntValue(void* self, int variableIndex, int val
 EXPORT void AnimatorComponent_SetStateMachine(void* self, const char* stateMachine) { ne_set_str(self, "AnimatorComponent_StateMachine", stateMachine); }
 EXPORT void AnimatorComponent_SetVector3Value(void* self, int variableIndex, void* value) { }
 EXPORT void AnimatorComponent_UnloadAnimationPackage(void* self) { }
+EXPORT void BITrackingManager_CheatTest(void) { }
+EXPORT void BITrackingManager_CheckDownloadState(int state) { }
+EXPORT void BITrackingManager_DeleteAttackFrameIdData(const char* battleId) { }
+EXPORT void BITrackingManager_DisableGeoLocator(void) { }
+EXPORT void BITrackingManager_EnableGeoLocator(void) { }
+EXPORT void BITrackingManager_EndTrackingActionPhaseLoading(void) { }
+EXPORT void BITrackingManager_EndTrackingActionReconnect(void) { }
+EXPORT int BITrackingManager_GetAttackEndFrameId(const char* battleId) { return 0; }
+EXPORT int BITrackingManager_GetAttackStartFrameId(const char* battleId) { return 0; }
+EXPORT void* BITrackingManager_GetCredential(void) { return (void*)ne_get_str(0, "BITrackingManager_Credential"); }
+EXPORT unsigned int BITrackingManager_GetCredentialType(void) { return (unsigned int)(intptr_t)ne_get_int(0, "BITrackingManager_CredentialType"); }
+EXPORT void* BITrackingManager_GetCredentialTypeName(void) { return (void*)ne_get_str(0, "BITrackingManager_CredentialTypeName"); }
+EXPORT int BITrackingManager_GetHdDataRequestOrigin(void) { return (int)(intptr_t)ne_get_int(0, "BITrackingManager_HdDataRequestOrigin"); }
+EXPORT unsigned int BITrackingManager_GetLanguageId(void) { return (unsigned int)(intptr_t)ne_get_int(0, "BITrackingManager_LanguageId"); }
+EXPORT void* BITrackingManager_GetLastIAPContentID(void) { return (void*)ne_get_str(0, "BITrackingManager_LastIAPContentID"); }
+EXPORT unsigned char BITrackingManager_GetLocalStorageSavedBool(const char* key) { return 0; }
+EXPORT int BITrackingManager_GetLocalStorageSavedNumber(const char* key) { return 0; }
+EXPORT unsigned int BITrackingManager_GetLocalStorageSavedNumberUint(const char* key) { return 0; }
+EXPORT void* BITrackingManager_GetLocalStorageSavedString(const char* key) { return (void*)""; }
+EXPORT void BITrackingManager_GetLocation(void* ret) { ne_get_bytes(0, "BITrackingManager_Location", ret); }
+EXPORT unsigned int BITrackingManager_GetLocationBeforePause(void) { return (unsigned int)(intptr_t)ne_get_int(0, "BITrackingManager_LocationBeforePause"); }
+EXPORT void* BITrackingManager_GetRequestedAudioVariant(void) { return (void*)ne_get_str(0, "BITrackingManager_RequestedAudioVariant"); }
+EXPORT void* BITrackingManager_GetRequestedGraphicsVariant(void) { return (void*)ne_get_str(0, "BITrackingManager_RequestedGraphicsVariant"); }
+EXPORT unsigned int BITrackingManager_GetTrackingId(const char* enumName, const char* valueName) { return 0; }
+EXPORT void* BITrackingManager_GetTrackingKey_private(const char* key) { return 0; }
+EXPORT unsigned char BITrackingManager_HasBattleId(const char* battleId, const char* timeStamp) { return 0; }
+EXPORT unsigned char BITrackingManager_HasLocalStorageSavedNumber(const char* key) { return 0; }
+EXPORT unsigned char BITrackingManager_HasTrackingKey(const char* key) { return 0; }
+EXPORT unsigned char BITrackingManager_IsBanned(void) { return (unsigned char)(intptr_t)ne_get_int(0, "BITrackingManager_Banned"); }
+EXPORT unsigned char BITrackingManager_IsInFirstLaunch(void) { return (unsigned char)(intptr_t)ne_get_int(0, "BITrackingManager_InFirstLaunch"); }
+EXPORT unsigned char BITrackingManager_IsLocationValid(void) { return (unsigned char)(intptr_t)ne_get_int(0, "BITrackingManager_LocationValid"); }
+EXPORT unsigned char BITrackingManager_IsTransitioningToHdData(void) { return (unsigned char)(intptr_t)ne_get_int(0, "BITrackingManager_TransitioningToHdData"); }
+EXPORT void BITrackingManager_OnApplicationEnterBackground(void) { }
+EXPORT void BITrackingManager_OnApplicationEnterForeground(void) { }
+EXPORT void BITrackingManager_OnSceneLoaded(void) { }
+EXPORT unsigned char BITrackingManager_RemoveLocalStorageSavedNumber(const char* key) { return 0; }
+EXPORT void BITrackingManager_RemoveTrackingKey(const char* key) { }
+EXPORT void BITrackingManager_RequestAudioVariant(int whichAudioVariantId) { }
+EXPORT void BITrackingManager_RequestGraphicsVariant(int whichGraphicsVariantId) { }
+EXPORT void BITrackingManager_SaveAttackEndFrameId(const char* battleId, int FrameId) { }
+EXPORT void BITrackingManager_SaveAttackStartFrameId(const char* battleId, int FrameId) { }
+EXPORT void BITrackingManager_SaveLocalStorage(void) { }
+EXPORT void BITrackingManager_SetCallsFromNativeToManaged(void* trackInventory, void* trackNotification, void* trackNotificationLaunchResume, void* trackWSRedirection, void* getPlayerNicknameActiveFunction, void* onAskForInformation, void* socialMessage) { }
+EXPORT void BITrackingManager_SetHardCurrency(int hardCurrencyNewValue, int hardCurrencyOldValue) { }
+EXPORT void BITrackingManager_SetHdDataRequestOrigin(int whichHdDataRequestOrigin) { ne_set_int(0, "BITrackingManager_HdDataRequestOrigin", (int64_t)(intptr_t)whichHdDataRequestOrigin); }
+EXPORT void BITrackingManager_SetLocalStorageSavedNumber(const char* key, int value) { }
+EXPORT void BITrackingManager_SetLocalStorageSavedNumber0(const char* key, unsigned int value) { }
+EXPORT void BITrackingManager_SetLocalStorageSavedString(const char* key, const char* value) { }
+EXPORT void BITrackingManager_SetLocationRedirection(int location, int redirection, unsigned char isWSRedirection, unsigned char isDirectPurchase) { }
+EXPORT void BITrackingManager_SetMethodInfoData(const char* jsonData) { ne_set_str(0, "BITrackingManager_MethodInfoData", jsonData); }
+EXPORT void BITrackingManager_SetNickNameActive(const char* nickname) { ne_set_str(0, "BITrackingManager_NickNameActive", nickname); }
+EXPORT void BITrackingManager_StartTrackingActionPhaseLoading(void) { }
+EXPORT void BITrackingManager_StartTrackingActionReconnect(void) { }
+EXPORT void BITrackingManager_TrackAnonymousSharingActivationResult(const char* usedTransferCode, int httpStatusCode) { }
+EXPORT void BITrackingManager_TrackAnonymousTransferCodeGeneration(const char* obtainedTransferCode, int httpStatusCode) { }
+EXPORT void BITrackingManager_TrackBanEvent(unsigned char banPlaced) { }
+EXPORT void BITrackingManager_TrackConnectToFed(unsigned char interactionResult) { }
+EXPORT void BITrackingManager_TrackDlcFailed(void) { }
+EXPORT void BITrackingManager_TrackDlcStarted(void) { }
+EXPORT void BITrackingManager_TrackDlcSuccess(void) { }
+EXPORT void BITrackingManager_TrackDownloadedHdData(void) { }
+EXPORT void BITrackingManager_TrackEvent_private(const char* eventName, const char* dataJson) { }
+EXPORT void BITrackingManager_TrackFriendsLoaded(void) { }
+EXPORT void BITrackingManager_TrackFriendsToLoad(void) { }
+EXPORT void BITrackingManager_TrackIapMenuCalled(void) { }
+EXPORT void BITrackingManager_TrackIapMenuLoaded(void) { }
+EXPORT void BITrackingManager_TrackJoinedTLE(const char* id, int rev, unsigned int gameMode, int progressIndex01, int progressIndex02, unsigned char automaticJoin) { }
+EXPORT void BITrackingManager_TrackMatchmakingConnectivity(unsigned char success) { }
+EXPORT void BITrackingManager_TrackMatchmakingTime(unsigned char start) { }
+EXPORT void BITrackingManager_TrackMultiPlayerConnectivity(unsigned char success) { }
+EXPORT void BITrackingManager_TrackOncePerDayTLE(const char* id, int rev, unsigned int gameMode, int progressIndex01, int progressIndex02) { }
+EXPORT void BITrackingManager_TrackReachedMainMenu(void) { }
+EXPORT void BITrackingManager_TrackReachedTLE(const char* id, int rev, int milestone, unsigned int gameMode, int progressIndex01, int progressIndex02) { }
+EXPORT void BITrackingManager_TrackServerEvent_private(const char* eventName, const char* fedId, const char* dataJson) { }
+EXPORT void BITrackingManager_TrackSinglePlayerConnectivity(unsigned char success) { }
+EXPORT void BITrackingManager_TrackTutorialInteraction(int stepID, int action) { }
 EXPORT void* BillboardComponent_Construct(void) { return ne_construct("BillboardComponent"); }
 EXPORT int BillboardComponent_GetBillboardOrientation(void* self) { return (int)(intptr_t)ne_get_int(self, "BillboardComponent_BillboardOrientation"); }
 EXPORT int BillboardComponent_GetBillboardType(void* self) { return (int)(intptr_t)ne_get_int(self, "BillboardComponent_BillboardType"); }
@@ -182,6 +258,7 @@ EXPORT void EmbeddedAnimatorComponent_SetTransitionLength(void* self, float leng
 EXPORT void EmbeddedAnimatorComponent_UpdateBlending(void* self, float deltaTimeMs) { }
 EXPORT void* FileSystemDLC_GetClientId(void) { return (void*)ne_get_str(0, "FileSystemDLC_ClientId"); }
 EXPORT void FileSystemDLC_SetDownloadFunction(void* downloadFunction) { ne_set_int(0, "FileSystemDLC_DownloadFunction", (int64_t)(intptr_t)downloadFunction); }
+EXPORT void* ForceComponent_Construct(void) { return ne_construct("ForceComponent"); }
 EXPORT void* FriendsComponent_Construct(int instance, void* onFriendListReady) { return ne_construct("FriendsComponent"); }
 EXPORT void FriendsComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT unsigned char FriendsComponent_IsFriend(void* self, const char* credential) { return 0; }
@@ -297,6 +374,63 @@ EXPORT void* GroundSpriteComponent_Construct(void) { return ne_construct("Ground
 EXPORT unsigned char HttpTrackingRequestManager_IsDataCenterSet(void) { return (unsigned char)(intptr_t)ne_get_int(0, "HttpTrackingRequestManager_DataCenterSet"); }
 EXPORT void HttpTrackingRequestManager_SetInitialParameters(const char* dataCenter, const char* clientId, const char* serverIP) { }
 EXPORT void HttpTrackingRequestManager_SetIsServer(unsigned char isServer) { ne_set_int(0, "HttpTrackingRequestManager_IsServer", (int64_t)(intptr_t)isServer); }
+EXPORT void InputManager_GetDPadValues(void* ret) { ne_get_bytes(0, "InputManager_DPadValues", ret); }
+EXPORT int InputManager_GetDownCount(int kc) { return 0; }
+EXPORT int InputManager_GetGamePadButtonDownCount(int kc) { return 0; }
+EXPORT int InputManager_GetGamePadButtonUpCount(int kc) { return 0; }
+EXPORT void InputManager_GetLeftAnalogStickValues(void* ret) { ne_get_bytes(0, "InputManager_LeftAnalogStickValues", ret); }
+EXPORT int InputManager_GetMaxTouches(void) { return (int)(intptr_t)ne_get_int(0, "InputManager_MaxTouches"); }
+EXPORT int InputManager_GetMouseDownCount(int kc) { return 0; }
+EXPORT void InputManager_GetMousePos(void* ret) { ne_get_bytes(0, "InputManager_MousePos", ret); }
+EXPORT int InputManager_GetMouseUpCount(int kc) { return 0; }
+EXPORT float InputManager_GetMouseWheel(void) { return (float)ne_get_num(0, "InputManager_MouseWheel"); }
+EXPORT void InputManager_GetRightAnalogStickValues(void* ret) { ne_get_bytes(0, "InputManager_RightAnalogStickValues", ret); }
+EXPORT void InputManager_GetTouch(int index, void* ret) { }
+EXPORT int InputManager_GetUpCount(int kc) { return 0; }
+EXPORT void* InputManager_GetVendorName(void) { return (void*)(intptr_t)ne_get_int(0, "InputManager_VendorName"); }
+EXPORT int InputManager_HasMouseMoved(void) { return 0; }
+EXPORT int InputManager_IsDown(int kc) { return 0; }
+EXPORT int InputManager_IsExtended(void) { return (int)(intptr_t)ne_get_int(0, "InputManager_Extended"); }
+EXPORT int InputManager_IsGamePadButtonDown(int btn) { return 0; }
+EXPORT int InputManager_IsGamePadButtonUp(int btn) { return 0; }
+EXPORT int InputManager_IsGamePadButtonWasPressed(int btn) { return 0; }
+EXPORT int InputManager_IsGamePadButtonWasReleased(int btn) { return 0; }
+EXPORT int InputManager_IsGamePadConected(void) { return (int)(intptr_t)ne_get_int(0, "InputManager_GamePadConected"); }
+EXPORT int InputManager_IsKeyboardVisible(void) { return (int)(intptr_t)ne_get_int(0, "InputManager_KeyboardVisible"); }
+EXPORT int InputManager_IsMouseDown(int kc) { return 0; }
+EXPORT int InputManager_IsMouseUp(int kc) { return 0; }
+EXPORT int InputManager_IsUp(int kc) { return 0; }
+EXPORT void InputManager_KeyboardEvent(unsigned char pressed, int key) { }
+EXPORT void InputManager_LockTouch(uint64_t touchId) { }
+EXPORT void InputManager_LockTouchToFlash(uint64_t touchId) { }
+EXPORT void InputManager_MouseMoveEvent(int X, int Y) { }
+EXPORT void InputManager_MousePressEvent(unsigned char pressed, int buttonId, int X, int Y) { }
+EXPORT void InputManager_ReleaseFlashTouch(int touchId) { }
+EXPORT void InputManager_Reset(void) { }
+EXPORT void InputManager_SetGamePadConected(unsigned char value) { ne_set_int(0, "InputManager_GamePadConected", (int64_t)(intptr_t)value); }
+EXPORT void InputManager_ShowKeyboard(unsigned char action) { }
+EXPORT void InputManager_SimulateTouchBeganOnCursor(void* pos, int touchID) { }
+EXPORT void InputManager_SimulateTouchEndedOnCursor(void* pos, int touchID) { }
+EXPORT void InputManager_SimulateTouchMovedOnCursor(void* pos, int touchID) { }
+EXPORT void InputManager_TouchMoveEvent(int Id, int X, int Y) { }
+EXPORT void InputManager_TouchPressEvent(int Id, unsigned char pressed, int X, int Y) { }
+EXPORT int InputManager_WasMousePressed(int kc) { return 0; }
+EXPORT int InputManager_WasMouseReleased(int kc) { return 0; }
+EXPORT int InputManager_WasPressed(int kc) { return 0; }
+EXPORT int InputManager_WasReleased(int kc) { return 0; }
+EXPORT void* LightComponent_Construct(void) { return ne_construct("LightComponent"); }
+EXPORT void LightComponent_GetAttenuation_private(void* self, void* ret) { ne_get_bytes(self, "LightComponent_Attenuation_private", ret); }
+EXPORT void LightComponent_GetDiffuseColor(void* self, void* ret) { ne_get_bytes(self, "LightComponent_DiffuseColor", ret); }
+EXPORT float LightComponent_GetIntensity(void* self) { return (float)ne_get_num(self, "LightComponent_Intensity"); }
+EXPORT int LightComponent_GetLightType_private(void* self) { return (int)(intptr_t)ne_get_int(self, "LightComponent_LightType_private"); }
+EXPORT float LightComponent_GetRadius_private(void* self) { return (float)ne_get_num(self, "LightComponent_Radius_private"); }
+EXPORT void LightComponent_GetSpecularColor(void* self, void* ret) { ne_get_bytes(self, "LightComponent_SpecularColor", ret); }
+EXPORT void LightComponent_SetAttenuation_private(void* self, void* value) { ne_set_bytes(self, "LightComponent_Attenuation_private", value, 12); }
+EXPORT void LightComponent_SetDiffuseColor(void* self, void* value) { ne_set_bytes(self, "LightComponent_DiffuseColor", value, 16); }
+EXPORT void LightComponent_SetIntensity(void* self, float value) { ne_set_num(self, "LightComponent_Intensity", value); }
+EXPORT void LightComponent_SetLightType_private(void* self, int value) { ne_set_int(self, "LightComponent_LightType_private", (int64_t)(intptr_t)value); }
+EXPORT void LightComponent_SetRadius_private(void* self, float value) { ne_set_num(self, "LightComponent_Radius_private", value); }
+EXPORT void LightComponent_SetSpecularColor(void* self, void* value) { ne_set_bytes(self, "LightComponent_SpecularColor", value, 16); }
 EXPORT void LobbyComponent_CancelRoomSearch(void* self) { }
 EXPORT void LobbyComponent_ConnectToLobby(void* self, const char* roomInfo, unsigned char isAutomatch) { }
 EXPORT void LobbyComponent_ConnectToLobby0(void* self, const char* host, int port) { }
@@ -506,6 +640,12 @@ EXPORT unsigned char PackConfiguration_IsDataVariantDlcEnabled(void) { return (u
 EXPORT void PackConfiguration_ResetPacksToMount(void) { }
 EXPORT void PackConfiguration_TryAndMountPacks(void) { }
 EXPORT unsigned char PackConfiguration_UpdateDataVariants(void) { return 0; }
+EXPORT void* ParticleSystemComponent_Construct(void) { return ne_construct("ParticleSystemComponent"); }
+EXPORT float ParticleSystemComponent_GetBirthRate(void* self) { return (float)ne_get_num(self, "ParticleSystemComponent_BirthRate"); }
+EXPORT int ParticleSystemComponent_GetHasParticlesAlive(void* self) { return (int)(intptr_t)ne_get_int(self, "ParticleSystemComponent_HasParticlesAlive"); }
+EXPORT float ParticleSystemComponent_GetLifetime(void* self) { return (float)ne_get_num(self, "ParticleSystemComponent_Lifetime"); }
+EXPORT void ParticleSystemComponent_SetBirthRate(void* self, float value) { ne_set_num(self, "ParticleSystemComponent_BirthRate", value); }
+EXPORT void ParticleSystemComponent_SetLifetime(void* self, float value) { ne_set_num(self, "ParticleSystemComponent_Lifetime", value); }
 EXPORT void* PathResolver_CachedServerFileListJsonName(void) { return (void*)""; }
 EXPORT void* PathResolver_IrisServerFileListJsonName(void) { return (void*)""; }
 EXPORT void* PathResolver_LocalFileListJsonName(void) { return (void*)""; }
@@ -670,6 +810,28 @@ EXPORT int ServerManager_private_StartServer(const char* path, void* onClientCon
 EXPORT void ServiceData_Destruct(void* self) { ne_forget(self); }
 EXPORT void* ServiceData_GetName(void* self) { return (void*)ne_get_str(self, "ServiceData_Name"); }
 EXPORT void* ServiceData_GetValue(void* self) { return (void*)ne_get_str(self, "ServiceData_Value"); }
+EXPORT void ShadowMapComponent_Activate_private(void* self) { }
+EXPORT void* ShadowMapComponent_Construct(void) { return ne_construct("ShadowMapComponent"); }
+EXPORT void ShadowMapComponent_Deactivate_private(void* self) { }
+EXPORT void ShadowMapComponent_Destruct(void* self) { ne_forget(self); }
+EXPORT void ShadowMapComponent_GetColor(void* self, void* ret) { ne_get_bytes(self, "ShadowMapComponent_Color", ret); }
+EXPORT float ShadowMapComponent_GetDepthFactor(void* self) { return (float)ne_get_num(self, "ShadowMapComponent_DepthFactor"); }
+EXPORT void ShadowMapComponent_GetDirection(void* self, void* ret) { ne_get_bytes(self, "ShadowMapComponent_Direction", ret); }
+EXPORT int ShadowMapComponent_GetLiSPEnabled(void* self) { return (int)(intptr_t)ne_get_int(self, "ShadowMapComponent_LiSPEnabled"); }
+EXPORT float ShadowMapComponent_GetMinVariance(void* self) { return (float)ne_get_num(self, "ShadowMapComponent_MinVariance"); }
+EXPORT int ShadowMapComponent_GetShadowMapSize(void* self) { return (int)(intptr_t)ne_get_int(self, "ShadowMapComponent_ShadowMapSize"); }
+EXPORT int ShadowMapComponent_GetVarianceFilterKernelSize(void* self) { return (int)(intptr_t)ne_get_int(self, "ShadowMapComponent_VarianceFilterKernelSize"); }
+EXPORT void ShadowMapComponent_Render(void* self) { }
+EXPORT void ShadowMapComponent_SetColor(void* self, void* value) { ne_set_bytes(self, "ShadowMapComponent_Color", value, 16); }
+EXPORT void ShadowMapComponent_SetDepthFactor(void* self, float value) { ne_set_num(self, "ShadowMapComponent_DepthFactor", value); }
+EXPORT void ShadowMapComponent_SetDirection(void* self, void* value) { ne_set_bytes(self, "ShadowMapComponent_Direction", value, 12); }
+EXPORT void ShadowMapComponent_SetDirty(void* self, unsigned char dirty) { ne_set_int(self, "ShadowMapComponent_Dirty", (int64_t)(intptr_t)dirty); }
+EXPORT void ShadowMapComponent_SetFilteringMethod(void* self, int filteringMethod) { ne_set_int(self, "ShadowMapComponent_FilteringMethod", (int64_t)(intptr_t)filteringMethod); }
+EXPORT void ShadowMapComponent_SetLiSPEnabled(void* self, unsigned char value) { ne_set_int(self, "ShadowMapComponent_LiSPEnabled", (int64_t)(intptr_t)value); }
+EXPORT void ShadowMapComponent_SetMinVariance(void* self, float value) { ne_set_num(self, "ShadowMapComponent_MinVariance", value); }
+EXPORT void ShadowMapComponent_SetShadowMapSize(void* self, int shadowMapSize) { ne_set_int(self, "ShadowMapComponent_ShadowMapSize", (int64_t)(intptr_t)shadowMapSize); }
+EXPORT void ShadowMapComponent_SetShadowMapType(void* self, int shadowMapType) { ne_set_int(self, "ShadowMapComponent_ShadowMapType", (int64_t)(intptr_t)shadowMapType); }
+EXPORT void ShadowMapComponent_SetVarianceFilterKernelSize(void* self, int value) { ne_set_int(self, "ShadowMapComponent_VarianceFilterKernelSize", (int64_t)(intptr_t)value); }
 EXPORT void SocialComponent_CheckFacebookOpenUrl(void* self) { }
 EXPORT void SocialComponent_ClearLeaderboardCache(void* self) { }
 EXPORT void SocialComponent_CompleteGameCenterAchievement_private(void* self, const char* achievementID) { }
@@ -760,6 +922,19 @@ EXPORT void SpriteManager_LoadAtlas_private(const char* text, const char* direct
 EXPORT void SpriteManager_SetDepthOffset(float value) { ne_set_num(0, "SpriteManager_DepthOffset", value); }
 EXPORT void SpriteManager_SetMipmapBias(float value) { ne_set_num(0, "SpriteManager_MipmapBias", value); }
 EXPORT void SpriteManager_UnloadAllTextures_private(void) { }
+EXPORT void StaticBatchingComponent_AddInvariantHierarchy(void* self, void* gameObjectHandle) { }
+EXPORT void StaticBatchingComponent_AddMesh(void* self, void* mesh) { }
+EXPORT void StaticBatchingComponent_Clear(void* self) { }
+EXPORT void StaticBatchingComponent_ClearInvariantBatches(void* self) { }
+EXPORT void StaticBatchingComponent_CompileInvariantBatches(void* self) { }
+EXPORT void* StaticBatchingComponent_Construct(void) { return ne_construct("StaticBatchingComponent"); }
+EXPORT void StaticBatchingComponent_DoCompileInvariantBatches(void* self) { }
+EXPORT int StaticBatchingComponent_GetTintBatch(void* self) { return (int)(intptr_t)ne_get_int(self, "StaticBatchingComponent_TintBatch"); }
+EXPORT void StaticBatchingComponent_RemoveMesh(void* self, void* mesh, unsigned char setVisible, unsigned char keepInBatches) { }
+EXPORT void StaticBatchingComponent_SetSegmentsVisible(void* self, void* mesh, unsigned char segmentsVisible) { }
+EXPORT void StaticBatchingComponent_SetTintBatch(void* self, unsigned char tintBatch) { ne_set_int(self, "StaticBatchingComponent_TintBatch", (int64_t)(intptr_t)tintBatch); }
+EXPORT void StaticBatchingComponent_TouchMesh(void* self, void* mesh) { }
+EXPORT void StaticBatchingComponent_UpdateBatches(void* self) { }
 EXPORT void* SyslogLogger_Construct(void) { return ne_construct("SyslogLogger"); }
 EXPORT void SyslogLogger_Destruct(void* self) { ne_forget(self); }
 EXPORT void SyslogLogger_OpenSyslog(const char* ident) { }
@@ -775,6 +950,14 @@ EXPORT unsigned char TalrolinXtraData_GetPropertyAsBool(void* self, const char* 
 EXPORT float TalrolinXtraData_GetPropertyAsFloat(void* self, const char* name) { return 0; }
 EXPORT int TalrolinXtraData_GetPropertyAsInt(void* self, const char* name) { return 0; }
 EXPORT void* TalrolinXtraData_GetPropertyAsNativeString(void* self, const char* name) { return 0; }
+EXPORT void* TechniqueMapComponent_Construct(void) { return ne_construct("TechniqueMapComponent"); }
+EXPORT void TechniqueMapComponent_Destruct(void* self) { ne_forget(self); }
+EXPORT int TechniqueMapComponent_GetCurrentTechniqueMap_private(void* self) { return (int)(intptr_t)ne_get_int(self, "TechniqueMapComponent_CurrentTechniqueMap_private"); }
+EXPORT int TechniqueMapComponent_GetTechniqueMapCount(void* self) { return (int)(intptr_t)ne_get_int(self, "TechniqueMapComponent_TechniqueMapCount"); }
+EXPORT void* TechniqueMapComponent_GetTechniqueMapName(void* self, int index) { return (void*)""; }
+EXPORT void TechniqueMapComponent_LoadFromFile_private(void* self, const char* fileName) { }
+EXPORT void TechniqueMapComponent_SetCurrentTechniqueMap_private(void* self, int value) { ne_set_int(self, "TechniqueMapComponent_CurrentTechniqueMap_private", (int64_t)(intptr_t)value); }
+EXPORT void TechniqueMapComponent_Unload_private(void* self) { }
 EXPORT void* Texture_CreateGlitchTexture_private(const char* name, int width, int height, int format, unsigned char mipMaps) { return 0; }
 EXPORT void Texture_Destruct(void* self) { ne_forget(self); }
 EXPORT void Texture_GenerateMipMaps_private(void* texture) { }

@@ -76,7 +76,10 @@ namespace Game.Controls
 		{
 		}
 
-		protected abstract bool IsValid(Vector3 targetPosition);
+		protected virtual bool IsValid(Vector3 targetPosition)
+		{
+			return IsValid(targetPosition, GamePathfindingComponent.LargeEmpty);
+		}
 
 		/// <summary>
 		/// A target is valid when it may be targeted and is still alive.
@@ -161,7 +164,7 @@ namespace Game.Controls
 			if (controlsManager.TapAndDragArrowTemplate == null)
 				return null;
 
-			GameObject go = controlsManager.GameObject.AddGameObject(controlsManager.TapAndDragArrowTemplate, null, null, "CommandArrow", CreateOptions.All);
+			GameObject go = controlsManager.GameObject.AddGameObject(controlsManager.TapAndDragArrowTemplate, null, null, "CommandArrow");
 			// The arrow starts hidden; the controls show it through Visible.
 			go.Enabled = false;
 			return go.GetComponent<CommandArrowComponent>();

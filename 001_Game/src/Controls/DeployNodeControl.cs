@@ -55,7 +55,7 @@ namespace Game.Controls
 			base.OnUpdate();
 			
 			// In online PvP the defending client cannot issue commands, so updates stop here.
-			if(Scene.RoomClient.RoomCurrentType == RoomClientComponent.RoomType.OnlinePvp)
+			if(Scene.RoomClient.RoomCurrentType == RoomClientComponent.RoomType.PVPDuelRoom)
 			{
 				if(Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Defending)
 				{

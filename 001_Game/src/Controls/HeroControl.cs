@@ -37,7 +37,7 @@ namespace Game.Controls
 			base.OnUpdate();
 			
 			// In online PvP only the attacking client may steer the hero.
-			if(Scene.RoomClient.RoomCurrentType == RoomClientComponent.RoomType.OnlinePvp)
+			if(Scene.RoomClient.RoomCurrentType == RoomClientComponent.RoomType.PVPDuelRoom)
 			{
 				var profile = Scene.GetGlobalComponent<ProfileComponent>();
 				if(profile != null && profile.ClientMode != ProfileComponent.ClientModeType.Attacking)

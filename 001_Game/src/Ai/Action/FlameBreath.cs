@@ -219,7 +219,7 @@ namespace Game.Ai.Action
                         // Air units are always excluded. The gargoyle filter is added only when
                         // CanTargetFlyingUnits is true, so that flag narrows the targets rather
                         // than widening them.
-                        var excluded = ObjectTrackerComponent.ExcludeFilter.Air | (CanTargetFlyingUnits ? ObjectTrackerComponent.ExcludeFilter.FlyingScoutGargoyle : 0);
+                        var excluded = ObjectTrackerComponent.ExcludeFilter.Flying | (CanTargetFlyingUnits ? ObjectTrackerComponent.ExcludeFilter.Flying : 0);
                         bool lowTargetAround = objectTracker.GetAll(targeted, ai.Character.GameObject.WorldPosition, attacker.AttackRange, excluded).Any();
                         if (lowTargetAround)
                         {
