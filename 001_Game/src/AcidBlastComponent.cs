@@ -271,7 +271,7 @@ namespace Game
 			{
 				if (CastingVfx != null)
 				{
-					castingVfxObject = base.Scene.Root.AddGameObject(CastingVfx, base.GameObject.WorldPosition, default(Quaternion?), null, CreateOptions.ForceInstance);
+					castingVfxObject = base.Scene.Root.AddGameObject(CastingVfx, base.GameObject.WorldPosition, default(Quaternion?), null, CreateOptions.ForceUnpooled);
 				}
 				if (!string.IsNullOrEmpty(CastingSfx))
 				{

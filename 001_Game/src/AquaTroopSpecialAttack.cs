@@ -273,7 +273,7 @@ namespace Game
 
 				foreach (var soldier in soldiersFilteredByProtectionAlreadyGiven)
 				{
-					var shield = soldier.AddGameObject(AquaBubbleShield, soldier.WorldPosition, createOptions: CreateOptions.Internal)
+					var shield = soldier.AddGameObject(AquaBubbleShield, soldier.WorldPosition, options: CreateOptions.None)
 						.GetComponent<AquaBubbleShieldComponent>();
 
 					shield.BubbleShieldTimer = ConstantTime.FromSeconds(SpecialAttackBubbleDuration);

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Ixtarex.Engine;
 using Ixtarex.Sequences;
-using Game.CommandDefinitions;
 using Game;
 
 #region Disable Warnings
@@ -271,8 +270,8 @@ namespace Game
 
 			if (hud != null)
 			{
-				hud.DispatchEventShowLoading(new CommandData_Tuple<string, string>(LocalizationManager.ResolveStringId("menu.BattleSynchronizationErrorTitle"), LocalizationManager.ResolveStringId("menu.BattleSynchronizationError")), false);
-				hud.DispatchEvent("HIDE_LOADING_CANCEL_BUTTON", new CommandData_Empty());
+				hud.DispatchEventShowLoading(new MultiReturn<string, string>(LocalizationManager.ResolveStringId("menu.BattleSynchronizationErrorTitle"), LocalizationManager.ResolveStringId("menu.BattleSynchronizationError")), false);
+				hud.DispatchEvent("HIDE_LOADING_CANCEL_BUTTON", new { });
 			}
 
 			// Only the server of a non-duel battle returns to the build phase, ten seconds later

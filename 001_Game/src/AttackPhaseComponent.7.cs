@@ -53,7 +53,7 @@ namespace Game
 					this.CurrentBattlePhase = AttackPhaseComponent.BattlePhase.Scout;
 					if (this.hud != null)
 					{
-						this.hud.DispatchEvent("ON_MODE_CHANGE", new yt<int>(HUDComponent.HudMode.Scout.ToInt()));
+						this.hud.DispatchEvent("ON_MODE_CHANGE", new MultiReturn<int>(HUDComponent.HudMode.Scout.ToInt()));
 					}
 					if (!base.Scene.Headless)
 					{
@@ -68,7 +68,7 @@ namespace Game
 						this.CurrentBattlePhase = AttackPhaseComponent.BattlePhase.Visit;
 						if (this.hud != null)
 						{
-							this.hud.DispatchEvent("ON_MODE_CHANGE", new yt<int>(HUDComponent.HudMode.Visit.ToInt()));
+							this.hud.DispatchEvent("ON_MODE_CHANGE", new MultiReturn<int>(HUDComponent.HudMode.Visit.ToInt()));
 						}
 					}
 					else
@@ -148,7 +148,7 @@ namespace Game
 					this.hud.DispatchEvent("SET_HERO_ICON", null);
 					return;
 				}
-				this.hud.DispatchEvent("SET_HERO_ICON", new acu<string, string>(icon, icon2));
+				this.hud.DispatchEvent("SET_HERO_ICON", new MultiReturn<string, string>(icon, icon2));
 			}
 		}
 
@@ -248,7 +248,7 @@ namespace Game
 					if (this.hud != null)
 					{
 						Ixtarex.Engine.Time time = Ixtarex.Engine.Time.FromSeconds((float)raidCannotAttackUntil.TotalSeconds);
-						this.hud.DispatchEvent("SHOW_ERROR_MESSAGE", new ww<string, bool>(LocalizationManager.FormatString("menu.CrystalRaid_WaitTime", new object[]
+						this.hud.DispatchEvent("SHOW_ERROR_MESSAGE", new MultiReturn<string, bool>(LocalizationManager.FormatString("menu.CrystalRaid_WaitTime", new object[]
 						{
 							Game.Components.Utils.DateTimeUtil.FormatTime(time, true)
 						}), true));
@@ -472,16 +472,16 @@ namespace Game
 			if (this.hud != null)
 			{
 				Ixtarex.Engine.RecordingManager.TryStartRecordBattle(this.IsPVPDuel);
-				this.hud.DispatchEvent("HIDE_WORLD_MAP", new wy());
+				this.hud.DispatchEvent("HIDE_WORLD_MAP", new { });
 				if (!this.isInReplay)
 				{
 					if (this.IsPVPDuel && base.Scene.Synchronization.IsDefendingClient)
 					{
-						this.hud.DispatchEvent("ON_MODE_CHANGE", new yt<int>(HUDComponent.HudMode.Defence.ToInt()), true);
+						this.hud.DispatchEvent("ON_MODE_CHANGE", new MultiReturn<int>(HUDComponent.HudMode.Defence.ToInt()), true);
 					}
 					else
 					{
-						this.hud.DispatchEvent("ON_MODE_CHANGE", new yt<int>(HUDComponent.HudMode.Attack.ToInt()), true);
+						this.hud.DispatchEvent("ON_MODE_CHANGE", new MultiReturn<int>(HUDComponent.HudMode.Attack.ToInt()), true);
 					}
 				}
 				if (AttackPhaseComponent.isReplay)
@@ -576,7 +576,7 @@ namespace Game
 			TrainingGroundComponent[] array = base.Scene.EnumerateActiveComponents<TrainingGroundComponent>().ToArray<TrainingGroundComponent>();
 			TrainingGroundComponent trainingGroundComponent = array.FirstOrDefault((TrainingGroundComponent x) => x.GetComponent<HeroPodiumComponent>() != null);
 			bool flag = trainingGroundComponent != null && trainingGroundComponent.NumberTroopsBuilt > 0;
-			dictionary["hero"] = new acv<bool, string>(flag, flag ? this.troopsType.GetTroopInfos(trainingGroundComponent.CurrentSoldierType).GetIconForSkin(trainingGroundComponent.CurrentSoldierSkin) : "");
+			dictionary["hero"] = new MultiReturn<bool, string>(flag, flag ? this.troopsType.GetTroopInfos(trainingGroundComponent.CurrentSoldierType).GetIconForSkin(trainingGroundComponent.CurrentSoldierSkin) : "");
 			TrainingGroundComponent[] troopTrainingGrounds = TrainingGroundComponent.GetTroopTrainingGrounds(array).ToArray<TrainingGroundComponent>();
 			// Troop status is 0 when every training ground is empty, 2 when every one is full, and
 			// 1 otherwise. With no troop grounds at all, All returns true and the result is 0.
@@ -592,7 +592,7 @@ namespace Game
 					value = 2;
 				}
 			}
-			dictionary["troops"] = new acw<int>(value);
+			dictionary["troops"] = new MultiReturn<int>(value);
 			Ixtarex.Engine.GameObject player = base.Scene.GetPlayer(false);
 			CardDeckComponent cardDeckComponent = (player != null) ? player.GetComponent<CardDeckComponent>() : null;
 			int num = (cardDeckComponent != null) ? cardDeckComponent.CardDeck.Count : 0;
@@ -613,7 +613,7 @@ namespace Game
 					color = Ixtarex.Engine.Color.Orange;
 				}
 			}
-			dictionary["cards"] = new wv<string>(string.Concat(new object[]
+			dictionary["cards"] = new MultiReturn<string>(string.Concat(new object[]
 			{
 				"<font color='",
 				((Ixtarex.Engine.Color32)color).ToUInt((Ixtarex.Engine.PixelFormat)26),

@@ -552,7 +552,7 @@ namespace Game
 			}
 
 			// Add feedback
-			var gameObject = Scene.Root.AddGameObject(feedbackTemplate, options: CreateOptions.TemporaryNotStarted);
+			var gameObject = Scene.Root.AddGameObject(feedbackTemplate, options: CreateOptions.None);
 			// Markers sit on the ground plane: Y is always 0 whatever the target height.
 			gameObject.WorldPosition = new Vector3(targetLocation.X, 0, targetLocation.Z);
 			var resizeable = gameObject.GetComponent<ResizeableComponent>();

@@ -581,7 +581,7 @@ namespace Game
                 listToSend = nextUpgradeCost;
 
                 var isSpirit = troop is PetInfo;
-                var troopRunetype = isSpirit ? RuneComponent.Type.Pets : RuneComponent.Type.Troops;
+                var troopRunetype = isSpirit ? RuneComponent.Type.ReduceSpiritUpgrade : RuneComponent.Type.ReduceTroopUpgrade;
                 bool isBoosted;
 
                 // The row is keyed by the barrack level required, so the final list sorts rows by

@@ -64,7 +64,7 @@ namespace Game
             {
                 if (CastingVfx != null)
                 {
-                    Scene.Root.AddGameObject(CastingVfx, GameObject.WorldPosition, null, null, CreateOptions.DisableBounds);
+                    Scene.Root.AddGameObject(CastingVfx, GameObject.WorldPosition, null, null, CreateOptions.None);
                 }
             }
             state = State.Initialize;

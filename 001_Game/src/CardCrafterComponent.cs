@@ -1136,7 +1136,7 @@ namespace Game
                 Type = CurrentCraftingPack,
                 NumberOfCards = totalCardCrafted,
                 CardLevel = cardDeck.GetCardLevel(),
-                TimerSkipping = new TimerSkippingInfos((skipTimer ? TimerSkippingMethod.Gems : TimerSkippingMethod.Time), CraftingTimeRemaining, (skipTimer ? gemCost : 0))
+                TimerSkipping = new TimerSkippingInfos((skipTimer ? TimerSkippingMethod.Gems : TimerSkippingMethod.NotSkipped), CraftingTimeRemaining, (skipTimer ? gemCost : 0))
             });
 
             // A forced card list is used once and then cleared. Without one, cards are generated

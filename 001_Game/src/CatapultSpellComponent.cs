@@ -115,7 +115,7 @@ namespace Game
 
             if (!Scene.Headless && CatapultVisualTemplate != null)
             {
-                visualObject = Scene.Root.AddGameObject(CatapultVisualTemplate, startingPoint, null, null, CreateOptions.DisableBounds);
+                visualObject = Scene.Root.AddGameObject(CatapultVisualTemplate, startingPoint, null, null, CreateOptions.None);
             }
             lastPosition = startingPoint;
         }
@@ -148,7 +148,7 @@ namespace Game
 
             if (!Scene.Headless && CatapultExplosionTemplate != null)
             {
-                Scene.Root.AddGameObject(CatapultExplosionTemplate, explosionPoint, null, null, CreateOptions.DisableBounds);
+                Scene.Root.AddGameObject(CatapultExplosionTemplate, explosionPoint, null, null, CreateOptions.None);
                 if (!String.IsNullOrEmpty(CatapultExplosionSFX))
                 {
                     VoxManager.PlaySound(CatapultExplosionSFX, explosionPoint);

@@ -1,5 +1,5 @@
 using Ixtarex.Engine;
-using Ixtarex.Engine.Database;
+using static Ixtarex.Engine.Database;
 using Ixtarex.Logs;
 using Ixtarex.Sequences;
 using Ixtarex.Util;
@@ -34,7 +34,7 @@ namespace Game
 			// A request is added only when no pending request already exists for the same fed id.
 			// The incoming "name" has its "fed_id:" prefix removed before the comparison, which
 			// prevents duplicates.
-			if (data != null && MyGuild != null && !MyGuild.PendingRequests.Any(t => t.VersusFedId.Equals(((string)data["name"]).Replace("fed_id:", "")))) {
+			if (data != null && MyGuild != null && !MyGuild.PendingRequests.Any(t => t.RequesterCredential.Equals(((string)data["name"]).Replace("fed_id:", "")))) {
 				if (MyGuild != null) {
 					MyGuild.PendingRequests.Add(new ClanRequest(data));
 					if (!Scene.Headless) {
@@ -56,7 +56,7 @@ namespace Game
 		{
 			if (GetMemberList() != null)
 			{
-				ClanMember m = GetMemberList().FirstOrDefault(x => x.Id == data["name"].AsString());
+				ClanMember m = GetMemberList().FirstOrDefault(x => x.AccountId == data["name"].AsString());
 				if (m != null)
 				{
 					m.RequestTroops = new ClanMember.TroopRequest();
@@ -74,7 +74,7 @@ namespace Game
 			// An event about the local player joining does not add a member row. Instead it adopts
 			// the clan id and fetches the full guild.
 			if(data["name"].AsString() !=  PlayerProfileSceneExtentions.GetPlayer(Scene).GetComponent<PlayerProfileComponent>().Credential.Replace("fed_id:", "")){
-				if (GetMemberList() != null && !GetMemberList().Any(t => t.Id == data["name"].AsString())) {
+				if (GetMemberList() != null && !GetMemberList().Any(t => t.AccountId == data["name"].AsString())) {
 					Dictionary<string, object> userInfo = new Dictionary<string, object>();
 					userInfo["PlayerName"] = data["displayName"].AsString();
 					userInfo["PlayerLevel"] = data["playerLevel"].AsString();
@@ -101,7 +101,7 @@ namespace Game
 				MyGuild = null;
 			}
 			else if (GetMemberList() != null) {
-				GetMemberList().RemoveAll(x => x.Id == data["name"].AsString());
+				GetMemberList().RemoveAll(x => x.AccountId == data["name"].AsString());
 				if (!Scene.Headless) {
 					this.ClanRefreshed();
 				}
@@ -129,7 +129,7 @@ namespace Game
 				// before the lookup. A credential without the prefix becomes an empty string and
 				// matches no member, which leaves GuildRank unset.
 				myCredential = myCredential.StartsWith("fed_id:") ? myCredential.Substring("fed_id:".Length): "";
-				var member = MyGuild.Members.FirstOrDefault(t => t.Id == myCredential);
+				var member = MyGuild.Members.FirstOrDefault(t => t.AccountId == myCredential);
 				if (member != null) {
 					string stringRank = member.Rank.ToString();
 					// The rank's string form may carry a dotted qualifier. Only the part after the

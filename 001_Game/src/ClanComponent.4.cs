@@ -1,8 +1,7 @@
 using Ixtarex.Engine;
-using Ixtarex.Engine.Database;
+using static Ixtarex.Engine.Database;
 using Ixtarex.Util;
 using Game.Components.Utils;
-using Game.Tools;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -107,12 +107,12 @@ namespace Game
                         // the previous one.
                         popupListener = hud.AddEventListener("PROMOTE_TO_GENERAL", (Dictionary<string, object> info) =>
                         {
-                           JsonReader reader = new JsonReader(info.ToJson());
+                           JsonReader reader = new JsonReader(JsonFx.Json.JsonWriter.Serialize(info));
                            string status = reader.GetStringValue( "status");
                            if (status != "")
                            {
                                hud.DispatchEvent("SHOW_LOADING_PENDING", new Pair<string, bool>("", true));
-                               GetMyGuildById(Id, true, true);
+                               GetGuildById(Id, true, true);
                            }
                         });
                         // Assumes the target is still in MyGuild; if not, rankingOfferior is null
@@ -128,12 +128,12 @@ namespace Game
                         // "PROMOTE_TO_MASTER" tag and the member-promotion text.
                         popupListener = hud.AddEventListener("PROMOTE_TO_MASTER", (Dictionary<string, object> info) =>
                         {
-                            JsonReader reader = new JsonReader(info.ToJson());
+                            JsonReader reader = new JsonReader(JsonFx.Json.JsonWriter.Serialize(info));
                             string status = reader.GetStringValue( "status");
                             if (status != "")
                             {
                                 hud.DispatchEvent("SHOW_LOADING_PENDING", new Pair<string, bool>("", true));
-                                GetMyGuildById(Id, true, true);
+                                GetGuildById(Id, true, true);
                             }
                         });
                         ClanMember rankingOfferior = MyGuild.Members.FirstOrDefault(c => c.AccountId == credential) as ClanMember;
@@ -145,12 +145,12 @@ namespace Game
                     // use.
                     popupListener = hud.AddEventListener("DEMOTE_MEMBER", (Dictionary<string, object> info) =>
                     {
-                       JsonReader reader = new JsonReader(info.ToJson());
+                       JsonReader reader = new JsonReader(JsonFx.Json.JsonWriter.Serialize(info));
                        string status = reader.GetStringValue( "status");
                        if (status != "")
                        {
                            hud.DispatchEvent("SHOW_LOADING_PENDING", new Pair<string, bool>("", true));
-                           GetMyGuildById(Id, true, true);
+                           GetGuildById(Id, true, true);
                        }
                     });
                     ClanMember rankingOfferiorDemote = MyGuild.Members.FirstOrDefault(c => c.AccountId == credential) as ClanMember;
@@ -159,12 +159,12 @@ namespace Game
                 case "id_kick":
                     popupListener = hud.AddEventListener("KICK_MEMBER", (Dictionary<string, object> info) =>
                     {
-                       JsonReader reader = new JsonReader(info.ToJson());
+                       JsonReader reader = new JsonReader(JsonFx.Json.JsonWriter.Serialize(info));
                        string status = reader.GetStringValue( "status");
                        if (status != "")
                        {
                            hud.DispatchEvent("SHOW_LOADING_PENDING", new Pair<string, bool>("", true));
-                           GetMyGuildById(Id, true, true);
+                           GetGuildById(Id, true, true);
                        }
                     });
                     ClanMember rankingOfferiorKick = MyGuild.Members.FirstOrDefault(c => c.AccountId == credential) as ClanMember;
@@ -185,13 +185,13 @@ namespace Game
                 {
                     if (hud != null)
                     {
-                        hud.DispatchEvent("GUILD_JOIN_RESULT", new Wrapper<bool>(false));
+                        hud.DispatchEvent("GUILD_JOIN_RESULT", new MultiReturn<bool>(false));
                         // A request already pending to this same guild gets a different message
                         // from one pending to another guild.
                         if(id == PendingRequest.ConnectorId)
-                            hud.DispatchEvent("SHOW_ERROR_MESSAGE", new Wrapper<string>(LocalizationManager.ResolveStringId("menu.GuildRequestPendingTxt")));
+                            hud.DispatchEvent("SHOW_ERROR_MESSAGE", new MultiReturn<string>(LocalizationManager.ResolveStringId("menu.GuildRequestPendingTxt")));
                         else
-                            hud.DispatchEvent("SHOW_ERROR_MESSAGE", new Wrapper<string>(LocalizationManager.ResolveStringId("menu.GuildPending")));
+                            hud.DispatchEvent("SHOW_ERROR_MESSAGE", new MultiReturn<string>(LocalizationManager.ResolveStringId("menu.GuildPending")));
 
                     }
                 }
@@ -204,8 +204,8 @@ namespace Game
                     {
                         if (hud != null)
                         {
-                            hud.DispatchEvent("SHOW_ERROR_MESSAGE", new Wrapper<string>(LocalizationManager.ResolveStringId("menu.GuildMedalTxt")));
-                            hud.DispatchEvent("GUILD_JOIN_RESULT", new Wrapper<bool>(false));
+                            hud.DispatchEvent("SHOW_ERROR_MESSAGE", new MultiReturn<string>(LocalizationManager.ResolveStringId("menu.GuildMedalTxt")));
+                            hud.DispatchEvent("GUILD_JOIN_RESULT", new MultiReturn<bool>(false));
                         }
                     }
                     else
@@ -221,7 +221,7 @@ namespace Game
                             // This listener is added without the hud null check made just above.
                             popupListener = hud.AddEventListener("CONFIRM_JOIN_GUILD", (Dictionary<string, object> info) =>
                             {
-                                JsonReader reader = new JsonReader(info.ToJson());
+                                JsonReader reader = new JsonReader(JsonFx.Json.JsonWriter.Serialize(info));
                                 string status = reader.GetStringValue( "status");
                                 if (status != "")
                                 {
@@ -384,7 +384,7 @@ namespace Game
         {
             if (hud != null)
             {
-                hud.DispatchEvent("SHOW_LOADING_PENDING", new Wrapper<string>("menu.LoadingState"));
+                hud.DispatchEvent("SHOW_LOADING_PENDING", new MultiReturn<string>("menu.LoadingState"));
             }
             if (HasGuild())
             {
@@ -401,7 +401,7 @@ namespace Game
         {
             if (hud != null)
             {
-                hud.DispatchEvent("SHOW_LOADING_PENDING", new Wrapper<string>("menu.LoadingState"));
+                hud.DispatchEvent("SHOW_LOADING_PENDING", new MultiReturn<string>("menu.LoadingState"));
             }
             ClaimGuildGift(giftId);
         }
@@ -478,7 +478,7 @@ namespace Game
         {
             // The request goes to the backend only on the server. The handler is added on every
             // send, so GamePortal_RequestCompleted must handle each completion it receives.
-            if (!ComponentExtentions.Command(this, "ClaimGuildGift", new object[] { giftId } ))
+            if (!Ixtarex.Engine.ComponentExtentions.Command(this, "ClaimGuildGift", new object[] { giftId } ))
 	        {
                 return false;
             }
@@ -499,7 +499,7 @@ namespace Game
             if (!HasPerk(GuildPerk.PerkBoat))
                 return false;
 
-		    if (!ComponentExtentions.Command(this, "JoinClan", new object[] { id })) {
+		    if (!Ixtarex.Engine.ComponentExtentions.Command(this, "JoinClan", new object[] { id })) {
 			    return false;
 		    }
 		    if (Scene.IsServer()) {
@@ -677,7 +677,7 @@ namespace Game
         [RPC]
 	    public bool AcceptGuildRequest(string id, string credential, bool accepted)
 	    {
-		    if (!ComponentExtentions.Command(this, "AcceptGuildRequest", new object[] { id, credential, accepted })) {
+		    if (!Ixtarex.Engine.ComponentExtentions.Command(this, "AcceptGuildRequest", new object[] { id, credential, accepted })) {
 			    return false;
 		    }
 		    if (Scene.IsServer()) {
@@ -702,7 +702,7 @@ namespace Game
 	    [RPC]
 	    public bool SetTroopDonationNotificationShown(bool shown = true)
 	    {
-		    if (!ComponentExtentions.Command(this, "SetTroopDonationNotificationShown", new object[] { shown })) {
+		    if (!Ixtarex.Engine.ComponentExtentions.Command(this, "SetTroopDonationNotificationShown", new object[] { shown })) {
 			    return false;
 		    }
             GuildBoatComponent guildBoat = GameObject.Scene.EnumerateActiveComponents<GuildBoatComponent>().FirstOrDefault();

@@ -274,7 +274,7 @@ namespace Game
             {
                 // The profile is saved before the creation request goes out, so the state sent
                 // with the request matches what is stored.
-                Scene.GetGlobalComponent<ProfileComponent>().SaveProfile();
+                Scene.GetGlobalComponent<ProfileComponent>().SaveProfile(false);
                 GamePortalRequest request = new GamePortalRequest("GSCreateClan");
 
                 request.AddArgument("name", clanName);
@@ -682,7 +682,7 @@ namespace Game
                     // Once the player belongs to a clan, any earlier join request no longer
                     // applies.
                     PendingRequest = null;
-                    Scene.GetGlobalComponent<ProfileComponent>().SaveProfile();
+                    Scene.GetGlobalComponent<ProfileComponent>().SaveProfile(false);
                 }
                 else if (data.Has("request"))
                 {

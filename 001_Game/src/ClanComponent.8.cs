@@ -1,6 +1,5 @@
 using Ixtarex.Engine;
 using Game.Components.Utils;
-using Game.SceneActions;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -613,7 +612,7 @@ namespace Game
 
 										// Saved only when a HUD exists, because it sits inside the
 										// hud check.
-										Scene.GetGlobalComponent<ProfileComponent>().SaveProfile(maybe_offline: false);
+										Scene.GetGlobalComponent<ProfileComponent>().SaveProfile(disconnected: false);
 									}
 								}
 								break;
@@ -636,7 +635,7 @@ namespace Game
 
 								// Saved whether or not a HUD exists, so the removal persists even
 								// in headless scenes.
-								Scene.GetGlobalComponent<ProfileComponent>().SaveProfile(maybe_offline: false);
+								Scene.GetGlobalComponent<ProfileComponent>().SaveProfile(disconnected: false);
 
                                 if (hud != null)
                                 {

@@ -1,6 +1,6 @@
 using Game.Components.Utils;
 using Ixtarex.Engine;
-using Ixtarex.Engine.Database;
+using static Ixtarex.Engine.Database;
 using Ixtarex.Sequences;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,7 @@ using JsonFx.Json;
 using Ixtarex.Engine;
 using Ixtarex.Sequences;
 using Ixtarex.Logs;
-using LootChests;
+using GamePortalExceptions = Game.ProfileComponent.GamePortalError;
 
 namespace Game
 {

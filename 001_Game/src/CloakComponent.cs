@@ -96,7 +96,7 @@ namespace Game {
             if(wasCloaked && !soldier.IsCloaked) {
                 // Uncloak
                 if(UncloakVfx != null)
-                    Scene.Root.AddGameObject(UncloakVfx, GameObject.WorldPosition, hideFlags: CreateOptions.HideFlags | CreateOptions.PoolWhenDone);
+                    Scene.Root.AddGameObject(UncloakVfx, GameObject.WorldPosition, options: CreateOptions.ForcePooled);
                 
                 if(overlayHandler != null)
                     overlayHandler.FadeOutOverlay(cloakOverlay);

@@ -204,13 +204,13 @@ namespace Game
 		public override void OnStart()
 		{
 			base.OnStart();
-			var gameObject = GameObject.AddGameObject(ArrowHeadTemplate, null, null, "ArrowHead", CreateOptions.kDontUseHierarchicalPause);
+			var gameObject = GameObject.AddGameObject(ArrowHeadTemplate, null, null, "ArrowHead", CreateOptions.None);
 			gameObject.LocalScale = new Vector3(ArrowHeadSize.X, ArrowHeadSize.Y, ArrowHeadSize.Z);
 			arrowHead = new ArrowPart(gameObject);
 			lineSegments = new ArrowPart[MaxLineSegments];
 			for (int i = 0; i < lineSegments.Length; i++)
 			{
-				gameObject = GameObject.AddGameObject(LineTemplate, null, null, "LineSegment", CreateOptions.kDontUseHierarchicalPause);
+				gameObject = GameObject.AddGameObject(LineTemplate, null, null, "LineSegment", CreateOptions.None);
 				gameObject.LocalScale = new Vector3(LineSize.X, LineSize.Y, LineSize.Z);
 				gameObject.Enabled = false;
 				lineSegments[i] = new ArrowPart(gameObject);

@@ -134,7 +134,7 @@ namespace Game
                         if (fireVfxDestroyTrigger == null && FireVfx != null)
                         {
                             fireVfxObject = Scene.Root.AddGameObject(FireVfx, Firepoint,
-                                Quaternion.FromToRotation(Vector3.Right, AimDir), options: CreateOptions.PrePool);
+                                Quaternion.FromToRotation(Vector3.Right, AimDir), options: CreateOptions.ForcePooled);
                             fireVfxDestroyTrigger =
                                 fireVfxObject.Components.FirstOrDefault(x => x is IVfxEndTrigger) as IVfxEndTrigger;
                         }

@@ -112,7 +112,7 @@ namespace Game
 
             // Creation is deferred so radius and duration are copied onto the blast before
             // FinishCreate starts it.
-            GameObject go = this.Scene.Root.AddGameObject(this.IceBlastTemplate, this.GameObject.WorldPosition, null, null, CreateOptions.PleaseFinishCreateLater);
+            GameObject go = this.Scene.Root.AddGameObject(this.IceBlastTemplate, this.GameObject.WorldPosition, null, null, CreateOptions.SuspendCreate);
             IceBlastSpellComponent iceBlast = go.GetComponent<IceBlastSpellComponent>();
             iceBlast.BlastRadius = EffectRadius;
             iceBlast.FreezeDuration = FreezeDuration;

@@ -55,7 +55,7 @@ namespace Game
 
 		public GameObject Spawn(BaseTemplate template, List<Reward> rewards, List<bool> displayed, string costType, int costAmount, int standByTime, int time)
 		{
-			GameObject go = Scene.Root.AddGameObject(template, GameObject.WorldPosition, null, null, CreateOptions.DisableOnSynchronize);
+			GameObject go = Scene.Root.AddGameObject(template, GameObject.WorldPosition, null, null, CreateOptions.None);
 			Goblin goblin = go.GetComponent <Goblin>();
 			goblin.LocationId = this.RewardTable;
 			goblin.Init(rewards, displayed, costType, costAmount, standByTime, time);

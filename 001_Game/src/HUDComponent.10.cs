@@ -1,31 +1,9 @@
 using Ixtarex.Engine;
-using Ixtarex.SNS.ClientLib.Payment;
 using Ixtarex.Sequences;
 using Ixtarex.Util;
 using JsonFx.Json;
 using System;
-using Game.Components.Actions;
-using Game.Components.HUD.Collath;
-using Game.Components.Actions.City;
-using Game.Components.HUD.Shop;
-using Game.Components.City;
-using Game.Components.City.Walls;
-using Game.Components.City.Walls.WallCollapseRecover;
-using Game.Components.HUD.Utils;
-using Game.Components.City.Economy;
-using Game.Components.Material;
-using Game.Components.Infos;
 using Game.Components.Utils;
-using Game.Components.Bot;
-using Game.Components.City.TroopLab;
-using Game.Components.Gacha;
-using Game.Components.HUD.Shop.FTUE;
-using Game.Components.GameLogic;
-using Game.Components.Investments;
-using Game.Kingdom;
-using Game.Components.HeroesMenu2;
-using Game.Components.Monetization;
-using Game.Components.Monetization.Store;
 
 namespace Game
 {

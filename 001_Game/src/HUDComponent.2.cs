@@ -7,8 +7,6 @@ using System.IO;
 using System.Linq;
 
 using Ixtarex.Engine;
-using Ixtarex.Engine.Database;
-using Ixtarex.Engine.IAP;
 using Ixtarex.Util;
 using Ixtarex.Sequences;
 

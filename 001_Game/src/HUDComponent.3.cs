@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using Ixtarex.Engine;
 using Ixtarex.Sequences;
-using Ixtarex.Engine.CommandsGameLogic;
 using Game.Components.Utils;
 using JsonFx.Json;
 

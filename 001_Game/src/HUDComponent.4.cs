@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Ixtarex.Util;
 using Ixtarex.Engine;
-using Ixtarex.Engine.Debug;
 using Ixtarex.Sequences;
 using Ixtarex.Logs;
-using Extensions;
 
 namespace Game
 {

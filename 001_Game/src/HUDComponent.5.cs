@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ixtarex.Remoting;
 using Ixtarex.Logs;
 using Ixtarex.Engine;
 using Ixtarex.Sequences;
-using Ixtarex.Social;
 using Ixtarex.Util;
 
 namespace Game

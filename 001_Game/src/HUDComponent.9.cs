@@ -1,12 +1,8 @@
 using Ixtarex.Engine;
-using Ixtarex.Engine.Crm;
 using Ixtarex.Sequences;
-using Ixtarex.Engine.Loc;
 using System;
-using Ixtarex.Engine.Database;
 using Ixtarex.Logs;
 using MethodBlock = Ixtarex.Sequences.MethodBlock;
-using DBCom = Ixtarex.Engine.Database.Community;
 
 namespace Game
 {

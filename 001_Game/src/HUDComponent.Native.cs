@@ -4,9 +4,7 @@ using System.Linq;
 using System.Text;
 using Ixtarex.Engine;
 using JsonFx.Json;
-using Game.Components.AI;
 using Game.Components.Utils;
-using Game.Components.CardSpells;
 
 namespace Game
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Ixtarex.Engine;
 using Ixtarex.Util;
-using Ixtarex.ScriptLanguage;
 using System.Globalization;
 
 namespace Game

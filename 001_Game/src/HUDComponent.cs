@@ -4,16 +4,8 @@ using System.ComponentModel;
 using System.Reflection;
 using Ixtarex.Engine;
 using Ixtarex.Util;
-using Ixtarex.Util.UserInterface.GLU;
-using Ixtarex.Util.UserInterface.GLU.Animation;
-using Ixtarex.Util.UserInterface.GLU.Drawing;
-using Ixtarex.Logging;
-using Game.WorldExternalInterface;
-using Game.MapToolSettings;
 
 using Ixtarex.Sequences;
-using Game.AnalyticsAPI;
-using ASEventConnectorV2Script;
 using MethodBlock = Ixtarex.Sequences.MethodBlock;
 using JsonFx.Json;
 

@@ -194,7 +194,7 @@ namespace Game
                 if (!string.IsNullOrEmpty(JumpHitSFX))
                     VoxManager.PlaySound(JumpHitSFX, GameObject.WorldPosition);
                 if (JumpLandingVfx != null)
-                    Scene.Root.AddGameObject(JumpLandingVfx, GameObject.WorldPosition, options: CreateOptions.AutoDestroy);
+                    Scene.Root.AddGameObject(JumpLandingVfx, GameObject.WorldPosition, options: CreateOptions.None);
             }
 
             // This pass uses JumpEffectRadius (default 80), which is wider than the damage radius
@@ -281,7 +281,7 @@ namespace Game
                 if (LifeStealVfx != null)
                     Scene.Root.AddGameObject(LifeStealVfx, GameObject.WorldPosition, Quaternion.FromAngleAxis(
                         Vector3.AngleAroundAxis(Vector3.Front, GameObject.Front, Vector3.Up), Vector3.Up),
-                        options: CreateOptions.AutoDestroy);
+                        options: CreateOptions.None);
             }
         }
     }

@@ -128,7 +128,7 @@ namespace Game
             {
                 if (!Scene.Headless && AttackAltAuraVFX != null && attackAltAuraVFX == null)
                 {
-                    attackAltAuraVFX = GameObject.AddGameObject(AttackAltAuraVFX, CreateOptions.ManualUpdate);
+                    attackAltAuraVFX = GameObject.AddGameObject(AttackAltAuraVFX, options: CreateOptions.None);
                     if (attackAltAuraVFX != null)
                     {
                         attackAltAuraVFX.SetFlag(GameObject.FlagsType.SelfOnly, false);
@@ -157,7 +157,7 @@ namespace Game
                             soldier.speedModificationVFX = null;
                         }
 
-                        soldier.speedModificationVFX = soldier.GameObject.AddGameObject(AttackAltFrenzyVFX, CreateOptions.ManualUpdate);
+                        soldier.speedModificationVFX = soldier.GameObject.AddGameObject(AttackAltFrenzyVFX, options: CreateOptions.None);
                         if (soldier.speedModificationVFX != null)
                         {
                             soldier.speedModificationVFX.SetFlag(GameObject.FlagsType.SelfOnly, false);
@@ -276,7 +276,7 @@ namespace Game
                         if (direction.LengthSq > 0.01f)
                             quat = Quaternion.FromToRotation(Vector3.Front, direction.GetNormalized());
 
-                        Scene.Root.AddGameObject(AltAttackGunshotVFX, projectileSpawnPosition, quat, null, CreateOptions.ManualUpdate);
+                        Scene.Root.AddGameObject(AltAttackGunshotVFX, projectileSpawnPosition, quat, null, CreateOptions.None);
                     }
                     if (specialAttack && !string.IsNullOrEmpty(SpecialAttackPistolShotSFX))
                         VoxManager.PlaySound(SpecialAttackPistolShotSFX);
@@ -302,7 +302,7 @@ namespace Game
                         .Where(x => x.Deployed)
                         .ToList();
 
-                commandSpell = Scene.Root.AddGameObject(CommandAlliesTemplate, target.Position, CreateOptions.Synchronous).GetComponent<CommandSpellComponent>();
+                commandSpell = Scene.Root.AddGameObject(CommandAlliesTemplate, target.Position, options: CreateOptions.SuspendCreate).GetComponent<CommandSpellComponent>();
                 // The soldier list and the end handler are set before FinishCreate, so they are in
                 // place when the spell object finishes creating.
                 commandSpell.SoldiersToCommandOverride = soldiersInRange;

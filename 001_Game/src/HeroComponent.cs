@@ -110,7 +110,7 @@ namespace Game
                 if(PetRespawnDelay <= ConstantTime.Zero) {
                     var pet = troopsType.GetTroopInfos(petId);
                     // The pet spawns at the hero, rotated to face opposite the hero's front.
-                    var spawnedGo = Scene.Root.AddGameObject(pet.Template, GameObject.WorldPosition, Quaternion.FromAngleAxis(Vector3.AngleAroundAxis(Vector3.Front, -GameObject.Front, Vector3.Up), Vector3.Up), null, CreateOptions.DestroyWhenLevelEnds);
+                    var spawnedGo = Scene.Root.AddGameObject(pet.Template, GameObject.WorldPosition, Quaternion.FromAngleAxis(Vector3.AngleAroundAxis(Vector3.Front, -GameObject.Front, Vector3.Up), Vector3.Up), null, CreateOptions.None);
                     var skinComp = spawnedGo.GetComponent<SkinComponent>();
                     if(skinComp != null) skinComp.CurrentSkin = petSkin;
                     var petComp = spawnedGo.GetComponent<AttackPetComponent>();

@@ -176,7 +176,7 @@ namespace Game
       {
         if (BeamVfx != null)
         {
-          GameObject go = Scene.Root.AddGameObject(BeamVfx, position: BeamStartPosition, createOptions: CreateOptions.KeepLocalTransform);
+          GameObject go = Scene.Root.AddGameObject(BeamVfx, position: BeamStartPosition, options: CreateOptions.None);
           energyBeam = go.GetComponent<EnergyBeamComponent>();
 
           // A beam template without an EnergyBeamComponent is discarded so no orphan object stays
@@ -228,7 +228,7 @@ namespace Game
       {
         // BindToLifecycle ties the spell object to the scene lifecycle; FinishCreate is called
         // only after all fields below are set.
-        ArcaneMissilesSpellComponent spell = Scene.Root.AddGameObject(AltAttackTemplate, position: ArcaneMissileSpawnPosition, createOptions: CreateOptions.BindToLifecycle).GetComponent<ArcaneMissilesSpellComponent>();
+        ArcaneMissilesSpellComponent spell = Scene.Root.AddGameObject(AltAttackTemplate, position: ArcaneMissileSpawnPosition, options: CreateOptions.None).GetComponent<ArcaneMissilesSpellComponent>();
 
         if (vfxOverride != null)
         {

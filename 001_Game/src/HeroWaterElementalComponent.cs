@@ -316,7 +316,7 @@ namespace Game
 
                 // DontRevive is passed and FinishCreate is called only after the component fields
                 // are set, so the sphere starts with the caster's values.
-                Ixtarex.Engine.GameObject castObject =  this.Scene.Root.AddGameObject(this.AquaSphereTemplate, this.GameObject.WorldPosition, rotation, null, Ixtarex.Engine.CreateOptions.DontRevive);
+                Ixtarex.Engine.GameObject castObject =  this.Scene.Root.AddGameObject(this.AquaSphereTemplate, this.GameObject.WorldPosition, rotation, null, Ixtarex.Engine.CreateOptions.None);
 
                 AquaSphereComponent aquaSphere = castObject.GetComponent<AquaSphereComponent>();
 

@@ -91,7 +91,7 @@ namespace Game
                 {
                     // Deferred creation lets the particle lifetime be set to the freeze time
                     // before the effect starts.
-                    this.iceBlastVfx = this.Scene.Root.AddGameObject(this.IceBlastVfx, this.GameObject.WorldPosition, null, null, CreateOptions.KeepPosition | CreateOptions.PleaseFinishCreateLater);
+                    this.iceBlastVfx = this.Scene.Root.AddGameObject(this.IceBlastVfx, this.GameObject.WorldPosition, null, null, CreateOptions.SuspendCreate);
                     ParticlesLifetimeModifierComponent modifier = this.iceBlastVfx.GetComponent<ParticlesLifetimeModifierComponent>();
                     if (modifier != null)
                         modifier.SetLifetime(Time.FromSeconds(this.FreezeDuration));

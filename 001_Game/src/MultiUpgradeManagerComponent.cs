@@ -221,7 +221,7 @@ namespace Game
 				&& upgrade != null
 				&& upgrade.Upgrading == false
 				&& upgrade.ShowingUpgradeCompletedEffect == false
-				&& Assets.Any(x => x.Asset.GetComponent<AssetUpgradeComponent>().CanUpgrade(UpgradeConditions.IgnoreCurrency, out UpgradeConditions failingconditions, false, Scene)))
+				&& Assets.Any(x => x.Asset.GetComponent<AssetUpgradeComponent>().CanUpgrade(UpgradeConditions.All & ~UpgradeConditions.Resources, out UpgradeConditions failingconditions, false, Scene)))
 			{
 				ShowForgeBubble();
 			}

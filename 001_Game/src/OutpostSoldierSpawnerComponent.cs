@@ -49,7 +49,7 @@ namespace Game
 						health.OnDeathEvent += HealthComponent_OnDeath;
 						health.OnReviveEvent += HealthComponent_OnRevive;
 					}
-					DefenseHighlightVFX = Scene.Root.AddGameObject(DefenseHighlightVFX_Template, GameObject.WorldPosition, null, null, CreateOptions.Global);
+					DefenseHighlightVFX = Scene.Root.AddGameObject(DefenseHighlightVFX_Template, GameObject.WorldPosition, null, null, CreateOptions.None);
 				}
 			}
 		}

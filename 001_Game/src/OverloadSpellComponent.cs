@@ -49,7 +49,7 @@ namespace Game
                     {
                         if (CastVfx != null)
                         {
-                            castVfxObjects.Add(Scene.Root.AddGameObject(CastVfx, go.WorldPosition, null, null, CreateOptions.ForceConsume));
+                            castVfxObjects.Add(Scene.Root.AddGameObject(CastVfx, go.WorldPosition, null, null, CreateOptions.None));
                         }
                         else
                         {

@@ -186,7 +186,7 @@ namespace Game
         {
             // DontFinishCreate lets the VFX, excess damage and health be set before the shield
             // finishes creation.
-            var shield = target.GameObject.AddGameObject(ShieldTemplate, target.Position, null, null, CreateOptions.DontFinishCreate).GetComponent<AquaBubbleShieldComponent>();
+            var shield = target.GameObject.AddGameObject(ShieldTemplate, target.Position, null, null, CreateOptions.SuspendCreate).GetComponent<AquaBubbleShieldComponent>();
 
             if (target.IsSoldier)
             {

@@ -38,7 +38,7 @@ namespace Game
             if (WindGustTemplate != null)
             {
                 // Created unfinished so the gust gets its values before FinishCreate.
-                var gust = Scene.Root.AddGameObject(WindGustTemplate, GameObject.WorldPosition, null, null, CreateOptions.DontFinishCreate).GetComponent<WindGustComponent>();
+                var gust = Scene.Root.AddGameObject(WindGustTemplate, GameObject.WorldPosition, null, null, CreateOptions.SuspendCreate).GetComponent<WindGustComponent>();
 
                 gust.GustRange = GustRange;
                 gust.GustSpeed = GustSpeed;

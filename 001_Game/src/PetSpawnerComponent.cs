@@ -57,7 +57,7 @@ namespace Game
             // the up axis.
             var rot = Quaternion.FromAngleAxis(Vector3.AngleAroundAxis(Vector3.Front, SpawnOffset, Vector3.Up), Vector3.Up);
 
-            var unit = Scene.Root.AddGameObject(SpawnedTroop, GameObject.WorldPosition + SpawnOffset, rot, null, CreateOptions.DontKeepWorldTransform);
+            var unit = Scene.Root.AddGameObject(SpawnedTroop, GameObject.WorldPosition + SpawnOffset, rot, null, CreateOptions.None);
             
             // The death handler has to be hooked before FinishCreate so that a death during
             // creation still reaches the spawner.

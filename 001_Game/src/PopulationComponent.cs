@@ -254,10 +254,10 @@ namespace Game
         }
 
         /// <summary>
-        /// Ground buildings that are built, targetable, alive, store no resources and have no
+        /// Plain buildings (Category.Building) that are built, targetable, alive, store no resources and have no
         /// "tower" in their name.
         /// </summary>
-        IEnumerable<BuildingComponent> PeasantBuildings => Scene.EnumerateActiveComponents<BuildingComponent>().Where(x => x.IsBuilt && x.BuildingType == BuildingComponent.Category.Ground && x.Targetable && x.GetComponent<HealthComponent>().Alive && x.GetComponent<ResourceStorageComponent>() == null && !x.GameObject.Name.ToLower().Contains("tower"));
+        IEnumerable<BuildingComponent> PeasantBuildings => Scene.EnumerateActiveComponents<BuildingComponent>().Where(x => x.IsBuilt && x.BuildingType == BuildingComponent.Category.Building && x.Targetable && x.GetComponent<HealthComponent>().Alive && x.GetComponent<ResourceStorageComponent>() == null && !x.GameObject.Name.ToLower().Contains("tower"));
 
         #region API
 

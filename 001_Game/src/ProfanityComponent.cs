@@ -23,7 +23,7 @@ namespace Game
         {
             // Standalone play has no server to ask, so the text is filtered locally and the event
             // fires before this method returns.
-            if (Scene.Synchronization.CommandFlow == Ixtarex.Engine.SynchronizationComponent.CommandFlowType.Standalone)
+            if (Scene.Synchronization.CommandFlow == Ixtarex.Engine.SynchronizationComponent.CommandFlowType.Free)
             {
                 var output = Ixtarex.Engine.LocalizationManager.FilterString(input);
                 RaiseEvent(OnStringVerifiedEvent, new ProfanityArgs

@@ -15,6 +15,7 @@ namespace Game
 	{
 		public enum GamePortalError
 		{
+			Success = 0,
 			InvalidHost = 102, // 0x00000066
 			UserBannedFromGame = 109, // 0x0000006D
 			UserBannedFromGamePermissionRemoved = 110, // 0x0000006E
@@ -490,7 +491,7 @@ namespace Game
 			// AjustedNoActivityTimeoutMinutes without a non-automatic frame or connection state
 			// change.
 			if (activityCheckActivated &&
-				(Scene.Synchronization.CommandFlow != SynchronizationComponent.CommandFlowType.Offline) &&//Offline mode
+				(Scene.Synchronization.CommandFlow != SynchronizationComponent.CommandFlowType.Free) &&//Offline mode
 				!Scene.Synchronization.Paused &&
 			    (DateTime.Now.Subtract(lastFrameTime)).TotalMinutes > (AjustedNoActivityTimeoutMinutes) &&//elapsed time is more than the timeout
 					(!isCurrentPhaseAttackPhase)) //Not during an attack phase
@@ -1159,7 +1160,7 @@ namespace Game
 				FillTrackersIfChanged(request);
 				Scene.GamePortal.SendRequest(request);
 			}
-			else if (Scene.Synchronization.CommandFlow == SynchronizationComponent.CommandFlowType.Offline)
+			else if (Scene.Synchronization.CommandFlow == SynchronizationComponent.CommandFlowType.Free)
 			{
 				LoadMissionOffline(scene, phase, missionType);
 			}
@@ -1755,21 +1756,21 @@ namespace Game
 
 		public void ResetIAPGems()
 		{
-			string[] ressource = { ResourcesComponent.ResourceType.Gem.ToString() };
+			string[] ressource = { "Gem" };
 			JsonValue ressourceJson = new JsonValue(ressource);
 			ResetIAPRessources(ressourceJson);
 		}
 
 		public void ResetIAPMagicDust()
 		{
-			string[] ressource = { ResourcesComponent.ResourceType.MagicDust.ToString() };
+			string[] ressource = { "MagicDust" };
 			JsonValue ressourceJson = new JsonValue(ressource);
 			ResetIAPRessources(ressourceJson);
 		}
 
 		public void ResetIAPVanguardDust()
 		{
-			string[] ressource = { ResourcesComponent.ResourceType.VanguardDust.ToString() };
+			string[] ressource = { "VanguardDust" };
 			JsonValue ressourceJson = new JsonValue(ressource);
 			ResetIAPRessources(ressourceJson);
 		}
@@ -3416,7 +3417,7 @@ namespace Game
 		}
 		
 		[RPC()]
-		public bool LobbyFindRooms(LobbyComponent.LobbyRoomType type = LobbyComponent.LobbyRoomType.None, int roomMatcher = -1, int retryCount = 0)
+		public bool LobbyFindRooms(LobbyComponent.LobbyRoomType type = LobbyComponent.LobbyRoomType.Invalid, int roomMatcher = -1, int retryCount = 0)
 		{
 			if (!this.Command("LobbyFindRooms", type, roomMatcher, retryCount))
 			{

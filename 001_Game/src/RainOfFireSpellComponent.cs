@@ -230,7 +230,7 @@ namespace Game
 
 			if (!Scene.Headless && FireballVisualTemplate != null)
 			{
-				fireball.VisualObject = Scene.Root.AddGameObject(FireballVisualTemplate, fireball.StartingPoint, flags: CreateOptions.Temporary);
+				fireball.VisualObject = Scene.Root.AddGameObject(FireballVisualTemplate, fireball.StartingPoint, options: CreateOptions.None);
 				// The visual's down axis points along the flight path toward the impact.
 				fireball.VisualObject.WorldRotation = Quaternion.FromToRotation(-Vector3.Up, (fireball.ExplosionPoint - fireball.StartingPoint).GetNormalized());
 			}
@@ -252,7 +252,7 @@ namespace Game
 
 			if (!Scene.Headless && FireballExplosionTemplate != null)
 			{
-				Scene.Root.AddGameObject(FireballExplosionTemplate, explosionPoint, flags: CreateOptions.Temporary);
+				Scene.Root.AddGameObject(FireballExplosionTemplate, explosionPoint, options: CreateOptions.None);
 
 				if (!String.IsNullOrEmpty(FireballExplosionSFX))
 				{

@@ -93,13 +93,13 @@ namespace Game
 				//Spawn vfx
 				if (!Scene.Headless)
 					if (CastVfx != null)
-						castVfxObjectList.Add(Scene.Root.AddGameObject(CastVfx, depl.GameObject.WorldPosition, flags: CreateOptions.Temporary));
+						castVfxObjectList.Add(Scene.Root.AddGameObject(CastVfx, depl.GameObject.WorldPosition, options: CreateOptions.None));
 			}
 			//Spawn area effect
 			if (!Scene.Headless)
 			{
 				if (CastStartVfx != null)
-					Scene.Root.AddGameObject(CastStartVfx, GameObject.WorldPosition, flags: CreateOptions.Temporary);
+					Scene.Root.AddGameObject(CastStartVfx, GameObject.WorldPosition, options: CreateOptions.None);
 				//Spawn SFX
 				if (!String.IsNullOrEmpty(CastSfx))
 					VoxManager.PlaySound(CastSfx, GameObject.WorldPosition);

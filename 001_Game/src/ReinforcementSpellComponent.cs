@@ -149,14 +149,14 @@ namespace Game
 					Scene.Root.AddGameObject(
 						SpawnVfx,
 						soldier.WorldPosition,
-						options: CreateOptions.KeepWorld );
+						options: CreateOptions.None );
 			}
 			
 			if( !Scene.Headless && CastingVfx != null )
 				Scene.Root.AddGameObject(
 					CastingVfx,
 					GameObject.WorldPosition,
-					options: CreateOptions.KeepWorld );
+					options: CreateOptions.None );
 		}
 
 		private static Func<int, int> ValidAreaCostFunc = GamePathfindingComponent.MakeCostFunc( -1, -1, -1, -1, -1 );

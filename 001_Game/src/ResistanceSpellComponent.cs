@@ -307,12 +307,12 @@ namespace Game
 				// budget on the next pass.
 				foodLeft -= FoodCost(defenderInfo.Template);
 				if (!Scene.Headless && SpawnVfx != null)
-					Scene.Root.AddGameObject(SpawnVfx, position: go.WorldPosition, options: CreateOptions.Pooled);
+					Scene.Root.AddGameObject(SpawnVfx, position: go.WorldPosition, options: CreateOptions.ForcePooled);
 			}
 
 			//Spawn particle
 			if (!Scene.Headless && CastingVfx != null)
-				Scene.Root.AddGameObject(CastingVfx, position: GameObject.WorldPosition, options: CreateOptions.Pooled);
+				Scene.Root.AddGameObject(CastingVfx, position: GameObject.WorldPosition, options: CreateOptions.ForcePooled);
 		}
 	}
 }

@@ -27,8 +27,8 @@ namespace Game
         private List<ResourceStorageComponent> AllStorages;
         private List<ResourceProductionComponent> AllProductions;
 
-        private int[] unstealablePvpStorageRes = new int[(int)ResourcesComponent.ResourceType.COUNT];
-        private int[] unstealablePvpProductionRes = new int[(int)ResourcesComponent.ResourceType.COUNT];
+        private int[] unstealablePvpStorageRes = new int[Enum.GetNames(typeof(ResourcesComponent.ResourceType)).Length];
+        private int[] unstealablePvpProductionRes = new int[Enum.GetNames(typeof(ResourcesComponent.ResourceType)).Length];
 
         public override void OnPostStart()
         {
@@ -95,9 +95,9 @@ namespace Game
                     KeepComponent myKeep = Scene.EnumerateActiveComponents<KeepComponent>().FirstOrDefault();
                     int keepLevel = myKeep.GetComponent<UpgradeComponent>().Level;
 
-                    float[] productionResourcesFactorFromStats = new float[(int)ResourcesComponent.ResourceType.COUNT];
-                    float[] storageResourcesFactorFromStats = new float[(int)ResourcesComponent.ResourceType.COUNT];
-                    float[] PvPDistributionKeepFactorFromStats = new float[(int)ResourcesComponent.ResourceType.COUNT];
+                    float[] productionResourcesFactorFromStats = new float[Enum.GetNames(typeof(ResourcesComponent.ResourceType)).Length];
+                    float[] storageResourcesFactorFromStats = new float[Enum.GetNames(typeof(ResourcesComponent.ResourceType)).Length];
+                    float[] PvPDistributionKeepFactorFromStats = new float[Enum.GetNames(typeof(ResourcesComponent.ResourceType)).Length];
 
                     foreach (ResourcesComponent.ResourceType type in Enum.GetValues(typeof(ResourcesComponent.ResourceType)))
                     {

@@ -60,7 +60,7 @@ internal class ShadowDustSpellComponent : SpellComponent
     public override void OnStart()
     {
         base.OnStart();
-        if (!Scene.Headless && CastVfx != null) Scene.Root.AddGameObject(CastVfx, GameObject.WorldPosition, null, null, Ixtarex.Engine.CreateOptions.ForceNetworked, null);
+        if (!Scene.Headless && CastVfx != null) Scene.Root.AddGameObject(CastVfx, GameObject.WorldPosition, null, null, Ixtarex.Engine.CreateOptions.None, null);
         soldiersUnderSpell.Clear();
         // Soldiers already cloaked are excluded, so a soldier's own cloak is not taken over and
         // later removed by this spell.

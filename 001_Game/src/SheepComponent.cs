@@ -44,7 +44,7 @@ namespace Game
         {
             // The fizzle effect plays only when the sheep died without exploding.
             if (!Scene.Headless && !exploded && SheepFizzleFX != null)
-                Scene.Root.AddGameObject(SheepFizzleFX, GameObject.WorldPosition, null, null, CreateOptions.CreateAndForget);
+                Scene.Root.AddGameObject(SheepFizzleFX, GameObject.WorldPosition, null, null, CreateOptions.None);
         }
 
         public override void OnStop()

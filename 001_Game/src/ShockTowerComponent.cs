@@ -243,7 +243,7 @@ namespace Game
                             // Creation is delayed so every chain parameter is set before
                             // FinishCreate runs.
                             ChainLightningComponent chainLightning =
-                                Scene.Root.AddGameObject(SparkTemplate, GameObject.WorldPosition, null, null, CreateOptions.DelayFinishCreate)
+                                Scene.Root.AddGameObject(SparkTemplate, GameObject.WorldPosition, null, null, CreateOptions.SuspendCreate)
                                     .GetComponent<ChainLightningComponent>();
                             // Power-up modifiers apply at fire time only, so a power-up gained
                             // while charging still counts for this shot.

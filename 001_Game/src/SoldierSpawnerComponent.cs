@@ -223,7 +223,7 @@ namespace Game
                 spawnCheckTimer.Seconds - SpawnFeedbackBuffer <= 0 
                 && MaxActiveUnits > spawnedUnits.Count)
             {
-                spawnFeedbackObject = Scene.Root.AddGameObject(SpawnFeedbackTemplate, GameObject.WorldPosition, null, null, CreateOptions.Pooled, null);
+                spawnFeedbackObject = Scene.Root.AddGameObject(SpawnFeedbackTemplate, GameObject.WorldPosition, null, null, CreateOptions.ForcePooled, null);
                 spawnedUnit = false;
             }
 
@@ -441,7 +441,7 @@ namespace Game
             Quaternion rotation = Quaternion.FromAngleAxis(Vector3.AngleAroundAxis(Vector3.Front, SpawnOffset, Vector3.Up), Vector3.Up);
             // Creation is deferred so the death handler, defensive flag and outpost watch are set
             // before FinishCreate runs.
-            GameObject unit = Scene.Root.AddGameObject(SpawnedTroop, GameObject.WorldPosition + SpawnOffset, rotation, null, CreateOptions.DeferFinishCreate, null);
+            GameObject unit = Scene.Root.AddGameObject(SpawnedTroop, GameObject.WorldPosition + SpawnOffset, rotation, null, CreateOptions.SuspendCreate, null);
 
             unit.GetComponent<HealthComponent>().OnDeathEvent += OnSoldierDeath;
 

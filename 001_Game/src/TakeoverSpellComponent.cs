@@ -68,8 +68,8 @@ internal class TakeoverSpellComponent : SpellComponent
         _timer = Ixtarex.Engine.ConstantTime.FromSeconds(SpellDuration);
         if (!Scene.Headless)
         {
-            if (CastVfx != null) castVfxObject = Scene.Root.AddGameObject(CastVfx, GameObject.WorldPosition, null, null, Ixtarex.Engine.CreateOptions.ForceNetworked, null);
-            if (CastStartVfx != null) Scene.Root.AddGameObject(CastStartVfx, GameObject.WorldPosition, null, null, Ixtarex.Engine.CreateOptions.ForceNetworked, null);
+            if (CastVfx != null) castVfxObject = Scene.Root.AddGameObject(CastVfx, GameObject.WorldPosition, null, null, Ixtarex.Engine.CreateOptions.None, null);
+            if (CastStartVfx != null) Scene.Root.AddGameObject(CastStartVfx, GameObject.WorldPosition, null, null, Ixtarex.Engine.CreateOptions.None, null);
             if (!string.IsNullOrEmpty(CastSfx)) Ixtarex.Engine.VoxManager.PlaySound(CastSfx, GameObject.WorldPosition);
         }
     }

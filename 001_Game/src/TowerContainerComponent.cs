@@ -316,7 +316,7 @@ namespace Game
                         troops.Add(troop);
 
                         if (spawnWithVFX && !Scene.Headless && SpawnVfx != null)
-							Scene.Root.AddGameObject(SpawnVfx, troop.WorldPosition, null, null, CreateOptions.UsePool);
+							Scene.Root.AddGameObject(SpawnVfx, troop.WorldPosition, null, null, CreateOptions.ForcePooled);
                     }
                 }
             }

@@ -114,7 +114,7 @@ namespace Game
 				// Each trebuchet is created with delayed finish so its shot count, damage and
 				// target area are set before FinishCreate runs; finishing first would start it
 				// with default settings.
-				GameObject gameObject = Scene.Root.AddGameObject(TrebuchetTemplate, list[i].GameObject.WorldPosition, list[i].GameObject.LocalRotation, null, CreateOptions.DelayFinishCreate);
+				GameObject gameObject = Scene.Root.AddGameObject(TrebuchetTemplate, list[i].GameObject.WorldPosition, list[i].GameObject.LocalRotation, null, CreateOptions.SuspendCreate);
 				TrebuchetComponent component = gameObject.GetComponent<TrebuchetComponent>();
 				component.NumShots = NumProjectilesPerTrebuchet;
 				component.ProjectileDamage = ProjectileDamage;

@@ -71,6 +71,12 @@ namespace Game
         /// <summary>
         /// Equals 131071, which sets bits 0 to 16, every condition above.
         /// </summary>
-        All = (1 << 17) - 1
+        All = (1 << 17) - 1,
+
+        /// <summary>
+        ///     The tutorial must have reached the step that allows the construction. It lies outside
+        ///     All, and is cleared from the conditions of every upgrade past level zero.
+        /// </summary>
+        TutorialStep = 1 << 17
     }
 }

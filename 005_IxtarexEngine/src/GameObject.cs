@@ -93,6 +93,14 @@ namespace Ixtarex.Engine
 			SkipStop    = 1 << 3,
 			Pooled      = 1 << 4,
 			IsSceneRoot = 1 << 5,
+
+			// Names other versions use for CanSave. The game clears them on objects it spawns at
+			// run time (effects, workers, containers), so those are not saved with the scene.
+			DoNotSave = CanSave,
+			IsSelectable = CanSave,
+			DOES_NOT_IMPACT_GAMEPLAY = CanSave,
+			ProtectedShield = CanSave,
+			Story = CanSave,
 		}
 
 		String name;
@@ -307,6 +315,11 @@ namespace Ixtarex.Engine
 			else if(pooled)
 			{
 				gameObject.EditorOnly = false;
+			}
+
+			if(options.HasFlag(CreateOptions.DoNotSave))
+			{
+				gameObject.CanSave = false;
 			}
 
 			// parenting

@@ -137,6 +137,26 @@ namespace Ixtarex.Engine {
         /// Set on the objects a template creates while it is being loaded.
         /// </summary>
         LoadedFromTemplate = 64,
+
+        /// <summary>
+        /// The created objects get CanSave cleared, so they are never saved with the scene.
+        /// </summary>
+        DoNotSave = 128,
+
+        // Names other versions use for the values above.
+        Default = None,
+        DeferFinishCreate = SuspendCreate,
+        DoNotFinishCreate = SuspendCreate,
+        SkipFinishCreate = SuspendCreate,
+        DelayComponentCreate = SuspendCreate,
+        AsProcedural = DoNotSave,
+
+        // Creation is always local and synchronous, instantiates every object of the template,
+        // and plays no construction animation, so these ask for nothing beyond the default.
+        CreateLocally = None,
+        Synchronous = None,
+        InstantiateAll = None,
+        DontApplyConstructionAnimation = None,
     }
 
     public enum CurveInterpolation  {

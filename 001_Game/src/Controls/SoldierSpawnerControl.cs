@@ -144,7 +144,7 @@ namespace Game.Controls
 			CommandArrowComponent result = null;
 			if (controlsManager.SoldierSpawnerControlTapAndDragArrowTemplate != null)
 			{
-				GameObject go = controlsManager.GameObject.AddGameObject(controlsManager.SoldierSpawnerControlTapAndDragArrowTemplate, null, null, "CommandArrow", CreateOptions.All);
+				GameObject go = controlsManager.GameObject.AddGameObject(controlsManager.SoldierSpawnerControlTapAndDragArrowTemplate, null, null, "CommandArrow", CreateOptions.None);
 				result = go.GetComponent<CommandArrowComponent>();
 				// The arrow starts disabled; callers turn it on through Visible.
 				go.Enabled = false;
