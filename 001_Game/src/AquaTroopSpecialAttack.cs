@@ -39,7 +39,7 @@ namespace Game
 		{
 			base.OnStart();
 			id = GetComponent<IdComponent>();
-			GameObject.SetFlag(GameObject.FlagsType.ProtectedShield, false);
+			GameObject.SetFlag(GameObject.FlagsType.CanSave, false);
 
 			bubbleHealth = GetComponent<HealthComponent>();
 			bubbleHealth.OnDeathEvent += OnBubbleDeathEvent;

@@ -186,7 +186,7 @@ namespace Game
                 {
                     // mapId holds the chapter index and chapterId holds the map's index within
                     // that chapter, the reverse of what the key names suggest.
-                    int chapter = maps.Chapters.IndexOf(maps.Chapters.FirstOrDefault(x => x.Maps.Contains(mapInfo)));
+                    int chapter = maps.Chapters.IndexOf(maps.Chapters.FirstOrDefault(x => x.ChapterNumber == mapInfo.ChapterNumber));
                     List<SinglePlayerMapsComponent.MapInfo> chapterMaps = maps.GetAllMapsByChapter(maps.Chapters[chapter].ChapterNumber).ToList();
                     extraData["mapId"] = chapter;
                     extraData["chapterId"] = chapterMaps.IndexOf(mapInfo);
@@ -307,7 +307,7 @@ namespace Game
         public Time ReplayTimeLeft()
         {
             var r = Scene.LevelReplay;
-            if (r.ReplayMode == ReplayComponent.ReplayModeType.Replay)
+            if (r.ReplayMode == ReplayComponent.ReplayModeType.Play)
             {
                 if (r.HasTag(BattleEndReplayTag))
                 {
@@ -354,7 +354,7 @@ namespace Game
             {
                 Scene.Synchronization.SynchronizationDefendingPlayerOffset = syncPlayerOffset;
                 Scene.Synchronization.SynchronizationPing = currentPing;
-                if (Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Defender)
+                if (Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Defending)
                 {
                     // A defending client delays its start by the opponent offset plus the local
                     // offset. Any other client allows duel updates and forwards its frame instead.
@@ -407,9 +407,9 @@ namespace Game
         {
             // isDefendingPlayerCommandSent makes this a one-shot call. Later calls, including the
             // one from SetAttackingPlayerReady, send nothing.
-            if (Scene.Synchronization.IsClient && Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Defender && !isDefendingPlayerCommandSent)
+            if (Scene.Synchronization.IsClient && Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Defending && !isDefendingPlayerCommandSent)
             {
-                RPCPacket pendingTroopPlacement = NetworkPacket.CreatePacket(Scene, NetworkPacketType.Command) as RPCPacket;
+                RPCPacket pendingTroopPlacement = NetworkPacket.CreatePacket(Scene, NetworkPacketType.RPC) as RPCPacket;
                 pendingTroopPlacement.BitStream.Write(new DefenderRPC("DefendingPlayerDeployCommand", this, Scene.Synchronization.PendingDefendingClientRPC));
 
                 Scene.Synchronization.SendPacket(pendingTroopPlacement, null, NetworkComponent.PacketType.Reliable, SynchronizationComponent.Protocol.UDP);
@@ -458,7 +458,7 @@ namespace Game
         {
             if (Scene.Synchronization.IsAttackingClient)
             {
-                RPCPacket RPCPacket = NetworkPacket.CreatePacket(Scene, NetworkPacketType.Command) as RPCPacket;
+                RPCPacket RPCPacket = NetworkPacket.CreatePacket(Scene, NetworkPacketType.RPC) as RPCPacket;
                 RPCPacket.BitStream.Write(new RPC("AttackingPlayerBattleStart", this, DateTime.UtcNow, Scene.Commander.FrameId));
                 Scene.Synchronization.SendPacket(RPCPacket, null, NetworkComponent.PacketType.Reliable, SynchronizationComponent.Protocol.UDP);
                 return true;
@@ -475,11 +475,11 @@ namespace Game
             {
                 // First throws if no client is in Defender mode; it does not return null. Only the
                 // value of the matching entry is tested below.
-                RoomClient defender = RoomClient.AllClients.First(C => C.Value.ClientMode == RoomClient.ClientModeType.Defender).Value;
+                RoomClient defender = RoomClient.AllClients.First(C => C.Value.ClientMode == RoomClient.ClientModeType.Defending).Value;
 
                 if (defender != null)
                 {
-                    RPCPacket propagateRPC = NetworkPacket.CreatePacket(Scene, NetworkPacketType.Command) as RPCPacket;
+                    RPCPacket propagateRPC = NetworkPacket.CreatePacket(Scene, NetworkPacketType.RPC) as RPCPacket;
                     propagateRPC.BitStream.Write(new RPC("AttackingPlayerBattleStart", this, time, frameId));
                     Scene.Synchronization.SendPacket(propagateRPC, defender, NetworkComponent.PacketType.Reliable, SynchronizationComponent.Protocol.UDP);
                 }
@@ -547,7 +547,7 @@ namespace Game
                 // before loading, and no result is sent.
                 if ((CurrentBattlePhase != BattlePhase.DuelBattle) && (CurrentBattlePhase != BattlePhase.DuelResults))
                 {
-                    Scene.Synchronization.DesyncReleaseProfile(SynchronizationComponent.LivePVPErrors.OPPONENT_LEFT_BEFORE_LOADING, "menu.Error_OpponentLeftBeforeLoading", "menu.Error_OpponentLeftTitle");
+                    Scene.Synchronization.DesyncReleaseProfile(SynchronizationComponent.LivePVPErrors.PlayersLeft, "menu.Error_OpponentLeftBeforeLoading", "menu.Error_OpponentLeftTitle");
                 }
                 else
                 {
@@ -559,7 +559,7 @@ namespace Game
                         CalculateDuelBattleResults();
                     }
                     CurrentBattlePhase = BattlePhase.DuelResults;
-                    RPCPacket forceBattleEndPacket = NetworkPacket.CreatePacket(Scene, NetworkPacketType.Command) as RPCPacket;
+                    RPCPacket forceBattleEndPacket = NetworkPacket.CreatePacket(Scene, NetworkPacketType.RPC) as RPCPacket;
                     forceBattleEndPacket.BitStream.Write(new RPC("ForceBattleEnd", this, resultsVictory, fromDisconnect, frameId));
                     Scene.Synchronization.SendPacket(forceBattleEndPacket, client, NetworkComponent.PacketType.Reliable, SynchronizationComponent.Protocol.UDP);
                 }
@@ -596,7 +596,7 @@ namespace Game
                 canDisplayDuelResult = true;
                 // Once the duel is over the scene switches to local command flow, drops past
                 // frames and the host, so no more network frames are replayed.
-                Scene.Synchronization.CommandFlow = SynchronizationComponent.CommandFlowType.Local;
+                Scene.Synchronization.CommandFlow = SynchronizationComponent.CommandFlowType.Free;
                 Scene.Commander.PastFrames.Clear();
                 Scene.RoomClient.ClearHost();
                 if (Scene.GetGlobalComponent<ProfileComponent>() != null)
@@ -611,7 +611,7 @@ namespace Game
         {
             if (Scene.Synchronization.IsAttackingClient)
             {
-                RPCPacket attackerDone = NetworkPacket.CreatePacket(Scene, NetworkPacketType.Command) as RPCPacket;
+                RPCPacket attackerDone = NetworkPacket.CreatePacket(Scene, NetworkPacketType.RPC) as RPCPacket;
                 attackerDone.BitStream.Write(new RPC("AttackingPlayerDone", this, Scene.Commander.FrameId, attackerWins));
                 Scene.Synchronization.SendPacket(attackerDone, null, NetworkComponent.PacketType.Reliable, SynchronizationComponent.Protocol.UDP);
             }
@@ -633,7 +633,7 @@ namespace Game
         {
             if (Scene.Synchronization.IsDefendingClient)
             {
-                RPCPacket defenderDone = NetworkPacket.CreatePacket(Scene, NetworkPacketType.Command) as RPCPacket;
+                RPCPacket defenderDone = NetworkPacket.CreatePacket(Scene, NetworkPacketType.RPC) as RPCPacket;
                 defenderDone.BitStream.Write(new RPC("DefendingPlayerDone", this, Scene.Commander.FrameId, attackerWins));
                 Scene.Synchronization.SendPacket(defenderDone, null, NetworkComponent.PacketType.Reliable, SynchronizationComponent.Protocol.UDP);
             }

@@ -64,7 +64,7 @@ namespace Game
 
 			// This is a live duel only in the attack phase of this scene with PvP command flow.
 			// Many of the branches below depend on this flag, so it is set before the HUD updates.
-			isPVPDuel = Scene.GetGlobalComponent<PhaseComponent>().CurrentPhase == PhaseComponent.Phase.Attack && Scene.CurrentLevelPath.Equals("Scenes/Vanguard.scene") && Scene.Synchronization.CommandFlow == SynchronizationComponent.CommandFlowType.TBCP_PvP;
+			isPVPDuel = Scene.GetGlobalComponent<PhaseComponent>().CurrentPhase == PhaseComponent.Phase.Attack && Scene.CurrentLevelPath.Equals("Scenes/Vanguard.scene") && Scene.Synchronization.CommandFlow == SynchronizationComponent.CommandFlowType.AttackingClientControlled;
             BrickEnabled = IsPVPDuel;
             UpdateRespawnHud();
             UpdateBrickHud();
@@ -323,7 +323,7 @@ namespace Game
                 // invalid, or during a reconnect, so no frames are queued that the server would
                 // not accept.
                 if (Scene.Synchronization.IsAttackingClient &&
-                    CurrentBattlePhase != BattlePhase.None && CurrentBattlePhase != BattlePhase.DuelResults && Scene.Synchronization.State != SynchronizationComponent.SyncState.Invalid && !Scene.RoomClient.Reconnecting)
+                    CurrentBattlePhase != BattlePhase.None && CurrentBattlePhase != BattlePhase.DuelResults && Scene.Synchronization.State != SynchronizationComponent.SynchronizationState.Error && !Scene.RoomClient.Reconnecting)
                 {
                     Scene.Commander.AddCommand(new RPC("PVPDuelForwardFrameRPC", Scene.Synchronization));
                 }

@@ -752,7 +752,7 @@ namespace Game
 				// The stored opponent is matched by credential. If there is no match, nothing is
 				// updated.
 				PlayerProfileComponent player =tempPlayer.GetComponent<PlayerProfileComponent>();
-				PlayerProfileComponent.CPUCredential credential = player.Credential;
+				string credential = player.Credential;
 				PlayerProfileComponent profile = PlayerProfileSceneExtentions.GetPlayer(Scene,false).GetComponent<PlayerProfileComponent>();
 				 
 				 

@@ -12,7 +12,6 @@ using Ixtarex.Sequences;
 using Ixtarex.Util;
 using Ixtarex.Logs;
 
-using KeyState = Ixtarex.Engine.CommanderComponent.KeyState;
 
 namespace Game
 {
@@ -30,7 +29,7 @@ namespace Game
 			{
 				Dictionary<string, object> showResultParams = new Dictionary<string, object>();
 				
-				PlayerComponent player = PlayerProfileSceneExtentions.GetPlayer(Scene) ?? null;
+				GameObject player = PlayerProfileSceneExtentions.GetPlayer(Scene) ?? null;
 				PlayerProfileComponent playerProfile = (player != null) ? player.GetComponent<PlayerProfileComponent>() : null;
 				// Without a profile every capacity is zero, so no loot entries are shown.
 				List<int> maxCapacityList = (playerProfile != null) ? playerProfile.GetLastKnownResourcesCapacity() : new List<int>{ 0, 0, 0, 0 };
@@ -185,7 +184,7 @@ namespace Game
 				return;
 
 			var deployNodes = Scene.EnumerateActiveComponents<DeployNodeComponent>().OrderBy(x => !troopsType.IsHero(x.TroopType)).ToList();
-			PlayerComponent player =  PlayerProfileSceneExtentions.GetPlayer(Scene, dontCreateNew: false) ?? null;
+			GameObject player =  PlayerProfileSceneExtentions.GetPlayer(Scene, opponent: false) ?? null;
 			PlayerProfileComponent playerProfile = (player != null) ? player.GetComponent<PlayerProfileComponent>() : null;
 			
 			// SingleOrDefault throws if more than one active deploy node holds a hero, and Single
@@ -193,7 +192,7 @@ namespace Game
 			var heroNode = deployNodes.SingleOrDefault(x => troopsType.IsHero(x.TroopType));
 			if (heroNode != null && playerProfile != null)
 			{
-				var heroInfo = troopsType.HeroInfos.Single(x => x.HeroTroopTemplate == heroNode.TroopTemplate);
+				var heroInfo = troopsType.HeroInfos.Single(x => x.Template == heroNode.TroopTemplate);
 
 				// Template numbers map to fixed per-hero victory counters; unknown numbers are
 				// ignored.
@@ -230,7 +229,7 @@ namespace Game
 				// A negative PetType means no pet, matching the -1 check in the results screen.
 				if (heroNode.PetType >= 0)
 				{
-					var petInfo = troopsType.AttackPetInfos.Single(x => x.HeroTroopTemplate == heroNode.PetTroopTemplate);
+					var petInfo = troopsType.AttackPetInfos.Single(x => x.Template == heroNode.PetTroopTemplate);
 
 					switch (petInfo.Template.GetTemplateNumber())
 					{
@@ -268,7 +267,7 @@ namespace Game
 				List<object> streakBreaker = new List<object>();
 				List<object> rewardsStreak = new List<object>();
 
-				PlayerComponent player =  PlayerProfileSceneExtentions.GetClientPlayer(Scene) ?? null;
+				GameObject player =  PlayerProfileSceneExtentions.GetClientPlayer(Scene) ?? null;
 				PlayerProfileComponent playerProfile = (player != null) ? player.GetComponent<PlayerProfileComponent>() : null;
 				
 				if(playerProfile != null)
@@ -337,7 +336,7 @@ namespace Game
 
 				// The defender client reports the defender's outcome instead of the attacker's.
 				bool victory = IsAttackerVictory;
-				if (Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Defender)
+				if (Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Defending)
 					victory = IsDefenderVictory;
 
 				object starValues = raidScoreManager.StarValues;
@@ -364,7 +363,7 @@ namespace Game
 					betManager.GetRewardsInfoToDisplay( listRewardsToDisplay );
 					IsBetActive = betManager.IsBetActive;
 					IsOpponentBetActive = betManager.GetIsOpponentBetActive();
-					betMultiplier = betManager.BetMultiplier.FormatNumber();
+					betMultiplier = LocalizationManager.FormatNumber(betManager.BetMultiplier);
 				}
 
 				Dictionary< string , object > showResultParamsAll = new Dictionary<string, object>{

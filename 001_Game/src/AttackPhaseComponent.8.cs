@@ -286,7 +286,7 @@ namespace Game
                         if (pp != null) {
                             // The opponent is matched by credential. If none matches, the opponent
                             // fields are left unset.
-                            PlayerProfileComponent.Opponent op = pp.Opponents.FirstOrDefault(x => x.PlayerID.Credential == (args["playerId"] as string));
+                            PlayerProfileComponent.Opponent op = pp.Opponents.FirstOrDefault(x => x.Credential == (args["playerId"] as string));
                             if (op != null) {
                                 viewArgs.ScenePlayed = pp.BuildScene;
                                 viewArgs.OpponentKeepLevel = op.KeepLevel;
@@ -471,7 +471,7 @@ namespace Game
                     hudRespawns = maxRespawns = numRespawns;
                     UpdateRespawnHud();
                 }
-                else if (!Scene.Headless && hud != null && (!IsPVPDuel || Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Server)) {
+                else if (!Scene.Headless && hud != null && (!IsPVPDuel || Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Attacking)) {
                     hud.SpawnParticles(new HUDComponent.SpawnInfo() { ParticleTemplate = RespawnPointFeedbackTemplate, Amount = respawns, Position = position, SpawnInterval = resources.CollectAnimSpawnInterval });
                     if (!String.IsNullOrEmpty(RespawnPointFeedbackSfx)) VoxManager.PlaySound(RespawnPointFeedbackSfx);
                 }
@@ -491,7 +491,7 @@ namespace Game
         private void UpdateRespawnHud() {
             // The Max with 0 keeps the display from going negative, because hudRespawns can drop
             // below zero after a tolerance-discounted respawn.
-            if (hud != null && (!IsPVPDuel || Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Server)) hud.DispatchEvent("UPDATE_RESPAWN_DISPLAY", new { respawnEnabled = FoodEnabled, respawns = GameMath.Max(hudRespawns, 0) });
+            if (hud != null && (!IsPVPDuel || Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Attacking)) hud.DispatchEvent("UPDATE_RESPAWN_DISPLAY", new { respawnEnabled = FoodEnabled, respawns = GameMath.Max(hudRespawns, 0) });
         }
 
         /// <summary>
@@ -506,7 +506,7 @@ namespace Game
                 trackingFoodUsed += respawnCost;
                 trackingTroopsRespawned += numTroops;
 
-                if (!Scene.Headless && hud != null && (!IsPVPDuel || Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Server)) {
+                if (!Scene.Headless && hud != null && (!IsPVPDuel || Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Attacking)) {
                     hud.SpawnParticles(new HUDComponent.SpawnInfo() { ParticleTemplate = RespawnTroopFeedbackTemplate, Amount = respawnCost, Position = position, SpawnInterval = 0.0f });
                 }
             }
@@ -547,7 +547,7 @@ namespace Game
                     hudBricks = maxBricks = numBricks;
                     UpdateBrickHud();
                 }
-                else if (!Scene.Headless && hud != null && (IsPVPDuel && Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Client)) {
+                else if (!Scene.Headless && hud != null && (IsPVPDuel && Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Defending)) {
                     hud.SpawnParticles(new HUDComponent.SpawnInfo() { ParticleTemplate = RevivePointFeedbackTemplate, Amount = bricks, Position = position, SpawnInterval = resources.CollectAnimSpawnInterval });
                     if (!String.IsNullOrEmpty(RevivePointFeedbackSfx)) VoxManager.PlaySound(RevivePointFeedbackSfx);
                 }
@@ -564,7 +564,7 @@ namespace Game
         private void UpdateBrickHud() {
             // This sends the same event as the respawn HUD, so bricks appear in the respawn
             // counter. Its enabled flag still comes from FoodEnabled.
-            if (hud != null && IsPVPDuel && Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Client) hud.DispatchEvent("UPDATE_RESPAWN_DISPLAY", new { respawnEnabled = FoodEnabled, respawns = GameMath.Max(hudBricks, 0) });
+            if (hud != null && IsPVPDuel && Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Defending) hud.DispatchEvent("UPDATE_RESPAWN_DISPLAY", new { respawnEnabled = FoodEnabled, respawns = GameMath.Max(hudBricks, 0) });
         }
 
         /// <summary>
@@ -580,7 +580,7 @@ namespace Game
                     hudBricks -= reviveCost;
                     UpdateBrickHud();
 
-                    if (!Scene.Headless && hud != null && (IsPVPDuel && Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Client)) {
+                    if (!Scene.Headless && hud != null && (IsPVPDuel && Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Defending)) {
                         hud.SpawnParticles(new HUDComponent.SpawnInfo() { ParticleTemplate = ReviveBuildingFeedbackTemplate, Amount = reviveCost, Position = position, SpawnInterval = 0.0f });
                     }
 

@@ -523,7 +523,7 @@ namespace Game
 					}
 					else
 					{
-						emblemInfos["victory"] = LocalizationManager.FormatString("menu.VictoryScore", pp.CalculateMedalVariation(true, opp));
+						emblemInfos["victory"] = LocalizationManager.FormatString("menu.VictoryScore", pp.CalculateMedalVariation(true, opp, false));
 					}
 					if(pp.NumMedals <= pp.MinimumNumberOfMedals)
 					{
@@ -531,7 +531,7 @@ namespace Game
 					}
 					else
 					{
-						emblemInfos["defeat"] = LocalizationManager.FormatString("menu.DefeatScore", GameMath.Abs(pp.CalculateMedalVariation(false, opp)));
+						emblemInfos["defeat"] = LocalizationManager.FormatString("menu.DefeatScore", GameMath.Abs(pp.CalculateMedalVariation(false, opp, false)));
 					}
 				}
 

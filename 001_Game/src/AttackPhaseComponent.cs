@@ -3,10 +3,7 @@ using System.Collections.Generic;
 
 using Ixtarex.Util;
 using Ixtarex.Sequences;
-using Ixtarex.MasterServerProtocol;
 using Ixtarex.Engine;
-using Ixtarex.Engine.Extensions;
-using Ixtarex.Engine.Assertions;
 
 namespace Game
 {
@@ -58,9 +55,9 @@ namespace Game
         public float BattleTimerRunningLowTime { get; set; } = 10.0f;
         public Vector2 DeathShakeDirectionalSpeed { get; set; } = new Vector2(0.0f, 5.0f);
         public Vector2 DeathShakeDirectionalAmplitude { get; set; } = new Vector2(0.0f, 1.7f);
-        public Time DeathShakeTotalTime { get; set; } = 2.0f;
-        public ConstantTime VictoryResultScreenDelay { get; set; } = 3.0f;
-        public ConstantTime DefeatResultScreenDelay { get; set; } = 3.0f;
+        public Time DeathShakeTotalTime { get; set; } = Time.FromSeconds(2.0f);
+        public ConstantTime VictoryResultScreenDelay { get; set; } = ConstantTime.FromSeconds(3.0f);
+        public ConstantTime DefeatResultScreenDelay { get; set; } = ConstantTime.FromSeconds(3.0f);
         public float VictoryCameraTransitionDuration { get; set; } = 1.0f;
 
         /// <summary>
@@ -113,7 +110,7 @@ namespace Game
         public string DefeatTheSorceressObjectiveMsg { get; set; }
         [LocalizationStringAttribute]
         public string DefeatTheBarbarianObjectiveMsg { get; set; }
-        public Time RetreatButtonHoldingDuration { get; set; } = 1.0f;
+        public Time RetreatButtonHoldingDuration { get; set; } = Time.FromSeconds(1.0f);
         /// <summary>
         /// Countdown in whole seconds before a replay begins.
         /// </summary>
@@ -170,7 +167,7 @@ namespace Game
             {
                 // Picks which side's result counts for the local player: a client in Defender mode
                 // wins when the attacker loses, every other client mode is judged as the attacker.
-                if (Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Defender)
+                if (Scene.RoomClient.ClientModeType == RoomClient.ClientModeType.Defending)
                     return IsDefenderVictory;
                 else
                     return IsAttackerVictory;

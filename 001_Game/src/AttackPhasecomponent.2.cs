@@ -476,7 +476,7 @@ namespace Game
                                     // FirstOrDefault on the dictionary yields a default pair whose
                                     // Value is null when no defending client exists, which the
                                     // check below handles.
-                                    RoomClient client = Scene.RoomServer.Clients.Where(x => x.Value.ClientMode == RoomClient.ClientModeType.DefendingPlayer).FirstOrDefault().Value;
+                                    RoomClient client = Scene.RoomServer.Clients.Where(x => x.Value.ClientMode == RoomClient.ClientModeType.Defending).FirstOrDefault().Value;
                                     if (client != null)
                                     {
                                         SendForceBattleEnd(resultsVictory, client, false, Scene.Commander.FrameId);
@@ -644,7 +644,7 @@ namespace Game
                 PlayerProfileComponent profile = Scene.GetPlayer() != null ? Scene.GetPlayer().GetComponent<PlayerProfileComponent>() : null;
                 if (profile != null && !string.IsNullOrEmpty(profile.CurrentTLEId))
                 {
-                    var activeTle = profile.ActiveTles.FirstOrDefault(x => x.Id == profile.CurrentTLEId);
+                    var activeTle = profile.ActiveTles.FirstOrDefault(x => x.EventId == profile.CurrentTLEId);
                     if (activeTle != null)
                     {
                         var tleEvent = activeTle.GetEvent(Scene);

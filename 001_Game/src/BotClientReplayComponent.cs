@@ -136,7 +136,7 @@ namespace Game
 			// replaying them.
 			if(replayFile == null && replayToPlay == null)
 			{
-				ReplayMode = ReplayComponent.ReplayModeType.None;		
+				ReplayMode = ReplayComponent.ReplayModeType.Record;		
 				needToSendFrameZero = false;
 			}
 
@@ -183,7 +183,7 @@ namespace Game
 			{
 				// Frames are kept only when not replaying, so a recording never holds replayed
 				// input.
-				if (ReplayMode == ReplayComponent.ReplayModeType.None)			
+				if (ReplayMode == ReplayComponent.ReplayModeType.Record)			
 					frames.Enqueue(frame);
 			}
 		}
@@ -231,7 +231,7 @@ namespace Game
 		
 		public void FeedReplayData(bool isUserScene)
 		{
-			if (ReplayMode == ReplayComponent.ReplayModeType.None) return;
+			if (ReplayMode == ReplayComponent.ReplayModeType.Record) return;
 
 			// Frames from earlier scenes are ignored until the user scene loads; after that every
 			// scene load feeds data.
@@ -432,7 +432,7 @@ namespace Game
 			// The bot credential serves as both user name and password for the anonymous login.
 			loginRequest.AddArgument("password", botCredential);
 			loginRequest.AddArgument("credentialType", "anonymous");
-			loginRequest.Type = GamePortalRequest.RequestType.Get;
+			loginRequest.Type = GamePortalRequest.RequestType.Https;
 			loginRequest.SendSessionRequired = false;
 			Scene.GamePortal.SendRequest(loginRequest);
 			
@@ -450,7 +450,7 @@ namespace Game
 			createPVPRequest.AddArgument("Attack", GetProfileLoadLevelArgument("Attack"));
 			createPVPRequest.AddArgument("Profile", GetProfileLoadLevelArgument("Profile"));
 			createPVPRequest.AddArgument("PlayerLevel",  "1");
-			createPVPRequest.Type = GamePortalRequest.RequestType.Get;
+			createPVPRequest.Type = GamePortalRequest.RequestType.Https;
 			Scene.GamePortal.SendRequest(createPVPRequest);
 			
 			profileWasSent = true;
@@ -476,7 +476,7 @@ namespace Game
 					if(Scene.Headless)
 					{
 						var matchmaking = new GamePortalRequest("matchmaking");
-						matchmaking.Type = GamePortalRequest.RequestType.Get;
+						matchmaking.Type = GamePortalRequest.RequestType.Https;
 						Scene.GamePortal.SendRequest(matchmaking);
 					}
 					
@@ -485,7 +485,7 @@ namespace Game
 				{	
 					if(Scene.Headless)
 					{
-						Scene.RoomClient.ConnectToServer(request.ResponseJson["response"]["room"].ToString(), RoomClientComponent.RoomType.PvP);
+						Scene.RoomClient.ConnectToServer(request.ResponseJson["response"]["room"].ToString(), RoomClientComponent.RoomType.PVPDuelRoom);
 					}
 				}
 			}
@@ -539,7 +539,7 @@ namespace Game
 		
 		public void SendCustomFrameZero(CommanderComponent.Frame frameZero)
 		{
-			var packet = NetworkPacket.CreatePacket(Scene, NetworkPacketType.SynchronizedRPC) as RPCPacket;
+			var packet = NetworkPacket.CreatePacket(Scene, NetworkPacketType.RPC) as RPCPacket;
 			packet.BitStream.Write( new RPC( "SetCustomFrameZero", this, frameZero));
         	Scene.Synchronization.SendPacket(packet);
 		}

@@ -513,7 +513,7 @@ namespace Game
             };
             PlayerProfileComponent playerProfile = Scene.GetPlayer()?.GetComponent<PlayerProfileComponent>();
 
-            if (Scene.GetGlobalComponent<PhaseComponent>().CurrentMissionType == PhaseComponent.MissionType.PlayerBuild &&
+            if (Scene.GetGlobalComponent<PhaseComponent>().CurrentMissionType == PhaseComponent.MissionType.Build &&
                 playerProfile != null && !playerProfile.TriggeredCardCrafterOpenedFirstTime)
             {
                 popupListener = hud.AddEventListener("FIRST_OPENING", (Action<Dictionary<string, object>>)((Dictionary<string, object> answer) =>
@@ -1652,7 +1652,7 @@ namespace Game
 
                     if (craftingVfx != null)
                     {
-                        craftingVfx.SetFlag(GameObject.FlagsType.IsSelectable, false);
+                        craftingVfx.SetFlag(GameObject.FlagsType.CanSave, false);
                     }
                 }
             }

@@ -2506,7 +2506,7 @@ namespace Game
                     {
                         // At most one effect is spawned per call, however many legendary cards
                         // there are.
-                        Scene.Root.AddGameObject(UltimateCardCollectFX, Vector3.Zero, createOptions: CreateOptions.DoNotSave);
+                        Scene.Root.AddGameObject(UltimateCardCollectFX, Vector3.Zero, options: CreateOptions.DoNotSave);
                         break;
                     }
                 }
@@ -2699,7 +2699,7 @@ namespace Game
                 // The spell is created unfinished so the card level can be applied before
                 // FinishCreate runs. Setting the level afterwards would miss whatever FinishCreate
                 // initialises from it.
-                GameObject spawned = manager.Scene.Root.AddGameObject(CardInfos.CardTemplate, position, createOptions: CreateOptions.DoNotFinishCreate);
+                GameObject spawned = manager.Scene.Root.AddGameObject(CardInfos.CardTemplate, position, options: CreateOptions.DoNotFinishCreate);
 
                 var upgrader = spawned.GetComponent<CardUpgradeComponent>();
                 if(upgrader != null)
@@ -2800,7 +2800,7 @@ namespace Game
                         var preview = CardInfos.CardSpellInfos.CardPreview;
                         if (preview != null)
                         {
-                            VisualObject = manager.Scene.Root.AddGameObject(preview, pos, createOptions: CreateOptions.DoNotSave);
+                            VisualObject = manager.Scene.Root.AddGameObject(preview, pos, options: CreateOptions.DoNotSave);
                         }
                     }
 
@@ -2810,7 +2810,7 @@ namespace Game
 
                         if (def.TriggerPreview != null)
                         {
-                            TriggerVisualObject = manager.Scene.Root.AddGameObject(def.TriggerPreview, pos, createOptions: CreateOptions.DoNotSave);
+                            TriggerVisualObject = manager.Scene.Root.AddGameObject(def.TriggerPreview, pos, options: CreateOptions.DoNotSave);
                         }
                     }
 

@@ -13,6 +13,11 @@ namespace Game
     /// </summary>
     class Clan
     {
+        /// <summary>
+        /// A season tier whose "to" position holds this value has no upper bound.
+        /// </summary>
+        public const int MaxLeaderboardPosition = -1;
+
         private int mMapPieces;
 
         #region Properties

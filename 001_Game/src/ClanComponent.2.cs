@@ -116,7 +116,7 @@ namespace Game
                             iconPath = crystalSpritePath,
                             energy = crystalPourcentageValue * 100,
                             energyConverted = strPourcentage,
-                            iconColor = tintColor.ToUInt(PixelFormat.BGRA8),
+                            iconColor = tintColor.ToUInt(PixelFormat.B8G8R8A8),
                             uiAnimPath = crystalUIAnimPath,
                             isBossNode = false,
                         });
@@ -174,7 +174,7 @@ namespace Game
                             iconPath = "2d/Buildings/Building27/Building27_01/Building27_01_sp.tga",
                             energy = cityDamageValue * 100,
                             energyConverted = string.Format("{0:P0}", cityDamageValue),
-                            iconColor = color.ToUInt(PixelFormat.BGRA8),
+                            iconColor = color.ToUInt(PixelFormat.B8G8R8A8),
                             uiAnimPath = areAllCrystalDown ? "" : "3d/Objects/Effect/Crystals/CrystalShield_Amber_FX_00.bdae",
                             isBossNode = true,
                         });

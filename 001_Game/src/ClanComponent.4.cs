@@ -353,11 +353,11 @@ namespace Game
                 // Credentials without the "fed_id:" prefix collapse to an empty string, which then
                 // matches members and senders that have an empty federation id.
                 myCredential = myCredential.StartsWith("fed_id:") ? myCredential.Substring("fed_id:".Length) : "";
-                var myMember = MyGuild.Members.FirstOrDefault(x => x.FederationId == myCredential);
+                var myMember = MyGuild.Members.FirstOrDefault(x => x.AccountId == myCredential);
                 // Lists gifts that still have days left, that were not sent by this player, and
-                // that this player has not already donated to. The filter is lazy and reads
+                // that this player has not already claimed. The filter is lazy and reads
                 // MyGuild.Gifts when enumerated.
-                return MyGuild.Gifts.Where(x => x.DayRemaining > 0 && x.SenderId != myCredential && !x.DonatedBy.Contains(myMember));
+                return MyGuild.Gifts.Where(x => !x.IsExpired(Scene) && x.From != myCredential && !x.ClaimedBy.Contains(myCredential));
             }
             return null;
         }

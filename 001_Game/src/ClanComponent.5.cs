@@ -271,7 +271,7 @@ namespace Game
                         {
                             // Assumes every gift sender is still a member; a sender who has left
                             // gives null, and the anonymous object below throws.
-                            ClanMember sender = MyGuild.Members.FirstOrDefault(a => a.AccountId == gift.SenderId);
+                            ClanMember sender = MyGuild.Members.FirstOrDefault(a => a.AccountId == gift.From);
                             // The time left is measured against the commander's timestamp, so an
                             // expired gift gives a negative span.
                             TimeSpan expiresIn = gift.Expires - GameObject.Scene.Commander.TimeStamp;

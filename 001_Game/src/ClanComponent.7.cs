@@ -622,7 +622,7 @@ namespace Game
                 // after the first completion. A second kick, promote or rank change sent before
                 // this one completes overwrites the field, and the earlier handler then tries to
                 // remove the newer one.
-                this.GamePortal_RequestCompleted_Delegate = delegate (bool success, string status, List<GamePortalFlaggedId> flags)
+                this.GamePortal_RequestCompleted_Delegate = delegate (GamePortalRequest request)
                 {
                     this.Scene.GamePortal.RequestCompleted -= this.GamePortal_RequestCompleted_Delegate;
                 };
@@ -647,7 +647,7 @@ namespace Game
                 GamePortalRequest gamePortalRequest = new GamePortalRequest("GSPromoteToLeader");
                 gamePortalRequest.AddArgument("accountId", accountId);
 
-                this.GamePortal_RequestCompleted_Delegate = delegate (bool success, string status, List<GamePortalFlaggedId> flags)
+                this.GamePortal_RequestCompleted_Delegate = delegate (GamePortalRequest request)
                 {
                     this.Scene.GamePortal.RequestCompleted -= this.GamePortal_RequestCompleted_Delegate;
                 };
@@ -693,7 +693,7 @@ namespace Game
                 gamePortalRequest.AddArgument("accountId", accountId);
                 gamePortalRequest.AddArgument("promotion", promotion ? "true" : "false");
 
-                this.GamePortal_RequestCompleted_Delegate = delegate (bool success, string status, List<GamePortalFlaggedId> flags)
+                this.GamePortal_RequestCompleted_Delegate = delegate (GamePortalRequest request)
                 {
                     this.Scene.GamePortal.RequestCompleted -= this.GamePortal_RequestCompleted_Delegate;
                 };

@@ -40,6 +40,10 @@ namespace Game
         /// Contains the reward for this gift
         /// </summary>
         public Gift Reward { get; private set; }
+        /// <summary>
+        /// Ids of the members who already claimed this gift
+        /// </summary>
+        public string[] ClaimedBy { get; private set; }
 
         public ClanGift(Scene scene, string giftId, Dictionary<string, object> gift)
         {
@@ -49,6 +53,7 @@ namespace Game
             Added = DateTime.Parse(gift.GetValueOrDefault("Added", DateTime.MinValue.ToString()).ToString()).ToUniversalTime();
             Expires = DateTime.Parse(gift.GetValueOrDefault("Expires", DateTime.MinValue.ToString()).ToString()).ToUniversalTime();
             From = gift.GetValueOrDefault("From", string.Empty).ToString();
+            ClaimedBy = ((object[])gift.GetValueOrDefault("ClaimedBy", new object[] { })).Select(x => x.ToString()).ToArray();
 			
 			//Grab the Rune component
 			RuneComponent runeComponent = scene.GetPlayer(false).GetComponent<RuneComponent>();

@@ -59,7 +59,7 @@ namespace Game
 
                 if (menu == null)
                 {
-                    menu = Scene.Root.AddGameObject(createOptions: CreateOptions.Default, name: "Notification").AddComponent<MenuComponent>();
+                    menu = Scene.Root.AddGameObject(options: CreateOptions.Default, name: "Notification").AddComponent<MenuComponent>();
                     menu.File = "Menus/swf/Notifications.swf";
                 }
 
@@ -255,7 +255,7 @@ namespace Game
             if (acceptErrorMessage)
             {
                 IntPtr json = Scene.CRM.CheckForGameVersionUpdate();
-                string jsonString = json.NativeStringToString();
+                string jsonString = MoreMarshal.NativeStringToString(json);
                 JsonValue jValue = JsonValue.FromJSONString(jsonString);
                 // The native string is freed only after its text has been copied into jsonString
                 // and parsed.

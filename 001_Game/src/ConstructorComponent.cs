@@ -118,7 +118,7 @@ namespace Game
             for (int i = 0; i < WallTemplates.Count; ++i)
             {
                 var w = GameObject.AddGameObject(WallTemplates[i]);
-                w.StaticBatchingHint = StaticBatchingHintEnum.InBatchingList; // need to set this here; w.Start() is already done
+                w.StaticBatchingHint = StaticBatchingHintEnum.Static; // need to set this here; w.Start() is already done
                 Constructions.Add(w);
                 // The index is taken right after the Add so that it points at the slot this wall
                 // just took in Constructions. GetWallPrototype reads it back by that index.
@@ -126,7 +126,7 @@ namespace Game
             }
 
             var newTower = GameObject.AddGameObject(TowerTemplate);
-            newTower.StaticBatchingHint = StaticBatchingHintEnum.InBatchingList; // need to set this here; w.Start() is already done
+            newTower.StaticBatchingHint = StaticBatchingHintEnum.Static; // need to set this here; w.Start() is already done
             Constructions.Add(newTower);
             // The tower is added last, so towerId is the final index in the list. The gate towers
             // added below go under the gate object as children, not into Constructions.

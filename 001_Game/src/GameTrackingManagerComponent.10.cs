@@ -54,7 +54,7 @@ namespace Game
                 {
                     // Paid currencies are matched to the listed cost by type alone; a paid
                     // currency with no positive listed cost is left out of upgradeCosts entirely.
-                    var mostLikelyCost = args.Cost.FirstOrDefault(x => x.Type == paidCurrency.Type);
+                    var mostLikelyCost = args.Cost.FirstOrDefault(x => x.Currency == paidCurrency.Currency);
                     if (mostLikelyCost != null && mostLikelyCost.Amount > 0)
                     {
                         upgradeCosts.Add(new Tuple<string, int>(mostLikelyCost.TrackingName, paidCurrency.Amount));
@@ -148,7 +148,7 @@ namespace Game
                     var troopsTypeComponent = base.Scene.GetGameplay().GetComponent<TroopsTypeComponent>();
                     // The asset is located by reference equality with the paid upgrade component;
                     // if no asset matches, name stays empty and the spend is still logged below.
-                    var troopInfo = blacksmith.Assets.FirstOrDefault(x => x.Upgrade == args.Upgrade);
+                    var troopInfo = blacksmith.Assets.FirstOrDefault(x => x.Asset.GetComponent<AssetUpgradeComponent>() == args.Upgrade);
                     string type = "", name = "";
 
                     if (troopInfo is BlacksmithComponent.TroopInfo)
@@ -293,7 +293,7 @@ namespace Game
                     if (blacksmith == null)
                         return;
 
-                    var handledAssetInfo = blacksmith.Assets.FirstOrDefault(x => x.Upgrade == args.Source);
+                    var handledAssetInfo = blacksmith.Assets.FirstOrDefault(x => x.Asset.GetComponent<AssetUpgradeComponent>() == args.Source);
                     if (handledAssetInfo is BlacksmithComponent.TrapInfo)
                     {
                         // Traps are basically just buildings having a different UpgradeComponent
@@ -370,7 +370,7 @@ namespace Game
 
                 level = (args.Source as TroopsUpgradeComponent).Level;
 
-                var handledAssetInfo = blacksmith.Assets.FirstOrDefault(x => x.Upgrade == args.Source);
+                var handledAssetInfo = blacksmith.Assets.FirstOrDefault(x => x.Asset.GetComponent<AssetUpgradeComponent>() == args.Source);
                 if (handledAssetInfo is BlacksmithComponent.TrapInfo)
                 {
                     // Traps are basically just buildings having a different UpgradeComponent

@@ -123,7 +123,7 @@ namespace Game
 		{
 			var baseComponent = args.Source as HeroAltarComponent;
 			var troopsType = Scene.GetGameplay().GetComponent<TroopsTypeComponent>();
-			var heroInfo = troopsType.HeroInfos.FirstOrDefault(x => x.Prefab == baseComponent.Hero.GetComponent<HeroComponent>().Prefab);
+			var heroInfo = (baseComponent.Assets.FirstOrDefault(x => x.Asset.GetComponent<UpgradeComponent>().Upgrading) as HeroAltarComponent.HeroInfo)?.Hero;
 
 			//backup check
 			var upgradingInfo = baseComponent.Assets.FirstOrDefault(x => x.Asset.GetComponent<UpgradeComponent>().Upgrading);
@@ -204,7 +204,7 @@ namespace Game
 			}
 
 			var runes = GetComponent<RuneComponent>();
-			var rune = runes.GetRune(args.IsHero ? RuneComponent.Type.ReduceHeroTraining : RuneComponent.Type.ReduceTroopTraining);
+			var rune = runes.GetRune(args.IsHero ? RuneComponent.Type.ReduceHeroSummon : RuneComponent.Type.ReduceTroopRecruitment);
 			var currencyManager = Scene.GetGameplay().GetComponent<CurrencyManagerComponent>();
 
 			RefundCancel(actionName, troopInfo.TrackingCategory, itemTrackingId, (int)(args.CompletionPercentage * 100), args.Refund, troopInfo.Level);
@@ -305,10 +305,9 @@ namespace Game
 
 			// Card collected
 			var dictCards = args.CollectedCards.Distinct().ToDictionary(x => x, x => args.CollectedCards.Count(y => x == y));
-			dictCards.ForEach(x => items.NewReward(() => new CardRewardInfos()
-			{
-				Card = cardManager.GetCard(x.Key, cardManager.GetRarityName(int.Parse(x.Key)))
-			}).ItemAmount = x.Value);
+			dictCards.ForEach(x => items.NewRewardForItem(
+				BITrackingManager.GetTrackingId("TRACKING_ITEM_CATEGORY", cardManager.GetCardInfos(x.Key).CardSpellInfos.ItemCategoryTrackingId),
+				BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", cardManager.GetCardInfos(x.Key).CardSpellInfos.ItemNameTrackingId)).ItemAmount = x.Value);
 
 			RewardsAndCurrenciesReceived("PRODUCTION_BUILDING_COLLECT", items);
 
@@ -366,7 +365,7 @@ namespace Game
 			{
 				new CurrencyAmount()
 				{
-					Currency = ResourcesComponent.ResourceType.Gem.ToString(),
+					Currency = "Gem",
 					Amount = args.Amount
 				}
 			};

@@ -84,7 +84,7 @@ namespace Game
             {
                 // FirstOrDefault gives null when no active TLE matches the id, and GetNextMap is
                 // then called on it.
-                PlayerProfileComponent.ActiveTleStatus tmpTle = playerComp.ActiveTles.FirstOrDefault(it => it.Template == tleId);
+                PlayerProfileComponent.ActiveTleStatus tmpTle = playerComp.ActiveTles.FirstOrDefault(it => it.EventId == tleId);
                 armyPreviewArgs.ScenePlayed = tmpTle.GetNextMap(Scene);
             }
 
@@ -187,7 +187,7 @@ namespace Game
                 // Offline failures are not recorded, so losing the connection does not mark
                 // federation services as lost.
                 if(Scene.RoomClient.InternetAvailable)
-                    globalTracking.ConnectedToFedServices = request.ResponseCode == FederationResult.Success;
+                    globalTracking.ConnectedToFedServices = request.ResponseCode == (int)ProfileComponent.GamePortalError.Success;
             }
         }
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using MonoTouch;
 using Ixtarex.Engine;
-using Ixtarex.Util.Timers;
 using Ixtarex.Util;
 
 namespace Game

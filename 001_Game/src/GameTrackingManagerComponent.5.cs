@@ -33,7 +33,7 @@ namespace Game
 				// The member list stores credentials without the "fed_id:" prefix. Any other
 				// credential becomes empty and normally matches no member.
 				playerCredential = playerCredential.StartsWith("fed_id:") ? playerCredential.Substring("fed_id:".Length) : "";
-				clanMember = members.FirstOrDefault(x => x.PlayerCredentials == playerCredential);
+				clanMember = members.FirstOrDefault(x => x.AccountId == playerCredential);
 			}
 
 			TroopsTypeComponent.TroopInfos troopInfos = null; int quantity = 0;

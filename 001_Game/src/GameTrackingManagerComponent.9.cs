@@ -346,7 +346,7 @@ namespace Game
 
                 // Heroes are named by the tracking id of their currently selected skin, while
                 // troops use their own tracking name.
-                var itemName = !args.IsHero ? troopInfos.TrackingName : troopInfos.Skins.FirstOrDefault(x => x.ItemNameIndex == troopInfos.CurrentSkin).ItemNameTrackingId;
+                var itemName = !args.IsHero ? troopInfos.TrackingName : troopInfos.Skins.FirstOrDefault(x => x.SkinID == args.TrainingGround.CurrentSoldierSkin).ItemNameTrackingId;
 
                 var currenciesPaid = new List<Tuple<string, int>>();
                 int itemPrice = 0;
@@ -408,10 +408,10 @@ namespace Game
 
                 BuildAction   buildAction   = args.TrainingGround.LastBuildAction;
                 ActionStatus  actionStatus  = ActionStatus.STARTED;
-                var itemName = !args.IsHero ? troopInfos.TrackingName : troopInfos.Skins.FirstOrDefault(x => x.ItemNameIndex == troopInfos.CurrentSkin).ItemNameTrackingId;
+                var itemName = !args.IsHero ? troopInfos.TrackingName : troopInfos.Skins.FirstOrDefault(x => x.SkinID == args.TrainingGround.CurrentSoldierSkin).ItemNameTrackingId;
 
                 var runeComponent = GetComponent<RuneComponent>();
-                var boostRune = runeComponent.GetRune(args.IsHero ? RuneComponent.Type.ReduceHeroTrain : RuneComponent.Type.ReduceTroopTrain);
+                var boostRune = runeComponent.GetRune(args.IsHero ? RuneComponent.Type.ReduceHeroSummon : RuneComponent.Type.ReduceTroopRecruitment);
                 var timerType = boostRune.IsBoost ? TimerType.PROMO_ACCELERATED : TimerType.NORMAL;
 
                 // An automatic spirit summon keeps its own build action. Every other start is
@@ -460,7 +460,7 @@ namespace Game
                 var troopsType = GameplaySceneExtentions.GetGameplay(Scene).GetComponent<TroopsTypeComponent>();
 
                 var troopInfos = troopsType.GetTroopInfos(args.UnitName);
-                var itemName = !args.IsHero ? troopInfos.TrackingName : troopInfos.Skins.FirstOrDefault(x => x.ItemNameIndex == troopInfos.CurrentSkin).ItemNameTrackingId;
+                var itemName = !args.IsHero ? troopInfos.TrackingName : troopInfos.Skins.FirstOrDefault(x => x.SkinID == args.TrainingGround.CurrentSoldierSkin).ItemNameTrackingId;
 
                 var gemConverterComponent = GameplaySceneExtentions.GetGameplay(Scene).GetComponent<GemConverterComponent>();
 
@@ -496,7 +496,7 @@ namespace Game
 
                 var troopInfos = troopsType.GetTroopInfos(args.UnitName);
 
-                var itemName = !args.IsHero ? troopInfos.TrackingName : troopInfos.Skins.FirstOrDefault(x => x.ItemNameIndex == troopInfos.CurrentSkin).ItemNameTrackingId;
+                var itemName = !args.IsHero ? troopInfos.TrackingName : troopInfos.Skins.FirstOrDefault(x => x.SkinID == args.TrainingGround.CurrentSoldierSkin).ItemNameTrackingId;
 
                 // Skip-all completions are reported as REINFORCE_ALL_TROOPS whatever the ground's
                 // last build action was.
@@ -506,7 +506,7 @@ namespace Game
                 ActionStatus actionStatus = ActionStatus.COMPLETED;
 
                 var runeComponent = GetComponent<RuneComponent>();
-                var boostRune = runeComponent.GetRune(args.IsHero ? RuneComponent.Type.ReduceHeroTrain : RuneComponent.Type.ReduceTroopTrain);
+                var boostRune = runeComponent.GetRune(args.IsHero ? RuneComponent.Type.ReduceHeroSummon : RuneComponent.Type.ReduceTroopRecruitment);
                 // A boost rune takes priority, then a skip that cost nothing counts as FREE_SKIP, then
                 // any other skip counts as SPEED_UP_USING_GEMS.
                 var timerType = boostRune.IsBoost ? TimerType.PROMO_ACCELERATED : 
@@ -523,7 +523,7 @@ namespace Game
             var troopInfos = troopsType.GetTroopInfos(args.UnitName);
             // The skin is looked up by the new index from the event, not by the troop's current
             // skin.
-            var itemName = !args.IsHero ? troopInfos.TrackingName : troopInfos.Skins.FirstOrDefault(x => x.ItemNameIndex == args.NewSkinIndex).ItemNameTrackingId;
+            var itemName = !args.IsHero ? troopInfos.TrackingName : troopInfos.Skins.FirstOrDefault(x => troopInfos.Skins.IndexOf(x) == args.NewSkinIndex).ItemNameTrackingId;
 
             TrackBuildPhaseInteraction(BuildAction.SWITCH_HERO, ActionStatus.INSTANT, TimerType.NORMAL, itemName, "HERO", 0, troopInfos.Level, "UNUSED");
         }

@@ -329,15 +329,15 @@ namespace Game
             // stops it.
             switch (newState)
             {
-                case LobbyComponent.LobbyConnectionState.NotConnected:
-                case LobbyComponent.LobbyConnectionState.Map:
+                case LobbyComponent.LobbyConnectionState.Disconnected:
+                case LobbyComponent.LobbyConnectionState.LeftLobbyRoom:
                     BITrackingManager.TrackMatchmakingConnectivity(false);
                     BITrackingManager.TrackMatchmakingTime(false);
                     break;
-                case LobbyComponent.LobbyConnectionState.ConnectedToMasterServer:
+                case LobbyComponent.LobbyConnectionState.ConnectedToLobby:
                     BITrackingManager.TrackMatchmakingTime(true);
                     break;
-                case LobbyComponent.LobbyConnectionState.JoinedRoom:
+                case LobbyComponent.LobbyConnectionState.ConnectedToLobbyRoom:
                     BITrackingManager.TrackMatchmakingConnectivity(true);
                     BITrackingManager.TrackMatchmakingTime(false);
                     break;

@@ -87,9 +87,9 @@ namespace Game
                 {
                     if (tex != null)
                     {
-                        tex.Filter = TextureFilter.MinLinearMagLinearMipLinear;
+                        tex.Filter = TextureFilter.Linear;
 
-                        gridMaterial = Material.CreateDefault(DefaultMaterialType.VertexColor);
+                        gridMaterial = Material.CreateDefault(DefaultMaterialType.TexturedBlend);
 
                         gridMaterial.GetParameter("texture").SetValue(tex);
                     }

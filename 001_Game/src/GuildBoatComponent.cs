@@ -690,7 +690,7 @@ namespace Game
 
                 if (trainingGround.InTraining)
                 {
-                    fillCost = gemConverter.ConvertTimeToGemWithCostReductionBooster(trainingGround.TrainingTimeRemaining, BoosterType.TrainingTimer, new[] { "Troops", "AllBattleUnits" }, ConvertionType.Training);
+                    fillCost = gemConverter.ConvertTimeToGemWithCostReductionBooster(trainingGround.TrainingTimeRemaining, BoosterType.Training, new[] { "Troops", "AllBattleUnits" }, ConvertionType.Training);
                 }
                 else
                 {
@@ -856,7 +856,7 @@ namespace Game
                         int fillCost = 0;
                         if (trainingGround.InTraining)
                         {
-                            fillCost = gemConverter.ConvertTimeToGemWithCostReductionBooster(trainingGround.TrainingTimeRemaining, BoosterType.TrainingTimer, new[] { "Troops", "AllBattleUnits" }, ConvertionType.Training);
+                            fillCost = gemConverter.ConvertTimeToGemWithCostReductionBooster(trainingGround.TrainingTimeRemaining, BoosterType.Training, new[] { "Troops", "AllBattleUnits" }, ConvertionType.Training);
                         }
                         else
                         {
@@ -1295,7 +1295,7 @@ namespace Game
 
                 if (trainingGround.InTraining)
                 {
-                    fillCost = gemConverter.ConvertTimeToGemWithCostReductionBooster(trainingGround.TrainingTimeRemaining, BoosterType.TrainingTimer, new[] { "Troops", "AllBattleUnits" }, ConvertionType.Training);
+                    fillCost = gemConverter.ConvertTimeToGemWithCostReductionBooster(trainingGround.TrainingTimeRemaining, BoosterType.Training, new[] { "Troops", "AllBattleUnits" }, ConvertionType.Training);
                 }
                 else
                 {

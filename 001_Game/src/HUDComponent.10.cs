@@ -20,7 +20,8 @@ namespace Game
 			Build,
 			Upgrade,
 			TrainTroops,
-			Craft
+			Craft,
+			Construct
         }
 		enum SNSDenominationType
 		{

@@ -130,7 +130,7 @@ namespace Game
 						// Quantity is always 0 for rune entries.
 						offlineItemList.Add(new VIPMenuItem()
 						{
-							data = new yo<int, OfflineStoreItem, string, bool>(quantity, offlineItem, icon, isAffordable),
+							data = new MultiReturn<int, OfflineStoreItem, string, bool>(quantity, offlineItem, icon, isAffordable),
 							price = price
 						});
 					}
@@ -196,7 +196,7 @@ namespace Game
 					}
 					offlineItemList.Add(new VIPMenuItem()
 					{
-						data = new yo<int, OfflineStoreItem, string, bool>(1, offlineItem, icon, isAffordable),
+						data = new MultiReturn<int, OfflineStoreItem, string, bool>(1, offlineItem, icon, isAffordable),
 						price = price
 					});
 				}
@@ -228,7 +228,7 @@ namespace Game
 				if (rewardInfo.Category == RewardInfos.RewardCategory.CapacityPercentage)
 				{
 					var resourceInfos = rewardInfo.Infos as ResourceRewardInfos;
-					return new yp<string, int>(resourceInfos.type.ToString(), rewardInfo.GetRealQuantityToReward(pct, Scene, null));
+					return new MultiReturn<string, int>(resourceInfos.type.ToString(), rewardInfo.GetRealQuantityToReward(pct, Scene, null));
 				}
 			}
 			return null;
@@ -277,12 +277,12 @@ namespace Game
 			// Unlike the listener above, this line needs the player to exist.
 			int lastSelectedTab = PlayerProfileSceneExtentions.GetPlayer(Scene, false).GetComponent<PlayerProfileComponent>().LastSelectedTabId;
 
-			return new yq<int>(lastSelectedTab);
+			return new MultiReturn<int>(lastSelectedTab);
 		}
 
 		public bool NativeShowSponsorSendButtons()
 		{
-			return GameApplication.Instance.GetPlatformId() == PlatformId.Apple;
+			return GameApplication.Instance.GetPlatformId() == PlatformId.iOS;
 		}
 
 		public bool NativeIsLivePvPActive()
@@ -311,16 +311,16 @@ namespace Game
 			string platformSpecificText = "";
 			switch (GameApplication.Instance.GetPlatformId())
 			{
-				case PlatformId.Apple:
+				case PlatformId.iOS:
 					platformSpecificText = "ParentalDisclaimer.ParentalInfoTextApple";
 					break;
-				case PlatformId.Google:
+				case PlatformId.Android:
 					platformSpecificText = "ParentalDisclaimer.ParentalInfoGoogle";
 					break;
-				case PlatformId.WindowsPhone:
+				case PlatformId.WindowsPhone8:
 					platformSpecificText = "ParentalDisclaimer.ParentalInfoWindPhone";
 					break;
-				case PlatformId.Windows:
+				case PlatformId.Windows8:
 					platformSpecificText = "ParentalDisclaimer.ParentalInfoWindPC";
 					break;
 				default:
@@ -335,7 +335,7 @@ namespace Game
 			}
 
 			// The consumer reads these seven keys by position, so their order must be kept.
-			var toReturn = new yr<string, string, string, string, string, string, string>
+			var toReturn = new MultiReturn<string, string, string, string, string, string, string>
 				(
 				"menu.ParentInfo",
 				"ParentalDisclaimer.NameOfGame",
@@ -409,7 +409,7 @@ namespace Game
 			// check if there is a custom iap icon in config
 			if (string.IsNullOrEmpty(iapHUDIcon))
 			{
-				DispatchEvent(IAP_PROMO_DEFAULT_ICON_EVENT, new ys<string, bool>(IAP_PROMO_DEFAULT_ICON_PATH, true));
+				DispatchEvent(IAP_PROMO_DEFAULT_ICON_EVENT, new MultiReturn<string, bool>(IAP_PROMO_DEFAULT_ICON_PATH, true));
 			}
 			else
 				MenuManager.QueryResourceAsync(iapHUDIcon, IAP_PROMO_DEFAULT_ICON_EVENT);
@@ -498,7 +498,7 @@ namespace Game
 					// Playtest attack runs show the level file name as an on-screen label.
 					var index = Scene.GUI.AddLabel("");
 
-					Scene.GUI.UpdateLabel(index, Path.GetFileNameWithoutExtension(Scene.CurrentLevelPath), 0.6f, Color.White, Color.Black);
+					Scene.GUI.UpdateLabel(index, System.IO.Path.GetFileNameWithoutExtension(Scene.CurrentLevelPath), 0.6f, Color.White, Color.Black);
 				}
 
 				var playerVIP = clientPlayer.GetComponent<VIPComponent>();
@@ -624,7 +624,7 @@ namespace Game
 			
 			// VanguardBuild missions switch the HUD into Vanguard mode at start.
 			if (Scene.GetGlobalComponent<PhaseComponent>().CurrentMissionType == PhaseComponent.MissionType.VanguardBuild)
-				DispatchEvent("ON_MODE_CHANGE", new yt<int>(EnumExtensions.ToInt(HudMode.Vanguard)));
+				DispatchEvent("ON_MODE_CHANGE", new MultiReturn<int>(EnumExtensions.ToInt(HudMode.Vanguard)));
 
 			// The native-to-managed callbacks are registered before the managed handlers are added
 			// to their events.

@@ -26,7 +26,7 @@ namespace Game
 		{
 			// A search error only counts as a retry when the lobby was still searching; any other
 			// ERROR is handled further down.
-			if (Scene.Lobby.LobbyState == LobbyComponent.LobbyConnectionState.SEARCHING_ROOM && newState == LobbyComponent.LobbyConnectionState.ERROR)
+			if (Scene.Lobby.LobbyState == LobbyComponent.LobbyConnectionState.SearchingLobbyRoom && newState == LobbyComponent.LobbyConnectionState.Error)
 			{
 				// Only the client retries the search; the server never re-queues itself.
 				if (!Scene.IsServer())
@@ -41,7 +41,7 @@ namespace Game
 						Scene.Lobby.FindRoomsRetryCount);
 				}
 			}
-			else if (newState == LobbyComponent.LobbyConnectionState.ROOM_READY)
+			else if (newState == LobbyComponent.LobbyConnectionState.ConnectedToLobbyRoom)
 			{
 				// This flag stops the popup from being shown twice when ROOM_READY repeats, and it
 				// is cleared every time the popup is hidden.
@@ -66,19 +66,19 @@ namespace Game
 					DispatchEvent("UPDATE_OPPONENT_BUTTON_VISIBILITY", new { showOpponentButton = true });
 				}
 			}
-			else if ( newState == LobbyComponent.LobbyConnectionState.EXIT_QUEUE ||
-					  newState == LobbyComponent.LobbyConnectionState.STARTED ||
-					  newState == LobbyComponent.LobbyConnectionState.WAITING_FOR_START ||
-				      newState == LobbyComponent.LobbyConnectionState.STARTING )
+			else if ( newState == LobbyComponent.LobbyConnectionState.LeftLobbyRoom ||
+					  newState == LobbyComponent.LobbyConnectionState.ConnectedToPVPGSRoom ||
+					  newState == LobbyComponent.LobbyConnectionState.ConnectToPVPGSRoom ||
+				      newState == LobbyComponent.LobbyConnectionState.ConnectingToPVPGSRoom )
 			{
 				DispatchEvent("HIDE_OPPONENT_POPUP");
 				showingOpponentPopup = false;
 			}
-			else if (newState == LobbyComponent.LobbyConnectionState.ERROR)
+			else if (newState == LobbyComponent.LobbyConnectionState.Error)
 			{
 				// An error after leaving the queue asks the player to confirm, then
 				// AutoFindNewOpponent starts a new search; any other error only hides the popup.
-				if (Scene.Lobby.LobbyState == LobbyComponent.LobbyConnectionState.EXIT_QUEUE)
+				if (Scene.Lobby.LobbyState == LobbyComponent.LobbyConnectionState.LeftLobbyRoom)
 				{
 					AddEventListener("ON_ERROR_DISCONNECT", AutoFindNewOpponent);
 					DispatchEvent("HIDE_LOADING_PENDING");
@@ -97,7 +97,7 @@ namespace Game
 					showingOpponentPopup = false;
 				}
 			}
-			else if (newState == LobbyComponent.LobbyConnectionState.SEARCHING_ROOM)
+			else if (newState == LobbyComponent.LobbyConnectionState.SearchingLobbyRoom)
 			{
 				// show search button on search status
 				DispatchEvent("UPDATE_OPPONENT_BUTTON_VISIBILITY", new { showOpponentButton = true });
@@ -124,7 +124,7 @@ namespace Game
 		{
 			// Connection popups are shown only when commands flow online; offline flow ignores
 			// changes in internet availability.
-			if (Scene.Synchronization.CommandFlow == SynchronizationComponent.CommandFlowType.Online)
+			if (Scene.Synchronization.CommandFlow == SynchronizationComponent.CommandFlowType.ClientControlled)
 			{
 				DispatchEvent("HIDE_LOADING", new { });
 				if (!internetAvailable)
@@ -370,7 +370,7 @@ namespace Game
 				bool first = timeLimitFirstFrameDisplayed;
 				timeLimitFirstFrameDisplayed = false;
 				
-				string remainingTime = DateTimeUtil.FormatTime(GetLimitRemainingTime().Value, addHours: true);
+				string remainingTime = DateTimeUtil.FormatTime(GetLimitRemainingTime().Value);
 
 				// we need to do FormatString first because there are still mods which require it (e.g. SC)
 				// then call ResolveStringId again because the string ID likely contains a parameter of its own
@@ -516,7 +516,7 @@ namespace Game
 			if (attackPhase.ReplayTimeLeft() == Time.Zero)
 				return "";
 			else
-				return DateTimeUtil.FormatTime(attackPhase.ReplayTimeLeft(), addHours: true);
+				return DateTimeUtil.FormatTime(attackPhase.ReplayTimeLeft());
 		}
 
 
@@ -638,7 +638,7 @@ namespace Game
 					{
 						// try again to find an opponent like you
 						Scene.GetGlobalComponent<ProfileComponent>().LobbyFindRooms(
-							LobbyComponent.LobbyRoomType.Vanguard,
+							LobbyComponent.LobbyRoomType.Random,
 							-1,
 							0);
 					}
@@ -763,7 +763,7 @@ namespace Game
 			{
 				// try again to find an opponent like you
 				Scene.GetGlobalComponent<ProfileComponent>().LobbyFindRooms(
-					LobbyComponent.LobbyRoomType.Vanguard,
+					LobbyComponent.LobbyRoomType.Random,
 					-1,
 					0);
 			}

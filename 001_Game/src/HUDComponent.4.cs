@@ -479,9 +479,9 @@ namespace Game
 				resourceCollectText.Remove();
 			this.resourceCollectTexts.Clear();
 
-            RecordingManager._ErrorCodeRecordingCallbackEvent -= OnErrorCodeRecording;
-            RecordingManager._RecordingStartedSuccessfullCallbackEvent -= OnRecordingStartedSuccessfull;
-            RecordingManager._OnStopRecordingCallbackEvent -= OnStopRecording;
+            _ErrorCodeRecordingCallbackEvent -= OnErrorCodeRecording;
+            _RecordingStartedSuccessfullCallbackEvent -= OnRecordingStartedSuccessfull;
+            _OnStopRecordingCallbackEvent -= OnStopRecording;
 
 			if (this.keepUpgrade != null)
 			{

@@ -366,12 +366,12 @@ namespace Game
 									messages.Add(new {Action = 16, Show = !DisableCancelButton && !DisableCardCrafterCancelButton});
 
 									bool insufficientFunds;
-									int gemNeeded = gameplay.GetComponent<GemConverterComponent>().ConvertTimeToGemWithCostReductionBooster(cardCrafter.CraftingTimeRemaining, BoosterType.Crafting, new[] { "CardCrafter" }, ConvertionType.Crafting, out insufficientFunds);
+									int gemNeeded = gameplay.GetComponent<GemConverterComponent>().ConvertTimeToGemWithCostReductionBooster(cardCrafter.CraftingTimeRemaining, BoosterType.CardCrafting, new[] { "CardCrafter" }, ConvertionType.Crafting, out insufficientFunds);
 									messages.Add(new {Action = insufficientFunds ? 28 : 21, Show = true, Cost = gemNeeded});
 								}
 								else
 								{
-									Interactions action = building.GetComponent<VanguardCardCrafterComponent>() != null ? Interactions.VanguardCardCrafter : Interactions.CardCrafter;
+									Interactions action = building.GetComponent<VanguardCardCrafterComponent>() != null ? Interactions.VanguardCardCrafting : Interactions.CardCrafting;
 									messages.Add(new {Action = (int)action, Show = true});
 								}
 							}

@@ -84,10 +84,10 @@ namespace Game
             {
                 switch(transferCodeResult.Outcome)
                 {
-                    case Ixtarex.Engine.AnonymousSharing.TransferCodeResult.Status.OK :
+                    case Ixtarex.Engine.AnonymousSharing.TransferCodeResult.Status.Success :
                         ShowObtainedAnonymousTransferCodePopup(transferCodeResult.Value);
                         break;
-                    case Ixtarex.Engine.AnonymousSharing.TransferCodeResult.Status.PROBLEM :
+                    case Ixtarex.Engine.AnonymousSharing.TransferCodeResult.Status.CodeGenerationProblem :
                         ShowAnonymousSharingTransferCodeGenerationProblemMsg();
                         break;
                 }
@@ -140,7 +140,7 @@ namespace Game
             {
                 // A bad request means the code itself was rejected. The pending indicator is
                 // hidden here because no later handler in this chain will run to hide it.
-                if(accessTokenResult.Outcome == Ixtarex.Engine.AnonymousSharing.AccessTokenResult.Status.BAD_REQUEST)
+                if(accessTokenResult.Outcome == Ixtarex.Engine.AnonymousSharing.AccessTokenResult.Status.CodeNotFound)
                 {
                     DispatchEvent("HIDE_LOADING_PENDING");
                     ShowAnonymousSharingInvalidTransferCodeMsg();
@@ -201,10 +201,10 @@ namespace Game
             {
                 switch(endResult.Outcome)
                 {
-                    case Ixtarex.Engine.AnonymousSharing.EndResult.Status.OK :
+                    case Ixtarex.Engine.AnonymousSharing.EndResult.Status.Success :
                         ShowSuccessfulAnonymousSharingMsg();
                         break;
-                    case Ixtarex.Engine.AnonymousSharing.EndResult.Status.PROBLEM :
+                    case Ixtarex.Engine.AnonymousSharing.EndResult.Status.Failure :
                         ShowAnonymousSharingProblemMsg();
                         break;
                 }
@@ -676,8 +676,7 @@ namespace Game
         [Scriptable]
         public void WillShowDialogs()
         {
-            // The player is not created when missing.
-            var unlock = Scene.GetPlayer(shouldCreatePlayerIfMissing: false).GetComponent<UnlockNotificationComponent>();
+            var unlock = Scene.GetPlayer(false).GetComponent<UnlockNotificationComponent>();
             if (unlock != null)
                 unlock.RequireQueuedEventBlocking(UnlockNotificationComponent.PopupPriority.Tutorial);
         }

@@ -135,7 +135,7 @@ namespace Game
         public void Pop_All() { DispatchEvent("POP_ALL", null); }
         
         [Scriptable]
-        public void LockBuildMenuSlide(bool locked) { DispatchEvent("LOCK_BUILD_MENU_SLIDE", new DataObj<bool>(locked)); }
+        public void LockBuildMenuSlide(bool locked) { DispatchEvent("LOCK_BUILD_MENU_SLIDE", new MultiReturn<bool>(locked)); }
 
         /// <summary>
         /// Events for scripted tutorial segments
@@ -254,7 +254,7 @@ namespace Game
 
             // The third value is the event name the world map must dispatch back when finished; it
             // has to match the listener name registered above.
-            DispatchEvent("WORLDMAP_TRANSITION_TO_NODE", new DataObj<int, int, string>(node, id, "TRANSITION_TO_NODE_DISMISSED"));
+            DispatchEvent("WORLDMAP_TRANSITION_TO_NODE", new MultiReturn<int, int, string>(node, id, "TRANSITION_TO_NODE_DISMISSED"));
         }
 
         void TransitionToNodeDismissed(object data)
@@ -280,7 +280,7 @@ namespace Game
         }
         
         [Scriptable]
-        public void ShowBoosterArrow(bool data) { DispatchEvent("SHOW_BOOSTER_ARROW", new EventData<bool>(data)); }
+        public void ShowBoosterArrow(bool data) { DispatchEvent("SHOW_BOOSTER_ARROW", new MultiReturn<bool>(data)); }
         
         #endregion
 

@@ -156,7 +156,7 @@ namespace Game
                 // Removal is signalled on the same event ID as data updates, as a pair of the
                 // element ID and false. Calling Dispose twice sends this twice and disposes the
                 // character again.
-                this.HUD.DispatchEvent(this.EventID, new wd<int, bool>(this.ID, false));
+                this.HUD.DispatchEvent(this.EventID, new MultiReturn<int, bool>(this.ID, false));
                 if (this.Character != null)
                     this.Character.Dispose();
             }

@@ -375,7 +375,7 @@ namespace Game
         {
             // A room client takes the flag from the global profile. Otherwise it comes from the
             // local player's profile, and a missing player or profile means false.
-            if (Scene.Synchronization.CommandFlow == SynchronizationComponent.CommandFlowType.RoomClient)
+            if (Scene.Synchronization.CommandFlow == SynchronizationComponent.CommandFlowType.ClientControlled)
             {
                 return Scene.GetGlobalComponent<ProfileComponent>().IsDev;
             }

@@ -340,7 +340,7 @@ namespace Game
 						var vanguard_component = Scene.GetPlayer( false ).GetComponent<VanguardComponent>();
 						if ( vanguard_component != null )
 						{
-							Scene.GetGlobalComponent<ProfileComponent>().LobbyFindRooms( LobbyComponent.LobbyRoomType.Vanguard, vanguard_component.LivePVPMatchmakingChannel );
+							Scene.GetGlobalComponent<ProfileComponent>().LobbyFindRooms( LobbyComponent.LobbyRoomType.Random, vanguard_component.LivePVPMatchmakingChannel );
 						}
 						return true;
 					}
@@ -348,14 +348,14 @@ namespace Game
 				case "FindNeedAttackerRoom":
 					{
 						var vanguard_component = Scene.GetPlayer( false ).GetComponent<VanguardComponent>();
-						Scene.GetGlobalComponent<ProfileComponent>().LobbyFindRooms( LobbyComponent.LobbyRoomType.Attacker, GameApplication.Instance.Args.LivePVPRoomMatcher );
+						Scene.GetGlobalComponent<ProfileComponent>().LobbyFindRooms( LobbyComponent.LobbyRoomType.NeedAttacking, GameApplication.Instance.Args.LivePVPRoomMatcher );
 						return true;
 					}
 
 				case "FindNeedDefenderRoom":
 					{
 						var vanguard_component = Scene.GetPlayer( false ).GetComponent<VanguardComponent>();
-						Scene.GetGlobalComponent<ProfileComponent>().LobbyFindRooms( LobbyComponent.LobbyRoomType.Defender, GameApplication.Instance.Args.LivePVPRoomMatcher );
+						Scene.GetGlobalComponent<ProfileComponent>().LobbyFindRooms( LobbyComponent.LobbyRoomType.NeedDefending, GameApplication.Instance.Args.LivePVPRoomMatcher );
 						return true;
 					}
 

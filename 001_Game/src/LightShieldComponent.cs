@@ -5,8 +5,6 @@ namespace Game
     using System.Runtime.InteropServices;
     using JsonFx.Json;
     using Ixtarex.Engine;
-    using Game.Data;
-    using Game.Networking;
     
     [KeepInHeadlessMode(true)]
     [Ixtarex.Engine.Component("Game Specific/Troops/Light Shield", false)]

@@ -635,7 +635,7 @@ namespace Game
 			else 
 			{
 				AttackPetComponent atkPet = c.GetComponent<AttackPetComponent>();
-				if (atkPet != null && atkPet.Category == AttackPetComponent.PetCategory.EARTH && atkPet.IsDefensive) 
+				if (atkPet != null && atkPet.Category == AttackPetComponent.PetCategory.Earth && atkPet.IsDefensive) 
 				{
 					return "DefensiveEarthPetHealth";
 				} 

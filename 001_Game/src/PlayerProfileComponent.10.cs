@@ -555,7 +555,7 @@ namespace Game
 			{
 				buildScene = singlePlayerMaps.HackGetRandomMultiplayerMap();
 			}
-			var op = Opponents.FirstOrDefault(o => o.AccountSummary["credential"].Equals(opponentCredential));
+			var op = Opponents.FirstOrDefault(o => o.Credential.Equals(opponentCredential));
 			// Because && binds tighter than ||, this reads (credential set && opponent listed) ||
 			// isFriend. Friends therefore do not need to be in the opponent list.
 			if (!string.IsNullOrEmpty(opponentCredential) && op != null || isFriend)
@@ -565,7 +565,7 @@ namespace Game
 					redirection.ReturnToWorldMap.WorldMapNodePosition = op.Position;
 				}
 
-				LoadAttackMission(buildScene, scouting ? PhaseComponent.Phase.Scout : PhaseComponent.Phase.Attack, isFriend ? PhaseComponent.MissionType.PvPfriend : PhaseComponent.MissionType.PvP, attackCost, false, opponentCredential);
+				LoadAttackMission(buildScene, scouting ? PhaseComponent.Phase.Scout : PhaseComponent.Phase.Attack, isFriend ? PhaseComponent.MissionType.FriendPvP : PhaseComponent.MissionType.PvP, attackCost, false, opponentCredential);
 			}
 			else
 			{
@@ -610,7 +610,7 @@ namespace Game
 				// CurrentRevenge is set before loading so the mission knows which feed entry it
 				// answers.
 				CurrentRevenge = activityIndex;
-				LoadAttackMission(buildScene, scouting ? PhaseComponent.Phase.Scout : PhaseComponent.Phase.Attack, activity.AttackWasFriendly ? PhaseComponent.MissionType.PvPfriend : PhaseComponent.MissionType.PvP, attackCost, false, activity.AttackerCredential);
+				LoadAttackMission(buildScene, scouting ? PhaseComponent.Phase.Scout : PhaseComponent.Phase.Attack, activity.AttackWasFriendly ? PhaseComponent.MissionType.FriendPvP : PhaseComponent.MissionType.PvP, attackCost, false, activity.AttackerCredential);
 				return true;
 			}
 

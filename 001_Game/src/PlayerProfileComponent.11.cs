@@ -17,7 +17,7 @@ namespace Game
         {
             // All checks run before Command, so nothing is sent for an attack the player cannot
             // field or pay for.
-            if (!HasVanguardTroopsCheck()) return false;
+            if (!HasVanguardTroopsCheck(false)) return false;
 
             List<CurrencyAmount> attackCost = GetLivePVPAttackCost();
 
@@ -43,7 +43,7 @@ namespace Game
                 // Only the server persists the profile after the attack mission is loaded.
                 if (Scene.IsServer())
                 {
-                    profile.SaveProfile();
+                    profile.SaveProfile(false);
                 }
 
                 return true;
@@ -300,7 +300,7 @@ namespace Game
                     break;
 
                 case 4:
-                    ActiveTleStatus activeTle = ActiveTles.FirstOrDefault(x => x.Title.Equals(id));
+                    ActiveTleStatus activeTle = ActiveTles.FirstOrDefault(x => x.EventId.Equals(id));
                     attackCost = GetTLEAttackCost(activeTle);
                     break;
 

@@ -49,7 +49,7 @@ namespace Game
 				var map = singlePlayerMaps.Maps.FirstOrDefault(x => x.MapFile == path);
 				var challengeMap = singlePlayerMaps.ChallengeMapsInfo.FirstOrDefault (x => x.MapFile == path);
 				var npveMap = singlePlayerMaps.NeutralPVEMapsInfo.FirstOrDefault (x => x.MapFile == path);
-				var tleMap = singlePlayerMaps.TleMapInfos.FirstOrDefault (x => x.MapFile == path);
+				var tleMap = singlePlayerMaps.TleMapInfos.FirstOrDefault (x => x.TleMapFile == path);
 
 				if (map != null) 
 				{

@@ -6,10 +6,8 @@ namespace Game
 	using Ixtarex.Engine;
 	using Ixtarex.Logs;
 	using System.Diagnostics;
-	using Game.Packets;
 	using Ixtarex.Sequences;
 	using Game.Components.Utils;
-	using Game.Scripts;
 	using Game.Components;
 
     /// <summary>
@@ -213,7 +211,7 @@ namespace Game
 
 			var faderManager = Scene.GetGlobalComponent<FaderManagerComponent>();
 			if (faderManager != null)
-				faderManager.FadeOutWithAction(() => AttackPvPOpponentForRevenge(index));
+				faderManager.FadeOutWithAction(() => AttackPvPOpponentForRevenge(index, true));
 			else
 				AttackPvPOpponentForRevenge(index, true);
 			return true;
@@ -225,7 +223,7 @@ namespace Game
 		void LeaveWorldMap(bool useFade)
 		{
 			var faderManager = Scene.GetGlobalComponent<FaderManagerComponent>();
-			Action action = () => SceneExtentions.Network(Scene).Disconnect(true);
+			Action action = () => Scene.RoomClient.Disconnect(true);
 			if (faderManager != null && useFade)
 				faderManager.FadeThenDoAction(FaderManagerComponent.Fade.Burn, action);
 			else
@@ -297,17 +295,17 @@ namespace Game
 
             bool trackingExistedPreviouslyPlayer = false;
 
-            if (this.OldBattlesTrackingInfos.Where(x => x.BattleId == this.Scene.Commander.TimeStamp).FirstOrDefault() != null)
+            if (this.OldBattlesTrackingInfos.Where(x => x.BattleId == this.Scene.GetGameplay().GetComponent<AttackPhaseComponent>().BattleId).FirstOrDefault() != null)
             {
-                playerProfileComponentTracking = this.OldBattlesTrackingInfos.Where(x => x.BattleId == this.Scene.Commander.TimeStamp).FirstOrDefault();
+                playerProfileComponentTracking = this.OldBattlesTrackingInfos.Where(x => x.BattleId == this.Scene.GetGameplay().GetComponent<AttackPhaseComponent>().BattleId).FirstOrDefault();
                 trackingExistedPreviouslyPlayer = true;
             }
 
             bool trackingExistedPreviouslyOpponent = false;
 
-            if (opponent != null && opponent.OldBattlesTrackingInfos.Where(x => x.BattleId == this.Scene.Commander.TimeStamp).FirstOrDefault() != null)
+            if (opponent != null && opponent.OldBattlesTrackingInfos.Where(x => x.BattleId == this.Scene.GetGameplay().GetComponent<AttackPhaseComponent>().BattleId).FirstOrDefault() != null)
             {
-                opponentProfileComponentTracking = opponent.OldBattlesTrackingInfos.Where(x => x.BattleId == this.Scene.Commander.TimeStamp).FirstOrDefault();
+                opponentProfileComponentTracking = opponent.OldBattlesTrackingInfos.Where(x => x.BattleId == this.Scene.GetGameplay().GetComponent<AttackPhaseComponent>().BattleId).FirstOrDefault();
                 trackingExistedPreviouslyOpponent = true;
             }
 
@@ -548,7 +546,7 @@ namespace Game
 			if (heroNode != null)
 			{
 				var heroInfos = TroopsTypeComponent.GetTroopInfos(heroNode.TroopType);
-				chosenHeroName = heroInfos.Skins.FirstOrDefault(skin => skin.ID == heroNode.SkinID).ItemNameTrackingId;
+				chosenHeroName = heroInfos.Skins.FirstOrDefault(skin => skin.SkinID == heroNode.SkinID).ItemNameTrackingId;
 				var pet = TroopsTypeComponent.GetTroopInfos(heroNode.PetType);
 				if (pet != null)
 				{

@@ -129,7 +129,7 @@ namespace Game
         public bool BuyJokerCard(string id)
         {
             var cardManager = Scene.GetGameplay().GetComponent<CardManagerComponent>();
-            if (!cardManager.GetValidJokerCards(false).Any(_ => _.Id == id))
+            if (!cardManager.GetValidJokerCards(false).Any(_ => _.CardType == id))
                 return false;
 
             var joker = cardManager.GetJockerCardCost(id);
@@ -296,7 +296,7 @@ namespace Game
             // The mission is loaded only after MapGeneratorParams has been stored, so the
             // generator can read the selected parameters when the map loads.
             LoadAttackMission(MapGeneratorParams.LayoutMap,
-                              scouting ? PhaseComponent.Phase.Scouting : PhaseComponent.Phase.Attack,
+                              scouting ? PhaseComponent.Phase.Scout : PhaseComponent.Phase.Attack,
                               PhaseComponent.MissionType.RandomlyGeneratedMap,
                               GetAttackCost());
 
@@ -348,7 +348,7 @@ namespace Game
 
             // Load Map
             LoadAttackMission(layout,
-                              scouting ? PhaseComponent.Phase.Scouting : PhaseComponent.Phase.Attack,
+                              scouting ? PhaseComponent.Phase.Scout : PhaseComponent.Phase.Attack,
                               PhaseComponent.MissionType.RandomlyGeneratedMap,
                               GetAttackCost());
             return true;
@@ -590,7 +590,7 @@ namespace Game
         private int MaxStorageLevel(ResourcesComponent.ResourceType ressourceType)
         {
             IEnumerable<ResourceStorageComponent> keepResourceGains 
-                = Scene.EnumerateActiveComponents<ResourceStorageComponent>().Where(x => x.ResourceType == ressourceType).Where(x => !x.GetComponent<BuildingComponent>().IsMainBuilding);
+                = Scene.EnumerateActiveComponents<ResourceStorageComponent>().Where(x => x.Type == ressourceType).Where(x => !x.GetComponent<BuildingComponent>().IsMainBuilding);
 
             if (keepResourceGains.Count() > 0)
             {
@@ -705,12 +705,12 @@ namespace Game
                 var unitInfo = gameplay.GetComponent<TroopsTypeComponent>();
                 if (unitInfo != null)
                 {
-                    var unit = unitInfo.SoldierInfos.FirstOrDefault(x => x.TroopType == unitName);
+                    var unit = unitInfo.SoldierInfos.FirstOrDefault(x => x.UnitCodeName == unitName);
                     if (unit != null)
                     {
                         return unit.Level;
                     }
-                    var hero = unitInfo.HeroInfos.FirstOrDefault(x => x.TroopType == unitName);
+                    var hero = unitInfo.HeroInfos.FirstOrDefault(x => x.UnitCodeName == unitName);
                     if (hero != null)
                         return hero.Level;
                 }

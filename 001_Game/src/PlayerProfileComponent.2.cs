@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using Ixtarex;
 using Ixtarex.Engine;
-using Ixtarex.Engine.Database;
 using Ixtarex.Sequences;
 using Ixtarex.Util;
 using Game;
@@ -311,6 +310,6 @@ namespace Game
         [Scriptable]
         public event EventHandler<ChapterMapViewOpened> OnChapterMapViewOpenedFirstTime;
 
-        public Rating GameRating { get; private set; } = Rating.Neutral;
+        public Rating GameRating { get; private set; } = new Rating();
     }
 }

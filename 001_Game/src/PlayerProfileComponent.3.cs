@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using Ixtarex.Design;
+using static Ixtarex.Engine.Database;
 using Ixtarex.Engine;
 using Ixtarex.Logs;
 using Ixtarex.Sequences;
@@ -304,7 +304,7 @@ namespace Game
 			{
 				
 				var threshold = tle.CompletionThreshold;
-				var health = threshold;
+				float health = threshold;
 				string healthStr;
 
 				if (tle.Data.TryGetValue ("dragonHealth", out healthStr)) 

@@ -212,10 +212,10 @@ namespace Game
 				var okCmd = "ON_PROFILE_RESET_ACK";
 				// The listener removes itself, so it needs a reference to itself. It is declared
 				// as null first so the lambda can capture it before the assignment.
-				Delegate popupListener = null;
+				object popupListener = null;
 				popupListener = hud.AddEventListener(okCmd, new Action<Dictionary<string, object>>(delegate(Dictionary<string, object> x)
 				{
-					hud.RemoveEventListener(okCmd, popupListener);
+					hud.RemoveEventListener(popupListener);
 				}));
 				// The reset warning is shown only when a reset reason exists and a HUD is present.
 				hud.DispatchEventOnError(new Tuple<string, string, string>(header, messageBody, okCmd));

@@ -1,5 +1,5 @@
 using Ixtarex.Engine;
-using Ixtarex.Engine.Database;
+using static Ixtarex.Engine.Database;
 using Ixtarex.Logs;
 using Ixtarex.Sequences;
 using Ixtarex.Util;
@@ -136,7 +136,7 @@ namespace Game
 					// matching id. Battles without a tracking entry are skipped.
 					foreach ( BattleRewards battleReward in RewardsPerBattle )
 					{
-						GameTrackingManagerComponent.BattleCompletedTrackingInfos oldInfo = OldBattlesTrackingInfos.FirstOrDefault( x => x.BattleId.Equals( battleReward.BattleId ) );
+						GameTrackingManagerComponent.BattleCompletedTrackingInfos oldInfo = OldBattlesTrackingInfos.FirstOrDefault( x => x.BattleId.Equals( battleReward.BattleID ) );
 						if ( oldInfo != null )
 						{
 							oldInfo.LootedRessources = new GameTrackingManagerComponent.BattleLootCollected()
@@ -207,7 +207,7 @@ namespace Game
 								unsubscribe();
 								hud.TutorialStepEnd( "ENTER_NAME" );
 							} ) );
-							unsubscribe = () => popupListener.Unsubscribe();
+							unsubscribe = () => hud.RemoveEventListener(popupListener);
 						}
 						unlock.QueueNonSerializablePopupImmediately( "SHOW_ENTERNAME", UnlockNotificationComponent.PopupPriority.EnterName, new Dictionary<string, object> { { "firstTime", true }, { "confirmEvent", "ON_ENTER_NAME" } } );
 					}
@@ -369,7 +369,7 @@ namespace Game
 			if( newState == RoomClientComponent.ConnectionState.AUTHENTICATED )
 			{
 				var hud = Scene.GetGameplay().GetComponent<HUDComponent>();
-				if( hud != null ) hud.DispatchEvent( "HIDE_LOADING", new HideLoadingArgs() );
+				if( hud != null ) hud.DispatchEvent( "HIDE_LOADING", new { } );
 			}
 		}
 

@@ -219,7 +219,7 @@ namespace Game
           hud.SpawnParticles(new HUDComponent.SpawnInfo()
           {
             Amount = Gems - oldGems,
-            ParticleTemplate = Template.FromFile("Templates/Resources/Gem.template"),
+            ParticleTemplate = BaseTemplate.FromFile("Templates/Resources/Gem.template") as Ixtarex.Engine.Template,
             Position = source.WorldPosition,
             SpawnInterval = 0.1f
           });

@@ -373,7 +373,7 @@ namespace Game
                 return null;
 
             Dictionary<string, object> tleInfo = new Dictionary<string, object>();
-            ActiveTleStatus tleStatus = ActiveTles.FirstOrDefault(a => a.TleID == tle.Id);
+            ActiveTleStatus tleStatus = ActiveTles.FirstOrDefault(a => a.EventId == tle.Id);
             
             tleInfo["id"] = tle.Id;
             tleInfo["isChallengeTLE"] = false;

@@ -1,12 +1,8 @@
 using Ixtarex.Engine;
 using Game.Components;
-using Ixtarex.Engine.Operations;
-using Ixtarex.Sequences.Reflection;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CreateCharacterFailReason = Ixtarex.Engine.IdentityClient.CreateCharacterFailReason;
-using Game.Components.Extentions;
 using Ixtarex.Sequences;
 using Game.Components.Utils;
 
@@ -174,7 +170,7 @@ namespace Game
                             // health and "dragonHealth" the current health, so their difference is
                             // the damage. With no stored health the damage is 0.
                             var lastDragonProgress = status.CompletionThreshold;
-                            var newProgress = lastDragonProgress;
+                            float newProgress = lastDragonProgress;
                             string _newProgress;
                             if (status.Data.TryGetValue("dragonHealth", out _newProgress))
                             {
@@ -508,7 +504,7 @@ namespace Game
             {
                 var tleInfo = GetTimeLimitedEventInfo(tle);
                 // Relies on the base overload having set the "id" key.
-                if (retVal.Any(x => (string)x.Get("id") == tle.Id))
+                if (retVal.Any(x => (string)((Dictionary<string, object>)x)["id"] == tle.Id))
                 {
                     continue;
                 }
@@ -531,7 +527,7 @@ namespace Game
                     foreach (var raid in Scene.TimeLimitedEvents.GetFutureAndFinishedEvents<ForgottenCityEvent>().Where(x => x.StartDate > Scene.Commander.TimeStamp))
                     {
                         var raidInfo = GetTimeLimitedEventInfo(raid);
-                        if (retVal.Any(x => (string)x.Get("id") == raid.Id))
+                        if (retVal.Any(x => (string)((Dictionary<string, object>)x)["id"] == raid.Id))
                         {
                             continue;
                         }
@@ -709,8 +705,8 @@ namespace Game
 
                     // Scouting loads the scouting phase. Otherwise the combat phase loads, as
                     // challenge or PvE by trial type.
-                    var scene = scouting ? PhaseComponent.Phase.SCOUNTING : PhaseComponent.Phase.IN_COMBAT;
-                    var missionType = tle.TrialType == TrialOfChampionsEvent.TrialTypes.Challenges ? PhaseComponent.MissionType.TLE_CHALLENGES : PhaseComponent.MissionType.TLE_PVE;
+                    var scene = scouting ? PhaseComponent.Phase.Scout : PhaseComponent.Phase.Attack;
+                    var missionType = tle.TrialType == TrialOfChampionsEvent.TrialTypes.Challenges ? PhaseComponent.MissionType.Challenge : PhaseComponent.MissionType.PvE;
 
                     if (level != null)
                         LoadAttackMission(level, scene, missionType, attackCost);

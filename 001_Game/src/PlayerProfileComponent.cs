@@ -142,7 +142,7 @@ namespace Game
             TimeSpan result = TimeSpan.Zero;
             // Only sessions that started between dayCount days ago and now are counted.
             List<CGameTime.Session> sessionsInLastDays = Sessions.FindAll(
-                s => { return s.DateTime >= Scene.WallTime.Now.AddDays(-dayCount) && s.DateTime <= Scene.WallTime.Now; });
+                s => { return s.StartTime >= Scene.Commander.TimeStamp.AddDays(-dayCount) && s.StartTime <= Scene.Commander.TimeStamp; });
             foreach (CGameTime.Session session in sessionsInLastDays)
             {
                 // Sessions without a recorded duration add nothing.
@@ -444,7 +444,7 @@ namespace Game
 
             if (!Scene.Headless && VanguardResources.Any(x => x > 0))
             {
-                Scene.GetGameplay().GetComponent<ResourcesComponent>().UpdateHUD();
+                Scene.GetGameplay().GetComponent<ResourcesComponent>().UpdateHUD(false);
             }
 
             if (forIAP && rewards.Any(x => x.GetRealQuantityToReward(Scene) != 0))

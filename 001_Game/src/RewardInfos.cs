@@ -289,7 +289,7 @@ namespace Game
                 case RewardCategory.CapacityPercentage:
                 case RewardCategory.KingdomBoost:
                     PhaseComponent phase = scene.GetGlobalComponent<PhaseComponent>();
-                    return phase.CurrentMissionType == PhaseComponent.MissionType.MissionHomeBase && phase.CurrentPhase == PhaseComponent.Phase.Build;
+                    return phase.CurrentMissionType == PhaseComponent.MissionType.Build && phase.CurrentPhase == PhaseComponent.Phase.Build;
             }
             return true;
         }

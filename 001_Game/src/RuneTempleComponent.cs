@@ -170,7 +170,7 @@ namespace Game
                     }
                     
                     templeVFX = GameObject.GetChildByName("GameSprites").AddGameObject(currentTemplate, GameObject.WorldPosition);
-                    templeVFX.SetFlag(GameObject.FlagsType.DOES_NOT_IMPACT_GAMEPLAY, false);
+                    templeVFX.SetFlag(GameObject.FlagsType.CanSave, false);
                 }
             }
         }

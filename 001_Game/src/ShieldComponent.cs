@@ -1,6 +1,7 @@
 using Ixtarex.Engine;
 using System.ComponentModel;
 using System.Linq;
+using Component = Ixtarex.Engine.Component;
 
 namespace Game
 {

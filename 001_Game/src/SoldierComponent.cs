@@ -36,6 +36,10 @@ namespace Game
 
 			public string SkinID { get; set; }
 			public string ItemNameTrackingId { get; set; }
+			/// <summary>
+			/// Marks the blue variant among a unit's skins; training and tracking pick the skin by it.
+			/// </summary>
+			public bool Blue { get; set; }
 
 			public bool IsSkinUnlocked(Scene scene)
 			{

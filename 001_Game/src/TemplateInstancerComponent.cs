@@ -19,8 +19,8 @@ namespace Game
         GameObject instanceParent = null;
 
         /// <summary>
-        /// Created lazily under InstanceParent so every level instance shares one container; the
-        /// DoNotSave flag is set to false here.
+        /// Created lazily under InstanceParent so every level instance shares one container; its
+        /// CanSave flag is cleared, so the instances are not saved with the scene.
         /// </summary>
         private GameObject NotSavedObject
         {
@@ -29,7 +29,7 @@ namespace Game
                 if (notSavedObject == null)
                 {
                     notSavedObject = InstanceParent.AddGameObject();
-                    notSavedObject.SetFlag(GameObject.FlagsType.DoNotSave, false);
+                    notSavedObject.SetFlag(GameObject.FlagsType.CanSave, false);
                 }
 
                 return notSavedObject;

@@ -33,6 +33,11 @@ namespace Game
         ObjectTrackerComponent.ExcludeFilter _excludeFilter;
         public ObjectTrackerComponent.ExcludeFilter ExcludeFilters { get { return _excludeFilter; } set { _excludeFilter = value; } }
 
+        /// <summary>
+        /// The groups (objects) this trigger area belongs to.
+        /// </summary>
+        public List<TriggerGroupComponent> Groups { get; set; }
+
         #endregion
 
         #region Local variables
@@ -46,6 +51,7 @@ namespace Game
         {
             TrackedObjects = TrackedObject.AllSoldiers;
             ExcludeFilters = ObjectTrackerComponent.ExcludeFilter.None;
+            Groups = new List<TriggerGroupComponent>();
         }
         #endregion
 

@@ -2,11 +2,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Ixtarex.Engine;
-using Ixtarex.Sequences.Proxies.Gameplay.Runtime;
-using Ixtarex.Sequences.Proxies.Gameplay.Villains;
-using Ixtarex.Sequences.Proxies.SettingsManagement;
 using Ixtarex.Util;
 using Game;
+using Component = Ixtarex.Engine.Component;
 
 namespace Game
 {

@@ -84,10 +84,10 @@ namespace Game
                 pos.Y = 0;
 
                 var ts = objectTracker.GetAll(
-                    type: IsDefensive ? TrackedObject.DefensiveTroopAlive : TrackedObject.OffensiveTroopAlive,
+                    objectType: IsDefensive ? TrackedObject.AttackingSoldier : TrackedObject.DefendingSoldier,
                     position: pos,
-                    radius: CurrentRadius,
-                    excludeFilter: ObjectTrackerComponent.ExcludeFilter.NonDeployed).Except(AffectedTroops.Select(x => x.Troop)).ToList();
+                    maxRange: CurrentRadius,
+                    filter: ObjectTrackerComponent.ExcludeFilter.NonDeployed).Except(AffectedTroops.Select(x => x.Troop)).ToList();
 
                 foreach (var got in ts)
                 {

@@ -83,9 +83,10 @@ namespace Game
             //Skill Damage
             if (DamageTimer <= ConstantTime.Zero)
             {
-                // Defensive tornadoes hit turrets and offensive ones hit the army. The list is
+                // A defensive tornado hits the attacking army, an offensive one the defenders and
+                // their turrets. The list is
                 // copied first so targets can be damaged while it is iterated.
-                List<GameObject> targets = objectTracker.GetAll(IsDefensive ? TrackedObject.Turret : TrackedObject.Army, GameObject.WorldPosition, TornadoRadius, ObjectTrackerComponent.ExcludeFilter.NonDeployed | ObjectTrackerComponent.ExcludeFilter.NonReachable).ToList();
+                List<GameObject> targets = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingSoldier : TrackedObject.DefendingSoldierOrBuilding, GameObject.WorldPosition, TornadoRadius, ObjectTrackerComponent.ExcludeFilter.NonDeployed | ObjectTrackerComponent.ExcludeFilter.NonReachable).ToList();
                 foreach (var target in targets)
                 {
                     target.GetComponent<HealthComponent>().Damage(TornadoDamage, IsDefensive, DamageOrigin);
@@ -97,7 +98,7 @@ namespace Game
             }
 
             //Origin Modifier
-            List<GameObject> galeTargets = objectTracker.GetAll(IsDefensive ? TrackedObject.DefensiveTroop : TrackedObject.OffensiveTroop, GameObject.WorldPosition, TornadoGaleProtectionRadius, ObjectTrackerComponent.ExcludeFilter.NonDeployed | ObjectTrackerComponent.ExcludeFilter.NonReachable).ToList();
+            List<GameObject> galeTargets = objectTracker.GetAll(IsDefensive ? TrackedObject.DefendingSoldier : TrackedObject.AttackingSoldier, GameObject.WorldPosition, TornadoGaleProtectionRadius, ObjectTrackerComponent.ExcludeFilter.NonDeployed | ObjectTrackerComponent.ExcludeFilter.NonReachable).ToList();
 
             foreach (var target in galeTargets)
             {

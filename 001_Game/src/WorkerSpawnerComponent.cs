@@ -148,7 +148,7 @@ namespace Game
 				// Creation is delayed so MovingWorker is set before the worker's OnStart reads it.
 				var toAdd = parent.AddGameObject(this.WorkerTemplate, this.GameObject.WorldPosition + this.spawnOffset, rot, options: CreateOptions.DelayComponentCreate);
  
-				toAdd?.SetFlag(GameObject.FlagsType.Story, false);
+				toAdd?.SetFlag(GameObject.FlagsType.CanSave, false);
 
 				toAdd.GetComponent<WorkerComponent>().MovingWorker = MovingWorkers;
 				toAdd.FinishCreate();

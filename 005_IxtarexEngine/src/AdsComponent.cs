@@ -15,6 +15,11 @@ namespace Ixtarex.Engine
             BANNER = 2,
             INTERSTITIAL = 3,
             INCENTIVIZED_VIDEO = 4,
+
+            // Names other versions use for the values above.
+            Video = INCENTIVIZED_VIDEO,
+            Banner = BANNER,
+            Interstitial = INTERSTITIAL,
         };
 
         public delegate void OnAdsRewardCallback(bool delivered);

@@ -1124,6 +1124,10 @@ namespace Ixtarex.Engine
         public static class GlueState
         {
             public const int LoadingScene = (int)GlueGameState.GAME_LOADING;
+            /// <summary>
+            /// Set while the attack phase runs, so the native side holds its broadcasts back.
+            /// </summary>
+            public const int NoBroadcast = (int)GlueGameState.GAME_IN_ACTION_PHASE;
         }
 
         [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]

@@ -93,14 +93,6 @@ namespace Ixtarex.Engine
 			SkipStop    = 1 << 3,
 			Pooled      = 1 << 4,
 			IsSceneRoot = 1 << 5,
-
-			// Names other versions use for CanSave. The game clears them on objects it spawns at
-			// run time (effects, workers, containers), so those are not saved with the scene.
-			DoNotSave = CanSave,
-			IsSelectable = CanSave,
-			DOES_NOT_IMPACT_GAMEPLAY = CanSave,
-			ProtectedShield = CanSave,
-			Story = CanSave,
 		}
 
 		String name;

@@ -421,6 +421,11 @@ namespace Ixtarex.Engine {
         LoggedIn = 1, 
         LoggedOut = 2,
         Offline = 3,
+        /// <summary>
+        /// Connected to the room server but not logged in yet.
+        /// </summary>
+        Connected = 4,
+        Failed = 5,
     }
 
     static class Native {
@@ -437,6 +442,9 @@ namespace Ixtarex.Engine {
         Synchronization,
         RPC,
         Frame,
+
+        // Name other versions use for the value above.
+        RPCPacket = RPC,
     }
 
     public enum PathObjectType  {
@@ -458,5 +466,7 @@ namespace Ixtarex.Engine {
         B8G8R8A8 = 24, 
 
         Default = R8G8B8A8,
+
+        RGBA8888 = R8G8B8A8,
     }
 } //Ixtarex.Engine

@@ -1121,6 +1121,12 @@ namespace Ixtarex.Engine
             Random = 0,
             NeedAttacking = 1,
             NeedDefending = 2,
+
+            // Names other versions use for the values above.
+            Attacker = NeedAttacking,
+            Defender = NeedDefending,
+            Opponent = Random,
+            Battle = Random,
         }
 
         public delegate void OnConnectToGSFunction(int instance);

@@ -19,6 +19,13 @@ namespace Ixtarex.Engine
 			Invalid = -1,
 			SinglePlayerRoom = 0,
 			PVPDuelRoom,
+			/// <summary>
+			/// A room whose players are still being matched for a live PvP battle.
+			/// </summary>
+			Selectable,
+
+			// Name other versions use for the value above: the two-player battle room.
+			Battle = PVPDuelRoom,
 		}
 		/// <summary>
 		/// Occurs when a packet is received from a client.

@@ -82,7 +82,10 @@ namespace Ixtarex.Engine
             /// to the native send call, so these numbers must match what the native side expects.
             /// </summary>
             Reliable = 0,
-            Unreliable = 1
+            Unreliable = 1,
+
+            // Name other versions use for the value above: commands go reliably.
+            Command = Reliable
         };
 
         public event EventHandler ConnectedToServer;

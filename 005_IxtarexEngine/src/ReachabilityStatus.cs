@@ -8,6 +8,9 @@ namespace Ixtarex.Engine
 		Invalid = -1,
 		NotReachable,
 		ReachableViaWiFi,
-		ReachableViaWWAN
+		ReachableViaWWAN,
+
+		// Name other versions use for the value above.
+		Cellular = ReachableViaWWAN
 	}
 }

@@ -79,7 +79,11 @@ namespace Ixtarex.Engine
 			Normal,
 			Attacking,
 			Defending,
-			Spectator
+			Spectator,
+
+			// Names other versions use for Defending, the client that follows the attacker's frames.
+			Defender = Defending,
+			Slave = Defending
 		};
 		
 		private StateWillChangeFunction stateWillChange;

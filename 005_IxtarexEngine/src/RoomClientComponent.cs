@@ -35,6 +35,11 @@ namespace Ixtarex.Engine
 			Invalid = -1,
 			SinglePlayerRoom = 0,
 			PVPDuelRoom,
+			Selectable,
+
+			// Names other versions use for the value above.
+			PVP = PVPDuelRoom,
+			AttackingRoom = PVPDuelRoom,
 		}
 
 		public delegate void ConnectionStateWillChangeFunction(object sender, ConnectionState newState);

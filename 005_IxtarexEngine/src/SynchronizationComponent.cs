@@ -66,7 +66,14 @@ namespace Ixtarex.Engine
 			GamePortal = 1,
 			Network    = 2,
 			LivePVP   = 3,
-			GameSpecific = 1000
+			GameSpecific = 1000,
+			ServerApp = 4,
+			ColyseusApp = 5,
+			Player = 6,
+			GameLogic = 7,
+
+			// Name other versions use for the value above.
+			None = NoError
 		}
 		
 		public enum Errors
@@ -77,7 +84,11 @@ namespace Ixtarex.Engine
 			PacketRejectedByServer = 3,
 			ChecksumError = 4,
 			LivePVPServerError = 5,
-			LivePVPOpponentError = 6
+			LivePVPOpponentError = 6,
+			OpponentDisconnected = 7,
+			LivePVPDesynchronization = 8,
+			TimeOut = 9,
+			OpponentNoSession = 10
 		}
 
         public enum LivePVPErrors
@@ -88,7 +99,12 @@ namespace Ixtarex.Engine
             TimedoutDefenderRPC = 3,
             InvalidDefenderRPCFrame = 4,
             PlayersLeft = 5,
-            ProcessLoadScene = 6
+            ProcessLoadScene = 6,
+            MutuallyExclusivePvP = 7,
+            OpponentWaitingList = 8,
+
+            // Name other versions use for the value above.
+            OpponentLeft = PlayersLeft
         }
 
         public enum PacketType
@@ -101,7 +117,8 @@ namespace Ixtarex.Engine
         {
             UDP = 0,
             TCP = 1,
-            AUTO = 2
+            AUTO = 2,
+            Client2Server = 3
         }
 
 		private struct DefendingClientRPC
@@ -228,7 +245,20 @@ namespace Ixtarex.Engine
 			ServerControlled = 0,
 			ClientControlled = 1,
             AttackingClientControlled = 2,
-			Free = 3
+			Free = 3,
+			UDP,
+			/// <summary>
+			/// A network test run: time stamp synchronization stays off.
+			/// </summary>
+			NetworkTest,
+			/// <summary>
+			/// The defending client after a duel: it plays back the frames it gets and controls no commands.
+			/// </summary>
+			REPLAY,
+			/// <summary>
+			/// A replay bot: only the frames fed from its replay run; it controls no commands.
+			/// </summary>
+			InputOnly
 		}
 
 		public CommandFlowType CommandFlow { get; set; }

@@ -405,7 +405,12 @@ namespace Ixtarex.Engine
             {
                 B,
                 KB,
-                MB
+                MB,
+
+                // Names other versions use for the values above.
+                Bytes = B,
+                KiloBytes = KB,
+                MegaBytes = MB
             }
 
             public float Downloaded;

@@ -48,7 +48,8 @@ namespace Android.Runtime
 		static readonly List<JavaMethod> methods = new List<JavaMethod>();
 		static readonly Dictionary<string, IntPtr> methodIds = new Dictionary<string, IntPtr>();
 		static Dictionary<string, JavaClass> classes;
-		static readonly ConditionalWeakTable<object, WeakReference<Java.Lang.Object>> peers = new ConditionalWeakTable<object, WeakReference<Java.Lang.Object>>();
+		// A Java object keeps its managed peer alive, as a global reference does on Android.
+		static readonly ConditionalWeakTable<object, Java.Lang.Object> peers = new ConditionalWeakTable<object, Java.Lang.Object>();
 
 		// ---- references ----
 
@@ -88,7 +89,7 @@ namespace Android.Runtime
 		{
 			lock (sync) {
 				peers.Remove(javaObject);
-				peers.Add(javaObject, new WeakReference<Java.Lang.Object>(peer));
+				peers.Add(javaObject, peer);
 			}
 		}
 
@@ -97,7 +98,7 @@ namespace Android.Runtime
 			if (javaObject == null || javaObject is string)
 				return null;
 			lock (sync) {
-				if (peers.TryGetValue(javaObject, out WeakReference<Java.Lang.Object> weak) && weak.TryGetTarget(out Java.Lang.Object peer))
+				if (peers.TryGetValue(javaObject, out Java.Lang.Object peer))
 					return peer;
 			}
 			return null;

@@ -216,10 +216,8 @@ namespace Game.Ai.Action
                     {
                         // Targets are the side opposite this attacker.
                         var targeted = attacker.IsDefensive ? TrackedObject.AttackingWithData : TrackedObject.DefendingWithData;
-                        // Air units are always excluded. The gargoyle filter is added only when
-                        // CanTargetFlyingUnits is true, so that flag narrows the targets rather
-                        // than widening them.
-                        var excluded = ObjectTrackerComponent.ExcludeFilter.Flying | (CanTargetFlyingUnits ? ObjectTrackerComponent.ExcludeFilter.Flying : 0);
+                        // Flying units are always excluded.
+                        var excluded = ObjectTrackerComponent.ExcludeFilter.Flying;
                         bool lowTargetAround = objectTracker.GetAll(targeted, ai.Character.GameObject.WorldPosition, attacker.AttackRange, excluded).Any();
                         if (lowTargetAround)
                         {
