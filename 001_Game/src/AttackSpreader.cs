@@ -190,7 +190,7 @@ namespace Game
 			}
 			else
 			{
-				var buildingHasWallZone = Zone.IsBuilt | Zone.IsWall | ((building.BuildingType == BuildingComponent.Category.Barricade) ? Zone.IsBarricade : 0);
+				var buildingHasWallZone = Zone.Building | Zone.Wall | ((building.BuildingType == BuildingComponent.Category.Barricade) ? Zone.Barricade : 0);
 				for (int i = 0; i < 4; i++)
 					sideHasWall[i] = pathfinder.IsZone(sideTest[i], buildingHasWallZone);
 			}

@@ -318,9 +318,9 @@ namespace Game
                                     var damageArea = DamageArea;
                                     var blockingBuilding = GetBlockingBuilding();
 
-                                    if (blockingBuilding != null || objectTracker.GetAll(IsDefensive ? TrackedObject.Unit : TrackedObject.Enemy, damageArea, ObjectTrackerComponent.NotAttackableFilters).Any())
+                                    if (blockingBuilding != null || objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingSoldier : TrackedObject.DefendingSoldier, damageArea, ObjectTrackerComponent.NotAttackableFilters).Any())
                                     {
-                                        foreach (var go in objectTracker.GetAll(IsDefensive ? TrackedObject.Unit : TrackedObject.Enemy, damageArea, ObjectTrackerComponent.NotAttackableFilters))
+                                        foreach (var go in objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingSoldier : TrackedObject.DefendingSoldier, damageArea, ObjectTrackerComponent.NotAttackableFilters))
                                         {
                                             // Fraction of the lane at which the target sits:
                                             // offset 10, clearance 40 and a target 25 away give

@@ -73,7 +73,7 @@ namespace Game
 			if (this.buildArea != null && this.pathfinder != null)
 			{
 				this.buildArea.SetAreaObstruction(this.Area, obstruct);
-				this.pathfinder.SetZoneArea(this.Area, obstruct ? Ai.Zone.Obstacle : Ai.Zone.Free);
+				this.pathfinder.SetZoneArea(this.Area, obstruct ? Ai.Zone.Obstructed : Ai.Zone.Open);
 			}
 		}
 

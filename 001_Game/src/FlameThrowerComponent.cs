@@ -303,7 +303,7 @@ namespace Game
                 if (forcedTarget != null && !pathfinder.IsWakable(GameObject.WorldPosition, forcedTarget.WorldPosition, freeLineOfSightCost))
                     forcedTarget = null;
 
-                var toTargetItems = objectTracker.GetAll(IsDefensive ? TrackedObject.Buildings : TrackedObject.Soldiers, GameObject.WorldPosition, DamageRadius, ObjectTrackerComponent.NotAttackableFilters | ObjectTrackerComponent.ExcludeFilter.Resources).Where(x => pathfinder.IsWakable(GameObject.WorldPosition, x.WorldPosition, freeLineOfSightCost));
+                var toTargetItems = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingSoldierOrBuilding : TrackedObject.DefendingSoldierOrBuilding, GameObject.WorldPosition, DamageRadius, ObjectTrackerComponent.NotAttackableFilters | ObjectTrackerComponent.ExcludeFilter.Resources).Where(x => pathfinder.IsWakable(GameObject.WorldPosition, x.WorldPosition, freeLineOfSightCost));
 
                 if (!IsDefensive)
                 {
@@ -381,7 +381,7 @@ namespace Game
 
         bool Damage()
         {
-            List<GameObject> inRangeObjects = objectTracker.GetAll(IsDefensive ? TrackedObject.Buildings : TrackedObject.Soldiers, GameObject.WorldPosition, DamageRadius, ObjectTrackerComponent.ExcludeFilter.NonDeployed | ObjectTrackerComponent.ExcludeFilter.Resources | ObjectTrackerComponent.ExcludeFilter.Jumping | ObjectTrackerComponent.ExcludeFilter.Flying).ToList();
+            List<GameObject> inRangeObjects = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingSoldierOrBuilding : TrackedObject.DefendingSoldierOrBuilding, GameObject.WorldPosition, DamageRadius, ObjectTrackerComponent.ExcludeFilter.NonDeployed | ObjectTrackerComponent.ExcludeFilter.Resources | ObjectTrackerComponent.ExcludeFilter.Jumping | ObjectTrackerComponent.ExcludeFilter.Flying).ToList();
             bool didDamage = false;
 
             foreach (var inRangeObject in inRangeObjects)

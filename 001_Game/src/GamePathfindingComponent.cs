@@ -181,10 +181,10 @@ namespace Game
 					{
 						for(int l = 0; l < subTilesOnOneAttackGridTile; l++)
 						{
-							// Each sub-tile takes its parent attack tile's zone: Undeployable if
+							// Each sub-tile takes its parent attack tile's zone: Empty if
 							// unattackable, then Water, then Surroundings if not buildable, else
 							// Open.
-							Ai.Zone z = (this.attackGrid.Field[i, j] != default(Attackability) ? Ai.Zone.Open : Ai.Zone.Undeployable);
+							Ai.Zone z = (this.attackGrid.Field[i, j] != default(Attackability) ? Ai.Zone.Open : Ai.Zone.Empty);
 							if(z == Ai.Zone.Open && this.waterGrid != null && this.waterGrid.Field[i, j] == WaterStatus.Water)
 								z = Ai.Zone.Water;
 							else if(z == Ai.Zone.Open && this.placementGrid != null && this.placementGrid.Field[i, j] != PlacementState.Buildable)
@@ -356,29 +356,29 @@ namespace Game
 						case (int)Ai.Zone.Open:
 						case (int)Ai.Zone.Surroundings:
 						case (int)Ai.Zone.Water:
-						case (int)Ai.Zone.Cliffs:
+						case (int)Ai.Zone.HighBuilding:
 							return 0;
-						case (int)Ai.Zone.Undeployable:
-						case (int)Ai.Zone.ExitGate:
-						case (int)Ai.Zone.MapBorder:
+						case (int)Ai.Zone.Empty:
+						case (int)Ai.Zone.Obstructed:
+						case (int)Ai.Zone.Trap:
 							return -1;
-						case (int)Ai.Zone.NarrowStreets:
+						case (int)Ai.Zone.Narrow:
 							return narrowCost;
-						case (int)Ai.Zone.Walls:
+						case (int)Ai.Zone.Wall:
 							return wallCost;
-						case (int)Ai.Zone.StairsWalls:
-							// Stairs cost half the wall cost and mouths a quarter, at least 1
-							// while walls are passable. For example wallCost 5 gives 2 and 1; 0 or
-							// -1 is passed through.
+						case (int)Ai.Zone.WallDamaged:
+							// Damaged walls cost half the wall cost and almost destroyed ones a quarter,
+							// at least 1 while walls are passable. For example wallCost 5 gives 2 and 1;
+							// 0 or -1 is passed through.
 							return (wallCost > 0) ? GameMath.Max(wallCost / 2, 1) : wallCost;
-						case (int)Ai.Zone.StairsWallsMouth:
+						case (int)Ai.Zone.WallAlmostDestroyed:
 							return (wallCost > 0) ? GameMath.Max(wallCost / 4, 1) : wallCost;
-						case (int)Ai.Zone.Buildings:
-						case (int)Ai.Zone.Barn:
+						case (int)Ai.Zone.Building:
+						case (int)Ai.Zone.Resources:
 							return buildingCost;
-						case (int)Ai.Zone.WallTowers:
+						case (int)Ai.Zone.WallTower:
 							return wallTowerCost;
-						case (int)Ai.Zone.Barricades:
+						case (int)Ai.Zone.Barricade:
 							return barricadeCost;
 					}
 					return -1;
@@ -391,8 +391,8 @@ namespace Game
 				{
 					switch(z)
 					{
-						case (int)Ai.Zone.Undeployable:
-						case (int)Ai.Zone.ExitGate:
+						case (int)Ai.Zone.Empty:
+						case (int)Ai.Zone.Obstructed:
 							return -1;
 					}
 					return 0;

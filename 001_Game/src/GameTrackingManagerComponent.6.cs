@@ -38,13 +38,10 @@ namespace Game
 
 			rewards.ForEach(x =>
 			{
-				if (x.Currencies == null || x.Currencies.Count == 0)
+				if (x.Infos == null || (x.Infos.Category != RewardInfos.RewardCategory.Resource && x.Infos.Category != RewardInfos.RewardCategory.Gem))
 					return;
-				foreach (var c in x.Currencies)
-				{
-					outAmount.Add(c.Amount);
-					outCurrencyType.Add(c.CurrencyType.ToLoaUint());
-				}
+				outAmount.Add(x.Qty);
+				outCurrencyType.Add(BITrackingManager.GetTrackingId("TRACKING_CURRENCY", x.Name));
 			});
 		}
 		

@@ -89,7 +89,7 @@ namespace Game
 			// cost change alone still refreshes the label while the button stays shown.
 			if(!LastShowSkipReinforceTroops.HasValue || LastShowSkipReinforceTroops.Value != showImprove || !LastSkipAllTroopTimersCost.HasValue || LastSkipAllTroopTimersCost.Value != skipImproveCost || force)
 			{
-				DispatchEvent("SHOW_SKIP_ALL_BUTTON", showImprove, skipImproveCost);
+				DispatchEvent("SHOW_SKIP_ALL_BUTTON", new MultiReturn<bool, int>(showImprove, skipImproveCost));
 				LastShowSkipReinforceTroops = showImprove;
 				LastSkipAllTroopTimersCost = skipImproveCost;
 			}
@@ -414,14 +414,14 @@ namespace Game
 								if (healthBonus > 0)
 								{
 									string addedHealthString = " +" + LocalizationManager.FormatNumber(GameMath.RoundInt(healthBonus));
-									buildingLevel += string.Format("<font color='{0}'>{1}</font>", rarityColor.ToUInt(PixelFormat.RGB), addedHealthString);
+									buildingLevel += string.Format("<font color='{0}'>{1}</font>", rarityColor.ToUInt(PixelFormat.RGBA8888), addedHealthString);
 								}
 								else if (healthBonus < 0)
 								{
 									// Negative numbers are formatted with their own minus sign, so
 									// only a space is prepended.
 									string addedHealthString = " " + LocalizationManager.FormatNumber(GameMath.RoundInt(healthBonus));
-									buildingLevel += string.Format("<font color='{0}'>{1}</font>", rarityColor.ToUInt(PixelFormat.RGB), addedHealthString);
+									buildingLevel += string.Format("<font color='{0}'>{1}</font>", rarityColor.ToUInt(PixelFormat.RGBA8888), addedHealthString);
 								}
 							}
 
@@ -442,23 +442,23 @@ namespace Game
 									// The modifier is a multiplier: DPS 50 with modifier 1.2 shows
 									// " +10", and with 0.8 shows " -10".
 									string addedDPSString = " +" + LocalizationManager.FormatNumber(GameMath.RoundInt((idps.DPSModifier.Value - 1) * idps.DPS));
-									buildingLevel += string.Format("<font color='{0}'>{1}</font>", rarityColor.ToUInt(PixelFormat.RGB), addedDPSString);
+									buildingLevel += string.Format("<font color='{0}'>{1}</font>", rarityColor.ToUInt(PixelFormat.RGBA8888), addedDPSString);
 								}
 								else if (idps.DPSModifier.Value < 1)
 								{
 									string addedDPSString = " -" + LocalizationManager.FormatNumber(GameMath.RoundInt((1 - idps.DPSModifier.Value) * idps.DPS));
-									buildingLevel += string.Format("<font color='{0}'>{1}</font>", rarityColor.ToUInt(PixelFormat.RGB), addedDPSString);
+									buildingLevel += string.Format("<font color='{0}'>{1}</font>", rarityColor.ToUInt(PixelFormat.RGBA8888), addedDPSString);
 								}
 							}
 						}
 
-						DispatchEvent("SHOW_BUILDING_INTERACTIONS", true, point.X, point.Y, messages.ToArray(), point2.X, point2.Y,
-							building.DisplayNameId, buildingLevel, GetElementScale(ScaleBuildingButton), GetElementScale(ScaleBuildingLabel));
+						DispatchEvent("SHOW_BUILDING_INTERACTIONS", new MultiReturn<bool, float, float, object[], float, float, string, string, float, float>(true, point.X, point.Y, messages.ToArray(), point2.X, point2.Y,
+							building.DisplayNameId, buildingLevel, GetElementScale(ScaleBuildingButton), GetElementScale(ScaleBuildingLabel)));
 					}
 					else
 					{
 						DispatchEvent("SHOW_BUILDING_INTERACTIONS", false);
-						DispatchEvent("SHOW_BUILDING_OPTIONS", true, point.X, point.Y, true, false, true, !canBuild, GetElementScale(ScaleBuildingButton));
+						DispatchEvent("SHOW_BUILDING_OPTIONS", new MultiReturn<bool, float, float, bool, bool, bool, bool, float>(true, point.X, point.Y, true, false, true, !canBuild, GetElementScale(ScaleBuildingButton)));
 					}
 
 				}

@@ -254,7 +254,7 @@ namespace Game
             // listener is removed either way.
             if((bool)btnClickData["confirmed"])
             {
-                MenuManager.IGBShowCustomerCare();
+                MenuManager.IGBShowCustomerCare(1);
             }
         }
         
@@ -339,6 +339,124 @@ namespace Game
         }
 
         #endregion
+
+        /// <summary>
+        /// Set once the player is disconnected for the transfer, so the connection popups ignore the
+        /// expected disconnect.
+        /// </summary>
+        private bool IsDisconnectedForAnonymousSharing { get; set; }
+
+        private void DisconnectPlayerAndSave()
+        {
+            IsDisconnectedForAnonymousSharing = true;
+            Scene.GetGlobalComponent<ProfileComponent>().DisconnectAndSave();
+        }
+
+        /// <summary>
+        /// True when sharing is allowed for this device; otherwise the popup for the refusal is shown.
+        /// Both the source and the target are refused for the same reasons.
+        /// </summary>
+        private bool CheckForAnonymousSharingAvailability(AnonymousSharingAvailabilityType availabilityType)
+        {
+            var availability = AnonymousSharingMgr.GetAvailability();
+            switch (availability.Outcome)
+            {
+                case Ixtarex.Engine.AnonymousSharing.AvailabilityResult.Status.Allowed:
+                    return true;
+                case Ixtarex.Engine.AnonymousSharing.AvailabilityResult.Status.DisallowedAlreadyConnectedToSns:
+                    ShowAccountAlreadyConnectedToSnsMsg(availability.MainConnectedSnsId);
+                    break;
+                case Ixtarex.Engine.AnonymousSharing.AvailabilityResult.Status.DisallowedAnonymousSharingAlreadyActivated:
+                    ShowAnonymousSharingAlreadyActivatedMsg();
+                    break;
+                default:
+                    ShowAnonymousSharingProblemMsg();
+                    break;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Confirm leads to obtaining a transfer code on this device, cancel to entering one.
+        /// </summary>
+        private void NativeShowAnonymousSharingChoicePopup()
+        {
+            var eventName = "ON_ANONYMOUS_SHARING_CHOICE";
+            obtainAnonymousTransferCodeBtnClickedListener = AddEventListener(eventName, (Action<Dictionary<string, object>>)(btnClickData =>
+            {
+                RemoveEventListener(obtainAnonymousTransferCodeBtnClickedListener);
+                obtainAnonymousTransferCodeBtnClickedListener = null;
+                if ((bool)btnClickData["confirmed"])
+                    OnObtainAnonymousTransferCode(btnClickData);
+                else
+                    OnAnonymousSharingActivationPopup(btnClickData);
+            }));
+
+            DispatchEvent("SHOW_CONFIRM",
+                          new { callbackEvent = eventName, title = LocalizationManager.ResolveStringId("menu.AnonSharing_Generic_PopupTitle"),
+                                message = LocalizationManager.ResolveStringId("menu.AnonSharing_ChoicePopup_Txt1"),
+                                confirmLabel = LocalizationManager.ResolveStringId("menu.AnonSharing_ChoicePopup_ObtainCodeBtnLabel"),
+                                cancelLabel = LocalizationManager.ResolveStringId("menu.AnonSharing_ChoicePopup_UseCodeBtnLabel") });
+        }
+
+        private void ShowObtainedAnonymousTransferCodePopup(string transferCode)
+        {
+            var popupTitle = LocalizationManager.ResolveStringId("menu.AnonSharing_Generic_PopupTitle");
+            var msgToDisplay = String.Format("{0}\n\n{1}", LocalizationManager.ResolveStringId("menu.AnonSharing_ObtainedCodePopup_Txt1"), transferCode);
+            var btn1Txt = LocalizationManager.ResolveStringId("menu.GenericLabelOK");
+
+            DispatchEvent("ON_ERROR",
+                          new { callbackEvent = "ON_OK_BTN_CLICKED", title = popupTitle, message = msgToDisplay, buttonLabel = btn1Txt });
+        }
+
+        private void ShowAnonymousSharingTransferCodeGenerationProblemMsg()
+        {
+            var popupTitle = LocalizationManager.ResolveStringId("menu.AnonSharing_Generic_ProblemTitle");
+            var paragraph1Txt = LocalizationManager.ResolveStringId("menu.AnonSharing_CodeGenerationProblemMsg_Txt1");
+            var paragraph2Txt = LocalizationManager.ResolveStringId("menu.AnonSharing_Generic_PleaseContactCCTxt");
+
+            ShowAnonymousSharingErrorMsgInternal(popupTitle, String.Format("{0}\n\n{1}", paragraph1Txt, paragraph2Txt));
+        }
+
+        private string NativeGetLocalizedPrimarySnsName()
+        {
+            return GetLocalizedSnsNameFromId(SocialComponent.GetPrimarySnsId(), SNSDenominationType.DefiniteExpression);
+        }
+
+        private string NativeGetLocalizedSecondarySnsName()
+        {
+            return GetLocalizedSnsNameFromId(SocialComponent.GetSecondarySnsId(), SNSDenominationType.DefiniteExpression);
+        }
+
+        /// <summary>
+        /// One string per network and form, e.g. "menu.AnonSharing_SnsName_FACEBOOK_DefiniteExpression".
+        /// </summary>
+        private string GetLocalizedSnsNameFromId(SocialComponent.ConnectedSnsIds snsId, SNSDenominationType denomination)
+        {
+            return LocalizationManager.ResolveStringId("menu.AnonSharing_SnsName_" + snsId + "_" + denomination);
+        }
+
+        /// <summary>
+        /// Offers the HD data after the tutorial; a confirmation records the request as coming after
+        /// the tutorial.
+        /// </summary>
+        public void ShowDownloadHdPopupFromTutorial()
+        {
+            var eventName = "ON_DOWNLOAD_HD_POPUP_ANSWERED";
+            hdDownloadPopupListener = AddEventListener(eventName, (Action<Dictionary<string, object>>)(btnClickData =>
+            {
+                RemoveEventListener(hdDownloadPopupListener);
+                hdDownloadPopupListener = null;
+                if ((bool)btnClickData["confirmed"])
+                    BITrackingManager.SetHdDataRequestOrigin((int)BITrackingManager.HdDataRequestOrigin.REQUESTED_AFTER_TUTORIAL);
+            }));
+
+            DispatchEvent("SHOW_CONFIRM",
+                          new { callbackEvent = eventName, title = LocalizationManager.ResolveStringId("menu.DownloadHdPopup_Title"),
+                                message = LocalizationManager.ResolveStringId("menu.DownloadHdPopup_Txt1"),
+                                confirmLabel = LocalizationManager.ResolveStringId("menu.GenericLabelOK"),
+                                cancelLabel = LocalizationManager.ResolveStringId("menu.GenericLabelCANCEL") });
+        }
         
         #endregion
 

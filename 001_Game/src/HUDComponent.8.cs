@@ -38,7 +38,7 @@ namespace Game
             var gameplay = Scene.GetGameplay();
             // FirstOrDefault gives null when no resource has this name, and the next step reads
             // LootParticle from it, so name must match an existing resource.
-            ResourcesComponent.Resource firstRes = gameplay.GetComponent<ResourcesComponent>().Resources.FirstOrDefault(x => x.name == name);
+            ResourcesComponent.Resource firstRes = gameplay.GetComponent<ResourcesComponent>().Resources.FirstOrDefault(x => x.Name == name);
             SpawnParticles(new SpawnInfo()
             {
                 ParticleTemplate = firstRes.LootParticle,

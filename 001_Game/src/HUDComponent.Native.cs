@@ -189,8 +189,8 @@ namespace Game
 						CardManagerComponent cardManager = GameplaySceneExtentions.GetGameplay(base.Scene).GetComponent<CardManagerComponent>();
 						// An empty suffix matches any rarity, and rarity is compared
 						// case-insensitively. Because itemName is always "Card" on this branch,
-						// the match is made against a CardNameId of "Card".
-						CardManagerComponent.CardInfos card = cardManager.StandardCardInfos.Where(x => (itemSuffix == "" || x.CardSpellInfos.CardRarity.ToString().ToLower() == itemSuffix.ToLower()) && x.CardSpellInfos.CardNameId == itemName).FirstOrDefault();
+						// the match is made against a CardNameStr of "Card".
+						CardManagerComponent.CardInfos card = cardManager.StandardCardInfos.Where(x => (itemSuffix == "" || x.CardSpellInfos.CardRarity.ToString().ToLower() == itemSuffix.ToLower()) && x.CardSpellInfos.CardNameStr == itemName).FirstOrDefault();
 						if (card != null)
 						{
 							return new

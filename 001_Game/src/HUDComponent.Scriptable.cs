@@ -252,7 +252,7 @@ namespace Game
                             {
                                 // Passes id, which is parts[0], the literal "purchase_item", and
                                 // not the part after the colon.
-                                base.Scene.OfflineStore.BuyItem(id);
+                                base.Scene.OfflineStore.BuyItem(id, 1);
                             }
                             else if (parts[0] == "iap")
                             {
@@ -281,7 +281,7 @@ namespace Game
                             }
                             else if (parts[0] == "crystal_raid" && parts.Length == 2)
                             {
-                                // The compass name maps to the event's RewardIndex: south 0, west
+                                // The compass name maps to the event's IconPosition: south 0, west
                                 // 1, north 2. Any other name leaves -1 and the link does nothing.
                                 int slot = -1;
                                 switch (parts[1])
@@ -299,7 +299,7 @@ namespace Game
 
                                 if (slot != -1)
                                 {
-                                    var forgottenCityTle = this.Scene.TimeLimitedEvents.GetInProgressEvents<ForgottenCityEvent>().FirstOrDefault(x => x.RewardIndex == slot);
+                                    var forgottenCityTle = this.Scene.TimeLimitedEvents.GetInProgressEvents<ForgottenCityEvent>().FirstOrDefault(x => x.IconPosition == slot);
                                     if (forgottenCityTle != null)
                                     {
                                         var player = this.Scene.GetPlayer();

@@ -67,7 +67,7 @@ namespace Game
 
 				case "DisplayPNInfo":
 					{
-						DispatchEventOnError( new MsgEventNotificationMessage( Scene.Notification.ToPrettyString() ), false );
+						DispatchEventOnError( new { text = Scene.Notification.ToPrettyString() }, false );
 						return true;
 					}
 
@@ -638,7 +638,7 @@ namespace Game
 						
 						var subtitle = LocalizationManager.ResolveStringId("menu.GenericLabelWARNING");
 						
-						DispatchEventOnError ( new MsgEventNotificationMessage ( subtitle, "CONFIRM_RESET_GIFT", "Bacon" ), true );
+						DispatchEventOnError ( new { id = subtitle, eventType = "CONFIRM_RESET_GIFT", message = "Bacon" }, true );
 						
 						return true;
 					}
@@ -800,7 +800,7 @@ namespace Game
 
 				case "ShowCredential":
 					{
-						DispatchEventOnError ( new MsgEventNotificationMessage ( "Credential: " + Scene.RoomClient.Credential + "\nDatacenter: " + Scene.CRM.GetDataCenter() + "\nClient Id: " + Scene.CRM.GetClientId() ), false );
+						DispatchEventOnError ( new { text = "Credential: " + Scene.RoomClient.Credential + "\nDatacenter: " + Scene.CRM.GetDataCenter() + "\nClient Id: " + Scene.CRM.GetClientId() }, false );
 						return true;
 					}
 
@@ -1075,7 +1075,7 @@ namespace Game
 						string tag = tags[f];
 						tagsSTR = tagsSTR + tag + "\n";
 					}
-					DispatchEventOnError ( new MsgEventNotificationMessage ( tagsSTR ), false );
+					DispatchEventOnError ( new { text = tagsSTR }, false );
 					return true;
 				}
 				
@@ -1087,7 +1087,7 @@ namespace Game
 
 				case "GetCRMInfos":
 					{
-						DispatchEventOnError ( new MsgEventNotificationMessage ( Scene.CRM.GetCRMInfos () ), false );
+						DispatchEventOnError ( new { text = Scene.CRM.GetCRMInfos () }, false );
 						return true;
 					}
 
@@ -1099,7 +1099,7 @@ namespace Game
 
 				case "About":
 				{
-					DispatchEvent( "PUSH_MENU", new MsgEventMenu ( "menu_about" ) );
+					DispatchEvent( "PUSH_MENU", new { name = "menu_about" } );
 					return true;
 				}
 
@@ -1135,7 +1135,7 @@ namespace Game
 
 				case "GetSocialDisplayName" :
 				{
-					DispatchEventOnError ( new MsgEventNotificationMessage ( "Social display name : " + Scene.Social.GetSocialDisplayName() ), false );
+					DispatchEventOnError ( new { text = "Social display name : " + Scene.Social.GetSocialDisplayName() }, false );
 					return true;
 				}			
 
@@ -1245,7 +1245,7 @@ namespace Game
 						TroopsTypeComponent.TroopInfos footman = types.SoldierInfos.FirstOrDefault(x =>x.UnitCodeName.StartsWith("Unit01"));
 						// Takes the first Building02 training ground that is full at the footman's
 						// progress level. Only such a ground may donate.
-						TrainingGroundComponent foot = Scene.EnumerateActiveComponents<BuildingComponent>().Where(x =>x.BuildingName == "Building02").Select(x=> x.GetComponent<TrainingGroundComponent>()).FirstOrDefault(x => (x as TrainingGroundComponent).IsTrainingGroundFull(footman.ProgressLevel));
+						TrainingGroundComponent foot = Scene.EnumerateActiveComponents<BuildingComponent>().Where(x =>x.BuildingName == "Building02").Select(x=> x.GetComponent<TrainingGroundComponent>()).FirstOrDefault(x => (x as TrainingGroundComponent).IsTrainingGroundFull(footman.Level));
 
 						if (foot != null && clanComponent.HasGuild())
 						{
@@ -1500,7 +1500,7 @@ namespace Game
 
 				// Any op other than Add100 and Reset does nothing.
 				if(op == "Add100")	runeComponent.GiveRune(runeSkillId, 100);
-				else if(op == "Reset") runeComponent.ResetRune(runeSkillId);
+				else if(op == "Reset") runeComponent.ResetRune(runeSkillId, 0);
 			}
 			else if ( id.StartsWith ( "Raid::" ) )
 			{
@@ -1519,7 +1519,7 @@ namespace Game
 						var cry = Scene.TimeLimitedEvents.GetInProgressEvents<ForgottenCityEvent>().FirstOrDefault();
 						if ( cry != null )
 						{
-							DispatchEvent( "SHOW_CRYSTAL_RAID_MENU", new MsgEventCrystalRaid ( cry.Id ) );
+							DispatchEvent( "SHOW_CRYSTAL_RAID_MENU", new { eventId = cry.Id } );
 						}
 
 						return true;
@@ -1527,7 +1527,7 @@ namespace Game
 
 					case "Raid::ShowRaidMap" :
 					{
-						DispatchEvent( "SHOW_WORLD_MAP", new MsgEventWorldMap () );
+						DispatchEvent( "SHOW_WORLD_MAP", new { chapter = -1, region = 0 } );
 						return true;
 					}
 
@@ -1612,7 +1612,7 @@ namespace Game
 				// The TLE id is the text between the first and second ':'. Any further fields are
 				// ignored.
 				string tleId = id.Split( ":".ToCharArray() )[1];
-				playerProfile.NativeStartTleMission ( tleId );
+				playerProfile.NativeStartTleMission ( tleId, false );
 				return true;
 			}
 
@@ -1629,7 +1629,7 @@ namespace Game
 				var cardManager = GetComponent<CardManagerComponent>();
 				// The card id is first looked up among standard cards and then among vanguard
 				// cards. It goes to the deck that knows it, and an unknown id does nothing.
-				if( cardManager.StandardCardInfos.FirstOrDefault(x=>x.CardID == cardData[1]) != null )
+				if( cardManager.StandardCardInfos.FirstOrDefault(x=>x.CardType == cardData[1]) != null )
 				{
 					CardDeckComponent cardDeck = Scene.GetPlayer( false ) != null ? Scene.GetPlayer( false ).GetComponent<CardDeckComponent>() : null;
 					if(cardDeck != null)
@@ -1637,7 +1637,7 @@ namespace Game
 						cardDeck.AddCardCheat(cardData[1]);
 					}
 				}
-				else if(cardManager.VanguardCardInfos.FirstOrDefault(x=>x.CardID == cardData[1] ) != null)
+				else if(cardManager.VanguardCardInfos.FirstOrDefault(x=>x.CardType == cardData[1] ) != null)
 				{
 					VanguardComponent vanguardCards = Scene.GetPlayer( false ) != null ? Scene.GetPlayer( false ).GetComponent<VanguardComponent>() : null;
 					if(vanguardCards != null)
@@ -1666,6 +1666,31 @@ namespace Game
 			
 			/* INTERNAL ONLY - END */
 			return false;
+		}
+
+		/// <summary>
+		/// "Gold", "Wood", ... : adds 999999 of that resource, as the stolen-resource cheats set.
+		/// </summary>
+		private bool ApplyResourcesCheat ( string resourceName )
+		{
+			ResourcesComponent.ResourceType type;
+			if ( !Enum.TryParse ( resourceName, out type ) )
+				return false;
+
+			Scene.GetGameplay().GetComponent<ResourcesComponent>().AddResources ( type, 999999 );
+			return true;
+		}
+
+		/// <summary>
+		/// Starts the map of the given index from the running random map event.
+		/// </summary>
+		private bool ApplyRandomMapCheat ( string mapIndex )
+		{
+			int index;
+			if ( !int.TryParse ( mapIndex, NumberStyles.Integer, CultureInfo.InvariantCulture, out index ) )
+				return false;
+
+			return Scene.GetPlayer( false ).GetComponent<PlayerProfileComponent>().StartRandomlyGeneratedMap ( index );
 		}
 	}
 }

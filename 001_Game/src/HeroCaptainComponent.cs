@@ -131,7 +131,7 @@ namespace Game
                     attackAltAuraVFX = GameObject.AddGameObject(AttackAltAuraVFX, options: CreateOptions.None);
                     if (attackAltAuraVFX != null)
                     {
-                        attackAltAuraVFX.SetFlag(GameObject.FlagsType.SelfOnly, false);
+                        attackAltAuraVFX.SetFlag(GameObject.FlagsType.CanSave, false);
                     }
                 }
 
@@ -160,7 +160,7 @@ namespace Game
                         soldier.speedModificationVFX = soldier.GameObject.AddGameObject(AttackAltFrenzyVFX, options: CreateOptions.None);
                         if (soldier.speedModificationVFX != null)
                         {
-                            soldier.speedModificationVFX.SetFlag(GameObject.FlagsType.SelfOnly, false);
+                            soldier.speedModificationVFX.SetFlag(GameObject.FlagsType.CanSave, false);
                         }
                     }
                 }

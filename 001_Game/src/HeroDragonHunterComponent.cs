@@ -222,7 +222,7 @@ namespace Game
         public override void DoAttackAlt(AttackTarget target)
         {
             var aimDir = GameObject.Front;
-            var enemiesInRange = objectTracker.GetAll(IsDefensive ? TrackedObject.Attackers : TrackedObject.Defenders, GameObject.WorldPosition, AttackAltRange, ObjectTrackerComponent.ExcludeFilter.NonDeployed)
+            var enemiesInRange = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingSoldierOrBuilding : TrackedObject.DefendingSoldierOrBuilding, GameObject.WorldPosition, AttackAltRange, ObjectTrackerComponent.ExcludeFilter.NonDeployed)
                 .Where(x => !x.GetComponent<HealthComponent>().Dying && Vector3.AngleBetween(x.WorldPosition - GameObject.WorldPosition, aimDir).Degrees <= AttackAltAngle / 2).ToList();
 
             // In headless mode only the effects are skipped; the damage below still applies, so
@@ -487,7 +487,7 @@ namespace Game
                 }
             }
 
-            var trackedObject = isDefensive ? TrackedObject.Invaders : TrackedObject.DefenderTroops;
+            var trackedObject = isDefensive ? TrackedObject.AttackingSoldier : TrackedObject.DefendingSoldier;
             // The soldier query box is the segment's bounds grown by 10 units on each side, so
             // soldiers whose size reaches the path are still found; the exact test below decides
             // the hit.
@@ -526,7 +526,7 @@ namespace Game
         public override void DestroyProjectile()
         {
             // Damage enemies in the area
-            var targets = objectTracker.GetAll(isDefensive ? TrackedObject.Attackers : TrackedObject.Defenders, end, explosionRadius);
+            var targets = objectTracker.GetAll(isDefensive ? TrackedObject.AttackingSoldierOrBuilding : TrackedObject.DefendingSoldierOrBuilding, end, explosionRadius);
             targets.ToList().ExplosionDamage(end, explosionDamage, explosionRadius, explosionDamageRatioAtRadius, isDefensive, damageOrigin);
 
             if (VisualObject != null)

@@ -246,8 +246,8 @@ namespace Game
         spell.DamagePerMissile = AttackAltDamage * DamageBonusMultiplier * AttackModifiers.Value;
         spell.NumMissilesToLaunch = NumMissilesToLaunch;
         spell.AOERadius = AttackAltRange;
-        // Defensive heroes hit defenders; attacking heroes hit both troops and buildings.
-        spell.TargetObjects = IsDefensive ? TrackedObject.Defenders : (TrackedObject.Troops | TrackedObject.Buildings);
+        // Defensive heroes hit the attackers; attacking heroes hit the defenders' troops and buildings.
+        spell.TargetObjects = IsDefensive ? TrackedObject.AttackingSoldierOrBuilding : (TrackedObject.DefendingSoldier | TrackedObject.DefendingBuilding);
         spell.IsDefensive = IsDefensive;
         spell.DamageOrigin = DamageOrigin;
         spell.TargetFortifications = true;

@@ -219,7 +219,7 @@ namespace Game
       {
         // The main target is handled separately below, and objects already hit during this lunge
         // are skipped.
-        List<GameObject> gameObjects = objectTracker.GetAll(IsDefensive ? TrackedObject.Defenders : (TrackedObject.Troops | TrackedObject.Buildings), GameObject.WorldPosition, PierceDamageRadius, ObjectTrackerComponent.ExcludeFilter.NonDeployed | ObjectTrackerComponent.ExcludeFilter.Jumping | ObjectTrackerComponent.ExcludeFilter.Flying).Where(x => x != mainTarget.GameObject).Except(DamagedObjects).ToList();
+        List<GameObject> gameObjects = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingSoldierOrBuilding : (TrackedObject.DefendingSoldier | TrackedObject.DefendingBuilding), GameObject.WorldPosition, PierceDamageRadius, ObjectTrackerComponent.ExcludeFilter.NonDeployed | ObjectTrackerComponent.ExcludeFilter.Jumping | ObjectTrackerComponent.ExcludeFilter.Flying).Where(x => x != mainTarget.GameObject).Except(DamagedObjects).ToList();
 
         foreach (GameObject go in gameObjects)
         {

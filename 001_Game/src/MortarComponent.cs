@@ -2,6 +2,7 @@ using Ixtarex.Engine;
 using Ixtarex.Util;
 using System.Collections.Generic;
 using System;
+using System.Linq;
 
 namespace Game
 {
@@ -271,7 +272,7 @@ namespace Game
                                     // Candidates must be inside the ring. Buildings count only if
                                     // they are targetable; objects without a BuildingComponent
                                     // always count.
-                                    var gos = objectTracker.GetAll(IsDefensive ? TrackedObject.Attacker : TrackedObject.Defender, GameObject.WorldPosition, RangeOuterRadius, ObjectTrackerComponent.NotAttackableFilters).Where(x => IsInRange(x.WorldPosition) && (x.GetComponent<BuildingComponent>()?.Targetable ?? true));
+                                    var gos = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingSoldierOrBuilding : TrackedObject.DefendingSoldierOrBuilding, GameObject.WorldPosition, RangeOuterRadius, ObjectTrackerComponent.NotAttackableFilters).Where(x => IsInRange(x.WorldPosition) && (x.GetComponent<BuildingComponent>()?.Targetable ?? true));
                                     target = gos.Aggregate<GameObject, GameObject>(null, (best, x) => {
                                         if (best == null) return x;
                                         // When the mortar is not defensive, takeover objects or

@@ -64,7 +64,7 @@ namespace Game
             if (health.Alive)
             {
                 // A defensive wolf curses soldiers, and an attacking one curses buildings.
-                var objectsInRadius = objectTracker.GetAll(IsDefensive ? TrackedObject.Soldier : TrackedObject.Building, GameObject.WorldPosition, CurseRange).ToList();
+                var objectsInRadius = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingSoldier : TrackedObject.DefendingBuilding, GameObject.WorldPosition, CurseRange).ToList();
                 var newCurses = new List<CurseEffect>();
                 foreach (var go in objectsInRadius.Except(CurrentCurses.Select(x => x.Target.GameObject)))
                 {

@@ -82,7 +82,7 @@ namespace Game
             {
                 // Shields go to the pet's own side, which is why the tracked set flips with
                 // IsDefensive.
-                List<GameObject> objectsInRadius = objectTracker.GetAll(IsDefensive ? TrackedObject.DefendingPlayerUnits : TrackedObject.AttackingSoldiers, GameObject.WorldPosition, ShieldRange).ToList();
+                List<GameObject> objectsInRadius = objectTracker.GetAll(IsDefensive ? TrackedObject.DefendingSoldier : TrackedObject.AttackingSoldier, GameObject.WorldPosition, ShieldRange).ToList();
 
                 List<ShieldOnTarget> addShieldOnTargets = new List<ShieldOnTarget>();
 

@@ -114,7 +114,7 @@ namespace Game
             if (DelayTimer <= ConstantTime.Zero)
             {
                 // Damage goes to the opposing side of the pet within AttackRange.
-                var targetHealths = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingUnits : TrackedObject.DefendingPlayerUnits,
+                var targetHealths = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingSoldier : TrackedObject.DefendingSoldier,
                     GameObject.WorldPosition, AttackRange,
                     CanTargetFlyingUnits ? ObjectTrackerComponent.ExcludeFilter.Flying : ObjectTrackerComponent.ExcludeFilter.None
                     ).Select(x => x.GetComponent<HealthComponent>()).ToList();

@@ -92,7 +92,7 @@ namespace Game
                 var pos = GameObject.WorldPosition + StaticPetSpawnOffset;
 
                 // set static pet in the right position
-                pet.GameObject.SetFlag(GameObject.FlagsType.ENABLED, false);
+                pet.GameObject.SetFlag(GameObject.FlagsType.CanSave, false);
                 pet.GameObject.Parent = StaticPetNode;
                 pet.GameObject.WorldPosition = pos;
                 var agent = pet.GetComponent<PathfindingAgentComponent>();

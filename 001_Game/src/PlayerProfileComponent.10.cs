@@ -666,7 +666,7 @@ namespace Game
 								var missingAmount = missingCurrencies.Where(x => x.Currency == "Gem").Sum(x => x.Amount);
 								var convertDict = new Dictionary<string, int>();
 								convertDict.Add("Gem", missingAmount);
-								if (gemConverter.TryConvertGems(convertDict))
+								if (gemConverter.CanBeConverted(missingCurrencies))
 								{
 									if (vanguard is object)
 									{

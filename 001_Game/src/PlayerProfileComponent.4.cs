@@ -583,5 +583,66 @@ namespace Game
 			}
 		}
 	 	#endregion
+
+		/// <summary>
+		/// No kingdom pack is on sale in this version, so the menu never offers one.
+		/// </summary>
+		bool NativeCanPurchaseKingdomPack(string packId)
+		{
+			return false;
+		}
+
+		/// <summary>
+		/// One entry per chapter with its name ids and the stars won on its missions.
+		/// </summary>
+		object NativeGetSinglePlayerData()
+		{
+			var chapters = new List<object>();
+			if (singlePlayerMaps != null)
+			{
+				for (int i = 0; i < singlePlayerMaps.Chapters.Count; i++)
+				{
+					var chapter = singlePlayerMaps.Chapters[i];
+					chapters.Add(new Dictionary<string, object>()
+					{
+						{ "id", i },
+						{ "name", chapter.ChapterNameId },
+						{ "title", chapter.ChapterTitleId },
+						{ "stars", singlePlayerMaps.GetAllMapsByChapter(chapter.ChapterNumber).Sum(x => GetStarsCountForMission(x.MapFile)) },
+					});
+				}
+			}
+			return new Dictionary<string, object>() { { "chapterData", chapters } };
+		}
+
+		object NativeGetMPMapData()
+		{
+			return new Dictionary<string, object>()
+			{
+				{ "medals", NumMedals },
+				{ "leaderboardName", NativeGetGlobalLeaderboardName(true) },
+			};
+		}
+
+		string NativeGetLocalLeaderboardName()
+		{
+			return NativeGetGlobalLeaderboardName(true);
+		}
+
+		/// <summary>
+		/// The leaderboard of the guild season, the running one or the last finished; "" when there is none.
+		/// </summary>
+		string NativeGetGlobalLeaderboardName(bool activeSeason)
+		{
+			ClanComponent clan = GetComponent<ClanComponent>();
+			ClanComponent.SeasonStatus season = clan == null ? null : (activeSeason ? clan.ActiveSeason : clan.PreviousSeason);
+			GuildSeason guildSeason = season != null ? season.GetEvent(Scene) : null;
+			return guildSeason != null ? guildSeason.LeaderboardId : "";
+		}
+
+		string NativeGetNoSeasonMsg()
+		{
+			return LocalizationManager.ResolveStringId("menu.NoSeasonMsg");
+		}
 	}
 }

@@ -1019,7 +1019,7 @@ namespace Game
             return true;
         }
 
-        private readonly Func<int, int> IsValidLocation = zone => (zone & (int)(Zone.Blocked)) != 0 ? 0 : -1;
+        private readonly Func<int, int> IsValidLocation = zone => (zone & (int)(Zone.Obstructed)) != 0 ? 0 : -1;
         private readonly Func<int, int> IsGridZone = zone => (zone & (int)GridZones) != 0 ? 0 : -1;
         private static Zone GridZones = Zone.Open | Zone.Narrow | Zone.Wall | Zone.WallDamaged | Zone.WallAlmostDestroyed | Zone.Building | Zone.WallTower | Zone.Water | Zone.Resources | Zone.Barricade | Zone.HighBuilding | Zone.Trap;
 

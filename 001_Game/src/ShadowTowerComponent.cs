@@ -272,7 +272,7 @@ namespace Game
                         {
                             // Defensive towers only consider visible enemies; undeployed, cloaked,
                             // jumping and resource objects are never targets.
-                            var candidates = objectTracker.GetAll(IsDefensive ? TrackedObject.EnemyVisible : TrackedObject.Enemy,
+                            var candidates = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingSoldierOrBuilding : TrackedObject.DefendingSoldierOrBuilding,
                                 GameObject.WorldPosition, AttackRange,
                                 ObjectTrackerComponent.ExcludeFilter.NonDeployed |
                                 ObjectTrackerComponent.ExcludeFilter.Cloacked |

@@ -208,7 +208,7 @@ namespace Game
                         GameObject target = ForcedTarget.Get(GameObject.WorldPosition, 0, ReboundRange, !IsDefensive);
                         if (target == null)
                         {
-                            target = objectTracker.GetClosest(IsDefensive ? TrackedObject.DefendingBuilding : TrackedObject.Town,
+                            target = objectTracker.GetClosest(IsDefensive ? TrackedObject.AttackingSoldierOrBuilding : TrackedObject.DefendingSoldierOrBuilding,
                                               GameObject.WorldPosition, 0,
                                               InitialRange,
                                               ObjectTrackerComponent.ExcludeFilter.NonDeployed |
@@ -252,7 +252,7 @@ namespace Game
                             chainLightning.ReboundRange = ReboundRange;
                             chainLightning.ReductionByHit = ReductionByHit;
                             chainLightning.StunDuration = StunDuration;
-                            chainLightning.TargetObjects = IsDefensive ? TrackedObject.DefendingBuilding : TrackedObject.Town;
+                            chainLightning.TargetObjects = IsDefensive ? TrackedObject.AttackingSoldierOrBuilding : TrackedObject.DefendingSoldierOrBuilding;
                             chainLightning.ExcludeOnFirstHit = ObjectTrackerComponent.ExcludeFilter.Cloacked;
                             chainLightning.DoChainOnly = true;
                             chainLightning.InitialHeight = SparkVerticalOffset;

@@ -888,7 +888,7 @@ namespace Game
 		protected void DamageCone(AttackTarget target, Angle coneAngle, float damage)
 		{
 			IsCloaked = false;
-			var targets = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingFromSpellOrAltAttack : TrackedObject.DefendingFromSpellOrAltAttack, GameObject.WorldPosition, AttackAltRange).ToList();
+			var targets = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingBuilding : TrackedObject.DefendingBuilding, GameObject.WorldPosition, AttackAltRange).ToList();
 			// The primary building is added even when it lies outside AttackAltRange, so it cannot
 			// be missed.
 			if (target.IsBuilding && !targets.Contains(target.GameObject)) targets.Add(target.GameObject);
@@ -917,7 +917,7 @@ namespace Game
 			var sfx = target.Building != null && AttackSounds != null && AttackSounds.Count > (int)target.Building.BuildingStructure  ? AttackSounds[(int)target.Building.BuildingStructure] : null;
 			if(!string.IsNullOrEmpty(sfx)) VoxManager.PlaySound(sfx, GameObject.WorldPosition);
 
-			var targetsSoldiers = objectTracker.GetAll(IsDefensive ? TrackedObject.DefendingSoldierFromSpellOrAltAttack : TrackedObject.AttackingSoldierFromSpellOrAltAttack, GameObject.WorldPosition, AttackAltRange).ToList();
+			var targetsSoldiers = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingSoldier : TrackedObject.DefendingSoldier, GameObject.WorldPosition, AttackAltRange).ToList();
 			// The primary soldier is added only if it is still alive.
 			if (target.IsSoldier && target.IsAlive && !targetsSoldiers.Contains(target.GameObject)) targetsSoldiers.Add(target.GameObject);
 			foreach (var t in targetsSoldiers)

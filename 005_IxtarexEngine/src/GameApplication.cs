@@ -71,6 +71,11 @@ namespace Ixtarex.Engine
 
         public static GameApplication Instance { get; private set; }
 
+        /// <summary>
+        /// Shared generator for non-deterministic client-side picks (debug tools); not for simulation.
+        /// </summary>
+        public static System.Random RandomNumberGenerator = new System.Random();
+
         public Scene Scene { get { return Scenes.Count > 0 ? Scenes[0] : null; } }
         public Scene GameDefinitionScene { get; private set; }
         public Scene ExampleInstancesScene { get; private set; }

@@ -12,7 +12,10 @@ namespace Ixtarex.Engine
         public enum ReplayModeType
         {
             Record,
-            Play
+            Play,
+
+            // Name other versions use for the value above.
+            Commands = Play
         }
 
         /// <summary>

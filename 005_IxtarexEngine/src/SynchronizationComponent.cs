@@ -73,7 +73,10 @@ namespace Ixtarex.Engine
 			GameLogic = 7,
 
 			// Name other versions use for the value above.
-			None = NoError
+			None = NoError,
+			OnServerSendInvalidPacket = 8,
+			Unknow = 9,
+			INVALID_RESPONSE = 10
 		}
 		
 		public enum Errors
@@ -88,7 +91,11 @@ namespace Ixtarex.Engine
 			OpponentDisconnected = 7,
 			LivePVPDesynchronization = 8,
 			TimeOut = 9,
-			OpponentNoSession = 10
+			OpponentNoSession = 10,
+			IS_LIVE_PVP_BUILD,
+			IS_LIVE_PVP_ATTACK,
+			INVALID_PACKET_BOOT_CRM,
+			DESYNCH_JERK
 		}
 
         public enum LivePVPErrors

@@ -28,14 +28,6 @@ namespace Game.Ai
         /// <summary>
         /// Equals 32767, which sets bits 0 to 14 and so covers every zone above.
         /// </summary>
-        All = (2 << 14) - 1,
-
-        // Names other versions use for the values above.
-        Free = Open,
-        Obstacle = Obstructed,
-        Blocked = Obstructed,
-        IsBuilt = Building,
-        IsWall = Wall,
-        IsBarricade = Barricade,
+        All = (2 << 14) - 1
     }
 }

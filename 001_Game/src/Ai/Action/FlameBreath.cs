@@ -215,7 +215,7 @@ namespace Game.Ai.Action
                     if (timer <= ConstantTime.Zero)
                     {
                         // Targets are the side opposite this attacker.
-                        var targeted = attacker.IsDefensive ? TrackedObject.AttackingWithData : TrackedObject.DefendingWithData;
+                        var targeted = attacker.IsDefensive ? TrackedObject.AttackingSoldierOrBuilding : TrackedObject.DefendingSoldierOrBuilding;
                         // Flying units are always excluded.
                         var excluded = ObjectTrackerComponent.ExcludeFilter.Flying;
                         bool lowTargetAround = objectTracker.GetAll(targeted, ai.Character.GameObject.WorldPosition, attacker.AttackRange, excluded).Any();

@@ -89,12 +89,12 @@ namespace Game.Ai.Action
             // A unit that is neither defensive nor allowed to attack units never picks targets.
             if (false == this.character.IsDefensive && false == this.character.AttackUnits) return null;
 
-            // Defensive units look for soldiers within WalkingRange. Others look for barricades
-            // within PatrolDistance.
+            // Defensive units look for attacking soldiers within WalkingRange. Others look for the
+            // defenders' soldiers and buildings within PatrolDistance.
             var target = this.objectTracker.GetClosest(
                 this.character.IsDefensive
-                    ? TrackedObject.Soldier_Attackable_AtRange
-                    : TrackedObject.Barricade_Attackable_AtRange,
+                    ? TrackedObject.AttackingSoldier
+                    : TrackedObject.DefendingSoldierOrBuilding,
                 this.character.GameObject.WorldPosition,
                 0,
                 this.character.IsDefensive ? this.character.WalkingRange : this.character.PatrolDistance,

@@ -91,7 +91,7 @@ namespace Game.Ai.Action
 					// unit can target them.
 					if (CanTargetFlyingUnits)
 						filters &= ~ObjectTrackerComponent.ExcludeFilter.Flying;
-					TrackedObject trackedObject = character.AttackUnits ? TrackedObject.DEFENDING_SOLDIER | TrackedObject.DEFENDING_CAPTURABLE : TrackedObject.DEFENDING_CAPTURABLE;
+					TrackedObject trackedObject = character.AttackUnits ? TrackedObject.DefendingSoldier | TrackedObject.DefendingBuilding : TrackedObject.DefendingBuilding;
 					if (character.WalkingRange <= 0f)
 					{
 						// With no inner range, take the closest at any distance.
@@ -144,7 +144,7 @@ namespace Game.Ai.Action
 					ObjectTrackerComponent.ExcludeFilter filters = ObjectTrackerComponent.NotAttackableFilters;
 					if (CanTargetFlyingUnits)
 						filters &= ~ObjectTrackerComponent.ExcludeFilter.Flying;
-					TrackedObject trackedObject = character.AttackUnits ? TrackedObject.ATTACKING_SOLDIER | TrackedObject.ATTACKING_CAPTURABLE : TrackedObject.ATTACKING_CAPTURABLE;
+					TrackedObject trackedObject = character.AttackUnits ? TrackedObject.AttackingSoldier | TrackedObject.AttackingBuilding : TrackedObject.AttackingBuilding;
 					// The defender search stays within walking range. It tries the attack band,
 					// then inside the inner range, then the whole walking range.
 					gameObject = objectTracker.GetClosest(trackedObject,

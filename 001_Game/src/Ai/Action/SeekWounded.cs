@@ -108,7 +108,7 @@ namespace Game.Ai.Action
 			// Damaged allies within attack range, including non-deployed ones such as building
 			// occupants. Jumping units are excluded.
 			var damagedBuildingOccupants = objectTracker.GetAll(
-				character.IsDefensive ? TrackedObject.DEFENDING_SOLDIER : TrackedObject.ATTACKING_SOLDIER,
+				character.IsDefensive ? TrackedObject.DefendingSoldier : TrackedObject.AttackingSoldier,
 				character.GameObject.WorldPosition, character.AttackRange, ObjectTrackerComponent.ExcludeFilter.NonDeployed | ObjectTrackerComponent.ExcludeFilter.Jumping
 			).Where(x =>
 				!x.GetComponent<HealthComponent>().AtMaxHealth &&
@@ -170,7 +170,7 @@ namespace Game.Ai.Action
 			if (bestTarget == null)
 				bestTarget = OrderTargets(unhealedForDangerousAllies.Concat(recentlyDamagedAllies)).FirstOrDefault();
 			if (bestTarget == null && allDamagedAllies.Count > 0 && !objectTracker.GetAll(
-				character.IsDefensive ? TrackedObject.DEFENDING_SOLDIER : TrackedObject.ATTACKING_SOLDIER,
+				character.IsDefensive ? TrackedObject.DefendingSoldier : TrackedObject.AttackingSoldier,
 				character.GameObject.WorldPosition, character.AttackRange * NearRangeMultiplier, ObjectTrackerComponent.ExcludeFilter.NonDeployed | ObjectTrackerComponent.ExcludeFilter.Jumping
 			).Any(x => x.GetComponent<HealerComponent>() == null))
 				bestTarget = allDamagedAllies.FirstOrDefault();
