@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Ixtarex.Engine;
+
+namespace Tests
+{
+	/// <summary>
+	/// A running application for the game's components, brought up as the program's start does it
+	/// (MainLoop.OnStarted: the arguments one per line, GameApplication.Arguments.FromString,
+	/// GameApplication.Create, which loads Data/ found upward from the working folder, the game
+	/// definition, the scene components and the first level) and destroyed after each test as
+	/// OnEnded does. A test class derives from it, so xunit builds and disposes one per test.
+	/// </summary>
+	public abstract class GameFixture : IDisposable
+	{
+		static string RepoRoot([CallerFilePath] string path = "") => Path.GetDirectoryName(Path.GetDirectoryName(path));
+
+		protected GameFixture()
+		{
+			GameApplication.Destroy();
+			Directory.SetCurrentDirectory(RepoRoot());
+			GameApplication.Create(GameApplication.Arguments.FromString(MainLoop.Executable + "\n-Offline\n"));
+		}
+
+		/// <summary>
+		/// The loaded level's scene, with its scene components.
+		/// </summary>
+		protected Scene Scene { get { return GameApplication.Instance.Scene; } }
+
+		protected GameObject NewObject(string name = null)
+		{
+			return Scene.Root.AddGameObject(null, null, null, name);
+		}
+
+		public void Dispose()
+		{
+			GameApplication.Destroy();
+		}
+	}
+}
