@@ -20,7 +20,7 @@ namespace Tests
 		{
 			GameApplication.Destroy();
 			Directory.SetCurrentDirectory(RepoRoot());
-			GameApplication.Create(GameApplication.Arguments.FromString(MainLoop.Executable + "\n-Offline\n"));
+			GameApplication.Create(GameApplication.Arguments.FromString(MainLoop.Executable + "\n-Headless\n"));
 		}
 
 		/// <summary>
@@ -28,9 +28,17 @@ namespace Tests
 		/// </summary>
 		protected Scene Scene { get { return GameApplication.Instance.Scene; } }
 
-		protected GameObject NewObject(string name = null)
+		/// <summary>
+		/// Adds a game object to the scene as a template instance is made: build adds and sets up its
+		/// components while its creation is suspended, then FinishCreate starts them together.
+		/// </summary>
+		protected GameObject NewObject(string name = null, Vector3? position = null, Action<GameObject> build = null)
 		{
-			return Scene.Root.AddGameObject(null, null, null, name);
+			var go = Scene.Root.AddGameObject(null, position, null, name, CreateOptions.SuspendCreate);
+			if (build != null)
+				build(go);
+			go.FinishCreate();
+			return go;
 		}
 
 		public void Dispose()

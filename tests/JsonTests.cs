@@ -8,21 +8,14 @@ namespace Tests
 {
 	public class JsonTests
 	{
-		// The shape Database.Load reads a table file into (Database.Table: Fields and Rows).
-		public class TableShape
-		{
-			public string[] Fields;
-			public object[][] Rows;
-		}
-
 		[Fact]
 		public void DatabaseTableFileRoundTrips()
 		{
 			const string file = "{ \"Units\": { \"Fields\": [\"Id\", \"Hp\", \"Speed\", \"Note\"],\n"
 				+ "  \"Rows\": [[\"Knight\", 120, 1.5, null], [\"Archer\", 80, 2, \"ranged\"]] } }";
 
-			var tables = JsonReader.Deserialize<Dictionary<string, TableShape>>(file);
-			var again = JsonReader.Deserialize<Dictionary<string, TableShape>>(JsonWriter.Serialize(tables));
+			var tables = JsonReader.Deserialize<Dictionary<string, Ixtarex.Engine.Database.Table>>(file);
+			var again = JsonReader.Deserialize<Dictionary<string, Ixtarex.Engine.Database.Table>>(JsonWriter.Serialize(tables));
 
 			foreach (var units in new[] { tables["Units"], again["Units"] })
 			{

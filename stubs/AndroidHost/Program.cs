@@ -30,7 +30,7 @@ namespace AndroidHost
 
 		/// <summary>
 		/// On the native main loop's frame and stop reports, logs the game, the loaded level, its
-		/// scene components, the scene time and the fixed steps the scene has run.
+		/// scene and level components, the scene time and the fixed steps the scene has run.
 		/// </summary>
 		class SceneReporter : ILogger
 		{
@@ -43,10 +43,12 @@ namespace AndroidHost
 					return;
 				var scene = app.Scene;
 				var holder = scene.Root.GetChildByName("Scene Components", false);
-				Log.Info("game {0}, level {1}{2}: scene time {3:0.000} s, {4} fixed steps of {5:0.000} s; scene components: {6}",
+				var levelHolder = scene.Root.GetChildByName("Level Components", false);
+				Log.Info("game {0}, level {1}{2}: scene time {3:0.000} s, {4} fixed steps of {5:0.000} s; scene components: {6}; level components: {7}",
 					app.GameName, scene.CurrentLevelPath ?? "(none loaded yet)", scene.Headless ? " (headless)" : "", scene.TotalTime.Seconds,
 					totalConstantFrames.GetValue(scene), scene.ConstantDeltaTime.Seconds,
-					holder == null ? "none" : string.Join(", ", holder.Components.Select(c => c.GetType().Name)));
+					holder == null ? "none" : string.Join(", ", holder.Components.Select(c => c.GetType().Name)),
+					levelHolder == null ? "none" : string.Join(", ", levelHolder.Components.Select(c => c.GetType().Name)));
 			}
 		}
 	}

@@ -512,6 +512,10 @@ EXPORT void GameObject_SetWorldRotation_private(void *self, void *value)
 EXPORT void GameObject_ObjectToWorld(void *self, void *vector3, void *ret) { if (self) *(vec3 *)ret = to_world(self, *(vec3 *)vector3); }
 EXPORT void GameObject_WorldToObject(void *self, void *vector3, void *ret) { if (self) *(vec3 *)ret = to_object(self, *(vec3 *)vector3); }
 
+/* ---- meshes: a custom mesh takes parts; nothing is drawn ---- */
+
+EXPORT int MeshComponent_InitCustomMesh_private(void *self) { (void)self; return 1; }
+
 /* ---- application and main loop ---- */
 
 typedef int (*on_started_function)(const char *argument);

@@ -578,7 +578,6 @@ EXPORT unsigned char MeshComponent_GetReceiveShadow(void* self) { return (unsign
 EXPORT unsigned char MeshComponent_GetStaticallyBatchable(void* self) { return (unsigned char)(intptr_t)ne_get_int(self, "MeshComponent_StaticallyBatchable"); }
 EXPORT int MeshComponent_GetVertexPositionsCount_private(void* self) { return (int)(intptr_t)ne_get_int(self, "MeshComponent_VertexPositionsCount_private"); }
 EXPORT int MeshComponent_GetVertexPositions_private(void* self, void* data) { return 0; }
-EXPORT int MeshComponent_InitCustomMesh_private(void* self) { return 0; }
 EXPORT void MeshComponent_SetCastShadow(void* self, unsigned char value) { ne_set_int(self, "MeshComponent_CastShadow", (int64_t)(intptr_t)value); }
 EXPORT void MeshComponent_SetColorTableTexture_private(void* self, void* colorTableTexture) { ne_set_int(self, "MeshComponent_ColorTableTexture_private", (int64_t)(intptr_t)colorTableTexture); }
 EXPORT void MeshComponent_SetColorTable_private(void* self, const char* colorTablePath) { ne_set_str(self, "MeshComponent_ColorTable_private", colorTablePath); }

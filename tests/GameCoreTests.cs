@@ -1,0 +1,250 @@
+using System.Collections.Generic;
+using Game;
+using Ixtarex.Engine;
+using Xunit;
+
+namespace Tests
+{
+	public class GameCoreTests : GameFixture
+	{
+		HealthComponent NewHealth(float maxHealth)
+		{
+			return NewObject(build: go => go.AddComponent<HealthComponent>().MaxHealth = maxHealth).GetComponent<HealthComponent>();
+		}
+
+		#region Health
+		[Theory]
+		[InlineData(30f, 1f, 70f)]     // plain hit
+		[InlineData(30f, 0.5f, 85f)]   // a shield modifier halves it
+		[InlineData(30f, 0f, 100f)]    // a zero modifier (aqua bubble) stops it
+		public void DamageIsScaledByTheModifiersAndLowersHealth(float damage, float modifier, float expected)
+		{
+			var health = NewHealth(100f);
+			if (modifier != 1f)
+				health.DamageModifiers.AddModifier(DamageModifier.Shield, modifier, null);
+
+			float taken = health.Damage(damage, false, DamageOrigin.Troop);
+
+			Assert.Equal(expected, health.Health);
+			Assert.Equal(100f - expected, taken);
+		}
+
+		[Fact]
+		public void OriginModifierAppliesOnlyToItsOrigin()
+		{
+			var health = NewHealth(100f);
+			health.DamageOriginModifiers.AddModifier(DamageOrigin.Card, 0.5f, null);
+
+			health.Damage(20f, false, DamageOrigin.Card);
+			health.Damage(20f, false, DamageOrigin.Troop);
+
+			Assert.Equal(70f, health.Health);
+		}
+
+		[Fact]
+		public void InvincibleTakesNoDamageButKillStillKills()
+		{
+			var health = NewHealth(100f);
+			health.Invincible = true;
+			health.TemporaryInvincibilityCount++;
+
+			Assert.Equal(0f, health.Damage(50f, false));
+			Assert.Equal(100f, health.Health);
+
+			health.Kill();
+			Assert.False(health.Alive);
+		}
+
+		[Fact]
+		public void HealIsCappedAtMaxAndTheDeadAreNotHealed()
+		{
+			var health = NewHealth(100f);
+			health.Damage(60f, false);
+			health.Heal(25f);
+			Assert.Equal(65f, health.Health);
+			health.Heal(1000f);
+			Assert.True(health.AtMaxHealth);
+			Assert.Equal(100f, health.Health);
+
+			health.Kill();
+			health.Heal(10f);
+			Assert.Equal(0f, health.Health);
+		}
+
+		[Fact]
+		public void DeathIsRaisedOnceAtZeroAndReviveRestoresFullHealth()
+		{
+			var health = NewHealth(50f);
+			var deaths = new List<HealthComponent.DeathEventArgs>();
+			int revives = 0;
+			health.OnDeathEvent += (s, e) => deaths.Add(e);
+			health.OnReviveEvent += go => revives++;
+
+			health.Damage(30f, false);
+			Assert.Empty(deaths);
+			health.Damage(30f, false);
+			health.Damage(30f, false);
+			health.Kill();
+
+			Assert.Single(deaths);
+			Assert.False(deaths[0].OnStartDeath);
+			Assert.Same(health.GameObject, deaths[0].DeadGo);
+			Assert.False(health.Alive);
+			Assert.Equal(0f, health.Health);
+
+			health.Revive();
+			Assert.True(health.Alive);
+			Assert.Equal(50f, health.Health);
+			Assert.Equal(1, revives);
+		}
+
+		[Theory]
+		[InlineData(0.4f, 40f, false)]
+		[InlineData(0f, 0f, true)]
+		public void PreDamagedBuildingStartsAtItsRatioAndDiesAtStartWhenZero(float ratio, float expectedHealth, bool diesAtStart)
+		{
+			var health = NewHealth(100f);
+			bool startDeath = false;
+			health.OnDeathEvent += (s, e) => startDeath = e.OnStartDeath;
+
+			health.StartHealthRatio = ratio;
+			health.PreDamageBuilding();
+
+			Assert.Equal(expectedHealth, health.Health);
+			Assert.Equal(!diesAtStart, health.Alive);
+			Assert.Equal(diesAtStart, startDeath);
+		}
+
+		[Fact]
+		public void CriticalHealthListenerCanKeepTheObjectAlive()
+		{
+			var health = NewHealth(100f);
+			health.OnCriticalHealth += (s, e) => health.TemporaryInvincibilityCount++;
+
+			health.Damage(500f, false);
+
+			Assert.True(health.Alive);
+			Assert.True(health.Health > 0f);
+		}
+		#endregion
+
+		#region Building footprint and build rules
+		/// <summary>
+		/// The build area's tile size (its default); positions below are given in tiles.
+		/// </summary>
+		const float Tile = 5f;
+
+		static Vector3 At(float x, float z)
+		{
+			return new Vector3(x * Tile, 0f, z * Tile);
+		}
+
+		/// <summary>
+		/// The gameplay object as a level holds it: the placement grid (its default 30 x 30
+		/// buildable tiles, cells -15..14), the attack grid and the build area status built from them.
+		/// </summary>
+		Scene NewBase()
+		{
+			NewObject("Gameplay", null, go =>
+			{
+				go.AddComponent<PlacementGridComponent>();
+				go.AddComponent<AttackGridComponent>();
+				go.AddComponent<BuildAreaStatusComponent>();
+			});
+			return Scene;
+		}
+
+		/// <summary>
+		/// A 2 x 2 building at (x, z) tiles, placed built or as a preview not yet built.
+		/// </summary>
+		BuildingComponent NewBuilding(Scene scene, float x, float z, bool built, bool withHealth = false)
+		{
+			return NewObject(null, At(x, z), go =>
+			{
+				if (withHealth)
+					go.AddComponent<HealthComponent>();
+				var building = go.AddComponent<BuildingComponent>();
+				building.Size = new Vector2(2f, 2f);
+				building.IsBuilt = built;
+			}).GetComponent<BuildingComponent>();
+		}
+
+		[Fact]
+		public void FootprintIsSizeTilesCentredOnThePosition()
+		{
+			var building = NewBuilding(NewBase(), 5f, 5f, false);
+
+			Rect rect = building.GetRect(At(3f, 7f));
+
+			Assert.Equal(2f * Tile, rect.X);
+			Assert.Equal(6f * Tile, rect.Y);
+			Assert.Equal(2f * Tile, rect.Width);
+			Assert.Equal(2f * Tile, rect.Height);
+		}
+
+		[Theory]
+		[InlineData(2f, 2f, true)]    // cells 1..2, free
+		[InlineData(15f, 5f, false)]  // runs past the area's edge (cell 15)
+		[InlineData(5f, 5f, false)]   // on the built building
+		[InlineData(6f, 5f, false)]   // overlaps it by one column
+		[InlineData(7f, 5f, true)]    // right next to it
+		public void PositionIsValidOnlyOnFreeBuildableCells(float x, float z, bool valid)
+		{
+			var scene = NewBase();
+			NewBuilding(scene, 5f, 5f, true);
+			var preview = NewBuilding(scene, 1f, 1f, false);
+
+			Assert.Equal(valid, preview.IsPositionValid(At(x, z)));
+		}
+
+		[Fact]
+		public void BuildingMayMoveOverItsOwnFootprintButNotOntoAnother()
+		{
+			var scene = NewBase();
+			var building = NewBuilding(scene, 3f, 3f, true);
+			NewBuilding(scene, 7f, 7f, true);
+
+			Assert.True(building.Move(At(4f, 3f)));
+			Assert.False(building.Move(At(6f, 7f)));
+			Assert.Equal(At(4f, 3f), building.GameObject.WorldPosition);
+			Assert.Equal(At(4f, 3f), building.LastValidPosition);
+
+			// The old place is free again once the building has left it.
+			var preview = NewBuilding(scene, 1f, 8f, false);
+			Assert.True(preview.IsPositionValid(At(2f, 2f)));
+		}
+
+		[Fact]
+		public void InstantBuildMarksItBuiltOnceAndOccupiesTheFootprint()
+		{
+			var scene = NewBase();
+			var building = NewBuilding(scene, 5f, 5f, false);
+			int built = 0;
+			building.BuildingBuilt += sender => built++;
+
+			Assert.True(building.Build(true));
+			Assert.True(building.Build(true));
+
+			Assert.True(building.IsBuilt);
+			Assert.Equal(1, built);
+			Assert.False(NewBuilding(scene, 1f, 1f, false).IsPositionValid(At(5f, 5f)));
+		}
+
+		[Fact]
+		public void DestroyedBuildingFreesItsFootprintAndIsRevivable()
+		{
+			var scene = NewBase();
+			var building = NewBuilding(scene, 5f, 5f, true, true);
+			var health = building.GetComponent<HealthComponent>();
+			BuildingComponent destroyed = null;
+			building.OnBuildingDestroyed += (s, b) => destroyed = b;
+
+			health.Kill();
+
+			Assert.True(building.IsDestroyed);
+			Assert.Same(building, destroyed);
+			Assert.True(NewBuilding(scene, 1f, 1f, false).IsPositionValid(At(5f, 5f)));
+		}
+		#endregion
+	}
+}
