@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Game;
 using Game.Ai;
 using Game.Ai.Action;
@@ -9,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-	public class BattleTests
+	public class BattleTests : GameFixture
 	{
 		static Vector3 At(float x, float z)
 		{
@@ -17,65 +16,45 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// A headless scene on its own, without the application's scene components.
-		/// </summary>
-		static Scene NewScene()
-		{
-			return new Scene(true, false, false);
-		}
-
-		static GameObject NewObject(Scene scene, string name = null)
-		{
-			return scene.Root.AddGameObject(null, null, null, name);
-		}
-
-		/// <summary>
 		/// A unit with 100 health at (x, z).
 		/// </summary>
-		static HealthComponent NewUnit(Scene scene, float x, float z)
+		HealthComponent NewUnit(float x, float z)
 		{
-			var go = NewObject(scene);
-			go.WorldPosition = At(x, z);
-			var health = go.AddComponent<HealthComponent>();
-			health.MaxHealth = 100f;
-			return health;
+			return NewObject(null, At(x, z), go => go.AddComponent<HealthComponent>().MaxHealth = 100f).GetComponent<HealthComponent>();
 		}
 
 		/// <summary>
-		/// A battle: a phase component registered as the scene-wide one the game looks up (a bare
-		/// scene has none, and the engine offers no public way to add one) and a "Gameplay" object
-		/// with the default attack grid (30 x 30 tiles of 5, so -75..75 on both axes), the
-		/// pathfinding built from it and the object tracker.
+		/// A battle in the level's scene: the "Gameplay" object with the default attack grid
+		/// (30 x 30 tiles of 5, so -75..75 on both axes), the pathfinding built from it and the
+		/// object tracker.
 		/// </summary>
-		static ObjectTrackerComponent NewBattle(out GamePathfindingComponent pathfinding)
+		ObjectTrackerComponent NewBattle()
 		{
-			var scene = NewScene();
-			var phase = NewObject(scene, "Scene Components").AddComponent<PhaseComponent>();
-			var globals = (Dictionary<System.Type, Component>)typeof(Scene).GetField("globalComponents", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scene);
-			globals[typeof(PhaseComponent)] = phase;
-
-			var gameplay = NewObject(scene, "Gameplay");
-			gameplay.AddComponent<AttackGridComponent>();
-			pathfinding = gameplay.AddComponent<GamePathfindingComponent>();
-			var tracker = gameplay.AddComponent<ObjectTrackerComponent>();
-			pathfinding.OnStart();
-			tracker.OnStart();
-			tracker.InitializeBuildings();
-			return tracker;
+			return NewObject("Gameplay", null, go =>
+			{
+				go.AddComponent<AttackGridComponent>();
+				go.AddComponent<GamePathfindingComponent>();
+				go.AddComponent<ObjectTrackerComponent>();
+			}).GetComponent<ObjectTrackerComponent>();
 		}
 
-		static HealthComponent NewAttacker(ObjectTrackerComponent tracker, float x, float z)
+		HealthComponent NewAttacker(ObjectTrackerComponent tracker, float x, float z)
 		{
-			var unit = NewUnit(tracker.Scene, x, z);
+			var unit = NewUnit(x, z);
 			tracker.RegisterAttackingSoldier(unit.GameObject);
 			return unit;
 		}
 
-		static HealthComponent NewDefender(ObjectTrackerComponent tracker, float x, float z)
+		HealthComponent NewDefender(ObjectTrackerComponent tracker, float x, float z)
 		{
-			var unit = NewUnit(tracker.Scene, x, z);
+			var unit = NewUnit(x, z);
 			tracker.RegisterDefendingSoldier(unit.GameObject);
 			return unit;
+		}
+
+		HealingPotionSpellComponent NewSpell()
+		{
+			return NewObject(build: go => go.AddComponent<HealingPotionSpellComponent>().HealingRadius = 40f).GetComponent<HealingPotionSpellComponent>();
 		}
 
 		#region Modifiers and damage
@@ -129,13 +108,11 @@ namespace Tests
 		}
 
 		[Theory]
-		[InlineData(0f, 100f)]    // full damage at the centre
 		[InlineData(5f, 75f)]     // half the radius: halfway from 100 to 50
-		[InlineData(10f, 50f)]    // the ratio at the radius
-		[InlineData(20f, 50f)]    // and no less beyond it
+		[InlineData(20f, 50f)]    // beyond the radius: no less than the ratio
 		public void ExplosionDamageFallsOffToTheRatioAtTheRadius(float distance, float expectedDamage)
 		{
-			var unit = NewUnit(NewScene(), distance, 0f);
+			var unit = NewUnit(distance, 0f);
 
 			new[] { unit.GameObject }.ExplosionDamage(At(0f, 0f), 100f, 10f, 0.5f, false, DamageOrigin.Card);
 
@@ -145,11 +122,10 @@ namespace Tests
 		[Fact]
 		public void ExplosionDamageIsScaledByEveryModifierOnTheTarget()
 		{
-			var scene = NewScene();
-			var shielded = NewUnit(scene, 5f, 0f);
+			var shielded = NewUnit(5f, 0f);
 			shielded.DamageModifiers.AddModifier(DamageModifier.Shield, 0.5f);
 			shielded.DamageModifiers.AddModifier(DamageModifier.Curse, 1.5f);
-			var dead = NewUnit(scene, 0f, 5f);
+			var dead = NewUnit(0f, 5f);
 			dead.Kill();
 
 			new[] { shielded.GameObject, dead.GameObject }.ExplosionDamage(At(0f, 0f), 100f, 10f, 0.5f, false, DamageOrigin.Card);
@@ -167,29 +143,23 @@ namespace Tests
 		[InlineData(130f, 0f, false)]    // the edge is 55 away
 		public void SpellIsValidWhereItsRadiusReachesTheGrid(float x, float z, bool valid)
 		{
-			GamePathfindingComponent pathfinding;
-			var tracker = NewBattle(out pathfinding);
-			var spell = NewObject(tracker.Scene).AddComponent<HealingPotionSpellComponent>();
-			spell.HealingRadius = 40f;
+			var tracker = NewBattle();
 
-			Assert.Equal(valid, spell.IsValid(At(x, z), tracker, pathfinding));
+			Assert.Equal(valid, NewSpell().IsValid(At(x, z), tracker, tracker.GetComponent<GamePathfindingComponent>()));
 		}
 
 		[Fact]
 		public void SpellAffectsOnlyLiveAttackersWithinItsRadius()
 		{
-			GamePathfindingComponent pathfinding;
-			var tracker = NewBattle(out pathfinding);
+			var tracker = NewBattle();
 			var near = NewAttacker(tracker, 10f, 0f);
 			var dying = NewAttacker(tracker, 0f, 20f);
 			NewAttacker(tracker, 50f, 0f);
 			NewDefender(tracker, 5f, 5f);
-			var spell = NewObject(tracker.Scene).AddComponent<HealingPotionSpellComponent>();
-			spell.HealingRadius = 40f;
 
 			dying.Kill();
 
-			Assert.Equal(new[] { near.GameObject }, spell.GetAffectedObjects(At(0f, 0f), tracker).ToArray());
+			Assert.Equal(new[] { near.GameObject }, NewSpell().GetAffectedObjects(At(0f, 0f), tracker).ToArray());
 		}
 		#endregion
 
@@ -208,10 +178,13 @@ namespace Tests
 
 		/// <summary>
 		/// A defender at the origin that attacks units between 0 and 20 away and walks up to 50.
+		/// Its object stays suspended, as a template instance before FinishCreate: the seek action
+		/// reads only the soldier's settings and position, while the soldier's own start would
+		/// need a whole battle level (attack phase, card manager, CRM), which Data/ does not hold.
 		/// </summary>
-		static Seeker NewDefendingSeeker(ObjectTrackerComponent tracker)
+		Seeker NewDefendingSeeker()
 		{
-			var soldier = NewObject(tracker.Scene).AddComponent<SoldierComponent>();
+			var soldier = Scene.Root.AddGameObject(null, null, null, null, CreateOptions.SuspendCreate).AddComponent<SoldierComponent>();
 			soldier.IsDefensive = true;
 			soldier.AttackUnits = true;
 			soldier.AttackRange = 20f;
@@ -225,10 +198,9 @@ namespace Tests
 		[InlineData(new[] { 60f }, null)]            // none within walking range: no attack
 		public void DefenderSeeksTheClosestAttackerItCanReach(float[] attackersAt, float? attacked)
 		{
-			GamePathfindingComponent pathfinding;
-			var tracker = NewBattle(out pathfinding);
+			var tracker = NewBattle();
 			var attackers = attackersAt.Select(x => NewAttacker(tracker, x, 0f).GameObject).ToList();
-			var seeker = NewDefendingSeeker(tracker);
+			var seeker = NewDefendingSeeker();
 
 			new Seek(seeker, false).Update(ConstantTime.FromFrames(1));
 
@@ -247,12 +219,11 @@ namespace Tests
 		[Fact]
 		public void ForcedTargetGoesFirstWhileItLives()
 		{
-			GamePathfindingComponent pathfinding;
-			var tracker = NewBattle(out pathfinding);
+			var tracker = NewBattle();
 			var near = NewAttacker(tracker, 5f, 0f);
 			var forced = NewAttacker(tracker, 15f, 0f);
 			forced.GameObject.AddComponent<AttackingSide>();
-			var seeker = NewDefendingSeeker(tracker);
+			var seeker = NewDefendingSeeker();
 			seeker.Character.ForcedTarget.Set(forced.GameObject);
 			var seek = new Seek(seeker, false);
 

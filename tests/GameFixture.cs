@@ -21,6 +21,9 @@ namespace Tests
 			GameApplication.Destroy();
 			Directory.SetCurrentDirectory(RepoRoot());
 			GameApplication.Create(GameApplication.Arguments.FromString(MainLoop.Executable + "\n-Headless\n"));
+			// The start only queues the first level; load it as the first frame does, so the level
+			// components (the phase) are in the scene.
+			Scene.ProcessQueuedLoadingSynchronously();
 		}
 
 		/// <summary>

@@ -1,0 +1,131 @@
+using Game;
+using Ixtarex.Engine;
+using Xunit;
+
+namespace Tests
+{
+	public class EconomyTests : GameFixture
+	{
+		/// <summary>
+		/// A base in its build phase: the first level that the start queued, loaded as the
+		/// program's first frame does (its level components' phase starts in Build), and the
+		/// gameplay object with the player's resource totals. The gameplay object carries the
+		/// attack phase in every phase (the resources, build controls and heroes unhook from it
+		/// when they stop), with what that needs to start: the card manager, the attack grid, the
+		/// pathfinding and the object tracker.
+		/// </summary>
+		public EconomyTests()
+		{
+			NewObject("Gameplay", null, go =>
+			{
+				go.AddComponent<ResourcesComponent>();
+				go.AddComponent<AttackPhaseComponent>();
+				go.AddComponent<CardManagerComponent>();
+				go.AddComponent<AttackGridComponent>();
+				go.AddComponent<GamePathfindingComponent>();
+				go.AddComponent<ObjectTrackerComponent>();
+			});
+		}
+
+		ResourcesComponent Resources { get { return Scene.GetGameplay().GetComponent<ResourcesComponent>(); } }
+
+		ResourcesComponent.Resource Gold { get { return Resources.GetResource(ResourcesComponent.ResourceType.Gold); } }
+
+		/// <summary>
+		/// A gold storage or producer building outside the gameplay object, built or not.
+		/// </summary>
+		GameObject NewGoldBuilding<T>(bool built, int capacity, int quantity) where T : Component
+		{
+			return NewObject(null, null, go =>
+			{
+				go.AddComponent<HealthComponent>();
+				go.AddComponent<BuildingComponent>().IsBuilt = built;
+				var component = go.AddComponent<T>();
+				if (component is ResourceStorageComponent storage)
+				{
+					storage.Capacity = capacity;
+					storage.Quantity = quantity;
+				}
+				else
+					(component as ResourceProductionComponent).Capacity = capacity;
+			});
+		}
+
+		[Theory]
+		[InlineData(true, 1500, 900)]    // both storages built: capacities and stock add up
+		[InlineData(false, 1000, 600)]   // one not built yet: only the built one counts
+		public void GoldTotalsAreTheBuiltStoragesSums(bool secondBuilt, int capacity, int count)
+		{
+			NewGoldBuilding<GoldStorageComponent>(true, 1000, 600);
+			NewGoldBuilding<GoldStorageComponent>(secondBuilt, 500, 300);
+
+			Assert.Equal(capacity, Gold.Capacity);
+			Assert.Equal(count, (int)Gold.Count);
+			Assert.Equal(capacity - count, Gold.AvailableCapacity);
+		}
+
+		[Fact]
+		public void LoweringAStoragesCapacityTrimsItsStockAndTheTotals()
+		{
+			var storage = NewGoldBuilding<GoldStorageComponent>(true, 1000, 600).GetComponent<GoldStorageComponent>();
+
+			storage.Capacity = 400;
+
+			Assert.Equal(400, storage.Quantity);
+			Assert.Equal(400, Gold.Capacity);
+			Assert.Equal(400, (int)Gold.Count);
+			Assert.Equal(0, Gold.AvailableCapacity);
+		}
+
+		[Theory]
+		[InlineData(300, 300, 700)]
+		[InlineData(2000, 1000, 0)]   // never more than the free capacity
+		public void AddedResourcesAreCappedByTheFreeCapacity(int add, int added, int free)
+		{
+			NewGoldBuilding<GoldStorageComponent>(true, 1000, 0);
+
+			Assert.Equal(added, Resources.AddResources(ResourcesComponent.ResourceType.Gold, add));
+			Assert.Equal(free, Gold.AvailableCapacity);
+		}
+
+		[Theory]
+		[InlineData(new[] { 400, 0, 0, 0 }, true, 200)]    // affordable: taken from the stock
+		[InlineData(new[] { 700, 0, 0, 0 }, false, 600)]   // short of gold: nothing is taken
+		[InlineData(new[] { 100, 1, 0, 0 }, false, 600)]   // short of another kind: the gold is kept too
+		public void ASpendIsAllOrNothing(int[] cost, bool paid, int goldLeft)
+		{
+			NewGoldBuilding<GoldStorageComponent>(true, 1000, 600);
+
+			Assert.Equal(paid, Resources.RemoveResources(cost));
+			Assert.Equal(goldLeft, (int)Gold.Count);
+		}
+
+		[Theory]
+		[InlineData(30, false, 30)]    // 3600 an hour: one a second
+		[InlineData(300, false, 100)]  // no more than the producer holds
+		[InlineData(30, true, 0)]      // nothing while paused (an upgrade)
+		public void ProductionGrowsWithTimeUpToTheCapacity(int seconds, bool paused, int expected)
+		{
+			var production = NewGoldBuilding<GoldProductionComponent>(true, 100, 0).GetComponent<GoldProductionComponent>();
+			production.NumGeneratedResourcesPerHour = 3600f;
+			production.ProductionPaused = paused;
+
+			Scene.Commander.SetTimeStampAfterReconnect(Scene.Commander.TimeStamp.AddSeconds(seconds));
+
+			Assert.Equal(expected, production.Quantity);
+		}
+
+		[Theory]
+		[InlineData(50, 50)]
+		[InlineData(500, 100)]   // never more than the producer's capacity
+		[InlineData(-20, 0)]     // nor less than nothing
+		public void ProducedStockIsCappedByTheProducersCapacity(int set, int expected)
+		{
+			var production = NewGoldBuilding<GoldProductionComponent>(true, 100, 0).GetComponent<GoldProductionComponent>();
+
+			production.Quantity = set;
+
+			Assert.Equal(expected, production.Quantity);
+		}
+	}
+}
