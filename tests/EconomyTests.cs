@@ -127,5 +127,20 @@ namespace Tests
 
 			Assert.Equal(expected, production.Quantity);
 		}
+
+		[Theory]
+		[InlineData(1, "Gem", 5)]          // the tier's chance column: only the gem row can be drawn
+		[InlineData(2, "MagicDust", 10)]   // a row without chance in the tier is never drawn
+		public void ALootChestDrawsOnlyRowsWithChanceInItsTier(int tier, string reward, int amount)
+		{
+			var chests = NewObject("Loot", null, go => go.AddComponent<LootChestsComponent>()).GetComponent<LootChestsComponent>();
+
+			chests.CreateRandomLootChestImmediatelyWithTier(tier, "Test");
+
+			var chest = Assert.Single(chests.Chests);
+			var drawn = Assert.Single(chest.Rewards.Values);
+			Assert.Equal(reward, drawn.Name);
+			Assert.Equal(3 * amount, drawn.Qty);   // three draws without a NumberOfRewardsPerRandomChest table
+		}
 	}
 }
