@@ -246,5 +246,52 @@ namespace Tests
 			Assert.True(NewBuilding(scene, 1f, 1f, false).IsPositionValid(At(5f, 5f)));
 		}
 		#endregion
+
+		#region Building counts
+		/// <summary>
+		/// A building whose upgrade table is the one of its name: the keep's rows give per keep
+		/// level how many "Building5" may stand (2, then 3).
+		/// </summary>
+		BuildingUpgradeComponent NewCountedBuilding(string name, int level, bool built, bool keep = false)
+		{
+			return NewObject(null, null, go =>
+			{
+				var building = go.AddComponent<BuildingComponent>();
+				building.BuildingName = name;
+				building.IsBuilt = built;
+				if (keep)
+					go.AddComponent<KeepComponent>();
+				var upgrade = go.AddComponent<BuildingUpgradeComponent>();
+				upgrade.Table = name;
+				upgrade.Level = level;
+			}).GetComponent<BuildingUpgradeComponent>();
+		}
+
+		[Theory]
+		[InlineData(1, false, 2)]   // keep level 1 allows two: a third waits for keep level 2
+		[InlineData(2, true, 2)]    // keep level 2 allows three
+		public void ANewBuildingIsLimitedByTheKeepLevelsCount(int keepLevel, bool allowed, int keepLevelForMore)
+		{
+			NewObject("Gameplay", null, go =>
+			{
+				go.AddComponent<PlacementGridComponent>();
+				go.AddComponent<AttackGridComponent>();
+				go.AddComponent<BuildAreaStatusComponent>();
+				var constructor = go.AddComponent<ConstructorComponent>();
+				constructor.ConstructionTemplates = new List<Template>();
+				constructor.WallTemplates = new List<Template>();
+			});
+			NewCountedBuilding("Keep", keepLevel, true, true);
+			NewCountedBuilding("Building5", 1, true);
+			NewCountedBuilding("Building5", 1, true);
+
+			var third = NewCountedBuilding("Building5", 0, false);
+
+			Assert.Equal(2, Scene.GetGameplay().GetComponent<ConstructorComponent>().GetBuildingCount("Building5"));
+			Assert.Equal(allowed, third.CanUpgrade(UpgradeConditions.BuildingCountLimit));
+			Assert.True(third.CanUpgrade(UpgradeConditions.BuildingCountMaxLimit));
+			Assert.Equal(keepLevelForMore, third.GetKeepLevelRequiredToAddMore());
+		}
+		#endregion
 	}
 }
