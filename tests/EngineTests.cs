@@ -73,5 +73,17 @@ namespace Tests
 			Assert.Equal(7.0, item.GetPrice("Gold"));
 			Assert.False(item.HasPromo);
 		}
+
+		// Objects spawned at run time with DoNotSave are left out of saved scenes.
+		[Theory]
+		[InlineData(CreateOptions.None, true)]
+		[InlineData(CreateOptions.DoNotSave, false)]
+		public void DoNotSaveClearsCanSaveOnCreation(CreateOptions options, bool canSave)
+		{
+			var scene = new Scene(true, false, false);
+			var go = scene.Root.AddGameObject(null, null, null, "Effect", options);
+
+			Assert.Equal(canSave, go.CanSave);
+		}
 	}
 }
