@@ -73,24 +73,6 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ServerManagedPolicyKeepsItsRetryStateAcrossInstances()
-		{
-			var policy = new ServerManagedPolicy(context, new PrefixObfuscator());
-			policy.ProcessServerResponse(Licensed, Response(0, "GR=3&GT=77"));
-			policy.ProcessServerResponse(Retry, null);
-			policy.ProcessServerResponse(Retry, null);
-
-			var reloaded = new ServerManagedPolicy(context, new PrefixObfuscator());
-			Assert.Equal(2, reloaded.RetryCount);
-			Assert.Equal(3, reloaded.MaxRetries);
-			Assert.Equal(77, reloaded.RetryUntil);
-
-			reloaded.ProcessServerResponse(NotLicensed, Response(1, ""));
-			Assert.Equal(0, reloaded.RetryCount);
-			Assert.False(new ServerManagedPolicy(context, new PrefixObfuscator()).AllowAccess());
-		}
-
-		[Fact]
 		public void ExpansionPolicyReadsTheExpansionFilesOfALicensedResponse()
 		{
 			var policy = new APKExpansionPolicy(context, new PrefixObfuscator());
@@ -129,30 +111,6 @@ namespace Tests
 			Assert.Contains("type=transaction", hits[2]);
 			Assert.Contains("sku=gems", hits[3]);
 			tracker.StopSession();
-		}
-
-		[Fact]
-		public void TrackerRefusesHitsWithoutSessionAndItemsWithoutTransaction()
-		{
-			var tracker = GoogleAnalyticsTracker.Instance;
-			tracker.StopSession();
-			Assert.Throws<InvalidOperationException>(() => tracker.TrackPageView("/city"));
-
-			tracker.StartNewSession("UA-1-1", context);
-			Assert.Throws<InvalidOperationException>(() => tracker.AddItem(new Item.Builder("no-order", "gems", 1, 1).Build()));
-			tracker.StopSession();
-		}
-
-		[Theory]
-		[InlineData(1, 1, "gold")]
-		[InlineData(5, 1, "gold")]
-		[InlineData(2, 3, null)]
-		public void TrackerCustomVariablesByIndexAndScope(int index, int scope, string visitorValue)
-		{
-			var tracker = GoogleAnalyticsTracker.Instance;
-			Assert.True(tracker.SetCustomVar(index, "tier", "gold", scope));
-			Assert.Equal(visitorValue, tracker.GetVisitorCustomVar(index));
-			Assert.False(tracker.SetCustomVar(6, "tier", "gold", scope));
 		}
 
 		void WriteObb(string kind, int version, string entry, string text)

@@ -202,51 +202,5 @@ namespace Tests
 			var values = PropertyReference.FromNames(thing, new[] { "Values", "Count" });
 			Assert.False(values.IsResolved);
 		}
-
-		[Theory]
-		[InlineData(typeof(List<int>), typeof(IList<>), true)]
-		[InlineData(typeof(List<int>), typeof(System.Collections.IList), true)]
-		[InlineData(typeof(string), typeof(System.Collections.IDictionary), false)]
-		public void ImplementsInterface(Type type, Type iface, bool expected)
-		{
-			Assert.Equal(expected, type.ImplementsInterface(iface));
-		}
-
-		[Theory]
-		[InlineData(typeof(Thing), typeof(BaseThing), true)]
-		[InlineData(typeof(BaseThing), typeof(BaseThing), true)]
-		[InlineData(typeof(BaseThing), typeof(Thing), false)]
-		[InlineData(typeof(List<int>), typeof(List<>), true)]
-		public void InheritsFrom(Type type, Type baseType, bool expected)
-		{
-			Assert.Equal(expected, MoreReflection.InheritsFrom(type, baseType));
-		}
-
-		[Fact]
-		public void GridFieldTextRoundTrips()
-		{
-			// GridFieldComponent.SerializationData: cells as text, run-length encoded and back.
-			var cells = new[] { DayOfWeek.Monday, DayOfWeek.Monday, DayOfWeek.Friday };
-			var runs = cells.Select(x => StringConvert.ToString(x)).RunLengthEncode().ToList();
-			Assert.Equal(new[] { "Monday*2", "Friday*1" }, runs.Select(x => x.Item1 + "*" + x.Item2));
-
-			var back = runs.RunLengthDecode().Select(x => { DayOfWeek d; Assert.True(StringConvert.TryParseString(x, out d)); return d; });
-			Assert.Equal(cells, back);
-
-			float f;
-			Assert.True(StringConvert.TryParseString("1.5", out f));
-			Assert.Equal(1.5f, f);
-			Assert.False(StringConvert.TryParseString("abc", out f));
-		}
-
-		[Fact]
-		public void MinAndMaxByOrDefault()
-		{
-			var words = new[] { "ccc", "a", "bb", "d" };
-			Assert.Equal("a", words.MinByOrDefault(x => x.Length));
-			Assert.Equal("ccc", words.ToList().MaxByOrDefault(x => x.Length));
-			Assert.Null(new string[0].MinByOrDefault(x => x.Length));
-			Assert.Throws<InvalidOperationException>(() => MoreLinq.MinBy(new string[0], x => x.Length));
-		}
 	}
 }

@@ -627,7 +627,7 @@ namespace Game
 					buildingsToUpgradeCount += upgradeList.NumUpgradableBuildings;
 				}
 
-				hud.DispatchEvent ("UPDATE_ACHIEVEMENT_NOTIF", new MultiReturn<string, bool> (buildingsToUpgradeCount > 0 ? buildingsToUpgradeCount.ToString () : "", newCompletedAchievements), true);
+				hud.DispatchEvent ("UPDATE_ACHIEVEMENT_NOTIF", new Pair<string, bool> (buildingsToUpgradeCount > 0 ? buildingsToUpgradeCount.ToString () : "", newCompletedAchievements), true);
 			};
 
 			if (newCompletedAchievements && !blockAchievementSound) {
@@ -747,7 +747,7 @@ namespace Game
 				// ones displayed. For example, two unclaimed tiers in one group count 2.
 				var completedAchievementCount = achievementsToConsider.Count (x => x.Category == categories [i] && x.IsCompleted && !x.IsClaimed);
 				totalCompletedAchievements += completedAchievementCount;
-				achievementsList.Add (new MultiReturn<string, int> ("menu.Achivment" + categories [i].ToString (), completedAchievementCount));
+				achievementsList.Add (new Pair<string, int> ("menu.Achivment" + categories [i].ToString (), completedAchievementCount));
 			}
 
 			if (opening) {
@@ -767,7 +767,7 @@ namespace Game
 					unlockNotification.SetPopupBlocking (true);
 				}
 			}
-			return new MultiReturn<List<List<object>>, List<object>,int> (achievementsPacked, achievementsList, totalCompletedAchievements);
+			return new Triple<List<List<object>>, List<object>,int> (achievementsPacked, achievementsList, totalCompletedAchievements);
 		}
 
 		void AchievementMenuClosed (object obj)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Ixtarex.Engine;
+using Ixtarex.Util;
 using Ixtarex.Sequences;
 using Game;
 
@@ -270,7 +271,7 @@ namespace Game
 
 			if (hud != null)
 			{
-				hud.DispatchEventShowLoading(new MultiReturn<string, string>(LocalizationManager.ResolveStringId("menu.BattleSynchronizationErrorTitle"), LocalizationManager.ResolveStringId("menu.BattleSynchronizationError")), false);
+				hud.DispatchEventShowLoading(new Pair<string, string>(LocalizationManager.ResolveStringId("menu.BattleSynchronizationErrorTitle"), LocalizationManager.ResolveStringId("menu.BattleSynchronizationError")), false);
 				hud.DispatchEvent("HIDE_LOADING_CANCEL_BUTTON", new { });
 			}
 

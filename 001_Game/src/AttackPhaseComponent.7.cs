@@ -148,7 +148,7 @@ namespace Game
 					this.hud.DispatchEvent("SET_HERO_ICON", null);
 					return;
 				}
-				this.hud.DispatchEvent("SET_HERO_ICON", new MultiReturn<string, string>(icon, icon2));
+				this.hud.DispatchEvent("SET_HERO_ICON", new Pair<string, string>(icon, icon2));
 			}
 		}
 
@@ -248,7 +248,7 @@ namespace Game
 					if (this.hud != null)
 					{
 						Ixtarex.Engine.Time time = Ixtarex.Engine.Time.FromSeconds((float)raidCannotAttackUntil.TotalSeconds);
-						this.hud.DispatchEvent("SHOW_ERROR_MESSAGE", new MultiReturn<string, bool>(LocalizationManager.FormatString("menu.CrystalRaid_WaitTime", new object[]
+						this.hud.DispatchEvent("SHOW_ERROR_MESSAGE", new Pair<string, bool>(LocalizationManager.FormatString("menu.CrystalRaid_WaitTime", new object[]
 						{
 							Game.Components.Utils.DateTimeUtil.FormatTime(time, true)
 						}), true));
@@ -576,7 +576,7 @@ namespace Game
 			TrainingGroundComponent[] array = base.Scene.EnumerateActiveComponents<TrainingGroundComponent>().ToArray<TrainingGroundComponent>();
 			TrainingGroundComponent trainingGroundComponent = array.FirstOrDefault((TrainingGroundComponent x) => x.GetComponent<HeroPodiumComponent>() != null);
 			bool flag = trainingGroundComponent != null && trainingGroundComponent.NumberTroopsBuilt > 0;
-			dictionary["hero"] = new MultiReturn<bool, string>(flag, flag ? this.troopsType.GetTroopInfos(trainingGroundComponent.CurrentSoldierType).GetIconForSkin(trainingGroundComponent.CurrentSoldierSkin) : "");
+			dictionary["hero"] = new Pair<bool, string>(flag, flag ? this.troopsType.GetTroopInfos(trainingGroundComponent.CurrentSoldierType).GetIconForSkin(trainingGroundComponent.CurrentSoldierSkin) : "");
 			TrainingGroundComponent[] troopTrainingGrounds = TrainingGroundComponent.GetTroopTrainingGrounds(array).ToArray<TrainingGroundComponent>();
 			// Troop status is 0 when every training ground is empty, 2 when every one is full, and
 			// 1 otherwise. With no troop grounds at all, All returns true and the result is 0.

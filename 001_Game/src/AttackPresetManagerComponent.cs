@@ -477,7 +477,7 @@ namespace Game
                     // Every list starts with an id -1 / empty entry, which the menu offers as the
                     // "none" choice. OnUseAttackPreset skips -1 and empty values for the same
                     // reason.
-                    jsonTroopSpawnInfos.Add(new MultiReturn<int, string>(-1, ""));
+                    jsonTroopSpawnInfos.Add(new Pair<int, string>(-1, ""));
                     // Troops are sorted by the first keep level at which their quantity becomes
                     // non-zero. Troops that are never available get the array length, so they go
                     // last. OrderBy is stable, so ties keep dictionary order.
@@ -494,31 +494,31 @@ namespace Game
                     }
 
                     var jsonHeroSpawnInfos = new List<object>();
-                    jsonHeroSpawnInfos.Add(new MultiReturn<int, string>(-1, ""));
+                    jsonHeroSpawnInfos.Add(new Pair<int, string>(-1, ""));
                     foreach(var it in heroSpawnInfos)
                     {
-                        jsonHeroSpawnInfos.Add(new MultiReturn<int, string, List<int>>(it.Key, it.Value.UnitIcon, it.Value.LevelPerKeepLevel.ToList()));
+                        jsonHeroSpawnInfos.Add(new Triple<int, string, List<int>>(it.Key, it.Value.UnitIcon, it.Value.LevelPerKeepLevel.ToList()));
                     }
 
                     var jsonPetSpawnInfos = new List<object>();
-                    jsonPetSpawnInfos.Add(new MultiReturn<int, string>(-1, ""));
+                    jsonPetSpawnInfos.Add(new Pair<int, string>(-1, ""));
                     foreach (var it in petSpawnInfos)
                     {
-                        jsonPetSpawnInfos.Add(new MultiReturn<int, string, List<int>>(it.Key, it.Value.UnitIcon, it.Value.LevelPerKeepLevel.ToList()));
+                        jsonPetSpawnInfos.Add(new Triple<int, string, List<int>>(it.Key, it.Value.UnitIcon, it.Value.LevelPerKeepLevel.ToList()));
                     }
 
                     var jsonCardSpawnInfos = new List<object>();
-                    jsonCardSpawnInfos.Add(new MultiReturn<string, string>("", ""));
+                    jsonCardSpawnInfos.Add(new Pair<string, string>("", ""));
                     foreach(var it in cardSpawnInfos)
                     {
-                        jsonCardSpawnInfos.Add(new MultiReturn<string, string, List<int>>(it.Key, it.Value.CardIcon, it.Value.LevelPerKeepLevel.ToList()));
+                        jsonCardSpawnInfos.Add(new Triple<string, string, List<int>>(it.Key, it.Value.CardIcon, it.Value.LevelPerKeepLevel.ToList()));
                     }
 
                     var jsonFriendCardSpawnInfos = new List<object>();
-                    jsonFriendCardSpawnInfos.Add(new MultiReturn<string, string>("", ""));
+                    jsonFriendCardSpawnInfos.Add(new Pair<string, string>("", ""));
                     foreach (var it in friendCardSpawnInfos)
                     {
-                        jsonFriendCardSpawnInfos.Add(new MultiReturn<string, string, List<int>>(it.Key, it.Value.CardIcon, it.Value.LevelPerKeepLevel.ToList()));
+                        jsonFriendCardSpawnInfos.Add(new Triple<string, string, List<int>>(it.Key, it.Value.CardIcon, it.Value.LevelPerKeepLevel.ToList()));
                     }
 
                     var jsonPresets = new List<object>();
@@ -526,7 +526,7 @@ namespace Game
                     // AttackPresetComponent in the scene.
                     foreach (Preset it in Enumerable.Repeat(lastLayout, 1).Concat(Scene.Root.AllComponents.OfType<AttackPresetComponent>().Select(x => new Preset(x))))
                     {
-                        jsonPresets.Add(new MultiReturn<string, List<int>, List<int>, int, MultiReturn<int, int>, List<string>, string, int>(it.LayoutName, it.Troops.ToList(), it.TroopLevels.ToList(), it.Hero, new MultiReturn<int, int>(it.Pet, it.PetLevel), it.Cards.ToList(), it.FriendCard, it.KeepLevel));
+                        jsonPresets.Add(new MultiReturn<string, List<int>, List<int>, int, Pair<int, int>, List<string>, string, int>(it.LayoutName, it.Troops.ToList(), it.TroopLevels.ToList(), it.Hero, new Pair<int, int>(it.Pet, it.PetLevel), it.Cards.ToList(), it.FriendCard, it.KeepLevel));
                     }
 
                     // The game is paused while the menu is open. OnUseAttackPreset restores this

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ixtarex.Engine;
+using Ixtarex.Util;
 using Ixtarex.Sequences;
 using Game.Components.Utils;
 using JsonFx.Json;
@@ -548,7 +549,7 @@ namespace Game
                     }
                 }
             }
-            return new MultiReturn<string, string, string>(title, detail, appliesTo);
+            return new Triple<string, string, string>(title, detail, appliesTo);
         }
 
         /// <summary>
@@ -781,8 +782,8 @@ namespace Game
                 // with either no tutorial running or the "BOOSTERS" one. The payload also says
                 // whether a source object was given.
                 globalhud.DispatchEvent("UPDATE_RESOURCES", 
-                    new MultiReturn<MultiReturn<int, bool, bool>>(
-                        new MultiReturn<int, bool, bool>(
+                    new MultiReturn<Triple<int, bool, bool>>(
+                        new Triple<int, bool, bool>(
                             boostersCount,
                             Scene.GetGlobalComponent<PhaseComponent>().CurrentPhase == PhaseComponent.Phase.Build
                                     && globalhud.CanTapFreemiumBarButtons

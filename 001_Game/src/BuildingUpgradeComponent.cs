@@ -710,7 +710,7 @@ namespace Game
 			if (hud == null)
 				return;
 
-			hud.DispatchEvent("SHOW_RESOURCE_BUBBLE", new MultiReturn<int, bool>(GetComponent<IdComponent>().ComponentId, false));
+			hud.DispatchEvent("SHOW_RESOURCE_BUBBLE", new Pair<int, bool>(GetComponent<IdComponent>().ComponentId, false));
 
 			ShowUpgradeCompletedBubble = false;
 
@@ -810,7 +810,7 @@ namespace Game
 				{
 					// The flag is true when the currency is not in the lacking list, meaning the
 					// player holds enough of it.
-					cost.Add(new MultiReturn<string, int, bool>(currency.Currency, currency.Amount, invested.FirstOrDefault(x => x.Currency == currency.Currency) == null));
+					cost.Add(new Triple<string, int, bool>(currency.Currency, currency.Amount, invested.FirstOrDefault(x => x.Currency == currency.Currency) == null));
 				}
 				++i;
 			}
@@ -834,7 +834,7 @@ namespace Game
 				if (playerProfileComponent != null && gemConverter != null)
 				{
 					int gemCost = gemConverter.ConvertInstantBuildCostToGem(NextCost, NextUpgradeTime, BoosterCategory, out instantBuildCostBooster);
-					instantCost = new MultiReturn<string, int, bool>("gem", gemCost, (playerProfileComponent.Gems >= gemCost));
+					instantCost = new Triple<string, int, bool>("gem", gemCost, (playerProfileComponent.Gems >= gemCost));
 				}
 			}
 
@@ -1200,7 +1200,7 @@ namespace Game
 			{
 				if (currency.Amount > 0)
 				{
-					cost.Add(new MultiReturn<string, int, bool>(currency.Currency, currency.Amount, invested.FirstOrDefault(x => x.Currency == currency.Currency) == null));
+					cost.Add(new Triple<string, int, bool>(currency.Currency, currency.Amount, invested.FirstOrDefault(x => x.Currency == currency.Currency) == null));
 				}
 				++i;
 			}
@@ -1222,7 +1222,7 @@ namespace Game
 				if (playerProfileComponent != null && gemConverter != null)
 				{
 					int gemCost = gemConverter.ConvertInstantBuildCostToGem(NextCost, NextUpgradeTime, BoosterCategory, out instantBuildCostBooster);
-					instantCost = new MultiReturn<string, int, bool>("gem", gemCost, (playerProfileComponent.Gems >= gemCost));
+					instantCost = new Triple<string, int, bool>("gem", gemCost, (playerProfileComponent.Gems >= gemCost));
 				}
 			}
 

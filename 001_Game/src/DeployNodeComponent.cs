@@ -140,20 +140,6 @@ namespace Game
 			get { return Math.Max(0, baseRespawnCost + respawnCount * respawnCostIncrement - CostOffset); }
 		}
 
-		/// <summary>
-		/// The respawn cost as shown: it moves from oldRespawnCost to RespawnCost after
-		/// startTransition.
-		/// </summary>
-		public int DisplayedRespawnCost
-		{
-			get
-			{
-				if (costTransitionTime <= 0f || CostTransitionDuration <= 0f)
-					return RespawnCost;
-				return GameMath.RoundInt(GameMath.Lerp(RespawnCost, oldRespawnCost, costTransitionTime / CostTransitionDuration));
-			}
-		}
-
 		public DeployNodeComponent()
 		{
 			TroopType = -1;

@@ -228,7 +228,7 @@ namespace Game
 				if (rewardInfo.Category == RewardInfos.RewardCategory.CapacityPercentage)
 				{
 					var resourceInfos = rewardInfo.Infos as ResourceRewardInfos;
-					return new MultiReturn<string, int>(resourceInfos.type.ToString(), rewardInfo.GetRealQuantityToReward(pct, Scene, null));
+					return new Pair<string, int>(resourceInfos.type.ToString(), rewardInfo.GetRealQuantityToReward(pct, Scene, null));
 				}
 			}
 			return null;
@@ -409,7 +409,7 @@ namespace Game
 			// check if there is a custom iap icon in config
 			if (string.IsNullOrEmpty(iapHUDIcon))
 			{
-				DispatchEvent(IAP_PROMO_DEFAULT_ICON_EVENT, new MultiReturn<string, bool>(IAP_PROMO_DEFAULT_ICON_PATH, true));
+				DispatchEvent(IAP_PROMO_DEFAULT_ICON_EVENT, new Pair<string, bool>(IAP_PROMO_DEFAULT_ICON_PATH, true));
 			}
 			else
 				MenuManager.QueryResourceAsync(iapHUDIcon, IAP_PROMO_DEFAULT_ICON_EVENT);

@@ -89,7 +89,7 @@ namespace Game
 			// cost change alone still refreshes the label while the button stays shown.
 			if(!LastShowSkipReinforceTroops.HasValue || LastShowSkipReinforceTroops.Value != showImprove || !LastSkipAllTroopTimersCost.HasValue || LastSkipAllTroopTimersCost.Value != skipImproveCost || force)
 			{
-				DispatchEvent("SHOW_SKIP_ALL_BUTTON", new MultiReturn<bool, int>(showImprove, skipImproveCost));
+				DispatchEvent("SHOW_SKIP_ALL_BUTTON", new Pair<bool, int>(showImprove, skipImproveCost));
 				LastShowSkipReinforceTroops = showImprove;
 				LastSkipAllTroopTimersCost = skipImproveCost;
 			}

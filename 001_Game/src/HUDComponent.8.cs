@@ -254,7 +254,7 @@ namespace Game
 
             // The third value is the event name the world map must dispatch back when finished; it
             // has to match the listener name registered above.
-            DispatchEvent("WORLDMAP_TRANSITION_TO_NODE", new MultiReturn<int, int, string>(node, id, "TRANSITION_TO_NODE_DISMISSED"));
+            DispatchEvent("WORLDMAP_TRANSITION_TO_NODE", new Triple<int, int, string>(node, id, "TRANSITION_TO_NODE_DISMISSED"));
         }
 
         void TransitionToNodeDismissed(object data)

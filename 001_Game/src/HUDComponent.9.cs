@@ -1,4 +1,5 @@
 using Ixtarex.Engine;
+using Ixtarex.Util;
 using Ixtarex.Sequences;
 using System;
 using Ixtarex.Logs;
@@ -156,7 +157,7 @@ namespace Game
                 // Removal is signalled on the same event ID as data updates, as a pair of the
                 // element ID and false. Calling Dispose twice sends this twice and disposes the
                 // character again.
-                this.HUD.DispatchEvent(this.EventID, new MultiReturn<int, bool>(this.ID, false));
+                this.HUD.DispatchEvent(this.EventID, new Pair<int, bool>(this.ID, false));
                 if (this.Character != null)
                     this.Character.Dispose();
             }

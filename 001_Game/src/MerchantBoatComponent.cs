@@ -128,7 +128,7 @@ namespace Game
                 return;
 
             // The same event with a false flag hides the bubble for this id.
-            hud.DispatchEvent("SHOW_RESOURCE_BUBBLE", new MultiReturn<int, bool>(GetComponent<IdComponent>().ComponentId, false));
+            hud.DispatchEvent("SHOW_RESOURCE_BUBBLE", new Pair<int, bool>(GetComponent<IdComponent>().ComponentId, false));
         }
 
         public void ShowBubble()

@@ -2,7 +2,7 @@ namespace Game
 {
 	// The values that one event sends to a menu (HUDComponent.DispatchEvent, CreateFloatingElement):
 	// the menu's ASValue writes an object as one dictionary entry per public property, so the menu
-	// reads them as First, Second, ... as it does for Ixtarex.Util.Pair and Triple.
+	// reads them as First, Second, ... as it does for Ixtarex.Util.Pair and Triple (used for two and three values).
 	public class MultiReturn<T1>
 	{
 		public MultiReturn(T1 first)
@@ -11,35 +11,6 @@ namespace Game
 		}
 
 		public T1 First { get; private set; }
-	}
-
-	public class MultiReturn<T1, T2>
-	{
-		public MultiReturn(T1 first, T2 second)
-		{
-			First = first;
-			Second = second;
-		}
-
-		public T1 First { get; private set; }
-
-		public T2 Second { get; private set; }
-	}
-
-	public class MultiReturn<T1, T2, T3>
-	{
-		public MultiReturn(T1 first, T2 second, T3 third)
-		{
-			First = first;
-			Second = second;
-			Third = third;
-		}
-
-		public T1 First { get; private set; }
-
-		public T2 Second { get; private set; }
-
-		public T3 Third { get; private set; }
 	}
 
 	public class MultiReturn<T1, T2, T3, T4>

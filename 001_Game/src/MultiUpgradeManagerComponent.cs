@@ -266,7 +266,7 @@ namespace Game
 			HUDComponent hud = Scene.GetGameplay().GetComponent<HUDComponent>();
 			if (hud != null)
 			{
-				hud.DispatchEvent("SHOW_RESOURCE_BUBBLE", new MultiReturn<int, bool>(GetComponent<IdComponent>().ComponentId, false));
+				hud.DispatchEvent("SHOW_RESOURCE_BUBBLE", new Pair<int, bool>(GetComponent<IdComponent>().ComponentId, false));
 
 				ShowUpgradeCompletedBubble = false;
 			}
@@ -498,7 +498,7 @@ namespace Game
 			var upgradeword_noun = LocalizationManager.ResolveStringId("menu.UpgradeWord_Noun");
 			var assetname = LocalizationManager.ResolveStringId(GetDisplayName(Assets.FirstOrDefault(x => x.Asset.GetComponent<UpgradeComponent>().Upgrading)));
             string message = LocalizationManager.FormatString("menu.CancelActionConfirm", upgradeword_noun, assetname);
-            hud.DispatchEvent("SHOW_CONFIRM_SINGLEBUTTON", new MultiReturn<string, string, string>("CANCEL_UPGRADE_PROMPT", message, title));
+            hud.DispatchEvent("SHOW_CONFIRM_SINGLEBUTTON", new Triple<string, string, string>("CANCEL_UPGRADE_PROMPT", message, title));
         }
 		
 		public virtual void Cancel(AssetInfo info)

@@ -578,7 +578,7 @@ namespace Game
 			int count = ActivityFeed.Count(x => !x.Seen || x.Rewards.Any(y => y.GetRealQuantityToReward(Scene) > 0 && !x.RewardsClaimed));
 			if (hud != null)
 			{
-				hud.DispatchEvent("UPDATE_ACTIVITY_FEED_NOTIF", new MultiReturn<int, bool>(count, changed), true);
+				hud.DispatchEvent("UPDATE_ACTIVITY_FEED_NOTIF", new Pair<int, bool>(count, changed), true);
 			}
 		}
 

@@ -23,7 +23,6 @@ namespace Game
 
 		public class OverflowingTroopsDestroyedEventArgs : TrainingEventArgs
 		{
-			public int NumberOfTroopsDestroyed { get; set; }
 		}
 
 		public class TrainingStartedEventArgs : TrainingEventArgs
@@ -352,7 +351,7 @@ namespace Game
 				int destroyed = NumberTroopsBuilt - MaximumNumberOfTroops;
 				NumberTroopsBuilt = MaximumNumberOfTroops;
 				RemoveShownTroops(destroyed);
-				RaiseEvent(OverflowingTroopsDestroyedEvent, new OverflowingTroopsDestroyedEventArgs { NumberOfTroopsDestroyed = destroyed });
+				RaiseEvent(OverflowingTroopsDestroyedEvent, new OverflowingTroopsDestroyedEventArgs());
 			}
 		}
 

@@ -87,14 +87,6 @@ namespace Ixtarex.Engine
 			GUIComponent_UpdateList(self, id, title ?? "", onSelected, lines, lines.Length, columns);
 		}
 
-		public void RemoveList(int id)
-		{
-			if (id < 0)
-				return;
-			GUIComponent_RemoveList(self, id);
-			listCallbacks.Remove(id);
-		}
-
 		#region native
 		[DoNotSerialize]
 		IntPtr INativeReference.Self
@@ -180,9 +172,6 @@ namespace Ixtarex.Engine
 
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
 		static extern void GUIComponent_UpdateList(IntPtr self, int id, string title, OnSelected onSelected, string[] lines, int lineCount, int columns);
-
-		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
-		static extern void GUIComponent_RemoveList(IntPtr self, int id);
 		#endregion
 	}
 }

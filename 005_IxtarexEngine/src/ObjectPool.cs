@@ -111,8 +111,6 @@ namespace Ixtarex.Engine
 
         public int UsedCount { get { return used.Count; } }
 
-        public int AvailableCount { get { return available.Count; } }
-
         /// <summary>
         /// The objects in use.
         /// </summary>

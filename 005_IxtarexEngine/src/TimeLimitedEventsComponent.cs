@@ -45,7 +45,7 @@ namespace Ixtarex.Engine
 		/// <summary>
 		/// Replaces the events with the ones in the JSON text and raises OnReceiveEvents.
 		/// </summary>
-		public void SetEvents(string json)
+		private void SetEvents(string json)
 		{
 			var received = new List<TimeLimitedEvent>();
 			if (!string.IsNullOrEmpty(json))

@@ -268,7 +268,6 @@ EXPORT int GUIComponent_AddList(void* self, const char* title, void* onSelected,
 EXPORT void* GUIComponent_Construct(void) { return ne_construct("GUIComponent"); }
 EXPORT void GUIComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT void GUIComponent_RemoveLabel(void* self, int id) { }
-EXPORT void GUIComponent_RemoveList(void* self, int id) { }
 EXPORT void GUIComponent_SetVisible(void* self, unsigned char visible) { ne_set_int(self, "GUIComponent_Visible", (int64_t)(intptr_t)visible); }
 EXPORT void GUIComponent_UpdateLabel(void* self, int id, const char* text, float scale, void* textColor, void* backgroundColor) { }
 EXPORT void GUIComponent_UpdateList(void* self, int id, const char* title, void* onSelected, const char** lines, int lineCount, int columns) { }

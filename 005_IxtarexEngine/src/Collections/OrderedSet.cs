@@ -13,20 +13,10 @@ namespace Ixtarex.Collections
 		private readonly HashSet<T> members = new HashSet<T>();
 		private readonly IComparer<T> comparer;
 
-		public OrderedSet(IComparer<T> comparer)
+		public OrderedSet(IEnumerable<T> items, IComparer<T> comparer)
 		{
 			this.comparer = comparer ?? Comparer<T>.Default;
-		}
-
-		public OrderedSet(IEnumerable<T> items, IComparer<T> comparer)
-			: this(comparer)
-		{
 			AddRange(items);
-		}
-
-		public int Count
-		{
-			get { return items.Count; }
 		}
 
 		/// <summary>
@@ -63,17 +53,6 @@ namespace Ixtarex.Collections
 				return false;
 			items.Remove(item);
 			return true;
-		}
-
-		public bool Contains(T item)
-		{
-			return members.Contains(item);
-		}
-
-		public void Clear()
-		{
-			items.Clear();
-			members.Clear();
 		}
 
 		public IEnumerator<T> GetEnumerator()

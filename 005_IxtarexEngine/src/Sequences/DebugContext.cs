@@ -17,12 +17,5 @@ namespace Ixtarex.Sequences
             if (handler != null)
                 handler(this, EventArgs.Empty);
         }
-
-        public void OnStep()
-        {
-            var handler = Step;
-            if (handler != null)
-                handler(this, EventArgs.Empty);
-        }
     }
 }

@@ -14,31 +14,15 @@ namespace Ixtarex.Sequences
         /// </summary>
         public static IGame GameInterface { get; set; }
 
-        /// <summary>
-        /// Full path of the file the sequence was read from.
-        /// </summary>
-        public string SourcePath { get; private set; }
-
         public DebugContext DebugContext { get; private set; }
 
         public bool IsDisposed { get; private set; }
 
         public event EventHandler<InstanceEventArgs> BreakpointReached;
 
-        public Sequence(string sourcePath, DebugContext debugContext)
+        public Sequence(DebugContext debugContext)
         {
-            SourcePath = sourcePath;
             DebugContext = debugContext;
-        }
-
-        /// <summary>
-        /// Called by the part of the sequence that holds a breakpoint when play reaches it.
-        /// </summary>
-        public void OnBreakpointReached(object instance)
-        {
-            var handler = BreakpointReached;
-            if (handler != null)
-                handler(this, new InstanceEventArgs(instance));
         }
 
         public void Dispose()

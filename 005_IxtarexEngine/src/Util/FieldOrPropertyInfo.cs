@@ -47,11 +47,6 @@ namespace Ixtarex.Util
 			get { return propertyInfo != null; }
 		}
 
-		public bool IsField
-		{
-			get { return fieldInfo != null; }
-		}
-
 		public bool IsStatic
 		{
 			get

@@ -137,7 +137,6 @@ namespace Android.Runtime
 		public static void CallVoidMethod(IntPtr jobject, IntPtr jmethod) { Call(jobject, jmethod, null, true); }
 		public static bool CallBooleanMethod(IntPtr jobject, IntPtr jmethod, JValue* parms) { return (bool) Call(jobject, jmethod, parms, true); }
 		public static bool CallBooleanMethod(IntPtr jobject, IntPtr jmethod) { return (bool) Call(jobject, jmethod, null, true); }
-		public static int CallIntMethod(IntPtr jobject, IntPtr jmethod, JValue* parms) { return (int) Call(jobject, jmethod, parms, true); }
 		public static int CallIntMethod(IntPtr jobject, IntPtr jmethod) { return (int) Call(jobject, jmethod, null, true); }
 		public static long CallLongMethod(IntPtr jobject, IntPtr jmethod, JValue* parms) { return (long) Call(jobject, jmethod, parms, true); }
 		public static long CallLongMethod(IntPtr jobject, IntPtr jmethod) { return (long) Call(jobject, jmethod, null, true); }
@@ -148,7 +147,6 @@ namespace Android.Runtime
 		public static void CallNonvirtualVoidMethod(IntPtr jobject, IntPtr jclass, IntPtr jmethod) { Call(jobject, jmethod, null, false); }
 		public static bool CallNonvirtualBooleanMethod(IntPtr jobject, IntPtr jclass, IntPtr jmethod, JValue* parms) { return (bool) Call(jobject, jmethod, parms, false); }
 		public static bool CallNonvirtualBooleanMethod(IntPtr jobject, IntPtr jclass, IntPtr jmethod) { return (bool) Call(jobject, jmethod, null, false); }
-		public static int CallNonvirtualIntMethod(IntPtr jobject, IntPtr jclass, IntPtr jmethod, JValue* parms) { return (int) Call(jobject, jmethod, parms, false); }
 		public static int CallNonvirtualIntMethod(IntPtr jobject, IntPtr jclass, IntPtr jmethod) { return (int) Call(jobject, jmethod, null, false); }
 		public static long CallNonvirtualLongMethod(IntPtr jobject, IntPtr jclass, IntPtr jmethod, JValue* parms) { return (long) Call(jobject, jmethod, parms, false); }
 		public static long CallNonvirtualLongMethod(IntPtr jobject, IntPtr jclass, IntPtr jmethod) { return (long) Call(jobject, jmethod, null, false); }

@@ -58,13 +58,11 @@ namespace JavaClasses.Expansion
 	{
 		readonly Dictionary<string, string> entryFiles = new Dictionary<string, string>(StringComparer.Ordinal);
 
-		[JavaMethod("<init>", "(Ljava/lang/String;)V")]
 		public ZipResourceFile(string zipFileName)
 		{
 			addPatchFile(zipFileName);
 		}
 
-		[JavaMethod("addPatchFile", "(Ljava/lang/String;)V")]
 		public void addPatchFile(string zipFileName)
 		{
 			using (ZipArchive archive = ZipFile.OpenRead(zipFileName)) {

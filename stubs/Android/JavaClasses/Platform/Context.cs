@@ -55,20 +55,15 @@ namespace JavaClasses.Platform
 	[JavaClass("android/app/Activity")]
 	internal class Activity : Context
 	{
-		Bundle savedInstanceState;
-		bool created;
-
 		[JavaMethod("<init>", "()V")]
 		public Activity()
 		{
 		}
 
-		/// <summary>Marks the activity created, with the state it was restored from (may be null).</summary>
+		/// <summary>Nothing to set up: the stand-in activity has no window or views.</summary>
 		[JavaMethod("onCreate", "(Landroid/os/Bundle;)V")]
 		public void onCreate(Bundle savedInstanceState)
 		{
-			this.savedInstanceState = savedInstanceState;
-			created = true;
 		}
 	}
 

@@ -3,7 +3,6 @@ using System.Text;
 using Android.Content;
 using Android.Runtime;
 using Com.Google.Android.Apps.Analytics;
-using Android.Util;
 
 namespace Com.Google.Android.Apps.Analytics {
     /// <summary>
