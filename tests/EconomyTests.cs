@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Game;
 using Ixtarex.Engine;
 using Xunit;
@@ -7,15 +8,28 @@ namespace Tests
 	public class EconomyTests : GameFixture
 	{
 		/// <summary>
-		/// A base in its build phase: the first level that the start queued, loaded as the
-		/// program's first frame does (its level components' phase starts in Build), and the
-		/// gameplay object with the player's resource totals. The gameplay object carries the
-		/// attack phase in every phase (the resources, build controls and heroes unhook from it
-		/// when they stop), with what that needs to start: the card manager, the attack grid, the
-		/// pathfinding and the object tracker.
+		/// A base: the first level that the start queued, loaded as the program's first frame
+		/// does, with the local player's object and the gameplay object, created together as a
+		/// level brings them (the gameplay's currency manager finds the player when it starts,
+		/// the player's profile reads the gameplay when it starts). The gameplay object carries
+		/// the player's resource totals, the attack phase in every phase (the resources, build
+		/// controls and heroes unhook from it when they stop) with what that needs to start, and
+		/// what the player's components read: troops, gem converter, currencies, chapters and
+		/// the constructor. Then the level's script switches to the build phase.
 		/// </summary>
 		public EconomyTests()
 		{
+			var player = Scene.Root.AddGameObject(null, null, null, "Player", CreateOptions.SuspendCreate);
+			player.AddComponent<PlayerProfileComponent>();
+			player.AddComponent<ClanComponent>().DatabasePath = "Design/Siege_Data.xls";
+			player.AddComponent<RuneComponent>();
+			player.AddComponent<BoosterComponent>();
+			player.AddComponent<LootChestsComponent>();
+			player.AddComponent<VIPComponent>();
+			player.AddComponent<PetManagerComponent>();
+			player.AddComponent<VanguardComponent>().Table = "Vanguard";
+			player.AddComponent<TokenComponent>().DefaultTokens = new List<string>();
+			player.AddComponent<CardDeckComponent>().Table = "CardDeck";
 			NewObject("Gameplay", null, go =>
 			{
 				go.AddComponent<ResourcesComponent>();
@@ -24,8 +38,17 @@ namespace Tests
 				go.AddComponent<AttackGridComponent>();
 				go.AddComponent<GamePathfindingComponent>();
 				go.AddComponent<ObjectTrackerComponent>();
+				go.AddComponent<TroopsTypeComponent>();
+				go.AddComponent<GemConverterComponent>().Table = "GemConverter";
+				go.AddComponent<CurrencyManagerComponent>();
+				go.AddComponent<SinglePlayerMapsComponent>().Chapters.Add(new SinglePlayerMapsComponent.ChapterInfo { ChapterNumber = 1 });
+				go.AddComponent<ConstructorComponent>();
 			});
+			player.FinishCreate();
+			Scene.GetGlobalComponent<PhaseComponent>().SwitchToBuildPhase();
 		}
+
+		PlayerProfileComponent Profile { get { return Scene.GetPlayer().GetComponent<PlayerProfileComponent>(); } }
 
 		ResourcesComponent Resources { get { return Scene.GetGameplay().GetComponent<ResourcesComponent>(); } }
 
@@ -141,6 +164,66 @@ namespace Tests
 			var drawn = Assert.Single(chest.Rewards.Values);
 			Assert.Equal(reward, drawn.Name);
 			Assert.Equal(3 * amount, drawn.Qty);   // three draws without a NumberOfRewardsPerRandomChest table
+		}
+
+		/// <summary>
+		/// Level 1 of "Building5" goes to level 2 for 400 gold in an hour. Half an hour later the
+		/// rest is skipped for gems: 1800 s lie between the SkipTimeInGems rows (60 s, 1) and
+		/// (3600 s, 20), so the price is 11.
+		/// </summary>
+		[Theory]
+		[InlineData(100, true, 89, 2)]
+		[InlineData(5, false, 5, 1)]   // short of gems: none are taken and the upgrade runs on
+		public void AnUpgradeTakesItsCostAndTimeAndGemsSkipTheRest(int gems, bool skipped, int gemsLeft, int level)
+		{
+			NewGoldBuilding<GoldStorageComponent>(true, 1000, 600);
+			Profile.AddGems(gems);
+			var upgrade = NewObject(null, null, go =>
+			{
+				go.AddComponent<HealthComponent>();
+				var building = go.AddComponent<BuildingComponent>();
+				building.BuildingName = "Building5";
+				building.IsBuilt = true;
+				var component = go.AddComponent<BuildingUpgradeComponent>();
+				component.Table = "Building5";
+				component.Level = 1;
+			}).GetComponent<BuildingUpgradeComponent>();
+
+			Assert.True(upgrade.StartUpgradeImmediately(false));
+			Assert.Equal(200, (int)Gold.Count);
+			Assert.Equal(3600f, upgrade.TimeRemaining.Seconds);
+
+			Scene.Commander.SetTimeStampAfterReconnect(Scene.Commander.TimeStamp.AddSeconds(1800));
+
+			Assert.Equal(skipped, upgrade.SkipTimerImmediately());
+			Assert.Equal(gemsLeft, Profile.Gems);
+			Assert.Equal(level, upgrade.Level);
+			Assert.Equal(!skipped, upgrade.Upgrading);
+		}
+
+		/// <summary>
+		/// The store's catalogue as the CRM server's config brings it: 100 gems for 50 crowns. A
+		/// "purchase_item:Gem" link asks the store (HUDComponent.RedirectionHandler), which checks
+		/// the crowns and queues the purchase; it runs in the next frames, once frame 0 (as the
+		/// room sends it) has initialised the commander.
+		/// </summary>
+		[Theory]
+		[InlineData(50, true, 0, 100)]
+		[InlineData(49, false, 49, 0)]   // a crown short: refused, nothing taken or given
+		public void AStorePurchaseNeedsItsCrownPrice(int crowns, bool bought, int crownsLeft, int gems)
+		{
+			Scene.CRM.SetCRMData("""{"crmChanged":true,"crmconfig":"{\"offline_store\":{\"prices\":[{\"name\":\"Gem\",\"quantity\":100,\"billing_methods\":[{\"name\":\"crowns\",\"type\":\"virtual\",\"price\":[{\"currency\":\"Crown\",\"price\":50}]}]}]}}"}""");
+			var vip = Scene.GetPlayer().GetComponent<VIPComponent>();
+			vip.AddCrowns(crowns);
+			Scene.Commander.AddFrame(new SynchronizationComponent.InitializationFrame(Scene));
+			Scene.Commander.CommanderUpdate();
+
+			Assert.Equal(bought, Scene.OfflineStore.BuyItem("Gem", 1));
+			Scene.Commander.CommanderUpdate();
+			Scene.Commander.CommanderUpdate();
+
+			Assert.Equal(crownsLeft, vip.Crowns);
+			Assert.Equal(gems, Profile.Gems);
 		}
 	}
 }

@@ -250,9 +250,7 @@ namespace Game
                             }
                             else if (parts[0] == "purchase_item")
                             {
-                                // Passes id, which is parts[0], the literal "purchase_item", and
-                                // not the part after the colon.
-                                base.Scene.OfflineStore.BuyItem(id, 1);
+                                base.Scene.OfflineStore.BuyItem(supId, 1);
                             }
                             else if (parts[0] == "iap")
                             {

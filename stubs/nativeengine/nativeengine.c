@@ -1,7 +1,7 @@
 /* Stand-in for the native engine (libnativeengine): the entry points that must really work.
  * The main loop (OnStarted with the arguments one per line, UpdateScene each frame, OnEnded), game
  * object transforms (parent and local values, world values composed from them), file access to the
- * data folder on disk, native strings, paths, and the per-handle value store that the generated
+ * data folder on disk, native strings, string ids, paths, and the per-handle value store that the generated
  * getters and setters use. Rendering, sound, the Flash player, network, social, ads and analytics
  * entry points are in nativeengine_generated.c and do nothing. */
 #include "nativeengine.h"
@@ -262,6 +262,17 @@ EXPORT void *MoreMarshal_CreateNativeString(const char *data) { return strdup(da
 EXPORT void MoreMarshal_DestroyNativeString(void *nativeString) { free(nativeString); }
 EXPORT void *MoreMarshal_NativeStringToString(void *nativeString) { return nativeString; }
 EXPORT int MoreMarshal_GetNativeStringByteCount(void *nativeString) { return nativeString ? (int)strlen(nativeString) : 0; }
+
+/* No string tables are loaded, so a string id resolves to itself. As LocalizationManager expects,
+ * a text under 1024 bytes lives in a buffer that the next call reuses, a longer one is the
+ * caller's to free. */
+EXPORT void *LocalizationManager_ResolveStringId_private(const char *stringID)
+{
+	static char text[1024];
+	if (!stringID || strlen(stringID) >= sizeof text)
+		return strdup(stringID ? stringID : "");
+	return strcpy(text, stringID);
+}
 
 /* ---- files: PathResolver.FileType Asset, Data, Save, SaveRead, Cache, CacheRead, AssetBuiltWin, Append ---- */
 

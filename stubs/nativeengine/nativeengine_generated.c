@@ -484,7 +484,6 @@ EXPORT void* LocalizationManager_GetLocalizedTimespan_private(uint64_t from, uin
 EXPORT unsigned char LocalizationManager_IsLanguagePromptNeeded(void) { return (unsigned char)(intptr_t)ne_get_int(0, "LocalizationManager_LanguagePromptNeeded"); }
 EXPORT void LocalizationManager_ReloadCreditsNames(void) { }
 EXPORT void* LocalizationManager_ReloadStringTable(const char* tableID) { return (void*)""; }
-EXPORT void* LocalizationManager_ResolveStringId_private(const char* stringID) { return 0; }
 EXPORT void* LocalizationManager_ResolveStringId_private0(const char* tableID, const char* stringID) { return (void*)""; }
 EXPORT void* LocalizationManager_SelectFont(const char* str) { return (void*)""; }
 EXPORT void* LocalizationManager_SelectFont0(const char* str, const char* lang, const char* font) { return (void*)""; }
