@@ -58,10 +58,10 @@ namespace Tests
 		[InlineData("server", Licensed, "", true)]
 		[InlineData("server", Licensed, "VT=1", false)]
 		[InlineData("server", NotLicensed, "", false)]
-		[InlineData("server", Retry, "", true)]
+		[InlineData("server", Retry, "", false)]   // no retries granted
 		[InlineData("expansion", Licensed, "", true)]
 		[InlineData("expansion", NotLicensed, "", false)]
-		[InlineData("expansion", Retry, "", true)]
+		[InlineData("expansion", Retry, "", false)]
 		public void PolicyDecidesAccessFromTheLastResponse(string kind, int code, string extras, bool allowed)
 		{
 			IPolicy policy = NewPolicy(kind);

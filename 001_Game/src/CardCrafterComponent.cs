@@ -867,7 +867,7 @@ namespace Game
         }
 
         /// <summary>
-        /// Refunds the full price of the current pack type, even beyond storage limits (storeAll).
+        /// Refunds the full price of the current pack type, as far as the storages have room.
         /// The cancel event is raised before the state reset, so CompletionPercentage still uses
         /// the live timer. Example: 60 s total with 45 s left gives 0.25.
         /// </summary>

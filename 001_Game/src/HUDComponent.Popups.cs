@@ -249,17 +249,8 @@ namespace Game
 				}
 			}));
 
-			DispatchEvent("SHOW_PAYGEMS_POPUP", new
-			{
-				title = LocalizationManager.ResolveStringId("menu.SkipTimer"),
-				message = LocalizationManager.ResolveStringId("menu.TrainWord") + " " + LocalizationManager.ResolveStringId("menu.TroopsLabel"),
-				function = "SKIP_TIMER_PROMPT",
-				button = currencyManager.CurrencyToFlashButton(new CurrencyAmount { Currency = "Gem", Amount = gemCost }),
-				resources = new List<object>(),
-				canClose = true,
-				showTimer = false,
-				showDiscount = false
-			});
+			DispatchPayGemsPopup(LocalizationManager.ResolveStringId("menu.SkipTimer"),
+				LocalizationManager.ResolveStringId("menu.TrainWord") + " " + LocalizationManager.ResolveStringId("menu.TroopsLabel"), gemCost, new List<CurrencyAmount>(), "SKIP_TIMER_PROMPT");
 		}
 
 		private bool ShowMissingCostPayGemPopup(List<CurrencyAmount> cost, string nameId, string actionId)
@@ -294,15 +285,15 @@ namespace Game
 
 		/// <summary>
 		/// Shows the pay-gems popup with the fields the goblin's popup uses. The menu answers with
-		/// PAYGEM_POPUP_PROMPT to the caller's listener.
+		/// function (PAYGEM_POPUP_PROMPT unless given) to the caller's listener.
 		/// </summary>
-		private void DispatchPayGemsPopup(string title, string message, int gemCost, List<CurrencyAmount> missingCurrencies)
+		private void DispatchPayGemsPopup(string title, string message, int gemCost, List<CurrencyAmount> missingCurrencies, string function = "PAYGEM_POPUP_PROMPT")
 		{
 			DispatchEvent("SHOW_PAYGEMS_POPUP", new
 			{
 				title = title,
 				message = message,
-				function = "PAYGEM_POPUP_PROMPT",
+				function = function,
 				button = currencyManager.CurrencyToFlashButton(new CurrencyAmount { Currency = "Gem", Amount = gemCost }),
 				resources = currencyManager.CurrencyToFlashResources(missingCurrencies),
 				canClose = true,

@@ -27,8 +27,10 @@ namespace Game
         private List<ResourceStorageComponent> AllStorages;
         private List<ResourceProductionComponent> AllProductions;
 
-        private int[] unstealablePvpStorageRes = new int[Enum.GetNames(typeof(ResourcesComponent.ResourceType)).Length];
-        private int[] unstealablePvpProductionRes = new int[Enum.GetNames(typeof(ResourcesComponent.ResourceType)).Length];
+        private static readonly int ResourceTypeCount = Enum.GetNames(typeof(ResourcesComponent.ResourceType)).Length;
+
+        private int[] unstealablePvpStorageRes = new int[ResourceTypeCount];
+        private int[] unstealablePvpProductionRes = new int[ResourceTypeCount];
 
         public override void OnPostStart()
         {
@@ -95,9 +97,9 @@ namespace Game
                     KeepComponent myKeep = Scene.EnumerateActiveComponents<KeepComponent>().FirstOrDefault();
                     int keepLevel = myKeep.GetComponent<UpgradeComponent>().Level;
 
-                    float[] productionResourcesFactorFromStats = new float[Enum.GetNames(typeof(ResourcesComponent.ResourceType)).Length];
-                    float[] storageResourcesFactorFromStats = new float[Enum.GetNames(typeof(ResourcesComponent.ResourceType)).Length];
-                    float[] PvPDistributionKeepFactorFromStats = new float[Enum.GetNames(typeof(ResourcesComponent.ResourceType)).Length];
+                    float[] productionResourcesFactorFromStats = new float[ResourceTypeCount];
+                    float[] storageResourcesFactorFromStats = new float[ResourceTypeCount];
+                    float[] PvPDistributionKeepFactorFromStats = new float[ResourceTypeCount];
 
                     foreach (ResourcesComponent.ResourceType type in Enum.GetValues(typeof(ResourcesComponent.ResourceType)))
                     {

@@ -170,9 +170,7 @@ namespace Game
 			get
 			{
 				var infos = CurrentInfos;
-				if (infos == null)
-					return 0;
-				return infos.UnitSize > 0 ? MaximumSize / infos.UnitSize : MaximumSize;
+				return infos != null ? CapacityFor(infos) : 0;
 			}
 		}
 
@@ -399,7 +397,7 @@ namespace Game
 				return SwitchSkin(skin);
 
 			bool switchTroops = CurrentSoldierType != -1 && troopType != CurrentSoldierType && NumberTroopsBuilt > 0;
-			int count = infos.UnitSize > 0 ? MaximumSize / infos.UnitSize : MaximumSize;
+			int count = CapacityFor(infos);
 			if (!switchTroops && troopType == CurrentSoldierType)
 				count -= NumberTroopsBuilt;
 			if (count <= 0)
@@ -603,15 +601,11 @@ namespace Game
 			if (!this.Command("SkipTimerCommand"))
 				return false;
 
-			var playerProfile = Scene.GetPlayer().GetComponent<PlayerProfileComponent>();
 			int gemCost = TroopQueueCost.Amount;
-			if (playerProfile.Gems < gemCost)
-			{
-				playerProfile.DispatchEventNoGems(gemCost - playerProfile.Gems);
+			if (!HasGems(gemCost))
 				return false;
-			}
 
-			playerProfile.RemoveGems(gemCost);
+			Scene.GetPlayer().GetComponent<PlayerProfileComponent>().RemoveGems(gemCost);
 			CompleteTraining(new TimerSkippingInfos(TimerSkippingMethod.Gems, TrainingTimeRemaining, gemCost), false);
 			return true;
 		}
@@ -640,13 +634,9 @@ namespace Game
 			var gemConverter = Scene.GetGameplay().GetComponent<GemConverterComponent>();
 			int gemCost = InTraining ? TroopQueueCost.Amount : gemConverter.ConvertInstantTrainCostToGem(ReinforceCost, ReinforceTime, BoosterCategories);
 
-			var playerProfile = Scene.GetPlayer().GetComponent<PlayerProfileComponent>();
-			if (playerProfile.Gems < gemCost)
-			{
-				playerProfile.DispatchEventNoGems(gemCost - playerProfile.Gems);
+			if (!HasGems(gemCost))
 				return false;
-			}
-			playerProfile.RemoveGems(gemCost);
+			Scene.GetPlayer().GetComponent<PlayerProfileComponent>().RemoveGems(gemCost);
 
 			if (InTraining)
 				CompleteTraining(new TimerSkippingInfos(TimerSkippingMethod.InstantGems, TrainingTimeRemaining, gemCost), false);
@@ -675,8 +665,7 @@ namespace Game
 			if (infos == null)
 				return;
 
-			int max = infos.UnitSize > 0 ? MaximumSize / infos.UnitSize : MaximumSize;
-			TrainTroopsNow(max, true, false, 0, troopType);
+			TrainTroopsNow(CapacityFor(infos), true, false, 0, troopType);
 		}
 
 		public void ShowTrainingMenu()
@@ -820,14 +809,19 @@ namespace Game
 
 			gemsPaid = gemConverter.ConvertCurrencyToGem(missing);
 			paid = cost.Substract(missing);
+			return HasGems(gemsPaid);
+		}
 
+		/// <summary>
+		/// False, with the no-gems event carrying the missing amount, when the player has fewer gems.
+		/// </summary>
+		private bool HasGems(int gemCost)
+		{
 			var playerProfile = Scene.GetPlayer().GetComponent<PlayerProfileComponent>();
-			if (playerProfile.Gems < gemsPaid)
-			{
-				playerProfile.DispatchEventNoGems(gemsPaid - playerProfile.Gems);
-				return false;
-			}
-			return true;
+			if (playerProfile.Gems >= gemCost)
+				return true;
+			playerProfile.DispatchEventNoGems(gemCost - playerProfile.Gems);
+			return false;
 		}
 
 		private void Pay(List<CurrencyAmount> paid, int gemsPaid)
@@ -835,6 +829,14 @@ namespace Game
 			Scene.GetGameplay().GetComponent<CurrencyManagerComponent>().RemoveCurrency(paid);
 			if (gemsPaid > 0)
 				Scene.GetPlayer().GetComponent<PlayerProfileComponent>().RemoveGems(gemsPaid);
+		}
+
+		/// <summary>
+		/// How many troops of this kind fit: each takes its UnitSize of food.
+		/// </summary>
+		private int CapacityFor(TroopsTypeComponent.TroopInfos infos)
+		{
+			return infos.UnitSize > 0 ? MaximumSize / infos.UnitSize : MaximumSize;
 		}
 
 		private void SpawnShownTroops(TroopsTypeComponent.TroopInfos infos, int count)

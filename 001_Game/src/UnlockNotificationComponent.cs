@@ -85,7 +85,7 @@ namespace Game
 
 		public bool ShowingOrWillShowLevelUpPanel
 		{
-			get { return AllQueued().Concat(Enumerable.Repeat(currentPopup, currentPopup != null ? 1 : 0)).Any(x => x.EventName == LevelUpEvent); }
+			get { return (currentPopup != null && currentPopup.EventName == LevelUpEvent) || AllQueued().Any(x => x.EventName == LevelUpEvent); }
 		}
 
 		public override void OnStart()

@@ -94,24 +94,34 @@ namespace Ixtarex.Engine
 		public static string GetCompositionKey(List<IColorTableComposerEntry> entries)
 		{
 			var key = new StringBuilder();
-			if (entries != null)
+			foreach (var usable in UsableEntries(entries))
 			{
-				foreach (var entry in entries)
-				{
-					if (entry == null)
-						continue;
-					var table = entry.GetColorTable();
-					float weight = entry.GetWeight();
-					if (table == null || table.Texture == null || weight <= 0.0f)
-						continue;
-					if (key.Length > 0)
-						key.Append('|');
-					key.Append(table.Name);
-					key.Append('@');
-					key.Append(weight.ToString("R", CultureInfo.InvariantCulture));
-				}
+				if (key.Length > 0)
+					key.Append('|');
+				key.Append(usable.Key.Name);
+				key.Append('@');
+				key.Append(usable.Value.ToString("R", CultureInfo.InvariantCulture));
 			}
 			return key.ToString();
+		}
+
+		/// <summary>
+		/// The table and weight of each entry that has a table with a texture and a weight above zero, in order.
+		/// </summary>
+		private static IEnumerable<KeyValuePair<IColorTable, float>> UsableEntries(List<IColorTableComposerEntry> entries)
+		{
+			if (entries == null)
+				yield break;
+			foreach (var entry in entries)
+			{
+				if (entry == null)
+					continue;
+				var table = entry.GetColorTable();
+				float weight = entry.GetWeight();
+				if (table == null || table.Texture == null || weight <= 0.0f)
+					continue;
+				yield return new KeyValuePair<IColorTable, float>(table, weight);
+			}
 		}
 
 		/// <summary>
@@ -186,19 +196,10 @@ namespace Ixtarex.Engine
 		{
 			var sources = new List<IntPtr>();
 			var weights = new List<float>();
-			if (entries != null)
+			foreach (var usable in UsableEntries(entries))
 			{
-				foreach (var entry in entries)
-				{
-					if (entry == null)
-						continue;
-					var table = entry.GetColorTable();
-					float weight = entry.GetWeight();
-					if (table == null || table.Texture == null || weight <= 0.0f)
-						continue;
-					sources.Add(table.Texture.Handle);
-					weights.Add(weight);
-				}
+				sources.Add(usable.Key.Texture.Handle);
+				weights.Add(usable.Value);
 			}
 			if (sources.Count == 0)
 				return null;

@@ -168,8 +168,7 @@ namespace Ixtarex.Engine
             foreach (var item in used.ToList())
                 DestroyObject(item);
             used.Clear();
-            while (available.Count > 0)
-                DestroyObject(available.Pop());
+            TrimAvailable(0);
             Preload();
         }
 
@@ -181,8 +180,7 @@ namespace Ixtarex.Engine
                     DestroyObject(item);
             }
             used.Clear();
-            while (available.Count > 0)
-                DestroyObject(available.Pop());
+            TrimAvailable(0);
         }
 
         private void Preload()

@@ -1,9 +1,10 @@
 /* Stand-in for the native engine (libnativeengine): the entry points that must really work.
  * The main loop (OnStarted with the arguments one per line, UpdateScene each frame, OnEnded), game
  * object transforms (parent and local values, world values composed from them), file access to the
- * data folder on disk, native strings, string ids, paths, and the per-handle value store that the generated
- * getters and setters use. Rendering, sound, the Flash player, network, social, ads and analytics
- * entry points are in nativeengine_generated.c and do nothing. */
+ * data folder on disk, native strings, string ids, number texts, paths, the BI tracking local storage,
+ * and the per-handle value store that the generated getters and setters use. Rendering, sound, the
+ * Flash player, network, social, ads and analytics entry points are in nativeengine_generated.c and
+ * do nothing. */
 #include "nativeengine.h"
 
 #include <errno.h>
@@ -273,6 +274,58 @@ EXPORT void *LocalizationManager_ResolveStringId_private(const char *stringID)
 		return strdup(stringID ? stringID : "");
 	return strcpy(text, stringID);
 }
+
+EXPORT void *LocalizationManager_ResolveStringId_private0(const char *tableID, const char *stringID)
+{
+	(void)tableID;
+	return LocalizationManager_ResolveStringId_private(stringID);
+}
+
+/* numbers as plain decimal text, in a buffer that the next call reuses */
+static char number_text[64];
+EXPORT void *LocalizationManager_FormatNumber(int i) { snprintf(number_text, sizeof number_text, "%d", i); return number_text; }
+EXPORT void *LocalizationManager_FormatFloat_private(float f, int precision) { snprintf(number_text, sizeof number_text, "%.*f", precision, f); return number_text; }
+
+/* ---- BI tracking local storage: numbers and texts kept per key while the program runs ---- */
+
+static char saved_numbers, saved_texts; /* their addresses are the value store's handles */
+
+/* removes handle's value under key; 1 when there was one */
+static int remove_value(void *handle, const char *key)
+{
+	entry **p, *e;
+	pthread_mutex_lock(&lock);
+	for (p = &table[bucket(handle, key)]; (e = *p) && !(e->handle == handle && strcmp(e->key, key) == 0); p = &e->next)
+		;
+	if (e) {
+		*p = e->next;
+		free(e->key);
+		free(e->s);
+		free(e);
+	}
+	pthread_mutex_unlock(&lock);
+	return e != NULL;
+}
+
+static int has_value(void *handle, const char *key)
+{
+	int r;
+	pthread_mutex_lock(&lock);
+	r = find(handle, key, 0) != NULL;
+	pthread_mutex_unlock(&lock);
+	return r;
+}
+
+EXPORT void BITrackingManager_SetLocalStorageSavedNumber(const char *key, int value) { ne_set_int(&saved_numbers, key, value); }
+EXPORT void BITrackingManager_SetLocalStorageSavedNumber0(const char *key, unsigned int value) { ne_set_int(&saved_numbers, key, value); }
+EXPORT int BITrackingManager_GetLocalStorageSavedNumber(const char *key) { return (int)ne_get_int(&saved_numbers, key); }
+EXPORT unsigned int BITrackingManager_GetLocalStorageSavedNumberUint(const char *key) { return (unsigned int)ne_get_int(&saved_numbers, key); }
+EXPORT unsigned char BITrackingManager_GetLocalStorageSavedBool(const char *key) { return ne_get_int(&saved_numbers, key) != 0; }
+EXPORT unsigned char BITrackingManager_HasLocalStorageSavedNumber(const char *key) { return has_value(&saved_numbers, key); }
+EXPORT unsigned char BITrackingManager_RemoveLocalStorageSavedNumber(const char *key) { return remove_value(&saved_numbers, key); }
+EXPORT void BITrackingManager_SetLocalStorageSavedString(const char *key, const char *value) { ne_set_str(&saved_texts, key, value); }
+/* NULL when no text was saved under key */
+EXPORT void *BITrackingManager_GetLocalStorageSavedString(const char *key) { return has_value(&saved_texts, key) ? (void *)ne_get_str(&saved_texts, key) : NULL; }
 
 /* ---- files: PathResolver.FileType Asset, Data, Save, SaveRead, Cache, CacheRead, AssetBuiltWin, Append ---- */
 

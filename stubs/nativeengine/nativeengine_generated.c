@@ -110,10 +110,6 @@ EXPORT void* BITrackingManager_GetCredentialTypeName(void) { return (void*)ne_ge
 EXPORT int BITrackingManager_GetHdDataRequestOrigin(void) { return (int)(intptr_t)ne_get_int(0, "BITrackingManager_HdDataRequestOrigin"); }
 EXPORT unsigned int BITrackingManager_GetLanguageId(void) { return (unsigned int)(intptr_t)ne_get_int(0, "BITrackingManager_LanguageId"); }
 EXPORT void* BITrackingManager_GetLastIAPContentID(void) { return (void*)ne_get_str(0, "BITrackingManager_LastIAPContentID"); }
-EXPORT unsigned char BITrackingManager_GetLocalStorageSavedBool(const char* key) { return 0; }
-EXPORT int BITrackingManager_GetLocalStorageSavedNumber(const char* key) { return 0; }
-EXPORT unsigned int BITrackingManager_GetLocalStorageSavedNumberUint(const char* key) { return 0; }
-EXPORT void* BITrackingManager_GetLocalStorageSavedString(const char* key) { return (void*)""; }
 EXPORT void BITrackingManager_GetLocation(void* ret) { ne_get_bytes(0, "BITrackingManager_Location", ret); }
 EXPORT unsigned int BITrackingManager_GetLocationBeforePause(void) { return (unsigned int)(intptr_t)ne_get_int(0, "BITrackingManager_LocationBeforePause"); }
 EXPORT void* BITrackingManager_GetRequestedAudioVariant(void) { return (void*)ne_get_str(0, "BITrackingManager_RequestedAudioVariant"); }
@@ -121,7 +117,6 @@ EXPORT void* BITrackingManager_GetRequestedGraphicsVariant(void) { return (void*
 EXPORT unsigned int BITrackingManager_GetTrackingId(const char* enumName, const char* valueName) { return 0; }
 EXPORT void* BITrackingManager_GetTrackingKey_private(const char* key) { return 0; }
 EXPORT unsigned char BITrackingManager_HasBattleId(const char* battleId, const char* timeStamp) { return 0; }
-EXPORT unsigned char BITrackingManager_HasLocalStorageSavedNumber(const char* key) { return 0; }
 EXPORT unsigned char BITrackingManager_HasTrackingKey(const char* key) { return 0; }
 EXPORT unsigned char BITrackingManager_IsBanned(void) { return (unsigned char)(intptr_t)ne_get_int(0, "BITrackingManager_Banned"); }
 EXPORT unsigned char BITrackingManager_IsInFirstLaunch(void) { return (unsigned char)(intptr_t)ne_get_int(0, "BITrackingManager_InFirstLaunch"); }
@@ -130,7 +125,6 @@ EXPORT unsigned char BITrackingManager_IsTransitioningToHdData(void) { return (u
 EXPORT void BITrackingManager_OnApplicationEnterBackground(void) { }
 EXPORT void BITrackingManager_OnApplicationEnterForeground(void) { }
 EXPORT void BITrackingManager_OnSceneLoaded(void) { }
-EXPORT unsigned char BITrackingManager_RemoveLocalStorageSavedNumber(const char* key) { return 0; }
 EXPORT void BITrackingManager_RemoveTrackingKey(const char* key) { }
 EXPORT void BITrackingManager_RequestAudioVariant(int whichAudioVariantId) { }
 EXPORT void BITrackingManager_RequestGraphicsVariant(int whichGraphicsVariantId) { }
@@ -140,9 +134,6 @@ EXPORT void BITrackingManager_SaveLocalStorage(void) { }
 EXPORT void BITrackingManager_SetCallsFromNativeToManaged(void* trackInventory, void* trackNotification, void* trackNotificationLaunchResume, void* trackWSRedirection, void* getPlayerNicknameActiveFunction, void* onAskForInformation, void* socialMessage) { }
 EXPORT void BITrackingManager_SetHardCurrency(int hardCurrencyNewValue, int hardCurrencyOldValue) { }
 EXPORT void BITrackingManager_SetHdDataRequestOrigin(int whichHdDataRequestOrigin) { ne_set_int(0, "BITrackingManager_HdDataRequestOrigin", (int64_t)(intptr_t)whichHdDataRequestOrigin); }
-EXPORT void BITrackingManager_SetLocalStorageSavedNumber(const char* key, int value) { }
-EXPORT void BITrackingManager_SetLocalStorageSavedNumber0(const char* key, unsigned int value) { }
-EXPORT void BITrackingManager_SetLocalStorageSavedString(const char* key, const char* value) { }
 EXPORT void BITrackingManager_SetLocationRedirection(int location, int redirection, unsigned char isWSRedirection, unsigned char isDirectPurchase) { }
 EXPORT void BITrackingManager_SetMethodInfoData(const char* jsonData) { ne_set_str(0, "BITrackingManager_MethodInfoData", jsonData); }
 EXPORT void BITrackingManager_SetNickNameActive(const char* nickname) { ne_set_str(0, "BITrackingManager_NickNameActive", nickname); }
@@ -473,8 +464,6 @@ EXPORT void LobbyComponent_SetServerSession(void* self, const char* serverSessio
 EXPORT void LobbyComponent_UpdateCanJoinRoom(void* self, unsigned char canJoin) { }
 EXPORT void LobbyComponent_UpdateLobby(void* self) { }
 EXPORT void LobbyComponent_UpdateRoomInfo(void* self) { }
-EXPORT void* LocalizationManager_FormatFloat_private(float f, int precision) { return (void*)""; }
-EXPORT void* LocalizationManager_FormatNumber(int i) { return (void*)""; }
 EXPORT int LocalizationManager_GetLanguageCount(void) { return (int)(intptr_t)ne_get_int(0, "LocalizationManager_LanguageCount"); }
 EXPORT int LocalizationManager_GetLanguageIndex(void) { return (int)(intptr_t)ne_get_int(0, "LocalizationManager_LanguageIndex"); }
 EXPORT void* LocalizationManager_GetLanguageName(void) { return (void*)ne_get_str(0, "LocalizationManager_LanguageName"); }
@@ -484,7 +473,6 @@ EXPORT void* LocalizationManager_GetLocalizedTimespan_private(uint64_t from, uin
 EXPORT unsigned char LocalizationManager_IsLanguagePromptNeeded(void) { return (unsigned char)(intptr_t)ne_get_int(0, "LocalizationManager_LanguagePromptNeeded"); }
 EXPORT void LocalizationManager_ReloadCreditsNames(void) { }
 EXPORT void* LocalizationManager_ReloadStringTable(const char* tableID) { return (void*)""; }
-EXPORT void* LocalizationManager_ResolveStringId_private0(const char* tableID, const char* stringID) { return (void*)""; }
 EXPORT void* LocalizationManager_SelectFont(const char* str) { return (void*)""; }
 EXPORT void* LocalizationManager_SelectFont0(const char* str, const char* lang, const char* font) { return (void*)""; }
 EXPORT void LocalizationManager_SetCurrentLanguage(const char* langID) { ne_set_str(0, "LocalizationManager_CurrentLanguage", langID); }

@@ -25,15 +25,10 @@ namespace JavaClasses.Expansion
 			List<string> found = new List<string>();
 			string package = context.getPackageName();
 			string folder = context.ObbDir;
-			if (mainVersion > 0) {
-				string main = Path.Combine(folder, "main." + mainVersion + "." + package + ".obb");
-				if (File.Exists(main))
-					found.Add(main);
-			}
-			if (patchVersion > 0) {
-				string patch = Path.Combine(folder, "patch." + patchVersion + "." + package + ".obb");
-				if (File.Exists(patch))
-					found.Add(patch);
+			foreach ((string kind, int version) in new[] { ("main", mainVersion), ("patch", patchVersion) }) {
+				string path = Path.Combine(folder, kind + "." + version + "." + package + ".obb");
+				if (version > 0 && File.Exists(path))
+					found.Add(path);
 			}
 			return found;
 		}

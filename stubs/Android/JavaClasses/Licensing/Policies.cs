@@ -169,12 +169,9 @@ namespace JavaClasses.Licensing
 			long now = Now();
 			if (lastResponse == PolicyCodes.LICENSED)
 				return now <= validityTimestamp;
-			// RETRY with no retry counted is the state before any response: nothing allows access yet.
-			if (lastResponse == PolicyCodes.RETRY && retryCount > 0) {
-				if (now < lastResponseTime + MillisPerMinute)
-					return true;
+			// A RETRY allows access for a minute only within the granted retry time or count.
+			if (lastResponse == PolicyCodes.RETRY && now < lastResponseTime + MillisPerMinute)
 				return now <= retryUntil || retryCount <= maxRetries;
-			}
 			return false;
 		}
 
