@@ -65,7 +65,7 @@ namespace Tests
 
 			Assert.Equal("Game", watcher.GameName);
 			Assert.Equal("Scenes/New.scene", watcher.LevelPath);
-			Assert.Subset(new[] { "CommanderComponent", "SynchronizationComponent", "NetworkComponent", "RoomServerComponent", "RoomClientComponent", "CRMComponent", "GamePortalComponent", "LobbyComponent", "NotificationComponent", "MessageComponent", "QAAutomationComponent", "TimeLimitedEventsComponent", "CrossPromoComponent", "OfflineStoreComponent" }.ToHashSet(), watcher.SceneComponents.ToHashSet());
+			Assert.Superset(new[] { "CommanderComponent", "SynchronizationComponent", "NetworkComponent", "RoomServerComponent", "RoomClientComponent", "CRMComponent", "GamePortalComponent", "LobbyComponent", "NotificationComponent", "MessageComponent", "QAAutomationComponent", "TimeLimitedEventsComponent", "CrossPromoComponent", "OfflineStoreComponent", "SocialComponent", "PhysicsComponent", "LevelReplayComponent" }.Where(c => !headless || c != "MessageComponent" && c != "QAAutomationComponent" && c != "SocialComponent").ToHashSet(), watcher.SceneComponents.ToHashSet());
 			Assert.True(watcher.SceneSeconds > 0);
 			Assert.Null(GameApplication.Instance);
 		}
