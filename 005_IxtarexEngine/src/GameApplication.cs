@@ -238,6 +238,8 @@ namespace Ixtarex.Engine
 
             if (String.IsNullOrEmpty(Args.LogCategoryFilter))
                 Log.EnableAllLogCategoryFilter();
+            else
+                Log.SetLogCategoryFilter(Args.LogCategoryFilter);
 
             RootPath = FindRootPath();
             DataPathInfos = new List<DataPathInfo>();

@@ -1,19 +1,22 @@
 /* Stand-in for the native engine (libnativeengine): the entry points that must really work.
  * The main loop (OnStarted with the arguments one per line, UpdateScene each frame, OnEnded), game
  * object transforms (parent and local values, world values composed from them), file access to the
- * data folder on disk, native strings, string ids, number texts, paths, the BI tracking local storage,
- * and the per-handle value store that the generated getters and setters use. Rendering, sound, the
- * Flash player, network, social, ads and analytics entry points are in nativeengine_generated.c and
- * do nothing. */
+ * data folder on disk, native strings, string ids, number texts, paths, the BI tracking local storage
+ * and tracked events (written to the log), the room server's listening socket on this machine, and the
+ * per-handle value store that the generated getters and setters use. Rendering, sound, the Flash player,
+ * the other network, social, ads and analytics entry points are in nativeengine_generated.c and do
+ * nothing. */
 #include "nativeengine.h"
 
 #include <errno.h>
 #include <math.h>
+#include <netinet/in.h>
 #include <pthread.h>
 #include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/socket.h>
 #include <sys/stat.h>
 #include <time.h>
 #include <unistd.h>
@@ -326,6 +329,39 @@ EXPORT unsigned char BITrackingManager_RemoveLocalStorageSavedNumber(const char 
 EXPORT void BITrackingManager_SetLocalStorageSavedString(const char *key, const char *value) { ne_set_str(&saved_texts, key, value); }
 /* NULL when no text was saved under key */
 EXPORT void *BITrackingManager_GetLocalStorageSavedString(const char *key) { return has_value(&saved_texts, key) ? (void *)ne_get_str(&saved_texts, key) : NULL; }
+
+/* an event is written to the log; no server is reached */
+EXPORT void BITrackingManager_TrackEvent_private(const char *eventName, const char *dataJson) { ne_log("tracked event %s %s", eventName, dataJson); }
+
+/* ---- room server: a TCP socket listening on this machine; no client connects through it ---- */
+
+static int server_socket = -1;
+
+/* the port listened on (localPort, or one the system picks for 0); 0 when it cannot listen */
+EXPORT int ServerManager_private_StartServer(const char *path, void *onClientConnected, void *onConnectionClosed, int localPort, unsigned char tunneling)
+{
+	struct sockaddr_in address = { .sin_family = AF_INET, .sin_port = htons(localPort), .sin_addr.s_addr = htonl(INADDR_LOOPBACK) };
+	socklen_t size = sizeof(address);
+	int s = socket(AF_INET, SOCK_STREAM, 0);
+	if (s < 0 || bind(s, (struct sockaddr *)&address, size) != 0 || listen(s, 8) != 0 || getsockname(s, (struct sockaddr *)&address, &size) != 0) {
+		ne_log("room server cannot listen on port %d: %s", localPort, strerror(errno));
+		if (s >= 0)
+			close(s);
+		return 0;
+	}
+	server_socket = s;
+	ne_log("room server listening on 127.0.0.1:%d", ntohs(address.sin_port));
+	return ntohs(address.sin_port);
+}
+
+EXPORT void ServerManager_private_Shutdown(void)
+{
+	if (server_socket >= 0) {
+		close(server_socket);
+		server_socket = -1;
+		ne_log("room server stopped listening");
+	}
+}
 
 /* ---- files: PathResolver.FileType Asset, Data, Save, SaveRead, Cache, CacheRead, AssetBuiltWin, Append ---- */
 

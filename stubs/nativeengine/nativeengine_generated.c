@@ -147,7 +147,6 @@ EXPORT void BITrackingManager_TrackDlcFailed(void) { }
 EXPORT void BITrackingManager_TrackDlcStarted(void) { }
 EXPORT void BITrackingManager_TrackDlcSuccess(void) { }
 EXPORT void BITrackingManager_TrackDownloadedHdData(void) { }
-EXPORT void BITrackingManager_TrackEvent_private(const char* eventName, const char* dataJson) { }
 EXPORT void BITrackingManager_TrackFriendsLoaded(void) { }
 EXPORT void BITrackingManager_TrackFriendsToLoad(void) { }
 EXPORT void BITrackingManager_TrackIapMenuCalled(void) { }
@@ -790,8 +789,6 @@ EXPORT void Scene_setCurrentPath(void* self, const char* path) { }
 EXPORT void Scene_storeCurrentPhase(void* self, int currentBattlePhase) { }
 EXPORT void Scene_storeProfileTutorial(void* self, unsigned char tutorial) { }
 EXPORT unsigned char ServerManager_IsLocalServer(void) { return (unsigned char)(intptr_t)ne_get_int(0, "ServerManager_LocalServer"); }
-EXPORT void ServerManager_private_Shutdown(void) { }
-EXPORT int ServerManager_private_StartServer(const char* path, void* onClientConnected, void* onConnectionClosed, int localPort, unsigned char tunneling) { return 0; }
 EXPORT void ServiceData_Destruct(void* self) { ne_forget(self); }
 EXPORT void* ServiceData_GetName(void* self) { return (void*)ne_get_str(self, "ServiceData_Name"); }
 EXPORT void* ServiceData_GetValue(void* self) { return (void*)ne_get_str(self, "ServiceData_Value"); }
