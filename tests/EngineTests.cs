@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Text;
+using Game;
 using Ixtarex.Engine;
 using Xunit;
 
@@ -84,6 +89,126 @@ namespace Tests
 			var go = scene.Root.AddGameObject(null, null, null, "Effect", options);
 
 			Assert.Equal(canSave, go.CanSave);
+		}
+	}
+
+	/// <summary>
+	/// A component whose gameplay action goes through the commander as the game's do: the [RPC]
+	/// method queues itself with this.Command and its body runs when the frame executes it.
+	/// </summary>
+	[KeepInHeadlessMode(true)]
+	public class CounterComponent : Component
+	{
+		public int Count;
+
+		[RPC]
+		public void Add(int amount)
+		{
+			if (!this.Command("Add", amount))
+				return;
+			Count += amount;
+		}
+	}
+
+	public class EngineJobTests : GameFixture
+	{
+		[Fact]
+		public void ACommandQueuedOfflineRunsInItsFrame()
+		{
+			var counter = NewObject(build: go => go.AddComponent<CounterComponent>()).GetComponent<CounterComponent>();
+
+			counter.Add(3);
+			Assert.Equal(0, counter.Count);
+			Frames(10);
+
+			Assert.Equal(3, counter.Count);
+		}
+
+		[Fact]
+		public void ACRMOverrideChangesATableValue()
+		{
+			try
+			{
+				Assert.True(Scene.CRM.SetCRMData("""{"crmChanged":true,"crmetag":"1","crmconfig":"{\"game\":{\"_OverrideTables\":{\"Building5\":{\"Level@CostGold\":{\"2\":\"*2\"}}}}}"}"""));
+
+				var building = Database.GetDatabase("Design/Siege_Data.xls").Tables["Building5"];
+				Assert.Equal(800.0, Convert.ToDouble(building.GetCellByFieldValue("Level", 2, "CostGold")));
+			}
+			finally
+			{
+				// A config without overrides drops them, as the next CRM config would.
+				Scene.CRM.SetCRMData("""{"crmChanged":true,"crmetag":"2","crmconfig":"{\"game\":{\"_AdsActive\":false}}"}""");
+			}
+		}
+
+		[Theory]
+		[InlineData(Template.TemplateSavingFormat.Json)]
+		[InlineData(Template.TemplateSavingFormat.Xml)]
+		public void ATemplateLoadsAndSavesWithItsLayers(Template.TemplateSavingFormat format)
+		{
+			var template = Template.FromNamedStreams(new[] {
+				Tuple.Create("", Text("""{ "Instances": [], "GameObjects": [{ "Rid": "1", "Name": "Tower" }], "Components": [{ "Rid": "2", "ComponentType": "TemplateLayersComponent", "GameObject": "1", "AdditionalLayerNames": ["lights"] }] }""")),
+				Tuple.Create("lights", Text("""{ "Instances": [], "GameObjects": [{ "Rid": "3", "Name": "Lamp", "Parent": "1", "TemplateLayer": "lights" }], "Components": [] }""")),
+			});
+
+			var saved = new Dictionary<string, Stream>();
+			var settings = format == Template.TemplateSavingFormat.Json ? new SerializerJson.JsonSerializerSettings(true) : new Template.SerializerSettings(true, format);
+			settings.StreamGetter = layer => saved[layer] = new MemoryStream();
+			template.Save(settings);
+
+			Assert.Equal(new[] { "", "lights" }, saved.Keys.OrderBy(k => k));
+			string baseText = new StreamReader(saved[""]).ReadToEnd(), lightsText = new StreamReader(saved["lights"]).ReadToEnd();
+			Assert.Contains("Tower", baseText);
+			Assert.Contains("TemplateLayersComponent", baseText);
+			Assert.DoesNotContain("Lamp", baseText);
+			Assert.Contains("Lamp", lightsText);
+			saved[""].Position = saved["lights"].Position = 0;
+			var again = Template.FromNamedStreams(saved.Select(x => Tuple.Create(x.Key, x.Value)));
+			Assert.Equal(2, again.GameObjects.Count);
+			Assert.Single(again.Components);
+		}
+
+		[Fact]
+		public void AWorkerWalksAroundAWall()
+		{
+			var pathfinding = NewObject("Gameplay", null, go => { go.AddComponent<AttackGridComponent>(); go.AddComponent<GamePathfindingComponent>(); }).GetComponent<GamePathfindingComponent>();
+			// A wall across the middle of the grid (-75..75), open only below z = -50, marked as a building marks its area.
+			pathfinding.SetZoneArea(new Rect(-2.5f, -50f, 5f, 125f), Game.Ai.Zone.Wall);
+			var worker = NewObject(null, new Vector3(-20f, 0f, 0f), go => go.AddComponent<ReadOnlyPathfindingAgentComponent>()).GetComponent<ReadOnlyPathfindingAgentComponent>();
+			worker.CostFunc = GamePathfindingComponent.SmallEmpty;
+			worker.Speed = 50f;
+			worker.Target = new Vector3(20f, 0f, 0f);
+
+			float lowest = 0f;
+			for (int i = 0; i < 150; i++)
+			{
+				Frames(1);
+				lowest = Math.Min(lowest, worker.GameObject.WorldPosition.Z);
+			}
+
+			Assert.True(lowest < -50f, "went round the wall's end, lowest z " + lowest);
+			Assert.True(worker.GameObject.WorldPosition.Distance(new Vector3(20f, 0f, 0f)) < 1f, "reached " + worker.GameObject.WorldPosition);
+		}
+
+		static Stream Text(string text)
+		{
+			return new MemoryStream(Encoding.UTF8.GetBytes(text));
+		}
+	}
+
+	public class HeadlessEngineJobTests : GameFixture
+	{
+		protected override string Arguments { get { return "-Headless\n"; } }
+
+		[Fact]
+		public void AHeadlessClientsCommandWaitsForTheServersFrames()
+		{
+			var counter = NewObject(build: go => go.AddComponent<CounterComponent>()).GetComponent<CounterComponent>();
+
+			counter.Add(3);
+			Frames(10);
+
+			Assert.Equal(0, counter.Count);
 		}
 	}
 }

@@ -1,6 +1,9 @@
+using System.IO;
 using System.Linq;
+using Android.OS;
 using Ixtarex;
 using Ixtarex.Logs;
+using XaLaunchANMP;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -57,6 +60,31 @@ namespace Tests
 				Assert.Equal(new[] { "kept" }, memory.Entries.Select(e => e.Message));
 				Assert.Equal(LogLevel.Warning, Log.GetLogLevelFromString("WARNING"));
 				Assert.Equal(LogLevel.None, Log.GetLogLevelFromString("nonsense"));
+			}
+			finally
+			{
+				Log.Settings.RemoveLogger(memory);
+				Log.EnableAllLogCategoryFilter();
+			}
+		}
+
+		[Fact]
+		public void TheStartsLogCategoryFilterKeepsOnlyItsCategories()
+		{
+			Directory.SetCurrentDirectory(StartTests.RepoRoot());
+			var memory = new MemoryLogger();
+			var args = new[] { "-Headless", "-LogCategoryFilter", "Warning" };
+			Log.DisableAllLogCategoryFilter();   // as a new process starts here: no category enabled
+			Log.Settings.AddLogger(memory);
+			try
+			{
+				StartTests.NativeEngine_SetArguments(args.Length, args);
+				StartTests.NativeEngine_SetFrameLimit(2);
+				new XamarinMainActivity().OnCreate(new Bundle());
+				Log.Info("dropped");
+				Log.Warning("kept");
+
+				Assert.Equal(new[] { "kept" }, memory.Entries.Select(e => e.Message));
 			}
 			finally
 			{

@@ -14,10 +14,10 @@ namespace Tests
 	public class StartTests
 	{
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
-		static extern void NativeEngine_SetArguments(int argc, string[] argv);
+		internal static extern void NativeEngine_SetArguments(int argc, string[] argv);
 
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
-		static extern void NativeEngine_SetFrameLimit(int frames);
+		internal static extern void NativeEngine_SetFrameLimit(int frames);
 
 		/// <summary>
 		/// Looks at the running application when the native main loop reports that it stops, before
@@ -41,7 +41,7 @@ namespace Tests
 			}
 		}
 
-		static string RepoRoot([CallerFilePath] string path = "") => Path.GetDirectoryName(Path.GetDirectoryName(path));
+		internal static string RepoRoot([CallerFilePath] string path = "") => Path.GetDirectoryName(Path.GetDirectoryName(path));
 
 		[Theory]
 		[InlineData(false)]
