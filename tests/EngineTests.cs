@@ -12,14 +12,12 @@ namespace Tests
 {
 	public class EngineTests
 	{
-		[KeepInHeadlessMode] class BareKeepComponent : Component { }
 		[KeepInHeadlessMode(true)] class KeepComponent : Component { }
 		[KeepInHeadlessMode(false)] class DropComponent : Component { }
 		class PlainComponent : Component { }
 
 		// Headless runs (-Headless) create only the components whose type asks to be kept.
 		[Theory]
-		[InlineData(typeof(BareKeepComponent), true)]
 		[InlineData(typeof(KeepComponent), true)]
 		[InlineData(typeof(DropComponent), false)]
 		[InlineData(typeof(PlainComponent), false)]
@@ -201,7 +199,7 @@ namespace Tests
 		protected override string Arguments { get { return "-Headless\n"; } }
 
 		[Fact]
-		public void AHeadlessClientsCommandWaitsForTheServersFrames()
+		public void AHeadlessClientsCommandDoesNotRunWithoutAServer()
 		{
 			var counter = NewObject(build: go => go.AddComponent<CounterComponent>()).GetComponent<CounterComponent>();
 

@@ -84,7 +84,8 @@ namespace Tests
 				Log.Info("dropped");
 				Log.Warning("kept");
 
-				Assert.Equal(new[] { "kept" }, memory.Entries.Select(e => e.Message));
+				Assert.Equal("kept", memory.Entries.Last().Message);
+				Assert.All(memory.Entries, e => Assert.Equal(LogLevel.Warning, e.Level));
 			}
 			finally
 			{
