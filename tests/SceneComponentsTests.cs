@@ -10,13 +10,14 @@ namespace Tests
 		PhaseComponent Phase { get { return Scene.GetGlobalComponent<PhaseComponent>(); } }
 
 		/// <summary>
-		/// The local player's object and the gameplay object, as a level brings them; then the
-		/// level's script switches to the build phase.
+		/// The local player's object and the gameplay object, as a level brings them (the player
+		/// first: the gameplay's currency manager finds it when it starts), with a HUD on the
+		/// gameplay if asked; then the level's script switches to the build phase.
 		/// </summary>
-		void NewBase()
+		GameObject NewBase(bool hud = false)
 		{
 			var player = Scene.Root.AddGameObject(null, null, null, "Player", CreateOptions.SuspendCreate);
-			player.AddComponent<PlayerProfileComponent>();
+			player.AddComponent<PlayerProfileComponent>().XP = new PlayerProfileComponent.XpResource();
 			player.AddComponent<ClanComponent>().DatabasePath = "Design/Siege_Data.xls";
 			player.AddComponent<RuneComponent>();
 			player.AddComponent<BoosterComponent>();
@@ -38,9 +39,12 @@ namespace Tests
 			gameplay.AddComponent<CurrencyManagerComponent>();
 			gameplay.AddComponent<SinglePlayerMapsComponent>().Chapters.Add(new SinglePlayerMapsComponent.ChapterInfo { ChapterNumber = 1 });
 			gameplay.AddComponent<ConstructorComponent>();
+			if (hud)
+				gameplay.AddComponent<HUDComponent>();
 			player.FinishCreate();
 			gameplay.FinishCreate();
 			Phase.SwitchToBuildPhase();
+			return gameplay;
 		}
 
 		/// <summary>
@@ -57,6 +61,15 @@ namespace Tests
 
 			Assert.Equal(PhaseComponent.Phase.Attack, Phase.CurrentPhase);
 			Assert.Equal(PhaseComponent.MissionType.PvE, Phase.CurrentMissionType);
+		}
+	
+		/// <summary>
+		/// A level's HUD starts with the scene's social, replay, CRM and room components.
+		/// </summary>
+		[Fact]
+		public void TheHUDStartsInALevel()
+		{
+			Assert.True(NewBase(hud: true).GetComponent<HUDComponent>().Active);
 		}
 	}
 }
