@@ -19,33 +19,7 @@ namespace Tests
 		/// </summary>
 		public EconomyTests()
 		{
-			var player = Scene.Root.AddGameObject(null, null, null, "Player", CreateOptions.SuspendCreate);
-			player.AddComponent<PlayerProfileComponent>();
-			player.AddComponent<ClanComponent>().DatabasePath = "Design/Siege_Data.xls";
-			player.AddComponent<RuneComponent>();
-			player.AddComponent<BoosterComponent>();
-			player.AddComponent<LootChestsComponent>();
-			player.AddComponent<VIPComponent>();
-			player.AddComponent<PetManagerComponent>();
-			player.AddComponent<VanguardComponent>().Table = "Vanguard";
-			player.AddComponent<TokenComponent>().DefaultTokens = new List<string>();
-			player.AddComponent<CardDeckComponent>().Table = "CardDeck";
-			NewObject("Gameplay", null, go =>
-			{
-				go.AddComponent<ResourcesComponent>();
-				go.AddComponent<AttackPhaseComponent>();
-				go.AddComponent<CardManagerComponent>();
-				go.AddComponent<AttackGridComponent>();
-				go.AddComponent<GamePathfindingComponent>();
-				go.AddComponent<ObjectTrackerComponent>();
-				go.AddComponent<TroopsTypeComponent>();
-				go.AddComponent<GemConverterComponent>().Table = "GemConverter";
-				go.AddComponent<CurrencyManagerComponent>();
-				go.AddComponent<SinglePlayerMapsComponent>().Chapters.Add(new SinglePlayerMapsComponent.ChapterInfo { ChapterNumber = 1 });
-				go.AddComponent<ConstructorComponent>();
-			});
-			player.FinishCreate();
-			Scene.GetGlobalComponent<PhaseComponent>().SwitchToBuildPhase();
+			NewBase();
 		}
 
 		PlayerProfileComponent Profile { get { return Scene.GetPlayer().GetComponent<PlayerProfileComponent>(); } }

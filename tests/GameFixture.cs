@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using Game;
 using System.IO;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Ixtarex.Engine;
@@ -34,22 +37,26 @@ namespace Tests
 		protected virtual string Arguments { get { return "-Offline\n"; } }
 
 		/// <summary>
-		/// Runs frames as the native main loop does (MainLoop_Loop: UpdateScene with the frame time).
-		/// A level loads on a worker while frames go on; frames run on until it has loaded, as the
-		/// real loop's paced frames would.
+		/// Runs frames as the native main loop does: the UpdateScene that the application handed to
+		/// it, with the frame time of the game's framerate limit (30 a second). It is called here
+		/// without the native frame around it, so that an exception in a frame fails the test
+		/// instead of ending the test host. A level loads on a worker while frames go on; frames run
+		/// on until it has loaded, as the real loop's paced frames would.
 		/// </summary>
 		protected void Frames(int count)
 		{
 			for (int i = 0; i < count; i++)
 			{
-				MainLoop.Loop();
+				UpdateScene(1.0 / 30);
 				while (GameApplication.Instance.PlayMode == GameApplication.PlayModeType.Loading)
 				{
 					Thread.Sleep(1);
-					MainLoop.Loop();
+					UpdateScene(1.0 / 30);
 				}
 			}
 		}
+
+		static readonly Func<double, bool> UpdateScene = typeof(GameApplication).GetMethod("_UpdateScene", BindingFlags.Static | BindingFlags.NonPublic).CreateDelegate<Func<double, bool>>();
 
 		/// <summary>
 		/// The loaded level's scene, with its scene components.
@@ -67,6 +74,44 @@ namespace Tests
 				build(go);
 			go.FinishCreate();
 			return go;
+		}
+
+		/// <summary>
+		/// The local player's object and the gameplay object, as a level brings them (the player
+		/// first: the gameplay's currency manager finds it when it starts), with a HUD on the
+		/// gameplay if asked; then the level's script switches to the build phase.
+		/// </summary>
+		protected GameObject NewBase(bool hud = false)
+		{
+			var player = Scene.Root.AddGameObject(null, null, null, "Player", CreateOptions.SuspendCreate);
+			player.AddComponent<PlayerProfileComponent>().XP = new PlayerProfileComponent.XpResource();
+			player.AddComponent<ClanComponent>().DatabasePath = "Design/Siege_Data.xls";
+			player.AddComponent<RuneComponent>();
+			player.AddComponent<BoosterComponent>();
+			player.AddComponent<LootChestsComponent>();
+			player.AddComponent<VIPComponent>();
+			player.AddComponent<PetManagerComponent>();
+			player.AddComponent<VanguardComponent>().Table = "Vanguard";
+			player.AddComponent<TokenComponent>().DefaultTokens = new List<string>();
+			player.AddComponent<CardDeckComponent>().Table = "CardDeck";
+			var gameplay = Scene.Root.AddGameObject(null, null, null, "Gameplay", CreateOptions.SuspendCreate);
+			gameplay.AddComponent<ResourcesComponent>();
+			gameplay.AddComponent<AttackPhaseComponent>();
+			gameplay.AddComponent<CardManagerComponent>();
+			gameplay.AddComponent<AttackGridComponent>();
+			gameplay.AddComponent<GamePathfindingComponent>();
+			gameplay.AddComponent<ObjectTrackerComponent>();
+			gameplay.AddComponent<TroopsTypeComponent>();
+			gameplay.AddComponent<GemConverterComponent>().Table = "GemConverter";
+			gameplay.AddComponent<CurrencyManagerComponent>();
+			gameplay.AddComponent<SinglePlayerMapsComponent>().Chapters.Add(new SinglePlayerMapsComponent.ChapterInfo { ChapterNumber = 1 });
+			gameplay.AddComponent<ConstructorComponent>();
+			if (hud)
+				gameplay.AddComponent<HUDComponent>();
+			player.FinishCreate();
+			gameplay.FinishCreate();
+			Scene.GetGlobalComponent<PhaseComponent>().SwitchToBuildPhase();
+			return gameplay;
 		}
 
 		public void Dispose()
