@@ -433,12 +433,12 @@ namespace Game
 
         public object NativeGetAllOrbsCount()
         {
-            return new List<object>() { new KeyValuePair<string, int>("RockOrb", GetOrbs("RockOrb"))
-            ,new KeyValuePair<string, int>("WaterOrb", GetOrbs("WaterOrb"))
-            ,new KeyValuePair<string, int>("FireOrb", GetOrbs("FireOrb"))
-            ,new KeyValuePair<string, int>("WindOrb", GetOrbs("WindOrb"))
-            ,new KeyValuePair<string, int>("LightOrb", GetOrbs("LightOrb"))
-            ,new KeyValuePair<string, int>("DarkOrb", GetOrbs("DarkOrb"))};
+            return new List<object>() { new Pair<string, int>("RockOrb", GetOrbs("RockOrb"))
+            ,new Pair<string, int>("WaterOrb", GetOrbs("WaterOrb"))
+            ,new Pair<string, int>("FireOrb", GetOrbs("FireOrb"))
+            ,new Pair<string, int>("WindOrb", GetOrbs("WindOrb"))
+            ,new Pair<string, int>("LightOrb", GetOrbs("LightOrb"))
+            ,new Pair<string, int>("DarkOrb", GetOrbs("DarkOrb"))};
         }
     }
 }

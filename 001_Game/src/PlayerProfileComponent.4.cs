@@ -585,11 +585,13 @@ namespace Game
 	 	#endregion
 
 		/// <summary>
-		/// No kingdom pack is on sale in this version, so the menu never offers one.
+		/// A kingdom pack boosts the keep to the level of the CRM's "KingdomBoost_N" bundle, so the
+		/// menu offers one while the keep is below that level and no boost is running.
 		/// </summary>
 		bool NativeCanPurchaseKingdomPack(string packId)
 		{
-			return false;
+			var kingdomBoost = Scene.GetGameplay().GetComponent<KingdomBoostComponent>();
+			return kingdomBoost != null && !KingdomBoostComponent.IsBoostingKingdom(Scene) && KeepLevel < kingdomBoost.KingdomBoostKeepLevel;
 		}
 
 		/// <summary>

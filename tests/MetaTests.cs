@@ -1,0 +1,181 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Game;
+using Ixtarex.Engine;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// The meta jobs (cards, chests, store, events), each entered at the [RPC] method that its HUD
+	/// handler calls and run through the commander's frames.
+	/// </summary>
+	public class MetaTests : GameFixture
+	{
+		/// <summary>
+		/// A base as EconomyTests builds it (the player's object and the gameplay object created
+		/// together, then the build phase), with what a level gives the card manager: its table
+		/// and its card templates, here one common card "CardTest".
+		/// </summary>
+		public MetaTests()
+		{
+			var cardTemplate = Template.FromStream(new MemoryStream(Encoding.UTF8.GetBytes("""{ "Instances": [], "GameObjects": [{ "Rid": "1", "Name": "CardTest" }], "Components": [{ "Rid": "2", "ComponentType": "HealingPotionSpellComponent", "GameObject": "1", "CardType": "CardTest", "CardKind": "Normal" }] }""")));
+
+			var player = Scene.Root.AddGameObject(null, null, null, "Player", CreateOptions.SuspendCreate);
+			player.AddComponent<PlayerProfileComponent>();
+			player.AddComponent<ClanComponent>().DatabasePath = "Design/Siege_Data.xls";
+			player.AddComponent<RuneComponent>();
+			player.AddComponent<BoosterComponent>();
+			player.AddComponent<LootChestsComponent>();
+			player.AddComponent<VIPComponent>();
+			player.AddComponent<PetManagerComponent>();
+			player.AddComponent<VanguardComponent>().Table = "Vanguard";
+			player.AddComponent<TokenComponent>().DefaultTokens = new List<string>();
+			player.AddComponent<CardDeckComponent>().Table = "CardDeck";
+			NewObject("Gameplay", null, go =>
+			{
+				go.AddComponent<ResourcesComponent>();
+				go.AddComponent<AttackPhaseComponent>();
+				go.AddComponent<BuildPhaseComponent>();
+				var cards = go.AddComponent<CardManagerComponent>();
+				cards.Table = "Cards";
+				cards.CardsTemplate = new List<Template> { cardTemplate };
+				go.AddComponent<AttackGridComponent>();
+				go.AddComponent<GamePathfindingComponent>();
+				go.AddComponent<ObjectTrackerComponent>();
+				go.AddComponent<TroopsTypeComponent>();
+				go.AddComponent<GemConverterComponent>().Table = "GemConverter";
+				go.AddComponent<CurrencyManagerComponent>();
+				go.AddComponent<SinglePlayerMapsComponent>().Chapters.Add(new SinglePlayerMapsComponent.ChapterInfo { ChapterNumber = 1 });
+				go.AddComponent<ConstructorComponent>();
+			});
+			player.FinishCreate();
+			Scene.GetGlobalComponent<PhaseComponent>().SwitchToBuildPhase();
+			// A gold storage with 600 gold.
+			NewObject(null, null, go =>
+			{
+				go.AddComponent<HealthComponent>();
+				go.AddComponent<BuildingComponent>().IsBuilt = true;
+				var storage = go.AddComponent<GoldStorageComponent>();
+				storage.Capacity = 1000;
+				storage.Quantity = 600;
+			});
+		}
+
+		GameObject Player { get { return Scene.GetPlayer(); } }
+
+		int Gold { get { return (int)Scene.GetGameplay().GetComponent<ResourcesComponent>().GetResource(ResourcesComponent.ResourceType.Gold).Count; } }
+
+		/// <summary>
+		/// Calls a component's [RPC] method as its HUD handler does (some are not public).
+		/// </summary>
+		static bool Call(object component, string rpc, params object[] args)
+		{
+			return (bool)component.GetType().GetMethod(rpc, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(component, args);
+		}
+
+		/// <summary>
+		/// A regular pack (100 gold, 3 cards, crafted in a second) is paid when its command runs,
+		/// crafted once its time is up and collected into the collection; the deck is then
+		/// rearranged from the cards owned, and a rearrange that keeps a card not owned is refused.
+		/// </summary>
+		[Fact]
+		public void CraftedCardsAreCollectedAndRearrangedIntoTheDeck()
+		{
+			var crafter = NewObject(null, null, go =>
+			{
+				go.AddComponent<HealthComponent>();
+				go.AddComponent<BuildingComponent>().IsBuilt = true;
+				var component = go.AddComponent<CardCrafterComponent>();
+				component.RegularPackCraftingTime = 1f;
+				component.RegularPackRarities.Add(CardManagerComponent.CardRarity.Common);
+			}).GetComponent<CardCrafterComponent>();
+			var deck = Player.GetComponent<CardDeckComponent>();
+
+			Call(crafter, "StartCardCrafting", (int)CraftingType.Regular);
+			Frames(10);
+			Assert.True(crafter.Crafting);
+			Assert.Equal(500, Gold);
+
+			Frames(45);
+			Assert.Equal(new[] { "CardTest", "CardTest", "CardTest" }, crafter.CraftedCards);
+
+			Call(crafter, "CollectCardsCmd");
+			Frames(10);
+			Assert.Empty(crafter.CraftedCards);
+			Assert.Equal(3, deck.CardCollection.Count);
+
+			var none = new string[0];
+			Assert.False(deck.RearrangeDeck(new[] { "CardTest", "CardTest" }, new[] { "CardTest", "CardTest" }, none, none, none));
+			deck.RearrangeDeck(new[] { "CardTest" }, new[] { "CardTest", "CardTest" }, none, none, none);
+			Frames(10);
+			Assert.Single(deck.CardCollection);
+			Assert.Equal(2, deck.CardDeck.Count);
+		}
+
+		/// <summary>
+		/// A tier 1 chest draws only the rows with a chance in that tier (three gem rows of 5);
+		/// collecting it claims them and removes it.
+		/// </summary>
+		[Fact]
+		public void ACollectedLootChestGivesTheRowsOfItsTier()
+		{
+			var chests = Player.GetComponent<LootChestsComponent>();
+			chests.CreateRandomLootChestImmediatelyWithTier(1, "Test");
+
+			chests.CollectRewards(false, 0);
+			Frames(10);
+
+			Assert.Empty(chests.Chests);
+			Assert.Equal(15, Player.GetComponent<PlayerProfileComponent>().Gems);
+		}
+
+		/// <summary>
+		/// The store's catalogue as the CRM server's config brings it: 100 gems for 50 crowns. The
+		/// purchase is checked against the crowns, then paid and given in its frame. Crowns are
+		/// bought with an IAP, which stays unpaid here, so they are given to the player.
+		/// </summary>
+		[Theory]
+		[InlineData(50, true, 0, 100)]
+		[InlineData(49, false, 49, 0)]   // a crown short: refused, nothing taken or given
+		public void AStorePurchaseNeedsItsCrownPrice(int crowns, bool bought, int crownsLeft, int gems)
+		{
+			Scene.CRM.SetCRMData("""{"crmChanged":true,"crmconfig":"{\"offline_store\":{\"prices\":[{\"name\":\"Gem\",\"quantity\":100,\"billing_methods\":[{\"name\":\"crowns\",\"type\":\"virtual\",\"price\":[{\"currency\":\"Crown\",\"price\":50}]}]}]}}"}""");
+			var vip = Player.GetComponent<VIPComponent>();
+			vip.AddCrowns(crowns);
+
+			Assert.Equal(bought, Scene.OfflineStore.BuyItem("Gem", 1));
+			Frames(10);
+
+			Assert.Equal(crownsLeft, vip.Crowns);
+			Assert.Equal(gems, Player.GetComponent<PlayerProfileComponent>().Gems);
+		}
+
+		/// <summary>
+		/// The event list that the CRM server's answer carries, with a vanguard maintenance
+		/// window: the ResetSEMEvents server command arrives as the server's response packet is
+		/// executed and runs in its frame. The vanguard (named in any case) is closed inside the
+		/// window only.
+		/// </summary>
+		[Theory]
+		[InlineData(-60, 60, true)]
+		[InlineData(60, 120, false)]    // not yet started
+		[InlineData(-120, -60, false)]  // over
+		public void AMaintenanceWindowClosesItsFeature(int startSeconds, int endSeconds, bool closed)
+		{
+			var now = Scene.Commander.TimeStamp;
+			string date(int seconds) => now.AddSeconds(seconds).ToString("yyyy'-'MM'-'dd' 'HH':'mm':'ss'Z'");
+			string events = "[{\"event_type\":\"MAINTENANCE\",\"id\":\"m1\",\"start_date\":\"" + date(startSeconds) + "\",\"end_date\":\"" + date(endSeconds) + "\",\"applies_to\":[\"vanguard\"]}]";
+
+			var command = new RPC("ResetSEMEvents", Scene.TimeLimitedEvents, new ServerData(Scene));
+			new RPC("ServerCommandResponse", Scene.Synchronization, command, new List<object> { events }).Execute();
+			Frames(10);
+
+			Assert.Single(Scene.TimeLimitedEvents.Events);
+			Assert.Equal(closed, MaintenanceEvent.IsInMaintenance(Scene, MaintenanceEvent.Maintenancable.Vanguard));
+		}
+	}
+}
