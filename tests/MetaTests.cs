@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Text;
 using Game;
@@ -17,8 +16,9 @@ namespace Tests
 	{
 		/// <summary>
 		/// A base as EconomyTests builds it (the player's object and the gameplay object created
-		/// together, then the build phase), with what a level gives the card manager: its table
-		/// and its card templates, here one common card "CardTest".
+		/// together, then the build phase), with the build phase's component that the card
+		/// collection reads, what a level gives the card manager (its table and its card
+		/// templates, here one common card "CardTest") and a gold storage holding 600 gold.
 		/// </summary>
 		public MetaTests()
 		{
@@ -54,7 +54,6 @@ namespace Tests
 			});
 			player.FinishCreate();
 			Scene.GetGlobalComponent<PhaseComponent>().SwitchToBuildPhase();
-			// A gold storage with 600 gold.
 			NewObject(null, null, go =>
 			{
 				go.AddComponent<HealthComponent>();
@@ -72,15 +71,15 @@ namespace Tests
 		/// <summary>
 		/// Calls a component's [RPC] method as its HUD handler does (some are not public).
 		/// </summary>
-		static bool Call(object component, string rpc, params object[] args)
+		static void Call(object component, string rpc, params object[] args)
 		{
-			return (bool)component.GetType().GetMethod(rpc, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(component, args);
+			component.GetType().GetMethod(rpc, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(component, args);
 		}
 
 		/// <summary>
 		/// A regular pack (100 gold, 3 cards, crafted in a second) is paid when its command runs,
 		/// crafted once its time is up and collected into the collection; the deck is then
-		/// rearranged from the cards owned, and a rearrange that keeps a card not owned is refused.
+		/// rearranged from the cards owned, and a rearrange that keeps more cards than owned is refused.
 		/// </summary>
 		[Fact]
 		public void CraftedCardsAreCollectedAndRearrangedIntoTheDeck()
@@ -117,20 +116,21 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// A tier 1 chest draws only the rows with a chance in that tier (three gem rows of 5);
-		/// collecting it claims them and removes it.
+		/// A tier 2 chest draws only the rows with a chance in that tier's column (three draws of
+		/// the 10 magic dust row, none of the gem row); collecting it claims them and removes it.
 		/// </summary>
 		[Fact]
 		public void ACollectedLootChestGivesTheRowsOfItsTier()
 		{
 			var chests = Player.GetComponent<LootChestsComponent>();
-			chests.CreateRandomLootChestImmediatelyWithTier(1, "Test");
+			chests.CreateRandomLootChestImmediatelyWithTier(2, "Test");
 
 			chests.CollectRewards(false, 0);
 			Frames(10);
 
 			Assert.Empty(chests.Chests);
-			Assert.Equal(15, Player.GetComponent<PlayerProfileComponent>().Gems);
+			Assert.Equal(30, Player.GetComponent<CardDeckComponent>().MagicDust);
+			Assert.Equal(0, Player.GetComponent<PlayerProfileComponent>().Gems);
 		}
 
 		/// <summary>
