@@ -79,9 +79,10 @@ namespace Tests
 		/// <summary>
 		/// The local player's object and the gameplay object, as a level brings them (the player
 		/// first: the gameplay's currency manager finds it when it starts), with a HUD on the
-		/// gameplay if asked; then the level's script switches to the build phase.
+		/// gameplay or other components that a test's level gives it (build); then the level's script
+		/// switches to the build phase.
 		/// </summary>
-		protected GameObject NewBase(bool hud = false)
+		protected GameObject NewBase(Action<GameObject> build = null)
 		{
 			var player = Scene.Root.AddGameObject(null, null, null, "Player", CreateOptions.SuspendCreate);
 			player.AddComponent<PlayerProfileComponent>().XP = new PlayerProfileComponent.XpResource();
@@ -106,8 +107,8 @@ namespace Tests
 			gameplay.AddComponent<CurrencyManagerComponent>();
 			gameplay.AddComponent<SinglePlayerMapsComponent>().Chapters.Add(new SinglePlayerMapsComponent.ChapterInfo { ChapterNumber = 1 });
 			gameplay.AddComponent<ConstructorComponent>();
-			if (hud)
-				gameplay.AddComponent<HUDComponent>();
+			if (build != null)
+				build(gameplay);
 			player.FinishCreate();
 			gameplay.FinishCreate();
 			Scene.GetGlobalComponent<PhaseComponent>().SwitchToBuildPhase();

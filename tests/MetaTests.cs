@@ -15,8 +15,7 @@ namespace Tests
 	public class MetaTests : GameFixture
 	{
 		/// <summary>
-		/// A base as EconomyTests builds it (the player's object and the gameplay object created
-		/// together, then the build phase), with the build phase's component that the card
+		/// The base that a level brings, with the build phase's component that the card
 		/// collection reads, what a level gives the card manager (its table and its card
 		/// templates, here one common card "CardTest") and a gold storage holding 600 gold.
 		/// </summary>
@@ -24,36 +23,13 @@ namespace Tests
 		{
 			var cardTemplate = Template.FromStream(new MemoryStream(Encoding.UTF8.GetBytes("""{ "Instances": [], "GameObjects": [{ "Rid": "1", "Name": "CardTest" }], "Components": [{ "Rid": "2", "ComponentType": "HealingPotionSpellComponent", "GameObject": "1", "CardType": "CardTest", "CardKind": "Normal" }] }""")));
 
-			var player = Scene.Root.AddGameObject(null, null, null, "Player", CreateOptions.SuspendCreate);
-			player.AddComponent<PlayerProfileComponent>();
-			player.AddComponent<ClanComponent>().DatabasePath = "Design/Siege_Data.xls";
-			player.AddComponent<RuneComponent>();
-			player.AddComponent<BoosterComponent>();
-			player.AddComponent<LootChestsComponent>();
-			player.AddComponent<VIPComponent>();
-			player.AddComponent<PetManagerComponent>();
-			player.AddComponent<VanguardComponent>().Table = "Vanguard";
-			player.AddComponent<TokenComponent>().DefaultTokens = new List<string>();
-			player.AddComponent<CardDeckComponent>().Table = "CardDeck";
-			NewObject("Gameplay", null, go =>
+			NewBase(go =>
 			{
-				go.AddComponent<ResourcesComponent>();
-				go.AddComponent<AttackPhaseComponent>();
 				go.AddComponent<BuildPhaseComponent>();
-				var cards = go.AddComponent<CardManagerComponent>();
+				var cards = go.GetComponent<CardManagerComponent>();
 				cards.Table = "Cards";
 				cards.CardsTemplate = new List<Template> { cardTemplate };
-				go.AddComponent<AttackGridComponent>();
-				go.AddComponent<GamePathfindingComponent>();
-				go.AddComponent<ObjectTrackerComponent>();
-				go.AddComponent<TroopsTypeComponent>();
-				go.AddComponent<GemConverterComponent>().Table = "GemConverter";
-				go.AddComponent<CurrencyManagerComponent>();
-				go.AddComponent<SinglePlayerMapsComponent>().Chapters.Add(new SinglePlayerMapsComponent.ChapterInfo { ChapterNumber = 1 });
-				go.AddComponent<ConstructorComponent>();
 			});
-			player.FinishCreate();
-			Scene.GetGlobalComponent<PhaseComponent>().SwitchToBuildPhase();
 			NewObject(null, null, go =>
 			{
 				go.AddComponent<HealthComponent>();

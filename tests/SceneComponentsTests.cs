@@ -28,7 +28,7 @@ namespace Tests
 		[Fact]
 		public void TheHUDStartsInALevel()
 		{
-			Assert.True(NewBase(hud: true).GetComponent<HUDComponent>().Active);
+			Assert.True(NewBase(go => go.AddComponent<HUDComponent>()).GetComponent<HUDComponent>().Active);
 		}
 	}
 }
