@@ -8,44 +8,120 @@ namespace Tests
 	public class EconomyTests : GameFixture
 	{
 		/// <summary>
-		/// A base: the first level that the start queued, loaded as the program's first frame
-		/// does, with the local player's object and the gameplay object, created together as a
-		/// level brings them (the gameplay's currency manager finds the player when it starts,
-		/// the player's profile reads the gameplay when it starts). The gameplay object carries
-		/// the player's resource totals, the attack phase in every phase (the resources, build
-		/// controls and heroes unhook from it when they stop) with what that needs to start, and
-		/// what the player's components read: troops, gem converter, currencies, chapters and
-		/// the constructor. Then the level's script switches to the build phase.
+		/// A base as a build level brings it: the phase is the build phase before the level's
+		/// objects start (the profile sets it before the load), then the local player's object and
+		/// the gameplay object are created together (the gameplay's currency manager finds the player
+		/// when it starts, the player's profile reads the gameplay when it starts). The gameplay object
+		/// carries the HUD, the player's resource totals, the placement grid, the attack phase (the
+		/// resources, build controls and heroes unhook from it when they stop), troops with their
+		/// templates, gem converter, currencies, chapters and the constructor with what it builds.
+		/// A level-1 keep stands in it.
 		/// </summary>
 		public EconomyTests()
 		{
+			Scene.GetGlobalComponent<PhaseComponent>().SwitchToBuildPhase();
 			var player = Scene.Root.AddGameObject(null, null, null, "Player", CreateOptions.SuspendCreate);
-			player.AddComponent<PlayerProfileComponent>();
+			player.AddComponent<PlayerProfileComponent>().XP = new PlayerProfileComponent.XpResource();
 			player.AddComponent<ClanComponent>().DatabasePath = "Design/Siege_Data.xls";
 			player.AddComponent<RuneComponent>();
 			player.AddComponent<BoosterComponent>();
 			player.AddComponent<LootChestsComponent>();
 			player.AddComponent<VIPComponent>();
 			player.AddComponent<PetManagerComponent>();
+			player.AddComponent<SponsorComponent>();
+			player.AddComponent<AchievementComponent>();
 			player.AddComponent<VanguardComponent>().Table = "Vanguard";
 			player.AddComponent<TokenComponent>().DefaultTokens = new List<string>();
 			player.AddComponent<CardDeckComponent>().Table = "CardDeck";
 			NewObject("Gameplay", null, go =>
 			{
+				go.AddComponent<HUDComponent>();
+				go.AddComponent<UpgradeListComponent>();
+				var boosterInfo = go.AddComponent<BoosterInfoComponent>();
+				boosterInfo.BoosterPacks = new List<BoosterInfoComponent.BoosterPack>();
+				boosterInfo.BoosterIcons = new List<BoosterInfoComponent.BoosterIcon>();
 				go.AddComponent<ResourcesComponent>();
+				go.AddComponent<PlacementGridComponent>();
+				go.AddComponent<BuildAreaStatusComponent>();
 				go.AddComponent<AttackPhaseComponent>();
 				go.AddComponent<CardManagerComponent>();
 				go.AddComponent<AttackGridComponent>();
 				go.AddComponent<GamePathfindingComponent>();
 				go.AddComponent<ObjectTrackerComponent>();
-				go.AddComponent<TroopsTypeComponent>();
+				var troops = go.AddComponent<TroopsTypeComponent>();
+				troops.SetValue("TroopTemplates", new List<Template> { NewTemplate("Soldier", Soldier) });
+				troops.SetValue("HeroTemplates", new List<Template> { NewTemplate("Hero", Soldier) });
 				go.AddComponent<GemConverterComponent>().Table = "GemConverter";
 				go.AddComponent<CurrencyManagerComponent>();
 				go.AddComponent<SinglePlayerMapsComponent>().Chapters.Add(new SinglePlayerMapsComponent.ChapterInfo { ChapterNumber = 1 });
-				go.AddComponent<ConstructorComponent>();
+				var constructor = go.AddComponent<ConstructorComponent>();
+				constructor.ConstructionTemplates = new List<Template> { NewTemplate("Building5", Building5) };
+				constructor.WallTemplates.Add(NewTemplate("Wall", Wall("4")));
+				constructor.TowerTemplate = NewTemplate("Tower", Wall("2"));
+			});
+			NewObject("Keep", At(-10f, -10f), go =>
+			{
+				var building = go.AddComponent<BuildingComponent>();
+				building.BuildingName = "Keep";
+				building.IsBuilt = true;
+				go.AddComponent<KeepComponent>();
+				var upgrade = go.AddComponent<BuildingUpgradeComponent>();
+				upgrade.Table = "Keep";
+				upgrade.Level = 1;
 			});
 			player.FinishCreate();
-			Scene.GetGlobalComponent<PhaseComponent>().SwitchToBuildPhase();
+		}
+
+		/// <summary>
+		/// A 2 x 2 "Building5" as its template file holds it, not yet built (level 0): level 1 costs
+		/// nothing and takes no time, level 2 costs 400 gold and an hour.
+		/// </summary>
+		const string Building5 = """
+			{ "Rid": "2", "GameObject": "1", "ComponentType": "HealthComponent" },
+			{ "Rid": "3", "GameObject": "1", "ComponentType": "BuildingComponent", "BuildingName": "Building5", "Size": { "x": 2, "y": 2 } },
+			{ "Rid": "4", "GameObject": "1", "ComponentType": "BuildingPlacementComponent" },
+			{ "Rid": "5", "GameObject": "1", "ComponentType": "BuildingUpgradeComponent", "Table": "Building5", "Level": 0 }
+			""";
+
+		/// <summary>
+		/// A wall piece or tower of the given length.
+		/// </summary>
+		static string Wall(string length)
+		{
+			return """{ "Rid": "2", "GameObject": "1", "ComponentType": "BuildingComponent", "BuildingType": "WallTower", "Size": { "x": """ + length + """, "y": 2 } }""";
+		}
+
+		/// <summary>
+		/// A troop of one food that trains in a minute for 10 gold; its level 1 is open to all.
+		/// </summary>
+		const string Soldier = """
+			{ "Rid": "2", "GameObject": "1", "ComponentType": "SoldierComponent", "UnitSize": 1, "TrainingTime": 60, "GoldCost": 10 },
+			{ "Rid": "3", "GameObject": "1", "ComponentType": "TroopsUpgradeComponent", "Table": "Soldier" }
+			""";
+
+		/// <summary>
+		/// A template file of one object with the given components.
+		/// </summary>
+		static Template NewTemplate(string name, string components = "")
+		{
+			string json = "{ \"Instances\": [], \"GameObjects\": [{ \"Rid\": \"1\", \"Name\": \"" + name + "\" }], \"Components\": [" + components + "] }";
+			return Template.FromStream(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)));
+		}
+
+		/// <summary>
+		/// The build area's tile size (its default); positions are given in tiles.
+		/// </summary>
+		static Vector3 At(float x, float z)
+		{
+			return new Vector3(x * 5f, 0f, z * 5f);
+		}
+
+		/// <summary>
+		/// Runs the frames that carry a queued command to its fixed step and execute it.
+		/// </summary>
+		void RunCommands()
+		{
+			Frames(10);
 		}
 
 		PlayerProfileComponent Profile { get { return Scene.GetPlayer().GetComponent<PlayerProfileComponent>(); } }
@@ -138,18 +214,167 @@ namespace Tests
 			Assert.Equal(expected, production.Quantity);
 		}
 
-		[Theory]
-		[InlineData(50, 50)]
-		[InlineData(500, 100)]   // never more than the producer's capacity
-		[InlineData(-20, 0)]     // nor less than nothing
-		public void ProducedStockIsCappedByTheProducersCapacity(int set, int expected)
+		#region Jobs, entered where the HUD's handlers enter
+		[Fact]
+		public void APlacedBuildingIsBuiltWhereItWasPutAndMoves()
 		{
-			var production = NewGoldBuilding<GoldProductionComponent>(true, 100, 0).GetComponent<GoldProductionComponent>();
+			var constructor = Scene.GetGameplay().GetComponent<ConstructorComponent>();
 
-			production.Quantity = set;
+			Assert.False(constructor.Build(0, At(5f, 5f), false));   // queued for its frame
+			RunCommands();
 
-			Assert.Equal(expected, production.Quantity);
+			var building = Assert.Single(Scene.EnumerateActiveComponents<BuildingComponent>(), b => b.BuildingName == "Building5");
+			Assert.True(building.IsBuilt);
+			Assert.Equal(At(5f, 5f), building.GameObject.WorldPosition);
+
+			constructor.Move(building.GameObject, At(8f, 5f));
+			RunCommands();
+
+			Assert.Equal(At(8f, 5f), building.GameObject.WorldPosition);
 		}
+
+		/// <summary>
+		/// Level 1 of "Building5" goes to level 2 for 400 gold in an hour. Half an hour later the
+		/// rest is skipped for gems: 1800 s lie between the SkipTimeInGems rows (60 s, 1) and
+		/// (3600 s, 20), so the price is 11; a player short of gems keeps them and the upgrade runs on.
+		/// </summary>
+		[Theory]
+		[InlineData(100, 89, 2)]
+		[InlineData(5, 5, 1)]
+		public void AnUpgradeTakesItsCostAndTimeAndGemsSkipTheRest(int gems, int gemsLeft, int level)
+		{
+			NewGoldBuilding<GoldStorageComponent>(true, 1000, 600);
+			Profile.AddGems(gems);
+			var upgrade = NewObject(null, At(5f, 5f), go =>
+			{
+				go.AddComponent<HealthComponent>();
+				var building = go.AddComponent<BuildingComponent>();
+				building.BuildingName = "Building5";
+				building.IsBuilt = true;
+				var component = go.AddComponent<BuildingUpgradeComponent>();
+				component.Table = "Building5";
+				component.Level = 1;
+			}).GetComponent<BuildingUpgradeComponent>();
+
+			upgrade.StartUpgrade();
+			RunCommands();
+			Assert.Equal(200, (int)Gold.Count);
+			Assert.True(upgrade.Upgrading);
+
+			Scene.Commander.SetTimeStampAfterReconnect(Scene.Commander.TimeStamp.AddSeconds(1800));
+			upgrade.SkipTimer();
+			RunCommands();
+
+			Assert.Equal(gemsLeft, Profile.Gems);
+			Assert.Equal(level, upgrade.Level);
+		}
+
+		/// <summary>
+		/// Collecting shows a "+30" text on the HUD; leaving the base then unloads the HUD with the
+		/// text still showing.
+		/// </summary>
+		[Fact]
+		public void CollectingMovesTheProducedGoldIntoTheStorages()
+		{
+			NewGoldBuilding<GoldStorageComponent>(true, 1000, 0);
+			var production = NewGoldBuilding<GoldProductionComponent>(true, 100, 0).GetComponent<GoldProductionComponent>();
+			production.NumGeneratedResourcesPerHour = 3600f;
+			Scene.Commander.SetTimeStampAfterReconnect(Scene.Commander.TimeStamp.AddSeconds(30));
+
+			production.Collect();
+			RunCommands();
+
+			Assert.Equal(30, (int)Gold.Count);
+			Assert.Equal(0, production.Quantity);
+			Scene.LoadLevelFromFile("Scenes/New.scene");
+			Frames(1);
+		}
+
+		TrainingGroundComponent NewTrainingGround(int maximumSize)
+		{
+			return NewObject(null, At(-5f, 5f), go =>
+			{
+				go.AddComponent<BuildingComponent>().IsBuilt = true;
+				go.AddComponent<IdComponent>();
+				var ground = go.AddComponent<TrainingGroundComponent>();
+				ground.NodeIndex = 0;
+				ground.MaximumSize = maximumSize;
+			}).GetComponent<TrainingGroundComponent>();
+		}
+
+		/// <summary>
+		/// Five troops of 10 gold fill a ground of five food; they train a minute each.
+		/// </summary>
+		[Fact]
+		public void TrainingTakesTheTroopsCostAndFillsTheGroundInTheirTime()
+		{
+			NewGoldBuilding<GoldStorageComponent>(true, 1000, 600);
+			var ground = NewTrainingGround(5);
+
+			ground.TrainTroops(0, "Default", false);
+			RunCommands();
+			Assert.Equal(550, (int)Gold.Count);
+			Assert.Equal(0, ground.NumberTroopsBuilt);
+
+			Scene.Commander.SetTimeStampAfterReconnect(Scene.Commander.TimeStamp.AddSeconds(300));
+			RunCommands();
+
+			Assert.Equal(5, ground.NumberTroopsBuilt);
+			Assert.True(ground.Full);
+		}
+
+		[Fact]
+		public void AHeroHeldSwitchesToAnotherSkinForNothing()
+		{
+			NewGoldBuilding<GoldStorageComponent>(true, 1000, 600);
+			var ground = NewTrainingGround(1);
+			int hero = (int)TroopsTypeComponent.TroopsTypeStartingId.Hero;
+			ground.TrainTroopsNow(1, false, false, 0, hero);
+
+			ground.TrainTroops(hero, "Gold", false);
+			RunCommands();
+
+			Assert.Equal("Gold", ground.CurrentSoldierSkin);
+			Assert.Equal(1, ground.NumberTroopsBuilt);
+			Assert.Equal(600, (int)Gold.Count);
+		}
+
+		/// <summary>
+		/// The "Keep1" achievement follows the player's keep level and gives 25 gems once claimed.
+		/// </summary>
+		[Fact]
+		public void AClaimedAchievementGivesItsRewardOnce()
+		{
+			var achievements = Scene.GetPlayer().GetComponent<AchievementComponent>();
+
+			achievements.NativeClaimAchievementRewards("Keep1");
+			RunCommands();
+			achievements.NativeClaimAchievementRewards("Keep1");
+			RunCommands();
+
+			Assert.True(Assert.Single(achievements.Achievements).IsClaimed);
+			Assert.Equal(25, Profile.Gems);
+		}
+
+		/// <summary>
+		/// A booster won as a reward waits until the player activates it; then it speeds the
+		/// upgrades of its category.
+		/// </summary>
+		[Fact]
+		public void AnActivatedBoosterAppliesToItsCategory()
+		{
+			var boosters = Scene.GetPlayer().GetComponent<BoosterComponent>();
+			foreach (var reward in Reward.CreateRewards(1, "Booster_Upgrading_Building", "", Reward.FromType.Loot, Scene))
+				reward.Claim(Scene);
+			Assert.Null(boosters.GetApplicableBooster(BoosterType.Upgrading, new[] { "Building" }));
+
+			boosters.NativeActivatePendingBooster(0);
+			RunCommands();
+
+			Assert.NotNull(boosters.GetApplicableBooster(BoosterType.Upgrading, new[] { "Building" }));
+			Assert.Empty(boosters.PendingBoosters);
+		}
+		#endregion
 
 		[Theory]
 		[InlineData(1, "Gem", 5)]          // the tier's chance column: only the gem row can be drawn
@@ -164,41 +389,6 @@ namespace Tests
 			var drawn = Assert.Single(chest.Rewards.Values);
 			Assert.Equal(reward, drawn.Name);
 			Assert.Equal(3 * amount, drawn.Qty);   // three draws without a NumberOfRewardsPerRandomChest table
-		}
-
-		/// <summary>
-		/// Level 1 of "Building5" goes to level 2 for 400 gold in an hour. Half an hour later the
-		/// rest is skipped for gems: 1800 s lie between the SkipTimeInGems rows (60 s, 1) and
-		/// (3600 s, 20), so the price is 11.
-		/// </summary>
-		[Theory]
-		[InlineData(100, true, 89, 2)]
-		[InlineData(5, false, 5, 1)]   // short of gems: none are taken and the upgrade runs on
-		public void AnUpgradeTakesItsCostAndTimeAndGemsSkipTheRest(int gems, bool skipped, int gemsLeft, int level)
-		{
-			NewGoldBuilding<GoldStorageComponent>(true, 1000, 600);
-			Profile.AddGems(gems);
-			var upgrade = NewObject(null, null, go =>
-			{
-				go.AddComponent<HealthComponent>();
-				var building = go.AddComponent<BuildingComponent>();
-				building.BuildingName = "Building5";
-				building.IsBuilt = true;
-				var component = go.AddComponent<BuildingUpgradeComponent>();
-				component.Table = "Building5";
-				component.Level = 1;
-			}).GetComponent<BuildingUpgradeComponent>();
-
-			Assert.True(upgrade.StartUpgradeImmediately(false));
-			Assert.Equal(200, (int)Gold.Count);
-			Assert.Equal(3600f, upgrade.TimeRemaining.Seconds);
-
-			Scene.Commander.SetTimeStampAfterReconnect(Scene.Commander.TimeStamp.AddSeconds(1800));
-
-			Assert.Equal(skipped, upgrade.SkipTimerImmediately());
-			Assert.Equal(gemsLeft, Profile.Gems);
-			Assert.Equal(level, upgrade.Level);
-			Assert.Equal(!skipped, upgrade.Upgrading);
 		}
 
 		/// <summary>

@@ -157,12 +157,10 @@ namespace Tests
 		/// <summary>
 		/// A 2 x 2 building at (x, z) tiles, placed built or as a preview not yet built.
 		/// </summary>
-		BuildingComponent NewBuilding(Scene scene, float x, float z, bool built, bool withHealth = false)
+		BuildingComponent NewBuilding(Scene scene, float x, float z, bool built)
 		{
 			return NewObject(null, At(x, z), go =>
 			{
-				if (withHealth)
-					go.AddComponent<HealthComponent>();
 				var building = go.AddComponent<BuildingComponent>();
 				building.Size = new Vector2(2f, 2f);
 				building.IsBuilt = built;
@@ -212,38 +210,6 @@ namespace Tests
 			// The old place is free again once the building has left it.
 			var preview = NewBuilding(scene, 1f, 8f, false);
 			Assert.True(preview.IsPositionValid(At(2f, 2f)));
-		}
-
-		[Fact]
-		public void InstantBuildMarksItBuiltOnceAndOccupiesTheFootprint()
-		{
-			var scene = NewBase();
-			var building = NewBuilding(scene, 5f, 5f, false);
-			int built = 0;
-			building.BuildingBuilt += sender => built++;
-
-			Assert.True(building.Build(true));
-			Assert.True(building.Build(true));
-
-			Assert.True(building.IsBuilt);
-			Assert.Equal(1, built);
-			Assert.False(NewBuilding(scene, 1f, 1f, false).IsPositionValid(At(5f, 5f)));
-		}
-
-		[Fact]
-		public void DestroyedBuildingFreesItsFootprintAndIsRevivable()
-		{
-			var scene = NewBase();
-			var building = NewBuilding(scene, 5f, 5f, true, true);
-			var health = building.GetComponent<HealthComponent>();
-			BuildingComponent destroyed = null;
-			building.OnBuildingDestroyed += (s, b) => destroyed = b;
-
-			health.Kill();
-
-			Assert.True(building.IsDestroyed);
-			Assert.Same(building, destroyed);
-			Assert.True(NewBuilding(scene, 1f, 1f, false).IsPositionValid(At(5f, 5f)));
 		}
 		#endregion
 

@@ -233,7 +233,7 @@ namespace Game
         private bool showingOpponentPopup;
         #endregion
 
-        private Dictionary<string, ASCharacter> floatingElementManagers;
+        private Dictionary<string, ASCharacter> floatingElementManagers = new Dictionary<string, ASCharacter>();
         /// <summary>
         /// Readonly fixes only the list reference. Its contents still change freely.
         /// </summary>

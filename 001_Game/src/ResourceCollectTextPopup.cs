@@ -6,7 +6,7 @@ namespace Game
     /// <summary>
     /// The "+amount" text shown over a building when resources are collected or looted. It
     /// follows its world point on screen while rising, and removes itself after its lifetime.
-    /// The HUD calls Update every frame; OnRemove tells it the text is gone.
+    /// The HUD calls Update every frame; OnRemove tells it the text has run its lifetime.
     /// </summary>
     class ResourceCollectTextPopup
     {
@@ -51,6 +51,8 @@ namespace Game
             if (time >= LifeTime)
             {
                 Remove();
+                if (OnRemove != null)
+                    OnRemove();
                 return;
             }
 
@@ -64,9 +66,6 @@ namespace Game
 
             removed = true;
             element.Dispose();
-
-            if (OnRemove != null)
-                OnRemove();
         }
 
         private object Data()

@@ -716,6 +716,7 @@ namespace Game
 			return TrainTroops(troopType, skin, false);
 		}
 
+		[RPC]
 		private bool SwitchSkin(string skin)
 		{
 			if (!this.Command("SwitchSkin", skin))

@@ -515,7 +515,7 @@ namespace Game
                     //if level 1 then we are looking at an unlocked troop. Otherwise, we're checking that we meet the requirements
                     info.Locked = upgrade.Level == 1 ? !upgrade.CanUpgradeToLevel(UpgradeConditions.KeepLevelRequired | UpgradeConditions.BlacksmithLevelRequired
                         | UpgradeConditions.BarrackLevelRequired | UpgradeConditions.AltarLevelRequired
-                        | UpgradeConditions.ChapterCompleted | UpgradeConditions.ItemInInventory | UpgradeConditions.GuildWarshipLevelRequired | UpgradeConditions.VIPLevelRequired, out conditionsForLocked, 1) : false;
+                        | UpgradeConditions.ChapterCompleted | UpgradeConditions.ItemInInventory | UpgradeConditions.GuildWarshipLevelRequired | UpgradeConditions.VIPLevelRequired, out conditionsForLocked, 1, false, Scene) : false;
 
                     info.conditionsForLocked = conditionsForLocked;
                 }
