@@ -92,6 +92,8 @@ namespace Tests
 			player.AddComponent<LootChestsComponent>();
 			player.AddComponent<VIPComponent>();
 			player.AddComponent<PetManagerComponent>();
+			player.AddComponent<SponsorComponent>();
+			player.AddComponent<AchievementComponent>();
 			player.AddComponent<VanguardComponent>().Table = "Vanguard";
 			player.AddComponent<TokenComponent>().DefaultTokens = new List<string>();
 			player.AddComponent<CardDeckComponent>().Table = "CardDeck";
