@@ -582,6 +582,15 @@ namespace Game
 
             if (OnBuildingDestroyed != null)
                 OnBuildingDestroyed(this, this);
+
+            // In an attack the raid score counts the building before the attack phase checks for a win.
+            if (Scene.GetGlobalComponent<PhaseComponent>().CurrentPhase == PhaseComponent.Phase.Attack)
+            {
+                var raidScoreManager = Scene.GetGameplay().GetComponent<RaidScoreManagerComponent>();
+                if (raidScoreManager != null)
+                    raidScoreManager.OnBuildingDestroyed(this);
+                Scene.GetGameplay().GetComponent<AttackPhaseComponent>().OnBuildingDestroyed(this);
+            }
         }
 
         private void OnRevive(GameObject go)

@@ -55,9 +55,15 @@ namespace Ixtarex.Collections
 			return true;
 		}
 
+		/// <summary>
+		/// Walks a copy, so items may be added or removed meanwhile: added ones come on the next
+		/// walk, removed ones are skipped.
+		/// </summary>
 		public IEnumerator<T> GetEnumerator()
 		{
-			return items.GetEnumerator();
+			foreach (var item in items.ToArray())
+				if (members.Contains(item))
+					yield return item;
 		}
 
 		IEnumerator IEnumerable.GetEnumerator()
