@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Game;
-using Game.Ai;
-using Game.Ai.Action;
 using Ixtarex.Engine;
 using Xunit;
 
@@ -150,5 +148,113 @@ namespace Tests
 			Assert.Equal(3, profile.GetStarsCountForMission(Scene.CurrentLevelPath));
 			Assert.Equal(15 + 25 + 50, profile.XPWonDuringBattle);
 		}
+		#region Rules the battle jobs rest on
+		[Fact]
+		public void ModifiersMultiplyAnEqualOneMergesAndFlagsApplyToEveryKindTheyName()
+		{
+			var stack = new SpeedModifierStack();
+			stack.AddModifier(SpeedModifier.Tar, 0.5f);
+			stack.AddModifier(SpeedModifier.Frost, 0.8f);
+			Assert.Equal(0.4f, stack.Value, 4);
+
+			// Same type and value: merged. Same type, other value: a second modifier.
+			stack.AddModifier(SpeedModifier.Tar, 0.5f);
+			Assert.Equal(0.4f, stack.Value, 4);
+			stack.AddModifier(SpeedModifier.Tar, 0.25f);
+			Assert.Equal(0.1f, stack.Value, 4);
+			stack.RemoveModifier(SpeedModifier.Tar, 0.5f);
+			Assert.Equal(0.2f, stack.Value, 4);
+
+			var flags = new ModifierStack<TrackedObject>();
+			flags.AddModifier(TrackedObject.AllSoldiers, 0.5f);
+			flags.AddModifier(TrackedObject.DefendingBuilding, 0.1f);
+			Assert.Equal(0.5f, flags.GetValueFor(TrackedObject.AttackingSoldier));
+			Assert.Equal(0.1f, flags.GetValueFor(TrackedObject.DefendingBuilding));
+			Assert.Equal(1f, flags.GetValueFor(TrackedObject.AttackingBuilding));
+			Assert.Throws<System.InvalidOperationException>(() => new SpeedModifierStack().GetValueFor(SpeedModifier.Tar));
+		}
+
+		[Theory]
+		[InlineData(5f, 1f)]     // the longer duration wins: gone after 5 s
+		[InlineData(null, 2f)]   // an unlimited one makes the merged modifier unlimited
+		public void MergedTimedModifierKeepsTheLongerDurationAndStopsOnce(float? secondSeconds, float valueAfterSixSeconds)
+		{
+			var stack = new SpeedModifierStack();
+			int stopped = 0;
+			stack.AddModifier(SpeedModifier.Haste, 2f, ConstantTime.FromSeconds(3f), () => stopped++);
+			stack.AddModifier(SpeedModifier.Haste, 2f, secondSeconds.HasValue ? ConstantTime.FromSeconds(secondSeconds.Value) : (ConstantTime?)null);
+
+			stack.Update(ConstantTime.FromSeconds(4f));
+			Assert.Equal(2f, stack.Value);
+			stack.Update(ConstantTime.FromSeconds(2f));
+
+			Assert.Equal(valueAfterSixSeconds, stack.Value);
+			Assert.Equal(valueAfterSixSeconds == 1f ? 1 : 0, stopped);
+		}
+
+		/// <summary>
+		/// 100 at the centre falling to half at the radius (10): 75 at 5, no less than 50 beyond;
+		/// every damage modifier on the target scales it and the dead take nothing.
+		/// </summary>
+		[Fact]
+		public void ExplosionDamageFallsOffToTheRatioAndIsScaledByTheTargetsModifiers()
+		{
+			HealthComponent Unit(float x, float z) => NewObject(null, At(x, z), go => go.AddComponent<HealthComponent>().MaxHealth = 100f).GetComponent<HealthComponent>();
+			var half = Unit(5f, 0f);
+			var beyond = Unit(-20f, -20f);
+			var shielded = Unit(0f, 5f);
+			shielded.DamageModifiers.AddModifier(DamageModifier.Shield, 0.5f);
+			shielded.DamageModifiers.AddModifier(DamageModifier.Curse, 1.5f);
+			var dead = Unit(0f, -5f);
+			dead.Kill();
+
+			new[] { half.GameObject, beyond.GameObject, shielded.GameObject, dead.GameObject }.ExplosionDamage(At(0f, 0f), 100f, 10f, 0.5f, false, DamageOrigin.Card);
+
+			Assert.Equal(25f, half.Health, 3);
+			Assert.Equal(50f, beyond.Health, 3);
+			Assert.Equal(100f - 56.25f, shielded.Health, 3);
+			Assert.Equal(0f, dead.Health);
+		}
+
+		[Theory]
+		[InlineData(0f, true)]       // on the grid
+		[InlineData(100f, true)]     // off it, but the grid's edge (75) is within the 40 radius
+		[InlineData(130f, false)]    // the edge is 55 away
+		public void ASpellIsValidWhereItsRadiusReachesTheGrid(float x, bool valid)
+		{
+			var gameplay = Scene.GetGameplay();
+			var spell = new CardManagerComponent.CardInfos(PotionCard(), Scene).CardSpellInfos;
+
+			Assert.Equal(valid, spell.IsValid(At(x, 0f), gameplay.GetComponent<ObjectTrackerComponent>(), gameplay.GetComponent<GamePathfindingComponent>()));
+		}
+
+		/// <summary>
+		/// A defender (attack range 20, walking range 50) takes the deployed hero as its target when
+		/// the hero is within its walking range, and leaves it alone beyond.
+		/// </summary>
+		[Theory]
+		[InlineData(10f, true)]    // in attack range
+		[InlineData(40f, true)]    // within walking range
+		[InlineData(70f, false)]   // beyond it
+		public void ADefenderTargetsTheDeployedHeroWithinItsWalkingRange(float distance, bool targeted)
+		{
+			node.GetComponent<DeployNodeComponent>().SendTroops(At(-20f, 0f));
+			Frames(30);
+			var defender = NewObject(null, At(-20f, -distance), go =>
+			{
+				go.AddComponent<HealthComponent>().MaxHealth = 100f;
+				go.AddComponent<PathfindingAgentComponent>();
+				var soldier = go.AddComponent<SoldierComponent>();
+				soldier.IsDefensive = true;
+				soldier.StartsDeployed = true;
+				soldier.AttackRange = 20f;
+				soldier.WalkingRange = 50f;
+			}).GetComponent<SoldierComponent>();
+			Frames(20);
+
+			var target = defender.AI.CurrentTarget;
+			Assert.Equal(targeted, target != null && target.GameObject == hero);
+		}
+		#endregion
 	}
 }
