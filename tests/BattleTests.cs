@@ -13,7 +13,7 @@ namespace Tests
 			return new Vector3(x, 0f, z);
 		}
 
-		readonly GameObject keep, node, hero;
+		GameObject keep, node, hero;
 
 		/// <summary>
 		/// A mission of the first level as the offline start loads it (the profile's mission path
@@ -28,64 +28,39 @@ namespace Tests
 			var phase = Scene.GetGlobalComponent<PhaseComponent>();
 			phase.CurrentPhase = PhaseComponent.Phase.Attack;
 			phase.CurrentMissionType = PhaseComponent.MissionType.PvE;
-			var player = Scene.Root.AddGameObject(null, null, null, "Player", CreateOptions.SuspendCreate);
-			player.AddComponent<PlayerProfileComponent>().XP = new PlayerProfileComponent.XpResource();
-			player.AddComponent<ClanComponent>().DatabasePath = "Design/Siege_Data.xls";
-			player.AddComponent<RuneComponent>();
-			player.AddComponent<BoosterComponent>();
-			player.AddComponent<LootChestsComponent>();
-			player.AddComponent<VIPComponent>();
-			player.AddComponent<PetManagerComponent>();
-			player.AddComponent<VanguardComponent>().Table = "Vanguard";
-			player.AddComponent<TokenComponent>().DefaultTokens = new List<string>();
-			player.AddComponent<CardDeckComponent>().Table = "CardDeck";
-			player.AddComponent<ArmyManagerComponent>();
-			player.AddComponent<BetManagerComponent>();
-			keep = NewObject("Keep", At(20f, 0f), go =>
+			NewBase(go =>
 			{
-				go.AddComponent<HealthComponent>().MaxHealth = 100f;
-				var building = go.AddComponent<BuildingComponent>();
-				building.IsBuilt = true;
-				building.IsMainBuilding = true;
-				building.RaidScore = 100;
-			});
-			NewObject("Gameplay", null, go =>
-			{
-				go.AddComponent<ResourcesComponent>();
-				go.AddComponent<AttackPhaseComponent>();
-				go.AddComponent<AttackGridComponent>();
-				go.AddComponent<GamePathfindingComponent>();
-				go.AddComponent<ObjectTrackerComponent>();
+				keep = NewObject("Keep", At(20f, 0f), k =>
+				{
+					k.AddComponent<HealthComponent>().MaxHealth = 100f;
+					var building = k.AddComponent<BuildingComponent>();
+					building.IsBuilt = true;
+					building.IsMainBuilding = true;
+					building.RaidScore = 100;
+				});
 				go.AddComponent<RaidScoreManagerComponent>();
-				var cards = go.AddComponent<CardManagerComponent>();
-				cards.CardsTemplate = new List<Template> { PotionCard() };
+				go.GetComponent<CardManagerComponent>().CardsTemplate = new List<Template> { PotionCard() };
 				var deck = go.AddComponent<DefaultCardsComponent>();
 				deck.Cards = new List<string> { "CardHealingPotion" };
 				deck.CardsLevel = 1;
-				go.AddComponent<TroopsTypeComponent>();
-				go.AddComponent<GemConverterComponent>().Table = "GemConverter";
-				go.AddComponent<CurrencyManagerComponent>();
-				var maps = go.AddComponent<SinglePlayerMapsComponent>();
+				var maps = go.GetComponent<SinglePlayerMapsComponent>();
 				maps.Table = "SinglePlayerMaps";
-				maps.Chapters.Add(new SinglePlayerMapsComponent.ChapterInfo { ChapterNumber = 1 });
 				maps.ChallengeMapsInfo = new List<SinglePlayerMapsComponent.ChallengeMapInfo>();
 				maps.NeutralPVEMapsInfo = new List<SinglePlayerMapsComponent.NeutralPVEMapInfo>();
 				var events = go.AddComponent<TleMapsInfoComponent>();
 				events.TLETable = "TLE";
 				events.TLEMapTable = "TLEMaps";
-				go.AddComponent<ConstructorComponent>();
+				node = NewObject("Deploy Node", At(-20f, 0f), n => n.AddComponent<DeployNodeComponent>());
+				hero = NewObject("Hero", At(-20f, 2f), h =>
+				{
+					h.AddComponent<HealthComponent>().MaxHealth = 100f;
+					h.AddComponent<PathfindingAgentComponent>();
+					var soldier = h.AddComponent<SoldierComponent>();
+					soldier.AttackRange = 3f;
+					soldier.Damage = 50f;
+					h.AddComponent<HeroComponent>();
+				});
 			});
-			node = NewObject("Deploy Node", At(-20f, 0f), go => go.AddComponent<DeployNodeComponent>());
-			hero = NewObject("Hero", At(-20f, 2f), go =>
-			{
-				go.AddComponent<HealthComponent>().MaxHealth = 100f;
-				go.AddComponent<PathfindingAgentComponent>();
-				var soldier = go.AddComponent<SoldierComponent>();
-				soldier.AttackRange = 3f;
-				soldier.Damage = 50f;
-				go.AddComponent<HeroComponent>();
-			});
-			player.FinishCreate();
 		}
 
 		/// <summary>

@@ -19,6 +19,7 @@ namespace Tests
 		/// </summary>
 		public EconomyTests()
 		{
+			Scene.GetGlobalComponent<PhaseComponent>().SwitchToBuildPhase();
 			NewBase(go =>
 			{
 				go.AddComponent<HUDComponent>();

@@ -143,7 +143,7 @@ namespace Tests
 		/// The gameplay object as a level holds it: the placement grid (its default 30 x 30
 		/// buildable tiles, cells -15..14), the attack grid and the build area status built from them.
 		/// </summary>
-		Scene NewBase()
+		Scene NewGameplay()
 		{
 			NewObject("Gameplay", null, go =>
 			{
@@ -170,7 +170,7 @@ namespace Tests
 		[Fact]
 		public void FootprintIsSizeTilesCentredOnThePosition()
 		{
-			var building = NewBuilding(NewBase(), 5f, 5f, false);
+			var building = NewBuilding(NewGameplay(), 5f, 5f, false);
 
 			Rect rect = building.GetRect(At(3f, 7f));
 
@@ -188,7 +188,7 @@ namespace Tests
 		[InlineData(7f, 5f, true)]    // right next to it
 		public void PositionIsValidOnlyOnFreeBuildableCells(float x, float z, bool valid)
 		{
-			var scene = NewBase();
+			var scene = NewGameplay();
 			NewBuilding(scene, 5f, 5f, true);
 			var preview = NewBuilding(scene, 1f, 1f, false);
 
@@ -198,7 +198,7 @@ namespace Tests
 		[Fact]
 		public void BuildingMayMoveOverItsOwnFootprintButNotOntoAnother()
 		{
-			var scene = NewBase();
+			var scene = NewGameplay();
 			var building = NewBuilding(scene, 3f, 3f, true);
 			NewBuilding(scene, 7f, 7f, true);
 

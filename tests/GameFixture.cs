@@ -65,26 +65,31 @@ namespace Tests
 
 		/// <summary>
 		/// Adds a game object to the scene as a template instance is made: build adds and sets up its
-		/// components while its creation is suspended, then FinishCreate starts them together.
+		/// components while its creation is suspended, then FinishCreate starts them together. Inside
+		/// NewBase's build, it is one of the level's objects and starts with them.
 		/// </summary>
 		protected GameObject NewObject(string name = null, Vector3? position = null, Action<GameObject> build = null)
 		{
-			var go = Scene.Root.AddGameObject(null, position, null, name, CreateOptions.SuspendCreate);
+			var go = Scene.Root.AddGameObject(null, position, null, name, loadingLevel ? CreateOptions.None : CreateOptions.SuspendCreate);
 			if (build != null)
 				build(go);
 			go.FinishCreate();
 			return go;
 		}
 
+		bool loadingLevel;
+
 		/// <summary>
-		/// The local player's object and the gameplay object, as a level brings them (the player
-		/// first: the gameplay's currency manager finds it when it starts), with a HUD on the
-		/// gameplay or other components that a test's level gives it (build); then the level's script
-		/// switches to the build phase.
+		/// The local player's object and the gameplay object, with what a test's level gives the
+		/// gameplay object and the level's other objects (build), created as a level load creates its
+		/// objects (Scene.ExecuteLoadLevel): the scene's root is uncreated while they are added, then
+		/// all are created and started together, so each finds the others when it starts. The phase
+		/// is the test's to set first, as the profile sets it before a level loads.
 		/// </summary>
 		protected GameObject NewBase(Action<GameObject> build = null)
 		{
-			var player = Scene.Root.AddGameObject(null, null, null, "Player", CreateOptions.SuspendCreate);
+			typeof(GameObject).GetMethod("Uncreate", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Scene.Root, null);
+			var player = Scene.Root.AddGameObject(null, null, null, "Player");
 			player.AddComponent<PlayerProfileComponent>().XP = new PlayerProfileComponent.XpResource();
 			player.AddComponent<ClanComponent>().DatabasePath = "Design/Siege_Data.xls";
 			player.AddComponent<RuneComponent>();
@@ -94,10 +99,12 @@ namespace Tests
 			player.AddComponent<PetManagerComponent>();
 			player.AddComponent<SponsorComponent>();
 			player.AddComponent<AchievementComponent>();
+			player.AddComponent<ArmyManagerComponent>();
+			player.AddComponent<BetManagerComponent>();
 			player.AddComponent<VanguardComponent>().Table = "Vanguard";
 			player.AddComponent<TokenComponent>().DefaultTokens = new List<string>();
 			player.AddComponent<CardDeckComponent>().Table = "CardDeck";
-			var gameplay = Scene.Root.AddGameObject(null, null, null, "Gameplay", CreateOptions.SuspendCreate);
+			var gameplay = Scene.Root.AddGameObject(null, null, null, "Gameplay");
 			gameplay.AddComponent<ResourcesComponent>();
 			gameplay.AddComponent<AttackPhaseComponent>();
 			gameplay.AddComponent<CardManagerComponent>();
@@ -109,11 +116,11 @@ namespace Tests
 			gameplay.AddComponent<CurrencyManagerComponent>();
 			gameplay.AddComponent<SinglePlayerMapsComponent>().Chapters.Add(new SinglePlayerMapsComponent.ChapterInfo { ChapterNumber = 1 });
 			gameplay.AddComponent<ConstructorComponent>();
+			loadingLevel = true;
 			if (build != null)
 				build(gameplay);
-			player.FinishCreate();
-			gameplay.FinishCreate();
-			Scene.GetGlobalComponent<PhaseComponent>().SwitchToBuildPhase();
+			loadingLevel = false;
+			Scene.Root.FinishCreate();
 			return gameplay;
 		}
 

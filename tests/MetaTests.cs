@@ -30,6 +30,7 @@ namespace Tests
 				cards.Table = "Cards";
 				cards.CardsTemplate = new List<Template> { cardTemplate };
 			});
+			Scene.GetGlobalComponent<PhaseComponent>().SwitchToBuildPhase();
 			NewObject(null, null, go =>
 			{
 				go.AddComponent<HealthComponent>();
