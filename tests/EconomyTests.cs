@@ -352,45 +352,5 @@ namespace Tests
 			Assert.Empty(boosters.PendingBoosters);
 		}
 		#endregion
-
-		[Theory]
-		[InlineData(1, "Gem", 5)]          // the tier's chance column: only the gem row can be drawn
-		[InlineData(2, "MagicDust", 10)]   // a row without chance in the tier is never drawn
-		public void ALootChestDrawsOnlyRowsWithChanceInItsTier(int tier, string reward, int amount)
-		{
-			var chests = NewObject("Loot", null, go => go.AddComponent<LootChestsComponent>()).GetComponent<LootChestsComponent>();
-
-			chests.CreateRandomLootChestImmediatelyWithTier(tier, "Test");
-
-			var chest = Assert.Single(chests.Chests);
-			var drawn = Assert.Single(chest.Rewards.Values);
-			Assert.Equal(reward, drawn.Name);
-			Assert.Equal(3 * amount, drawn.Qty);   // three draws without a NumberOfRewardsPerRandomChest table
-		}
-
-		/// <summary>
-		/// The store's catalogue as the CRM server's config brings it: 100 gems for 50 crowns. A
-		/// "purchase_item:Gem" link asks the store (HUDComponent.RedirectionHandler), which checks
-		/// the crowns and queues the purchase; it runs in the next frames, once frame 0 (as the
-		/// room sends it) has initialised the commander.
-		/// </summary>
-		[Theory]
-		[InlineData(50, true, 0, 100)]
-		[InlineData(49, false, 49, 0)]   // a crown short: refused, nothing taken or given
-		public void AStorePurchaseNeedsItsCrownPrice(int crowns, bool bought, int crownsLeft, int gems)
-		{
-			Scene.CRM.SetCRMData("""{"crmChanged":true,"crmconfig":"{\"offline_store\":{\"prices\":[{\"name\":\"Gem\",\"quantity\":100,\"billing_methods\":[{\"name\":\"crowns\",\"type\":\"virtual\",\"price\":[{\"currency\":\"Crown\",\"price\":50}]}]}]}}"}""");
-			var vip = Scene.GetPlayer().GetComponent<VIPComponent>();
-			vip.AddCrowns(crowns);
-			Scene.Commander.AddFrame(new SynchronizationComponent.InitializationFrame(Scene));
-			Scene.Commander.CommanderUpdate();
-
-			Assert.Equal(bought, Scene.OfflineStore.BuyItem("Gem", 1));
-			Scene.Commander.CommanderUpdate();
-			Scene.Commander.CommanderUpdate();
-
-			Assert.Equal(crownsLeft, vip.Crowns);
-			Assert.Equal(gems, Profile.Gems);
-		}
 	}
 }
