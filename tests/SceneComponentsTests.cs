@@ -1,3 +1,4 @@
+using System;
 using Game;
 using Ixtarex.Engine;
 using Xunit;
@@ -22,6 +23,42 @@ namespace Tests
 			Assert.Equal(PhaseComponent.MissionType.PvE, Scene.GetGlobalComponent<PhaseComponent>().CurrentMissionType);
 		}
 	
+		/// <summary>
+		/// A battle on a mission loaded offline is recorded from its init frame by the scene's level
+		/// replay; played back through the synchronization as the profile does (the replay
+		/// serialized and read back), the level loads again and the hero's recorded move runs again
+		/// on the level's new hero. The handler builds the level's objects on each load, as the
+		/// level's file would; a move made in the base before the battle is not part of its replay.
+		/// </summary>
+		[Fact]
+		public void ABattlesReplayPlaysBackItsCommands()
+		{
+			GameObject hero = null;
+			Action<GameObject> level = go => hero = NewObject("Hero", new Vector3(-20f, 0f, 2f), h =>
+			{
+				h.AddComponent<HealthComponent>().MaxHealth = 100f;
+				h.AddComponent<PathfindingAgentComponent>();
+				h.AddComponent<SoldierComponent>();
+				h.AddComponent<HeroComponent>();
+			});
+			NewBase(level);
+			Scene.LoadedScene += (sender, e) => NewBase(level);
+			hero.GetComponent<HeroComponent>().GoTo(new Vector3(-20f, 0f, -30f));
+			Frames(100);
+
+			Scene.GetGlobalComponent<ProfileComponent>().LoadMission("Scenes/New.scene", PhaseComponent.Phase.Attack, PhaseComponent.MissionType.PvE);
+			Frames(3);
+			hero.GetComponent<HeroComponent>().GoTo(new Vector3(-20f, 0f, 30f));
+			Frames(100);
+			var battleHero = hero;
+			var data = Scene.LevelReplay.GetReplay().Serialize(new BitStream(Scene.SceneSerializers)).Pack();
+			Assert.True(Scene.Synchronization.LoadReplay(new Replay(new BitStream(data, Scene.SceneSerializers))));
+			Frames(103);
+
+			Assert.NotSame(battleHero, hero);
+			Assert.Equal(new Vector3(-20f, 0f, 30f), hero.WorldPosition);
+		}
+
 		/// <summary>
 		/// A level's HUD starts with the scene's social, replay, CRM and room components.
 		/// </summary>

@@ -134,9 +134,10 @@ namespace Ixtarex.Engine {
         SuspendCreate = 32, 
 
         /// <summary>
-        /// Set on the objects a template creates while it is being loaded.
+        /// Set on the objects a template creates while it is being loaded: their creation waits
+        /// until their components and values are in.
         /// </summary>
-        LoadedFromTemplate = 64,
+        LoadedFromTemplate = SuspendCreate,
 
         /// <summary>
         /// The created objects get CanSave cleared, so they are never saved with the scene.

@@ -85,6 +85,10 @@ namespace Ixtarex.Engine
         {
             if (ReplayMode == ReplayModeType.Record)
             {
+                // A frame 0 run by the commander restarts it (a new level's init frame), so the
+                // recording starts again with it.
+                if (frame.FrameId == 0 && Scene.Commander.IsExecutingFrame)
+                    currentReplay = new Replay();
                 currentReplay.AddFrame(frame);
             }
             else if (ReplayMode == ReplayModeType.Play &&
