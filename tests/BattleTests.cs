@@ -213,9 +213,6 @@ namespace Tests
 		[InlineData(70f, false)]   // beyond it
 		public void ADefenderTargetsTheDeployedHeroWithinItsWalkingRange(float distance, bool targeted)
 		{
-			// The defender scans once a second from a first delay drawn from the commander's random,
-			// which the offline start seeds with the clock: the seed is set as a room's first frame sets it.
-			Scene.Commander.SetRandomSeed(0);
 			node.GetComponent<DeployNodeComponent>().SendTroops(At(-20f, 0f));
 			Frames(30);
 			var defender = NewObject(null, At(-20f, -distance), go =>

@@ -29,6 +29,9 @@ namespace Tests
 			GameApplication.Create(GameApplication.Arguments.FromString(MainLoop.Executable + "\n" + Arguments));
 			// The first frame loads the queued level, so the level components (the phase) are in the scene.
 			Frames(1);
+			// The offline start seeds the commander's random with the clock (units draw from it, e.g. a
+			// defender's first scan); the seed is set as a room's first frame sets it, in the next step.
+			Scene.Commander.SetRandomSeed(0);
 		}
 
 		/// <summary>
