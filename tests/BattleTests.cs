@@ -8,7 +8,10 @@ namespace Tests
 {
 	public class BattleTests : GameFixture
 	{
-		static Vector3 At(float x, float z)
+		/// <summary>
+		/// A point given in world units (not in tiles, as the fixture's At).
+		/// </summary>
+		static new Vector3 At(float x, float z)
 		{
 			return new Vector3(x, 0f, z);
 		}
@@ -68,10 +71,7 @@ namespace Tests
 		/// </summary>
 		static Template PotionCard()
 		{
-			return Template.FromByteArray(System.Text.Encoding.UTF8.GetBytes("""
-				{ "Instances": [], "GameObjects": [{ "Rid": "1", "Name": "CardHealingPotion" }],
-				  "Components": [{ "Rid": "2", "ComponentType": "HealingPotionSpellComponent", "GameObject": "1", "CardType": "CardHealingPotion" }] }
-				"""));
+			return NewTemplate("CardHealingPotion", """{ "Rid": "2", "ComponentType": "HealingPotionSpellComponent", "GameObject": "1", "CardType": "CardHealingPotion" }""");
 		}
 
 		AttackPhaseComponent Attack { get { return Scene.GetGameplay().GetComponent<AttackPhaseComponent>(); } }

@@ -77,23 +77,6 @@ namespace Tests
 			""";
 
 		/// <summary>
-		/// A template file of one object with the given components.
-		/// </summary>
-		static Template NewTemplate(string name, string components = "")
-		{
-			string json = "{ \"Instances\": [], \"GameObjects\": [{ \"Rid\": \"1\", \"Name\": \"" + name + "\" }], \"Components\": [" + components + "] }";
-			return Template.FromStream(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)));
-		}
-
-		/// <summary>
-		/// The build area's tile size (its default); positions are given in tiles.
-		/// </summary>
-		static Vector3 At(float x, float z)
-		{
-			return new Vector3(x * 5f, 0f, z * 5f);
-		}
-
-		/// <summary>
 		/// Runs the frames that carry a queued command to its fixed step and execute it.
 		/// </summary>
 		void RunCommands()

@@ -134,11 +134,6 @@ namespace Tests
 		/// </summary>
 		const float Tile = 5f;
 
-		static Vector3 At(float x, float z)
-		{
-			return new Vector3(x * Tile, 0f, z * Tile);
-		}
-
 		/// <summary>
 		/// The gameplay object as a level holds it: the placement grid (its default 30 x 30
 		/// buildable tiles, cells -15..14), the attack grid and the build area status built from them.

@@ -127,6 +127,23 @@ namespace Tests
 			return gameplay;
 		}
 
+		/// <summary>
+		/// A point on the build area, given in its tiles (5 units, its default size).
+		/// </summary>
+		protected static Vector3 At(float x, float z)
+		{
+			return new Vector3(x * 5f, 0f, z * 5f);
+		}
+
+		/// <summary>
+		/// A template file of one object (Rid 1) with the given components.
+		/// </summary>
+		protected static Template NewTemplate(string name, string components = "")
+		{
+			string json = "{ \"Instances\": [], \"GameObjects\": [{ \"Rid\": \"1\", \"Name\": \"" + name + "\" }], \"Components\": [" + components + "] }";
+			return Template.FromStream(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)));
+		}
+
 		public void Dispose()
 		{
 			GameApplication.Destroy();

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
-using System.Text;
 using Game;
 using Ixtarex.Engine;
 using Xunit;
@@ -21,7 +19,7 @@ namespace Tests
 		/// </summary>
 		public MetaTests()
 		{
-			var cardTemplate = Template.FromStream(new MemoryStream(Encoding.UTF8.GetBytes("""{ "Instances": [], "GameObjects": [{ "Rid": "1", "Name": "CardTest" }], "Components": [{ "Rid": "2", "ComponentType": "HealingPotionSpellComponent", "GameObject": "1", "CardType": "CardTest", "CardKind": "Normal" }] }""")));
+			var cardTemplate = NewTemplate("CardTest", """{ "Rid": "2", "ComponentType": "HealingPotionSpellComponent", "GameObject": "1", "CardType": "CardTest", "CardKind": "Normal" }""");
 
 			NewBase(go =>
 			{

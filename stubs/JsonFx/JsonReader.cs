@@ -1,5 +1,6 @@
 // Stand-in for the JsonFx.Json library (JsonFx 1.x JsonReader / JsonReaderSettings), which no
 // package registry here serves. Only the members the engine and game parts call are present.
+// The text is parsed by System.Text.Json (comments and trailing commas allowed).
 // Untyped reading gives JsonFx's shapes: objects as Dictionary<string, object>, arrays as an array
 // of the items' common type (Dictionary<string, object>[], string[], int[], ...; object[] when mixed
 // or empty), whole numbers as int, long or decimal, other numbers as double, and bool, string, null.
@@ -12,6 +13,7 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Text.Json;
 
 namespace JsonFx.Json
 {
@@ -25,7 +27,6 @@ namespace JsonFx.Json
 	{
 		readonly TextReader input;
 		string source;
-		int index;
 		object document;
 		bool documentRead;
 
@@ -49,15 +50,15 @@ namespace JsonFx.Json
 			return new JsonReader(value).Deserialize<T>();
 		}
 
-		/// <summary>Reads the next value; an empty input gives null.</summary>
+		/// <summary>Reads the value; an empty input gives null.</summary>
 		public object Deserialize()
 		{
 			if (source == null)
 				source = input.ReadToEnd();
-			SkipSpace();
-			if (index >= source.Length)
+			if (string.IsNullOrWhiteSpace(source))
 				return null;
-			return ReadValue();
+			using (JsonDocument parsed = JsonDocument.Parse(source, Options))
+				return ReadValue(parsed.RootElement);
 		}
 
 		public T Deserialize<T>()
@@ -86,110 +87,64 @@ namespace JsonFx.Json
 
 		#region Parsing
 
-		object ReadValue()
-		{
-			SkipSpace();
-			if (index >= source.Length)
-				throw Error("Unexpected end of input");
-			char c = source[index];
-			switch (c)
-			{
-				case '{':
-					return ReadObject();
-				case '[':
-					return ReadArray();
-				case '"':
-				case '\'':
-					return ReadString();
-			}
-			if (c == '-' || c == '.' || (c >= '0' && c <= '9'))
-				return ReadNumber();
-			if (Match("true"))
-				return true;
-			if (Match("false"))
-				return false;
-			if (Match("null"))
-				return null;
-			throw Error("Unexpected character '" + c + "'");
-		}
+		static readonly JsonDocumentOptions Options = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
 
-		Dictionary<string, object> ReadObject()
+		/// <summary>JsonFx's shape of a value parsed by System.Text.Json.</summary>
+		static object ReadValue(JsonElement element)
 		{
-			var result = new Dictionary<string, object>();
-			index++;
-			SkipSpace();
-			if (Peek() == '}')
+			switch (element.ValueKind)
 			{
-				index++;
-				return result;
-			}
-			while (true)
-			{
-				SkipSpace();
-				char c = Peek();
-				if (c != '"' && c != '\'')
-					throw Error("Expected an object key");
-				string key = ReadString();
-				SkipSpace();
-				if (Peek() != ':')
-					throw Error("Expected ':'");
-				index++;
-				result[key] = ReadValue();
-				SkipSpace();
-				c = Peek();
-				index++;
-				if (c == '}')
+				case JsonValueKind.Object:
+					var result = new Dictionary<string, object>();
+					foreach (JsonProperty property in element.EnumerateObject())
+						result[property.Name] = ReadValue(property.Value);
 					return result;
-				if (c != ',')
-					throw Error("Expected ',' or '}'");
+				case JsonValueKind.Array:
+					return ReadArray(element);
+				case JsonValueKind.String:
+					return element.GetString();
+				case JsonValueKind.Number:
+					return ReadNumber(element.GetRawText());
+				case JsonValueKind.True:
+					return true;
+				case JsonValueKind.False:
+					return false;
+				default:
+					return null;
 			}
 		}
 
-		Array ReadArray()
+		static Array ReadArray(JsonElement element)
 		{
 			var items = new List<object>();
 			Type itemType = null;
 			bool itemTypeSet = false;
-			index++;
-			SkipSpace();
-			if (Peek() == ']')
-				index++;
-			else
+			foreach (JsonElement item in element.EnumerateArray())
 			{
-				while (true)
+				object value = ReadValue(item);
+				items.Add(value);
+				// Common item type, as JsonFx establishes it: a null forces object for value
+				// types, an unrelated type forces object, a more general type widens it.
+				if (value == null)
 				{
-					object value = ReadValue();
-					items.Add(value);
-					// Common item type, as JsonFx establishes it: a null forces object for value
-					// types, an unrelated type forces object, a more general type widens it.
-					if (value == null)
-					{
-						if (itemType != null && itemType.IsValueType)
-							itemType = null;
-						itemTypeSet = true;
-					}
-					else if (itemType != null && !itemType.IsAssignableFrom(value.GetType()))
-					{
-						if (value.GetType().IsAssignableFrom(itemType))
-							itemType = value.GetType();
-						else
-						{
-							itemType = null;
-							itemTypeSet = true;
-						}
-					}
-					else if (!itemTypeSet)
-					{
+					if (itemType != null && itemType.IsValueType)
+						itemType = null;
+					itemTypeSet = true;
+				}
+				else if (itemType != null && !itemType.IsAssignableFrom(value.GetType()))
+				{
+					if (value.GetType().IsAssignableFrom(itemType))
 						itemType = value.GetType();
+					else
+					{
+						itemType = null;
 						itemTypeSet = true;
 					}
-					SkipSpace();
-					char c = Peek();
-					index++;
-					if (c == ']')
-						break;
-					if (c != ',')
-						throw Error("Expected ',' or ']'");
+				}
+				else if (!itemTypeSet)
+				{
+					itemType = value.GetType();
+					itemTypeSet = true;
 				}
 			}
 			Array array = Array.CreateInstance(itemType ?? typeof(object), items.Count);
@@ -198,116 +153,19 @@ namespace JsonFx.Json
 			return array;
 		}
 
-		string ReadString()
+		/// <summary>A whole number as int, long or decimal, any other as double.</summary>
+		static object ReadNumber(string text)
 		{
-			char quote = source[index++];
-			var sb = new StringBuilder();
-			while (true)
+			decimal whole;
+			if (text.IndexOfAny(new[] { '.', 'e', 'E' }) < 0 && decimal.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out whole))
 			{
-				if (index >= source.Length)
-					throw Error("Unterminated string");
-				char c = source[index++];
-				if (c == quote)
-					return sb.ToString();
-				if (c != '\\')
-				{
-					sb.Append(c);
-					continue;
-				}
-				if (index >= source.Length)
-					throw Error("Unterminated string");
-				c = source[index++];
-				switch (c)
-				{
-					case 'b': sb.Append('\b'); break;
-					case 'f': sb.Append('\f'); break;
-					case 'n': sb.Append('\n'); break;
-					case 'r': sb.Append('\r'); break;
-					case 't': sb.Append('\t'); break;
-					case 'u':
-						if (index + 4 > source.Length)
-							throw Error("Bad unicode escape");
-						sb.Append((char)int.Parse(source.Substring(index, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture));
-						index += 4;
-						break;
-					default: sb.Append(c); break;
-				}
+				if (whole >= int.MinValue && whole <= int.MaxValue)
+					return (int)whole;
+				if (whole >= long.MinValue && whole <= long.MaxValue)
+					return (long)whole;
+				return whole;
 			}
-		}
-
-		object ReadNumber()
-		{
-			int start = index;
-			bool isFloat = false;
-			while (index < source.Length)
-			{
-				char c = source[index];
-				if (c == '.' || c == 'e' || c == 'E')
-					isFloat = true;
-				else if (!(c == '-' || c == '+' || (c >= '0' && c <= '9')))
-					break;
-				index++;
-			}
-			string text = source.Substring(start, index - start);
-			if (!isFloat)
-			{
-				decimal whole;
-				if (decimal.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out whole))
-				{
-					if (whole >= int.MinValue && whole <= int.MaxValue)
-						return (int)whole;
-					if (whole >= long.MinValue && whole <= long.MaxValue)
-						return (long)whole;
-					return whole;
-				}
-			}
-			double number;
-			if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
-				throw Error("Bad number '" + text + "'");
-			return number;
-		}
-
-		bool Match(string literal)
-		{
-			if (string.CompareOrdinal(source, index, literal, 0, literal.Length) != 0)
-				return false;
-			index += literal.Length;
-			return true;
-		}
-
-		char Peek()
-		{
-			if (index >= source.Length)
-				throw Error("Unexpected end of input");
-			return source[index];
-		}
-
-		/// <summary>Skips white space and the comments JsonFx accepts (// and /* */).</summary>
-		void SkipSpace()
-		{
-			while (index < source.Length)
-			{
-				char c = source[index];
-				if (char.IsWhiteSpace(c) || c == '\uFEFF')
-					index++;
-				else if (c == '/' && index + 1 < source.Length && source[index + 1] == '/')
-				{
-					while (index < source.Length && source[index] != '\n')
-						index++;
-				}
-				else if (c == '/' && index + 1 < source.Length && source[index + 1] == '*')
-				{
-					int end = source.IndexOf("*/", index + 2, StringComparison.Ordinal);
-					index = end < 0 ? source.Length : end + 2;
-				}
-				else
-					break;
-			}
-		}
-
-		Exception Error(string message)
-		{
-			return new FormatException(message + " at position " + index);
+			return double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
 		}
 
 		#endregion

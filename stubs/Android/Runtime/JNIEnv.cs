@@ -155,6 +155,5 @@ namespace Android.Runtime
 
 		public static IntPtr CallStaticObjectMethod(IntPtr jclass, IntPtr jmethod, JValue* parms) { return JavaVM.NewRef(CallStatic(jclass, jmethod, parms)); }
 		public static IntPtr CallStaticObjectMethod(IntPtr jclass, IntPtr jmethod) { return JavaVM.NewRef(CallStatic(jclass, jmethod, null)); }
-		public static int CallStaticIntMethod(IntPtr jclass, IntPtr jmethod, JValue* parms) { return (int) CallStatic(jclass, jmethod, parms); }
 	}
 }

@@ -15,7 +15,6 @@ namespace Android.Runtime
 		{
 			Name = name;
 			Signature = signature;
-			Connector = connector;
 		}
 
 		/// <summary>Java class path (for types), Java member name (for members).</summary>
@@ -23,9 +22,6 @@ namespace Android.Runtime
 
 		/// <summary>JNI signature of a method, such as "(I)V".</summary>
 		public string Signature { get; }
-
-		/// <summary>Name of the handler that connects a Java override to managed code.</summary>
-		public string Connector { get; }
 
 		/// <summary>True when the Java class already exists, so no Java callable wrapper is made for the type:
 		/// calls on its objects go to that Java class.</summary>

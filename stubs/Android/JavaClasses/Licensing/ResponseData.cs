@@ -53,10 +53,5 @@ namespace JavaClasses.Licensing
 			}
 			return extras;
 		}
-
-		public override string ToString()
-		{
-			return string.Join("|", responseCode, nonce, packageName, versionCode, userId, timestamp) + (string.IsNullOrEmpty(extra) ? "" : ":" + extra);
-		}
 	}
 }
