@@ -20,7 +20,7 @@ namespace Tests
 	/// </summary>
 	public abstract class GameFixture : IDisposable
 	{
-		static string RepoRoot([CallerFilePath] string path = "") => Path.GetDirectoryName(Path.GetDirectoryName(path));
+		internal static string RepoRoot([CallerFilePath] string path = "") => Path.GetDirectoryName(Path.GetDirectoryName(path));
 
 		protected GameFixture()
 		{

@@ -71,7 +71,7 @@ namespace Tests
 		[Fact]
 		public void TheStartsLogCategoryFilterKeepsOnlyItsCategories()
 		{
-			Directory.SetCurrentDirectory(StartTests.RepoRoot());
+			Directory.SetCurrentDirectory(GameFixture.RepoRoot());
 			var memory = new MemoryLogger();
 			var args = new[] { "-Headless", "-LogCategoryFilter", "Warning" };
 			Log.DisableAllLogCategoryFilter();   // as a new process starts here: no category enabled

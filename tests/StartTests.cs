@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Android.OS;
 using Ixtarex;
@@ -41,14 +40,12 @@ namespace Tests
 			}
 		}
 
-		internal static string RepoRoot([CallerFilePath] string path = "") => Path.GetDirectoryName(Path.GetDirectoryName(path));
-
 		[Theory]
 		[InlineData(false)]
 		[InlineData(true)]
 		public void StartReachesTheLoadedSceneWithItsSceneComponents(bool headless)
 		{
-			Directory.SetCurrentDirectory(RepoRoot());
+			Directory.SetCurrentDirectory(GameFixture.RepoRoot());
 			var args = headless ? new[] { "-Headless" } : new string[0];
 			var watcher = new StopWatcher();
 			Log.Settings.AddLogger(watcher);
