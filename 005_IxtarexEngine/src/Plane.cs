@@ -21,7 +21,7 @@ namespace Ixtarex.Engine
 
         public static Plane FromPointNormal(Vector3 point, Vector3 normal)
         {
-            return new Plane(normal, -Dot(normal, point));
+            return new Plane(normal, -normal.Dot(point));
         }
 
         /// <summary>
@@ -29,10 +29,7 @@ namespace Ixtarex.Engine
         /// </summary>
         public static Plane FromPoints(Vector3 p0, Vector3 p1, Vector3 p2)
         {
-            float ux = p1.X - p0.X, uy = p1.Y - p0.Y, uz = p1.Z - p0.Z;
-            float vx = p2.X - p0.X, vy = p2.Y - p0.Y, vz = p2.Z - p0.Z;
-            var normal = new Vector3(uy * vz - uz * vy, uz * vx - ux * vz, ux * vy - uy * vx);
-            return FromPointNormal(p0, normal);
+            return FromPointNormal(p0, (p1 - p0).Cross(p2 - p0));
         }
 
         /// <summary>
@@ -41,20 +38,13 @@ namespace Ixtarex.Engine
         /// </summary>
         public Vector3 IntersectWithLine(Line3 line)
         {
-            var start = line.Start;
-            var end = line.End;
-            var direction = new Vector3(end.X - start.X, end.Y - start.Y, end.Z - start.Z);
-            float denominator = Dot(Normal, direction);
+            var direction = line.End - line.Start;
+            float denominator = Normal.Dot(direction);
             if (denominator == 0)
                 return new Vector3(float.NaN, float.NaN, float.NaN);
 
-            float t = -(Dot(Normal, start) + D) / denominator;
-            return new Vector3(start.X + t * direction.X, start.Y + t * direction.Y, start.Z + t * direction.Z);
-        }
-
-        static float Dot(Vector3 a, Vector3 b)
-        {
-            return a.X * b.X + a.Y * b.Y + a.Z * b.Z;
+            float t = -(Normal.Dot(line.Start) + D) / denominator;
+            return line.Start + t * direction;
         }
     }
 }

@@ -137,7 +137,7 @@ namespace Ixtarex.Engine
 			get { return normalizedTime; }
 			set
 			{
-				normalizedTime = Loop ? value - (float)Math.Floor(value) : Math.Max(0.0f, Math.Min(1.0f, value));
+				normalizedTime = Loop ? value - (float)Math.Floor(value) : GameMath.Clamp01(value);
 				UpdateFrame();
 			}
 		}

@@ -48,7 +48,7 @@ namespace Ixtarex.Engine
             {
                 if (Duration <= 0f)
                     return CurrentTime >= Delay ? 1f : 0f;
-                float t = Math.Min(1f, Math.Max(0f, (CurrentTime - Delay) / Duration));
+                float t = GameMath.Clamp01((CurrentTime - Delay) / Duration);
                 bool smoothStart = Smoothing0 == Smoothing.Smooth;
                 bool smoothEnd = Smoothing1 == Smoothing.Smooth;
                 if (smoothStart && smoothEnd)

@@ -22,15 +22,13 @@ namespace Ixtarex.Collections
 	/// <summary>
 	/// Event data for an item added to or removed from a list, with the index it had there.
 	/// </summary>
-	public class IndexedListItemArgs<T> : EventArgs
+	public class IndexedListItemArgs<T> : Ixtarex.Util.ItemEventArgs<T>
 	{
 		public IndexedListItemArgs(T item, int index)
+			: base(item)
 		{
-			Item = item;
 			Index = index;
 		}
-
-		public T Item { get; private set; }
 
 		public int Index { get; private set; }
 	}
