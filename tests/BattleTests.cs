@@ -16,15 +16,15 @@ namespace Tests
 			return new Vector3(x, 0f, z);
 		}
 
-		GameObject keep, node, hero;
+		GameObject node, hero;
 
 		/// <summary>
 		/// A mission of the first level as the offline start loads it (the profile's mission path
 		/// leaves the phase on Attack, a campaign mission), with what its level holds: the keep
-		/// with its raid score, the gameplay object (default attack grid: 30 x 30 tiles of 5, so
-		/// -75..75 on both axes; the level listed as a campaign map; a healing potion as its card),
-		/// a deploy node with a hero of its slot, and the local player, whose army manager hands
-		/// the troops to the nodes when it starts.
+		/// and, far off, a farm, each with half the raid score, the gameplay object (default attack
+		/// grid: 30 x 30 tiles of 5, so -75..75 on both axes; the level listed as a campaign map; a
+		/// healing potion as its card), a deploy node with a hero of its slot, and the local player,
+		/// whose army manager hands the troops to the nodes when it starts.
 		/// </summary>
 		public BattleTests()
 		{
@@ -33,12 +33,19 @@ namespace Tests
 			phase.CurrentMissionType = PhaseComponent.MissionType.PvE;
 			NewBase(go =>
 			{
-				keep = NewObject("Keep", At(20f, 0f), k =>
+				NewObject("Keep", At(20f, 0f), k =>
 				{
 					k.AddComponent<HealthComponent>().MaxHealth = 100f;
 					var building = k.AddComponent<BuildingComponent>();
 					building.IsBuilt = true;
 					building.IsMainBuilding = true;
+					building.RaidScore = 100;
+				});
+				NewObject("Farm", At(70f, 70f), f =>
+				{
+					f.AddComponent<HealthComponent>().MaxHealth = 100f;
+					var building = f.AddComponent<BuildingComponent>();
+					building.IsBuilt = true;
 					building.RaidScore = 100;
 				});
 				go.AddComponent<RaidScoreManagerComponent>();
@@ -97,31 +104,38 @@ namespace Tests
 			Assert.Empty(Scene.EnumerateActiveComponents<HealingPotionSpellComponent>());
 		}
 
+		/// <summary>
+		/// Once there, the hero goes on to the buildings by itself.
+		/// </summary>
 		[Fact]
 		public void AHeroGoesWhereItIsSent()
 		{
 			hero.GetComponent<HeroComponent>().GoTo(At(-20f, 30f));
-			Frames(100);
+			for (int i = 0; i < 100 && hero.WorldPosition != At(-20f, 30f); i++)
+				Frames(1);
 
 			Assert.Equal(At(-20f, 30f), hero.WorldPosition);
 			Assert.True(hero.GetComponent<SoldierComponent>().Deployed);
 		}
 
+		/// <summary>
+		/// Troops sent and left alone pick the keep, the building nearest to them, and destroy it.
+		/// The farm stands, so the win has half the score: one star, and a first win pays that
+		/// star's XP alone.
+		/// </summary>
 		[Fact]
-		public void TroopsSentToTheKeepDestroyItAndWinWithThreeStars()
+		public void TroopsSentAndLeftAloneDestroyTheKeepAndWinItsStars()
 		{
 			Frames(5);
 			node.GetComponent<DeployNodeComponent>().SendTroops(At(0f, 0f));
-			Frames(5);
-			node.GetComponent<DeployNodeComponent>().AttackTarget(keep);
-			Frames(100);
+			Frames(300);
 
 			int stars;
 			Assert.True(Attack.HasWon(out stars));
-			Assert.Equal(3, stars);
+			Assert.Equal(1, stars);
 			var profile = Scene.GetPlayer().GetComponent<PlayerProfileComponent>();
-			Assert.Equal(3, profile.GetStarsCountForMission(Scene.CurrentLevelPath));
-			Assert.Equal(15 + 25 + 50, profile.XPWonDuringBattle);
+			Assert.Equal(1, profile.GetStarsCountForMission(Scene.CurrentLevelPath));
+			Assert.Equal(15, profile.XPWonDuringBattle);
 		}
 		#region Rules the battle jobs rest on
 		[Fact]

@@ -197,6 +197,7 @@ namespace Tests
 		/// Level 1 of "Building5" goes to level 2 for 400 gold in an hour. Half an hour later the
 		/// rest is skipped for gems: 1800 s lie between the SkipTimeInGems rows (60 s, 1) and
 		/// (3600 s, 20), so the price is 11; a player short of gems keeps them and the upgrade runs on.
+		/// Two stand, as many as keep level 1 allows: the count limit holds back only a new one.
 		/// </summary>
 		[Theory]
 		[InlineData(100, 89, 2)]
@@ -205,16 +206,20 @@ namespace Tests
 		{
 			NewGoldBuilding<GoldStorageComponent>(true, 1000, 600);
 			Profile.AddGems(gems);
-			var upgrade = NewObject(null, At(5f, 5f), go =>
+			BuildingUpgradeComponent upgrade = null;
+			foreach (float x in new[] { 5f, 8f })
 			{
-				go.AddComponent<HealthComponent>();
-				var building = go.AddComponent<BuildingComponent>();
-				building.BuildingName = "Building5";
-				building.IsBuilt = true;
-				var component = go.AddComponent<BuildingUpgradeComponent>();
-				component.Table = "Building5";
-				component.Level = 1;
-			}).GetComponent<BuildingUpgradeComponent>();
+				upgrade = NewObject(null, At(x, 5f), go =>
+				{
+					go.AddComponent<HealthComponent>();
+					var building = go.AddComponent<BuildingComponent>();
+					building.BuildingName = "Building5";
+					building.IsBuilt = true;
+					var component = go.AddComponent<BuildingUpgradeComponent>();
+					component.Table = "Building5";
+					component.Level = 1;
+				}).GetComponent<BuildingUpgradeComponent>();
+			}
 
 			upgrade.StartUpgrade();
 			RunCommands();

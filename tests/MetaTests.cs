@@ -14,8 +14,9 @@ namespace Tests
 	{
 		/// <summary>
 		/// The base that a level brings, with the build phase's component that the card
-		/// collection reads, what a level gives the card manager (its table and its card
-		/// templates, here one common card "CardTest") and a gold storage holding 600 gold.
+		/// collection reads, the HUD and the booster icons its store listing reads, what a level
+		/// gives the card manager (its table and its card templates, here one common card
+		/// "CardTest") and a gold storage holding 600 gold.
 		/// </summary>
 		public MetaTests()
 		{
@@ -24,6 +25,8 @@ namespace Tests
 			NewBase(go =>
 			{
 				go.AddComponent<BuildPhaseComponent>();
+				go.AddComponent<HUDComponent>();
+				go.AddComponent<BoosterInfoComponent>().BoosterIcons = new List<BoosterInfoComponent.BoosterIcon>();
 				var cards = go.GetComponent<CardManagerComponent>();
 				cards.Table = "Cards";
 				cards.CardsTemplate = new List<Template> { cardTemplate };
@@ -46,9 +49,9 @@ namespace Tests
 		/// <summary>
 		/// Calls a component's [RPC] method as its HUD handler does (some are not public).
 		/// </summary>
-		static void Call(object component, string rpc, params object[] args)
+		static object Call(object component, string rpc, params object[] args)
 		{
-			component.GetType().GetMethod(rpc, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(component, args);
+			return component.GetType().GetMethod(rpc, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(component, args);
 		}
 
 		/// <summary>
@@ -63,6 +66,7 @@ namespace Tests
 			{
 				go.AddComponent<HealthComponent>();
 				go.AddComponent<BuildingComponent>().IsBuilt = true;
+				go.AddComponent<IdComponent>();
 				var component = go.AddComponent<CardCrafterComponent>();
 				component.RegularPackCraftingTime = 1f;
 				component.RegularPackRarities.Add(CardManagerComponent.CardRarity.Common);
@@ -109,24 +113,27 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// The store's catalogue as the CRM server's config brings it: 100 gems for 50 crowns. The
-		/// purchase is checked against the crowns, then paid and given in its frame. Crowns are
-		/// bought with an IAP, which stays unpaid here, so they are given to the player.
+		/// The store's catalogue as the CRM server's config brings it: a rune for 50 crowns. The
+		/// HUD's rune shop lists it as affordable just when the purchase, checked against the
+		/// crowns, goes through; it is paid and given in its frame. Crowns are bought with an IAP,
+		/// which stays unpaid here, so they are given to the player.
 		/// </summary>
 		[Theory]
-		[InlineData(50, true, 0, 100)]
+		[InlineData(50, true, 0, 1)]     // exactly the price
 		[InlineData(49, false, 49, 0)]   // a crown short: refused, nothing taken or given
-		public void AStorePurchaseNeedsItsCrownPrice(int crowns, bool bought, int crownsLeft, int gems)
+		public void AStorePurchaseNeedsItsCrownPrice(int crowns, bool bought, int crownsLeft, int runes)
 		{
-			Scene.CRM.SetCRMData("""{"crmChanged":true,"crmconfig":"{\"offline_store\":{\"prices\":[{\"name\":\"Gem\",\"quantity\":100,\"billing_methods\":[{\"name\":\"crowns\",\"type\":\"virtual\",\"price\":[{\"currency\":\"Crown\",\"price\":50}]}]}]}}"}""");
+			Scene.CRM.SetCRMData("""{"crmChanged":true,"crmconfig":"{\"offline_store\":{\"prices\":[{\"name\":\"Rune_ReduceHeroSummon\",\"quantity\":1,\"billing_methods\":[{\"name\":\"crowns\",\"type\":\"virtual\",\"price\":[{\"currency\":\"Crown\",\"price\":50}]}]}]}}"}""");
 			var vip = Player.GetComponent<VIPComponent>();
 			vip.AddCrowns(crowns);
 
-			Assert.Equal(bought, Scene.OfflineStore.BuyItem("Gem", 1));
+			var listed = (MultiReturn<int, OfflineStoreItem, string, bool>)Assert.Single(Call(Scene.GetGameplay().GetComponent<HUDComponent>(), "NativeOfflineGetAllItems") as IEnumerable<object>);
+			Assert.Equal(bought, listed.Fourth);
+			Assert.Equal(bought, Scene.OfflineStore.BuyItem("Rune_ReduceHeroSummon", 1));
 			Frames(10);
 
 			Assert.Equal(crownsLeft, vip.Crowns);
-			Assert.Equal(gems, Player.GetComponent<PlayerProfileComponent>().Gems);
+			Assert.Equal(runes, Player.GetComponent<RuneComponent>().OwnedRunes.GetValueOrDefault(RuneComponent.Type.ReduceHeroSummon));
 		}
 
 		/// <summary>

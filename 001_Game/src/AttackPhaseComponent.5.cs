@@ -232,10 +232,10 @@ namespace Game
 					if (resultStars > deltaStar)
 					{
 						int xpGained = 0;
-						// This sums the XP for each star index from deltaStar up to index 2. For
-						// example, with 1 star held before, a 3-star result adds
+						// This sums the XP for each star index from deltaStar up to the last star
+						// won. For example, with 1 star held before, a 3-star result adds
 						// XPRewardForStars[1] + XPRewardForStars[2].
-						for (int i = deltaStar; i < 3; i++)
+						for (int i = deltaStar; i < resultStars; i++)
 						{
 							xpGained += raidScoreManager.XPRewardForStars[i];
 						}

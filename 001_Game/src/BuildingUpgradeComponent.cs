@@ -368,13 +368,13 @@ namespace Game
 				UpgradeConditions.VIPLevelRequired | UpgradeConditions.OwnedCard;
 
 			// Level zero means the building is being constructed for the first time. Only that
-			// case keeps the tutorial step check, so upgrades of existing buildings are never held
-			// back by the tutorial.
+			// case keeps the tutorial step and building count checks, so upgrades of existing
+			// buildings are never held back by the tutorial or by their kind's count limits.
 			if (Level != 0)
 			{
 				//Currently, to test for UpgradeConditions.TutorialStep is done only when constructing a building for the first time
 				//(AKA the level of this building component is zero)
-				testConditions &= ~(UpgradeConditions.TutorialStep);
+				testConditions &= ~(UpgradeConditions.TutorialStep | UpgradeConditions.BuildingCountMaxLimit | UpgradeConditions.BuildingCountLimit);
 			}
 
 			// An instant purchase, or an upgrade with no timer, never occupies the upgrade

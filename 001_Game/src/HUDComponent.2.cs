@@ -120,7 +120,7 @@ namespace Game
 								// Only crown prices are shown. Items priced in another currency
 								// keep price 0 and stay affordable.
 								price = iPrice.Item2;
-								if (!(iPrice.Item2 < playerVIP.Crowns))
+								if (!(iPrice.Item2 <= playerVIP.Crowns))
 								{
 									isAffordable = false;
 								}

@@ -116,7 +116,7 @@ namespace Game
                 // whether or not they hold troops. The approximator then covers every tower that
                 // may later gain troops.
                 foreach (var building in Buildings
-                             .Where(b => !(b.building.BuildingType != BuildingComponent.Category.Decorative 
+                             .Where(b => (b.building.BuildingType != BuildingComponent.Category.Decorative 
                                          && b.building.BuildingType != BuildingComponent.Category.Prop 
                                          && b.building.BuildingType != BuildingComponent.Category.Statue)
                                          || b.building.BuildingType == BuildingComponent.Category.WallTower))
@@ -385,11 +385,12 @@ namespace Game
                     if (building.IsDefensive != defensive)
                         continue;
 
-                    // True for decorative, prop and statue buildings, and for wall towers only
-                    // while they hold at least one troop.
-                    bool isAllowedToTarget = !(building.building.BuildingType != BuildingComponent.Category.Decorative 
+                    // True for buildings other than decorative, prop and statue ones, and for wall
+                    // towers only while they hold at least one troop.
+                    bool isAllowedToTarget = (building.building.BuildingType != BuildingComponent.Category.Decorative 
                                              && building.building.BuildingType != BuildingComponent.Category.Prop 
-                                             && building.building.BuildingType != BuildingComponent.Category.Statue)
+                                             && building.building.BuildingType != BuildingComponent.Category.Statue
+                                             && building.building.BuildingType != BuildingComponent.Category.WallTower)
                                          || (building.building.BuildingType == BuildingComponent.Category.WallTower && building.towerContainer != null && building.towerContainer.NumTroops > 0);
                     
                     if (!isAllowedToTarget)
