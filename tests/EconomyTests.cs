@@ -1,4 +1,7 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using Game;
 using Ixtarex.Engine;
 using Xunit;
@@ -230,18 +233,39 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// Collecting shows a "+30" text on the HUD; leaving the base then unloads the HUD with the
-		/// text still showing.
+		/// Under the build phase's camera, a placed mine shows its collect bubble on the HUD while
+		/// frames run (made in one frame, moved to the mine's place in the next); the tap on it (the
+		/// HUD's NativeRessourceButtonReleased with the mine's id) collects and shows a "+30" text;
+		/// leaving the base then unloads the HUD with the text still showing.
 		/// </summary>
 		[Fact]
 		public void CollectingMovesTheProducedGoldIntoTheStorages()
 		{
+			NewObject("Camera", null, go =>
+			{
+				go.AddComponent<CameraComponent>();
+				go.AddComponent<CameraInterpolationComponent>();
+				var controls = go.AddComponent<CameraControlsComponent>();
+				controls.Camera = go;
+				controls.ControlledPhase = PhaseComponent.Phase.Build;
+			});
 			NewGoldBuilding<GoldStorageComponent>(true, 1000, 0);
-			var production = NewGoldBuilding<GoldProductionComponent>(true, 100, 0).GetComponent<GoldProductionComponent>();
+			var production = NewObject(null, At(5f, 5f), go =>
+			{
+				go.AddComponent<HealthComponent>();
+				go.AddComponent<BuildingComponent>().IsBuilt = true;
+				go.AddComponent<BuildingPlacementComponent>();
+				go.AddComponent<IdComponent>();
+				go.AddComponent<GoldProductionComponent>().Capacity = 100;
+			}).GetComponent<GoldProductionComponent>();
 			production.NumGeneratedResourcesPerHour = 3600f;
 			Scene.Commander.SetTimeStampAfterReconnect(Scene.Commander.TimeStamp.AddSeconds(30));
+			Frames(2);
 
-			production.Collect();
+			var functions = (IDictionary)typeof(MenuComponent).GetField("nativeEventOrFunctions", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Scene.GetGameplay().GetComponent<HUDComponent>());
+			var released = functions["NativeRessourceButtonReleased"];
+			foreach (Delegate handler in (List<Delegate>)released.GetType().GetField("Delegates").GetValue(released))
+				handler.DynamicInvoke(production.GetComponent<IdComponent>().ComponentId);
 			RunCommands();
 
 			Assert.Equal(30, (int)Gold.Count);

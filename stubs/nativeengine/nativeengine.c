@@ -3,9 +3,9 @@
  * object transforms (parent and local values, world values composed from them), file access to the
  * data folder on disk, native strings, string ids, number texts, paths, the BI tracking local storage
  * and tracked events (written to the log), the room server's listening socket on this machine, and the
- * per-handle value store that the generated getters and setters use. Rendering, sound, the Flash player,
- * the other network, social, ads and analytics entry points are in nativeengine_generated.c and do
- * nothing. */
+ * per-handle value store that the generated getters and setters use, and the Flash player's answer to an
+ * ActionScript call (a new blank clip). Rendering, sound, the rest of the Flash player, the other
+ * network, social, ads and analytics entry points are in nativeengine_generated.c and do nothing. */
 #include "nativeengine.h"
 
 #include <errno.h>
@@ -615,6 +615,28 @@ EXPORT void GameObject_WorldToObject(void *self, void *vector3, void *ret) { if 
 /* ---- meshes: a custom mesh takes parts; nothing is drawn ---- */
 
 EXPORT int MeshComponent_InitCustomMesh_private(void *self) { (void)self; return 1; }
+
+/* ---- Flash player: no movie plays, so an ActionScript call answers with a new blank clip ---- */
+
+/* a new value holding a new clip; both keep their members per handle (the generated getters and
+ * setters) and each is freed by its own Destruct */
+static void *new_blank_clip_value(void)
+{
+	void *value = ne_construct("ASValue");
+	ne_set_int(value, "ASValue_InternalType", 5 /* ASValue.InternalType.Dictionary, the type a clip is read from */);
+	ne_set_int(value, "ASValue_Character_private", (int64_t)(intptr_t)ne_construct("ASCharacter"));
+	return value;
+}
+
+EXPORT void *MenuComponent_InvokeStaticMethod_private(void *self, const char *packageName, const char *className, const char *methodName, void *args)
+{
+	return new_blank_clip_value();
+}
+
+EXPORT void *ASCharacter_InvokeMethod_private(void *self, const char *methodName, void *arguments)
+{
+	return new_blank_clip_value();
+}
 
 /* ---- application and main loop ---- */
 

@@ -27,7 +27,6 @@ EXPORT void ASCharacter_GotoAndPlay0(void* self, int frame) { }
 EXPORT unsigned char ASCharacter_GotoAndStop(void* self, const char* label) { return 0; }
 EXPORT void ASCharacter_GotoAndStop0(void* self, int frame) { }
 EXPORT unsigned char ASCharacter_HasMissingGlyphs(void* self) { return 0; }
-EXPORT void* ASCharacter_InvokeMethod_private(void* self, const char* methodName, void* arguments) { return 0; }
 EXPORT void ASCharacter_Play(void* self) { }
 EXPORT void ASCharacter_PreloadGlyphs(void* self) { }
 EXPORT void ASCharacter_SetAlpha(void* self, float alpha) { ne_set_num(self, "ASCharacter_Alpha", alpha); }
@@ -508,7 +507,6 @@ EXPORT void MenuComponent_DispatchEventFromJson_private(void* self, const char* 
 EXPORT unsigned char MenuComponent_GetLoaded(void* self) { return (unsigned char)(intptr_t)ne_get_int(self, "MenuComponent_Loaded"); }
 EXPORT int MenuComponent_GetRenderPriority(void* self) { return (int)(intptr_t)ne_get_int(self, "MenuComponent_RenderPriority"); }
 EXPORT void MenuComponent_GetViewport(void* self, void* ret) { ne_get_bytes(self, "MenuComponent_Viewport", ret); }
-EXPORT void* MenuComponent_InvokeStaticMethod_private(void* self, const char* packageName, const char* className, const char* methodName, void* args) { return 0; }
 EXPORT void MenuComponent_LoadFromFile_private(void* self, const char* fileName) { }
 EXPORT unsigned char MenuComponent_OverrideNativeFunction_private(void* self, const char* packageName, const char* className, const char* funcName, int delegateHandle) { return 0; }
 EXPORT void MenuComponent_RecycleLoadingMenu_private(void* self) { }
