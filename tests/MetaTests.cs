@@ -14,7 +14,7 @@ namespace Tests
 	{
 		/// <summary>
 		/// The base that a level brings, with the build phase's component that the card
-		/// collection reads, the HUD and the booster icons its store listing reads, what a level
+		/// collection reads, the HUD and the booster info its store listing reads, what a level
 		/// gives the card manager (its table and its card templates, here one common card
 		/// "CardTest") and a gold storage holding 600 gold.
 		/// </summary>
@@ -26,7 +26,7 @@ namespace Tests
 			{
 				go.AddComponent<BuildPhaseComponent>();
 				go.AddComponent<HUDComponent>();
-				go.AddComponent<BoosterInfoComponent>().BoosterIcons = new List<BoosterInfoComponent.BoosterIcon>();
+				go.AddComponent<BoosterInfoComponent>();
 				var cards = go.GetComponent<CardManagerComponent>();
 				cards.Table = "Cards";
 				cards.CardsTemplate = new List<Template> { cardTemplate };
