@@ -107,56 +107,56 @@ namespace Game
 
             // During a build mission the level comes from the keep in the scene, or 0 if none is
             // active. Otherwise it comes from the last value saved in the player profile.
-            if (scene.GetGlobalComponent<PhaseComponent>().CurrentMissionType == PhaseComponent.MissionType.Build)
+            if (scene?.GetGlobalComponent<PhaseComponent>().CurrentMissionType == PhaseComponent.MissionType.Build)
             {
                 var keep = scene?.EnumerateActiveComponents<KeepComponent>().FirstOrDefault();
                 return keep?.GetComponent<UpgradeComponent>()?.Level ?? 0;
             }
 
-            return scene.GetPlayer()?.GetComponent<PlayerProfileComponent>().LastKnownKeepLevel ?? 0;
+            return scene?.GetPlayer()?.GetComponent<PlayerProfileComponent>().LastKnownKeepLevel ?? 0;
         }
         private int GetCurrentBlacksmithLevel(Scene scene)
         {
-            if (scene.GetGlobalComponent<PhaseComponent>().CurrentMissionType == PhaseComponent.MissionType.Build)
+            if (scene?.GetGlobalComponent<PhaseComponent>().CurrentMissionType == PhaseComponent.MissionType.Build)
             {
                 var blacksmith = scene?.EnumerateActiveComponents<BlacksmithComponent>().FirstOrDefault();
                 return blacksmith != null ? blacksmith.GameObject.GetComponent<UpgradeComponent>().Level : 0;
             }
 
-            return scene.GetPlayer()?.GetComponent<PlayerProfileComponent>().LastKnownBlacksmithLevel ?? 0;
+            return scene?.GetPlayer()?.GetComponent<PlayerProfileComponent>().LastKnownBlacksmithLevel ?? 0;
         }
 
         private int GetCurrentHeroAltarLevel(Scene scene)
         {
-            if (scene.GetGlobalComponent<PhaseComponent>().CurrentMissionType == PhaseComponent.MissionType.Build)
+            if (scene?.GetGlobalComponent<PhaseComponent>().CurrentMissionType == PhaseComponent.MissionType.Build)
             {
                 var altar = scene?.EnumerateActiveComponents<HeroAltarComponent>().FirstOrDefault();
                 return altar != null ? altar.GetComponent<UpgradeComponent>().Level : 0;
             }
 
-            return scene.GetPlayer()?.GetComponent<PlayerProfileComponent>().LastKnownHeroAltarLevel ?? 0;
+            return scene?.GetPlayer()?.GetComponent<PlayerProfileComponent>().LastKnownHeroAltarLevel ?? 0;
         }
 
         private int GetCurrentBarrackLevel(Scene scene)
         {
-            if (scene.GetGlobalComponent<PhaseComponent>().CurrentMissionType == PhaseComponent.MissionType.Build)
+            if (scene?.GetGlobalComponent<PhaseComponent>().CurrentMissionType == PhaseComponent.MissionType.Build)
             {
                 var barrack = scene?.EnumerateActiveComponents<BarrackComponent>().FirstOrDefault();
                 return barrack != null ? barrack.GameObject.GetComponent<UpgradeComponent>().Level : 0;
             }
 
-            return scene.GetPlayer()?.GetComponent<PlayerProfileComponent>().LastKnownBarrackLevel ?? 0;
+            return scene?.GetPlayer()?.GetComponent<PlayerProfileComponent>().LastKnownBarrackLevel ?? 0;
         }
 
         private int GetCurrentGuildWarshipLevel(Scene scene)
         {
-            if (scene.GetGlobalComponent<PhaseComponent>().CurrentMissionType == PhaseComponent.MissionType.Build)
+            if (scene?.GetGlobalComponent<PhaseComponent>().CurrentMissionType == PhaseComponent.MissionType.Build)
             {
                 var guildWarShip = scene?.EnumerateActiveComponents<GuildBoatComponent>().FirstOrDefault();
                 return guildWarShip != null ? guildWarShip.GameObject.GetComponent<UpgradeComponent>().Level : 0;
             }
 
-            return scene.GetPlayer()?.GetComponent<PlayerProfileComponent>().LastKnownGuildBoatLevel ?? 0;
+            return scene?.GetPlayer()?.GetComponent<PlayerProfileComponent>().LastKnownGuildBoatLevel ?? 0;
         }
 
         protected override bool UpgradeConditionRespected(UpgradeConditions conditions, int level, Scene scene = null)
