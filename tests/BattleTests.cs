@@ -137,6 +137,28 @@ namespace Tests
 			Assert.Equal(1, profile.GetStarsCountForMission(Scene.CurrentLevelPath));
 			Assert.Equal(15, profile.XPWonDuringBattle);
 		}
+
+		/// <summary>
+		/// In a mission won by destroying all buildings, the keep's fall is no win while the farm
+		/// stands.
+		/// </summary>
+		[Fact]
+		public void DestroyingAllBuildingsIsNotWonWhileABuildingStands()
+		{
+			Attack.WinningCondition = AttackPhaseComponent.WinningScenario.DestroyAllBuildings;
+			var keep = Scene.Root.GetChildByName("Keep").GetComponent<HealthComponent>();
+			var farm = Scene.Root.GetChildByName("Farm").GetComponent<HealthComponent>();
+			Frames(5);
+			node.GetComponent<DeployNodeComponent>().SendTroops(At(0f, 0f));
+			for (int i = 0; i < 300 && keep.Alive; i++)
+				Frames(1);
+			Frames(5);
+
+			int stars;
+			Assert.False(keep.Alive);
+			Assert.True(farm.Alive);
+			Assert.False(Attack.HasWon(out stars));
+		}
 		#region Rules the battle jobs rest on
 		[Fact]
 		public void ModifiersMultiplyAnEqualOneMergesAndFlagsApplyToEveryKindTheyName()

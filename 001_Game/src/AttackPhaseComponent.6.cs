@@ -548,7 +548,7 @@ namespace Game
 			if (winningScenario == WinningScenario.DestroyTheKeep)
 				return objectTracker.AllBuildings.Where(x => x.IsMainBuilding && x.GetComponent<HealthComponent>().Alive);
 			else if (winningScenario == WinningScenario.DestroyAllBuildings)
-				return objectTracker.AllBuildings.Where(x => (x.BuildingType == BuildingComponent.Category.Barrier || x.BuildingType == BuildingComponent.Category.Prop || x.BuildingType == BuildingComponent.Category.Statue) &&
+				return objectTracker.AllBuildings.Where(x => !(x.BuildingType == BuildingComponent.Category.Barrier || x.BuildingType == BuildingComponent.Category.Prop || x.BuildingType == BuildingComponent.Category.Statue) &&
 															(x.Targetable || x.Shielded) && x.GetComponent<HealthComponent>().Alive);
 			else if (winningScenario == WinningScenario.DestroyAllBuildingType)
 				return objectTracker.AllBuildings.Where(x => x.Template == WinningBuildingType && x.GetComponent<HealthComponent>().Alive);
