@@ -379,8 +379,7 @@ namespace Game
 		public void CancelWaitingOrder(List<GameObject> senders)
 		{
 			bool removed = false;
-			// Stops after the first match, so with several older orders sharing senders only one
-			// is removed per call.
+			// Every older order sharing a sender is removed in one call.
 			for (int i = 0; i < waitingOrders.Count; i++)
 			{
 				var orderSenders = waitingOrders[i].OrderSenders;
@@ -390,7 +389,7 @@ namespace Game
 					// remove order from the list
 					waitingOrders.RemoveAt(i);
 					removed = true;
-					break;
+					i--;
 				}
 			}
 
