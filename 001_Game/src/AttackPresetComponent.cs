@@ -269,13 +269,14 @@ namespace Game
 		#endregion
 
 		/// <summary>
-		/// Every slot starts empty (-1 or "") and the keep starts at level 1. Level properties and
-		/// PetSlot are not set here, so they stay at 0, which is outside the 1 to 20 choices.
+		/// Every slot starts empty (-1 or "") and the keep starts at level 1. Level properties
+		/// are not set here, so they stay at 0, which is outside the 1 to 20 choices.
 		/// </summary>
 		public AttackPresetComponent()
 		{
 			TroopSlot6 = TroopSlot5 = TroopSlot4 = TroopSlot3 = TroopSlot2 = TroopSlot1 = -1;
 			HeroSlot = -1;
+			PetSlot = -1;
 			CardSlot5 = CardSlot4 = CardSlot3 = CardSlot2 = CardSlot1 = "";
 			FriendCardSlot = "";
 			KeepLevel = 1;
