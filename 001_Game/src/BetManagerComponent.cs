@@ -505,7 +505,7 @@ namespace Game
             var cumulativeWeight = 0;
 
             // The index never goes past the last valid row, so the result is always a valid row.
-            while (index < weights.Count - 1 && cumulativeWeight < chosenValue)
+            while (index < weights.Count - 1 && cumulativeWeight + weights[index] <= chosenValue)
             {
                 cumulativeWeight = cumulativeWeight + weights[index];
                 ++index;
