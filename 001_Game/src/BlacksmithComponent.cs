@@ -116,7 +116,7 @@ namespace Game
             var traps = Constructor.Constructions.Where(x => x.GetComponent<BuildingComponent>().IsTrap);
             foreach (var trap in traps)
             {
-                var trapInfo = Assets.Where(x => x is TrapInfo && x.Reference == trap.Template).FirstOrDefault() as TrapInfo;
+                var trapInfo = Assets.Where(x => x is TrapInfo && x.Reference == trap.Template.GetTemplateFromBase()).FirstOrDefault() as TrapInfo;
                 if (trapInfo == null)
                 {
                     var upgrade = trap.GetComponent<UpgradeComponent>();
@@ -124,8 +124,8 @@ namespace Game
                     var asset = GameObject.AddGameObject(DefaultAsset);
                     asset.GetComponent<UpgradeComponent>().Table = upgrade.Table;
                     asset.GetComponent<UpgradeComponent>().Level = 1;
-                    // The reference is the base template, but the lookup above compares against
-                    // trap.Template, so the two match only when those templates are the same.
+                    // The reference is the base template, which the lookup above also compares
+                    // against.
                     Assets.Add(new TrapInfo(asset, trap.Template.GetTemplateFromBase(), trap));
                 }
                 else
@@ -592,11 +592,11 @@ namespace Game
                     name = id.NameLabel,
                     icon = id.UnitIconOn,
                     inProgress = upgrade.Upgrading,
-                    button1Active = upgrade.Upgrading || failingConditions != UpgradeConditions.MaxLevelReached,
                     localizedReqs = !upgrade.CanUpgrade(UpgradeConditionsToCheck, out failingConditions),
+                    button1Active = upgrade.Upgrading || failingConditions != UpgradeConditions.MaxLevelReached,
                     description = GetUnlockConditionsString(failingConditions, upgrade),
                     cost = listToSend,
-                    upgradeTime = DateTimeUtil.FormatTime(runes.GetBoostedUpgradeTime(upgrade, troopRunetype, out isBoosted)),
+                    upgradeTime = DateTimeUtil.FormatTime(runes != null ? runes.GetBoostedUpgradeTime(upgrade, troopRunetype, out isBoosted) : upgrade.NextUpgradeTime),
                     counter=0
                 }));
             }
