@@ -137,12 +137,13 @@ namespace Game
                     // taking the head of the list.
                     if (spellTimer >= ConstantTime.FromSeconds(Duration) && affectedSoldiers.Count > 0)
                     {
-                        var health = affectedSoldiers[0].GetComponent<HealthComponent>();
+                        var health = affectedSoldiers[0].IsDisposed() ? null : affectedSoldiers[0].GetComponent<HealthComponent>();
                         // Unsubscribed before dealing damage so the kill below does not call
                         // health_OnDeathEvent and remove the entry while it is still the list
                         // head.
-                        health.OnDeathEvent -= health_OnDeathEvent;
-                        if (health.Alive)
+                        if (health != null)
+                            health.OnDeathEvent -= health_OnDeathEvent;
+                        if (health != null && health.Alive)
                         {
                             // Protection must be released before the damage, otherwise the lethal
                             // hit would be ignored.
