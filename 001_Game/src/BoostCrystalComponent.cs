@@ -81,8 +81,8 @@ namespace Game
 					}
 
 					// A zero bonus from the event leaves the configured BonusPercentage in place.
-					if (this is HealthBoostCrystalComponent && healthBonusPercentage != 0f)
-						this.BonusPercentage = healthBonusPercentage;
+					if (this is HealthBoostCrystalComponent)
+						this.BonusPercentage = healthBonusPercentage != 0f ? healthBonusPercentage : this.BonusPercentage;
 					else if (attackBonusPercentage != 0f)
 						this.BonusPercentage = attackBonusPercentage;
 				}
