@@ -363,6 +363,20 @@ namespace Tests
 			Assert.NotNull(boosters.GetApplicableBooster(BoosterType.Upgrading, new[] { "Building" }));
 			Assert.Empty(boosters.PendingBoosters);
 		}
+
+		/// <summary>
+		/// A skip won as a reward is listed by the HUD's pending boosters, beside a booster.
+		/// </summary>
+		[Fact]
+		public void AWonSkipIsListedWithThePendingBoosters()
+		{
+			var boosters = Scene.GetPlayer().GetComponent<BoosterComponent>();
+			foreach (var name in new[] { "Skip_Upgrading_Building", "Booster_Upgrading_Building" })
+				foreach (var reward in Reward.CreateRewards(1, name, "", Reward.FromType.Loot, Scene))
+					reward.Claim(Scene);
+
+			Assert.Equal(2, ((IList)boosters.NativeGetPendingBoosters()).Count);
+		}
 		#endregion
 	}
 }

@@ -405,7 +405,7 @@ namespace Game
                     string rune = "";
                     string time = "";
                     string icon = boosterInfo.GetMenuIcon(thisBooster, null, x.infos.category);
-                    BoosterRewardInfos bInfos = (BoosterRewardInfos)x.infos;
+                    BoosterRewardInfos bInfos = x.infos as BoosterRewardInfos;
                     switch (x.infos.boosterRewardType)
                     {
                         case SkipRewardInfos.BoosterRewardType.BR_BOOSTER:
@@ -433,10 +433,10 @@ namespace Game
                     // never stored.
                     Booster booster = new Booster
                     {
-                        Type = bInfos.type,
-                        Category = bInfos.category,
-                        SpeedUpPercent = bInfos.boost,
-                        DurationSeconds = bInfos.time
+                        Type = x.infos.type,
+                        Category = x.infos.category,
+                        SpeedUpPercent = bInfos != null ? bInfos.boost : 0.0f,
+                        DurationSeconds = bInfos != null ? bInfos.time : 0
                     };
                     for (int j = 0; j < x.qty; j++)
                     {
@@ -447,8 +447,8 @@ namespace Game
                             icon = icon,
                             index = index,
                             detail = GetTooltip(booster, applyType),
-                            intTime = bInfos.time,
-                            category = bInfos.category
+                            intTime = booster.DurationSeconds,
+                            category = x.infos.category
                         });
                     }
                     index++;
