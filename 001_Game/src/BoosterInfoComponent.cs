@@ -179,15 +179,15 @@ namespace Game
                 {
                     case "CardCrafter":
                         // FirstOrDefault yields null when no such building is active, and the
-                        // chained GetComponent then throws rather than falling back to an empty
+                        // chain then falls back to an empty
                         // string.
-                        return Scene.EnumerateActiveComponents<CardCrafterComponent>().FirstOrDefault().GetComponent<BuildingComponent>().MenuIcon;
+                        return Scene.EnumerateActiveComponents<CardCrafterComponent>().FirstOrDefault()?.GetComponent<BuildingComponent>().MenuIcon ?? "";
                     case "CardKeeper":
-                        return Scene.EnumerateActiveComponents<CardKeeperComponent>().FirstOrDefault().GetComponent<BuildingComponent>().MenuIcon;
+                        return Scene.EnumerateActiveComponents<CardKeeperComponent>().FirstOrDefault()?.GetComponent<BuildingComponent>().MenuIcon ?? "";
                     case "Keep":
-                        return Scene.EnumerateActiveComponents<KeepComponent>().FirstOrDefault().GetComponent<BuildingComponent>().MenuIcon;
+                        return Scene.EnumerateActiveComponents<KeepComponent>().FirstOrDefault()?.GetComponent<BuildingComponent>().MenuIcon ?? "";
                     case "Wall":
-                        return Scene.EnumerateActiveComponents<GateComponent>().FirstOrDefault().GetComponent<BuildingComponent>().MenuIcon;
+                        return Scene.EnumerateActiveComponents<GateComponent>().FirstOrDefault()?.GetComponent<BuildingComponent>().MenuIcon ?? "";
                 }
                 return "";
             }
@@ -215,13 +215,13 @@ namespace Game
                     switch (splittedName[2])
                     {
                         case "CardCrafter":
-                            return Scene.EnumerateActiveComponents<CardCrafterComponent>().FirstOrDefault().GetComponent<BuildingComponent>().MenuIcon;
+                            return Scene.EnumerateActiveComponents<CardCrafterComponent>().FirstOrDefault()?.GetComponent<BuildingComponent>().MenuIcon ?? "";
                         case "CardKeeper":
-                            return Scene.EnumerateActiveComponents<CardKeeperComponent>().FirstOrDefault().GetComponent<BuildingComponent>().MenuIcon;
+                            return Scene.EnumerateActiveComponents<CardKeeperComponent>().FirstOrDefault()?.GetComponent<BuildingComponent>().MenuIcon ?? "";
                         case "Keep":
-                            return Scene.EnumerateActiveComponents<KeepComponent>().FirstOrDefault().GetComponent<BuildingComponent>().MenuIcon;
+                            return Scene.EnumerateActiveComponents<KeepComponent>().FirstOrDefault()?.GetComponent<BuildingComponent>().MenuIcon ?? "";
                         case "Wall":
-                            return Scene.EnumerateActiveComponents<GateComponent>().FirstOrDefault().GetComponent<BuildingComponent>().MenuIcon;
+                            return Scene.EnumerateActiveComponents<GateComponent>().FirstOrDefault()?.GetComponent<BuildingComponent>().MenuIcon ?? "";
                     }
                     return "";
                 }
