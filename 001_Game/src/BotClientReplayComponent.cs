@@ -466,7 +466,8 @@ namespace Game
 			{			
 				if(request.Request == "login")
 				{
-					SendReplayProfile();
+					if(initialFrameZeroCommand != null)
+						SendReplayProfile();
 					
 				}
 				else if ( request.Request == "createPVPAccount")
