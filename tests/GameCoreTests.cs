@@ -206,6 +206,24 @@ namespace Tests
 			var preview = NewBuilding(scene, 1f, 8f, false);
 			Assert.True(preview.IsPositionValid(At(2f, 2f)));
 		}
+
+		/// <summary>
+		/// A blocker lying over a built building, once lifted, leaves the building's cells taken.
+		/// </summary>
+		[Fact]
+		public void ALiftedBlockerLeavesTheCellsOfTheBuildingUnderItTaken()
+		{
+			var scene = NewGameplay();
+			scene.GetGameplay().AddComponent<GamePathfindingComponent>();
+			NewBuilding(scene, 5f, 5f, true);
+			var blocker = NewObject(null, At(5f, 5f), go => go.AddComponent<BlockerComponent>().Size = new Vector2(2f, 2f)).GetComponent<BlockerComponent>();
+			var preview = NewBuilding(scene, 1f, 1f, false);
+
+			blocker.IsBlocking = false;
+
+			Assert.False(preview.IsPositionValid(At(5f, 5f)));
+			Assert.True(preview.IsPositionValid(At(8f, 8f)));
+		}
 		#endregion
 
 		#region Building counts

@@ -207,8 +207,7 @@ namespace Game
 
 		/// <summary>
 		/// Overlap is a three-state marker, not a count. A second obstruction makes a cell Overlap,
-		/// and clearing moves only Obstructed cells back to Open, so Overlap cells stay marked
-		/// after one side is removed.
+		/// and clearing moves Overlap cells back to Obstructed and Obstructed cells back to Open.
 		/// </summary>
 		public void SetAreaObstruction(Rect area, bool obstruct)
 		{
@@ -233,6 +232,8 @@ namespace Game
 					{
 						if (Overlap[x, y] == BuildAreaOverlapStatus.Obstructed)
 							Overlap[x, y] = BuildAreaOverlapStatus.Open;
+						else if (Overlap[x, y] == BuildAreaOverlapStatus.Overlap)
+							Overlap[x, y] = BuildAreaOverlapStatus.Obstructed;
 					}
 				}
 			}
@@ -251,9 +252,9 @@ namespace Game
 							if (currentState == BuildAreaStatus.NonBuildable ||
 							    currentState == BuildAreaStatus.NonBuildableAndWalkable)
 								continue;
-							// Clearing sets Buildable even if another obstruction still covers the
-							// cell, because this step does not read Overlap.
-							Field[x, y] = obstruct ? BuildAreaStatus.Occupied : BuildAreaStatus.Buildable;
+							// Clearing sets Buildable only once Overlap shows no obstruction still
+							// covers the cell.
+							Field[x, y] = (obstruct || Overlap[x, y] != BuildAreaOverlapStatus.Open) ? BuildAreaStatus.Occupied : BuildAreaStatus.Buildable;
 						}
 					}
 				}
