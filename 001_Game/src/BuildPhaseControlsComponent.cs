@@ -620,10 +620,10 @@ namespace Game
 							}
 
 							// Salvageable resources cannot be selected while scouting or visiting.
-							// The raw collider object is assigned here, not the gate parent.
+							// The resolved object is assigned here, the gate parent for a gate child.
 							if (!sameTarget && !(isScouting && res.Collider.GameObject.GetComponent<SalvageableResourceComponent>() != null)) 
 							{
-								TargetObject = res.Collider.GameObject;
+								TargetObject = go;
 								
 								startTouchPos = tapPos;
 								targetStartTouchPos = Plane.XZ.IntersectWithLine(Scene.MainCamera.ScreenRatioToWorld(tapPos));
