@@ -299,9 +299,9 @@ namespace Game
 				prototypeArrows.AddBuildingSelection(building);
 			}
 
-			// PrototypeSelectedObject is dereferenced here without a null check, even though the
-			// check above guards it.
-			PrototypeSelectedObject.RenderLayers = "DepthOverlay";
+			// PrototypeSelectedObject is only changed when the scene has selection arrows.
+			if (PrototypeSelectedObject != null)
+				PrototypeSelectedObject.RenderLayers = "DepthOverlay";
 
 			if (GroundObject != null)
 				GroundObject.Enabled = false;
