@@ -30,7 +30,8 @@ namespace Game
             base.OnPostStart();
             // Duplicates are removed so one shield is neither subscribed nor counted twice. For
             // example, [A, A, B] becomes [A, B] and needs two deaths, not three.
-            Shields = Shields.Distinct().ToList();
+            if (Shields != null)
+                Shields = Shields.Distinct().ToList();
             building = GetComponent<BuildingComponent>();
             health = GetComponent<HealthComponent>();
             bool buildingIsDeadAlready = false;
