@@ -716,12 +716,12 @@ namespace Game
 				else if(
 					touchesThisFrame.Length >= 2
 					||
-					(gamepad.ZoomState != GamePadControllerComponent.MapZoomState.ZOOM_NONE)
+					(gamepad != null && gamepad.ZoomState != GamePadControllerComponent.MapZoomState.ZOOM_NONE)
 					)
 				{
 					Vector2 touchPos;
 					Vector2 touchPos2;
-					if(gamepad.ZoomState != GamePadControllerComponent.MapZoomState.ZOOM_NONE)
+					if(gamepad != null && gamepad.ZoomState != GamePadControllerComponent.MapZoomState.ZOOM_NONE)
 					{
 						touchPos = gamepad.zoomModeTouch1;
 						touchPos2 = gamepad.zoomModeTouch2;
