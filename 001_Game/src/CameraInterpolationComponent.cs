@@ -124,8 +124,8 @@ namespace Game
                     interTime = interpolationDuration;
                     Interpolating = false;
                 }
-                // If the duration is zero, this divides by zero.
-                float g = interTime / interpolationDuration;
+                // A zero duration jumps straight to the target values.
+                float g = interpolationDuration > 0f ? interTime / interpolationDuration : 1f;
                 // Ease-out: with g = 0.5 this gives 1 - 0.5^4 = 0.9375, so most of the motion
                 // happens early.
                 g = 1 - GameMath.Pow( 1 - g, 4f );
@@ -208,13 +208,13 @@ namespace Game
 
         /// <summary>
         /// For each corner of the box, takes the larger of the horizontal angle and the vertical
-        /// angle scaled by the aspect ratio, then returns the smallest such value over all corners.
+        /// angle scaled by the aspect ratio, then returns the largest such value over all corners.
         /// </summary>
         public Angle MinFovNeeded( Vector3 cameraPosition, AxisBox3 observableArea )
         {
             float fov = observableArea.Points
                     .Select( x => x - cameraPosition )
-                    .Min( x =>
+                    .Max( x =>
                             GameMath.Max(
                                 GameMath.Abs( Vector3.AngleAroundAxis( camera.GameObject.Front, x, camera.GameObject.Up ).Degrees ),
                                 GameMath.Abs( Vector3.AngleAroundAxis( camera.GameObject.Front, x, camera.GameObject.Right ).Degrees ) * camera.AspectRatio ) );
