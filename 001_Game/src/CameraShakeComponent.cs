@@ -117,10 +117,10 @@ namespace Game
             {
                 float t = time.Seconds;
                 Vector2 result;
-                // A zero amplitude or speed gives an infinite or NaN rate, which makes this axis
-                // yield NaN.
-                result.X = t >= directionalMaxTime.X ? 0.0f : DirectionalAmplitude.X * GameMath.Sin( Angle.FromRadians( (float)GameMath.Constants.PI * 2.0f * t * loopPerSeconds.X ) );
-                result.Y = t >= directionalMaxTime.Y ? 0.0f : DirectionalAmplitude.Y * GameMath.Sin( Angle.FromRadians( (float)GameMath.Constants.PI * 2.0f * t * loopPerSeconds.Y ) );
+                // A zero amplitude gives an infinite or NaN rate, so that axis is held at
+                // zero instead.
+                result.X = t >= directionalMaxTime.X || DirectionalAmplitude.X == 0.0f ? 0.0f : DirectionalAmplitude.X * GameMath.Sin( Angle.FromRadians( (float)GameMath.Constants.PI * 2.0f * t * loopPerSeconds.X ) );
+                result.Y = t >= directionalMaxTime.Y || DirectionalAmplitude.Y == 0.0f ? 0.0f : DirectionalAmplitude.Y * GameMath.Sin( Angle.FromRadians( (float)GameMath.Constants.PI * 2.0f * t * loopPerSeconds.Y ) );
                 return result;
             }
         }
