@@ -639,6 +639,24 @@ namespace Game
 					cardManager.SendDeckSavedEvent();
 					return false;
 				}
+
+				// The fusion total is charged in the first card's fusion currency, as in FusionCards.
+				int fusionTotal = 0;
+				string fusionCurrency = string.Empty;
+				foreach (KeyValuePair<string, int> f in sortedFusion)
+				{
+					CardManagerComponent.CardInfos fusionInfos = cardManager.GetCardInfos(f.Key);
+					fusionInfos.UpdateInfosForLevel(Scene, GetCardLevel());
+					fusionTotal += f.Value / fusionInfos.CardSpellInfos.FusionQuantity * fusionInfos.CardSpellInfos.FusionPrice;
+					if (string.IsNullOrEmpty(fusionCurrency))
+						fusionCurrency = fusionInfos.CardSpellInfos.FusionCurrency;
+				}
+				if (fusionTotal > 0 && !NativeCanFusion(fusionCurrency, fusionTotal))
+				{
+					SyslogLogger.Syslog((int)LogLevel.Error, "Rearrange deck failure : not enough fusion currency");
+					cardManager.SendDeckSavedEvent();
+					return false;
+				}
 				// valid
 				if (!this.Command("RearrangeDeck", collection, deck, burned, fusioned, enhanced))
 					return false;

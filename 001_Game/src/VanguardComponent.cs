@@ -1111,6 +1111,24 @@ namespace Game
 				return false;
 			}
 
+			// The fusion total, priced as GetFusionInfo prices it, is charged in the first card's fusion currency, as in FusionCards.
+			int fusionTotal = 0;
+			string fusionCurrency = string.Empty;
+			foreach (KeyValuePair<string, int> pair in fusioned.GroupBy(x => x).ToDictionary(x => x.Key, x => x.Count())) {
+				CardManagerComponent.CardInfos cardInfo = cardManager.GetCardInfos(pair.Key);
+				for (int numCard = 0, level = GetCardLevel(pair.Key); numCard < pair.Value; level++) {
+					cardInfo.UpdateInfosForLevel(Scene, level);
+					numCard += cardInfo.CardSpellInfos.FusionQuantity;
+					fusionTotal += cardInfo.CardSpellInfos.FusionPrice;
+				}
+				if (string.IsNullOrEmpty(fusionCurrency)) fusionCurrency = cardInfo.CardSpellInfos.FusionCurrency;
+			}
+			if (fusionTotal > 0 && currencyManager.GetCurrencyAmount(fusionCurrency, base.GameObject).Amount < fusionTotal) {
+				SyslogLogger.Syslog(EnumExtensions.ToInt(LogLevel.Warning), "Rearrange deck failure : not enough fusion currency");
+				cardManager.SendDeckSavedEvent();
+				return false;
+			}
+
 			if (!this.Command("RearrangeDeck", collection, deck, burned, fusioned, fusionResult)) return false;
 			if(!Scene.IsServer())
 				cardManager.ProcessTrackInfo(collection, deck, burned, fusioned, fusionResult);
