@@ -230,14 +230,16 @@ namespace Game
                 if (deck != null)
                 {
                     //Note : Clamp temporary storage to avoid temporary storage not being integrated if maximum cards in collection goes down.
-                    deck.TemporaryStorage = GameMath.Clamp(deck.MaximumCardsInCollection + deck.TemporaryStorage - MaximumCardsInCollection, 0, deck.TemporaryStorage);
-
                     bool boosted;
                     // The collection limit comes from the rune's boosted value, and the temporary
-                    // storage clamp above must run first because it reads the previous limit still
+                    // storage clamp must run before it is assigned because it reads the previous limit still
                     // held by the deck.
-                    deck.MaximumCardsInCollection = runeComponent.GetRune(RuneComponent.Type.ExtraCardSlots)
+                    var boostedMaximumCardsInCollection = runeComponent.GetRune(RuneComponent.Type.ExtraCardSlots)
                                                                  .GetBoostedValue(MaximumCardsInCollection, out boosted);
+
+                    deck.TemporaryStorage = GameMath.Clamp(deck.MaximumCardsInCollection + deck.TemporaryStorage - boostedMaximumCardsInCollection, 0, deck.TemporaryStorage);
+
+                    deck.MaximumCardsInCollection = boostedMaximumCardsInCollection;
 
                     deck.MaximumCardsInDeck = MaximumCardsInDeck;
                 }
