@@ -2464,6 +2464,10 @@ namespace Game
 
             while (amount > 0)
             {
+                // Stop once every eligible card type has reached maxDuplicates.
+                if (maxDuplicates >= 0 && infos.All(x => cards.Count(y => y == x.Item1.CardType) >= maxDuplicates))
+                    break;
+
                 int currentWeight = 0;
                 // This is a weighted draw using the commander's random source. Example: weights 1
                 // and 3 give a total of 4. A draw of 0 picks the first card and draws of 1 to 3
