@@ -103,13 +103,13 @@ namespace Game
             {
                 return mMapPieces;
             }
-            // Every assignment, including the one in the constructor, also copies the value into
-            // the player's LastKnownMapPieces when a scene, player and profile are all reachable.
+            // For the player's own guild, every assignment, including the one in the constructor, also copies
+            // the value into the player's LastKnownMapPieces when a scene, player and profile are all reachable.
             private set
             {
                 mMapPieces = value;
 
-                var scene = ClanComponent != null ? ClanComponent.Scene : null;
+                var scene = ClanComponent != null && Id == ClanComponent.Id ? ClanComponent.Scene : null;
                 var player = scene != null ? scene.GetPlayer() : null;
                 var playerProfileComponent = player != null ? player.GetComponent<PlayerProfileComponent>() : null;
                 if (playerProfileComponent != null)
@@ -183,7 +183,7 @@ namespace Game
 
             Score = Convert.ToInt32(clan.GetValueOrDefault("Score", 0), CultureInfo.InvariantCulture);
             // Assigning through the property here also pushes the server value to the player
-            // profile.
+            // profile when this is the player's own guild.
             MapPieces = Convert.ToInt32(clan.GetValueOrDefault("MapPieces", 0), CultureInfo.InvariantCulture);
             MedalRequirement = Convert.ToInt32(clan.GetValueOrDefault("MinimumMedalCount", 0), CultureInfo.InvariantCulture);
 
