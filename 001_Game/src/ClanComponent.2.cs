@@ -157,13 +157,13 @@ namespace Game
                             },
                         };
 
-                        // The thresholds are checked in ascending order, and the last one whose
+                        // The thresholds are checked in descending order, and the last one whose
                         // ratio is above the health wins. Because of this, the colour ends up
                         // coming from the first threshold the health falls below. Example: health
-                        // 0.5 matches 0.6 and 1.0, and 1.0 is checked last, so the result is
-                        // green. A health of exactly 1 keeps the default green.
+                        // 0.5 matches 1.0 and 0.6, and 0.6 is checked last, so the result is
+                        // yellow. A health of exactly 1 keeps the default green.
                         Color32 color = Color.Green;
-                        for (int i = 0; i < healthColors.Count; i++)
+                        for (int i = healthColors.Count - 1; i >= 0; i--)
                             if (cityDamageValue < healthColors[i].HealthRatio)
                                 color = healthColors[i].RatioColor;
 
@@ -333,9 +333,9 @@ namespace Game
                             status = ((1 - feed.damageDone) * 100) <= minPercentage  ? "destroyCrystal" : "attackCrystal";
 
                             // raidIndex indexes the configuration lists directly, so it must be
-                            // within range for the active config. timeLimitedEvent is not checked
-                            // for null on this path.
-                            if (!string.IsNullOrEmpty(timeLimitedEvent.Configurations[configIndex].Crystals[feed.raidIndex].OpponentName))
+                            // within range for the active config. A missing event falls back to
+                            // the default name.
+                            if (timeLimitedEvent != null && !string.IsNullOrEmpty(timeLimitedEvent.Configurations[configIndex].Crystals[feed.raidIndex].OpponentName))
                                 nodeName = timeLimitedEvent.Configurations[configIndex].Crystals[feed.raidIndex].OpponentName;
                             else
                                 nodeName = LocalizationManager.FormatString("menu.CrystalBastion_Title", feed.raidIndex + 1);
@@ -347,7 +347,7 @@ namespace Game
                             // A city is only destroyed when damage without traps reaches 100 %.
                             status = ((1 - feed.damageDoneWithoutTraps) * 100) <= 0f ? "destroyBoss" : "attackBoss";
 
-                            if (!string.IsNullOrEmpty(timeLimitedEvent.Configurations[configIndex].Cities[feed.raidIndex].OpponentName))
+                            if (timeLimitedEvent != null && !string.IsNullOrEmpty(timeLimitedEvent.Configurations[configIndex].Cities[feed.raidIndex].OpponentName))
                                 nodeName = timeLimitedEvent.Configurations[configIndex].Cities[feed.raidIndex].OpponentName;
                             else
                                 nodeName = LocalizationManager.ResolveStringId("menu.ForbiddenCity_Title");
