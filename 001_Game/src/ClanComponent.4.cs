@@ -226,9 +226,8 @@ namespace Game
         {
 			global::Game.ClanComponent.SeasonStatus status = null;
 
-            // Only the previous season can be claimed. PreviousSeason is dereferenced without a
-            // null check.
-            if (seasonId == PreviousSeason.EventId)
+            // Only the previous season can be claimed, and only when one exists.
+            if (PreviousSeason != null && seasonId == PreviousSeason.EventId)
             {
                 status = PreviousSeason;
             }
@@ -248,7 +247,7 @@ namespace Game
         {
 			global::Game.ClanComponent.SeasonStatus status = null;
 
-            if (seasonId == PreviousSeason.EventId)
+            if (PreviousSeason != null && seasonId == PreviousSeason.EventId)
             {
                 status = PreviousSeason;
             }
@@ -567,6 +566,10 @@ namespace Game
 
 				// The listener is registered before the affordability check, so the gem-payment
 				// popup can call back into creation. On the direct path it is removed right away.
+				if (popupListener != null)
+				{
+					hud.RemoveEventListener(popupListener);
+				}
 				popupListener = hud.AddEventListener("ON_CLAN_CREATION_PAID",
 								(global::System.Action<System.Collections.Generic.Dictionary<string, object>>)( (listenerResult) =>
 								{
