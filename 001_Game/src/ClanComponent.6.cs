@@ -54,7 +54,7 @@ namespace Game
                     // found as the player's own request.
                     playerCredential = playerCredential.StartsWith("fed_id:") ? playerCredential.Substring("fed_id:".Length) : "";
 
-                    var ourRequest = memberList.FirstOrDefault(m => m.AccountId == playerCredential);
+                    var ourRequest = memberList != null ? memberList.FirstOrDefault(m => m.AccountId == playerCredential) : null;
                     if (memberList != null)
                     {
                         foreach (var member in memberList.Where(m => m.RequestTroops != null))
@@ -88,7 +88,7 @@ namespace Game
                     }
                     data["donationList"] = donationList;
                     // True only once the boat's request cooldown has fully run out.
-                    data["canRequest"] = BoatComponent.TroopsRequestCooldown <= TimeSpan.Zero;
+                    data["canRequest"] = BoatComponent != null && BoatComponent.TroopsRequestCooldown <= TimeSpan.Zero;
 
                     var requestSelect = new List<object>();
                     foreach (var troopsInfo in troopsTypeComponent.SoldierInfos)
@@ -107,7 +107,7 @@ namespace Game
                         {
                             if (typeOnBoat == troopsInfo.UnitCodeName)
                                 canRequest = true;
-                            else if (BoatComponent.CanRequestTroops && troopsInfo.UnitSize <= maxUnitSize)
+                            else if (BoatComponent != null && BoatComponent.CanRequestTroops && troopsInfo.UnitSize <= maxUnitSize)
                                 canRequest = true;
                         }
 
@@ -121,7 +121,7 @@ namespace Game
                     // unless a typed request is already on the boat that no longer accepts
                     // requests, and it stays pickable if the current request is itself an
                     // any-troop request.
-                    requestSelect.Add(new { id = -1, pic = "Menus/textures/SD/surprise_me.png", amount = -1, canDonate = !(!string.IsNullOrEmpty(typeOnBoat) && !BoatComponent.CanRequestTroops) || typeOnBoat == GuildBoatComponent.AnyTroopRequestId });
+                    requestSelect.Add(new { id = -1, pic = "Menus/textures/SD/surprise_me.png", amount = -1, canDonate = !(!string.IsNullOrEmpty(typeOnBoat) && (BoatComponent == null || !BoatComponent.CanRequestTroops)) || typeOnBoat == GuildBoatComponent.AnyTroopRequestId });
                     data["requestList"] = requestSelect;
 
                     hud.DispatchEvent("GUILD_TROOP_REQUEST_DATA_READY", data);
