@@ -55,12 +55,15 @@ namespace Game
                         // match only members whose AccountId is empty.
                         credential = (credential.StartsWith("fed_id:") ? credential.Substring("fed_id:".Length) : "");
 
-                        // A null clanMember would make the next line throw, so the player's
-                        // account id, with the "fed_id:" prefix removed, has to appear in the
-                        // member list the server returned.
+                        // When the player's account id, with the "fed_id:" prefix removed, is not
+                        // in the member list the server returned, Rank and Rings keep their
+                        // current values.
                         ClanMember clanMember = this.MyGuild.Members.FirstOrDefault(cm => cm.AccountId == credential);
-                        Rank = clanMember.Rank.ToInt();
-                        Rings = clanMember.RingsCount;
+                        if (clanMember != null)
+                        {
+                            Rank = clanMember.Rank.ToInt();
+                            Rings = clanMember.RingsCount;
+                        }
                     }
                     // RemoveRequest is called on MyGuild even when the clan payload was empty or
                     // failed to parse, so on a successful result with a non-empty id MyGuild has
