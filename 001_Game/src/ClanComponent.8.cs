@@ -334,13 +334,13 @@ namespace Game
                                             "yyyy-MM-ddTHH:mm:ssZ",
                                             CultureInfo.InvariantCulture).ToUniversalTime();
 
-                                        // Yields the first timestamp minus the second, so it is
-                                        // positive only when the first value in exceptionValue is
+                                        // Yields the second timestamp minus the first, so it is
+                                        // positive only when the second value in exceptionValue is
                                         // the later one. Example:
-                                        // "'2020-01-01T10:05:00Z;2020-01-01T10:00:00Z'" gives 300
+                                        // "'2020-01-01T10:00:00Z;2020-01-01T10:05:00Z'" gives 300
                                         // seconds. A value without a ';' throws
                                         // IndexOutOfRangeException on attackCooldowntTime[1].
-                                        Time timeleft = Time.FromSeconds((float)(currentTime - raidNextAttackTime).TotalSeconds);
+                                        Time timeleft = Time.FromSeconds((float)(raidNextAttackTime - currentTime).TotalSeconds);
                                         msg = LocalizationManager.FormatString(msg, DateTimeUtil.FormatTime(timeleft, true));
                                     }
                                     showInError = ErrorDisplayType.RED_ERROR_LINE;
