@@ -110,9 +110,9 @@ namespace Game
                     // The index is taken from the full building list, the same order that assigns
                     // the keys in buildingsHealth.
                     int crystalIndex = buildingComponents.IndexOf(crystalBuilding);
-                    // This reads the current ratio even at raid start, unlike the per-building
-                    // values above, which use the start ratio then.
-                    mapStats.CrystalHealthRatio = crystalBuilding.GetComponent<HealthComponent>().CurrentHealthRatio;
+                    // Like the per-building values above, this uses the start ratio at raid start.
+                    HealthComponent crystalHealth = crystalBuilding.GetComponent<HealthComponent>();
+                    mapStats.CrystalHealthRatio = isStartOfRaid ? crystalHealth.StartHealthRatio : crystalHealth.CurrentHealthRatio;
                     mapStats.CrystalIndex = crystalIndex;
                 }
 
