@@ -216,7 +216,7 @@ namespace Game
 				if (Scene.Synchronization.IsServer)
 				{
 					Scene.GetGlobalComponent<ProfileComponent>().LoadReplay(activityFeedIndex != -1 ? RaidActivityFeed[activityFeedIndex].ReplayKey : "",
-						RaidActivityFeed[activityFeedIndex].credential); 
+						activityFeedIndex != -1 ? RaidActivityFeed[activityFeedIndex].credential : null); 
 				}
 
 				return true;
