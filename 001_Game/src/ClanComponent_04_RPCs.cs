@@ -88,10 +88,12 @@ namespace Game
 				// without that prefix becomes an empty string and is matched against that.
 				playerCredential = playerCredential.StartsWith("fed_id:") ? playerCredential.Substring("fed_id:".Length) : "" ;
 				ClanMember me = MyGuild.Members.FirstOrDefault(m => m.AccountId == playerCredential);
-				// This assumes the player is listed among the members; if no member matches, me is
-				// null and this line throws before the null check below is reached.
-				Rank = ((GuildMemberRank)me.Rank).ToInt();
-				Rings = me.RingsCount;
+				// Rank and rings are taken from the player's own member entry when one matches.
+				if(me != null)
+				{
+					Rank = ((GuildMemberRank)me.Rank).ToInt();
+					Rings = me.RingsCount;
+				}
 
 				// Troops waiting for this member are fetched with a separate request whose reply
 				// is handled by OnReceiveTroops.
@@ -265,12 +267,12 @@ namespace Game
 				ClanMember from = MyGuild.Members.FirstOrDefault(m => m.AccountId == fromCredential);
 
 				// A missing Type means nothing was delivered; otherwise the troops go to the first
-				// active guild boat, crediting the donating member, who must still be in the
-				// member list.
+				// active guild boat, crediting the donating member by the credential sent with
+				// the troops.
 				if(type != null)
 				{
 					GuildBoatComponent boat = Scene.EnumerateActiveComponents<GuildBoatComponent>().FirstOrDefault();
-					boat.ReceiveTroops(type,amount,level,from.AccountId);
+					boat.ReceiveTroops(type,amount,level,from != null ? from.AccountId : fromCredential);
 				}
 			}
 			else
@@ -359,6 +361,7 @@ namespace Game
 					// Having a clan in this reply means the pending request was accepted
 					// meanwhile, so the join is completed here as if the player had just joined.
 					MyGuild = new Clan(this, clanDict);
+					Id = MyGuild.Id;
 					Name = MyGuild.Name;
 					Emblem = MyGuild.Emblem;
 
