@@ -48,10 +48,10 @@ namespace Game
         public ClanGift(Scene scene, string giftId, Dictionary<string, object> gift)
         {
             Id = giftId;
-            // Parsing uses the current culture, unlike the invariant conversions elsewhere, so the
-            // stored date format has to match the device culture.
-            Added = DateTime.Parse(gift.GetValueOrDefault("Added", DateTime.MinValue.ToString()).ToString()).ToUniversalTime();
-            Expires = DateTime.Parse(gift.GetValueOrDefault("Expires", DateTime.MinValue.ToString()).ToString()).ToUniversalTime();
+            // Parsing uses the invariant culture, like the other conversions here, so the result
+            // does not depend on the device culture.
+            Added = DateTime.Parse(gift.GetValueOrDefault("Added", DateTime.MinValue.ToString(CultureInfo.InvariantCulture)).ToString(), CultureInfo.InvariantCulture).ToUniversalTime();
+            Expires = DateTime.Parse(gift.GetValueOrDefault("Expires", DateTime.MinValue.ToString(CultureInfo.InvariantCulture)).ToString(), CultureInfo.InvariantCulture).ToUniversalTime();
             From = gift.GetValueOrDefault("From", string.Empty).ToString();
             ClaimedBy = ((object[])gift.GetValueOrDefault("ClaimedBy", new object[] { })).Select(x => x.ToString()).ToArray();
 			
