@@ -203,6 +203,13 @@ namespace Game
 
             GetMeshes();
 
+            if (this.colorTableComposer != null)
+            {
+                this.colorTableComposer.ReleaseColorTable(this.currentCompositionKey);
+            }
+            this.currentCompositionKey = string.Empty;
+            Dirty = true;
+
             if (colorTables.Count > 0 && colorTables.Any(x => (x as ColorTableComposerEntry).TransitionType != TransitionType.Instantaneous) && Scene.StaticBatchingComponent != null)
             {
                 Scene.StaticBatchingComponent.AddToIgnoreList(meshes);
