@@ -150,11 +150,11 @@ namespace Game
 
 			IEnumerable<BuildingComponent> buildings = Scene.EnumerateActiveComponents<BuildingComponent>().Where(x => x.IsBuilt);
 
-			// Any other active command spell whose priority is equal to or higher than this one's
+			// Any other active command spell whose priority is equal to or lower than this one's
 			// is ended here, so one spell cast never leaves two such commands driving the same
-			// troops. Lower-priority commands are left running.
+			// troops. Higher-priority commands are left running.
 			this.Scene.EnumerateActiveComponents<CommandSpellComponent>()
-				.Where(x => x.CommandPriority >= this.CommandPriority && x != this)
+				.Where(x => x.CommandPriority <= this.CommandPriority && x != this)
 				.ForEach(x => x.EndCommand());
 
 			// Only the first built building whose area contains the cast point decides the target.
