@@ -680,11 +680,12 @@ namespace Game
                         break;
                     case 1:
                         var ConstructionUpgrade = @params != null ? Constructions[(int)@params[0]].GetComponent<BuildingUpgradeComponent>() : null;
-                        var activeBuildingUpgrade = GetActiveBuildingUpgrade(ConstructionUpgrade.UpgradeChannel);
+                        var activeBuildingUpgrade = ConstructionUpgrade != null ? GetActiveBuildingUpgrade(ConstructionUpgrade.UpgradeChannel) : null;
                         
                         CurrencyManagerComponent currency = GameplaySceneExtentions.GetGameplay(Scene).GetComponent<CurrencyManagerComponent>();
-                        List<CurrencyAmount> remaining;
-                        currency.HasCurrency(ConstructionUpgrade.NextCost, out remaining);
+                        List<CurrencyAmount> remaining = new List<CurrencyAmount>();
+                        if (ConstructionUpgrade != null)
+                            currency.HasCurrency(ConstructionUpgrade.NextCost, out remaining);
                         
                         GemConverterComponent converter = GameplaySceneExtentions.GetGameplay(Scene).GetComponent<GemConverterComponent>();
                         // Gems are charged for skipping the upgrade already running on this
