@@ -194,7 +194,7 @@ namespace Game.Controls
 				// invalid-command feedback.
 				var position = Plane.XZ.IntersectWithLine(TouchRay);
 
-				if ((commandArrow.Valid && IsHolding && controlsManager.CanAddWaitingOrder) || forceWaitingOrder)
+				if (commandArrow.Valid && ((IsHolding && controlsManager.CanAddWaitingOrder) || forceWaitingOrder))
 				{
 					if(commandFeedback == null)
 					{
