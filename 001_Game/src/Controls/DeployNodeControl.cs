@@ -218,7 +218,7 @@ namespace Game.Controls
 				{
 					var position = Plane.XZ.IntersectWithLine(TouchRay);
 
-					if (commandArrow.Valid && IsHolding && canWaitOrder && controlsManager.CanAddWaitingOrder || forceWaitingOrder)
+					if (commandArrow.Valid && ((IsHolding && canWaitOrder && controlsManager.CanAddWaitingOrder) || forceWaitingOrder))
 					{
 						if(commandFeedback == null)
 						{
