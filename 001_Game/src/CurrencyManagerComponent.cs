@@ -92,9 +92,9 @@ namespace Game
 						int index = (int)resource;
 						// Space left for this player's loot is capacity minus saved stock minus
 						// what was already looted, e.g. capacity 1000, saved 700, looted 200 gives
-						// 100. The whole remaining space is credited here, and currency.Amount is
-						// not used on this path.
-						var space = targetPlayerProfile.LastSavedResourcesCapacity[index] - (targetPlayerProfile.LastSavedResourcesAmount[index] + targetPlayerProfile.LootedResources[index]);
+						// 100. The requested amount is credited up to that space, and never below
+						// zero.
+						var space = Math.Max(0, Math.Min(currency.Amount, targetPlayerProfile.LastSavedResourcesCapacity[index] - (targetPlayerProfile.LastSavedResourcesAmount[index] + targetPlayerProfile.LootedResources[index])));
 						targetPlayerProfile.LootedResources[index] += space;
 						resources.Add(new CurrencyAmount { Currency = currency.Currency, Amount = space });
 					}
