@@ -111,9 +111,9 @@ namespace Game
                 if (IdleDefenderFeedbackVFX != null)
                 {
                     idleFeedbackVFX = Scene.Root.AddGameObject(IdleDefenderFeedbackVFX, GameObject.WorldPosition);
-                    // When the idle effect is not kept, its reference is dropped here.
+                    // When the idle effect is kept, its reference is dropped here.
                     // StopDefenderIdleVFX then never ends that instance.
-                    if (!KeepIdleDefenderFeedbackVFX)
+                    if (KeepIdleDefenderFeedbackVFX)
                         idleFeedbackVFX = null;
                 }
             }
