@@ -59,9 +59,9 @@ namespace Game
 
             if(shields != null)
             {
-                // Null entries stay in the list but are not counted, so the node unshields once
-                // every non-null shield has died.
-                numShieldsToDestroy = shields.Count(x => x != null);
+                // Null entries and shields already dead stay in the list but are not counted, so
+                // the node unshields once every shield alive at start has died.
+                numShieldsToDestroy = shields.Count(x => x != null && x.GetComponent<HealthComponent>().Alive);
 
                 foreach(var currShield in shields.Where(x => x != null))
                 {
@@ -87,7 +87,7 @@ namespace Game
                     // is missing adds nothing, which shifts later indices.
                     foreach(var currShield in shields)
                     {
-                        if(currShield.GetComponent<HealthComponent>().Alive)
+                        if(currShield != null && currShield.GetComponent<HealthComponent>().Alive)
                         {
                             GameObject ray = Scene.Root.AddGameObject(rayTemplate, rayOrigin.WorldPosition);
                             EnergyBeamComponent beam = ray.GetComponent<EnergyBeamComponent>();
@@ -141,7 +141,7 @@ namespace Game
                 rays[index] = null;
             }
             // The countdown is set once at start from the live count, so a shield already dead at
-            // start that never raises a death event keeps the node shielded.
+            // start is not waited on.
             numShieldsToDestroy--;
             if(numShieldsToDestroy == 0)
             {
