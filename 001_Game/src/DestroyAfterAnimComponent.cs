@@ -61,8 +61,11 @@ namespace Game
             // Only the first call switches clips; later calls just keep the flag set.
             if (!this.triggered)
             {
-                this.EmbeddedAnimator.CurrentClip = this.EmbeddedAnimator.GetClipIndex(EndAnimName);
-                this.EmbeddedAnimator.Loop = false;
+                if (this.EmbeddedAnimator != null)
+                {
+                    this.EmbeddedAnimator.CurrentClip = this.EmbeddedAnimator.GetClipIndex(EndAnimName);
+                    this.EmbeddedAnimator.Loop = false;
+                }
                 if (HideWhenEnding != null)
                 {
                     foreach (GameObject go in HideWhenEnding) go.Enabled = false;
