@@ -90,7 +90,7 @@ namespace Game
 		{
 			// Set before the fade is requested so the HUD dispatch waits for the next OnUpdate
 			// instead of running inside the load callback.
-			delayedInvoke = true;
+			delayedInvoke = Scene.Headless || GameApplication.FindLoadingMenu(Scene) == null;
 			if (!Scene.Headless && GameApplication.FindLoadingMenu(Scene) != null)
 			{
 				// we are loading the gameplay in a loading screen
