@@ -15,6 +15,9 @@ namespace Game
 
 		public void Set(GameObject target)
 		{
+			if (health != null)
+				health.OnDeathEvent -= health_OnDeathEvent;
+
 			this.target = target;
 			health = target?.GetComponent<HealthComponent>();
 
