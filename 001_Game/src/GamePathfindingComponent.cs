@@ -226,7 +226,7 @@ namespace Game
 				UpdateIslands();
 				if(!this.pathfinder.IsOnSameIsland(from, area))
 					return false;
-				if(this.IslandTestIsEnough(costFunc))
+				if(maxDistance == float.MaxValue && this.IslandTestIsEnough(costFunc))
 					return true;
 			}
 			// shouldConsiderIsland is passed on so the area search can use the island state
