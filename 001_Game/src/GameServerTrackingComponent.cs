@@ -108,9 +108,9 @@ namespace Game
 					int memberCount = (args.MyClan == null ? 0 : (args.MyClan.MemberCount));
 					int memberLimit = (args.MyClan == null ? 0 : (args.MyClan.MemberLimit));
 
-					// The limit event fires only when both count and limit are zero, which
-					// includes every join where MyClan is null.
-					if (memberLimit == memberCount && memberCount == 0)
+					// The limit event fires only when the count equals a nonzero limit, which
+					// excludes every join where MyClan is null.
+					if (memberLimit == memberCount && memberLimit != 0)
 					{
 						BITrackingManager.TrackServerEvent("GS_MEMBERSHIP_LIMIT_REACHED", currentPlayer.Credential, new
 						{
