@@ -351,9 +351,10 @@ namespace Game
                 name = heroInfo.Hero.TrackingName;
                 actionToTrack = BuildAction.UPGRADE_HERO;
                 level = (args.Source as HeroUpgradeComponent).Level;
-                // runeComponent is dereferenced without a null check here, unlike the paid
+                // Without a RuneComponent the default Rune is kept, as in the paid
                 // handler.
-                boostRune = runeComponent.GetRune(RuneComponent.Type.ReduceHeroUpgrade);
+                if (runeComponent != null)
+                    boostRune = runeComponent.GetRune(RuneComponent.Type.ReduceHeroUpgrade);
             }
             else if (args.Source is TroopsUpgradeComponent)
             {
@@ -387,7 +388,8 @@ namespace Game
                     type = troopInfo.Troop.TrackingCategory;
                     name = troopInfo.Troop.TrackingName;
                     actionToTrack = BuildAction.UPGRADE_SPIRIT;
-                    boostRune = runeComponent.GetRune(RuneComponent.Type.ReduceSpiritUpgrade);
+                    if (runeComponent != null)
+                        boostRune = runeComponent.GetRune(RuneComponent.Type.ReduceSpiritUpgrade);
                 }
                 else if (handledAssetInfo is BlacksmithComponent.TroopInfo)
                 {
@@ -395,7 +397,8 @@ namespace Game
                     type = troopInfo.Troop.TrackingCategory;
                     name = troopInfo.Troop.TrackingName;
                     actionToTrack = BuildAction.UPGRADE_TROOPS;
-                    boostRune = runeComponent.GetRune(RuneComponent.Type.ReduceTroopUpgrade);
+                    if (runeComponent != null)
+                        boostRune = runeComponent.GetRune(RuneComponent.Type.ReduceTroopUpgrade);
                 }
                 else if (handledAssetInfo is VanguardBlacksmithComponent.BuildingInfo)
                 {
@@ -404,7 +407,8 @@ namespace Game
                     type = buildingComponent.ItemCategoryTrackingId;
                     name = buildingComponent.ItemNameTrackingId;
                     actionToTrack = BuildAction.UPGRADE_BUILDING;
-                    boostRune = runeComponent.GetRune(RuneComponent.Type.ReduceBuildingUpgrade);
+                    if (runeComponent != null)
+                        boostRune = runeComponent.GetRune(RuneComponent.Type.ReduceBuildingUpgrade);
                 }
                 else if (handledAssetInfo is VanguardBlacksmithComponent.CardInfo)
                 {
