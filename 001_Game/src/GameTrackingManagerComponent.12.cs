@@ -138,9 +138,9 @@ namespace Game
 			}
 
 			// Gift rewards go through the CC message path above, so they are left out here to
-			// avoid counting them twice. Unlike the filter above, this one does not skip null
+			// avoid counting them twice. Like the filter above, this one skips null
 			// entries.
-			Reward[] nonGiftRewards = args.LootChest.Rewards.Values.Where( x => ! ( x.From == Reward.FromType.CCGift ) ).ToArray();
+			Reward[] nonGiftRewards = args.LootChest.Rewards.Values.Where( x => x != null && ! ( x.From == Reward.FromType.CCGift ) ).ToArray();
 			if ( nonGiftRewards.Length > 0 )
 			{
 				// Rewards that were not actually received, such as a sold chest, are still
@@ -161,7 +161,7 @@ namespace Game
 					case LootChestsComponent.LootChestType.Gift: 
 						// A gift chest counts as ADS if any single reward in it came from ads.
 						// Otherwise it counts as GIFTING.
-						if ( args.LootChest.Rewards.Values.Any(x => x.From == Reward.FromType.Ads ) )
+						if ( args.LootChest.Rewards.Values.Any(x => x != null && x.From == Reward.FromType.Ads ) )
 						{
 							source = "ADS";
 						}
