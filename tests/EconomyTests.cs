@@ -377,6 +377,30 @@ namespace Tests
 
 			Assert.Equal(2, ((IList)boosters.NativeGetPendingBoosters()).Count);
 		}
+
+		/// <summary>
+		/// A five-day offer of 10 gems a day pays its first day when won and one day at each daily
+		/// claim (the HUD's NativeOnClaimsGems): 50 gems in all, the last day included, and then the
+		/// offer is over.
+		/// </summary>
+		[Fact]
+		public void AGemsPerDayOfferPaysEveryDayAndEnds()
+		{
+			var gemsPerDay = Scene.GetPlayer().AddComponent<GemsPerDayComponent>();
+			foreach (var reward in Reward.CreateRewards(1, "GemsPerDay_d005_g010", "", Reward.FromType.Loot, Scene))
+				reward.Claim(Scene);
+			Assert.Equal(10, Profile.Gems);
+
+			for (int day = 1; day < 5; day++)
+			{
+				Scene.Commander.SetTimeStampAfterReconnect(Scene.Commander.TimeStamp.AddDays(1));
+				RunCommands();
+				gemsPerDay.NativeOnClaimsGems();
+			}
+
+			Assert.Equal(50, Profile.Gems);
+			Assert.False(gemsPerDay.NativeIsGemsPerDayActive());
+		}
 		#endregion
 	}
 }

@@ -203,7 +203,7 @@ namespace Game
             int newGemsToGiveCount = 0;
             if(timeSpanDiff.Days > 0)
             {
-                newGemsToGiveCount = CurrentGemsPerDayItem.GetGemsToGiveCount(Scene.Commander.TimeStamp.Date, timeSpanDiff.Days);
+                newGemsToGiveCount = CurrentGemsPerDayItem.GetGemsToGiveCount(LastDateChecked, timeSpanDiff.Days);
             }
             return newGemsToGiveCount;
         }
