@@ -71,7 +71,7 @@ namespace Game
 
         /// <summary>
         /// Must detach from the same global components as OnStart so a stopped component stops
-        /// receiving callbacks. The LoadingMenuFinished handler is not detached here.
+        /// receiving callbacks. The LoadingMenuFinished handler is detached here as well.
         /// </summary>
         public override void OnStop()
         {
@@ -82,6 +82,7 @@ namespace Game
             Scene.GetGlobalComponent<RoomClientComponent>().ReconnectToServer -= GlobalTrackingComponent_ReconnectToServer;
 
             Scene.Lobby.LobbyConnectionStateChange -= Lobby_LobbyConnectionStateChange;
+            GameApplication.Instance.LoadingMenuFinished_HACK -= new EventHandler<System.Collections.Generic.Dictionary<int,TimeSpan>>(Instance_LoadingMenuFinished);
             base.OnStop();
         }
 
