@@ -412,6 +412,7 @@ namespace Game
 				hud.RemoveEventListener (new Action <System.Collections.Generic.Dictionary<string,object>> (OnGoblinTryCollectReward));
 				hud.RemoveEventListener (new Action <System.Collections.Generic.Dictionary<string,object>> (OnClaimWithoutStorage));
 				hud.RemoveEventListener (new Action <System.Collections.Generic.Dictionary<string,object>> (OnGoblinBubbleClicked));
+				hud.RemoveEventListener (new Action <System.Collections.Generic.Dictionary<string,object>> (OnGoblinPaid));
 			}
 		}
 
