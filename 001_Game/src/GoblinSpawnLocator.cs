@@ -264,6 +264,7 @@ namespace Game
 			// update that sent the command and this execution.
 			if(!IsReadyToSpawn)
 			{
+				PendingSpawn = false;
 				return false;
 			}
 			
