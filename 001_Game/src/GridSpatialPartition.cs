@@ -205,8 +205,8 @@ namespace Game
         }
 
         /// <summary>
-        /// Grows a square search one tile at a time and stops at the first ring that yields a match
-        /// within the range, or once the square reaches maxRange. With a walking approximator, a
+        /// Grows a square search one tile at a time and stops once a match within the range lies no
+        /// farther than the square's half-width, or once the square reaches maxRange. With a walking approximator, a
         /// closer object in a larger ring can be missed.
         /// </summary>
         public GameObject GetClosestFrom(Vector3 position, float minRange, float maxRange, System.Func<GameObject, bool> predicate = null)
@@ -244,7 +244,7 @@ namespace Game
                     }
                 }
             }
-            while (result == null && (k * tileSize) < maxRange);
+            while ((result == null || distance > (k * tileSize) * (k * tileSize)) && (k * tileSize) < maxRange);
 
             return result;
         }
