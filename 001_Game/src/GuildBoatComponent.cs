@@ -1385,6 +1385,9 @@ namespace Game
                 return false;
             }
 
+            // The stored result is used once, so the same call cannot be applied again.
+            this.serverParameters = null;
+
             if (!trainingGround.Full)
             {
                 // A camp that is not full is filled with gems before the donation is taken from
