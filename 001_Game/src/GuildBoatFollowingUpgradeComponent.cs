@@ -83,10 +83,10 @@ namespace Game
 		{
 			BuildingComponent building = GetComponent<BuildingComponent>();
 			IdComponent id = GetComponent<IdComponent>();
-			// Assumes an active guild boat exists; the displayed upgrades are the boat's, not this
-			// component's.
+			// With no active guild boat no upgrades are listed; the displayed upgrades are the boat's,
+			// not this component's.
 			GuildBoatComponent boated = Scene.EnumerateActiveComponents<GuildBoatComponent>().FirstOrDefault();
-			object upgrades = boated.GetComponent<UpgradeComponent>().GetInfoParameters(parameterHandler, false);
+			object upgrades = boated != null ? boated.GetComponent<UpgradeComponent>().GetInfoParameters(parameterHandler, false) : null;
 			Dictionary<string, object> menuInfos = new Dictionary<string, object>
 			{
 				{ "id", id.ComponentId },
