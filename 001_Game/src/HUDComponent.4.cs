@@ -542,8 +542,8 @@ namespace Game
 			{
 				var spawnInfo = this.ParticlesToSpawn[i];
 
-				// Only the Seconds component of DeltaTime is added, as a whole number, so frames
-				// shorter than a second add nothing here.
+				// The full DeltaTime in seconds (Time.Seconds is the total), fractions included, is added
+				// each frame.
 				spawnInfo.Timer += (float)base.Scene.DeltaTime.Seconds;
 
 				// Timer gains frame time and loses one interval per spawn, so a long frame can
