@@ -15,10 +15,12 @@ namespace Game
 
         private void OnConfirmedObtainingAnonymousTransferCode(Dictionary<string, object> btnClickData)
         {
-            // Without a connection this returns before the listener is removed, so it stays
-            // registered and a later confirm on the same popup can still reach this method.
+            // Without a connection the listener is removed and the method returns without
+            // requesting a code.
             if(!Scene.RoomClient.InternetAvailable)
             {
+                RemoveEventListener(obtainAnonymousTransferCodeContinueBtnListener);
+                obtainAnonymousTransferCodeContinueBtnListener = null;
                 return;
             }
             
@@ -134,8 +136,7 @@ namespace Game
             // again.
             GameApplication.Instance.AnonymousSharingMgr.OnAccessTokenFromTransferCodeResult -= AccessTokenFromTransferCodeResultHandler;
             
-            // A null result stops the chain with no message and leaves the loading indicator
-            // showing.
+            // A null result stops the chain with no message and hides the loading indicator.
             if(accessTokenResult != null)
             {
                 // A bad request means the code itself was rejected. The pending indicator is
@@ -163,10 +164,16 @@ namespace Game
                     Scene.GetGlobalComponent<ProfileComponent>().AnonymousSharing_OnPrepareForAnonymousSharing();
                 }
             }
+            else
+            {
+                DispatchEvent("HIDE_LOADING_PENDING");
+            }
         }
         
         private void OnAnonymousSharingProfileSaveDoneHandler(bool isProfileSuccessfullySaved)
         {
+            Scene.GetGlobalComponent<ProfileComponent>().OnAnonymousSharingProfileSaveDone -= OnAnonymousSharingProfileSaveDoneHandler;
+            
             // On a failed save, no sharing request is made; the loader is closed and an error
             // popup is shown instead.
             if(isProfileSuccessfullySaved)
