@@ -159,6 +159,34 @@ namespace Tests
 			Assert.True(farm.Alive);
 			Assert.False(Attack.HasWon(out stars));
 		}
+
+		/// <summary>
+		/// An attacking barbarian landing its jump on a defender hits the other defenders within
+		/// its damage radius and leaves its own side alone.
+		/// </summary>
+		[Fact]
+		public void ABarbariansJumpHitsTheDefendersAroundItsTarget()
+		{
+			T Unit<T>(Vector3 at, bool defensive) where T : SoldierComponent => NewObject(null, at, go =>
+			{
+				go.AddComponent<HealthComponent>().MaxHealth = 1000f;
+				go.AddComponent<PathfindingAgentComponent>();
+				var soldier = go.AddComponent<T>();
+				soldier.IsDefensive = defensive;
+				soldier.StartsDeployed = true;
+			}).GetComponent<T>();
+			var barbarian = Unit<HeroBarbarianComponent>(At(-40f, -40f), false);
+			var target = Unit<SoldierComponent>(At(-40f, -50f), true);
+			var defender = Unit<SoldierComponent>(At(-50f, -40f), true);
+			var ally = Unit<SoldierComponent>(At(-35f, -40f), false);
+			Frames(1);
+
+			barbarian.JumpHit(new Game.Ai.AttackTarget(target.GameObject));
+
+			Assert.True(defender.GetComponent<HealthComponent>().Health < 1000f);
+			Assert.Equal(1000f, ally.GetComponent<HealthComponent>().Health);
+		}
+
 		#region Rules the battle jobs rest on
 		[Fact]
 		public void ModifiersMultiplyAnEqualOneMergesAndFlagsApplyToEveryKindTheyName()

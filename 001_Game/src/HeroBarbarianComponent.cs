@@ -175,7 +175,7 @@ namespace Game
             // The main target is excluded here so it is not hit twice. Jumping and flying units
             // are skipped.
             var aoeTargets = objectTracker.GetAll(
-                IsDefensive ? TrackedObject.DefendingSoldierOrBuilding : TrackedObject.AttackingSoldier,
+                IsDefensive ? TrackedObject.AttackingSoldier : TrackedObject.DefendingSoldierOrBuilding,
                 GameObject.WorldPosition, JumpDamageRadius,
                 ObjectTrackerComponent.ExcludeFilter.NonDeployed
                 | ObjectTrackerComponent.ExcludeFilter.Jumping
