@@ -161,6 +161,34 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// A captain's frenzy aura speeds up the troops around it. When the captain dies, the aura
+		/// ends: the troops lose the unlimited boost and keep only the timed tail (1 s here).
+		/// </summary>
+		[Fact]
+		public void ACaptainsFrenzyEndsWhenTheCaptainDies()
+		{
+			SoldierComponent Unit<T>(Vector3 at) where T : SoldierComponent => NewObject(null, at, go =>
+			{
+				go.AddComponent<HealthComponent>().MaxHealth = 100f;
+				go.AddComponent<PathfindingAgentComponent>();
+				go.AddComponent<T>().StartsDeployed = true;
+			}).GetComponent<SoldierComponent>();
+			var captain = (HeroCaptainComponent)Unit<HeroCaptainComponent>(At(-40f, -40f));
+			captain.AltAttackRadius = 20f;
+			captain.AltAttackSpeedBoost = 2f;
+			captain.AltAttackSpeedDuration = 1f;
+			var troop = Unit<SoldierComponent>(At(-40f, -45f));
+			captain.FrenzyTimeRemaining = ConstantTime.FromSeconds(30f);
+			Frames(3);
+			Assert.Equal(2f, troop.SpeedModifiers.Value);
+
+			captain.GetComponent<HealthComponent>().Kill();
+			Frames(60);
+
+			Assert.Equal(1f, troop.SpeedModifiers.Value);
+		}
+
+		/// <summary>
 		/// An attacking barbarian landing its jump on a defender hits the other defenders within
 		/// its damage radius and leaves its own side alone.
 		/// </summary>

@@ -122,11 +122,11 @@ namespace Game
             if (coolDownTimer > ConstantTime.Zero)
                 coolDownTimer -= Scene.ConstantDeltaTime;
 
-            // The aura only ticks while the hero is alive, so the speed boost is not removed while
-            // the hero is dead.
-            if (FrenzyTimeRemaining > ConstantTime.Zero && health.Alive)
+            // The aura only ticks while the hero is alive. If the hero dies, the aura ends at once
+            // and the speed boost is removed.
+            if (FrenzyTimeRemaining > ConstantTime.Zero)
             {
-                if (!Scene.Headless && AttackAltAuraVFX != null && attackAltAuraVFX == null)
+                if (!Scene.Headless && AttackAltAuraVFX != null && attackAltAuraVFX == null && health.Alive)
                 {
                     attackAltAuraVFX = GameObject.AddGameObject(AttackAltAuraVFX, options: CreateOptions.None);
                     if (attackAltAuraVFX != null)
@@ -135,10 +135,11 @@ namespace Game
                     }
                 }
 
-                FrenzyTimeRemaining -= Scene.ConstantDeltaTime;
+                FrenzyTimeRemaining = health.Alive ? FrenzyTimeRemaining - Scene.ConstantDeltaTime : ConstantTime.Zero;
 
-                // The hero is left out, so the aura only ever buffs other troops.
-                unitsAffectedByAura = objectTracker.GetAll(TrackedObject.AttackingSoldier, GameObject.WorldPosition, AltAttackRadius, ObjectTrackerComponent.ExcludeFilter.None).Where(x => x != GameObject).ToList();
+                // The hero is left out, so the aura only ever buffs other troops. A dead hero (already
+                // stopped, without its tracker) buffs none.
+                unitsAffectedByAura = health.Alive ? objectTracker.GetAll(TrackedObject.AttackingSoldier, GameObject.WorldPosition, AltAttackRadius, ObjectTrackerComponent.ExcludeFilter.None).Where(x => x != GameObject).ToList() : new List<GameObject>();
 
                 // Only units newly inside the radius are buffed, by comparing against last tick's
                 // list, so StartUnlimitedSpeedModification is called once per entry and not every
@@ -171,16 +172,17 @@ namespace Game
                     // which ends the frenzy for all of them.
                     unitsAffectedByAura.Clear();
 
-                    if (attackAltAuraVFX != null)
+                    // A dead hero's aura effect, its child, was destroyed with it; only the
+                    // reference is dropped then.
+                    if (attackAltAuraVFX != null && health.Alive)
                     {
                         var endTrigger = attackAltAuraVFX.Components.FirstOrDefault(x => x is IVfxEndTrigger) as IVfxEndTrigger;
                         if (endTrigger != null)
                             endTrigger.TriggerEnd();
                         else
                             attackAltAuraVFX.Destroy();
-
-                        attackAltAuraVFX = null;
                     }
+                    attackAltAuraVFX = null;
                 }
 
                 // Runs once the aura ends or a unit leaves it: for any unit buffed last tick but
