@@ -129,11 +129,14 @@ namespace Game
 							ourHUD.DispatchEvent( "HIDE_LOADING_PENDING", new { } );
 						}
 						// The level-up popup only appears if the boost actually changed the player
-						// level, and popups blocked at the start are unblocked first.
-						if ( unlockComp != null && playerProfile.Level != startLevel )
+						// level; popups blocked at the start are always unblocked.
+						if ( unlockComp != null )
 						{
 							unlockComp.SetPopupBlockingImmediately( false );
-							unlockComp.ShowLevelUpPopup( playerProfile.Level );
+							if ( playerProfile.Level != startLevel )
+							{
+								unlockComp.ShowLevelUpPopup( playerProfile.Level );
+							}
 						}
 					}
 				}
@@ -224,7 +227,11 @@ namespace Game
 				if ( keepBuilding != null )
 				{
 					// This return comes after the running upgrades above were already cancelled.
-					if ( !force && keepBuilding.Level >= keepLevel ) return;
+					if ( !force && keepBuilding.Level >= keepLevel )
+					{
+						HideLoadingIfShown( showLoading );
+						return;
+					}
 
 					int keepStartLevel = keepBuilding.Level;
 					targetKeepLevel = keepLevel;
@@ -277,6 +284,22 @@ namespace Game
 						unlockComp.SetPopupBlockingImmediately( true );
 					}
 				}
+				else
+				{
+					HideLoadingIfShown( showLoading );
+				}
+			}
+			else
+			{
+				HideLoadingIfShown( showLoading );
+			}
+		}
+
+		private void HideLoadingIfShown( bool showLoading )
+		{
+			if ( showLoading && !Scene.Headless )
+			{
+				Scene.GetGameplay().GetComponent<HUDComponent>().DispatchEvent( "HIDE_LOADING_PENDING", new { } );
 			}
 		}
 
