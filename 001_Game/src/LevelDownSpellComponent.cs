@@ -239,6 +239,9 @@ namespace Game
             HealthComponent healthComponent = (HealthComponent)sender;
             healthComponent.OnDeathEvent -= OnBuildingDeath;
 
+            if (affectedBuildingsList == null)
+                return;
+
             // First() throws if the dead building is not in the list, so the null check never sees
             // a missing entry.
             AffectedBuilding bld = affectedBuildingsList.First(x => x.building == args.DeadGo);
