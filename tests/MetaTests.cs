@@ -113,6 +113,23 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// The inbox's gifts as the server delivers them (handed to the player's loot chests, as the
+		/// profile's gift refresh does): a gem gift and the end of a raid whose message id has no
+		/// space. The gem gift goes into a gift chest and is marked claimed.
+		/// </summary>
+		[Fact]
+		public void DeliveredGiftsGoIntoAGiftChest()
+		{
+			var gifts = """{ "g1": { "ccGiftType": "gift", "name": "Gem", "value": 5, "message": "Gems", "messageId": "m1" }, "g2": { "ccGiftType": "raidEnded", "name": "raidEnded", "value": 0, "messageId": "raid" } }""";
+
+			Assert.True(Player.GetComponent<LootChestsComponent>().AddNewGifts(gifts));
+			Frames(10);
+
+			Assert.Equal(LootChestsComponent.LootChestType.Gift, Assert.Single(Player.GetComponent<LootChestsComponent>().Chests).ChestType);
+			Assert.Contains("g1", Scene.GetGlobalComponent<ProfileComponent>().ClaimedGifts);
+		}
+
+		/// <summary>
 		/// The store's catalogue as the CRM server's config brings it: a rune for 50 crowns. The
 		/// HUD's rune shop lists it as affordable just when the purchase, checked against the
 		/// crowns, goes through; it is paid and given in its frame. Crowns are bought with an IAP,

@@ -759,9 +759,10 @@ namespace Game
                         if (!gift.TryGetValue(out messageId, "messageId"))
                             messageId = "";
                         // The messageId is cut at its last space to form a key shared by all gifts
-                        // of one raid. A messageId with no space makes LastIndexOf return -1, and
-                        // Substring then throws.
-                        messageId = messageId.Substring(0, messageId.LastIndexOf(' '));
+                        // of one raid. A messageId with no space is used whole.
+                        int lastSpaceIndex = messageId.LastIndexOf(' ');
+                        if (lastSpaceIndex >= 0)
+                            messageId = messageId.Substring(0, lastSpaceIndex);
                         if(gift["name"].AsString() != "raidEnded")
                         {
                             var giftRewards = Reward.CreateRewards(gift, Scene, Reward.FromType.Raid);
@@ -771,10 +772,10 @@ namespace Game
                             else
                                 raidsGifts.Add(messageId, new List<Reward>(giftRewards));
                         }
-                        else
+                        else if (!raidsGifts.ContainsKey(messageId))
                         {
-                            // Add throws when a raid key already holds rewards from an earlier
-                            // gift in this batch.
+                            // An empty entry is made only when the raid key holds no rewards yet
+                            // from an earlier gift in this batch.
                             raidsGifts.Add(messageId, new List<Reward> {});
                         }
 
@@ -801,15 +802,16 @@ namespace Game
                     else
                     {
                         var giftRewards = Reward.CreateRewards(gift, Scene);
+                        bool giftAlreadyClaimed = Scene.GetGlobalComponent<ProfileComponent>().ClaimedGifts.Contains(giftKey);
                         foreach (var rew in giftRewards)
                         {
                             var giftClaimedList = Scene.GetGlobalComponent<ProfileComponent>().ClaimedGifts;
-                            // The gift key is marked claimed with its first reward, so later
-                            // rewards of the same gift fail this check and are skipped. Only one
-                            // reward per gift is granted here.
-                            if (!giftClaimedList.Contains(giftKey))
+                            // The gift key is marked claimed with its first reward, and every
+                            // reward of the same gift is still granted here.
+                            if (!giftAlreadyClaimed)
                             {
-                                Scene.GetGlobalComponent<ProfileComponent>().ClaimedGifts.Add(giftKey);
+                                if (!giftClaimedList.Contains(giftKey))
+                                    Scene.GetGlobalComponent<ProfileComponent>().ClaimedGifts.Add(giftKey);
 
                                 if (!rew.ClaimResetType(Scene) 
                                     && !rew.ClaimDataCenterType(Scene) 
