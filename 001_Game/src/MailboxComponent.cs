@@ -51,6 +51,11 @@ namespace Game
             {
                 UpdateEventTimerBubble();
             }
+            else if (bubble != null)
+            {
+                bubble.Dispose();
+                bubble = null;
+            }
         }
 
         private void UpdateEventTimerBubble()
