@@ -88,6 +88,7 @@ namespace Game
 			{
 				Modifiers.RemoveAt(i);
 				UpdateModifier();
+				return true;
 			}
 
 			return false;
