@@ -442,7 +442,7 @@ namespace Game
                 if ((bool)answer["result"])
                 {
                     var skipAsset = Assets.FirstOrDefault(x => x.Asset.GetComponent<UpgradeComponent>().Upgrading);
-                    skipAsset.Asset.GetComponent<UpgradeComponent>().SkipTimer();
+                    skipAsset?.Asset.GetComponent<UpgradeComponent>().SkipTimer();
                 }
                 var skipPopupHud = Scene.GetGameplay().GetComponent<HUDComponent>();
                 skipPopupHud.RemoveEventListener(popupListener);
@@ -479,8 +479,11 @@ namespace Game
                 if ((bool)answer["confirmed"])
                 {
                     var upgradeAsset = Assets.FirstOrDefault(x => x.Asset.GetComponent<UpgradeComponent>().Upgrading);
-					Cancel(upgradeAsset);
-                    upgradeAsset.Asset.GetComponent<UpgradeComponent>().CancelUpgrade();
+                    if (upgradeAsset != null)
+                    {
+						Cancel(upgradeAsset);
+                        upgradeAsset.Asset.GetComponent<UpgradeComponent>().CancelUpgrade();
+                    }
 
                     // hide the progress bar if being displayed
                     if (progressBar != null)
