@@ -130,6 +130,7 @@ namespace Game
                 music.Dispose();
                 music = null;
             }
+            currentMusic = null;
 
             Scene.LoadedScene -= SceneLoaded;
             Scene.LoadingScene -= SceneLoading;
@@ -263,8 +264,8 @@ namespace Game
         void SceneLoading(object sender, EventArgs e)
         {
             if (Scene != null
-                || Scene.CurrentLevelPath != null
-                || Scene.CurrentLevelPath.Contains("Connection.scene"))
+                && Scene.CurrentLevelPath != null
+                && Scene.CurrentLevelPath.Contains("Connection.scene"))
                     PlayMusic(DefaultInitialLoadingMusic);
             else
                 PlayMusic(null);
