@@ -54,6 +54,7 @@ namespace Game
                     path.Clear();
                     if (AnimationPath != null)
                         path.AddRange(AnimationPath.Where(x => x != null));
+                    timer = default(Time);
                 }
                 animate = value;
             }
@@ -62,8 +63,7 @@ namespace Game
         public override void OnUpdate()
         {
             base.OnUpdate();
-            // The timer keeps accumulating across runs because nothing here resets it when Animate
-            // is turned on again.
+            // The timer accumulates during a run and is reset when Animate is turned on again.
             if (Animate == true && path != null)
             {
                 timer += Scene.DeltaTime;
