@@ -77,6 +77,12 @@ namespace Game
                 this.emitter.Dispose();
                 this.emitter = null;
             }
+
+            if (this.fireVfxObject != null)
+            {
+                this.fireVfxObject.Destroy();
+                this.fireVfxObject = null;
+            }
         }
 
         public override IAction GetAttackAction(AttackTarget target, SoldierAi ai)
