@@ -168,10 +168,10 @@ namespace Game
 
         void UpdateBloodRage()
         {
-            // For example, 300 destroyed out of 1200 gives 0.25, which reaches any threshold at 25
+            // For example, 300 destroyed out of 1200 gives 25, which reaches any threshold at 25
             // or less. With TotalRaidScore at 0 the division gives NaN or infinity, not an
             // exception.
-            var percentage = (float)DestroyedBuildingScore / TotalRaidScore;
+            var percentage = (float)DestroyedBuildingScore * 100 / TotalRaidScore;
             // The list is sorted ascending, so the last match is the highest threshold reached.
             // This is null when none is reached.
             var newThreshold = BloodRageThresholds.LastOrDefault(x => percentage >= x.DestructionPercentage);
@@ -189,6 +189,9 @@ namespace Game
                 }
 
                 CurrentBloodRageThreshold = newThreshold;
+
+                if (CurrentBloodRageThreshold == null)
+                    return;
 
                 if (CurrentBloodRageThreshold.DamageBoost > 0)
                     DPSModifier.AddModifier(AttackModifier.BloodRage, CurrentBloodRageThreshold.DamageBoost);
