@@ -194,11 +194,14 @@ namespace Game
 				// Get the troop types name.
 				component.troopsType.InitializeTroopInfos(false);
 
-				foreach(CardManagerComponent.CardInfos info in component.cardManager.StandardCardInfos)
+				if (component.cardManager != null)
 				{
-					if (!cardTypes.Contains(info.CardType))
+					foreach(CardManagerComponent.CardInfos info in component.cardManager.StandardCardInfos)
 					{
-						cardTypes.Add(info.CardType);
+						if (!cardTypes.Contains(info.CardType))
+						{
+							cardTypes.Add(info.CardType);
+						}
 					}
 				}
 				cardTypes.Sort();
@@ -466,15 +469,15 @@ namespace Game
 
 		private void UpgradeComponent_UpgradeCompleted(object sender, UpgradeCompletedEventArgs args)
 		{
-			// Only the upgraded building's entry is refreshed from the scene. Because that entry
-			// may already hold a cached state, GetBuildingState can return the same snapshot
-			// again.
+			// Only the upgraded building's entry is refreshed from the scene. The cached entry is
+			// removed first so GetBuildingState reads the live buildings.
 			Component component = args.Source as Component;
 			if (component != null)
 			{
 				BuildingComponent b = component.GetComponent<BuildingComponent>();
 				if (b != null && b.BuildingName != null)
 				{
+					buildingStates.Remove(b.BuildingName);
 					buildingStates[b.BuildingName] = GetBuildingState(b.BuildingName);
 				}
 			}
@@ -551,8 +554,9 @@ namespace Game
 				var deploys = Scene.EnumerateActiveComponents<DeployNodeComponent>();
 				foreach (DeployNodeComponent deploy in deploys)
 				{
-					// Respawn handlers are attached at every Battle or DuelBattle start. OnStop
-					// detaches each handler only once.
+					// Respawn handlers are detached before being attached at every Battle or
+					// DuelBattle start, so each node holds a single handler.
+					deploy.OnRespawnEvent -= OnUnitRespawn;
 					deploy.OnRespawnEvent += OnUnitRespawn;
 				}
 			}
