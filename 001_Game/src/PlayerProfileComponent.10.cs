@@ -470,6 +470,7 @@ namespace Game
 				}
 				else if (request.Request == "GSRefreshOpponentsWaitingList")
 				{
+					this.Scene.GamePortal.RequestCompleted -= GamePortal_RequestCompleted;
 					var data = request.ResponseJson["response"]["data"];
 					// A refresh reply without a waiting list changes nothing.
 					if (data.Has("opponentsWaitingList"))
