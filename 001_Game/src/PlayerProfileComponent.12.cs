@@ -231,7 +231,8 @@ namespace Game
 
         /// <summary>
         /// This builds the key/value data for the timed-event result screen. It also advances
-        /// progression and grants every tier reward whose value is at or below the new progression.
+        /// progression and grants every tier reward whose value is above the stored progression and
+        /// at or below the new one.
         /// It returns an empty dictionary when there is no active event or it has no definition.
         /// </summary>
         public Dictionary<string, object> UpdateTLEProgression(string path, bool victory)
@@ -293,9 +294,10 @@ namespace Game
                 int totalRings = 0;
 
                 var lootChestsComponent = GetComponent<LootChestsComponent>();
-                // Every tier at or below the current progression matches, including tiers reached
-                // in earlier battles. Each call therefore adds a chest for all of them again.
-                var result = Enumerable.Where(evt.Tiers, (x)=>x.ProgressionValue <= progressionNumber );
+                // Only tiers above the stored progression and at or below the new progression
+                // match, so tiers reached in earlier battles are not granted again.
+                int previousProgression = activeTLE.Progression;
+                var result = Enumerable.Where(evt.Tiers, (x)=>x.ProgressionValue > previousProgression && x.ProgressionValue <= progressionNumber );
                 foreach (TrialOfChampionsEvent.Tier evt_Tier in result)
                 {
                     List<Reward> rewards = Enumerable.SelectMany(evt_Tier.Rewards, x => Reward.CreateRewards(x.Quantity, x.Item, "", Reward.FromType.Loot, this.Scene)).ToList();
