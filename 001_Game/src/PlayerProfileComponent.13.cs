@@ -317,9 +317,9 @@ namespace Game
 				if (Opponents.Transfill(OpponentsWaitingList, NumOpponents) > 0)
 				{
 					mapDataHasBeenRefreshed = true;
-					if (Opponents.GroupBy(x => x.Position).Any(x => x.Key >= 2))
+					if (Opponents.GroupBy(x => x.Position).Any(x => x.Count() >= 2))
 					{
-						Opponents.Where(x => x.Position == -1).ForEach(x => x.Position = -1);
+						Opponents.GroupBy(x => x.Position).Where(g => g.Count() >= 2).SelectMany(g => g.Skip(1)).ToList().ForEach(x => x.Position = -1);
 					}
 					Opponents.Where(x => x.Position == -1).ForEach(x => x.Position = GetRandomFreeWorldMapPosition(false));
 				}
