@@ -32,9 +32,9 @@ namespace Game
 			string battleId = "";
 			foreach (var info in OldBattlesTrackingInfos)
 			{
-				// An entry whose raw loot list is empty also passes this check and the comparison
-				// loop below, so it counts as a match for the current loot.
-				if (info.RawLootedRessources == null || (info.RawLootedRessources.Count != LootedResources.Count && info.RawLootedRessources.Count != 0) )
+				// An entry whose raw loot list is empty or of another length is skipped, so only an
+				// equal non-empty list counts as a match for the current loot.
+				if (info.RawLootedRessources == null || info.RawLootedRessources.Count == 0 || info.RawLootedRessources.Count != LootedResources.Count )
 				{
 					continue;
 				}
@@ -54,7 +54,7 @@ namespace Game
 				battleId = info.BattleId;
 				break;
 			}
-			// Unlike the loop above, this lookup needs a non-empty raw loot list equal to
+			// Like the loop above, this lookup needs a non-empty raw loot list equal to
 			// LootedResources, as well as the chosen battle id.
 			GameTrackingManagerComponent.BattleCompletedTrackingInfos firstInfo = OldBattlesTrackingInfos.FirstOrDefault( x => 
 				x.RawLootedRessources != null && x.RawLootedRessources.Count > 0  && x.RawLootedRessources.SequenceEqual( LootedResources ) && x.BattleId.Equals( battleId ) );
