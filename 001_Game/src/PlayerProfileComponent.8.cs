@@ -25,7 +25,7 @@ namespace Game
              {
                 { "mapData",arrChapterDetails}
              };
-             if (singlePlayerMaps != null && chapterID >= 0)
+             if (singlePlayerMaps != null && chapterID >= 0 && chapterID < singlePlayerMaps.Chapters.Count())
              {
                  // The first-open flag list may be shorter than the chapter index. Any chapter
                  // past its end counts as not yet opened, so the event fires once per chapter.
@@ -381,7 +381,7 @@ namespace Game
 
             if (tleStatus != null)
             {
-                tleInfo["isNew"] = tleStatus.WasSeen;
+                tleInfo["isNew"] = !tleStatus.WasSeen;
                 tleInfo["isStarted"] = tleStatus.WasStarted;
                 tleInfo["isAvailable"] = tle.IsInProgress;
             }
