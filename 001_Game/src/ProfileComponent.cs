@@ -2383,6 +2383,7 @@ namespace Game
 				releaseRequest.AddArgument("serverKey", Scene.RoomServer.ServerKey);
 				SerializeCRMLimits(releaseRequest);
 				Scene.GamePortal.SendRequest(releaseRequest);
+				nextSave = AutoSaveIntervalSeconds * 1000.0f;
 			}
 			else
 			{
