@@ -116,12 +116,11 @@ namespace Game
 			{
 				return end;
 			}
-			// Whenever end is later than begin, begin is moved up to end, so a later end leaves a
-			// zero duration.
+			// Keeps begin no later than end by pulling begin back.
 			set
 			{
 				end = value;
-				if (end > begin)
+				if (end < begin)
 				{
 					begin = end;
 				}
