@@ -229,7 +229,7 @@ namespace Game
 
                         int buildingId = Convert.ToInt32(id, System.Globalization.CultureInfo.InvariantCulture);
                         float healthPct = levelStatus[id].AsFloat();
-                        HealthComponent healthComponent = sceneBuildings[buildingId].GetComponent<HealthComponent>();
+                        HealthComponent healthComponent = buildingId >= 0 && buildingId < sceneBuildings.Count ? sceneBuildings[buildingId].GetComponent<HealthComponent>() : null;
                         if (healthComponent != null)
                         {
                             healthComponent.StartHealthRatio = healthPct;
