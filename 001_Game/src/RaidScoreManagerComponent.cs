@@ -140,11 +140,11 @@ class RaidScoreManagerComponent : Ixtarex.Engine.Component
             int keepIndex = defenderRewardTable.GetFieldIndex("MinKeepLevel");
             int destructionIndex = defenderRewardTable.GetFieldIndex("MinDestructionPercentage");
 
-            // The row group used is the smallest MinKeepLevel that is at or above the attacker's
-            // keep level. Min throws if no row qualifies.
+            // The row group used is the largest MinKeepLevel that is at or below the attacker's
+            // keep level. Max throws if no row qualifies.
             int minKeepValue = ((object[][])defenderRewardTable.Rows)
-                .Where(x => Convert.ToInt32(x[keepIndex], CultureInfo.InvariantCulture) >= attackerKeepLevel)
-                .Min(x => Convert.ToInt32(x[keepIndex], CultureInfo.InvariantCulture));
+                .Where(x => Convert.ToInt32(x[keepIndex], CultureInfo.InvariantCulture) <= attackerKeepLevel)
+                .Max(x => Convert.ToInt32(x[keepIndex], CultureInfo.InvariantCulture));
 
             // Within that group, the row with the highest MinDestructionPercentage not above the
             // destruction percent is chosen. If none qualifies, the row is null.
