@@ -403,9 +403,10 @@ namespace Game
                         BuildingInfo info = presets[i].Item1;
                         // Halving a preset flag demotes it one size: Large (4) becomes Medium (2),
                         // Medium becomes Small (1), and Small becomes 0, which drops the preset.
-                        // This mutates the shared BuildingInfo taken from the preset entry.
-                        info.Type = (BuildingType)((int)presets[i].Item1.Type / 2);
-                        if (info.Type == 0)
+                        // The unplaced preset object is destroyed before it is dropped or replaced.
+                        BuildingType demotedType = (BuildingType)((int)info.Type / 2);
+                        RemoveGameObject(presets[i]);
+                        if (demotedType == 0)
                         {
                             presets.RemoveAt(i);
                             i--;
@@ -416,7 +417,7 @@ namespace Game
                             // every smaller one. For example, Medium (2) gives 3, which is Small |
                             // Medium, so the replacement is drawn from any preset no larger than
                             // the demoted size.
-                            info = GetRandomBuildingInfo((BuildingType)((int)info.Type * 2 - 1));
+                            info = GetRandomBuildingInfo((BuildingType)((int)demotedType * 2 - 1));
                             placed = CreateGameObject(info);
                             if (placed == null)
                             {
@@ -815,7 +816,10 @@ namespace Game
                 foreach (Tuple<BuildingIndexAndValid, RandomMapObject> tuple in tuples)
                 {
                     if (tuple.Item1.Valid)
+                    {
+                        AllActiveBuildings.Add(tuple.Item2);
                         UpdateGameObject(tuple.Item2);
+                    }
                     else
                         RemoveGameObject(tuple.Item2);
                 }
