@@ -128,7 +128,7 @@ namespace Game
             // Collecting needs the stock to reach the threshold share of Capacity. Once the full
             // production has been acknowledged, it is also blocked while the player's stock has no
             // room.
-            get { return this.Quantity >= this.collectableAt * this.Capacity && (!this.ProductionFullAcknowledged || !this.CollectFull); }
+            get { return this.Collectable && this.Quantity >= this.collectableAt * this.Capacity && (!this.ProductionFullAcknowledged || !this.CollectFull); }
         }
 
         public override bool CollectFull
