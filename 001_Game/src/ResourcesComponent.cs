@@ -1043,8 +1043,8 @@ namespace Game
                     result.Add(new
                     {
                         type = resource.ToString().ToLower(),
-                        amount = GetLootableResources(resource) - GetLootedResources(resource) - GetLootedStealableResources(resource) + distributor.GetLootBonus(resource),
-                        percent = GetLootableResources(resource) > 0 ? (float)(GetLootableResources(resource) - GetLootedResources(resource) - GetLootedStealableResources(resource)) / (float)GetLootableResources(resource) : 0f,
+                        amount = GetLootableResources(resource) + distributor.GetLootBonus(resource),
+                        percent = GetLootableResources(resource) > 0 ? (float)GetLootableResources(resource) / (float)(GetLootableResources(resource) + GetLootedResources(resource) + GetLootedStealableResources(resource)) : 0f,
                         lootBonusPercent = lootBonus[(int)resource]
                     });
                 }
