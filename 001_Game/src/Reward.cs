@@ -646,6 +646,7 @@ namespace Game
                     break;
                 case RewardInfos.RewardCategory.VanguardAtkCard:
                 case RewardInfos.RewardCategory.VanguardDefCard:
+                case RewardInfos.RewardCategory.VanguardCard:
                 case RewardInfos.RewardCategory.Card:
                     {
                         CardsRewarded = new List<string>();
@@ -664,6 +665,9 @@ namespace Game
                         case RewardInfos.RewardCategory.VanguardDefCard:
                             cardKind = CardManagerComponent.CardKind.VanguardDef;
                             break;
+                        case RewardInfos.RewardCategory.VanguardCard:
+                            cardKind = CardManagerComponent.CardKind.VanguardCard;
+                            break;
                         case RewardInfos.RewardCategory.Card:
                             default:
                             cardKind = CardManagerComponent.CardKind.Normal;
@@ -671,8 +675,7 @@ namespace Game
                     }
 
 
-                    // Give has no VanguardCard case, so that category goes to the default resource
-                    // branch.
+                    // VanguardCard rewards are handled here with the other card categories.
                     CardRewardInfos cri = (CardRewardInfos)Infos.Infos;
                     List<string> cardsToAdd;
                     switch (cri.type)
@@ -797,9 +800,10 @@ namespace Game
                     break;
                 case RewardInfos.RewardCategory.SkipHeroTimer:
                     {
-                        // FirstOrDefault here is followed by .GameObject, so a scene with no hero
-                        // podium throws before the null check below.
-                        TrainingGroundComponent ground = scene.EnumerateActiveComponents<HeroPodiumComponent>().FirstOrDefault().GameObject.GetComponent<TrainingGroundComponent>();
+                        // A scene with no hero podium leaves ground null, and the timer is not
+                        // skipped.
+                        HeroPodiumComponent podium = scene.EnumerateActiveComponents<HeroPodiumComponent>().FirstOrDefault();
+                        TrainingGroundComponent ground = podium != null ? podium.GameObject.GetComponent<TrainingGroundComponent>() : null;
                         if(ground != null)
                         {
                             ground.SkipTimerFree();
