@@ -60,7 +60,8 @@ namespace Game
             base.OnStart();
 
             vip = Scene.GetPlayer() != null ? Scene.GetPlayer().GetComponent<VIPComponent>() : null;
-            vip.VIPLevelChanged += vip_VIPLevelChanged;
+            if (vip != null)
+                vip.VIPLevelChanged += vip_VIPLevelChanged;
 
             buildControls = Scene.GetGameplay().GetComponent<BuildPhaseControlsComponent>();
             upgrade = GetComponent<BuildingUpgradeComponent>();
@@ -120,7 +121,8 @@ namespace Game
             // The bubble is removed on stop because OnUpdate no longer runs to hide it.
             HideInfoBubble();
 
-            vip.VIPLevelChanged -= vip_VIPLevelChanged;
+            if (vip != null)
+                vip.VIPLevelChanged -= vip_VIPLevelChanged;
 
             HUDComponent hud = Scene.GetGameplay().GetComponent<HUDComponent>();
             if (hud != null)
