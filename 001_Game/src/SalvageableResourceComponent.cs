@@ -296,7 +296,7 @@ namespace Game
                     bSalvaged = true;
                     gemsPaid = gemCost;
                 }
-                else
+                else if (playerProfile != null)
                 {
                     playerProfile.DispatchEventNoGems(gemCost - playerProfile.Gems);
                 }
@@ -324,7 +324,8 @@ namespace Game
 					Scene.Root.AddGameObject(SalvageVFX, GameObject.WorldPosition);
 			}
 
-            playerProfile.NumberOfClearedObstacles += 1;
+            if (playerProfile != null)
+                playerProfile.NumberOfClearedObstacles += 1;
             // The event reports the amount actually added, which can be less than
             // AmountOfResource.
             int added = resources.AddResources(ResourceType, AmountOfResource, GameObject);
