@@ -43,7 +43,7 @@ namespace Game
                 // go must have a parent. X and Z follow the parent.
                 go.WorldPosition = new Vector3( go.Parent.WorldPosition.X, YPosition, go.Parent.WorldPosition.Z);
                 // A default Quaternion is all zeros, not the identity.
-                go.WorldRotation = new Quaternion();
+                go.WorldRotation = Quaternion.Identity;
             }
         }
 
