@@ -274,7 +274,8 @@ namespace Game
                             var player = scene.GetPlayer(false);
                             if (player != null)
                             {
-                                var cardsDeck = player.GetComponent<CardDeckComponent>().CardDeck.Select(y => y.CardType);
+                                var deck = player.GetComponent<CardDeckComponent>();
+                                var cardsDeck = deck != null ? deck.CardDeck.Select(y => y.CardType) : new List<string>();
                                 foreach (var card in RequiredCards)
                                 {
                                     if (!HasCard(card, cardsDeck))
