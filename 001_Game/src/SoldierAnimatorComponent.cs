@@ -112,6 +112,9 @@ namespace Game
                 stateAnims.Add(CurrentState.Attack, new List<string> { attackAnim });
 
             // Forced on start so the sprite's loop, time and speed settings match the Idle state.
+            SoldierSprite.Loop = true;
+            SoldierSprite.NormalizedTime = 0;
+            SoldierSprite.TimeScale = 1;
             State = CurrentState.Idle;
         }
 
@@ -162,7 +165,7 @@ namespace Game
                     State = CurrentState.Idle;
                 }
             }
-            else if (agent.IsMoving)
+            else if (agent.IsMoving && State != CurrentState.AttackSpecial)
             {
                 if (State != CurrentState.Run)
                 {
