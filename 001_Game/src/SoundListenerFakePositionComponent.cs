@@ -31,9 +31,12 @@ namespace Game
             {
                 currentCamera = Scene.MainCamera;
 
-                var cameraControllerComponent = currentCamera.GameObject.GetComponent<CameraControlsComponent>();
-                deltaFOV = cameraControllerComponent.FovMinMax.Y - cameraControllerComponent.FovMinMax.X;
-                minFOV = cameraControllerComponent.FovMinMax.X;
+                if (currentCamera != null)
+                {
+                    var cameraControllerComponent = currentCamera.GameObject.GetComponent<CameraControlsComponent>();
+                    deltaFOV = cameraControllerComponent.FovMinMax.Y - cameraControllerComponent.FovMinMax.X;
+                    minFOV = cameraControllerComponent.FovMinMax.X;
+                }
             }
             
             // Recomputes only when the camera moves or zooms; the FOV of -1 set in OnStart forces
