@@ -110,13 +110,15 @@ namespace Game
 			float refDistance = infos.RefDistance.HasValue ? infos.RefDistance.Value : -1.0f;
 			float maxDistance = infos.MaxDistance.HasValue ? infos.MaxDistance.Value : -1.0f;
 
-			infos.Emitter = VoxManager.CreateEmitter(infos.Label, position, refDistance, maxDistance);
+			SoundEmitter emitter = VoxManager.CreateEmitter(infos.Label, position, refDistance, maxDistance);
+			infos.Emitter = emitter;
 
-			infos.Emitter.StateChanged += Emitter_StateChanged;
+			emitter.StateChanged += Emitter_StateChanged;
 
-			infos.Emitter.Play();
+			emitter.Play();
 
-			return infos.Emitter.IsValid();
+			// A Stopped raised during Play has already advanced the queue.
+			return infos.Emitter == null || emitter.IsValid();
 		}
 
 		private void Emitter_StateChanged(object sender, SoundEmitter.SoundEmitterStateChangeEventArgs e)
