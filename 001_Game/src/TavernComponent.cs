@@ -232,6 +232,8 @@ namespace Game
             Table openTable;
             if (database.Tables.TryGetValue("OpeningCost", out openTable))
             {
+                ChestOpeningDescriptionKey.Clear();
+                ChestOpeningPrice.Clear();
                 foreach (object[] row in openTable.Rows)
                 {
                     var Description = (row[openTable.GetFieldIndex("Description")] as string).Trim();
@@ -245,6 +247,7 @@ namespace Game
             Table resetTable;
             if (database.Tables.TryGetValue("ResetChestCost", out resetTable))
             {
+                ChestsResetPrice.Clear();
                 foreach (object[] row in resetTable.Rows)
                 {
                     ChestsResetPrice.Add(new CurrencyAmount() { Currency = (row[resetTable.GetFieldIndex("Currency")] as string).Trim(), Amount = Convert.ToInt32(row[resetTable.GetFieldIndex("Amount")], System.Globalization.CultureInfo.InvariantCulture) });
@@ -719,9 +722,6 @@ namespace Game
             if(!Scene.Headless)
                 lockChest = true;
             BlockPopups(true);
-            // The chest is marked open before the prize is chosen. ChooseChestType therefore reads
-            // the count including this chest, which is one more than the count used for the price.
-            OpenedChests[chestPosition] = true;
 
             List<CurrencyAmount> cost = null;
 			if (UsedFreeOpeningToday == true)
@@ -732,7 +732,10 @@ namespace Game
 			else
 				UsedFreeOpeningToday = true;
 
+			// The prize is chosen before the chest is marked open, so ChooseChestType reads the
+			// same count that was used for the price.
 			iPrizeType = ChooseChestType();
+			OpenedChests[chestPosition] = true;
 
 			// The promo can only replace a basic result and never a grand or second one. Unless
 			// the promo can be won again, it can be won only once per event id, because
@@ -852,8 +855,8 @@ namespace Game
 				}
 			}
 			
-			// Reloading adds rows to the price and description lists without clearing them first.
-			// Because rows are read by index from 0, the first rows loaded keep being used.
+			// Reloading replaces the rows of the price and description lists with the rows read
+			// again, so the newly loaded rows are used from then on.
 			if (reloadSiegeDataOnNextReset)
                 loadSiegeData();
 
