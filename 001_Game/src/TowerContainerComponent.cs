@@ -186,10 +186,14 @@ namespace Game
 
         void upgrade_UpgradeStopped(object sender, UpgradeEventArgs args)
         {
-            // A cancelled upgrade restores troops the same way a finished one does, but without
-            // the destroyed check.
-            Spawn();
-            UpgradeTroops();
+            // A cancelled upgrade restores troops the same way a finished one does.
+            var building = GetComponent<BuildingComponent>();
+
+            if (building == null || !building.IsDestroyed)
+            {
+                Spawn();
+                UpgradeTroops();
+            }
         }
 
         private void upgrade_UpgradeStarted(object sender, UpgradeEventArgs args)
