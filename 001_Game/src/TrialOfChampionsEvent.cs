@@ -412,7 +412,8 @@ namespace Game{
 							var player = scene.GetPlayer(false);
 							if (player != null)
 							{
-								var cardsDeck = player.GetComponent<CardDeckComponent>().CardDeck.Select(y => y.CardType);
+								var cardComponent = player.GetComponent<CardDeckComponent>();
+								var cardsDeck = cardComponent != null? cardComponent.CardDeck.Select(y => y.CardType) : new List<string>();
 								foreach(var card in RequiredCards)
 								{
 									
