@@ -363,7 +363,7 @@ namespace Game
         /// exist (see MakeExampleInstance in InitializeTroopInfos). "init" is true only on the
         /// first initialisation; it is passed on so that unlock popups show only then. Types
         /// without an AssetUpgradeComponent keep their previous Level and lock data, and Cost keeps
-        /// its previous list, which may be null.
+        /// its previous list, or gets an empty one when it had none.
         /// </summary>
         private void UpdateTroopInfo(TroopInfos info, int level, bool init, bool checkLock = true, bool allowRelock = false)
         {
@@ -439,6 +439,8 @@ namespace Game
 
             // The flat soldier costs are only a fallback. A currency already filled from the
             // upgrade table keeps the table value, so each currency appears at most once in Cost.
+            if (info.Cost == null)
+                info.Cost = new List<CurrencyAmount>();
             if (soldier.GoldCost > 0 && !info.Cost.Any(x => x.Currency == "Gold"))
             {
                 info.Cost.Add(new CurrencyAmount { Currency = "Gold", Amount = soldier.GoldCost });
@@ -1075,7 +1077,7 @@ namespace Game
                 HeroAltarComponent component = Scene.EnumerateActiveComponents<HeroAltarComponent>().FirstOrDefault();
                 lockText = component.GetUnlockConditionsString(conditionsNotMet, heroInfo.Asset.GetComponent<AssetUpgradeComponent>());
             }
-            else
+            else if (troopInfo != null)
             {
                 BlacksmithComponent component = Scene.EnumerateActiveComponents<BlacksmithComponent>().FirstOrDefault();
                 lockText = component.GetUnlockConditionsString(conditionsNotMet, troopInfo.Asset.GetComponent<AssetUpgradeComponent>());
@@ -1218,7 +1220,8 @@ namespace Game
             string lockText = "";
 
             BlacksmithComponent component = Scene.EnumerateActiveComponents<BlacksmithComponent>().FirstOrDefault();
-            lockText = component.GetUnlockConditionsString(conditionsNotMet, troopInfo.Asset.GetComponent<AssetUpgradeComponent>());
+            if (troopInfo != null)
+                lockText = component.GetUnlockConditionsString(conditionsNotMet, troopInfo.Asset.GetComponent<AssetUpgradeComponent>());
 
             bool booster = false;
             PetManagerComponent petManager = Scene.GetPlayer(false).GetComponent<PetManagerComponent>();
