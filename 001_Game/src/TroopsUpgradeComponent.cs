@@ -82,7 +82,8 @@ namespace Game
 						}
 						else
 						{
-							playerProfile.DispatchEventNoGems(gemsPaid - playerProfile.Gems);
+							if (playerProfile != null)
+								playerProfile.DispatchEventNoGems(gemsPaid - playerProfile.Gems);
 							StopUpgrade();
 							return false;
 						}
