@@ -768,6 +768,7 @@ namespace Game
                         if (ParameterHandlerComponent.CheckersDict[finalLocal.ParamChecker](infoValue, prop, ParameterHandlerComponent.Panel.Info) || ParameterHandlerComponent.CheckersDict[finalLocal.ParamChecker](upgradeValue, prop, ParameterHandlerComponent.Panel.Upgrade))
                         {
                             infoValue = ParameterHandlerComponent.FactorValue(infoValue, finalLocal.ConversionFactor);
+                            upgradeValue = ParameterHandlerComponent.FactorValue(upgradeValue, finalLocal.ConversionFactor);
 
                             string stringInfo = "";
                             if (ParameterHandlerComponent.CheckersDict[finalLocal.ParamChecker](infoValue, prop, ParameterHandlerComponent.Panel.Info))
