@@ -171,10 +171,13 @@ namespace Game
                             }
                         }
                     }
-                    else if (FadeIn.CurrentClipLength - FadeIn.TimeMS < Scene.DeltaTime.Milliseconds)
+                    else if (FadeIn == null || FadeIn.CurrentClipLength - FadeIn.TimeMS < Scene.DeltaTime.Milliseconds)
                     {
                         if (FadeOut != null)
+                        {
                             FadeOut.GameObject.Enabled = true;
+                            currentState = State.FadeOut;
+                        }
                         else
                             GameObject.Destroy();
                     }
