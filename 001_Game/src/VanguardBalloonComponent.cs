@@ -213,8 +213,8 @@ namespace Game
 					{
 						value = playerProfile.NativeGetLivePVPAttackCost(),
 						text = LocalizationManager.ResolveStringId("menu.Vanguard_StartButton"),
-						isEnabled = !vanguard.TutorialCompleted
-						              		|| MaintenanceEvent.IsInMaintenance(base.Scene, MaintenanceEvent.Maintenancable.Vanguard),
+						isEnabled = vanguard.TutorialCompleted
+						              		&& !MaintenanceEvent.IsInMaintenance(base.Scene, MaintenanceEvent.Maintenancable.Vanguard),
 						functionName = "ON_RANDOM_VANGUARD_REQUESTED", //Name of function to call in HUD
 					}
 				};
