@@ -137,7 +137,7 @@ namespace Game
 			{
 				// An existing entry with the same template is reused and only rebound to the live
 				// building object. This keeps its asset and level and avoids adding a duplicate.
-				BuildingInfo buildingInfo = this.Assets.Where(x => (x is BuildingInfo) && (x.Reference == building.Template)).FirstOrDefault() as BuildingInfo;
+				BuildingInfo buildingInfo = this.Assets.Where(x => (x is BuildingInfo) && (x.Reference == building.Template.GetTemplateFromBase())).FirstOrDefault() as BuildingInfo;
 				if (buildingInfo == null)
 				{
 	                UpgradeComponent buildingUpgrade = building.GetComponent<UpgradeComponent>();
