@@ -31,17 +31,17 @@ namespace Game
                 {
                     var extraCardSlotRune = runeComponent.GetRune(RuneComponent.Type.ExtraCardSlots);
                     // Storage must be clamped while MaximumCardsInCollection still holds the old
-                    // limit. Cards over the new unboosted limit go to storage, never below zero or
+                    // limit. Cards over the new boosted limit go to storage, never below zero or
                     // above the current storage: old limit 30, storage 5, new limit 28 gives 7,
                     // clamped to 5.
-                    vanguardCardDeck.AttackCards.TemporaryStorage = GameMath.Clamp(vanguardCardDeck.AttackCards.MaximumCardsInCollection + vanguardCardDeck.AttackCards.TemporaryStorage - MaximumCardsInCollection, 0, vanguardCardDeck.AttackCards.TemporaryStorage);
-                    // The stored limit includes the rune boost, while the overflow above is
-                    // measured against the unboosted setting.
-                    vanguardCardDeck.AttackCards.MaximumCardsInCollection = extraCardSlotRune.GetBoostedValue(MaximumCardsInCollection, out var unusedIsBoosted);
+                    vanguardCardDeck.AttackCards.TemporaryStorage = GameMath.Clamp(vanguardCardDeck.AttackCards.MaximumCardsInCollection + vanguardCardDeck.AttackCards.TemporaryStorage - extraCardSlotRune.GetBoostedValue(MaximumCardsInCollection, out var unusedIsBoosted), 0, vanguardCardDeck.AttackCards.TemporaryStorage);
+                    // The stored limit includes the rune boost, as does the limit the overflow
+                    // above is measured against.
+                    vanguardCardDeck.AttackCards.MaximumCardsInCollection = extraCardSlotRune.GetBoostedValue(MaximumCardsInCollection, out unusedIsBoosted);
                     vanguardCardDeck.AttackCards.MaximumCardsInDeck = MaximumCardsInDeck;
 
                     // Defence cards follow the same order with their own limits.
-                    vanguardCardDeck.DefenseCards.TemporaryStorage = GameMath.Clamp(vanguardCardDeck.DefenseCards.MaximumCardsInCollection + vanguardCardDeck.DefenseCards.TemporaryStorage - MaximumCardsInDefenseCollection, 0, vanguardCardDeck.DefenseCards.TemporaryStorage);
+                    vanguardCardDeck.DefenseCards.TemporaryStorage = GameMath.Clamp(vanguardCardDeck.DefenseCards.MaximumCardsInCollection + vanguardCardDeck.DefenseCards.TemporaryStorage - extraCardSlotRune.GetBoostedValue(MaximumCardsInDefenseCollection, out unusedIsBoosted), 0, vanguardCardDeck.DefenseCards.TemporaryStorage);
                     vanguardCardDeck.DefenseCards.MaximumCardsInCollection = extraCardSlotRune.GetBoostedValue(MaximumCardsInDefenseCollection, out unusedIsBoosted);
                     vanguardCardDeck.DefenseCards.MaximumCardsInDeck = MaximumCardsInDefenseDeck;
                     vanguardCardDeck.UpdateHUD(false);
