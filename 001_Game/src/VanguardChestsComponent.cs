@@ -256,7 +256,7 @@ namespace Game
 			// Contents and icons come from row ID 1 for all leagues, while quantity per generation
 			// comes from the row for the given league.
 			generator.Generations = Convert.ToInt32( contentTable.GetCellByFieldValue<int>("ID", 1, string.Format(ID_REWARD_AMOUNT, name)), CultureInfo.InvariantCulture);
-			generator.QuantityPerGeneration = Convert.ToInt32( amountTable.GetCellByFieldValue<int>("ID", league, string.Format(ID_REWARD_QUANTITY, name)), CultureInfo.InvariantCulture);
+			generator.QuantityPerGeneration = Convert.ToInt32( amountTable.GetCellByFieldValue<int>("League", league, string.Format(ID_REWARD_QUANTITY, name)), CultureInfo.InvariantCulture);
 			generator.RewardIcon = contentTable.GetCellByFieldValue<int>("ID", 1, string.Format(ID_REWARD_ICON, name)) as string;
 
 			generator.PotentialRewards = new WeightedList<string>();
