@@ -207,6 +207,7 @@ namespace Game
 				if (shouldPlaySound && !string.IsNullOrEmpty(this.FoodCollectSFX)) VoxManager.PlaySound(FoodCollectSFX);
 				if (hudComponent != null) {
 					int foodParticlesToSpawn = GameMath.CeilInt(foodToAdd / (float)CountPerFoodParticle);
+					if (source != null)
 					hudComponent.SpawnParticles(new HUDComponent.SpawnInfo {
 						ParticleTemplate = FoodTemplate,
 						Amount = GameMath.Clamp(foodParticlesToSpawn, GameMath.Min(foodToAdd, resourcesComponent.CollectAnimParticleCountMin), resourcesComponent.CollectAnimParticleCountMax),
@@ -392,6 +393,7 @@ namespace Game
 				if (shouldPlaySound && !string.IsNullOrEmpty(BrickCollectSFX)) VoxManager.PlaySound(BrickCollectSFX);
 				if (hudComponent != null) {
 					int brickParticlesToSpawn = GameMath.CeilInt(bricksToAdd / (float)CountPerBrickParticle);
+					if (source != null)
 					hudComponent.SpawnParticles(new HUDComponent.SpawnInfo {
 						ParticleTemplate = BrickTemplate,
 						Amount = GameMath.Clamp(brickParticlesToSpawn, GameMath.Min(bricksToAdd, resourcesComponent.CollectAnimParticleCountMin), resourcesComponent.CollectAnimParticleCountMax),
@@ -1101,6 +1103,18 @@ namespace Game
 						Scene.GetGlobalComponent<ProfileComponent>().SaveDesyncReplay(Scene.Commander.FrameInExecution, "RearrangeDeck", "CardDeckComponent", true);
 					}
 
+					return false;
+				}
+			}
+
+			Dictionary<string, int> consumedCardsCount = burned.Concat(fusioned).GroupBy(x => x).ToDictionary(x => x.Key, x => x.Count());
+			foreach (KeyValuePair<string, int> pair in consumedCardsCount) { // burned and fused cards must come from the original collection
+				int originalCount = originalCardsCount.ContainsKey(pair.Key) ? originalCardsCount[pair.Key] : 0;
+				int keptCount = receivedCardsCount.ContainsKey(pair.Key) ? receivedCardsCount[pair.Key] : 0;
+				int resultCount = fusionResult.Count(x => x == pair.Key);
+				if (originalCount + resultCount < pair.Value + keptCount) {
+					SyslogLogger.Syslog(EnumExtensions.ToInt(LogLevel.Warning), "Rearrange deck failure : burned or fused " + pair.Key + " not in original collection");
+					cardManager.SendDeckSavedEvent();
 					return false;
 				}
 			}
