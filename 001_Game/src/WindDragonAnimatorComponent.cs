@@ -291,7 +291,7 @@ namespace Game
                 // From an idle, the transition whose (Start, End] window holds the current
                 // normalized time is chosen, so the blend matches the idle pose. If no window
                 // matches, the plain attack clip is used.
-                var time = EmbeddedAnimator.Time;
+                var time = EmbeddedAnimator != null ? EmbeddedAnimator.Time : 0;
 
                 var tmp = PossibleTransitionToAttackAnims.FirstOrDefault(x => time > x.Start && time <= x.End);
                 return tmp != null ? tmp.ClipId : AttackId;
@@ -330,7 +330,7 @@ namespace Game
             }
             else if (IsAttackAnim(CurrentAnim) || PossibleTransitionToAttackAnims.Any(x => x.ClipId == CurrentAnim))
             {
-                var time = EmbeddedAnimator.Time;
+                var time = EmbeddedAnimator != null ? EmbeddedAnimator.Time : 0;
                 // The window test is exclusive at Start and inclusive at End; at time 0, no range
                 // starting at 0 matches.
                 var transition = PossibleTransitionToIdleAnims.FirstOrDefault(x => time > x.Start && time <= x.End);
