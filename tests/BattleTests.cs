@@ -322,6 +322,33 @@ namespace Tests
 			var target = defender.AI.CurrentTarget;
 			Assert.Equal(targeted, target != null && target.GameObject == hero);
 		}
+
+		/// <summary>
+		/// An attacker's wind gust that reaches a defending rock beast, which no push moves, hurts
+		/// it once while the gust grows, as it hurts a troop it pushes.
+		/// </summary>
+		[Fact]
+		public void AWindGustHurtsATroopThatItCannotPushOnce()
+		{
+			var beast = NewObject(null, At(-20f, -40f), go =>
+			{
+				go.AddComponent<HealthComponent>().MaxHealth = 100f;
+				go.AddComponent<PathfindingAgentComponent>();
+				var soldier = go.AddComponent<PetRockBeastComponent>();
+				soldier.IsDefensive = true;
+				soldier.StartsDeployed = true;
+			}).GetComponent<HealthComponent>();
+			NewObject(null, At(-20f, -45f), go =>
+			{
+				var gust = go.AddComponent<WindGustComponent>();
+				gust.GustRange = 10f;
+				gust.GustSpeed = 10f;
+				gust.GustDamage = 10f;
+			});
+			Frames(60);
+
+			Assert.Equal(90f, beast.Health);
+		}
 		#endregion
 	}
 }

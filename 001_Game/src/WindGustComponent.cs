@@ -109,6 +109,10 @@ namespace Game
                         AffectedTroops.Add(hit);
                         Capture(hit);
                     }
+                    else
+                    {
+                        AffectedTroops.Add(new AffectedTroop { Troop = got });
+                    }
                 }
             }
             // The push runs even after the gust stops growing, until every captured troop is
