@@ -24,6 +24,7 @@ namespace Game
 
 		public BuildingComponent StayAroundBuilding = null;
 		private Vector3 buildingLastPosition = new Vector3();
+		private Vector3 upgradeLastPosition = new Vector3();
 
 		private BuildingComponent buildingToUpgrade = null;
 
@@ -255,10 +256,10 @@ namespace Game
 			}
 
 			// Any movement of the upgraded building re-targets, however small.
-			if (this.buildingToUpgrade != null && this.buildingToUpgrade.GameObject.WorldPosition != this.buildingLastPosition)
+			if (this.buildingToUpgrade != null && this.buildingToUpgrade.GameObject.WorldPosition != this.upgradeLastPosition)
 			{
 				this.Move();
-				this.buildingLastPosition = this.buildingToUpgrade.GameObject.WorldPosition;
+				this.upgradeLastPosition = this.buildingToUpgrade.GameObject.WorldPosition;
 			}
 
 			// Nice rotation
@@ -406,8 +407,8 @@ namespace Game
 
 		/// <summary>
 		/// Priority: the home building, then the upgrade target with no wander distance, then any
-		/// built, targetable generic, prop or statue building. With none of these, Count is 0 and
-		/// Next(0, 0) returns 0, so the indexing throws.
+		/// built, targetable generic, prop or statue building. With none of these, the current
+		/// position is returned.
 		/// </summary>
 		private Vector3 GetNextPosition()
 		{
@@ -432,6 +433,8 @@ namespace Game
 						&& x.Targetable));
 				maxDist = MaxDistFromBuilding;
 			}
+			if (buildings.Count == 0)
+				return this.GameObject.WorldPosition;
 			// Get a random building
 			var building = buildings[this.random.Next(0, buildings.Count)];
 			var possiblePositions = new List<Vector3>(3);
