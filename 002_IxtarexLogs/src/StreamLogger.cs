@@ -9,8 +9,8 @@ namespace Ixtarex.Logs
     public class StreamLogger : ILogger
     {
         /// <summary>
-        /// The writer is used as given; this class never flushes or disposes it, so text may stay
-        /// buffered until the caller flushes it.
+        /// A writer given by the caller is used as given; this class never flushes or disposes it, so text may stay
+        /// buffered until the caller flushes it. A writer created from a stream flushes after each write.
         /// </summary>
         private StreamWriter writer;
 
@@ -30,7 +30,7 @@ namespace Ixtarex.Logs
         /// <param name="stream">The <see cref="Stream"/> used to output message (<see cref="StreamWriter.WriteLine(string)"/>).</param>
         /// <param name="encoding">The <see cref="Encoding"/> used by the <see cref="StreamWriter"/></param>
         public StreamLogger(Stream stream, Encoding encoding)
-            : this(new StreamWriter(stream, encoding))
+            : this(new StreamWriter(stream, encoding) { AutoFlush = true })
         {
         }
 
