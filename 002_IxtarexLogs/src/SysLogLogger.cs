@@ -58,14 +58,14 @@ namespace Ixtarex.Logs
             News = 7,     /* netnews subsystem       (news)     */
             UUCP = 8,     /* UUCP subsystem          (uupc)     */
             Cron = 9,     /* clock daemon            (cron)     */
-            Local0 = 10,   /* reserved for local use            */
-            Local1 = 11,   /* reserved for local use            */
-            Local2 = 12,   /* reserved for local use            */
-            Local3 = 13,   /* reserved for local use            */
-            Local4 = 14,   /* reserved for local use            */
-            Local5 = 15,   /* reserved for local use            */
-            Local6 = 16,   /* reserved for local use            */
-            Local7 = 17,   /* reserved for local use            */
+            Local0 = 16,   /* reserved for local use            */
+            Local1 = 17,   /* reserved for local use            */
+            Local2 = 18,   /* reserved for local use            */
+            Local3 = 19,   /* reserved for local use            */
+            Local4 = 20,   /* reserved for local use            */
+            Local5 = 21,   /* reserved for local use            */
+            Local6 = 22,   /* reserved for local use            */
+            Local7 = 23,   /* reserved for local use            */
         };
 
         /// <summary>
@@ -114,9 +114,9 @@ namespace Ixtarex.Logs
         {
             // Get local host IP
             IPHostEntry localHost = Dns.GetHostEntry(Dns.GetHostName());
-            // Only the first resolved address is used; it may be IPv6 or another interface that
-            // cannot reach the server. An empty list throws IndexOutOfRangeException.
-            IPAddress ipAddress = localHost.AddressList[0];
+            // The first resolved IPv4 address is used, else the first address; it may be another
+            // interface that cannot reach the server. An empty list throws IndexOutOfRangeException.
+            IPAddress ipAddress = Array.Find(localHost.AddressList, a => a.AddressFamily == AddressFamily.InterNetwork) ?? localHost.AddressList[0];
 
             // Create Udp client
             ipLocalEndPoint = new IPEndPoint(ipAddress, 0);
@@ -171,8 +171,8 @@ namespace Ixtarex.Logs
 
             // Syslog Message to send to the syslog UDP forwarder.
             string syslogMessage;
-            // Local0 has the code 10 in this enum, unlike standard syslog where local0 is 16.
-            // Example: Error gives 10*8+3 = 83.
+            // Local0 has the code 16 in this enum, as in standard syslog.
+            // Example: Error gives 16*8+3 = 131.
             Facility facility = Facility.Local0;
             // The format string has no hostname-free variant; the message is sent as built.
             Level level = ConvertLevel(entry.Level);
