@@ -41,12 +41,11 @@ namespace Ixtarex.Engine
 			if ( DateTime.TryParse( expirationTimeStamp, out expirationDate ) )
 			{
 				string anonymousTransferCode = BITrackingManager.GetLocalStorageSavedString( "anon_transfer_code" );
-				// Passes HTTP status 0 with an OK response code. Because the HTTP status is not
-				// 200, the restored result gets Outcome CodeGenerationProblem and an empty Value,
-				// and restoring is not reported to analytics.
+				// Passes HTTP status 200 with an OK response code, so the restored result keeps
+				// the saved code as its Value.
 				AnonymousTransferCodeResult = new AnonymousSharing.TransferCodeResult(	anonymousTransferCode,
 																						expirationTimeStamp,
-																						0,
+																						200,
 																						ResponseCode.RESPONSE_OK.ToInt() );	
 			}
 		}
