@@ -93,7 +93,7 @@ namespace Ixtarex.Engine
                             }
                             else
                             {
-                                var method = fi.FieldType.GetMethod("Parse");
+                                var method = fi.FieldType.GetMethod("Parse", new Type[] { typeof(string) });
                                 if (method != null)
                                 {
                                     // Parse is invoked as a static method with the raw line as its
