@@ -662,14 +662,14 @@ namespace Ixtarex.Engine {
 
                     var enumerator = dict.Values.GetEnumerator();
                     enumerator.MoveNext();
-                    Type elemType = enumerator.Current.GetType();
+                    Type elemType = enumerator.Current != null ? enumerator.Current.GetType() : value.GetType().GetGenericArguments()[1];
 
                     if (elemType != value.GetType().GetGenericArguments()[1]) {
                         sameTypesElem = false;
                     }
 
                     foreach (var o in dict.Values) {
-                        if (o.GetType() != elemType) {
+                        if (o != null && o.GetType() != elemType) {
                             sameTypesDict = false;
                             sameTypesElem = false;
                             break;
@@ -1042,9 +1042,11 @@ namespace Ixtarex.Engine {
 
                     if (getter != null && dontSerAtt == null) {
                         if (indexedParams.Length == 0) {
-                            Type propertyType = property.GetValue(component).GetType();
+                            object current = property.GetValue(component);
+                            Type propertyType = current != null ? current.GetType() : property.PropertyType;
                             object data = stream.Read(propertyType);
-                            property.SetValue(component, data);
+                            if (property.CanWrite)
+                                property.SetValue(component, data);
                         } else {
                             for (int i = 0; i < indexedParams.Length; ++i) {
                                 Type propertyType = property.GetValue(component, new object[] { i }).GetType();
@@ -1113,7 +1115,7 @@ namespace Ixtarex.Engine {
 
                 var argsList = rpc.UnresolvedArgs.ToList();
                 for (int i = 0; i < argsList.Count(); i++) {
-                    if (methodInfo.GetParameters()[i].GetType() == typeof(Object))
+                    if (methodInfo.GetParameters()[i].ParameterType == typeof(Object))
                         stream.Write(argsList[i].GetType());
                     stream.Write(argsList[i]);
                 }
@@ -1135,7 +1137,7 @@ namespace Ixtarex.Engine {
 
                     var argType = item.ParameterType;
 
-                    if (item.GetType() == typeof(Object))
+                    if (item.ParameterType == typeof(Object))
                         argType = stream.Read<Type>();
 
                     var unresolved = BitStream.GetUnresolvedReferenceType(argType) ?? argType;
