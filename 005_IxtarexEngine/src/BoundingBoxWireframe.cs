@@ -8,6 +8,7 @@ namespace Ixtarex.Engine
 	{
 		Vector3 min, max;
 		Color32 color;
+		Action<Vertex[]> setSolidVertices, setFaintVertices;
 
 		public BoxWireframe() : this(Engine.Color.Yellow)
 		{
@@ -64,10 +65,22 @@ namespace Ixtarex.Engine
 					3, 7,
 				};
 
+			if (setSolidVertices != null)
+			{
+				setSolidVertices(vertices);
+				var faint = color;
+				faint.A = 64;
+				for (int i = 0; i < vertices.Length; i++)
+					vertices[i].Color = faint;
+				setFaintVertices(vertices);
+				return;
+			}
+
 			using (var material = Material.CreateDefault(DefaultMaterialType.Color))
 			{
 				// The first pass draws the edges solidly with depth testing.
 				var part = AddPart<Vertex>(PrimitiveType.IndexedLineList, 8, 2*12, material);
+				setSolidVertices = v => part.SetVertices(v);
 
 				part.SetVertices(vertices);
 				part.SetIndices(indices);
@@ -84,11 +97,12 @@ namespace Ixtarex.Engine
 					vertices[i].Color = fuscVertex;
 
 				var part = AddPart<Vertex>(PrimitiveType.IndexedLineList, 8, 2 * 12, material);
+				setFaintVertices = v => part.SetVertices(v);
 				part.SetVertices(vertices);
 				part.SetIndices(indices);
 				part.PrimitiveCount = 12;
 			}
-			// Each colour change appends two more parts; earlier parts are never cleared here.
+			// Later colour changes rewrite the vertices of these two parts instead of adding more.
 			UpdateBoundingBox();
 		}
 
