@@ -43,9 +43,9 @@ namespace Ixtarex.Engine
 					double number;
 					int start = 1;
 					bool negativeValue = false;
-					// The first character picks the operator; an empty string throws here, since
-					// index zero does not exist.
-					switch (jsonString[0])
+					// The first character picks the operator; an empty string has no first
+					// character and falls to the default case.
+					switch (jsonString.Length > 0 ? jsonString[0] : '\0')
 					{
 						case '+':
 							Operator = CellValueOperator.ADD;
