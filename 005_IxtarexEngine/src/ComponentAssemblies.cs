@@ -67,9 +67,10 @@ namespace Ixtarex.Engine
 		public static IEnumerable<Assembly> Assemblies {
 			get {
 				yield return Assembly.GetExecutingAssembly ();
-				// Yields null when no game assembly could be found, so callers that enumerate
-				// types would fail on it.
-				yield return GameAssembly;
+				// The game assembly is skipped when none could be found.
+				Assembly game = GameAssembly;
+				if (game != null)
+					yield return game;
 			}
 		}
 
@@ -151,6 +152,8 @@ namespace Ixtarex.Engine
 
 		public static void ReloadGameAssembly ()
 		{
+			gameAssembly = null;
+			componentTypesCache.Clear ();
 			if (GameAssemblyReloaded != null)
 				GameAssemblyReloaded (null, EventArgs.Empty);
 		}
