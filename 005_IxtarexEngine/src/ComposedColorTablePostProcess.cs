@@ -111,6 +111,11 @@ namespace Ixtarex.Engine
 			);
 			material.DataChanged +=
 			new Action(material_DataChanged);
+			if (colorTable != null)
+			{
+				material.GetParameter("amount").SetValue(1.0f);
+				material.GetParameter("colorTableTexture").SetValue(colorTable.Texture);
+			}
 		}
 
 		/// <summary>
