@@ -45,6 +45,7 @@ namespace Ixtarex.Engine
 			// The id must be registered before the native object is built, because the callback
 			// looks instances up by this id.
 			instanceId = AssignInstanceId(this);
+			Disposing += CrossPromoComponent_Disposing;
             ConstructNative(instanceId, OnMatchAppsListsDelegate);
 			IsAppsVerified = false;
 			MatchedApps = new List<int>();
