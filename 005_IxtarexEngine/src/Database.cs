@@ -237,7 +237,7 @@ namespace Ixtarex.Engine
 
 		private static bool EqualsAfterConvert<T>(object a, T b) {
 			T a_t = default(T);
-			return TryConvert<T>(a, ref a_t) && a_t.Equals(b);
+			return TryConvert<T>(a, ref a_t) && EqualityComparer<T>.Default.Equals(a_t, b);
 		}
 
 		/// <summary>
