@@ -350,9 +350,8 @@ public struct Time : IComparable<Time>, IEquatable<Time>
 	
 	public int CompareTo(Time other)
 	{
-		// Compares on the difference in microseconds truncated to int. Differences under 0.001 ms
-		// therefore compare as 0, even where == reports them unequal.
-		return (int)((milliseconds - other.milliseconds) * 1000f);
+		// Compares the stored milliseconds directly, consistent with the comparison operators.
+		return milliseconds.CompareTo(other.milliseconds);
 	}
 	
 	/// <summary>
@@ -524,7 +523,7 @@ public class GridField<T> : System.Collections.Generic.IEnumerable<T>
 				else return;
 			}
 			
-			if(!data[x - minX + (y - minY) * stride].Equals(value))
+			if(!EqualityComparer<T>.Default.Equals(data[x - minX + (y - minY) * stride], value))
 			{
 				data[x - minX + (y - minY) * stride] = value;
 				
@@ -769,11 +768,11 @@ public class GridField<T> : System.Collections.Generic.IEnumerable<T>
 	{
 		// Yields every stored cell in row-major order, including unset cells holding default(T).
 		// Coordinates are not reported.
-		return ((IEnumerable<T>)data).GetEnumerator();
+		return data == null ? Enumerable.Empty<T>().GetEnumerator() : ((IEnumerable<T>)data).GetEnumerator();
 	}
 	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
 	{
-		return data.GetEnumerator();
+		return GetEnumerator();
 	}
 #region Event wrappers
 	public event EventHandler Changed;
@@ -920,9 +919,8 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static float? AsNullableFloat(this JsonValue val)
 		{
-			// Only a null reference yields null. Empty or a missing key is not null and goes on to
-			// the conversion.
-			if (val == null)
+			// A null reference, Empty or a missing key yields null.
+			if (val == null || val.IsNull())
 			{
 				return null;
 			}
@@ -934,7 +932,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static double? AsNullabledouble(this JsonValue val)
 		{
-			if (val == null)
+			if (val == null || val.IsNull())
 			{
 				return null;
 			}
@@ -946,7 +944,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static int? AsNullableInt(this JsonValue val)
 		{
-			if (val == null)
+			if (val == null || val.IsNull())
 			{
 				return null;
 			}
@@ -958,7 +956,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static bool? AsNullableBool(this JsonValue val)
 		{
-			if (val == null)
+			if (val == null || val.IsNull())
 			{
 				return null;
 			}
@@ -970,7 +968,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static DateTime? AsNullableDateTime(this JsonValue val)
 		{
-			if (val == null)
+			if (val == null || val.IsNull())
 			{
 				return null;
 			}
@@ -999,7 +997,7 @@ namespace Ixtarex.Engine
 		/// <summary>
 		/// Returns a <see cref="System.String"/> that represents the current <see cref="Ixtarex.Engine.JsonValue"/>.
 		/// </summary>
-		public string ToString()
+		public override string ToString()
 		{
 			// The string is cached until a mutation through this wrapper calls
 			// ResetInternalStrings. Objects and arrays go through JsonFx, while scalars use their
@@ -1201,11 +1199,11 @@ namespace Ixtarex.Engine
 			Array array1;
 			if(TryGetValue<Array>(out array1))
 			{
-				List<object> list = array1.OfType<object>().ToList();
+				List<object> list = array1.Cast<object>().ToList();
 				list.Add(value != null ? value.jsonObject : null);
 				// Only this wrapper is rebound to a new object[]. A parent dictionary or array
-				// that holds the old array keeps the old contents. OfType<object> skips null
-				// entries, so nulls already in the array are not carried over.
+				// that holds the old array keeps the old contents. Null entries already in the
+				// array are carried over.
 				jsonObject = list.ToArray();
 				ResetInternalStrings();
 			}
@@ -1221,7 +1219,7 @@ namespace Ixtarex.Engine
 			Array array1;
 			if(TryGetValue<Array>(out array1))
 			{
-				List<object> list = array1.OfType<object>().ToList();
+				List<object> list = array1.Cast<object>().ToList();
 				list.Add(value);
 				jsonObject = list.ToArray();
 				ResetInternalStrings();
@@ -1297,10 +1295,10 @@ namespace Ixtarex.Engine
 				{
 					try
 					{
-						// Falls back to IConvertible with a null provider, so the current culture
-						// applies. For example, the string "42" read as int succeeds. Conversion
-						// failures are swallowed and reported as false.
-						var temp = ((System.IConvertible)jsonObject).ToType(typeof(TYPE), null);
+						// Falls back to IConvertible with the invariant culture. For example, the
+						// string "42" read as int succeeds. Conversion failures are swallowed and
+						// reported as false.
+						var temp = ((System.IConvertible)jsonObject).ToType(typeof(TYPE), System.Globalization.CultureInfo.InvariantCulture);
 						if (temp != null)
 						{
 							objectToGet = (TYPE)temp;
