@@ -88,6 +88,10 @@ namespace Ixtarex.Engine
         }
         public override int GetRequiredSpritePartCount()
         {
+            if (!animations.Any())
+            {
+                return 0;
+            }
             // Uses the largest part count so any direction's animation fits.
             return animations.Max(x => x.Item2.GetRequiredSpritePartCount());
         }
