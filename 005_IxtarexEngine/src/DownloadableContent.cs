@@ -24,9 +24,9 @@ namespace Ixtarex.Engine
 		private bool m_isInitialized;
 		private bool m_isInitializing;
 
-		private Dictionary<string, object> m_originalPackHashes;
-		private Dictionary<string, object> m_localHashes;
-		private Dictionary<string, object> m_tempHashes;
+		private Dictionary<string, object> m_originalPackHashes = new Dictionary<string, object> ();
+		private Dictionary<string, object> m_localHashes = new Dictionary<string, object> ();
+		private Dictionary<string, object> m_tempHashes = new Dictionary<string, object> ();
 
 		private Dictionary<string, object> m_serverHashes = new Dictionary<string, object> ();
 		public object localAssetsMutex = new object();
@@ -314,6 +314,7 @@ namespace Ixtarex.Engine
 
         public async Task UpdateServerFilesListAsync(string fileTxt, string tag,string dataCenter)  {
 
+            Init();
             Dictionary<string, object> para = new Dictionary<string, object> ();
 			List<string> packsName = new List<string> ();
 			lock (serverAssetsMutex) {
