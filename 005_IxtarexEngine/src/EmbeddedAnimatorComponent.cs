@@ -174,8 +174,8 @@ namespace Ixtarex.Engine
 
 		public override void OnUpdate()
 		{
-			// Passes only the Milliseconds component of the delta; a delta of 1.2 s gives 200, not
-			// 1200.
+			// Passes the whole delta in milliseconds (Time.Milliseconds is the total); a delta of 1.2 s
+			// gives 1200.
 			UpdateBlending(Scene.DeltaTime.Milliseconds);
 		}
 
