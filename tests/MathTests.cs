@@ -115,6 +115,20 @@ namespace Tests
 		}
 
 		[Fact]
+		public void YawPitchIgnoresASmallNegativeRoll()
+		{
+			Angle yaw, pitch;
+			Quaternion.FromEulerDeg(new Vector3(20f, 30f, -10f)).ToYawPitch(out yaw, out pitch);
+			Near(-30f, yaw.Normalize(AngleNormalizeMode.AroundZero).Degrees, 1e-2f);
+			Near(20f, pitch.Normalize(AngleNormalizeMode.AroundZero).Degrees, 1e-2f);
+
+			FixedAngle fixedYaw, fixedPitch;
+			FixedQuaternion.FromEulerDeg(new FixedVector3((Fix)20, (Fix)30, (Fix)(-10))).ToYawPitch(out fixedYaw, out fixedPitch);
+			Near(-30f, (float)fixedYaw.Normalize(AngleNormalizeMode.AroundZero).Degrees, 1e-2f);
+			Near(20f, (float)fixedPitch.Normalize(AngleNormalizeMode.AroundZero).Degrees, 1e-2f);
+		}
+
+		[Fact]
 		public void FastRandomRepeatsItsSequenceForASeed()
 		{
 			var a = new FastRandom(1234);

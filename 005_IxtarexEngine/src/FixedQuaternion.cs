@@ -322,7 +322,7 @@ namespace Ixtarex.Engine
 			// A roll near 180° means the pitch went past vertical. The same facing is given with
 			// pitch + 180 and 180 - yaw. E.g. euler (10, 30, 180) gives pitch 190 → -170 and yaw
 			// 180 - (-30) = 210 → -150.
-			if (euler.Z > (Fix)179 || euler.Z < (Fix)(-179))
+			if ((euler.Z > (Fix)179 && euler.Z < (Fix)181) || (euler.Z < (Fix)(-179) && euler.Z > (Fix)(-181)))
 			{
 				pitch = FixedAngle.FromDegrees((Fix)180) + pitch;
 				yaw = FixedAngle.FromDegrees((Fix)180) - yaw;

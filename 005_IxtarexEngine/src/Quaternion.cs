@@ -157,7 +157,7 @@ namespace Ixtarex.Engine
 			pitch = Angle.FromDegrees(euler.X);
 			// A roll near 180 degrees means the pitch went past vertical: the same facing is
 			// pitch + 180 and 180 - yaw.
-			if (euler.Z > 179 || euler.Z < -179)
+			if ((euler.Z > 179 && euler.Z < 181) || (euler.Z < -179 && euler.Z > -181))
 			{
 				pitch = (Angle.FromDegrees(180) + pitch).Normalize(AngleNormalizeMode.AroundZero);
 				yaw = (Angle.FromDegrees(180) - yaw).Normalize(AngleNormalizeMode.AroundZero);
