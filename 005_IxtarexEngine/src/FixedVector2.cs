@@ -147,7 +147,7 @@ namespace Ixtarex.Engine
 		/// t is not clamped: values outside [0, 1] extrapolate.
 		/// </summary>
 		public static FixedVector2 Lerp(FixedVector2 lhs, FixedVector2 rhs, Fix t) { return (Fix.One - t) * lhs + t * rhs; }
-		public static FixedVector2 Project(FixedVector2 lhs, FixedVector2 rhs) { return lhs.Dot(rhs.GetNormalized()) * rhs; }
+		public static FixedVector2 Project(FixedVector2 lhs, FixedVector2 rhs) { var n = rhs.GetNormalized(); return lhs.Dot(n) * n; }
 
 		public static FixedVector2 Abs(FixedVector2 v) { return new FixedVector2(GameMath.Abs(v.X), GameMath.Abs(v.Y)); }
 	}
