@@ -188,6 +188,21 @@ namespace Tests
 			Assert.True(worker.GameObject.WorldPosition.Distance(new Vector3(20f, 0f, 0f)) < 1f, "reached " + worker.GameObject.WorldPosition);
 		}
 
+		[Fact]
+		public void ALoadStartedAsALoadEndsReturnsToPlaying()
+		{
+			bool loaded = false;
+			Scene.StartLoadQueuedPools(() => Scene.StartLoadQueuedPools(() => loaded = true));
+			for (int i = 0; i < 1000 && GameApplication.Instance.PlayMode == GameApplication.PlayModeType.Loading; i++)
+			{
+				System.Threading.Thread.Sleep(1);
+				UpdateScene(1.0 / 30);
+			}
+
+			Assert.True(loaded);
+			Assert.Equal(GameApplication.PlayModeType.Playing, GameApplication.Instance.PlayMode);
+		}
+
 		static Stream Text(string text)
 		{
 			return new MemoryStream(Encoding.UTF8.GetBytes(text));

@@ -59,7 +59,7 @@ namespace Tests
 			}
 		}
 
-		static readonly Func<double, bool> UpdateScene = typeof(GameApplication).GetMethod("_UpdateScene", BindingFlags.Static | BindingFlags.NonPublic).CreateDelegate<Func<double, bool>>();
+		protected static readonly Func<double, bool> UpdateScene = typeof(GameApplication).GetMethod("_UpdateScene", BindingFlags.Static | BindingFlags.NonPublic).CreateDelegate<Func<double, bool>>();
 
 		/// <summary>
 		/// The loaded level's scene, with its scene components.

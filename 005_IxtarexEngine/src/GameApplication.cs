@@ -373,7 +373,7 @@ namespace Ixtarex.Engine
 
             // Takes the first *.game file found in the packed data. When there is none, a default
             // definition is built and named after the root folder.
-            var gamePath = TalrolinStream.EnumerateFiles("", "*.game", false).FirstOrDefault().TrimStart('/');
+            var gamePath = (TalrolinStream.EnumerateFiles("", "*.game", false).FirstOrDefault() ?? "").TrimStart('/');
 
             if (String.IsNullOrEmpty(gamePath))
             {
@@ -613,7 +613,8 @@ namespace Ixtarex.Engine
                     PrepareLoadingMenuCapture();
             }
         
-            playModeAfterLoading = PlayMode;
+            if (PlayMode != PlayModeType.Loading)
+                playModeAfterLoading = PlayMode;
             PlayMode = PlayModeType.Loading;
 
             loadingFinished = onLoadingFinished;
@@ -713,7 +714,8 @@ namespace Ixtarex.Engine
                     // The mode saved before loading is restored only after the callback has run,
                     // so the callback still sees PlayMode == Loading and may start another loading
                     // task.
-                    Instance.PlayMode = playModeAfterLoading;
+                    if (loadingTask == null)
+                        Instance.PlayMode = playModeAfterLoading;
                 }
 
                 // While loading, scenes are not updated and time is not accumulated, so
