@@ -1314,9 +1314,8 @@ namespace Ixtarex.Engine
 			{
 				GameObject oldParent = parent;
 
-				// Compares the current parent's scene with this object's scene; the new parent's
-				// scene is not checked here.
-				if (oldParent != null && oldParent.Scene != scene)
+				// Compares the new parent's scene with this object's scene.
+				if (value != null && value.Scene != scene)
 				{
 					throw new InvalidOperationException("Can't change GameObject's parent to a parent from a different scene.");
 				}
@@ -1478,9 +1477,9 @@ namespace Ixtarex.Engine
 		{
 			if (space == Space.Object)
 			{
-				// In object space the rotation is combined with the current world rotation before
-				// it is applied.
-				rotation = WorldRotation * rotation;
+				// In object space the rotation is applied after the current world rotation.
+				WorldRotation = WorldRotation * rotation;
+				return;
 			}
 
 			WorldRotation = rotation * WorldRotation;
