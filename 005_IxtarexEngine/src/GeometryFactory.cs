@@ -170,8 +170,8 @@ namespace Ixtarex.Engine
 					// Normal slope term from the radius change per unit length; it is zero for a
 					// cylinder, giving purely radial normals.
 					float num13 = (endRadius - startRadius) / length;
-					float num14 = GameMath.Sqrt(1f - num13);
-					Vector3 vector7 = new Vector3((float)Math.Cos((double)num9) * num13, num14, (float)Math.Sin((double)num9) * num13);
+					float num14 = 1f / GameMath.Sqrt(1f + num13 * num13);
+					Vector3 vector7 = new Vector3((float)Math.Cos((double)num9) * num14, -num13 * num14, (float)Math.Sin((double)num9) * num14);
 					vector7 = GeometryFactory.Transform(vector7, xBasis, yBasis, zBasis);
 					// Positions are computed about the origin in the local frame and then offset
 					// by start.
@@ -227,11 +227,11 @@ namespace Ixtarex.Engine
 				array[num7 + thetaSegments].Normal = vector10;
 				array[num7 + thetaSegments].Color = color;
 			}
-			// Side quads wrap both around the axis and along it through the modulo, so the last
-			// ring also gets joined back to the first ring.
+			// Side quads wrap around the axis through the modulo; along it they stop at the last
+			// ring, so it is not joined back to the first ring.
 			for (int m = 0; m < num; m++)
 			{
-				for (int n = 0; n < num2; n++)
+				for (int n = 0; n < num2 - 1; n++)
 				{
 					array2[(m * num2 + n) * 6] = (short)(m * num2 + n);
 					array2[(m * num2 + n) * 6 + 1] = (short)((m + 1) % num * num2 + n);
