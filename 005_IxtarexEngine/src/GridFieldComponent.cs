@@ -303,7 +303,8 @@ namespace Ixtarex.Engine
 				if (_alpha != value)
 				{
 					_alpha = value;
-					// Throws in headless mode, where meshMaterials is null.
+					// Skipped in headless mode, where meshMaterials is null.
+					if (meshMaterials != null)
 					foreach (var material in meshMaterials.Values)
 					{
 						var p = material.GetParameter("Alpha_Mult");
