@@ -28,8 +28,9 @@ namespace Ixtarex.Engine
 
 		public void LoadRawFile(string fileName)
 		{
-			// A missing or badly sized file leaves heights null while size keeps its old value.
-			heights = null;
+			// A missing or badly sized file leaves an empty map, as the default constructor does.
+			size = 0;
+			heights = new float[0, 0];
 
 			if (!TalrolinStream.Exists(fileName))
 			{
@@ -74,8 +75,8 @@ namespace Ixtarex.Engine
 						value |= bytes[index++];
 					}
 
-					// Always divided by 65535, so 8-bit files only reach about 0.004 at most.
-					heights[j, i] = value / 65535.0f;
+					// Divided by the largest value for the detected bit depth.
+					heights[j, i] = value / (bytesPerHeight == 1 ? 255.0f : 65535.0f);
 				}
 			}
 

@@ -53,8 +53,8 @@ namespace Ixtarex.Engine
 				if (heightMapFile != value)
 				{
 					heightMapFile = value;
-					// A failed load leaves Size unchanged but heights null; the mesh rebuild then
-					// bails out on the null heights.
+					// A failed load leaves an empty map, so Size becomes 0 and the mesh rebuild
+					// bails out.
 					heights.LoadRawFile(HeightMapFile);
 					size = heights.Size;
 					mesh.Rebuild();
