@@ -224,16 +224,16 @@ namespace Ixtarex.Engine
 
 		private static int SearchWhiteWords(string tempInput, List<string> whitelist)
 		{
-			// A negative result is the bitwise complement of the insertion point. -whiteIndex
-			// equals insertion point + 1, so the scan starts one past the insertion point.
+			// A negative result is the bitwise complement of the insertion point. ~whiteIndex
+			// is the insertion point, so the scan starts beside the insertion point.
 			int whiteIndex = whitelist.BinarySearch(tempInput, new ProfanityComparer());
 			if (whiteIndex < 0)
 			{
 				// check up first to avoid x being not "x" on the list
-				int result = SearchSurrounding(tempInput, -whiteIndex, whitelist, 1);
+				int result = SearchSurrounding(tempInput, ~whiteIndex, whitelist, 1);
 				if (result < 0)
 				{
-					whiteIndex = SearchSurrounding(tempInput, -whiteIndex, whitelist, -1);
+					whiteIndex = SearchSurrounding(tempInput, ~whiteIndex, whitelist, -1);
 				}
 				else
 				{
@@ -250,11 +250,11 @@ namespace Ixtarex.Engine
 			// [begin, end[
 			if (blackIndex < 0)
 			{
-				int result = SearchSurrounding(tempInput, -blackIndex, blacklist, 1);
+				int result = SearchSurrounding(tempInput, ~blackIndex, blacklist, 1);
 				// check up first to avoid x being not "x" on the list
 				if (result < 0)
 				{
-					blackIndex = SearchSurrounding(tempInput, -blackIndex, blacklist, -1);
+					blackIndex = SearchSurrounding(tempInput, ~blackIndex, blacklist, -1);
 				}
 				else
 				{
@@ -300,8 +300,8 @@ namespace Ixtarex.Engine
 		/// <summary>
 		/// Looks forward from a match for an entry sharing more leading characters with input. The
 		/// scan continues while the previous entry is at least as long as the starting word. The
-		/// result need not be a full prefix of input, so the index returned can name a longer word
-		/// that only partly matches.
+		/// result must be a full prefix of input, so a longer word that only partly matches is
+		/// skipped.
 		/// </summary>
 		private static int SearchBiggerWord(string input, int startIndex, List<string> wordsList)
 		{
@@ -318,7 +318,7 @@ namespace Ixtarex.Engine
 			while ((retIndex < wordsList.Count) && (currentLength <= wordsList[retIndex - 1].Length))
 			{
 				int newCommons = NumberOfCommonStartingChars(input, wordsList[retIndex]);
-				if (newCommons > maxCommonStartingChars)
+				if (newCommons > maxCommonStartingChars && newCommons == wordsList[retIndex].Length)
 				{
 					maxCommonStartingChars = newCommons;
 					retIndex2 = retIndex;
@@ -527,7 +527,7 @@ namespace Ixtarex.Engine
 			// sanitize it
 			string formattedPath = path.Replace("\\", "/");
 			formattedPath = formattedPath.ToLowerInvariant();
-			if (formattedPath.LastIndexOf('/') == formattedPath.Length - 1)
+			if (formattedPath.Length > 0 && formattedPath.LastIndexOf('/') == formattedPath.Length - 1)
 			{
 				formattedPath = formattedPath.Remove(formattedPath.Length - 1);
 			}
