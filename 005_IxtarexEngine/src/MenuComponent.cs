@@ -269,7 +269,7 @@ namespace Ixtarex.Engine
             while (eventsToDispatch.Count > 0)
             {
                 var eventData = eventsToDispatch.Dequeue();
-                DispatchEvent(eventData.Item1, eventData.Item2);
+                DispatchEvent(eventData.Item1, eventData.Item2, false);
             }
         }
 
