@@ -70,7 +70,9 @@ namespace Ixtarex.Engine
 		[MonoTouch.MonoPInvokeCallback(typeof(OnGameSwfRenderProc))]
 		static void OnGameSwfRender()
 		{
-			RenderEvent.Invoke();
+			OnGameSwfRenderProc handler = RenderEvent;
+			if (handler != null)
+				handler.Invoke();
 		}
 		#endregion // GameSwfRenderDelegate
 
