@@ -297,10 +297,10 @@ namespace Ixtarex.Engine
 				set
 				{
 					// Sends the handle to native code only when it differs from the cached one.
-					if ((material == null && value != null) || material.Handle != value.Handle)
+					if (value == null || material == null || material.Handle != value.Handle)
 					{
 						material = value;
-						meshComponent.SetMaterial_private(partIndex, material.Handle);
+						meshComponent.SetMaterial_private(partIndex, material == null ? IntPtr.Zero : material.Handle);
 					}
 				}
 			}
