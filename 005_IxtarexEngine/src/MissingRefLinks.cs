@@ -142,6 +142,8 @@ namespace Ixtarex.Engine
                     var parentToRegenerate = instanceToRegenerate.RootObject != null
                         ? instanceToRegenerate.RootObject.Parent
                         : null;
+                    // Root objects are only torn down when there is a parent to rebuild them under.
+                    if (parentToRegenerate != null)
                     foreach (var rootObject in instanceToRegenerate.AllObjects// only root objects can have parents, other objects in the template are childs, and have no parents
                                                                                .Where(x =>
                                                                                    instanceToRegenerate
