@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace Ixtarex.Engine
@@ -15,6 +16,8 @@ namespace Ixtarex.Engine
 		private static extern void ODRManager_DotNetRequestResources(string jsonTagList, DownloadProgressCB downloadProgressCB, DownloadCompletedCB downloadCompletedCB);
 		public delegate void DownloadProgressCB(int progress);
 		public delegate void DownloadCompletedCB(bool success);
+
+		private static readonly List<object> s_pendingCallbacks = new List<object>();
 		
 		/// <summary>
 		/// Sends a request to sa_framework to download some on demand resources.
@@ -34,7 +37,23 @@ namespace Ixtarex.Engine
 		{
 			// Keep both delegates referenced until the completion callback fires. Otherwise they
 			// may be collected while native code can still call them.
-			ODRManager_DotNetRequestResources(jsonTagList, downloadProgressCB, downloadCompletedCB);
+			DownloadCompletedCB completedWrapper = null;
+			completedWrapper = success =>
+			{
+				lock (s_pendingCallbacks)
+				{
+					s_pendingCallbacks.Remove(downloadProgressCB);
+					s_pendingCallbacks.Remove(completedWrapper);
+				}
+				if (downloadCompletedCB != null)
+					downloadCompletedCB(success);
+			};
+			lock (s_pendingCallbacks)
+			{
+				s_pendingCallbacks.Add(downloadProgressCB);
+				s_pendingCallbacks.Add(completedWrapper);
+			}
+			ODRManager_DotNetRequestResources(jsonTagList, downloadProgressCB, completedWrapper);
 		}
 	}
 }
