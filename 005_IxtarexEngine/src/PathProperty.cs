@@ -665,7 +665,7 @@ namespace Ixtarex.Engine
         {
             if (container != null)
             {
-                return fields[(int)property].GetValue(container);
+                return container.GetType().GetField(fields[(int)property].Name).GetValue(container);
             }
             return null;
         }
@@ -673,7 +673,7 @@ namespace Ixtarex.Engine
         {
             if (container != null)
             {
-                fields[(int)property].SetValue(container, value);
+                container.GetType().GetField(fields[(int)property].Name).SetValue(container, value);
             }
         }
         public override Type SetterType
