@@ -203,6 +203,24 @@ namespace Tests
 			Assert.Equal(GameApplication.PlayModeType.Playing, GameApplication.Instance.PlayMode);
 		}
 
+		[Fact]
+		public void AWorkerWalledInWhileStandingStepsOutBesideIt()
+		{
+			var pathfinding = NewObject("Gameplay", null, go => { go.AddComponent<AttackGridComponent>(); go.AddComponent<GamePathfindingComponent>(); }).GetComponent<GamePathfindingComponent>();
+			var worker = NewObject(null, new Vector3(-20f, 0f, 0f), go => go.AddComponent<ReadOnlyPathfindingAgentComponent>()).GetComponent<ReadOnlyPathfindingAgentComponent>();
+			worker.CostFunc = GamePathfindingComponent.SmallEmpty;
+			worker.Speed = 50f;
+			Frames(2);
+
+			// A wall is marked over the standing worker (x -22.5..-17.5, z -2.5..2.5).
+			pathfinding.SetZoneArea(new Rect(-22.5f, -2.5f, 5f, 5f), Game.Ai.Zone.Wall);
+			Frames(30);
+
+			Vector3 p = worker.GameObject.WorldPosition;
+			Assert.True(p.Distance(new Vector3(-20f, 0f, 0f)) < 6f, "stepped out to a tile beside the wall, at " + p);
+			Assert.True(Math.Abs(p.X + 20f) > 2.4f || Math.Abs(p.Z) > 2.4f, "out of the wall, at " + p);
+		}
+
 		static Stream Text(string text)
 		{
 			return new MemoryStream(Encoding.UTF8.GetBytes(text));

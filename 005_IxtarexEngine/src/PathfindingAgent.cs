@@ -104,9 +104,9 @@ namespace Ixtarex.Engine
             }
             else if (CostFunc != null && !_pathfinding.IsPositionAllowed(_pos, CostFunc))
             {
-                // The closest valid position is searched again only while the cached one is still
+                // The closest valid position is searched again only when the cached one is not
                 // allowed.
-                if (_pathfinding.IsPositionAllowed(_closestValidPosition, CostFunc))
+                if (!_pathfinding.IsPositionAllowed(_closestValidPosition, CostFunc))
                 {
                     _closestValidPosition = _pathfinding.GetClosestValidPosition(_pos, CostFunc);
                 }
@@ -114,9 +114,8 @@ namespace Ixtarex.Engine
                 moveDist = Speed * dt;
                 if (diff.LengthSq < (moveDist * moveDist))
                 {
-                    // On arrival the agent is placed at the immediate objective position, not at
-                    // _closestValidPosition.
-                    _pos = _immediateObjectivePosition;
+                    // On arrival the agent is placed at _closestValidPosition.
+                    _pos = _closestValidPosition;
                     ResetTarget();
                 }
                 else
