@@ -140,6 +140,7 @@ namespace Ixtarex.Engine
                 y1 = x1;
                 x1 = t;
             }
+            int startX = x0;
             if (x0 > x1)
             {
                 t = x1;
@@ -157,11 +158,10 @@ namespace Ixtarex.Engine
             int ystep = y0 < y1 ? 1 : -1;
             for (; x0 <= x1; x0++) //for each tile the line passes through
             {
-                // Every tile is tested, including the first, so considerFirstTile has no effect on
-                // the result.
+                // Every tile is tested, except the starting tile when considerFirstTile is false.
                 Tile tileAfter = steep ? GetTile(y0, x0) : GetTile(x0, y0);
 
-                if (costFunc((int)tileAfter.Zone) != 0)
+                if ((considerFirstTile || x0 != startX) && costFunc((int)tileAfter.Zone) != 0)
                 {
                     return false;
                 }
