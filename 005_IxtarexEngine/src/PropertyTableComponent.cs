@@ -122,7 +122,8 @@ namespace Ixtarex.Engine
 
         public override void OnStart()
         {
-            Database = Database.GetDatabase(DatabasePath);
+            if (!string.IsNullOrEmpty(DatabasePath))
+                Database = Database.GetDatabase(DatabasePath);
             RefreshTable();
         }
 
