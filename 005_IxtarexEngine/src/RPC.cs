@@ -78,7 +78,7 @@ namespace Ixtarex.Engine
         public ServerData(Scene scene, object data ,int ID)
         {
             this.Scene = scene;
-            ID = globalId;
+            this.ID = ID;
             this.Data = data;
         }
 
