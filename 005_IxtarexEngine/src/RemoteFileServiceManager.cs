@@ -1,3 +1,4 @@
+using System;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using JsonFx.Json;
@@ -25,17 +26,26 @@ namespace Ixtarex.Engine
         [MonoPInvokeCallback(typeof(PingRequestedFunction))]
         private static void PingRequested()
         {
-            Ping ping = new Ping();
-            // Ping.Send blocks the calling thread until a reply arrives or the default timeout
-            // expires.
-            PingReply pingReply = ping.Send("8.8.8.8"); //ping the google world dns server
-            if (pingReply.Status != IPStatus.Success) //try also another dns server if the previous fails
+            bool success = false;
+            try
             {
-                pingReply = ping.Send("4.2.2.2");
+                Ping ping = new Ping();
+                // Ping.Send blocks the calling thread until a reply arrives or the default timeout
+                // expires.
+                PingReply pingReply = ping.Send("8.8.8.8"); //ping the google world dns server
+                if (pingReply.Status != IPStatus.Success) //try also another dns server if the previous fails
+                {
+                    pingReply = ping.Send("4.2.2.2");
+                }
+                success = pingReply.Status == IPStatus.Success;
             }
-            // The result is true if either server answered; an exception thrown by Send would
-            // escape before any result is reported.
-            SetPingResult(pingReply.Status == IPStatus.Success);
+            catch (Exception)
+            {
+                success = false;
+            }
+            // The result is true if either server answered; an exception thrown by Send is
+            // reported as a failed ping.
+            SetPingResult(success);
         }
 
         /// <summary>
