@@ -157,7 +157,7 @@ namespace Ixtarex.Engine
 
         public void SetFullViewport()
         {
-            if (!IsScreenTarget)
+            if (IsScreenTarget)
                 return;
 
             SetViewport_private(Handle, AxisBox2.FromPoints(Vector2.Zero, new Vector2(Width, Height)));
