@@ -19,6 +19,21 @@ namespace Tests
 		GameObject node, hero;
 
 		/// <summary>
+		/// A deployed troop of type T, attacking or defending, as a level or a deploy puts it.
+		/// </summary>
+		T Soldier<T>(Vector3 at, bool defensive, float maxHealth) where T : SoldierComponent
+		{
+			return NewObject(null, at, go =>
+			{
+				go.AddComponent<HealthComponent>().MaxHealth = maxHealth;
+				go.AddComponent<PathfindingAgentComponent>();
+				var soldier = go.AddComponent<T>();
+				soldier.IsDefensive = defensive;
+				soldier.StartsDeployed = true;
+			}).GetComponent<T>();
+		}
+
+		/// <summary>
 		/// A mission of the first level as the offline start loads it (the profile's mission path
 		/// leaves the phase on Attack, a campaign mission), with what its level holds: the keep
 		/// and, far off, a farm, each with half the raid score, the gameplay object (default attack
@@ -167,17 +182,11 @@ namespace Tests
 		[Fact]
 		public void ACaptainsFrenzyEndsWhenTheCaptainDies()
 		{
-			SoldierComponent Unit<T>(Vector3 at) where T : SoldierComponent => NewObject(null, at, go =>
-			{
-				go.AddComponent<HealthComponent>().MaxHealth = 100f;
-				go.AddComponent<PathfindingAgentComponent>();
-				go.AddComponent<T>().StartsDeployed = true;
-			}).GetComponent<SoldierComponent>();
-			var captain = (HeroCaptainComponent)Unit<HeroCaptainComponent>(At(-40f, -40f));
+			var captain = Soldier<HeroCaptainComponent>(At(-40f, -40f), false, 100f);
 			captain.AltAttackRadius = 20f;
 			captain.AltAttackSpeedBoost = 2f;
 			captain.AltAttackSpeedDuration = 1f;
-			var troop = Unit<SoldierComponent>(At(-40f, -45f));
+			var troop = Soldier<SoldierComponent>(At(-40f, -45f), false, 100f);
 			captain.FrenzyTimeRemaining = ConstantTime.FromSeconds(30f);
 			Frames(3);
 			Assert.Equal(2f, troop.SpeedModifiers.Value);
@@ -195,18 +204,10 @@ namespace Tests
 		[Fact]
 		public void ABarbariansJumpHitsTheDefendersAroundItsTarget()
 		{
-			T Unit<T>(Vector3 at, bool defensive) where T : SoldierComponent => NewObject(null, at, go =>
-			{
-				go.AddComponent<HealthComponent>().MaxHealth = 1000f;
-				go.AddComponent<PathfindingAgentComponent>();
-				var soldier = go.AddComponent<T>();
-				soldier.IsDefensive = defensive;
-				soldier.StartsDeployed = true;
-			}).GetComponent<T>();
-			var barbarian = Unit<HeroBarbarianComponent>(At(-40f, -40f), false);
-			var target = Unit<SoldierComponent>(At(-40f, -50f), true);
-			var defender = Unit<SoldierComponent>(At(-50f, -40f), true);
-			var ally = Unit<SoldierComponent>(At(-35f, -40f), false);
+			var barbarian = Soldier<HeroBarbarianComponent>(At(-40f, -40f), false, 1000f);
+			var target = Soldier<SoldierComponent>(At(-40f, -50f), true, 1000f);
+			var defender = Soldier<SoldierComponent>(At(-50f, -40f), true, 1000f);
+			var ally = Soldier<SoldierComponent>(At(-35f, -40f), false, 1000f);
 			Frames(1);
 
 			barbarian.JumpHit(new Game.Ai.AttackTarget(target.GameObject));
@@ -330,14 +331,7 @@ namespace Tests
 		[Fact]
 		public void AWindGustHurtsATroopThatItCannotPushOnce()
 		{
-			var beast = NewObject(null, At(-20f, -40f), go =>
-			{
-				go.AddComponent<HealthComponent>().MaxHealth = 100f;
-				go.AddComponent<PathfindingAgentComponent>();
-				var soldier = go.AddComponent<PetRockBeastComponent>();
-				soldier.IsDefensive = true;
-				soldier.StartsDeployed = true;
-			}).GetComponent<HealthComponent>();
+			var beast = Soldier<PetRockBeastComponent>(At(-20f, -40f), true, 100f).GetComponent<HealthComponent>();
 			NewObject(null, At(-20f, -45f), go =>
 			{
 				var gust = go.AddComponent<WindGustComponent>();
