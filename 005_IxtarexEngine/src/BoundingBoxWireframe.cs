@@ -8,7 +8,6 @@ namespace Ixtarex.Engine
 	{
 		Vector3 min, max;
 		Color32 color;
-		Action<Vertex[]> setSolidVertices, setFaintVertices;
 
 		public BoxWireframe() : this(Engine.Color.Yellow)
 		{
@@ -65,22 +64,13 @@ namespace Ixtarex.Engine
 					3, 7,
 				};
 
-			if (setSolidVertices != null)
-			{
-				setSolidVertices(vertices);
-				var faint = color;
-				faint.A = 64;
-				for (int i = 0; i < vertices.Length; i++)
-					vertices[i].Color = faint;
-				setFaintVertices(vertices);
-				return;
-			}
+			// The parts of an earlier colour are replaced, as the other mesh builders do.
+			ClearParts();
 
 			using (var material = Material.CreateDefault(DefaultMaterialType.Color))
 			{
 				// The first pass draws the edges solidly with depth testing.
 				var part = AddPart<Vertex>(PrimitiveType.IndexedLineList, 8, 2*12, material);
-				setSolidVertices = v => part.SetVertices(v);
 
 				part.SetVertices(vertices);
 				part.SetIndices(indices);
@@ -97,12 +87,10 @@ namespace Ixtarex.Engine
 					vertices[i].Color = fuscVertex;
 
 				var part = AddPart<Vertex>(PrimitiveType.IndexedLineList, 8, 2 * 12, material);
-				setFaintVertices = v => part.SetVertices(v);
 				part.SetVertices(vertices);
 				part.SetIndices(indices);
 				part.PrimitiveCount = 12;
 			}
-			// Later colour changes rewrite the vertices of these two parts instead of adding more.
 			UpdateBoundingBox();
 		}
 
