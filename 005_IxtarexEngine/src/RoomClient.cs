@@ -224,6 +224,7 @@ namespace Ixtarex.Engine
 			// Registration must follow native construction because ClientId is read back from the
 			// native object.
 			AllClients[ClientId] = this;
+			Disposing += () => OnDispose(this, EventArgs.Empty);
 		}
 		
 		private void OnDispose(object o, EventArgs a)
