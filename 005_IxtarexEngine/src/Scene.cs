@@ -1702,17 +1702,15 @@ namespace Ixtarex.Engine
 		public PhysicsComponent.SceneCollisionResult CollideWithLine(Line3 line, float maxDist, int layerMask = -1)
 		{
 			Vector3 direction = line.End - line.Start;
-			float maxDistSquared = maxDist * maxDist;
+			float maxProjection = maxDist * (float)Math.Sqrt(direction.Dot(direction));
 			IEnumerable<ICollider> colliders = EnumerateActiveComponents<ICollider>();
 			foreach (PhysicsComponent.SceneCollisionResult result in PhysicsComponent.CollideAllObjectsWithLine(colliders, line, layerMask))
 			{
 				Vector3 offset = result.CollisionResult.CollisionPoint - line.Start;
 				float projection = direction.Dot(offset);
-				// The dot product scales with both segment length and distance, so this compares
-				// to maxDist squared only when the line is as long as the distance being tested.
-				// Example: a segment of length 10 and maxDist 5 accept a point only up to 2.5
-				// along it.
-				if (projection >= 0 && projection <= maxDistSquared)
+				// The dot product scales with both segment length and distance, so it is compared
+				// to maxDist times the segment length.
+				if (projection >= 0 && projection <= maxProjection)
 				{
 					return result;
 				}
