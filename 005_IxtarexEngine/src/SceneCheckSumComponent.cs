@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Globalization;
 using Ixtarex;
 
 namespace Ixtarex.Engine
@@ -337,11 +338,11 @@ namespace Ixtarex.Engine
 				{
 					json = (JsonValue)Debugger.CreateDebuggerObject();
 					
-					// Float ToString uses the current culture, so client and server must share the
-					// same number format for hashes to match.
-					var strPos = objectToCalculate.WorldPosition.X.ToString() + "," + 
-								objectToCalculate.WorldPosition.Y.ToString() + "," + 
-								objectToCalculate.WorldPosition.Z.ToString();
+					// The hashed position text uses the invariant culture, so regional number
+					// formats do not change the hash.
+					var strPos = objectToCalculate.WorldPosition.X.ToString(CultureInfo.InvariantCulture) + "," + 
+								objectToCalculate.WorldPosition.Y.ToString(CultureInfo.InvariantCulture) + "," + 
+								objectToCalculate.WorldPosition.Z.ToString(CultureInfo.InvariantCulture);
 					
 					var strRot = objectToCalculate.WorldRotation.X.ToString() + "," + 
 								objectToCalculate.WorldRotation.Y.ToString() + "," + 
@@ -537,7 +538,8 @@ namespace Ixtarex.Engine
 							//parse value
 							CalculateHashCodeFromType(value, out subJson);
 							
-							propertyJson.Add(subJson);
+							if (propertyJson != null)
+								propertyJson.Add(subJson);
 						}
 					}
 				}
