@@ -167,6 +167,23 @@ namespace Tests
 		}
 
 		[Fact]
+		public void AFixedPointPositionSurvivesSavingATemplateAsJson()
+		{
+			var template = Template.FromNamedStreams(new[] {
+				Tuple.Create("", Text("""{ "Instances": [], "GameObjects": [{ "Rid": "1", "Name": "Tower" }], "Components": [{ "Rid": "2", "ComponentType": "FixedTransformComponent", "GameObject": "1", "Position": { "x": 1.5, "y": 2, "z": -3 } }] }""")),
+			});
+
+			var saved = new MemoryStream();
+			var settings = new SerializerJson.JsonSerializerSettings(true);
+			settings.StreamGetter = layer => saved;
+			template.Save(settings);
+			saved.Position = 0;
+			var again = Template.FromNamedStreams(new[] { Tuple.Create("", (Stream)saved) });
+			var position = again.Components[0].Properties.Single(p => p.PropertyName == "Position");
+			Assert.Equal(new FixedVector3((Fix)1.5f, (Fix)2, (Fix)(-3)), position.PropertyValue);
+		}
+
+		[Fact]
 		public void AWorkerWalksAroundAWall()
 		{
 			var pathfinding = NewObject("Gameplay", null, go => { go.AddComponent<AttackGridComponent>(); go.AddComponent<GamePathfindingComponent>(); }).GetComponent<GamePathfindingComponent>();

@@ -739,7 +739,7 @@ namespace Ixtarex.Engine
             {
                 // Fix is written as a float, so it round-trips through ReadValue's
                 // (Fix)Convert.ToSingle at float precision.
-                return (float)prop.PropertyValue;
+                return (float)(Fix)prop.PropertyValue;
             }
             else if (objType == Template.vector2Type)
             {
@@ -821,27 +821,27 @@ namespace Ixtarex.Engine
             {
                 FixedVector2 vec2 = (FixedVector2)prop.PropertyValue;
                 Dictionary<string, object> dic = new Dictionary<string, object>();
-                dic["x"] = vec2.X;
-                dic["y"] = vec2.Y;
+                dic["x"] = (float)vec2.X;
+                dic["y"] = (float)vec2.Y;
                 return dic;
             }
             else if (objType == Template.fixedVector3Type)
             {
                 FixedVector3 vec3 = (FixedVector3)prop.PropertyValue;
                 Dictionary<string, object> dic = new Dictionary<string, object>();
-                dic["x"] = vec3.X;
-                dic["y"] = vec3.Y;
-                dic["z"] = vec3.Z;
+                dic["x"] = (float)vec3.X;
+                dic["y"] = (float)vec3.Y;
+                dic["z"] = (float)vec3.Z;
                 return dic;
             }
             else if (objType == Template.fixedQuaternionType)
             {
                 FixedQuaternion q = (FixedQuaternion)prop.PropertyValue;
                 Dictionary<string, object> dic = new Dictionary<string, object>();
-                dic["x"] = q.X;
-                dic["y"] = q.Y;
-                dic["z"] = q.Z;
-                dic["w"] = q.W;
+                dic["x"] = (float)q.X;
+                dic["y"] = (float)q.Y;
+                dic["z"] = (float)q.Z;
+                dic["w"] = (float)q.W;
                 return dic;
             }
             else if (objType.IsGenericType && objType.GetGenericTypeDefinition() == Template.rangeType)
