@@ -468,7 +468,7 @@ namespace Ixtarex.Engine
                 objType == Template.fixType)
             {
                 // Simple types are written with their ToString form.
-                element.SetValue(prop.PropertyValue.ToString());
+                element.SetValue(Convert.ToString(prop.PropertyValue, System.Globalization.CultureInfo.InvariantCulture));
             }
             else if (objType == Template.vector2Type)
             {
@@ -502,12 +502,12 @@ namespace Ixtarex.Engine
             else if (objType == Template.angleType)
             {
                 Angle val = (Angle)prop.PropertyValue;
-                element.SetValue(val.Radians.ToString());
+                element.SetValue(Convert.ToString(val.Radians, System.Globalization.CultureInfo.InvariantCulture));
             }
             else if (objType == Template.timeType)
             {
                 Time val = (Time)prop.PropertyValue;
-                element.SetValue(val.Milliseconds.ToString());
+                element.SetValue(Convert.ToString(val.Milliseconds, System.Globalization.CultureInfo.InvariantCulture));
             }
             else if (objType == Template.constantTimeType)
             {
