@@ -97,6 +97,7 @@ namespace Ixtarex.Engine
 			if (clientData == "" && RoomClient.AllClients.Count != 0 && !pvpServer)
 			{
 				client = RoomClient.AllClients.First().Value;
+				scene = client.Scene;
 			}
 
 			// If we found a matching RoomClient, then this client is reconnecting, don't add it to a new scene, simply use the existing one it
@@ -131,7 +132,8 @@ namespace Ixtarex.Engine
 				}
 				else 
 				{ // success
-					GameApplication.Instance.Scenes.Add(client.Scene);
+					if (!GameApplication.Instance.Scenes.Contains(client.Scene))
+						GameApplication.Instance.Scenes.Add(client.Scene);
 					client.Scene.RoomServer.AddClient(client);
 				}
 			}
