@@ -799,7 +799,9 @@ IntPtr self = IntPtr.Zero;
     public static string GetLinkAccountActionToken()
     {
         /* String-typed */string /* String-typed */ result = null;
-        result = Marshal.PtrToStringAnsi( SocialComponent_GetLinkAccountActionToken() );
+        var nativeStr = SocialComponent_GetLinkAccountActionToken();
+        result = MoreMarshal.NativeStringToString(nativeStr);
+        MoreMarshal.DestroyNativeString( nativeStr );
         return result;
     }
     

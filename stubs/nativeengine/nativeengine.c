@@ -266,6 +266,8 @@ EXPORT void *MoreMarshal_CreateNativeString(const char *data) { return strdup(da
 EXPORT void MoreMarshal_DestroyNativeString(void *nativeString) { free(nativeString); }
 EXPORT void *MoreMarshal_NativeStringToString(void *nativeString) { return nativeString; }
 EXPORT int MoreMarshal_GetNativeStringByteCount(void *nativeString) { return nativeString ? (int)strlen(nativeString) : 0; }
+/* the caller destroys this one, so it gets its own copy */
+EXPORT void *SocialComponent_GetLinkAccountActionToken(void) { return strdup(ne_get_str(0, "SocialComponent_LinkAccountActionToken")); }
 
 /* No string tables are loaded, so a string id resolves to itself. As LocalizationManager expects,
  * a text under 1024 bytes lives in a buffer that the next call reuses, a longer one is the

@@ -821,7 +821,6 @@ EXPORT void SocialComponent_Destruct(void* self) { ne_forget(self); }
 EXPORT void* SocialComponent_GetCurrentSocialNetwork_private(void* self) { return (void*)(intptr_t)ne_get_int(self, "SocialComponent_CurrentSocialNetwork_private"); }
 EXPORT void* SocialComponent_GetDebugInfoAccounts(void* self) { return (void*)ne_get_str(self, "SocialComponent_DebugInfoAccounts"); }
 EXPORT int SocialComponent_GetGlueCustomErrorCode(void* self) { return (int)(intptr_t)ne_get_int(self, "SocialComponent_GlueCustomErrorCode"); }
-EXPORT void* SocialComponent_GetLinkAccountActionToken(void) { return (void*)ne_get_str(0, "SocialComponent_LinkAccountActionToken"); }
 EXPORT int SocialComponent_GetMainConnectedSnsId(void* self) { return (int)(intptr_t)ne_get_int(self, "SocialComponent_MainConnectedSnsId"); }
 EXPORT int SocialComponent_GetPrimarySnsId(void) { return (int)(intptr_t)ne_get_int(0, "SocialComponent_PrimarySnsId"); }
 EXPORT int SocialComponent_GetSecondarySnsId(void) { return (int)(intptr_t)ne_get_int(0, "SocialComponent_SecondarySnsId"); }
