@@ -126,10 +126,10 @@ namespace Ixtarex.Engine
             if (!string.IsNullOrEmpty(Sound) && soundEmitter != null)
             {
                 // Position is only followed when CanMove is set, and only when it changed.
-                if (CanMove && GameObject.WorldPosition != lastPosition)
+                if (CanMove && GameObject.WorldPosition + Offset != lastPosition)
                 {
-                    soundEmitter.SetPosition(GameObject.WorldPosition);
-                    lastPosition = GameObject.WorldPosition;
+                    soundEmitter.SetPosition(GameObject.WorldPosition + Offset);
+                    lastPosition = GameObject.WorldPosition + Offset;
                 }
 
                 if (TriggerSound == SoundTriggeringType.OnEnterRadius)
@@ -162,8 +162,8 @@ namespace Ixtarex.Engine
         {
             if (!string.IsNullOrEmpty(Sound) && soundEmitter != null)
             {
-                soundEmitter.SetPosition(GameObject.WorldPosition);
-                lastPosition = GameObject.WorldPosition;
+                soundEmitter.SetPosition(GameObject.WorldPosition + Offset);
+                lastPosition = GameObject.WorldPosition + Offset;
             }
         }
 
@@ -171,6 +171,7 @@ namespace Ixtarex.Engine
         {
             if (!string.IsNullOrEmpty(Sound) && soundEmitter != null)
             {
+                soundEmitter.SetPosition(GameObject.WorldPosition + Offset);
                 soundEmitter.Play();
                 lastPosition = GameObject.WorldPosition + Offset;
             }
