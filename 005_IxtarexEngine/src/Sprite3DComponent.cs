@@ -149,7 +149,7 @@ namespace Ixtarex.Engine
         {
             base.OnPostUpdate();
             // Refreshes the native sprite once per frame after the base post-update work.
-            Update();
+            DoUpdate();
         }
         
 		#region Methods C -> C#
