@@ -238,6 +238,19 @@ namespace Tests
 			Assert.True(Math.Abs(p.X + 20f) > 2.4f || Math.Abs(p.Z) > 2.4f, "out of the wall, at " + p);
 		}
 
+		[Fact]
+		public void ADuelServerWithoutADefenderGoesOnAndForgetsADisposedClient()
+		{
+			// The native stand-in opens no sockets, so the room's server runs without its network part.
+			Scene.Network.Enabled = false;
+			Assert.True(Scene.Synchronization.StartServer(32, 0));
+			using (var attacker = new RoomClient("attacker", 0, Scene, RoomClient.ConnectionState.Connected) { ClientMode = RoomClient.ClientModeType.Attacking })
+			{
+				Scene.Synchronization.SendClientPingTimeOffset();
+			}
+			Assert.Empty(RoomClient.AllClients);
+		}
+
 		static Stream Text(string text)
 		{
 			return new MemoryStream(Encoding.UTF8.GetBytes(text));

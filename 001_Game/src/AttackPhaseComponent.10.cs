@@ -473,9 +473,8 @@ namespace Game
             // own frames here.
             if (Scene.Synchronization.IsServer)
             {
-                // First throws if no client is in Defender mode; it does not return null. Only the
-                // value of the matching entry is tested below.
-                RoomClient defender = RoomClient.AllClients.First(C => C.Value.ClientMode == RoomClient.ClientModeType.Defending).Value;
+                // With no client in Defender mode the entry is empty and its value is null.
+                RoomClient defender = RoomClient.AllClients.FirstOrDefault(C => C.Value.ClientMode == RoomClient.ClientModeType.Defending).Value;
 
                 if (defender != null)
                 {

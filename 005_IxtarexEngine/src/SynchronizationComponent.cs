@@ -838,7 +838,7 @@ namespace Ixtarex.Engine
                     RPC command = packet.BitStream.Read<RPC>();
                     if ( command is DefenderRPC)
                     {
-                        var attackingClient = RoomClient.AllClients.First(C => C.Value.ClientMode == RoomClient.ClientModeType.Attacking);
+                        var attackingClient = RoomClient.AllClients.FirstOrDefault(C => C.Value.ClientMode == RoomClient.ClientModeType.Attacking);
                         RoomClient sendingClient = attackingClient.Value;
                         if (sendingClient != null)
                         {
@@ -875,7 +875,7 @@ namespace Ixtarex.Engine
 				
                 if (client != null && client.ClientMode == RoomClient.ClientModeType.Attacking && RoomClient.AllClients.Count() > 1)
 				{
-                    var defendingClient = RoomClient.AllClients.First(C => C.Value.ClientMode == RoomClient.ClientModeType.Defending);
+                    var defendingClient = RoomClient.AllClients.FirstOrDefault(C => C.Value.ClientMode == RoomClient.ClientModeType.Defending);
                     RoomClient sendingClient = defendingClient.Value;
 					if (sendingClient != null) 
 					{
@@ -1951,9 +1951,9 @@ namespace Ixtarex.Engine
 		{
 			if (IsServer)
 			{
-				var attackerPair = RoomClient.AllClients.Where(X => X.Value.ClientMode == RoomClient.ClientModeType.Attacking).First();
+				var attackerPair = RoomClient.AllClients.Where(X => X.Value.ClientMode == RoomClient.ClientModeType.Attacking).FirstOrDefault();
 				RoomClient attacker = attackerPair.Value;
-				var defenderPair =  RoomClient.AllClients.Where(X => X.Value.ClientMode == RoomClient.ClientModeType.Defending).First();
+				var defenderPair =  RoomClient.AllClients.Where(X => X.Value.ClientMode == RoomClient.ClientModeType.Defending).FirstOrDefault();
 				RoomClient defender = defenderPair.Value;
 				if (attacker != null && defender != null)
 				{
