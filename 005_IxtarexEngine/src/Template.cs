@@ -1099,8 +1099,10 @@ namespace Ixtarex.Engine
 
 					// The layer already found for a cached ancestor is reused, and every object on
 					// the walked chain receives it.
-					if (layerResultCache.TryGetValue(qualifiedParentId, out result))
+					string parentResult;
+					if (layerResultCache.TryGetValue(qualifiedParentId, out parentResult))
 					{
+						result = parentResult;
 						break;
 					}
 					cacheWrite.Add(qualifiedParentId);
@@ -2146,6 +2148,10 @@ namespace Ixtarex.Engine
 			{
 				// Ids found in nested templates are prefixed with the full instance path, for
 				// example "house.room.<component rid>".
+				if (tRef.Template == null)
+				{
+					continue;
+				}
 				var currentPrefix = !string.IsNullOrEmpty(prefix) ? (prefix + "." + tRef.Rid) : tRef.Rid;
 				tRef.Template.GetTemplateFromBase().EnumerateComponentsByType(type, currentPrefix, ref rids);
 			}
