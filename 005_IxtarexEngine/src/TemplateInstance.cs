@@ -1350,8 +1350,7 @@ namespace Ixtarex.Engine
 
         /// <summary>
         /// Breaks this instance, then every instance that took over its objects, until none are
-        /// left. This instance stays in the set and keeps returning an empty set, so the loop only
-        /// ends if the caller's set drains.
+        /// left. Each instance leaves the set once broken, so the loop ends when none remain.
         /// </summary>
         public void BreakAllTemplates()
         {
@@ -1360,7 +1359,10 @@ namespace Ixtarex.Engine
             while (allLoadedTemplates.Count > 0)
             {
                 HashSet<TemplateInstance> newTopLevelInstances;
-                allLoadedTemplates.First().BreakTopLevelTemplate(out newTopLevelInstances);
+                TemplateInstance current = allLoadedTemplates.First();
+                allLoadedTemplates.Remove(current);
+                current.BreakTopLevelTemplate(out newTopLevelInstances);
+                newTopLevelInstances.Remove(null);
                 allLoadedTemplates.UnionWith(newTopLevelInstances);
             }
         }
