@@ -61,11 +61,10 @@ namespace Ixtarex.Engine
 				{
 					for (int x = 0; x < patchCount; ++x)
 					{
-						// The last patch takes the remainder; when cellSize is a multiple of 128
-						// that remainder is 0 and the patch has no cells. E.g. 300 cells give
-						// patches of 128, 128 and 44.
-						int width = x < (patchCount - 1) ? patchSize : cellSize % patchSize;
-						int height = y < (patchCount - 1) ? patchSize : cellSize % patchSize;
+						// The last patch takes the remaining cells, a full patch when cellSize is a multiple
+						// of 128. E.g. 300 cells give patches of 128, 128 and 44.
+						int width = x < (patchCount - 1) ? patchSize : cellSize - (patchCount - 1) * patchSize;
+						int height = y < (patchCount - 1) ? patchSize : cellSize - (patchCount - 1) * patchSize;
 
 						// +1 because adjacent patches share their border vertices.
 						parts[x, y] = BuildPatch(x * patchSize, y * patchSize, width + 1, height + 1);
@@ -97,8 +96,8 @@ namespace Ixtarex.Engine
 			{
 				for (int x = 0; x < patchCount; ++x)
 				{
-					int width = x < (patchCount - 1) ? patchSize : cellSize % patchSize;
-					int height = y < (patchCount - 1) ? patchSize : cellSize % patchSize;
+					int width = x < (patchCount - 1) ? patchSize : cellSize - (patchCount - 1) * patchSize;
+					int height = y < (patchCount - 1) ? patchSize : cellSize - (patchCount - 1) * patchSize;
 
 					parts[x, y].SetVertices(BuildPatchVertices(x * patchSize, y * patchSize, width + 1, height + 1));
 				}
