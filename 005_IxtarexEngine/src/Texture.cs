@@ -171,7 +171,7 @@ namespace Ixtarex.Engine
             var stride = surface.Stride / 4;
             for (int j = 0; j < height; j++)
                 for (int i = 0; i < width; i++)
-                    data[j * stride + i] = generator(i, j).ToUInt(pixelFormat);
+                    data[j * stride + i] = generator(i, j).ToUInt(PixelFormat.A8R8G8B8);
             surface.SetPixels(data);
             if (mipMaps)
                 texture.GenerateMipMaps();
