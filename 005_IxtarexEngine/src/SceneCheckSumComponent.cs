@@ -562,9 +562,9 @@ namespace Ixtarex.Engine
 		
 	    private void SetHashCode (string debugKey, object valueToHash, JsonValue json, bool debugOnly = false)
 	    {
-			// A null value would throw here; null property values never reach this, since
-			// CalculateHashCodeFromType returns early on null.
-			var hashcodeString = valueToHash.ToString();
+			// Null property values never reach this, since CalculateHashCodeFromType returns early
+			// on null. Numbers use the invariant culture, so regional formats do not change the hash.
+			var hashcodeString = Convert.ToString(valueToHash, CultureInfo.InvariantCulture);
 			var hashCode = CreateHashCode(hashcodeString);
 			
 			if (!debugOnly)
