@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 # Stand-in for the native engine (libnativeengine): generator of nativeengine_generated.c.
-# Reads every [DllImport("nativeengine")] declaration of 005_IxtarexEngine and 001_Game and writes
+# Reads every [DllImport("nativeengine")] declaration of Ixtarex.Engine and Game and writes
 # one C function per entry point with the C signature its declaration marshals to. Entry points
 # written by hand in nativeengine.c (lines starting with "EXPORT") are skipped.
 # Generated behaviour: *_Construct returns a new handle (and logs it), *_Destruct drops the handle's stored values,
@@ -10,8 +10,8 @@ import glob, os, re
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 ROOT = os.path.normpath(os.path.join(HERE, '..', '..'))
-SOURCES = sorted(glob.glob(os.path.join(ROOT, '005_IxtarexEngine', '**', '*.cs'), recursive=True) +
-                 glob.glob(os.path.join(ROOT, '001_Game', '**', '*.cs'), recursive=True))
+SOURCES = sorted(glob.glob(os.path.join(ROOT, 'Ixtarex.Engine', '**', '*.cs'), recursive=True) +
+                 glob.glob(os.path.join(ROOT, 'Game', '**', '*.cs'), recursive=True))
 
 # struct types passed by value, and struct sizes for values passed through a pointer
 BYVALUE = {'Color32': 'ne_color32', 'RenderStatsType': 'ne_renderstats'}
