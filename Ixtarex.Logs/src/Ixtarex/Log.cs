@@ -397,7 +397,7 @@ namespace Ixtarex
         public static void Warning(string message, params object[] args)
         {
             // If the message fails to format, the level stays Warning, since the fallback in
-            // AddEntry only lowers Error and Fatal.
+            // AddEntry only lowers the levels after Warning (Info, Debug, Server, LivePVP).
             AddEntry(message, null, null, LogLevel.Warning, args);
         }
 
@@ -474,8 +474,8 @@ namespace Ixtarex
         [Conditional("ENABLE_LOGGER")]
         public static void Info(string message, params object[] args)
         {
-            // Info ranks above Warning in the enum, so a format failure keeps Info rather than
-            // raising it to Warning.
+            // Info comes after Warning in the enum, so a format failure lowers Info to
+            // Warning.
             AddEntry(message, null, null, LogLevel.Info, args);
         }
 
@@ -551,8 +551,8 @@ namespace Ixtarex
         [Conditional("ENABLE_LOGGER")]
         public static void Debug(string message, params object[] args)
         {
-            // Debug has a higher enum value than Warning, so it is never changed by the format
-            // fallback.
+            // Debug has a higher enum value than Warning, so the format fallback lowers it to
+            // Warning.
             AddEntry(message, null, null, LogLevel.Debug, args);
         }
 
