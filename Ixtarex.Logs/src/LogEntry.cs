@@ -63,8 +63,7 @@ namespace Ixtarex.Logs
         /// </summary>
         private static string GetStackTrace(int skip)
         {
-            string st = Environment.StackTrace;
-            return st;
+            return Environment.StackTrace;
         }
     }
 }

@@ -183,11 +183,11 @@ namespace Ixtarex.Logs
             // The syslog Message
             syslogMessage = String.Format("<{0}>{1} {2} {3}", priority, DateTime.Now.ToString("MMM dd HH:mm:ss"), ipLocalEndPoint.Address, entry.Message);
             // ASCII encoding replaces any character outside 0 to 127 with '?'.
-            byte[] sdSend = System.Text.Encoding.ASCII.GetBytes(syslogMessage);
+            byte[] datagram = System.Text.Encoding.ASCII.GetBytes(syslogMessage);
 
             // There is no size check; a long message can exceed the largest datagram that can be
             // sent, and then Send throws.
-            udpClient.Send(sdSend, sdSend.Length);
+            udpClient.Send(datagram, datagram.Length);
         }
 
         private Level ConvertLevel(LogLevel level)
