@@ -30,16 +30,16 @@ namespace Com.Android.Vending.Expansion.Zipfile {
 		{
 			// A handle already set means the peer exists (for example, when Java created this
 			// object), so no second Java instance is made.
-			if (((global::Java.Lang.Object) this).Handle != IntPtr.Zero)
+			if (Handle != IntPtr.Zero)
 				return;
 
 			// A managed subclass needs its own Java peer class, so construction goes through the
 			// subclass type instead of the cached APKExpansionSupport constructor.
-			if (((object) this).GetType () != typeof (APKExpansionSupport)) {
+			if (GetType () != typeof (APKExpansionSupport)) {
 				SetHandle (
-						JNIEnv.StartCreateInstance (((object) this).GetType (), "()V"),
+						JNIEnv.StartCreateInstance (GetType (), "()V"),
 						JniHandleOwnership.TransferLocalRef);
-				JNIEnv.FinishCreateInstance (((global::Java.Lang.Object) this).Handle, "()V");
+				JNIEnv.FinishCreateInstance (Handle, "()V");
 				return;
 			}
 
@@ -49,7 +49,7 @@ namespace Com.Android.Vending.Expansion.Zipfile {
 			SetHandle (
 					JNIEnv.StartCreateInstance (class_ref, id_ctor),
 					JniHandleOwnership.TransferLocalRef);
-			JNIEnv.FinishCreateInstance (((global::Java.Lang.Object) this).Handle, class_ref, id_ctor);
+			JNIEnv.FinishCreateInstance (Handle, class_ref, id_ctor);
 		}
 
 		static IntPtr id_getAPKExpansionZipFile_Landroid_content_Context_II;
@@ -66,8 +66,7 @@ namespace Com.Android.Vending.Expansion.Zipfile {
 			__jArgs [2] = new JValue (p2);
 			// The Java local reference is handed over (TransferLocalRef), so the wrapper owns it
 			// and the caller must not release it; a null Java result yields null.
-			var __rm = global::Java.Lang.Object.GetObject<global::Com.Android.Vending.Expansion.Zipfile.ZipResourceFile> (JNIEnv.CallStaticObjectMethod  (class_ref, id_getAPKExpansionZipFile_Landroid_content_Context_II, __jArgs), JniHandleOwnership.TransferLocalRef);
-			return __rm;
+			return global::Java.Lang.Object.GetObject<global::Com.Android.Vending.Expansion.Zipfile.ZipResourceFile> (JNIEnv.CallStaticObjectMethod  (class_ref, id_getAPKExpansionZipFile_Landroid_content_Context_II, __jArgs), JniHandleOwnership.TransferLocalRef);
 		}
 	}
 }
