@@ -164,8 +164,7 @@ namespace Com.Google.Android.Apps.Analytics {
 			{
 				Com.Google.Android.Apps.Analytics.Item.Builder __this = global::Java.Lang.Object.GetObject<Com.Google.Android.Apps.Analytics.Item.Builder> (jnienv, native__this, JniHandleOwnership.DoNotTransfer);
 				string p0 = JNIEnv.GetString (native_p0, JniHandleOwnership.DoNotTransfer);
-				global::Com.Google.Android.Apps.Analytics.Item.Builder __ret = __this.SetItemCategory (p0);
-				return JNIEnv.ToLocalJniHandle (__ret);
+				return JNIEnv.ToLocalJniHandle (__this.SetItemCategory (p0));
 			}
 #pragma warning restore 0169
 
@@ -210,8 +209,7 @@ namespace Com.Google.Android.Apps.Analytics {
 			{
 				Com.Google.Android.Apps.Analytics.Item.Builder __this = global::Java.Lang.Object.GetObject<Com.Google.Android.Apps.Analytics.Item.Builder> (jnienv, native__this, JniHandleOwnership.DoNotTransfer);
 				string p0 = JNIEnv.GetString (native_p0, JniHandleOwnership.DoNotTransfer);
-				global::Com.Google.Android.Apps.Analytics.Item.Builder __ret = __this.SetItemName (p0);
-				return JNIEnv.ToLocalJniHandle (__ret);
+				return JNIEnv.ToLocalJniHandle (__this.SetItemName (p0));
 			}
 #pragma warning restore 0169
 

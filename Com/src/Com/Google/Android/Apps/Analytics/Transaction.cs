@@ -149,8 +149,7 @@ namespace Com.Google.Android.Apps.Analytics {
 			static IntPtr n_SetShippingCost_D (IntPtr jnienv, IntPtr native__this, double p0)
 			{
 				Com.Google.Android.Apps.Analytics.Transaction.Builder __this = global::Java.Lang.Object.GetObject<Com.Google.Android.Apps.Analytics.Transaction.Builder> (jnienv, native__this, JniHandleOwnership.DoNotTransfer);
-				global::Com.Google.Android.Apps.Analytics.Transaction.Builder __ret = __this.SetShippingCost (p0);
-				return JNIEnv.ToLocalJniHandle (__ret);
+				return JNIEnv.ToLocalJniHandle (__this.SetShippingCost (p0));
 			}
 #pragma warning restore 0169
 
@@ -190,8 +189,7 @@ namespace Com.Google.Android.Apps.Analytics {
 			{
 				Com.Google.Android.Apps.Analytics.Transaction.Builder __this = global::Java.Lang.Object.GetObject<Com.Google.Android.Apps.Analytics.Transaction.Builder> (jnienv, native__this, JniHandleOwnership.DoNotTransfer);
 				string p0 = JNIEnv.GetString (native_p0, JniHandleOwnership.DoNotTransfer);
-				global::Com.Google.Android.Apps.Analytics.Transaction.Builder __ret = __this.SetStoreName (p0);
-				return JNIEnv.ToLocalJniHandle (__ret);
+				return JNIEnv.ToLocalJniHandle (__this.SetStoreName (p0));
 			}
 #pragma warning restore 0169
 
@@ -234,8 +232,7 @@ namespace Com.Google.Android.Apps.Analytics {
 			static IntPtr n_SetTotalTax_D (IntPtr jnienv, IntPtr native__this, double p0)
 			{
 				Com.Google.Android.Apps.Analytics.Transaction.Builder __this = global::Java.Lang.Object.GetObject<Com.Google.Android.Apps.Analytics.Transaction.Builder> (jnienv, native__this, JniHandleOwnership.DoNotTransfer);
-				global::Com.Google.Android.Apps.Analytics.Transaction.Builder __ret = __this.SetTotalTax (p0);
-				return JNIEnv.ToLocalJniHandle (__ret);
+				return JNIEnv.ToLocalJniHandle (__this.SetTotalTax (p0));
 			}
 #pragma warning restore 0169
 
