@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>The Java-library bindings (parts 003, 006, 007) run as the README's example runs them, through the Java VM stand-in of stubs/Android.</summary>
+	/// <summary>The Java-library bindings (Google Analytics, licensing, APK expansion zip) run as the README's example runs them, through the Java VM stand-in of stubs/Android.</summary>
 	public class BindingsTests : IDisposable
 	{
 		readonly string device = Path.Combine(Path.GetTempPath(), "bindings-tests-" + Guid.NewGuid().ToString("N"));
