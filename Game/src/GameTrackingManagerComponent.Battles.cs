@@ -567,7 +567,7 @@ namespace Game
                        , b11 = battle.ResourcesStolen[2]
                        , b12 = battle.ResourcesStolen[3]
                        , b13 = battle.TimeArchers
-                       , b14 = (uint)((battle.TimeArchers > 0) ? Ixtarex.Engine.BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", "HIRED_ARCHER") : 0)
+                       , b14 = ((battle.TimeArchers > 0) ? Ixtarex.Engine.BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", "HIRED_ARCHER") : 0)
                        , b15 = ((battle.PetTowers.Count > 0) ? Ixtarex.Engine.BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", battle.PetTowers[0]) : 0)
                     };
                     Ixtarex.Engine.BITrackingManager.TrackEvent("DEFENDER_BATTLE_STATUS_DETAILS", b);

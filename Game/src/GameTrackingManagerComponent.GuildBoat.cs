@@ -79,7 +79,7 @@ namespace Game
 					TROOP_RINGS_AMOUNT = quantity,
 					TROOP_TYPE = BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", troopInfos != null ? troopInfos.TrackingName : ""),
 					TOTAL_RINGS = clanMember != null ? clanMember.RingsCount : 0,
-					TROOP_RANK = (uint)(clanMember != null ? GetGuildRankTrackingId(clanMember.Rank) : 0),
+					TROOP_RANK = clanMember != null ? GetGuildRankTrackingId(clanMember.Rank) : 0,
                     DONATOR_LEVEL = clanComponent.DonatorLevel
                 });
 		}

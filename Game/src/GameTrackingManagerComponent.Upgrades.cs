@@ -42,7 +42,7 @@ namespace Game
                 // truncated toward zero. For example, cost 200 and cheaperCost 150 give (50 / 200)
                 // * 100 = 25. When cost is 0 the float division yields NaN, and the int cast of
                 // NaN is not a meaningful percentage.
-                boost = (int)(((float)(cost - cheaperCost) / (float)cost) * 100);
+                boost = (int)(((float)(cost - cheaperCost) / cost) * 100);
 
             }
             else
@@ -322,7 +322,7 @@ namespace Game
                 int cheaperCost = gemConverter.ConvertTimeToGemWithCostReductionBooster(args.TimerSkipping.TimeRemaining, BoosterType.Upgrading, upgrade.BoosterCategory, ConvertionType.Upgrades);
                 // This uses the same percentage as the paid-upgrade case, but measured on the
                 // remaining time only. For example, cost 40 and cheaperCost 30 give 25.
-                int boost = (int)(((float)(cost - cheaperCost) / (float)cost) * 100);
+                int boost = (int)(((float)(cost - cheaperCost) / cost) * 100);
 
                 // The quantity field carries the remaining seconds that were skipped.
                 CurrencySpent("SKIP_TIMER_UPGRADE", timeSkippedCost, nam, (int)args.TimerSkipping.TimeRemaining.Seconds, cost, boost, missionNumber, upgrade.Level, 0, null, boost);
@@ -458,7 +458,7 @@ namespace Game
                     int cost = gemConverter.ConvertTimeToGem(args.TimerSkipping.TimeRemaining, ConvertionType.Crafting);
                     int cheaperCost = gemConverter.ConvertTimeToGemWithCostReductionBooster(args.TimerSkipping.TimeRemaining, BoosterType.CardCrafting,
                         new[]{"CardCrafter"}, ConvertionType.Crafting);
-                    int boost = (int)(((float)(cost - cheaperCost) / (float)cost) * 100);
+                    int boost = (int)(((float)(cost - cheaperCost) / cost) * 100);
 
                     const string action = "SKIP_TIMER";
                     var gemsUsed = new List<Tuple<string, int>>();

@@ -503,7 +503,7 @@ namespace Game
             playerProfileComponentTracking.MedalCount = this.NumMedals;
             playerProfileComponentTracking.VanguardMedalCount = this.GetComponent<VanguardComponent>().NumVanguardMedals;
             playerProfileComponentTracking.MissionPlayed = path;
-            playerProfileComponentTracking.PercentBuildingsDestroyed = buildingCount != 0 ? (int)((float)attackPhase.trackingBuildingDestroyed / (float)buildingCount * 100) : 0;
+            playerProfileComponentTracking.PercentBuildingsDestroyed = buildingCount != 0 ? (int)((float)attackPhase.trackingBuildingDestroyed / buildingCount * 100) : 0;
             playerProfileComponentTracking.NumOfTroopsRespawned = attackPhase.trackingTroopsRespawned;
             playerProfileComponentTracking.RaidScore = score;
             playerProfileComponentTracking.Result = attackPhase.trackingResult;
