@@ -8,16 +8,16 @@ namespace Game
     {
         public partial class DefenseTrackingInfos
         {
-            int fjp, fjq, fjr, fjs, fjt, fju, fjv, fjw, fjx;
-            public int NumCannonTower { get => fjp; set => fjp = value; }
-            public int NumExplosiveBarrel { get => fjq; set => fjq = value; }
-            public int NumFlameThrower { get => fjr; set => fjr = value; }
-            public int NumMortar { get => fjs; set => fjs = value; }
-            public int NumOutpost { get => fjt; set => fjt = value; }
-            public int NumShockTower { get => fju; set => fju = value; }
-            public int NumSpike { get => fjv; set => fjv = value; }
-            public int NumTarPit { get => fjw; set => fjw = value; }
-            public int NumMonolith { get => fjx; set => fjx = value; }
+            int numCannonTower, numExplosiveBarrel, numFlameThrower, numMortar, numOutpost, numShockTower, numSpike, numTarPit, numMonolith;
+            public int NumCannonTower { get => numCannonTower; set => numCannonTower = value; }
+            public int NumExplosiveBarrel { get => numExplosiveBarrel; set => numExplosiveBarrel = value; }
+            public int NumFlameThrower { get => numFlameThrower; set => numFlameThrower = value; }
+            public int NumMortar { get => numMortar; set => numMortar = value; }
+            public int NumOutpost { get => numOutpost; set => numOutpost = value; }
+            public int NumShockTower { get => numShockTower; set => numShockTower = value; }
+            public int NumSpike { get => numSpike; set => numSpike = value; }
+            public int NumTarPit { get => numTarPit; set => numTarPit = value; }
+            public int NumMonolith { get => numMonolith; set => numMonolith = value; }
             public static DefenseTrackingInfos FromScene(Ixtarex.Engine.Scene scene, BattleCompletedTrackingInfos battle)
             {
                 // Only built buildings are counted, so defenses still under construction add

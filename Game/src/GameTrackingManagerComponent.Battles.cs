@@ -294,7 +294,7 @@ namespace Game
             // or TrackLivePVP.
             if (battle.IsAttacker)
             {
-                var x = new 
+                var battleCompleted = new 
                 { 
                     x1 = attackResult
                    ,x2 = battle.AttemptNumber
@@ -319,14 +319,14 @@ namespace Game
                    ,x21 = battle.DamageEnd
                    ,x22 = (battle.IsRecording ? 1 : 0)
                 };
-                Ixtarex.Engine.BITrackingManager.TrackEvent("ATTACKER_BATTLE_COMPLETED", x);
+                Ixtarex.Engine.BITrackingManager.TrackEvent("ATTACKER_BATTLE_COMPLETED", battleCompleted);
 
                 // Friendly PVP skips the food, cards, troops and loot events.
                 if (battle.Mode != GameMode.PVPFriends)
                 {
                     // Exactly five card slots are sent. Slots past the end of CardsStatus are sent
                     // as 0, and any cards after the fifth are dropped.
-                    var x1 = new 
+                    var foodAndCards = new 
                     {
                         x1 = battle.BattleId
                        ,x2 = ((battle.CardsStatus.Count > 0) ? Ixtarex.Engine.BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", battle.CardsStatus[0].CardItemName) : 0)
@@ -343,11 +343,11 @@ namespace Game
                        ,x13 = battle.FoodUsed
                        ,x14 = battle.NumOfTroopsRespawned
                     };
-                    Ixtarex.Engine.BITrackingManager.TrackEvent("ATTACKER_BATTLE_FOOD_AND_CARDS", x1);
+                    Ixtarex.Engine.BITrackingManager.TrackEvent("ATTACKER_BATTLE_FOOD_AND_CARDS", foodAndCards);
 
                     // Exactly seven troop slots are sent: y1-y7 remaining, y8-y14 starting, z1-z7
                     // names, all using the same index. Missing slots are 0.
-                    var x2 = new 
+                    var troops = new 
                     { 
                         x1 = battle.BattleId
 
@@ -375,7 +375,7 @@ namespace Game
                        ,z6 = ((battle.TroopsStatus.Count > 5) ? Ixtarex.Engine.BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", battle.TroopsStatus[5].TroopItemName) : 0)
                        ,z7 = ((battle.TroopsStatus.Count > 6) ? Ixtarex.Engine.BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", battle.TroopsStatus[6].TroopItemName) : 0)
                    };
-                    Ixtarex.Engine.BITrackingManager.TrackEvent("ATTACKER_BATTLE_TROOPS", x2);
+                    Ixtarex.Engine.BITrackingManager.TrackEvent("ATTACKER_BATTLE_TROOPS", troops);
 
                     //do not track loot for battle Live PvP as they are computed at the end
                     if (battle.Mode != GameMode.PVPDuel)
@@ -438,7 +438,7 @@ namespace Game
             }
 
 
-            var z = new
+            var liveBattleCompleted = new
             {
                 a1 = battle.IsAttacker ? attackResult : defenseResult
                ,a2 = battle.IsAttacker ? Ixtarex.Engine.BITrackingManager.GetTrackingId("TRACKING_BATTLE_SIDE", "ATTACKER") : Ixtarex.Engine.BITrackingManager.GetTrackingId("TRACKING_BATTLE_SIDE", "DEFENDER")
@@ -460,13 +460,13 @@ namespace Game
                ,a18 = battle.IsAttacker ? battle.VanguardMedalCount : battle.DefenderMedalCount
                ,a19 = battle.IsAttacker ? battle.DefenderMedalCount : battle.VanguardMedalCount
             };
-            Ixtarex.Engine.BITrackingManager.TrackEvent("LIVE_PVP_BATTLE_COMPLETED", z);
+            Ixtarex.Engine.BITrackingManager.TrackEvent("LIVE_PVP_BATTLE_COMPLETED", liveBattleCompleted);
 
             // Only the defender sends cards and defence details here. The attacker's cards go
             // through TrackCommonAttack.
             if (!battle.IsAttacker)
             {
-                var c = new
+                var defenderCards = new
                             {
                                 c1 = battle.BattleId
                                ,c2 = ((battle.CardsStatus.Count > 0) ? Ixtarex.Engine.BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", battle.CardsStatus[0].CardItemName) : 0)
@@ -480,10 +480,10 @@ namespace Game
                                , c10 = ((battle.CardsStatus.Count > 4) ? Ixtarex.Engine.BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", battle.CardsStatus[4].CardItemName) : 0)
                                , c11 = ((battle.CardsStatus.Count > 4) ? GetIdCardStatus(battle.CardsStatus[4].CardUsed) : 0)
                             };
-                Ixtarex.Engine.BITrackingManager.TrackEvent("LIVE_PVP_DEFENDER_BATTLE_CARDS", c);
+                Ixtarex.Engine.BITrackingManager.TrackEvent("LIVE_PVP_DEFENDER_BATTLE_CARDS", defenderCards);
 
                 var player = GetComponent<PlayerProfileComponent>();
-                var d = new
+                var defenderDetails = new
                             {
                                 d1 = battle.BattleId
                                ,d2 = battle.DefenderDefense.NumArcherTower
@@ -500,7 +500,7 @@ namespace Game
                                ,d13 = (player != null) ? player.Level : 0
                                ,d14 = ((battle.PetTowers.Count > 0) ? Ixtarex.Engine.BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", battle.PetTowers[0]) : 0)
                             };
-                Ixtarex.Engine.BITrackingManager.TrackEvent("LIVE_PVP_DEFENDER_BATTLE_DETAILS", d);
+                Ixtarex.Engine.BITrackingManager.TrackEvent("LIVE_PVP_DEFENDER_BATTLE_DETAILS", defenderDetails);
             }
 
             // Live PVP loot is reported here with all boosts applied, instead of through
@@ -523,7 +523,7 @@ namespace Game
         {
             if (battle.IsAttacker)
             {
-                var x = new
+                var opponentDetails = new
                 {
                     x1 = battle.BattleId
                    , x2 = battle.DefenderDefense.NumArcherTower
@@ -545,14 +545,14 @@ namespace Game
                    , x18 = battle.DefenderXPLevel
                    , x19 = ((battle.PetTowers.Count > 0) ? Ixtarex.Engine.BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", battle.PetTowers[0]) : 0)
                 };
-                Ixtarex.Engine.BITrackingManager.TrackEvent("ATTACKER_BATTLE_PVP_OPPONENT_DETAILS", x);
+                Ixtarex.Engine.BITrackingManager.TrackEvent("ATTACKER_BATTLE_PVP_OPPONENT_DETAILS", opponentDetails);
             }
             else//defender's battle
             {
                 // The defender status event is not sent for friendly PVP.
                 if (battle.Mode != GameMode.PVPFriends)
                 {
-                    var b = new
+                    var defenderStatus = new
                     {
                         b1 = battle.MedalCount
                        , b2 = battle.AttackerKeepLevel
@@ -570,7 +570,7 @@ namespace Game
                        , b14 = ((battle.TimeArchers > 0) ? Ixtarex.Engine.BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", "HIRED_ARCHER") : 0)
                        , b15 = ((battle.PetTowers.Count > 0) ? Ixtarex.Engine.BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", battle.PetTowers[0]) : 0)
                     };
-                    Ixtarex.Engine.BITrackingManager.TrackEvent("DEFENDER_BATTLE_STATUS_DETAILS", b);
+                    Ixtarex.Engine.BITrackingManager.TrackEvent("DEFENDER_BATTLE_STATUS_DETAILS", defenderStatus);
                 }
             }
         }

@@ -50,11 +50,11 @@ namespace Game
 		#endregion
 
 		#region Private members
-		public string WelcomeScreenRedirect { get { return pendingTrackingText; } private set { pendingTrackingText = value; } }
+		public string WelcomeScreenRedirect { get { return welcomeScreenRedirect; } private set { welcomeScreenRedirect = value; } }
 
-		private int OnTapCount { get { return pendingTrackingValue; } set { pendingTrackingValue = value; } }
+		private int OnTapCount { get { return onTapCount; } set { onTapCount = value; } }
 
-		private bool IsOnlyOneBuildingAtTheTimePopupActive { get { return pendingTrackingFlag; } set { pendingTrackingFlag = value; } }
+		private bool IsOnlyOneBuildingAtTheTimePopupActive { get { return isOnlyOneBuildingAtTheTimePopupActive; } set { isOnlyOneBuildingAtTheTimePopupActive = value; } }
 
 		private void SetCurrentMenuOnBackground( string screenName )
 		{

@@ -262,14 +262,14 @@ namespace Game
             {
                 var timeSkippedCost = new List<Tuple<string, int>>() { new Tuple<string, int>("HARD_CURRENCY", args.TimerSkipping.Cost) };
 
-                string typ = "";
-                string nam = "";
+                string itemCategory = "";
+                string itemName = "";
                 int missionNumber = 0;
                 if (args.Source is BuildingUpgradeComponent)
                 {
                     BuildingComponent building = ((args.Source as BuildingUpgradeComponent).GetComponent<BuildingComponent>());
-                    typ = building.ItemCategoryTrackingId;
-                    nam = building.ItemNameTrackingId;
+                    itemCategory = building.ItemCategoryTrackingId;
+                    itemName = building.ItemNameTrackingId;
                     // For buildings, the building index is passed in the mission-number slot of
                     // the spend record.
                     missionNumber = building.BuildingIndex;
@@ -284,8 +284,8 @@ namespace Game
 
                     var heroInfo = heroAltar.Assets.FirstOrDefault(x => x is HeroAltarComponent.HeroInfo) as HeroAltarComponent.HeroInfo;
 
-                    typ = heroInfo.Hero.TrackingCategory;
-                    nam = heroInfo.Hero.TrackingName;
+                    itemCategory = heroInfo.Hero.TrackingCategory;
+                    itemName = heroInfo.Hero.TrackingName;
                 }
                 else if (args.Source is TroopsUpgradeComponent)
                 {
@@ -299,14 +299,14 @@ namespace Game
                         // Traps are basically just buildings having a different UpgradeComponent
                         var trapInfo = handledAssetInfo as BlacksmithComponent.TrapInfo;
                         var buildingComponent = trapInfo.Trap.GetComponent<BuildingComponent>();
-                        typ = buildingComponent.ItemCategoryTrackingId;
-                        nam = buildingComponent.ItemNameTrackingId;
+                        itemCategory = buildingComponent.ItemCategoryTrackingId;
+                        itemName = buildingComponent.ItemNameTrackingId;
                     }
                     else if (handledAssetInfo is BlacksmithComponent.TroopInfo)
                     {
                         var troopInfo = handledAssetInfo as BlacksmithComponent.TroopInfo;
-                        typ = troopInfo.Troop.TrackingCategory;
-                        nam = troopInfo.Troop.TrackingName;
+                        itemCategory = troopInfo.Troop.TrackingCategory;
+                        itemName = troopInfo.Troop.TrackingName;
                     }
                     else
                     {
@@ -325,7 +325,7 @@ namespace Game
                 int boost = (int)(((float)(cost - cheaperCost) / cost) * 100);
 
                 // The quantity field carries the remaining seconds that were skipped.
-                CurrencySpent("SKIP_TIMER_UPGRADE", timeSkippedCost, nam, (int)args.TimerSkipping.TimeRemaining.Seconds, cost, boost, missionNumber, upgrade.Level, 0, null, boost);
+                CurrencySpent("SKIP_TIMER_UPGRADE", timeSkippedCost, itemName, (int)args.TimerSkipping.TimeRemaining.Seconds, cost, boost, missionNumber, upgrade.Level, 0, null, boost);
             }
 
             BuildAction actionToTrack = BuildAction.UPGRADE_TROOPS;

@@ -50,8 +50,8 @@ namespace Game
         bool SendPendingInventoryEvent { get; set; }
 
         GuildBoatComponent.GuildTroopInfoArgs pendingGuildTroopInfo;
-        string pendingTrackingText;
-        int pendingTrackingValue;
-        bool pendingTrackingFlag;
+        string welcomeScreenRedirect;
+        int onTapCount;
+        bool isOnlyOneBuildingAtTheTimePopupActive;
     }
 }
