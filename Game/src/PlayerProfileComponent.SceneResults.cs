@@ -237,15 +237,15 @@ namespace Game
         /// </summary>
         public Dictionary<string, object> UpdateTLEProgression(string path, bool victory)
         {
-            var LGRS = new Dictionary<string, object>();
+            var resultScreen = new Dictionary<string, object>();
             var activeTLE = ActiveTles.FirstOrDefault(x => x.EventId == CurrentTLEId);
             var evt = activeTLE != null ? activeTLE.GetEvent(this.Scene) : null;
             if (activeTLE != null && evt != null)
             {
                 if (victory)
-                    LGRS.Add("title", evt.LevelCompletionText);
+                    resultScreen.Add("title", evt.LevelCompletionText);
                 else
-                    LGRS.Add("title", "TLE.TLEResultScreenDefeatTitle");
+                    resultScreen.Add("title", "TLE.TLEResultScreenDefeatTitle");
 
                 bool isLevelComplete = false;
                 activeTLE.Attempts += 1;
@@ -263,13 +263,13 @@ namespace Game
                         // Progression is the damage dealt so far, e.g. a max tier value of 100 and
                         // 35 health remaining gives 65. The cast truncates fractions.
                         progressionNumber = (int)(maxDragonHealth - dragonHealth); // milestones for dragons are actually just percentages
-                        LGRS.Add("milestoneDescription", "TLE.DragonMilestoneDescription");
-						LGRS.Add("milestones", evt.Tiers.Select(x => new { t = x.ProgressionValue.ToString() }));
+                        resultScreen.Add("milestoneDescription", "TLE.DragonMilestoneDescription");
+						resultScreen.Add("milestones", evt.Tiers.Select(x => new { t = x.ProgressionValue.ToString() }));
 						break;
 					case "PORTAL":
 						// This is the fraction of tiers done before this battle, e.g. 2 of 5 tiers
 						// gives 0.4.
-						LGRS.Add("progressStart", (float)progressionNumber / (float)evt.Tiers.Count);
+						resultScreen.Add("progressStart", (float)progressionNumber / (float)evt.Tiers.Count);
 						// Only a victory on the event's next map advances a portal; any other win
 						// leaves progression unchanged.
 						if (activeTLE.GetNextMap(this.Scene) == path && victory) 
@@ -279,15 +279,15 @@ namespace Game
 							isLevelComplete = true;
                             GetTracker(TrackerId.TLELevelsCompleted).Register(1);
                         }
-						LGRS.Add("progressEnd", (float)progressionNumber / (float)evt.Tiers.Count);
-						LGRS.Add("milestoneDescription", "TLE.PortalMilestoneDescription");
-                        LGRS.Add("milestones", Enumerable.Range(1, evt.Tiers.Count).Select(x => new { t = x.ToString() }).ToList());
+						resultScreen.Add("progressEnd", (float)progressionNumber / (float)evt.Tiers.Count);
+						resultScreen.Add("milestoneDescription", "TLE.PortalMilestoneDescription");
+                        resultScreen.Add("milestones", Enumerable.Range(1, evt.Tiers.Count).Select(x => new { t = x.ToString() }).ToList());
 						break;
 					default:
 						// ignore
 						break;
 				}
-                LGRS.Add("milestoneNumber", progressionNumber.ToString());
+                resultScreen.Add("milestoneNumber", progressionNumber.ToString());
 
                 bool rewardsAvailable = false;
 
@@ -319,7 +319,7 @@ namespace Game
                     // Rings are shown only when the scene player has a clan that can collect them.
                     if( clanComponent != null && clanComponent.CanCollectRings )
                     {
-                        LGRS.Add("rewardRings", totalRings);
+                        resultScreen.Add("rewardRings", totalRings);
                     }
                 }
 
@@ -336,8 +336,8 @@ namespace Game
                         rewardDescription = LocalizationManager.FormatString("TLE.TLEResultScreenNextRewardAt", next.ProgressionValue);
                     }
                 }
-                LGRS.Add("rewardDescription", rewardDescription);
-                LGRS.Add("hasReward", rewardsAvailable);
+                resultScreen.Add("rewardDescription", rewardDescription);
+                resultScreen.Add("hasReward", rewardsAvailable);
 
                 // Progression is stored before the completion check so that IsCompleted can see
                 // the new value. A replayable event is then reset.
@@ -354,9 +354,9 @@ namespace Game
 
                 if (edr != null)
                     edr(this, new TLEArgs() { TLE = evt });
-                LGRS.Add("buttonLabel", "menu.ContinueLabel");
+                resultScreen.Add("buttonLabel", "menu.ContinueLabel");
             }
-            return LGRS;
+            return resultScreen;
         }
 
         public List<string> NewBuildingNotification

@@ -89,8 +89,8 @@ namespace Game
 
             // Reaching this point with a non-null result of GetPlayer(true) is treated as a PvP
             // battle.
-            var rift = Scene.GetPlayer(true);
-            if (rift != null)
+            var opponent = Scene.GetPlayer(true);
+            if (opponent != null)
             {
                 return "PVP";
             }

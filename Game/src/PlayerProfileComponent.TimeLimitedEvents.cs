@@ -114,20 +114,20 @@ namespace Game
                             var deck = player != null ? player.GetComponent<CardDeckComponent>() : null;
                             if (cardManager != null && deck != null)
                             {
-                                var infos_ = cardManager.GetCardInfos(cardId);
-                                infos_.UpdateInfosForLevel(Scene, deck.GetCardLevel(null));
+                                var cardInfo = cardManager.GetCardInfos(cardId);
+                                cardInfo.UpdateInfosForLevel(Scene, deck.GetCardLevel(null));
                                 // The card panel keeps the requirement message as its type, so the
                                 // UI can still show why the card is needed.
                                 requirements[0] = new
                                 {
-                                    image = infos_.CardSpellInfos.CardImage,
-                                    icon = infos_.CardSpellInfos.CardIcon,
+                                    image = cardInfo.CardSpellInfos.CardImage,
+                                    icon = cardInfo.CardSpellInfos.CardIcon,
                                     type = message,
                                     id = cardId,
-                                    name = infos_.CardSpellInfos.CardNameStr,
-                                    description = infos_.CardSpellInfos.GetDescription(),
-                                    cardCategory = (int)infos_.CardSpellInfos.CardCategory,
-                                    cardRarity = (int)infos_.CardSpellInfos.CardRarity,
+                                    name = cardInfo.CardSpellInfos.CardNameStr,
+                                    description = cardInfo.CardSpellInfos.GetDescription(),
+                                    cardCategory = (int)cardInfo.CardSpellInfos.CardCategory,
+                                    cardRarity = (int)cardInfo.CardSpellInfos.CardRarity,
                                 };
                             }
                         }
@@ -171,12 +171,12 @@ namespace Game
                             // the damage. With no stored health the damage is 0.
                             var lastDragonProgress = status.CompletionThreshold;
                             float newProgress = lastDragonProgress;
-                            string _newProgress;
-                            if (status.Data.TryGetValue("dragonHealth", out _newProgress))
+                            string storedDragonHealth;
+                            if (status.Data.TryGetValue("dragonHealth", out storedDragonHealth))
                             {
                                 // Parsed with the invariant culture because the stored value uses
                                 // '.' as the decimal separator whatever the device locale.
-                                newProgress = Convert.ToSingle(_newProgress, System.Globalization.CultureInfo.InvariantCulture);
+                                newProgress = Convert.ToSingle(storedDragonHealth, System.Globalization.CultureInfo.InvariantCulture);
                             }
 
                             eventProgression = (int)(lastDragonProgress - newProgress);
@@ -190,9 +190,9 @@ namespace Game
                             if (status.Progression < tle.Tiers.Count)
                             {
                                 float prevProgression = status.Progression > 0 ? tle.Tiers[status.Progression - 1].ProgressionValue : 0;
-                                var hpr = (eventProgression - prevProgression);
+                                var tierDamage = (eventProgression - prevProgression);
                                 var tierHp = tle.Tiers[status.Progression].ProgressionValue - prevProgression;
-                                progress += hpr / tierHp / tle.Tiers.Count;
+                                progress += tierDamage / tierHp / tle.Tiers.Count;
                             }
                             infos["progress"] = progress;
 
@@ -203,9 +203,9 @@ namespace Game
                             if (status.PreviousProgressionShown < tle.Tiers.Count)
                             {
                                 float lastProgression = status.PreviousProgressionShown > 0 ? tle.Tiers[status.PreviousProgressionShown - 1].ProgressionValue : 0;
-                                var hpr = (eventProgression - lastProgression);
+                                var tierDamage = (eventProgression - lastProgression);
                                 var tierHp = tle.Tiers[status.PreviousProgressionShown].ProgressionValue - lastProgression;
-                                progress += hpr / tierHp / tle.Tiers.Count;
+                                progress += tierDamage / tierHp / tle.Tiers.Count;
                             }
                             infos["previousProgress"] = progress;
                             infos["progressUnit"] = "menu.DragonTLEProgressUnit";
@@ -601,15 +601,15 @@ namespace Game
             {
                 return GetTLETimer((HubTimeLimitedEvent)trialEvent);
             }
-            var fca = Scene.TimeLimitedEvents.GetEventById<ForgottenCityEvent>(id);
-            if (fca != null)
+            var forgottenCityEvent = Scene.TimeLimitedEvents.GetEventById<ForgottenCityEvent>(id);
+            if (forgottenCityEvent != null)
             {
-                return GetTLETimer(fca);
+                return GetTLETimer(forgottenCityEvent);
             }
-            var gst = Scene.TimeLimitedEvents.GetEventById<GuildSeason>(id);
-            if (gst != null)
+            var guildSeason = Scene.TimeLimitedEvents.GetEventById<GuildSeason>(id);
+            if (guildSeason != null)
             {
-                return GetTLETimer(gst);
+                return GetTLETimer(guildSeason);
             }
             return "";
         }
