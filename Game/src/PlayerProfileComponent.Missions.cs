@@ -596,7 +596,7 @@ namespace Game
                     }
                     // Progress is the share of destroyed buildings. For example, 2 destroyed out
                     // of 5 gives 0.4.
-                    tleInfo["progress"] = (float)destroyedCount/(float)totalBuildings;
+                    tleInfo["progress"] = (float)destroyedCount/totalBuildings;
                     tleInfo["milestones"] = Enumerable.Repeat<int>(0, totalBuildings).ToList();
                 }
                 else

@@ -269,7 +269,7 @@ namespace Game
 					case "PORTAL":
 						// This is the fraction of tiers done before this battle, e.g. 2 of 5 tiers
 						// gives 0.4.
-						resultScreen.Add("progressStart", (float)progressionNumber / (float)evt.Tiers.Count);
+						resultScreen.Add("progressStart", (float)progressionNumber / evt.Tiers.Count);
 						// Only a victory on the event's next map advances a portal; any other win
 						// leaves progression unchanged.
 						if (activeTLE.GetNextMap(this.Scene) == path && victory) 
@@ -279,7 +279,7 @@ namespace Game
 							isLevelComplete = true;
                             GetTracker(TrackerId.TLELevelsCompleted).Register(1);
                         }
-						resultScreen.Add("progressEnd", (float)progressionNumber / (float)evt.Tiers.Count);
+						resultScreen.Add("progressEnd", (float)progressionNumber / evt.Tiers.Count);
 						resultScreen.Add("milestoneDescription", "TLE.PortalMilestoneDescription");
                         resultScreen.Add("milestones", Enumerable.Range(1, evt.Tiers.Count).Select(x => new { t = x.ToString() }).ToList());
 						break;

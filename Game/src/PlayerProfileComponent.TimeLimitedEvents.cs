@@ -227,16 +227,15 @@ namespace Game
             {
                 // Each milestone value is both its label and its lookup key into the tiers,
                 // matched by ProgressionValue.
-                var i_ = milestone;
                 var milestoneInfo = new
                 {
-                    currStar = i_.ToString(),
-                    reached = eventProgression >= i_,
+                    currStar = milestone.ToString(),
+                    reached = eventProgression >= milestone,
                     rewards = new List<object>(),
                     countedRewards = new List<object>(),
                 };
 
-                var tier = tle.Tiers.FirstOrDefault(x => x.ProgressionValue == i_);
+                var tier = tle.Tiers.FirstOrDefault(x => x.ProgressionValue == milestone);
 
                 // A milestone with no matching tier is still listed, with empty rewards.
                 if (tier != null)
