@@ -160,34 +160,34 @@ namespace Game
 			{
 				if (isHero)
 				{
-					PlayerProfileComponent.Activity.Unit unit = new PlayerProfileComponent.Activity.Unit();
-					unit.ID = unitId;
-					unit.SkinID = unitSkinId;
-					unit.Level = unitLevel;
-					unit.Quantity = numberOfTroops;
-					this.activity.Hero = unit;
-					this.attackActivity.Hero = unit;
-					return unit;
+					PlayerProfileComponent.Activity.Unit heroUnit = new PlayerProfileComponent.Activity.Unit();
+					heroUnit.ID = unitId;
+					heroUnit.SkinID = unitSkinId;
+					heroUnit.Level = unitLevel;
+					heroUnit.Quantity = numberOfTroops;
+					this.activity.Hero = heroUnit;
+					this.attackActivity.Hero = heroUnit;
+					return heroUnit;
 				}
 				if (isPet)
 				{
-					PlayerProfileComponent.Activity.Unit unit2 = new PlayerProfileComponent.Activity.Unit();
-					unit2.ID = unitId;
-					unit2.SkinID = unitSkinId;
-					unit2.Level = unitLevel;
-					unit2.Quantity = numberOfTroops;
-					this.activity.Pet = unit2;
-					this.attackActivity.Pet = unit2;
-					return unit2;
+					PlayerProfileComponent.Activity.Unit petUnit = new PlayerProfileComponent.Activity.Unit();
+					petUnit.ID = unitId;
+					petUnit.SkinID = unitSkinId;
+					petUnit.Level = unitLevel;
+					petUnit.Quantity = numberOfTroops;
+					this.activity.Pet = petUnit;
+					this.attackActivity.Pet = petUnit;
+					return petUnit;
 				}
-				PlayerProfileComponent.Activity.Unit unit3 = new PlayerProfileComponent.Activity.Unit();
-				unit3.ID = unitId;
-				unit3.SkinID = unitSkinId;
-				unit3.Level = unitLevel;
-				unit3.Quantity = numberOfTroops;
-				this.activity.Army.Add(unit3);
-				this.attackActivity.Army.Add(unit3);
-				return unit3;
+				PlayerProfileComponent.Activity.Unit armyUnit = new PlayerProfileComponent.Activity.Unit();
+				armyUnit.ID = unitId;
+				armyUnit.SkinID = unitSkinId;
+				armyUnit.Level = unitLevel;
+				armyUnit.Quantity = numberOfTroops;
+				this.activity.Army.Add(armyUnit);
+				this.attackActivity.Army.Add(armyUnit);
+				return armyUnit;
 			}
 			else
 			{
@@ -200,31 +200,31 @@ namespace Game
 					{
 						if (isHero)
 						{
-							PlayerProfileComponent.Activity.Unit unit4 = new PlayerProfileComponent.Activity.Unit();
-							unit4.ID = unitId;
-							unit4.SkinID = unitSkinId;
-							unit4.Level = unitLevel;
-							unit4.Quantity = numberOfTroops;
-							component.raidActivity.Hero = unit4;
-							return unit4;
+							PlayerProfileComponent.Activity.Unit heroUnit = new PlayerProfileComponent.Activity.Unit();
+							heroUnit.ID = unitId;
+							heroUnit.SkinID = unitSkinId;
+							heroUnit.Level = unitLevel;
+							heroUnit.Quantity = numberOfTroops;
+							component.raidActivity.Hero = heroUnit;
+							return heroUnit;
 						}
 						if (isPet)
 						{
-							PlayerProfileComponent.Activity.Unit unit5 = new PlayerProfileComponent.Activity.Unit();
-							unit5.ID = unitId;
-							unit5.SkinID = unitSkinId;
-							unit5.Level = unitLevel;
-							unit5.Quantity = numberOfTroops;
-							component.raidActivity.Pet = unit5;
-							return unit5;
+							PlayerProfileComponent.Activity.Unit petUnit = new PlayerProfileComponent.Activity.Unit();
+							petUnit.ID = unitId;
+							petUnit.SkinID = unitSkinId;
+							petUnit.Level = unitLevel;
+							petUnit.Quantity = numberOfTroops;
+							component.raidActivity.Pet = petUnit;
+							return petUnit;
 						}
-						PlayerProfileComponent.Activity.Unit unit6 = new PlayerProfileComponent.Activity.Unit();
-						unit6.ID = unitId;
-						unit6.SkinID = unitSkinId;
-						unit6.Level = unitLevel;
-						unit6.Quantity = numberOfTroops;
-						component.raidActivity.Army.Add(unit6);
-						return unit6;
+						PlayerProfileComponent.Activity.Unit armyUnit = new PlayerProfileComponent.Activity.Unit();
+						armyUnit.ID = unitId;
+						armyUnit.SkinID = unitSkinId;
+						armyUnit.Level = unitLevel;
+						armyUnit.Quantity = numberOfTroops;
+						component.raidActivity.Army.Add(armyUnit);
+						return armyUnit;
 					}
 				}
 				return null;
@@ -371,14 +371,14 @@ namespace Game
 				SinglePlayerMapsComponent.MapInfo mapInfo = component.Maps.FirstOrDefault((SinglePlayerMapsComponent.MapInfo x) => x.MapFile == base.Scene.CurrentLevelPath);
 				if (mapInfo != null)
 				{
-					bool flag = base.Scene.EnumerateActiveComponents<DeployNodeComponent>().Any((DeployNodeComponent x) => this.troopsType.IsHero(x.TroopType) && x.CanDeploy);
-					if (mapInfo.RequireHero && !flag && this.hud != null)
+					bool canDeployHero = base.Scene.EnumerateActiveComponents<DeployNodeComponent>().Any((DeployNodeComponent x) => this.troopsType.IsHero(x.TroopType) && x.CanDeploy);
+					if (mapInfo.RequireHero && !canDeployHero && this.hud != null)
 					{
 						this.hud.ShowErrorMessage("menu.NoHeroSelect");
 					}
 					// When the map needs no hero this passes through as true, because the troop
 					// check already succeeded to reach here.
-					return !mapInfo.RequireHero || flag;
+					return !mapInfo.RequireHero || canDeployHero;
 				}
 			}
 			return result;
@@ -573,11 +573,11 @@ namespace Game
 		private Dictionary<string, object> NativeGetArmyStatus()
 		{
 			Dictionary<string, object> dictionary = new Dictionary<string, object>();
-			TrainingGroundComponent[] array = base.Scene.EnumerateActiveComponents<TrainingGroundComponent>().ToArray<TrainingGroundComponent>();
-			TrainingGroundComponent trainingGroundComponent = array.FirstOrDefault((TrainingGroundComponent x) => x.GetComponent<HeroPodiumComponent>() != null);
-			bool flag = trainingGroundComponent != null && trainingGroundComponent.NumberTroopsBuilt > 0;
-			dictionary["hero"] = new Pair<bool, string>(flag, flag ? this.troopsType.GetTroopInfos(trainingGroundComponent.CurrentSoldierType).GetIconForSkin(trainingGroundComponent.CurrentSoldierSkin) : "");
-			TrainingGroundComponent[] troopTrainingGrounds = TrainingGroundComponent.GetTroopTrainingGrounds(array).ToArray<TrainingGroundComponent>();
+			TrainingGroundComponent[] trainingGrounds = base.Scene.EnumerateActiveComponents<TrainingGroundComponent>().ToArray<TrainingGroundComponent>();
+			TrainingGroundComponent trainingGroundComponent = trainingGrounds.FirstOrDefault((TrainingGroundComponent x) => x.GetComponent<HeroPodiumComponent>() != null);
+			bool heroTrained = trainingGroundComponent != null && trainingGroundComponent.NumberTroopsBuilt > 0;
+			dictionary["hero"] = new Pair<bool, string>(heroTrained, heroTrained ? this.troopsType.GetTroopInfos(trainingGroundComponent.CurrentSoldierType).GetIconForSkin(trainingGroundComponent.CurrentSoldierSkin) : "");
+			TrainingGroundComponent[] troopTrainingGrounds = TrainingGroundComponent.GetTroopTrainingGrounds(trainingGrounds).ToArray<TrainingGroundComponent>();
 			// Troop status is 0 when every training ground is empty, 2 when every one is full, and
 			// 1 otherwise. With no troop grounds at all, All returns true and the result is 0.
 			int value = 1;
@@ -595,20 +595,20 @@ namespace Game
 			dictionary["troops"] = new MultiReturn<int>(value);
 			Ixtarex.Engine.GameObject player = base.Scene.GetPlayer(false);
 			CardDeckComponent cardDeckComponent = (player != null) ? player.GetComponent<CardDeckComponent>() : null;
-			int num = (cardDeckComponent != null) ? cardDeckComponent.CardDeck.Count : 0;
-			int num2 = (cardDeckComponent != null) ? cardDeckComponent.MaximumCardsInDeck : 0;
+			int cardsInDeck = (cardDeckComponent != null) ? cardDeckComponent.CardDeck.Count : 0;
+			int maxCardsInDeck = (cardDeckComponent != null) ? cardDeckComponent.MaximumCardsInDeck : 0;
 			// The fill ratio of the deck drives the colour. For example, 3 of 10 cards gives 0.3,
 			// shown in red. A ratio up to 0.67 is orange and anything above that is white. A zero
 			// maximum gives a ratio of 0, which is red.
-			float num3 = (num2 > 0) ? ((float)num / (float)num2) : 0f;
+			float deckFillRatio = (maxCardsInDeck > 0) ? ((float)cardsInDeck / maxCardsInDeck) : 0f;
 			Ixtarex.Engine.Color color = Ixtarex.Engine.Color.White;
-			if (num3 <= 0.33f)
+			if (deckFillRatio <= 0.33f)
 			{
 				color = Ixtarex.Engine.Color.Red;
 			}
 			else
 			{
-				if (num3 <= 0.67f)
+				if (deckFillRatio <= 0.67f)
 				{
 					color = Ixtarex.Engine.Color.Orange;
 				}
@@ -616,11 +616,11 @@ namespace Game
 			dictionary["cards"] = new MultiReturn<string>(string.Concat(new object[]
 			{
 				"<font color='",
-				((Ixtarex.Engine.Color32)color).ToUInt((Ixtarex.Engine.PixelFormat)26),
+				((Ixtarex.Engine.Color32)color).ToUInt(Ixtarex.Engine.PixelFormat.A8R8G8B8),
 				"'>",
-				num,
+				cardsInDeck,
 				"/",
-				num2,
+				maxCardsInDeck,
 				"</font>"
 			}));
 			return dictionary;

@@ -8,15 +8,15 @@ namespace Game
     {
         public partial class OnArmyPreviewArgs : EventArgs
         {
-            String ddp;
-            Int32 ddq, ddr, dds, ddu;
-            String ddt;
-            public String ScenePlayed { get => ddp; set => ddp = value; }
-            public Int32 OpponentKeepLevel { get => ddq; set => ddq = value; }
-            public Int32 OpponentMedalCount { get => ddr; set => ddr = value; }
-            public Int32 OpponentPlayerLevel { get => dds; set => dds = value; }
-            public String HeroId { get => ddt; set => ddt = value; }
-            public Int32 EmptyTroopSlots { get => ddu; set => ddu = value; }
+            String scenePlayed;
+            Int32 opponentKeepLevel, opponentMedalCount, opponentPlayerLevel, emptyTroopSlots;
+            String heroId;
+            public String ScenePlayed { get => scenePlayed; set => scenePlayed = value; }
+            public Int32 OpponentKeepLevel { get => opponentKeepLevel; set => opponentKeepLevel = value; }
+            public Int32 OpponentMedalCount { get => opponentMedalCount; set => opponentMedalCount = value; }
+            public Int32 OpponentPlayerLevel { get => opponentPlayerLevel; set => opponentPlayerLevel = value; }
+            public String HeroId { get => heroId; set => heroId = value; }
+            public Int32 EmptyTroopSlots { get => emptyTroopSlots; set => emptyTroopSlots = value; }
         }
 
         /// <summary>

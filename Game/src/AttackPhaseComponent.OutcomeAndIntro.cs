@@ -249,8 +249,8 @@ namespace Game
 		}
 		void OnDefendingSoldierDeath(GameObject deadSoldier )
 		{
-			if (cui != null)
-				cui( this, EventArgs.Empty );
+			if (onDefendingUnitDeath != null)
+				onDefendingUnitDeath( this, EventArgs.Empty );
 		}
 
 		// Accessors

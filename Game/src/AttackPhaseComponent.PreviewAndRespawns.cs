@@ -514,8 +514,8 @@ namespace Game
 
         public float RespawnCostTolerance
         {
-            get { return cxi; }
-            set { cxi = value; }
+            get { return respawnCostTolerance; }
+            set { respawnCostTolerance = value; }
         }
 
         public bool CanRespawn(int respawnCost) {

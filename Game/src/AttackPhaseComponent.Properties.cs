@@ -20,7 +20,7 @@ namespace Game
                 // threads at once are not lost. If another thread changed the delegate between the
                 // read and the exchange, CompareExchange returns that newer value and the combine
                 // is retried on it.
-                EventHandler<EventArgs> previousEvent = cui;
+                EventHandler<EventArgs> previousEvent = onDefendingUnitDeath;
                 EventHandler<EventArgs> newEvent;
                 do
                 {
@@ -30,7 +30,7 @@ namespace Game
                     // The exchange succeeds only when the field still holds the value read at the
                     // start of this pass. Otherwise the loop runs again with the value that was
                     // returned.
-                    previousEvent = System.Threading.Interlocked.CompareExchange(ref cui, combinedEvent, newEvent);
+                    previousEvent = System.Threading.Interlocked.CompareExchange(ref onDefendingUnitDeath, combinedEvent, newEvent);
                 }
                 while (previousEvent != newEvent);
             }
@@ -39,14 +39,14 @@ namespace Game
                 // The same compare-and-swap loop as in add, so a concurrent add or remove is not
                 // overwritten. Delegate.Remove returns the list unchanged if the handler is not in
                 // it.
-                EventHandler<EventArgs> previousEvent = cui;
+                EventHandler<EventArgs> previousEvent = onDefendingUnitDeath;
                 EventHandler<EventArgs> newEvent;
                 do
                 {
                     newEvent = previousEvent;
 
                     EventHandler<EventArgs> combinedEvent = (EventHandler<EventArgs>)Delegate.Remove(newEvent, value);
-                    previousEvent = System.Threading.Interlocked.CompareExchange(ref cui, combinedEvent, newEvent);
+                    previousEvent = System.Threading.Interlocked.CompareExchange(ref onDefendingUnitDeath, combinedEvent, newEvent);
                 }
                 while (previousEvent != newEvent);
             }
@@ -58,37 +58,37 @@ namespace Game
         [PassCheckSum]
         public bool DoNotShowResultScreen
         {
-            get { return cwr; }
-            set { cwr = value; }
+            get { return doNotShowResultScreen; }
+            set { doNotShowResultScreen = value; }
         }
 
         [Scriptable]
         [PassCheckSum]
         public bool DoNotShowLootChestAlert
         {
-            get { return cws; }
-            set { cws = value; }
+            get { return doNotShowLootChestAlert; }
+            set { doNotShowLootChestAlert = value; }
         }
 
         public Vector3 BattleCampsPosition
         {
-            get { return cwt; }
-            set { cwt = value; }
+            get { return battleCampsPosition; }
+            set { battleCampsPosition = value; }
         }
         public float MoveToCampsDuration
         {
-            get { return cwu; }
-            set { cwu = value; }
+            get { return moveToCampsDuration; }
+            set { moveToCampsDuration = value; }
         }
         public Vector3 GuildBoatPosition
         {
-            get { return cwv; }
-            set { cwv = value; }
+            get { return guildBoatPosition; }
+            set { guildBoatPosition = value; }
         }
         public Vector3 HeroAltarPosition
         {
-            get { return cww; }
-            set { cww = value; }
+            get { return heroAltarPosition; }
+            set { heroAltarPosition = value; }
         }
 
         #endregion
@@ -102,27 +102,27 @@ namespace Game
             {
                 // The handler list is replaced atomically, in the same way as in
                 // OnDefendingUnitDeath.
-                EventHandler previousEvent = cuj;
+                EventHandler previousEvent = onBattleStarted;
                 EventHandler newEvent;
                 do
                 {
                     newEvent = previousEvent;
 
                     EventHandler combinedEvent = (EventHandler)Delegate.Combine(newEvent, value);
-                    previousEvent = System.Threading.Interlocked.CompareExchange(ref cuj, combinedEvent, newEvent);
+                    previousEvent = System.Threading.Interlocked.CompareExchange(ref onBattleStarted, combinedEvent, newEvent);
                 }
                 while (previousEvent != newEvent);
             }
             remove
             {
-                EventHandler previousEvent = cuj;
+                EventHandler previousEvent = onBattleStarted;
                 EventHandler newEvent;
                 do
                 {
                     newEvent = previousEvent;
 
                     EventHandler combinedEvent = (EventHandler)Delegate.Remove(newEvent, value);
-                    previousEvent = System.Threading.Interlocked.CompareExchange(ref cuj, combinedEvent, newEvent);
+                    previousEvent = System.Threading.Interlocked.CompareExchange(ref onBattleStarted, combinedEvent, newEvent);
                 }
                 while (previousEvent != newEvent);
             }
@@ -135,27 +135,27 @@ namespace Game
             {
                 // The handler list is replaced atomically, in the same way as in
                 // OnDefendingUnitDeath.
-                EventHandler<OnBattleFinishedArgs> previousEvent = cuk;
+                EventHandler<OnBattleFinishedArgs> previousEvent = onBattleFinished;
                 EventHandler<OnBattleFinishedArgs> newEvent;
                 do
                 {
                     newEvent = previousEvent;
 
                     EventHandler<OnBattleFinishedArgs> combinedEvent = (EventHandler<OnBattleFinishedArgs>)Delegate.Combine(newEvent, value);
-                    previousEvent = System.Threading.Interlocked.CompareExchange(ref cuk, combinedEvent, newEvent);
+                    previousEvent = System.Threading.Interlocked.CompareExchange(ref onBattleFinished, combinedEvent, newEvent);
                 }
                 while (previousEvent != newEvent);
             }
             remove
             {
-                EventHandler<OnBattleFinishedArgs> previousEvent = cuk;
+                EventHandler<OnBattleFinishedArgs> previousEvent = onBattleFinished;
                 EventHandler<OnBattleFinishedArgs> newEvent;
                 do
                 {
                     newEvent = previousEvent;
 
                     EventHandler<OnBattleFinishedArgs> combinedEvent = (EventHandler<OnBattleFinishedArgs>)Delegate.Remove(newEvent, value);
-                    previousEvent = System.Threading.Interlocked.CompareExchange(ref cuk, combinedEvent, newEvent);
+                    previousEvent = System.Threading.Interlocked.CompareExchange(ref onBattleFinished, combinedEvent, newEvent);
                 }
                 while (previousEvent != newEvent);
             }
@@ -167,27 +167,27 @@ namespace Game
             {
                 // The handler list is replaced atomically, in the same way as in
                 // OnDefendingUnitDeath.
-                EventHandler<OnBattleFinishedArgs> previousEvent = cul;
+                EventHandler<OnBattleFinishedArgs> previousEvent = onBattleResult;
                 EventHandler<OnBattleFinishedArgs> newEvent;
                 do
                 {
                     newEvent = previousEvent;
 
                     EventHandler<OnBattleFinishedArgs> combinedEvent = (EventHandler<OnBattleFinishedArgs>)Delegate.Combine(newEvent, value);
-                    previousEvent = System.Threading.Interlocked.CompareExchange(ref cul, combinedEvent, newEvent);
+                    previousEvent = System.Threading.Interlocked.CompareExchange(ref onBattleResult, combinedEvent, newEvent);
                 }
                 while (previousEvent != newEvent);
             }
             remove
             {
-                EventHandler<OnBattleFinishedArgs> previousEvent = cul;
+                EventHandler<OnBattleFinishedArgs> previousEvent = onBattleResult;
                 EventHandler<OnBattleFinishedArgs> newEvent;
                 do
                 {
                     newEvent = previousEvent;
 
                     EventHandler<OnBattleFinishedArgs> combinedEvent = (EventHandler<OnBattleFinishedArgs>)Delegate.Remove(newEvent, value);
-                    previousEvent = System.Threading.Interlocked.CompareExchange(ref cul, combinedEvent, newEvent);
+                    previousEvent = System.Threading.Interlocked.CompareExchange(ref onBattleResult, combinedEvent, newEvent);
                 }
                 while (previousEvent != newEvent);
             }
@@ -196,13 +196,13 @@ namespace Game
         // Public property for showing the objective screen
         public bool ShowMissionIntro
         {
-            get { return cwx; }
-            set { cwx = value; }
+            get { return showMissionIntro; }
+            set { showMissionIntro = value; }
         }
         public string BattleId
         {
-            get { return cwy; }
-            set { cwy = value; }
+            get { return battleId; }
+            set { battleId = value; }
         }
 
         private readonly string BattleIntroReplayTag = "BattleIntro";
@@ -212,23 +212,23 @@ namespace Game
 
         public int TimeAllowedInBackgroundSec
         {
-            get { return cwz; }
-            set { cwz = value; }
+            get { return timeAllowedInBackgroundSec; }
+            set { timeAllowedInBackgroundSec = value; }
         }
         public int TimeAllowedInBackgroundCHNSec
         {
-            get { return cxa; }
-            set { cxa = value; }
+            get { return timeAllowedInBackgroundCHNSec; }
+            set { timeAllowedInBackgroundCHNSec = value; }
         }
         public int MaximumTimeAllowedInBattleSec
         {
-            get { return cxb; }
-            set { cxb = value; }
+            get { return maximumTimeAllowedInBattleSec; }
+            set { maximumTimeAllowedInBattleSec = value; }
         }
         public int MaximumTimeAllowedInBattleCHNSec
         {
-            get { return cxc; }
-            set { cxc = value; }
+            get { return maximumTimeAllowedInBattleCHNSec; }
+            set { maximumTimeAllowedInBattleCHNSec = value; }
         }
 
         public float FadePhaseLength
@@ -346,7 +346,7 @@ namespace Game
                         if (hero != null && !string.IsNullOrEmpty(hero.BattleStartSfx)) VoxManager.PlaySound(hero.BattleStartSfx);
                         // OnBattleStarted is raised on entering Deploy and on entering DuelDeploy,
                         // not on entering Battle.
-                        if (cuj != null) cuj.Invoke(this, EventArgs.Empty);
+                        if (onBattleStarted != null) onBattleStarted.Invoke(this, EventArgs.Empty);
                     }
                     else if (currentBattlePhase == BattlePhase.DuelDeploy)
                     {
@@ -355,7 +355,7 @@ namespace Game
 
                         HeroComponent hero = Scene.EnumerateActiveComponents<HeroComponent>().Where(x => x.GetComponent<SoldierComponent>() != null && !x.GetComponent<SoldierComponent>().IsDefensive).FirstOrDefault();
                         if (hero != null && !string.IsNullOrEmpty(hero.BattleStartSfx)) VoxManager.PlaySound(hero.BattleStartSfx);
-                        if (cuj != null) cuj.Invoke(this, EventArgs.Empty);
+                        if (onBattleStarted != null) onBattleStarted.Invoke(this, EventArgs.Empty);
 
                         // Both ready flags and the command-sent guard are cleared on each entry to
                         // DuelDeploy. Every duel preparation therefore needs fresh ready signals
@@ -661,25 +661,25 @@ namespace Game
 
         public bool IsAttackingPlayerReady
         {
-            get { return cxd; }
-            set { cxd = value; }
+            get { return isAttackingPlayerReady; }
+            set { isAttackingPlayerReady = value; }
         }
 
         [PassCheckSum]
         public bool IsDefendingPlayerReady
         {
-            get { return cxe; }
-            set { cxe = value; }
+            get { return isDefendingPlayerReady; }
+            set { isDefendingPlayerReady = value; }
         }
         public bool IsAttackingPlayerReadyForBet
         {
-            get { return cxf; }
-            set { cxf = value; }
+            get { return isAttackingPlayerReadyForBet; }
+            set { isAttackingPlayerReadyForBet = value; }
         }
         public bool IsDefendingPlayerReadyForBet
         {
-            get { return cxg; }
-            set { cxg = value; }
+            get { return isDefendingPlayerReadyForBet; }
+            set { isDefendingPlayerReadyForBet = value; }
         }
         /// <summary>
         /// A result frame id above zero means that side has reported. Zero means it has not
@@ -752,14 +752,14 @@ namespace Game
 
         private EventHandler<OnArmyPreviewArgs> onArmyPreview = null;
         // Backing fields of the events and properties declared in this class's files.
-        private EventHandler<EventArgs> cui;
-        private EventHandler cuj;
-        private EventHandler<OnBattleFinishedArgs> cuk, cul;
-        private bool cwr, cws, cwx, cxd, cxe, cxf, cxg;
-        private Vector3 cwt, cwv, cww;
-        private float cwu, cxi;
-        private string cwy;
-        private int cwz, cxa, cxb, cxc;
+        private EventHandler<EventArgs> onDefendingUnitDeath;
+        private EventHandler onBattleStarted;
+        private EventHandler<OnBattleFinishedArgs> onBattleFinished, onBattleResult;
+        private bool doNotShowResultScreen, doNotShowLootChestAlert, showMissionIntro, isAttackingPlayerReady, isDefendingPlayerReady, isAttackingPlayerReadyForBet, isDefendingPlayerReadyForBet;
+        private Vector3 battleCampsPosition, guildBoatPosition, heroAltarPosition;
+        private float moveToCampsDuration, respawnCostTolerance;
+        private string battleId;
+        private int timeAllowedInBackgroundSec, timeAllowedInBackgroundCHNSec, maximumTimeAllowedInBattleSec, maximumTimeAllowedInBattleCHNSec;
         private bool isPVPDuel = false;
         public event EventHandler<OnArmyPreviewArgs> OnArmyPreview
         {

@@ -563,8 +563,8 @@ namespace Game
 			// calculated.
 			resultsCalculated = true;
 
-			if (cul != null)
-				cul(this, new OnBattleFinishedArgs { Victory = resultsVictory });
+			if (onBattleResult != null)
+				onBattleResult(this, new OnBattleFinishedArgs { Victory = resultsVictory });
 			
 			
 			if (hud != null)
@@ -714,8 +714,8 @@ namespace Game
 			
 			playerProfile.TrackCurrentBattle(Scene.CurrentLevelPath, resultScore, resultStars, null, null, null);
 			
-			if (cul != null)
-				cul(this, new OnBattleFinishedArgs { Victory = resultsVictory });
+			if (onBattleResult != null)
+				onBattleResult(this, new OnBattleFinishedArgs { Victory = resultsVictory });
 				
 			if(Scene.Synchronization.IsServer)
 			{
@@ -787,13 +787,13 @@ namespace Game
 		{
 			// The finished callback with rings and map pieces fires before any result screen. It
 			// fires even when the screen is suppressed.
-			if (cuk != null)
+			if (onBattleFinished != null)
 			{
 				OnBattleFinishedArgs args = new OnBattleFinishedArgs();
 				args.Victory = resultsVictory;
 				args.RingsWon = resultRings;
 				args.MapPiecesWon = resultMapPieces;
-				cuk(this, args);
+				onBattleFinished(this, args);
 			}
 
 			if (!DoNotShowResultScreen)

@@ -362,7 +362,7 @@ namespace Game
 					{
 						{ "hpLeft", ratio },
 						{ "hpLeftString", Ixtarex.Engine.LocalizationManager.FormatString("menu.PercentageFormat", textValue) },
-						{ "barColor", ((Color32)healthBarOptions.GetHealthColor(HealthBarOptionsComponent.HealthType.Soldier, ratio)).ToUInt((PixelFormat)26) }
+						{ "barColor", ((Color32)healthBarOptions.GetHealthColor(HealthBarOptionsComponent.HealthType.Soldier, ratio)).ToUInt(PixelFormat.A8R8G8B8) }
 					});
 					currentHealthRatio = ratio;
 				}
