@@ -662,21 +662,21 @@ namespace Game
 		}
 
         // Backing fields of RaidActivityFeed and raidActivity.
-        private List<RaidActivity> dxm;
-        private RaidActivity dxn;
+        private List<RaidActivity> raidActivityFeed;
+        private RaidActivity currentRaidActivity;
 
         [Browsable(false)]
         public List<RaidActivity> RaidActivityFeed
         {
-            get { return dxm; }
-            private set { dxm = value; }
+            get { return raidActivityFeed; }
+            private set { raidActivityFeed = value; }
         }
 
         [Browsable(false)]
         public RaidActivity raidActivity
         {
-            get { return dxn; }
-            set { dxn = value; }
+            get { return currentRaidActivity; }
+            set { currentRaidActivity = value; }
         }
 
         /// <summary>

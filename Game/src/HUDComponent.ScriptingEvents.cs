@@ -11,26 +11,26 @@ namespace Game
     {
         #region Fields
         // Backing fields of the events below that declare their own add and remove.
-        private EventHandler<BuildingEventArgs> chz, cia, cib;
-        private EventHandler<TrainingGroundComponent.TrainingEventArgs> cic, cid, cie;
-        private EventHandler<BlacksmithComponent.UpgradeEventArgs> cif, cig;
-        private EventHandler<HeroAltarComponent.UpgradeEventArgs> cih, cii;
-        private EventHandler<CardCraftingEventArgs> cij, cik, cil;
-        private EventHandler cim;
-        private EventHandler<TutoStepArgs> cin;
+        private EventHandler<BuildingEventArgs> buildingFinishedBuilding, buildingCanceledBuilding, buildingConfirmedBuilding;
+        private EventHandler<TrainingGroundComponent.TrainingEventArgs> troopsStartedTraining, troopsFinishedTraining, troopsCanceledTraining;
+        private EventHandler<BlacksmithComponent.UpgradeEventArgs> blacksmithStartedUpgrade, blacksmithCancelledUpgrade;
+        private EventHandler<HeroAltarComponent.UpgradeEventArgs> heroAltarStartedUpgrade, heroAltarCancelledUpgrade;
+        private EventHandler<CardCraftingEventArgs> onCardsCraftingStarted, onCardsCrafted, onCardsCollected;
+        private EventHandler onDeployPhaseStart;
+        private EventHandler<TutoStepArgs> onTutorialStep;
         /// <summary>
         /// All possible scripting events for fancy simple_engine_functions integration
         /// </summary>
-        [Scriptable] public event EventHandler<BuildingEventArgs> BuildingFinishedBuilding { add { chz += value; } remove { chz -= value; } }
-        [Scriptable] public event EventHandler<BuildingEventArgs> BuildingCanceledBuilding { add { cia += value; } remove { cia -= value; } }
-        [Scriptable] public event EventHandler<BuildingEventArgs> BuildingConfirmedBuilding { add { cib += value; } remove { cib -= value; } }
-        [Scriptable] public event EventHandler<TrainingGroundComponent.TrainingEventArgs> TroopsStartedTraining { add { cic += value; } remove { cic -= value; } }
-        [Scriptable] public event EventHandler<TrainingGroundComponent.TrainingEventArgs> TroopsFinishedTraining { add { cid += value; } remove { cid -= value; } }
-        [Scriptable] public event EventHandler<TrainingGroundComponent.TrainingEventArgs> TroopsCanceledTraining { add { cie += value; } remove { cie -= value; } }
-        [Scriptable] public event EventHandler<BlacksmithComponent.UpgradeEventArgs> BlacksmithStartedUpgrade { add { cif += value; } remove { cif -= value; } }
-        [Scriptable] public event EventHandler<BlacksmithComponent.UpgradeEventArgs> BlacksmithCancelledUpgrade { add { cig += value; } remove { cig -= value; } }
-        [Scriptable] public event EventHandler<HeroAltarComponent.UpgradeEventArgs> HeroAltarStartedUpgrade { add { cih += value; } remove { cih -= value; } }
-        [Scriptable] public event EventHandler<HeroAltarComponent.UpgradeEventArgs> HeroAltarCancelledUpgrade { add { cii += value; } remove { cii -= value; } }
+        [Scriptable] public event EventHandler<BuildingEventArgs> BuildingFinishedBuilding { add { buildingFinishedBuilding += value; } remove { buildingFinishedBuilding -= value; } }
+        [Scriptable] public event EventHandler<BuildingEventArgs> BuildingCanceledBuilding { add { buildingCanceledBuilding += value; } remove { buildingCanceledBuilding -= value; } }
+        [Scriptable] public event EventHandler<BuildingEventArgs> BuildingConfirmedBuilding { add { buildingConfirmedBuilding += value; } remove { buildingConfirmedBuilding -= value; } }
+        [Scriptable] public event EventHandler<TrainingGroundComponent.TrainingEventArgs> TroopsStartedTraining { add { troopsStartedTraining += value; } remove { troopsStartedTraining -= value; } }
+        [Scriptable] public event EventHandler<TrainingGroundComponent.TrainingEventArgs> TroopsFinishedTraining { add { troopsFinishedTraining += value; } remove { troopsFinishedTraining -= value; } }
+        [Scriptable] public event EventHandler<TrainingGroundComponent.TrainingEventArgs> TroopsCanceledTraining { add { troopsCanceledTraining += value; } remove { troopsCanceledTraining -= value; } }
+        [Scriptable] public event EventHandler<BlacksmithComponent.UpgradeEventArgs> BlacksmithStartedUpgrade { add { blacksmithStartedUpgrade += value; } remove { blacksmithStartedUpgrade -= value; } }
+        [Scriptable] public event EventHandler<BlacksmithComponent.UpgradeEventArgs> BlacksmithCancelledUpgrade { add { blacksmithCancelledUpgrade += value; } remove { blacksmithCancelledUpgrade -= value; } }
+        [Scriptable] public event EventHandler<HeroAltarComponent.UpgradeEventArgs> HeroAltarStartedUpgrade { add { heroAltarStartedUpgrade += value; } remove { heroAltarStartedUpgrade -= value; } }
+        [Scriptable] public event EventHandler<HeroAltarComponent.UpgradeEventArgs> HeroAltarCancelledUpgrade { add { heroAltarCancelledUpgrade += value; } remove { heroAltarCancelledUpgrade -= value; } }
         
         [Scriptable] 
         public void SpawnLoot(string name, Vector3 position, int numParticles, float spawnInterval)
@@ -64,9 +64,9 @@ namespace Game
             Scene.EnumerateActiveComponents<BuildingComponent>().ForEach(x=>x.ScriptedUnfreeze());
         }
         
-        [Scriptable] public event EventHandler<CardCraftingEventArgs> OnCardsCraftingStarted { add { cij += value; } remove { cij -= value; } }
-        [Scriptable] public event EventHandler<CardCraftingEventArgs> OnCardsCrafted { add { cik += value; } remove { cik -= value; } }
-        [Scriptable] public event EventHandler<CardCraftingEventArgs> OnCardsCollected { add { cil += value; } remove { cil -= value; } }
+        [Scriptable] public event EventHandler<CardCraftingEventArgs> OnCardsCraftingStarted { add { onCardsCraftingStarted += value; } remove { onCardsCraftingStarted -= value; } }
+        [Scriptable] public event EventHandler<CardCraftingEventArgs> OnCardsCrafted { add { onCardsCrafted += value; } remove { onCardsCrafted -= value; } }
+        [Scriptable] public event EventHandler<CardCraftingEventArgs> OnCardsCollected { add { onCardsCollected += value; } remove { onCardsCollected -= value; } }
         [Scriptable] public void ForceNextCardsToBeCrafted(List<object> cards)
         {
             // Only the first active crafter is used; when none is active the request is dropped
@@ -104,7 +104,7 @@ namespace Game
             }
         }
         
-        [Scriptable] public event EventHandler OnDeployPhaseStart { add { cim += value; } remove { cim -= value; } }
+        [Scriptable] public event EventHandler OnDeployPhaseStart { add { onDeployPhaseStart += value; } remove { onDeployPhaseStart -= value; } }
         #endregion
         #region Public methods
 
@@ -140,32 +140,32 @@ namespace Game
         /// <summary>
         /// Events for scripted tutorial segments
         /// </summary>
-        public event EventHandler<TutoStepArgs> OnTutorialStep { add { cin += value; } remove { cin -= value; } }
+        public event EventHandler<TutoStepArgs> OnTutorialStep { add { onTutorialStep += value; } remove { onTutorialStep -= value; } }
         /// <summary>
         /// Handlers are invoked directly and synchronously; with no subscribers nothing is built or
         /// sent.
         /// </summary>
         [Scriptable] public void TutorialStepBegin(string StepID)
         {
-            if (cin != null)
+            if (onTutorialStep != null)
             {
                 var tutoStep = new TutoStepArgs();
                 tutoStep.StepID = StepID;
                 tutoStep.IsBegin = true;
                 // IsBegin distinguishes this from TutorialStepEnd, which sends the same StepID
                 // with false.
-                cin(this, tutoStep);
+                onTutorialStep(this, tutoStep);
             }
         }
         
         [Scriptable] public void TutorialStepEnd(string StepID)
         {
-            if (cin != null)
+            if (onTutorialStep != null)
             {
                 var tutoStep = new TutoStepArgs();
                 tutoStep.StepID = StepID;
                 tutoStep.IsBegin = false;
-                cin(this, tutoStep);
+                onTutorialStep(this, tutoStep);
             }
         }
         

@@ -128,13 +128,13 @@ namespace Game
 		
 		private void OnBattlePhaseChange(AttackPhaseComponent.BattlePhase newPhase)
 		{
-			// cim is raised only when entering a deploy phase, either regular or duel; other phase
-			// changes are ignored.
+			// OnDeployPhaseStart is raised only when entering a deploy phase, either regular or duel;
+			// other phase changes are ignored.
 			if (newPhase == AttackPhaseComponent.BattlePhase.Deploy || newPhase == AttackPhaseComponent.BattlePhase.DuelDeploy)
 			{
-				if (this.cim != null)
+				if (this.onDeployPhaseStart != null)
 				{
-					this.cim(this, EventArgs.Empty);
+					this.onDeployPhaseStart(this, EventArgs.Empty);
 				}
 			}
 		}
@@ -170,14 +170,14 @@ namespace Game
 			// Level 0 == never built; Level 1 == the 1st upgrade
 			if (upgrade.Level == 1)
 			{
-				if (this.chz != null)
+				if (this.buildingFinishedBuilding != null)
 				{
 					var buildingEventArgs = new HUDComponent.BuildingEventArgs();
 					buildingEventArgs.Building = upgrade.GameObject;
 					buildingEventArgs.BuildingName = upgrade.GetComponent<BuildingComponent>().BuildingName;
 					buildingEventArgs.TimerSkippingInfos = args.TimerSkipping;
 
-					this.chz(this, buildingEventArgs);
+					this.buildingFinishedBuilding(this, buildingEventArgs);
 				}
 			}
 		}
@@ -187,13 +187,13 @@ namespace Game
 			if (args.Source is UpgradeComponent)
 			{
 				UpgradeComponent upgrade = args.Source as UpgradeComponent;
-				if (this.cia != null)
+				if (this.buildingCanceledBuilding != null)
 				{
 					var buildingEventArgs = new HUDComponent.BuildingEventArgs();
 					buildingEventArgs.Building = upgrade.GameObject;
 					buildingEventArgs.BuildingName = upgrade.GetComponent<BuildingComponent>().BuildingName;
 
-					this.cia(this, buildingEventArgs);
+					this.buildingCanceledBuilding(this, buildingEventArgs);
 				}
 
 				// Cancelling a never-built building frees a slot, so the available count is
@@ -224,11 +224,11 @@ namespace Game
 			// an UpgradeComponent throws here.
 			if (upgrade.Level == 1)
 			{
-				if (this.cib != null)
+				if (this.buildingConfirmedBuilding != null)
 				{
-					// Only the args are captured here; OnUpdate raises cib with them and then
-					// clears them. A second confirm before the next update overwrites the first,
-					// so only the latest one fires.
+					// Only the args are captured here; OnUpdate raises BuildingConfirmedBuilding with them
+					// and then clears them. A second confirm before the next update overwrites the
+					// first, so only the latest one fires.
 					this.buildingConfirmedBuildingEventArgs = new HUDComponent.BuildingEventArgs();
 					this.buildingConfirmedBuildingEventArgs.Building = upgrade.GameObject;
 					this.buildingConfirmedBuildingEventArgs.BuildingName = upgrade.GetComponent<BuildingComponent>().BuildingName;
@@ -238,81 +238,81 @@ namespace Game
 
 		private void AnyTrainingStarted(object sender, TrainingGroundComponent.TrainingStartedEventArgs args)
 		{
-			if (this.cic != null)
+			if (this.troopsStartedTraining != null)
 			{
-				this.cic(this, args);
+				this.troopsStartedTraining(this, args);
 			}
 		}
 
 		private void AnyTrainingCompleted(object sender, TrainingGroundComponent.TrainingCompletedEventArgs args)
 		{
-			if (this.cid != null)
+			if (this.troopsFinishedTraining != null)
 			{
-				this.cid(this, args);
+				this.troopsFinishedTraining(this, args);
 			}
 		}
 
 		private void AnyTrainingCancelled(object sender, TrainingGroundComponent.TrainingCancelledEventArgs args)
 		{
-			if (this.cie != null)
+			if (this.troopsCanceledTraining != null)
 			{
-				this.cie(this, args);
+				this.troopsCanceledTraining(this, args);
 			}
 		}
 
 		private void CardCrafterComponent_OnCardsCraftingStarted(object sender, CardCraftingStartedEventArgs args)
 		{
-			if (this.cij != null)
+			if (this.onCardsCraftingStarted != null)
 			{
-				this.cij(this, args);
+				this.onCardsCraftingStarted(this, args);
 			}
 		}
 
 		private void CardCrafterComponent_OnCardsCrafted(object sender, CardCraftedEventArgs args)
 		{
-			if (this.cik != null)
+			if (this.onCardsCrafted != null)
 			{
-				this.cik(this, args);
+				this.onCardsCrafted(this, args);
 			}
 		}
 
 		private void CardCrafterComponent_OnCardsCollected(object sender, CardCraftingCollectedEventArgs args)
 		{
-			if (this.cil != null)
+			if (this.onCardsCollected != null)
 			{
-				this.cil(this, args);
+				this.onCardsCollected(this, args);
 			}
 		}
 
 		private void BlacksmithComponent_AnyUpgradeStarted(object sender, BlacksmithComponent.UpgradeEventArgs args)
 		{
-			if (this.cif != null)
+			if (this.blacksmithStartedUpgrade != null)
 			{
-				this.cif(this, args);
+				this.blacksmithStartedUpgrade(this, args);
 			}
 		}
 
 		private void BlacksmithComponent_AnyUpgradeCancelled(object sender, BlacksmithComponent.UpgradeEventArgs args)
 		{
-			if (this.cig != null)
+			if (this.blacksmithCancelledUpgrade != null)
 			{
-				this.cig(this, args);
+				this.blacksmithCancelledUpgrade(this, args);
 			}
 		}
 
 		private void HeroAltarComponent_AnyUpgradeStarted(object sender, HeroAltarComponent.UpgradeEventArgs args)
 		{
-			if (this.cih != null)
+			if (this.heroAltarStartedUpgrade != null)
 			{
-				this.cih(this, args);
+				this.heroAltarStartedUpgrade(this, args);
 			}
 		}
 
 		private void HeroAltarComponent_AnyUpgradeCancelled(object sender, HeroAltarComponent.UpgradeEventArgs args)
 		{
-			if (this.cii != null)
+			if (this.heroAltarCancelledUpgrade != null)
 			{
-				this.cii(this, args);
+				this.heroAltarCancelledUpgrade(this, args);
 			}
 		}
 
@@ -598,14 +598,14 @@ namespace Game
 			}
 			
 			// The confirmed-building args are stored by the confirm handler and fired here on the
-			// next update, so listeners of cib run from the update loop instead of from inside the
-			// routed confirm event. The field is cleared even when nobody is subscribed, so a
-			// stale event is never replayed.
+			// next update, so listeners of BuildingConfirmedBuilding run from the update loop instead
+			// of from inside the routed confirm event. The field is cleared even when nobody is
+			// subscribed, so a stale event is never replayed.
 			if (this.buildingConfirmedBuildingEventArgs != null)
 			{
-				if (cib != null)
+				if (buildingConfirmedBuilding != null)
 				{
-					this.cib(this, this.buildingConfirmedBuildingEventArgs);
+					this.buildingConfirmedBuilding(this, this.buildingConfirmedBuildingEventArgs);
 				}
 				this.buildingConfirmedBuildingEventArgs = null;
 			}
