@@ -83,43 +83,43 @@ namespace Game
 			// deck.
 			if (this.IsPVP)
 			{
-				PlayerProfileComponent component = base.Scene.GetPlayer(false).GetComponent<PlayerProfileComponent>();
+				PlayerProfileComponent playerProfile = base.Scene.GetPlayer(false).GetComponent<PlayerProfileComponent>();
 				this.activity = new PlayerProfileComponent.Activity();
-				this.activity.AttackerName = component.PlayerName;
-				this.activity.AttackerCredential = component.Credential;
-				this.activity.AttackerKeepLevel = component.LastKnownKeepLevel;
+				this.activity.AttackerName = playerProfile.PlayerName;
+				this.activity.AttackerCredential = playerProfile.Credential;
+				this.activity.AttackerKeepLevel = playerProfile.LastKnownKeepLevel;
 				this.activity.MomentOfAttack = base.Scene.Commander.TimeStamp;
-				CardDeckComponent component2 = base.Scene.GetPlayer(false).GetComponent<CardDeckComponent>();
-				this.activity.CardsNumber = component2.CardDeck.Count;
-				this.activity.CardsLevel = component2.GetCardLevel(null);
+				CardDeckComponent cardDeck = base.Scene.GetPlayer(false).GetComponent<CardDeckComponent>();
+				this.activity.CardsNumber = cardDeck.CardDeck.Count;
+				this.activity.CardsLevel = cardDeck.GetCardLevel(null);
 				// When there is no opponent, attackActivity stays null, and RegisterInitialTroops
 				// then records nothing for PvP.
 				if (base.Scene.GetPlayer(true) != null)
 				{
-					PlayerProfileComponent component3 = base.Scene.GetPlayer(true).GetComponent<PlayerProfileComponent>();
+					PlayerProfileComponent opponentProfile = base.Scene.GetPlayer(true).GetComponent<PlayerProfileComponent>();
 					this.attackActivity = new PlayerProfileComponent.Activity();
-					this.attackActivity.AttackerName = component3.PlayerName;
-					this.attackActivity.AttackerCredential = component3.Credential;
-					this.attackActivity.AttackerKeepLevel = component3.KeepLevel;
+					this.attackActivity.AttackerName = opponentProfile.PlayerName;
+					this.attackActivity.AttackerCredential = opponentProfile.Credential;
+					this.attackActivity.AttackerKeepLevel = opponentProfile.KeepLevel;
 					this.attackActivity.MomentOfAttack = base.Scene.Commander.TimeStamp;
-					this.attackActivity.CardsNumber = component2.CardDeck.Count;
-					this.attackActivity.CardsLevel = component2.GetCardLevel(null);
+					this.attackActivity.CardsNumber = cardDeck.CardDeck.Count;
+					this.attackActivity.CardsLevel = cardDeck.GetCardLevel(null);
 				}
 			}
 			if (this.IsGuildRaid)
 			{
-				ClanComponent component4 = base.Scene.GetPlayer(false).GetComponent<ClanComponent>();
-				if (component4 != null)
+				ClanComponent clan = base.Scene.GetPlayer(false).GetComponent<ClanComponent>();
+				if (clan != null)
 				{
-					PlayerProfileComponent component5 = base.Scene.GetPlayer(false).GetComponent<PlayerProfileComponent>();
-					component4.raidActivity = new ClanComponent.RaidActivity();
-					component4.raidActivity.AttackerName = component5.PlayerName;
-					component4.raidActivity.AttackerCredential = component5.Credential;
-					component4.raidActivity.AttackerKeepLevel = component5.LastKnownKeepLevel;
-					component4.raidActivity.MomentOfAttack = base.Scene.Commander.TimeStamp;
-					CardDeckComponent component6 = base.Scene.GetPlayer(false).GetComponent<CardDeckComponent>();
-					component4.raidActivity.CardsNumber = component6.CardDeck.Count;
-					component4.raidActivity.CardsLevel = component6.GetCardLevel(null);
+					PlayerProfileComponent playerProfile = base.Scene.GetPlayer(false).GetComponent<PlayerProfileComponent>();
+					clan.raidActivity = new ClanComponent.RaidActivity();
+					clan.raidActivity.AttackerName = playerProfile.PlayerName;
+					clan.raidActivity.AttackerCredential = playerProfile.Credential;
+					clan.raidActivity.AttackerKeepLevel = playerProfile.LastKnownKeepLevel;
+					clan.raidActivity.MomentOfAttack = base.Scene.Commander.TimeStamp;
+					CardDeckComponent cardDeck = base.Scene.GetPlayer(false).GetComponent<CardDeckComponent>();
+					clan.raidActivity.CardsNumber = cardDeck.CardDeck.Count;
+					clan.raidActivity.CardsLevel = cardDeck.GetCardLevel(null);
 				}
 			}
 			// Every active deploy node is subscribed here, so nodes that become active later are
@@ -138,9 +138,9 @@ namespace Game
 			{
 				Ixtarex.Engine.GameObject petObject = this.objectTracker.AttackingSoldiers.FirstOrDefault((Ixtarex.Engine.GameObject x) => x.GetComponent<AttackPetComponent>() != null);
 				AttackPetComponent attackPetComponent = (petObject != null) ? petObject.GetComponent<AttackPetComponent>() : null;
-				string icon = (this.currentHero != null && !this.currentHero.GetComponent<SoldierComponent>().IsDefensive) ? this.currentHero.GetComponent<SoldierComponent>().GetIcon() : "";
+				string heroIcon = (this.currentHero != null && !this.currentHero.GetComponent<SoldierComponent>().IsDefensive) ? this.currentHero.GetComponent<SoldierComponent>().GetIcon() : "";
 				// The pet icon is shown only when the pet belongs to the hero that was found.
-				string icon2 = (attackPetComponent != null && attackPetComponent.Master == this.currentHero) ? attackPetComponent.GetIcon() : "";
+				string petIcon = (attackPetComponent != null && attackPetComponent.Master == this.currentHero) ? attackPetComponent.GetIcon() : "";
 				// The defending client in a duel gets a null icon payload, which clears the hero
 				// icon, in place of the attacker's icons.
 				if (this.IsPVPDuel && base.Scene.Synchronization.IsDefendingClient)
@@ -148,7 +148,7 @@ namespace Game
 					this.hud.DispatchEvent("SET_HERO_ICON", null);
 					return;
 				}
-				this.hud.DispatchEvent("SET_HERO_ICON", new Pair<string, string>(icon, icon2));
+				this.hud.DispatchEvent("SET_HERO_ICON", new Pair<string, string>(heroIcon, petIcon));
 			}
 		}
 
@@ -195,8 +195,8 @@ namespace Game
 				// Otherwise this returns null.
 				if (this.IsGuildRaid)
 				{
-					ClanComponent component = base.Scene.GetPlayer(false).GetComponent<ClanComponent>();
-					if (component != null && component.raidActivity != null)
+					ClanComponent clan = base.Scene.GetPlayer(false).GetComponent<ClanComponent>();
+					if (clan != null && clan.raidActivity != null)
 					{
 						if (isHero)
 						{
@@ -205,7 +205,7 @@ namespace Game
 							heroUnit.SkinID = unitSkinId;
 							heroUnit.Level = unitLevel;
 							heroUnit.Quantity = numberOfTroops;
-							component.raidActivity.Hero = heroUnit;
+							clan.raidActivity.Hero = heroUnit;
 							return heroUnit;
 						}
 						if (isPet)
@@ -215,7 +215,7 @@ namespace Game
 							petUnit.SkinID = unitSkinId;
 							petUnit.Level = unitLevel;
 							petUnit.Quantity = numberOfTroops;
-							component.raidActivity.Pet = petUnit;
+							clan.raidActivity.Pet = petUnit;
 							return petUnit;
 						}
 						PlayerProfileComponent.Activity.Unit armyUnit = new PlayerProfileComponent.Activity.Unit();
@@ -223,7 +223,7 @@ namespace Game
 						armyUnit.SkinID = unitSkinId;
 						armyUnit.Level = unitLevel;
 						armyUnit.Quantity = numberOfTroops;
-						component.raidActivity.Army.Add(armyUnit);
+						clan.raidActivity.Army.Add(armyUnit);
 						return armyUnit;
 					}
 				}
@@ -237,12 +237,12 @@ namespace Game
 			{
 				return;
 			}
-			ClanComponent component = base.Scene.GetPlayer(false).GetComponent<ClanComponent>();
+			ClanComponent clan = base.Scene.GetPlayer(false).GetComponent<ClanComponent>();
 			// Clan raids have a cooldown. While time remains, an error with the wait time is shown
 			// and the attack is not started.
-			if (this.IsGuildRaid && component.ClanRaidManager.HasActiveRaid)
+			if (this.IsGuildRaid && clan.ClanRaidManager.HasActiveRaid)
 			{
-				TimeSpan raidCannotAttackUntil = component.ClanRaidManager.ActiveRaid.GetRaidCannotAttackUntil(base.Scene);
+				TimeSpan raidCannotAttackUntil = clan.ClanRaidManager.ActiveRaid.GetRaidCannotAttackUntil(base.Scene);
 				if (raidCannotAttackUntil.TotalSeconds > 0.0)
 				{
 					if (this.hud != null)
@@ -257,8 +257,8 @@ namespace Game
 				}
 			}
 			PlayerProfileComponent playerProfile = (base.Scene.GetPlayer(false) != null) ? base.Scene.GetPlayer(false).GetComponent<PlayerProfileComponent>() : null;
-			CurrencyManagerComponent component2 = base.GetComponent<CurrencyManagerComponent>();
-			component2.HasCurrency(playerProfile.AttackCostCurrency, out var missingCurrencies, playerProfile.GameObject, false);
+			CurrencyManagerComponent currencyManager = base.GetComponent<CurrencyManagerComponent>();
+			currencyManager.HasCurrency(playerProfile.AttackCostCurrency, out var missingCurrencies, playerProfile.GameObject, false);
 			// The listener is registered before the popup is shown so that the popup's answer is
 			// always caught. Each path clears it after firing once, either in this callback or
 			// just below when no popup appears.
@@ -364,11 +364,11 @@ namespace Game
 			bool result = playerProfileComponent.HasTroopsCheck(false, true);
 			if (result)
 			{
-				SinglePlayerMapsComponent component = base.GetComponent<SinglePlayerMapsComponent>();
+				SinglePlayerMapsComponent singlePlayerMaps = base.GetComponent<SinglePlayerMapsComponent>();
 				// Only a map listed in the single-player maps can demand a hero; when it does, the
 				// troop check alone is not enough and at least one deploy node must be able to
 				// deploy a hero type.
-				SinglePlayerMapsComponent.MapInfo mapInfo = component.Maps.FirstOrDefault((SinglePlayerMapsComponent.MapInfo x) => x.MapFile == base.Scene.CurrentLevelPath);
+				SinglePlayerMapsComponent.MapInfo mapInfo = singlePlayerMaps.Maps.FirstOrDefault((SinglePlayerMapsComponent.MapInfo x) => x.MapFile == base.Scene.CurrentLevelPath);
 				if (mapInfo != null)
 				{
 					bool canDeployHero = base.Scene.EnumerateActiveComponents<DeployNodeComponent>().Any((DeployNodeComponent x) => this.troopsType.IsHero(x.TroopType) && x.CanDeploy);

@@ -323,7 +323,7 @@ namespace Game
                     return (Ixtarex.Engine.Time)Scene.LevelReplay.TimeLeft;
             }
             else
-                return (Ixtarex.Engine.Time)Time.Zero;
+                return Time.Zero;
         }
 
         private string GetCromMissionId()
