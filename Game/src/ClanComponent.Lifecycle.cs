@@ -456,12 +456,12 @@ namespace Game
 
 		/* Seasons */
 		private void ClanComponent_OnSeasonChangesReceived(object sender, SeasonArgs e) {
-			PlayerProfileComponent component = GetComponent<PlayerProfileComponent>();
+			PlayerProfileComponent profile = GetComponent<PlayerProfileComponent>();
 			// A new season notifies the player only if they belong to a guild or already meet the
 			// season's medal requirement. The ring reset and save are deferred to the update tick,
 			// and only on the server. Setting lastTimeMyGuildRetrieved to MinValue makes the
 			// cached guild count as stale.
-			if ((HasGuild() || component.NumMedals >= e.Season.MedalsRequired) && e.IsNew) {
+			if ((HasGuild() || profile.NumMedals >= e.Season.MedalsRequired) && e.IsNew) {
 				UnlockNotificationComponent unlockNotification = PlayerProfileSceneExtentions.GetPlayer(Scene).GetComponent<UnlockNotificationComponent>();
 				if (unlockNotification != null) {
 					unlockNotification.QueueNonSerializablePopupImmediately("SHOW_MENU_SEASON_STATUS", UnlockNotificationComponent.PopupPriority.Other, new Dictionary<string, object>() {
@@ -486,8 +486,8 @@ namespace Game
 					TotalRank += season.CurrentRank;
 				}
 				if (season.CurrentPVPRank > 0 || season.CurrentRank > 0) {
-					PlayerProfileComponent component = PlayerProfileSceneExtentions.GetPlayer(Scene).GetComponent<PlayerProfileComponent>();
-					if (HasGuild() || component.NumMedals >= component.EndOfSeasonMedalThreshold) {
+					PlayerProfileComponent profile = PlayerProfileSceneExtentions.GetPlayer(Scene).GetComponent<PlayerProfileComponent>();
+					if (HasGuild() || profile.NumMedals >= profile.EndOfSeasonMedalThreshold) {
 						UnlockNotificationComponent unlockNotification = PlayerProfileSceneExtentions.GetPlayer(Scene).GetComponent<UnlockNotificationComponent>();
 						if (unlockNotification != null) {
 							unlockNotification.QueueNonSerializablePopupImmediately("SHOW_MENU_SEASON_STATUS", UnlockNotificationComponent.PopupPriority.Other, new Dictionary<string, object>() {

@@ -307,10 +307,10 @@ namespace Game
                 LastRaidEndedCustomParams.Add(customParams);
 
                 ClaimRaidRewards(rewards, customParams);
-                UnlockNotificationComponent component = ClanComponent.GetComponent<UnlockNotificationComponent>();
-                if (component != null)
+                UnlockNotificationComponent unlockNotification = ClanComponent.GetComponent<UnlockNotificationComponent>();
+                if (unlockNotification != null)
                 {
-                    component.QueueNonSerializablePopupImmediately("SHOW_CRYSTALRAID_REWARD_MENU",
+                    unlockNotification.QueueNonSerializablePopupImmediately("SHOW_CRYSTALRAID_REWARD_MENU",
                         UnlockNotificationComponent.PopupPriority.Other,
                         new Dictionary<string, object>());
                 }
