@@ -283,10 +283,10 @@ namespace Game
 
 		public void FadeToAttackFromScoutMode()
 		{
-			FaderManagerComponent globalComponent = base.Scene.GetGlobalComponent<FaderManagerComponent>();
-			if (globalComponent != null)
+			FaderManagerComponent fader = base.Scene.GetGlobalComponent<FaderManagerComponent>();
+			if (fader != null)
 			{
-				globalComponent.FadeThenDoAction(FaderManagerComponent.Fade.Out, delegate
+				fader.FadeThenDoAction(FaderManagerComponent.Fade.Out, delegate
 				{
 					this.StartAttackFromScout();
 				});
@@ -332,16 +332,16 @@ namespace Game
 			{
 				return false;
 			}
-			ProfileComponent globalComponent = base.Scene.GetGlobalComponent<ProfileComponent>();
-			if (globalComponent != null)
+			ProfileComponent profile = base.Scene.GetGlobalComponent<ProfileComponent>();
+			if (profile != null)
 			{
-				globalComponent.AttackedFromScout = true;
+				profile.AttackedFromScout = true;
 				this.AttackedFromScout = true;
 			}
-			GlobalTrackingComponent globalComponent2 = base.Scene.GetGlobalComponent<GlobalTrackingComponent>();
-			if (globalComponent2 != null)
+			GlobalTrackingComponent globalTracking = base.Scene.GetGlobalComponent<GlobalTrackingComponent>();
+			if (globalTracking != null)
 			{
-				globalComponent2.StartAttackLoadingTimer(false);
+				globalTracking.StartAttackLoadingTimer(false);
 			}
 			if (this.redirection != null)
 			{
@@ -349,7 +349,7 @@ namespace Game
 			}
 			// On the server in live PvP, the attack does not begin here. It waits for the opponent
 			// profile lock request to complete, which then drives NotifyClientToStartAttack.
-			if (base.Scene.Synchronization.IsServer && !globalComponent.InReplayMode && this.IsPVP)
+			if (base.Scene.Synchronization.IsServer && !profile.InReplayMode && this.IsPVP)
 			{
 				base.Scene.GamePortal.RequestCompleted += new GamePortalComponent.RequestCompletedFunction(this.GamePortal_RequestCompleted);
 				GamePortalRequest request = new GamePortalRequest("GSLockOpponentProfile");
@@ -434,10 +434,10 @@ namespace Game
 			{
 				return false;
 			}
-			ProfileComponent globalComponent = base.Scene.GetGlobalComponent<ProfileComponent>();
-			if (globalComponent != null)
+			ProfileComponent profile = base.Scene.GetGlobalComponent<ProfileComponent>();
+			if (profile != null)
 			{
-				globalComponent.AttackedFromScout = true;
+				profile.AttackedFromScout = true;
 				this.AttackedFromScout = true;
 			}
 			// Scouting ends before the attack starts, so a repeat call fails the IsScouting check
@@ -447,10 +447,10 @@ namespace Game
 			{
 				this.StartAttack(true);
 			};
-			GlobalTrackingComponent globalComponent2 = base.Scene.GetGlobalComponent<GlobalTrackingComponent>();
-			if (globalComponent2 != null)
+			GlobalTrackingComponent globalTracking = base.Scene.GetGlobalComponent<GlobalTrackingComponent>();
+			if (globalTracking != null)
 			{
-				globalComponent2.ConnectAction_Phase = PhaseComponent.Phase.Attack;
+				globalTracking.ConnectAction_Phase = PhaseComponent.Phase.Attack;
 			}
 			// Replays start at once; live attacks first load the queued pools and then start.
 			if (base.Scene.GetGlobalComponent<PhaseComponent>().IsInReplay)
@@ -506,10 +506,10 @@ namespace Game
 			{
 				if (this.hud != null)
 				{
-					FaderManagerComponent globalComponent = base.Scene.GetGlobalComponent<FaderManagerComponent>();
-					if (globalComponent != null)
+					FaderManagerComponent fader = base.Scene.GetGlobalComponent<FaderManagerComponent>();
+					if (fader != null)
 					{
-						globalComponent.FadeThenDoAction(FaderManagerComponent.Fade.In, null);
+						fader.FadeThenDoAction(FaderManagerComponent.Fade.In, null);
 					}
 				}
 				// This brings back the troop glow, particles and meshes that were hidden while

@@ -300,7 +300,7 @@ namespace Game
 		public override void OnUpdate()
 		{
 			base.OnUpdate();
-			if (Scene.Synchronization.CommandFlow != (SynchronizationComponent.CommandFlowType)3 && Scene.GetGlobalComponent<PhaseComponent>().CurrentPhase == PhaseComponent.Phase.Attack && Scene.Synchronization.IsClient && !IsPVPDuel)
+			if (Scene.Synchronization.CommandFlow != SynchronizationComponent.CommandFlowType.Free && Scene.GetGlobalComponent<PhaseComponent>().CurrentPhase == PhaseComponent.Phase.Attack && Scene.Synchronization.IsClient && !IsPVPDuel)
 			{
 				if (currentBattlePhase != BattlePhase.None && currentBattlePhase != BattlePhase.Fade && currentBattlePhase != BattlePhase.Scout && currentBattlePhase != BattlePhase.Visit)
 				{

@@ -355,8 +355,8 @@ namespace Game
 
                         string convertedDamages = LocalizationManager.FormatString("menu.RaidLog_Damage", crystalDamagePercentage);
                         string convertedAttack = LocalizationManager.FormatString("menu.RaidLog_Attack", nodeName);
-                        TimeSpan moment2 = Scene.Commander.TimeStamp - feed.MomentOfAttack;
-                        string strMoment = DateTimeUtil.FormatTime(Time.FromSeconds(Convert.ToSingle(moment2.TotalSeconds, CultureInfo.InvariantCulture)), true);
+                        TimeSpan timeSinceAttack = Scene.Commander.TimeStamp - feed.MomentOfAttack;
+                        string strMoment = DateTimeUtil.FormatTime(Time.FromSeconds(Convert.ToSingle(timeSinceAttack.TotalSeconds, CultureInfo.InvariantCulture)), true);
                         feedsArray.Add(new
                         {
                             feedId = index++,

@@ -331,16 +331,16 @@ namespace Game
 
 			// The value is read as Unix seconds. For example, 1,700,000,000 maps to a UTC moment
 			// in late 2023.
-			var t = new DateTime(1970, 1, 1) + TimeSpan.FromSeconds(time);
-			var d = this.Scene.CRM.UnsynchronizedTimesamp - t;
+			var sentAt = new DateTime(1970, 1, 1) + TimeSpan.FromSeconds(time);
+			var elapsed = this.Scene.CRM.UnsynchronizedTimesamp - sentAt;
 
-			var t2 = Time.FromMilliseconds((float)d.TotalMilliseconds);
+			var age = Time.FromMilliseconds((float)elapsed.TotalMilliseconds);
 
 			// A timestamp in the future, such as one caused by clock skew, shows no text instead
 			// of a negative age.
-			if (t2 < Time.FromMilliseconds(0)) return "";
+			if (age < Time.FromMilliseconds(0)) return "";
 			
-			var timeStr = DateTimeUtil.FormatChatTime(t2);
+			var timeStr = DateTimeUtil.FormatChatTime(age);
 			// Durations that the formatter leaves empty stay empty and are not wrapped in the
 			// "ago" template.
 			if (timeStr == "") return "";
