@@ -24,47 +24,46 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static IMeshPart<GeometryFactory.GeometryVertex> CreateSphere(this MeshComponent meshComponent,
 			Vector3 center, float radius, Color32 color, Material material = null, int thetaSegments = 64, int phiSegments = 32)
-		{			int num = thetaSegments;
-			int num2 = phiSegments;
+		{
 			// One extra column and row are kept so the seam at theta = 2pi and both poles get
 			// their own vertices instead of wrapping indices.
-			int num3 = (num + 1) * (num2 + 1);
-			GeometryFactory.GeometryVertex[] array = new GeometryFactory.GeometryVertex[num3];
-			int num4 = num * num2 * 6;
-			short[] array2 = new short[num4];
-			for (int i = 0; i <= num; i++)
+			int vertexCount = (thetaSegments + 1) * (phiSegments + 1);
+			GeometryFactory.GeometryVertex[] vertices = new GeometryFactory.GeometryVertex[vertexCount];
+			int indexCount = thetaSegments * phiSegments * 6;
+			short[] indices = new short[indexCount];
+			for (int i = 0; i <= thetaSegments; i++)
 			{
 				// Longitude angle from 0 to 2pi inclusive; the last column repeats the first
 				// position.
-				float num5 = (float)i * 3.1415927f * 2f / (float)num;
-				for (int j = 0; j <= num2; j++)
+				float longitude = (float)i * 3.1415927f * 2f / (float)thetaSegments;
+				for (int j = 0; j <= phiSegments; j++)
 				{
 					// Latitude runs from -pi/2 (bottom pole) to +pi/2 (top pole).
-					float num6 = -1.5707964f + (float)j * 3.1415927f / (float)num2;
-					// Vertices are stored column by column, each column holding num2 + 1 latitude
-					// steps.
-					int num7 = i * (num2 + 1) + j;
-					float num8 = (float)Math.Cos((double)num5) * (float)Math.Cos((double)num6);
-					float num9 = (float)Math.Sin((double)num6);
-					float num10 = -(float)Math.Sin((double)num5) * (float)Math.Cos((double)num6);
-					array[num7].Position = center + new Vector3(num8, num9, num10) * radius;
+					float latitude = -1.5707964f + (float)j * 3.1415927f / (float)phiSegments;
+					// Vertices are stored column by column, each column holding phiSegments + 1
+					// latitude steps.
+					int vertexIndex = i * (phiSegments + 1) + j;
+					float x = (float)Math.Cos((double)longitude) * (float)Math.Cos((double)latitude);
+					float y = (float)Math.Sin((double)latitude);
+					float z = -(float)Math.Sin((double)longitude) * (float)Math.Cos((double)latitude);
+					vertices[vertexIndex].Position = center + new Vector3(x, y, z) * radius;
 					// On a unit sphere the direction from the centre is already the unit normal,
 					// so it is reused unscaled.
-					array[num7].Normal = new Vector3(num8, num9, num10);
-					array[num7].Color = color;
+					vertices[vertexIndex].Normal = new Vector3(x, y, z);
+					vertices[vertexIndex].Color = color;
 				}
 			}
 			// Each grid cell becomes two triangles sharing the diagonal from (k, l) to (k+1, l+1).
-			for (int k = 0; k < num; k++)
+			for (int k = 0; k < thetaSegments; k++)
 			{
-				for (int l = 0; l < num2; l++)
+				for (int l = 0; l < phiSegments; l++)
 				{
-					array2[(k * num2 + l) * 6] = (short)(k * (num2 + 1) + l);
-					array2[(k * num2 + l) * 6 + 1] = (short)((k + 1) * (num2 + 1) + l);
-					array2[(k * num2 + l) * 6 + 2] = (short)((k + 1) * (num2 + 1) + (l + 1));
-					array2[(k * num2 + l) * 6 + 3] = (short)((k + 1) * (num2 + 1) + (l + 1));
-					array2[(k * num2 + l) * 6 + 4] = (short)(k * (num2 + 1) + (l + 1));
-					array2[(k * num2 + l) * 6 + 5] = (short)(k * (num2 + 1) + l);
+					indices[(k * phiSegments + l) * 6] = (short)(k * (phiSegments + 1) + l);
+					indices[(k * phiSegments + l) * 6 + 1] = (short)((k + 1) * (phiSegments + 1) + l);
+					indices[(k * phiSegments + l) * 6 + 2] = (short)((k + 1) * (phiSegments + 1) + (l + 1));
+					indices[(k * phiSegments + l) * 6 + 3] = (short)((k + 1) * (phiSegments + 1) + (l + 1));
+					indices[(k * phiSegments + l) * 6 + 4] = (short)(k * (phiSegments + 1) + (l + 1));
+					indices[(k * phiSegments + l) * 6 + 5] = (short)(k * (phiSegments + 1) + l);
 				}
 			}
 			IMeshPart<GeometryFactory.GeometryVertex> meshPart;
@@ -74,17 +73,17 @@ namespace Ixtarex.Engine
 			{
 				using (Material tmp = Material.CreateDefault(DefaultMaterialType.Color))
 				{
-					meshPart = meshComponent.AddPart<GeometryFactory.GeometryVertex>(PrimitiveType.IndexedTriangleList, num3, num4, tmp);
+					meshPart = meshComponent.AddPart<GeometryFactory.GeometryVertex>(PrimitiveType.IndexedTriangleList, vertexCount, indexCount, tmp);
 				}
 			}
 			else
 			{
-				meshPart = meshComponent.AddPart<GeometryFactory.GeometryVertex>(PrimitiveType.IndexedTriangleList, num3, num4, material);
+				meshPart = meshComponent.AddPart<GeometryFactory.GeometryVertex>(PrimitiveType.IndexedTriangleList, vertexCount, indexCount, material);
 			}
-			meshPart.SetVertices(array);
-			meshPart.SetIndices(array2);
+			meshPart.SetVertices(vertices);
+			meshPart.SetIndices(indices);
 			// Six indices per cell make two triangles, so the count is indices / 3.
-			meshPart.PrimitiveCount = num4 / 3;
+			meshPart.PrimitiveCount = indexCount / 3;
 			// Recomputed after every added part so culling sees the new geometry.
 			meshComponent.UpdateBoundingBox();
 			return meshPart;
@@ -106,157 +105,155 @@ namespace Ixtarex.Engine
 		public static IMeshPart<GeometryFactory.GeometryVertex> CreateCone(this MeshComponent meshComponent, Vector3 start, Vector3 end,
 			float startRadius, float endRadius, bool capped, Color32 color, Material material = null, int thetaSegments = 32, int lengthSegments = 6)
 		{
-			int num = thetaSegments;
-			int num2 = lengthSegments;
-			// Side grid: num columns around the axis by num2 rings along it; lengthSegments must
-			// be at least 2, since the ring step divides by num2 - 1.
-			int num3 = num * num2;
-			int num4 = num * num2 * 6;
-			int num5 = 0;
-			int num6 = 0;
-			int num7 = 0;
-			int num8 = 0;
+			// Side grid: thetaSegments columns around the axis by lengthSegments rings along it;
+			// lengthSegments must be at least 2, since the ring step divides by lengthSegments - 1.
+			int vertexCount = thetaSegments * lengthSegments;
+			int indexCount = thetaSegments * lengthSegments * 6;
+			int startCapVertexOffset = 0;
+			int startCapIndexOffset = 0;
+			int endCapVertexOffset = 0;
+			int endCapIndexOffset = 0;
 			// A cap is only built for a nonzero radius; each adds a ring plus one centre vertex
 			// and one triangle per segment. Offsets stay 0 when absent, which the later checks
 			// rely on.
 			if (capped && startRadius != 0f)
 			{
-				num5 = num3;
-				num6 = num4;
-				num3 += thetaSegments + 1;
-				num4 += thetaSegments * 3;
+				startCapVertexOffset = vertexCount;
+				startCapIndexOffset = indexCount;
+				vertexCount += thetaSegments + 1;
+				indexCount += thetaSegments * 3;
 			}
 			if (capped && endRadius != 0f)
 			{
-				num7 = num3;
-				num8 = num4;
-				num3 += thetaSegments + 1;
-				num4 += thetaSegments * 3;
+				endCapVertexOffset = vertexCount;
+				endCapIndexOffset = indexCount;
+				vertexCount += thetaSegments + 1;
+				indexCount += thetaSegments * 3;
 			}
-			GeometryFactory.GeometryVertex[] array = new GeometryFactory.GeometryVertex[num3];
-			short[] array2 = new short[num4];
+			GeometryFactory.GeometryVertex[] vertices = new GeometryFactory.GeometryVertex[vertexCount];
+			short[] indices = new short[indexCount];
 			// Picks a side vector perpendicular to the axis in the XZ plane; for a vertical axis
 			// the projection is zero and the X axis is used instead.
-			Vector2 vector = new Vector2(end.X, end.Z) - new Vector2(start.X, start.Z);
-			Vector2 vector2 = new Vector2(1f, 0f);
-			if (!vector.IsZero)
+			Vector2 flatAxis = new Vector2(end.X, end.Z) - new Vector2(start.X, start.Z);
+			Vector2 flatSide = new Vector2(1f, 0f);
+			if (!flatAxis.IsZero)
 			{
-				vector.Normalize();
-				vector2 = new Vector2(-vector.Y, vector.X);
+				flatAxis.Normalize();
+				flatSide = new Vector2(-flatAxis.Y, flatAxis.X);
 			}
 			// Local frame: local Y maps to the axis, local X to the side vector, local Z to their
 			// cross product; Transform applies this frame.
-			Vector3 vector3 = (end - start).GetNormalized();
-			Vector3 vector4 = new Vector3(vector2.X, 0f, vector2.Y);
-			Vector3 vector5 = vector3.Cross(vector4).GetNormalized();
-			Vector3 xBasis = new Vector3(vector4.X, vector3.X, vector5.X);
-			Vector3 yBasis = new Vector3(vector4.Y, vector3.Y, vector5.Y);
-			Vector3 zBasis = new Vector3(vector4.Z, vector3.Z, vector5.Z);
-			// Rings are placed at j / (num2 - 1) of this length, so the first ring is at start and
-			// the last at end.
+			Vector3 axis = (end - start).GetNormalized();
+			Vector3 side = new Vector3(flatSide.X, 0f, flatSide.Y);
+			Vector3 axisCrossSide = axis.Cross(side).GetNormalized();
+			Vector3 xBasis = new Vector3(side.X, axis.X, axisCrossSide.X);
+			Vector3 yBasis = new Vector3(side.Y, axis.Y, axisCrossSide.Y);
+			Vector3 zBasis = new Vector3(side.Z, axis.Z, axisCrossSide.Z);
+			// Rings are placed at j / (lengthSegments - 1) of this length, so the first ring is at
+			// start and the last at end.
 			float length = (end - start).Length;
 
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < thetaSegments; i++)
 			{
-				float num9 = (float)i * 3.1415927f * 2f / (float)num;
-				for (int j = 0; j < num2; j++)
+				float angle = (float)i * 3.1415927f * 2f / (float)thetaSegments;
+				for (int j = 0; j < lengthSegments; j++)
 				{
-					float num10 = (float)j / (float)(num2 - 1);
+					float ringFraction = (float)j / (float)(lengthSegments - 1);
 					// Radius is interpolated linearly between the two ends for each ring.
-					float num11 = GameMath.Lerp(startRadius, endRadius, num10);
-					int num12 = i * num2 + j;
-					Vector3 vector6 = new Vector3((float)Math.Cos((double)num9) * num11, (float)j / (float)(num2 - 1) * length, (float)Math.Sin((double)num9) * num11);
-					vector6 = GeometryFactory.Transform(vector6, xBasis, yBasis, zBasis);
+					float ringRadius = GameMath.Lerp(startRadius, endRadius, ringFraction);
+					int vertexIndex = i * lengthSegments + j;
+					Vector3 position = new Vector3((float)Math.Cos((double)angle) * ringRadius, (float)j / (float)(lengthSegments - 1) * length, (float)Math.Sin((double)angle) * ringRadius);
+					position = GeometryFactory.Transform(position, xBasis, yBasis, zBasis);
 					// Normal slope term from the radius change per unit length; it is zero for a
 					// cylinder, giving purely radial normals.
-					float num13 = (endRadius - startRadius) / length;
-					float num14 = 1f / GameMath.Sqrt(1f + num13 * num13);
-					Vector3 vector7 = new Vector3((float)Math.Cos((double)num9) * num14, -num13 * num14, (float)Math.Sin((double)num9) * num14);
-					vector7 = GeometryFactory.Transform(vector7, xBasis, yBasis, zBasis);
+					float slope = (endRadius - startRadius) / length;
+					float normalScale = 1f / GameMath.Sqrt(1f + slope * slope);
+					Vector3 normal = new Vector3((float)Math.Cos((double)angle) * normalScale, -slope * normalScale, (float)Math.Sin((double)angle) * normalScale);
+					normal = GeometryFactory.Transform(normal, xBasis, yBasis, zBasis);
 					// Positions are computed about the origin in the local frame and then offset
 					// by start.
-					array[num12].Position = start + vector6;
-					array[num12].Normal = vector7;
-					array[num12].Color = color;
+					vertices[vertexIndex].Position = start + position;
+					vertices[vertexIndex].Normal = normal;
+					vertices[vertexIndex].Color = color;
 				}
 			}
 			// Start cap ring at local height 0 with a normal pointing back along the axis.
-			if (num5 > 0)
+			if (startCapVertexOffset > 0)
 			{
-				float num15 = (endRadius - startRadius) / length;
-				float num16 = GameMath.Sqrt(1f - num15);
-				Vector3 vector8 = new Vector3(0f, -1f, 0f);
-				vector8 = GeometryFactory.Transform(vector8, xBasis, yBasis, zBasis);
-				for (int k = 0; k < num; k++)
+				float slope = (endRadius - startRadius) / length;
+				float slopeRoot = GameMath.Sqrt(1f - slope);
+				Vector3 capNormal = new Vector3(0f, -1f, 0f);
+				capNormal = GeometryFactory.Transform(capNormal, xBasis, yBasis, zBasis);
+				for (int k = 0; k < thetaSegments; k++)
 				{
-					float num17 = (float)k * 3.1415927f * 2f / (float)num;
-					float num18 = startRadius;
-					int num19 = num5 + k;
-					Vector3 vector9 = new Vector3((float)Math.Cos((double)num17) * num18, 0f, (float)Math.Sin((double)num17) * num18);
-					vector9 = GeometryFactory.Transform(vector9, xBasis, yBasis, zBasis);
-					array[num19].Position = start + vector9;
-					array[num19].Normal = vector8;
-					array[num19].Color = color;
+					float angle = (float)k * 3.1415927f * 2f / (float)thetaSegments;
+					float ringRadius = startRadius;
+					int vertexIndex = startCapVertexOffset + k;
+					Vector3 position = new Vector3((float)Math.Cos((double)angle) * ringRadius, 0f, (float)Math.Sin((double)angle) * ringRadius);
+					position = GeometryFactory.Transform(position, xBasis, yBasis, zBasis);
+					vertices[vertexIndex].Position = start + position;
+					vertices[vertexIndex].Normal = capNormal;
+					vertices[vertexIndex].Color = color;
 				}
 
 				// The extra vertex after the ring is the cap centre, shared by every cap triangle.
-				array[num5 + thetaSegments].Position = start;
-				array[num5 + thetaSegments].Normal = vector8;
-				array[num5 + thetaSegments].Color = color;
+				vertices[startCapVertexOffset + thetaSegments].Position = start;
+				vertices[startCapVertexOffset + thetaSegments].Normal = capNormal;
+				vertices[startCapVertexOffset + thetaSegments].Color = color;
 			}
 			// End cap ring at local height length with a normal pointing forward along the axis.
-			if (num7 > 0)
+			if (endCapVertexOffset > 0)
 			{
-				float num20 = (endRadius - startRadius) / length;
-				float num21 = GameMath.Sqrt(1f - num20);
-				Vector3 vector10 = new Vector3(0f, 1f, 0f);
-				vector10 = GeometryFactory.Transform(vector10, xBasis, yBasis, zBasis);
-				for (int l = 0; l < num; l++)
+				float slope = (endRadius - startRadius) / length;
+				float slopeRoot = GameMath.Sqrt(1f - slope);
+				Vector3 capNormal = new Vector3(0f, 1f, 0f);
+				capNormal = GeometryFactory.Transform(capNormal, xBasis, yBasis, zBasis);
+				for (int l = 0; l < thetaSegments; l++)
 				{
-					float num22 = (float)l * 3.1415927f * 2f / (float)num;
-					float num23 = endRadius;
-					int num24 = num7 + l;
-					Vector3 vector11 = new Vector3((float)Math.Cos((double)num22) * num23, length, (float)Math.Sin((double)num22) * num23);
-					vector11 = GeometryFactory.Transform(vector11, xBasis, yBasis, zBasis);
-					array[num24].Position = start + vector11;
-					array[num24].Normal = vector10;
-					array[num24].Color = color;
+					float angle = (float)l * 3.1415927f * 2f / (float)thetaSegments;
+					float ringRadius = endRadius;
+					int vertexIndex = endCapVertexOffset + l;
+					Vector3 position = new Vector3((float)Math.Cos((double)angle) * ringRadius, length, (float)Math.Sin((double)angle) * ringRadius);
+					position = GeometryFactory.Transform(position, xBasis, yBasis, zBasis);
+					vertices[vertexIndex].Position = start + position;
+					vertices[vertexIndex].Normal = capNormal;
+					vertices[vertexIndex].Color = color;
 				}
 
-				array[num7 + thetaSegments].Position = end;
-				array[num7 + thetaSegments].Normal = vector10;
-				array[num7 + thetaSegments].Color = color;
+				vertices[endCapVertexOffset + thetaSegments].Position = end;
+				vertices[endCapVertexOffset + thetaSegments].Normal = capNormal;
+				vertices[endCapVertexOffset + thetaSegments].Color = color;
 			}
 			// Side quads wrap around the axis through the modulo; along it they stop at the last
 			// ring, so it is not joined back to the first ring.
-			for (int m = 0; m < num; m++)
+			for (int m = 0; m < thetaSegments; m++)
 			{
-				for (int n = 0; n < num2 - 1; n++)
+				for (int n = 0; n < lengthSegments - 1; n++)
 				{
-					array2[(m * num2 + n) * 6] = (short)(m * num2 + n);
-					array2[(m * num2 + n) * 6 + 1] = (short)((m + 1) % num * num2 + n);
-					array2[(m * num2 + n) * 6 + 2] = (short)((m + 1) % num * num2 + (n + 1) % num2);
-					array2[(m * num2 + n) * 6 + 3] = (short)((m + 1) % num * num2 + (n + 1) % num2);
-					array2[(m * num2 + n) * 6 + 4] = (short)(m * num2 + (n + 1) % num2);
-					array2[(m * num2 + n) * 6 + 5] = (short)(m * num2 + n);
+					indices[(m * lengthSegments + n) * 6] = (short)(m * lengthSegments + n);
+					indices[(m * lengthSegments + n) * 6 + 1] = (short)((m + 1) % thetaSegments * lengthSegments + n);
+					indices[(m * lengthSegments + n) * 6 + 2] = (short)((m + 1) % thetaSegments * lengthSegments + (n + 1) % lengthSegments);
+					indices[(m * lengthSegments + n) * 6 + 3] = (short)((m + 1) % thetaSegments * lengthSegments + (n + 1) % lengthSegments);
+					indices[(m * lengthSegments + n) * 6 + 4] = (short)(m * lengthSegments + (n + 1) % lengthSegments);
+					indices[(m * lengthSegments + n) * 6 + 5] = (short)(m * lengthSegments + n);
 				}
 			}
-			int num25 = thetaSegments;
+			int capCenterOffset = thetaSegments;
 			// Cap fans: each triangle joins two neighbouring ring vertices to the centre vertex at
 			// offset + thetaSegments.
-			for (int num26 = 0; num26 < num; num26++)
+			for (int segment = 0; segment < thetaSegments; segment++)
 			{
-				if (num6 > 0)
+				if (startCapIndexOffset > 0)
 				{
-					array2[num6 + num26 * 3] = (short)(num5 + num26);
-					array2[num6 + num26 * 3 + 1] = (short)(num5 + num25);
-					array2[num6 + num26 * 3 + 2] = (short)(num5 + (num26 + 1) % num);
+					indices[startCapIndexOffset + segment * 3] = (short)(startCapVertexOffset + segment);
+					indices[startCapIndexOffset + segment * 3 + 1] = (short)(startCapVertexOffset + capCenterOffset);
+					indices[startCapIndexOffset + segment * 3 + 2] = (short)(startCapVertexOffset + (segment + 1) % thetaSegments);
 				}
-				if (num8 > 0)
+				if (endCapIndexOffset > 0)
 				{
-					array2[num8 + num26 * 3] = (short)(num7 + num26);
-					array2[num8 + num26 * 3 + 1] = (short)(num7 + num25);
-					array2[num8 + num26 * 3 + 2] = (short)(num7 + (num26 + 1) % num);
+					indices[endCapIndexOffset + segment * 3] = (short)(endCapVertexOffset + segment);
+					indices[endCapIndexOffset + segment * 3 + 1] = (short)(endCapVertexOffset + capCenterOffset);
+					indices[endCapIndexOffset + segment * 3 + 2] = (short)(endCapVertexOffset + (segment + 1) % thetaSegments);
 				}
 			}
 			IMeshPart<GeometryFactory.GeometryVertex> meshPart;
@@ -264,16 +261,16 @@ namespace Ixtarex.Engine
 			{
 				using (Material tmp = Material.CreateDefault(DefaultMaterialType.Color))
 				{
-					meshPart = meshComponent.AddPart<GeometryFactory.GeometryVertex>(PrimitiveType.IndexedTriangleList, num3, num4, tmp);
+					meshPart = meshComponent.AddPart<GeometryFactory.GeometryVertex>(PrimitiveType.IndexedTriangleList, vertexCount, indexCount, tmp);
 				}
 			}
 			else
 			{
-				meshPart = meshComponent.AddPart<GeometryFactory.GeometryVertex>(PrimitiveType.IndexedTriangleList, num3, num4, material);
+				meshPart = meshComponent.AddPart<GeometryFactory.GeometryVertex>(PrimitiveType.IndexedTriangleList, vertexCount, indexCount, material);
 			}
-			meshPart.SetVertices(array);
-			meshPart.SetIndices(array2);
-			meshPart.PrimitiveCount = num4 / 3;
+			meshPart.SetVertices(vertices);
+			meshPart.SetIndices(indices);
+			meshPart.PrimitiveCount = indexCount / 3;
 			meshComponent.UpdateBoundingBox();
 			return meshPart;
 		}
@@ -298,7 +295,7 @@ namespace Ixtarex.Engine
 			Color32 color, Material material = null, int thetaSegments = 32, int lengthSegments = 16)
 		{
 			// Two triangles per face, vertices 4f..4f+3 fanned from the first corner.
-			short[] array = new short[]
+			short[] indices = new short[]
 			{
 				0,
 				1,
@@ -338,152 +335,152 @@ namespace Ixtarex.Engine
 				23
 			};
 			// Corner coordinates: min and max on each axis, half the edge from the centre.
-			float num = size * -0.5f + center.X;
-			float num2 = size * 0.5f + center.X;
-			float num3 = size * -0.5f + center.Y;
-			float num4 = size * 0.5f + center.Y;
-			float num5 = size * -0.5f + center.Z;
-			float num6 = size * 0.5f + center.Z;
-			GeometryFactory.GeometryVertex[] array2 = new GeometryFactory.GeometryVertex[]
+			float minX = size * -0.5f + center.X;
+			float maxX = size * 0.5f + center.X;
+			float minY = size * -0.5f + center.Y;
+			float maxY = size * 0.5f + center.Y;
+			float minZ = size * -0.5f + center.Z;
+			float maxZ = size * 0.5f + center.Z;
+			GeometryFactory.GeometryVertex[] vertices = new GeometryFactory.GeometryVertex[]
 			{				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num, num3, num5),
+					Position = new Vector3(minX, minY, minZ),
 					Normal = new Vector3(0f, 0f, -1f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num, num4, num5),
+					Position = new Vector3(minX, maxY, minZ),
 					Normal = new Vector3(0f, 0f, -1f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num2, num4, num5),
+					Position = new Vector3(maxX, maxY, minZ),
 					Normal = new Vector3(0f, 0f, -1f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num2, num3, num5),
+					Position = new Vector3(maxX, minY, minZ),
 					Normal = new Vector3(0f, 0f, -1f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num2, num3, num5),
+					Position = new Vector3(maxX, minY, minZ),
 					Normal = new Vector3(1f, 0f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num2, num4, num5),
+					Position = new Vector3(maxX, maxY, minZ),
 					Normal = new Vector3(1f, 0f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num2, num4, num6),
+					Position = new Vector3(maxX, maxY, maxZ),
 					Normal = new Vector3(1f, 0f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num2, num3, num6),
+					Position = new Vector3(maxX, minY, maxZ),
 					Normal = new Vector3(1f, 0f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num2, num3, num6),
+					Position = new Vector3(maxX, minY, maxZ),
 					Normal = new Vector3(0f, 0f, 1f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num2, num4, num6),
+					Position = new Vector3(maxX, maxY, maxZ),
 					Normal = new Vector3(0f, 0f, 1f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num, num4, num6),
+					Position = new Vector3(minX, maxY, maxZ),
 					Normal = new Vector3(0f, 0f, 1f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num, num3, num6),
+					Position = new Vector3(minX, minY, maxZ),
 					Normal = new Vector3(0f, 0f, 1f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num, num3, num6),
+					Position = new Vector3(minX, minY, maxZ),
 					Normal = new Vector3(-1f, 0f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num, num4, num6),
+					Position = new Vector3(minX, maxY, maxZ),
 					Normal = new Vector3(-1f, 0f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num, num4, num5),
+					Position = new Vector3(minX, maxY, minZ),
 					Normal = new Vector3(-1f, 0f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num, num3, num5),
+					Position = new Vector3(minX, minY, minZ),
 					Normal = new Vector3(-1f, 0f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num2, num4, num6),
+					Position = new Vector3(maxX, maxY, maxZ),
 					Normal = new Vector3(0f, 1f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num2, num4, num5),
+					Position = new Vector3(maxX, maxY, minZ),
 					Normal = new Vector3(0f, 1f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num, num4, num5),
+					Position = new Vector3(minX, maxY, minZ),
 					Normal = new Vector3(0f, 1f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num, num4, num6),
+					Position = new Vector3(minX, maxY, maxZ),
 					Normal = new Vector3(0f, 1f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num, num3, num5),
+					Position = new Vector3(minX, minY, minZ),
 					Normal = new Vector3(0f, -1f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num2, num3, num5),
+					Position = new Vector3(maxX, minY, minZ),
 					Normal = new Vector3(0f, -1f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num2, num3, num6),
+					Position = new Vector3(maxX, minY, maxZ),
 					Normal = new Vector3(0f, -1f, 0f),
 					Color = color
 				},				new GeometryFactory.GeometryVertex
 				{
-					Position = new Vector3(num, num3, num6),
+					Position = new Vector3(minX, minY, maxZ),
 					Normal = new Vector3(0f, -1f, 0f),
 					Color = color
 				}
 			};
-			int num7 = array2.Length;
-			int num8 = array.Length;
+			int vertexCount = vertices.Length;
+			int indexCount = indices.Length;
 			IMeshPart<GeometryFactory.GeometryVertex> meshPart;
 			if (material == null)
 			{
 				using (Material tmp = Material.CreateDefault(DefaultMaterialType.Color))
 				{
-					meshPart = meshComponent.AddPart<GeometryFactory.GeometryVertex>(PrimitiveType.IndexedTriangleList, num7, num8, tmp);
+					meshPart = meshComponent.AddPart<GeometryFactory.GeometryVertex>(PrimitiveType.IndexedTriangleList, vertexCount, indexCount, tmp);
 				}
 			}
 			else
 			{
-				meshPart = meshComponent.AddPart<GeometryFactory.GeometryVertex>(PrimitiveType.IndexedTriangleList, num7, num8, material);
+				meshPart = meshComponent.AddPart<GeometryFactory.GeometryVertex>(PrimitiveType.IndexedTriangleList, vertexCount, indexCount, material);
 			}
-			meshPart.SetVertices(array2);
-			meshPart.SetIndices(array);
-			meshPart.PrimitiveCount = num8 / 3;
+			meshPart.SetVertices(vertices);
+			meshPart.SetIndices(indices);
+			meshPart.PrimitiveCount = indexCount / 3;
 			meshComponent.UpdateBoundingBox();
 			return meshPart;
 		}
