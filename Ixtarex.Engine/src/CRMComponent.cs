@@ -130,26 +130,26 @@ namespace Ixtarex.Engine
 				// value, so no subscription is lost. The same pattern is used by every event
 				// below.
 				CRMExpiryEvent crmExpiryEvent = crmExpiryHandler;
-				CRMExpiryEvent crmExpiryEvent2;
+				CRMExpiryEvent previous;
 				do
 				{
-					crmExpiryEvent2 = crmExpiryEvent;
-					CRMExpiryEvent value2 = (CRMExpiryEvent)Delegate.Combine(crmExpiryEvent2, value);
-					crmExpiryEvent = System.Threading.Interlocked.CompareExchange<CRMExpiryEvent>(ref crmExpiryHandler, value2, crmExpiryEvent2);
+					previous = crmExpiryEvent;
+					CRMExpiryEvent updated = (CRMExpiryEvent)Delegate.Combine(previous, value);
+					crmExpiryEvent = System.Threading.Interlocked.CompareExchange<CRMExpiryEvent>(ref crmExpiryHandler, updated, previous);
 				}
-				while (crmExpiryEvent != crmExpiryEvent2);
+				while (crmExpiryEvent != previous);
 			}
 			remove
 			{
 				CRMExpiryEvent crmExpiryEvent = crmExpiryHandler;
-				CRMExpiryEvent crmExpiryEvent2;
+				CRMExpiryEvent previous;
 				do
 				{
-					crmExpiryEvent2 = crmExpiryEvent;
-					CRMExpiryEvent value2 = (CRMExpiryEvent)Delegate.Remove(crmExpiryEvent2, value);
-					crmExpiryEvent = System.Threading.Interlocked.CompareExchange<CRMExpiryEvent>(ref crmExpiryHandler, value2, crmExpiryEvent2);
+					previous = crmExpiryEvent;
+					CRMExpiryEvent updated = (CRMExpiryEvent)Delegate.Remove(previous, value);
+					crmExpiryEvent = System.Threading.Interlocked.CompareExchange<CRMExpiryEvent>(ref crmExpiryHandler, updated, previous);
 				}
-				while (crmExpiryEvent != crmExpiryEvent2);
+				while (crmExpiryEvent != previous);
 			}
 		}
 
@@ -164,26 +164,26 @@ namespace Ixtarex.Engine
 			add
 			{
 				CRMDataEvent crmdataEvent = crmDataSetHandler;
-				CRMDataEvent crmdataEvent2;
+				CRMDataEvent previous;
 				do
 				{
-					crmdataEvent2 = crmdataEvent;
-					CRMDataEvent value2 = (CRMDataEvent)Delegate.Combine(crmdataEvent2, value);
-					crmdataEvent = System.Threading.Interlocked.CompareExchange<CRMDataEvent>(ref crmDataSetHandler, value2, crmdataEvent2);
+					previous = crmdataEvent;
+					CRMDataEvent updated = (CRMDataEvent)Delegate.Combine(previous, value);
+					crmdataEvent = System.Threading.Interlocked.CompareExchange<CRMDataEvent>(ref crmDataSetHandler, updated, previous);
 				}
-				while (crmdataEvent != crmdataEvent2);
+				while (crmdataEvent != previous);
 			}
 			remove
 			{
 				CRMDataEvent crmdataEvent = crmDataSetHandler;
-				CRMDataEvent crmdataEvent2;
+				CRMDataEvent previous;
 				do
 				{
-					crmdataEvent2 = crmdataEvent;
-					CRMDataEvent value2 = (CRMDataEvent)Delegate.Remove(crmdataEvent2, value);
-					crmdataEvent = System.Threading.Interlocked.CompareExchange<CRMDataEvent>(ref crmDataSetHandler, value2, crmdataEvent2);
+					previous = crmdataEvent;
+					CRMDataEvent updated = (CRMDataEvent)Delegate.Remove(previous, value);
+					crmdataEvent = System.Threading.Interlocked.CompareExchange<CRMDataEvent>(ref crmDataSetHandler, updated, previous);
 				}
-				while (crmdataEvent != crmdataEvent2);
+				while (crmdataEvent != previous);
 			}
 		}
 
@@ -198,26 +198,26 @@ namespace Ixtarex.Engine
 			add
 			{
 				PointCutActionTriggered pointCutActionTriggered = pointCutActionTriggeredHandler;
-				PointCutActionTriggered pointCutActionTriggered2;
+				PointCutActionTriggered previous;
 				do
 				{
-					pointCutActionTriggered2 = pointCutActionTriggered;
-					PointCutActionTriggered value2 = (PointCutActionTriggered)Delegate.Combine(pointCutActionTriggered2, value);
-					pointCutActionTriggered = System.Threading.Interlocked.CompareExchange<PointCutActionTriggered>(ref pointCutActionTriggeredHandler, value2, pointCutActionTriggered2);
+					previous = pointCutActionTriggered;
+					PointCutActionTriggered updated = (PointCutActionTriggered)Delegate.Combine(previous, value);
+					pointCutActionTriggered = System.Threading.Interlocked.CompareExchange<PointCutActionTriggered>(ref pointCutActionTriggeredHandler, updated, previous);
 				}
-				while (pointCutActionTriggered != pointCutActionTriggered2);
+				while (pointCutActionTriggered != previous);
 			}
 			remove
 			{
 				PointCutActionTriggered pointCutActionTriggered = pointCutActionTriggeredHandler;
-				PointCutActionTriggered pointCutActionTriggered2;
+				PointCutActionTriggered previous;
 				do
 				{
-					pointCutActionTriggered2 = pointCutActionTriggered;
-					PointCutActionTriggered value2 = (PointCutActionTriggered)Delegate.Remove(pointCutActionTriggered2, value);
-					pointCutActionTriggered = System.Threading.Interlocked.CompareExchange<PointCutActionTriggered>(ref pointCutActionTriggeredHandler, value2, pointCutActionTriggered2);
+					previous = pointCutActionTriggered;
+					PointCutActionTriggered updated = (PointCutActionTriggered)Delegate.Remove(previous, value);
+					pointCutActionTriggered = System.Threading.Interlocked.CompareExchange<PointCutActionTriggered>(ref pointCutActionTriggeredHandler, updated, previous);
 				}
-				while (pointCutActionTriggered != pointCutActionTriggered2);
+				while (pointCutActionTriggered != previous);
 			}
 		}
 
@@ -232,26 +232,26 @@ namespace Ixtarex.Engine
 			add
 			{
 				PointCutFunction pointCutFunction = pointCutHandler;
-				PointCutFunction pointCutFunction2;
+				PointCutFunction previous;
 				do
 				{
-					pointCutFunction2 = pointCutFunction;
-					PointCutFunction value2 = (PointCutFunction)Delegate.Combine(pointCutFunction2, value);
-					pointCutFunction = System.Threading.Interlocked.CompareExchange<PointCutFunction>(ref pointCutHandler, value2, pointCutFunction2);
+					previous = pointCutFunction;
+					PointCutFunction updated = (PointCutFunction)Delegate.Combine(previous, value);
+					pointCutFunction = System.Threading.Interlocked.CompareExchange<PointCutFunction>(ref pointCutHandler, updated, previous);
 				}
-				while (pointCutFunction != pointCutFunction2);
+				while (pointCutFunction != previous);
 			}
 			remove
 			{
 				PointCutFunction pointCutFunction = pointCutHandler;
-				PointCutFunction pointCutFunction2;
+				PointCutFunction previous;
 				do
 				{
-					pointCutFunction2 = pointCutFunction;
-					PointCutFunction value2 = (PointCutFunction)Delegate.Remove(pointCutFunction2, value);
-					pointCutFunction = System.Threading.Interlocked.CompareExchange<PointCutFunction>(ref pointCutHandler, value2, pointCutFunction2);
+					previous = pointCutFunction;
+					PointCutFunction updated = (PointCutFunction)Delegate.Remove(previous, value);
+					pointCutFunction = System.Threading.Interlocked.CompareExchange<PointCutFunction>(ref pointCutHandler, updated, previous);
 				}
-				while (pointCutFunction != pointCutFunction2);
+				while (pointCutFunction != previous);
 			}
 		}
 
@@ -266,26 +266,26 @@ namespace Ixtarex.Engine
 			add
 			{
 				EnterSectionFunction enterSectionFunction = enterSectionHandler;
-				EnterSectionFunction enterSectionFunction2;
+				EnterSectionFunction previous;
 				do
 				{
-					enterSectionFunction2 = enterSectionFunction;
-					EnterSectionFunction value2 = (EnterSectionFunction)Delegate.Combine(enterSectionFunction2, value);
-					enterSectionFunction = System.Threading.Interlocked.CompareExchange<EnterSectionFunction>(ref enterSectionHandler, value2, enterSectionFunction2);
+					previous = enterSectionFunction;
+					EnterSectionFunction updated = (EnterSectionFunction)Delegate.Combine(previous, value);
+					enterSectionFunction = System.Threading.Interlocked.CompareExchange<EnterSectionFunction>(ref enterSectionHandler, updated, previous);
 				}
-				while (enterSectionFunction != enterSectionFunction2);
+				while (enterSectionFunction != previous);
 			}
 			remove
 			{
 				EnterSectionFunction enterSectionFunction = enterSectionHandler;
-				EnterSectionFunction enterSectionFunction2;
+				EnterSectionFunction previous;
 				do
 				{
-					enterSectionFunction2 = enterSectionFunction;
-					EnterSectionFunction value2 = (EnterSectionFunction)Delegate.Remove(enterSectionFunction2, value);
-					enterSectionFunction = System.Threading.Interlocked.CompareExchange<EnterSectionFunction>(ref enterSectionHandler, value2, enterSectionFunction2);
+					previous = enterSectionFunction;
+					EnterSectionFunction updated = (EnterSectionFunction)Delegate.Remove(previous, value);
+					enterSectionFunction = System.Threading.Interlocked.CompareExchange<EnterSectionFunction>(ref enterSectionHandler, updated, previous);
 				}
-				while (enterSectionFunction != enterSectionFunction2);
+				while (enterSectionFunction != previous);
 			}
 		}
 
@@ -298,26 +298,26 @@ namespace Ixtarex.Engine
 			add
 			{
 				EnterSectionFunction enterSectionFunction = exitSectionHandler;
-				EnterSectionFunction enterSectionFunction2;
+				EnterSectionFunction previous;
 				do
 				{
-					enterSectionFunction2 = enterSectionFunction;
-					EnterSectionFunction value2 = (EnterSectionFunction)Delegate.Combine(enterSectionFunction2, value);
-					enterSectionFunction = System.Threading.Interlocked.CompareExchange<EnterSectionFunction>(ref exitSectionHandler, value2, enterSectionFunction2);
+					previous = enterSectionFunction;
+					EnterSectionFunction updated = (EnterSectionFunction)Delegate.Combine(previous, value);
+					enterSectionFunction = System.Threading.Interlocked.CompareExchange<EnterSectionFunction>(ref exitSectionHandler, updated, previous);
 				}
-				while (enterSectionFunction != enterSectionFunction2);
+				while (enterSectionFunction != previous);
 			}
 			remove
 			{
 				EnterSectionFunction enterSectionFunction = exitSectionHandler;
-				EnterSectionFunction enterSectionFunction2;
+				EnterSectionFunction previous;
 				do
 				{
-					enterSectionFunction2 = enterSectionFunction;
-					EnterSectionFunction value2 = (EnterSectionFunction)Delegate.Remove(enterSectionFunction2, value);
-					enterSectionFunction = System.Threading.Interlocked.CompareExchange<EnterSectionFunction>(ref exitSectionHandler, value2, enterSectionFunction2);
+					previous = enterSectionFunction;
+					EnterSectionFunction updated = (EnterSectionFunction)Delegate.Remove(previous, value);
+					enterSectionFunction = System.Threading.Interlocked.CompareExchange<EnterSectionFunction>(ref exitSectionHandler, updated, previous);
 				}
-				while (enterSectionFunction != enterSectionFunction2);
+				while (enterSectionFunction != previous);
 			}
 		}
 
@@ -335,26 +335,26 @@ namespace Ixtarex.Engine
 			add
 			{
 				Action<JsonValue> action = redirectionHandler;
-				Action<JsonValue> action2;
+				Action<JsonValue> previous;
 				do
 				{
-					action2 = action;
-					Action<JsonValue> value2 = (Action<JsonValue>)Delegate.Combine(action2, value);
-					action = System.Threading.Interlocked.CompareExchange<Action<JsonValue>>(ref redirectionHandler, value2, action2);
+					previous = action;
+					Action<JsonValue> updated = (Action<JsonValue>)Delegate.Combine(previous, value);
+					action = System.Threading.Interlocked.CompareExchange<Action<JsonValue>>(ref redirectionHandler, updated, previous);
 				}
-				while (action != action2);
+				while (action != previous);
 			}
 			remove
 			{
 				Action<JsonValue> action = redirectionHandler;
-				Action<JsonValue> action2;
+				Action<JsonValue> previous;
 				do
 				{
-					action2 = action;
-					Action<JsonValue> value2 = (Action<JsonValue>)Delegate.Remove(action2, value);
-					action = System.Threading.Interlocked.CompareExchange<Action<JsonValue>>(ref redirectionHandler, value2, action2);
+					previous = action;
+					Action<JsonValue> updated = (Action<JsonValue>)Delegate.Remove(previous, value);
+					action = System.Threading.Interlocked.CompareExchange<Action<JsonValue>>(ref redirectionHandler, updated, previous);
 				}
-				while (action != action2);
+				while (action != previous);
 			}
 		}
 
@@ -364,26 +364,26 @@ namespace Ixtarex.Engine
 			add
 			{
 				Action action = mustRefreshConfigHandler;
-				Action action2;
+				Action previous;
 				do
 				{
-					action2 = action;
-					Action value2 = (Action)Delegate.Combine(action2, value);
-					action = System.Threading.Interlocked.CompareExchange<Action>(ref mustRefreshConfigHandler, value2, action2);
+					previous = action;
+					Action updated = (Action)Delegate.Combine(previous, value);
+					action = System.Threading.Interlocked.CompareExchange<Action>(ref mustRefreshConfigHandler, updated, previous);
 				}
-				while (action != action2);
+				while (action != previous);
 			}
 			remove
 			{
 				Action action = mustRefreshConfigHandler;
-				Action action2;
+				Action previous;
 				do
 				{
-					action2 = action;
-					Action value2 = (Action)Delegate.Remove(action2, value);
-					action = System.Threading.Interlocked.CompareExchange<Action>(ref mustRefreshConfigHandler, value2, action2);
+					previous = action;
+					Action updated = (Action)Delegate.Remove(previous, value);
+					action = System.Threading.Interlocked.CompareExchange<Action>(ref mustRefreshConfigHandler, updated, previous);
 				}
-				while (action != action2);
+				while (action != previous);
 			}
 		}
 		[DoNotSerialize]
@@ -1770,26 +1770,26 @@ namespace Ixtarex.Engine
 			add
 			{
 				Action action = disposingHandler;
-				Action action2;
+				Action previous;
 				do
 				{
-					action2 = action;
-					Action value2 = (Action)Delegate.Combine(action2, value);
-					action = System.Threading.Interlocked.CompareExchange<Action>(ref disposingHandler, value2, action2);
+					previous = action;
+					Action updated = (Action)Delegate.Combine(previous, value);
+					action = System.Threading.Interlocked.CompareExchange<Action>(ref disposingHandler, updated, previous);
 				}
-				while (action != action2);
+				while (action != previous);
 			}
 			remove
 			{
 				Action action = disposingHandler;
-				Action action2;
+				Action previous;
 				do
 				{
-					action2 = action;
-					Action value2 = (Action)Delegate.Remove(action2, value);
-					action = System.Threading.Interlocked.CompareExchange<Action>(ref disposingHandler, value2, action2);
+					previous = action;
+					Action updated = (Action)Delegate.Remove(previous, value);
+					action = System.Threading.Interlocked.CompareExchange<Action>(ref disposingHandler, updated, previous);
 				}
-				while (action != action2);
+				while (action != previous);
 			}
 		}
 

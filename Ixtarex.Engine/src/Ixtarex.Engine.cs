@@ -214,9 +214,9 @@ namespace Ixtarex.Engine {
                 handler = this.disposingHandler;
                 do {
                     previous = handler;
-                    System.Action handler2;
-                    handler2 = ((System.Action)(System.Delegate.Combine(previous, value)));
-                    handler = System.Threading.Interlocked.CompareExchange(ref this.disposingHandler, handler2, previous);
+                    System.Action updated;
+                    updated = ((System.Action)(System.Delegate.Combine(previous, value)));
+                    handler = System.Threading.Interlocked.CompareExchange(ref this.disposingHandler, updated, previous);
                 }
                 while ((handler != previous));
             }
@@ -226,9 +226,9 @@ namespace Ixtarex.Engine {
                 handler = this.disposingHandler;
                 do {
                     previous = handler;
-                    System.Action handler2;
-                    handler2 = ((System.Action)(System.Delegate.Remove(previous, value)));
-                    handler = System.Threading.Interlocked.CompareExchange(ref this.disposingHandler, handler2, previous);
+                    System.Action updated;
+                    updated = ((System.Action)(System.Delegate.Remove(previous, value)));
+                    handler = System.Threading.Interlocked.CompareExchange(ref this.disposingHandler, updated, previous);
                 }
                 while ((handler != previous));
             }
@@ -569,9 +569,9 @@ namespace Ixtarex.Engine {
                 handler = this.disposingHandler;
                 do {
                     previous = handler;
-                    System.Action handler2;
-                    handler2 = ((System.Action)(System.Delegate.Combine(previous, value)));
-                    handler = System.Threading.Interlocked.CompareExchange(ref this.disposingHandler, handler2, previous);
+                    System.Action updated;
+                    updated = ((System.Action)(System.Delegate.Combine(previous, value)));
+                    handler = System.Threading.Interlocked.CompareExchange(ref this.disposingHandler, updated, previous);
                 }
                 while ((handler != previous));
             }
@@ -581,9 +581,9 @@ namespace Ixtarex.Engine {
                 handler = this.disposingHandler;
                 do {
                     previous = handler;
-                    System.Action handler2;
-                    handler2 = ((System.Action)(System.Delegate.Remove(previous, value)));
-                    handler = System.Threading.Interlocked.CompareExchange(ref this.disposingHandler, handler2, previous);
+                    System.Action updated;
+                    updated = ((System.Action)(System.Delegate.Remove(previous, value)));
+                    handler = System.Threading.Interlocked.CompareExchange(ref this.disposingHandler, updated, previous);
                 }
                 while ((handler != previous));
             }

@@ -80,23 +80,23 @@ namespace Ixtarex.Engine
         {
             add
             {
-                Action comparand, value2;
+                Action comparand, updated;
                 var d = disposingHandlers;
                 do {
                     comparand = d;
-                    value2 = comparand + value;
-                    d = System.Threading.Interlocked.CompareExchange(ref disposingHandlers, value2, comparand);
+                    updated = comparand + value;
+                    d = System.Threading.Interlocked.CompareExchange(ref disposingHandlers, updated, comparand);
                 } while((object)d != (object)comparand);
             }
 
             remove
             {
-                Action comparand, value2;
+                Action comparand, updated;
                 var d = disposingHandlers;
                 do {
                     comparand = d;
-                    value2 = comparand - value;
-                    d = System.Threading.Interlocked.CompareExchange(ref disposingHandlers, value2, comparand);
+                    updated = comparand - value;
+                    d = System.Threading.Interlocked.CompareExchange(ref disposingHandlers, updated, comparand);
                 } while((object)d != (object)comparand);
             }
         }
