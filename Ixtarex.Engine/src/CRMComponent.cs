@@ -739,8 +739,8 @@ namespace Ixtarex.Engine
 						string[] splits = tag.Split(new string[] { "_" + type + "_" }, StringSplitOptions.None);
 						if (splits.Length > 1)
 						{
-							CRMCampaignInfo value2 = new CRMCampaignInfo(splits[0], splits[1]);
-							campaignNames[type] = value2;
+							CRMCampaignInfo campaignInfo = new CRMCampaignInfo(splits[0], splits[1]);
+							campaignNames[type] = campaignInfo;
 						}
 					}
 				}
@@ -1725,8 +1725,8 @@ namespace Ixtarex.Engine
 			// The native string is copied into a managed string before DestroyNativeString frees
 			// it, so the order of these steps matters.
 			IntPtr str = Scene.CRM.GetIAPSection();
-			string text2 = MoreMarshal.NativeStringToString(str);
-			text = text + "IAP : " + text2;
+			string iapSection = MoreMarshal.NativeStringToString(str);
+			text = text + "IAP : " + iapSection;
 			MoreMarshal.DestroyNativeString(str);
 			return text;
 		}

@@ -224,15 +224,15 @@ namespace Ixtarex.Engine
 		}
 
 		public static T ForceConvert<T>(object value) {
-			T value2 = default(T);
-			TryConvert<T>(value, ref value2);
-			return value2;
+			T converted = default(T);
+			TryConvert<T>(value, ref converted);
+			return converted;
 		}
 
 		public static object ForceConvert(System.Type T, object value) {
-			object value2 = null;
-			TryConvert(T, value, ref value2);
-			return value2;
+			object converted = null;
+			TryConvert(T, value, ref converted);
+			return converted;
 		}
 
 		private static bool EqualsAfterConvert<T>(object a, T b) {

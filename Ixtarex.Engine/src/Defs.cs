@@ -1080,10 +1080,10 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public JsonValue GetValue(string Key)
 		{
-			Dictionary<string, object> object1;
+			Dictionary<string, object> dictionary;
 			object result;
 			
-			if(TryGetValue<Dictionary<string, object>>(out object1) && object1.TryGetValue(Key, out result))
+			if(TryGetValue<Dictionary<string, object>>(out dictionary) && dictionary.TryGetValue(Key, out result))
 				return new JsonValue(result);
 			
 			// Missing keys and non-object values return the shared Empty instance. Has relies on a
@@ -1096,10 +1096,10 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public Dictionary<string, object>.KeyCollection Keys()
 		{
-			Dictionary<string, object> object1;
+			Dictionary<string, object> dictionary;
 			
-			if(TryGetValue<Dictionary<string, object>>(out object1))
-				return object1.Keys;
+			if(TryGetValue<Dictionary<string, object>>(out dictionary))
+				return dictionary.Keys;
 			
 			// Returns null rather than an empty collection when this is not a JSON object.
 			return null;
@@ -1110,11 +1110,11 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public bool HasKeyContain(string expression)
 		{
-			Dictionary<string, object> object1;
-			if (TryGetValue<Dictionary<string, object>>(out object1))
+			Dictionary<string, object> dictionary;
+			if (TryGetValue<Dictionary<string, object>>(out dictionary))
 			{
 				// string.Contains is an ordinal, case-sensitive substring test.
-				if(object1.Keys.FirstOrDefault(X => X.Contains(expression)) != null)
+				if(dictionary.Keys.FirstOrDefault(X => X.Contains(expression)) != null)
 				{
 					return true;
 				}
@@ -1150,15 +1150,15 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public JsonValue GetValueAtIndex(int index)
 		{
-			Dictionary<string, object> object1;
+			Dictionary<string, object> dictionary;
 			
-			if(TryGetValue<Dictionary<string, object>>(out object1))
-				return new JsonValue(object1.ElementAt(index).Value);
+			if(TryGetValue<Dictionary<string, object>>(out dictionary))
+				return new JsonValue(dictionary.ElementAt(index).Value);
 			
-			Array array1;
+			Array array;
 			
-			if(TryGetValue<Array>(out array1))
-				return new JsonValue(array1.GetValue(index));
+			if(TryGetValue<Array>(out array))
+				return new JsonValue(array.GetValue(index));
 			
 			return Empty;
 		}
@@ -1168,10 +1168,10 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public void SetValueAtIndex(int index, JsonValue value)
 		{
-			Array array1;
-			if(TryGetValue<Array>(out array1))
+			Array array;
+			if(TryGetValue<Array>(out array))
 			{
-				array1.SetValue(value.jsonObject, index);
+				array.SetValue(value.jsonObject, index);
 				ResetInternalStrings();
 			}
 			else
@@ -1196,10 +1196,10 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public void Add(JsonValue value)
 		{
-			Array array1;
-			if(TryGetValue<Array>(out array1))
+			Array array;
+			if(TryGetValue<Array>(out array))
 			{
-				List<object> list = array1.Cast<object>().ToList();
+				List<object> list = array.Cast<object>().ToList();
 				list.Add(value != null ? value.jsonObject : null);
 				// Only this wrapper is rebound to a new object[]. A parent dictionary or array
 				// that holds the old array keeps the old contents. Null entries already in the
@@ -1216,10 +1216,10 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public void Add(object value)
 		{
-			Array array1;
-			if(TryGetValue<Array>(out array1))
+			Array array;
+			if(TryGetValue<Array>(out array))
 			{
-				List<object> list = array1.Cast<object>().ToList();
+				List<object> list = array.Cast<object>().ToList();
 				list.Add(value);
 				jsonObject = list.ToArray();
 				ResetInternalStrings();

@@ -1354,8 +1354,8 @@ namespace Ixtarex.Engine
 						}
 
 						// call native SceneNode handling AFTER our cache is up-to-date (otherwise scene nodes raise change events with outdated parent status)
-						IntPtr arg1 = parent != null ? parent.self : IntPtr.Zero;
-						OnParentChanged_private(arg1);
+						IntPtr parentHandle = parent != null ? parent.self : IntPtr.Zero;
+						OnParentChanged_private(parentHandle);
 
 						// Lifecycle follows the new parent. Moving under a started parent starts
 						// this object, and moving under an unstarted parent, or to no parent,

@@ -153,9 +153,9 @@ namespace Ixtarex.Engine {
             this.Activate_private();
             // Only meshes active at this moment are updated; meshes activated later are not
             // touched here.
-            foreach (MeshComponent component1 in this.Scene.EnumerateActiveComponents<MeshComponent>()) {
-                if (component1.ReceiveShadow) {
-                    component1.SetTechniqueModifierEnable("ReceiveShadowMap", true);
+            foreach (MeshComponent meshComponent in this.Scene.EnumerateActiveComponents<MeshComponent>()) {
+                if (meshComponent.ReceiveShadow) {
+                    meshComponent.SetTechniqueModifierEnable("ReceiveShadowMap", true);
                 }
             }
             if ((this.Scene.StaticBatchingComponent != null)) {
@@ -168,9 +168,9 @@ namespace Ixtarex.Engine {
         /// </summary>
         public override void OnDeactivate() {
             this.Deactivate_private();
-            foreach (MeshComponent component1 in this.Scene.EnumerateActiveComponents<MeshComponent>()) {
-                if (component1.ReceiveShadow) {
-                    component1.SetTechniqueModifierEnable("ReceiveShadowMap", false);
+            foreach (MeshComponent meshComponent in this.Scene.EnumerateActiveComponents<MeshComponent>()) {
+                if (meshComponent.ReceiveShadow) {
+                    meshComponent.SetTechniqueModifierEnable("ReceiveShadowMap", false);
                 }
             }
             if ((this.Scene.StaticBatchingComponent != null)) {

@@ -313,7 +313,7 @@ namespace Ixtarex.Engine
 			int currentLength = wordsList[startIndex].Length;
 			int commonsChars = NumberOfCommonStartingChars(input, wordsList[startIndex]);
 			int maxCommonStartingChars = commonsChars;
-			int retIndex2 = startIndex;
+			int bestIndex = startIndex;
 			// check length to avoid accessing non-existing previous index
 			while ((retIndex < wordsList.Count) && (currentLength <= wordsList[retIndex - 1].Length))
 			{
@@ -321,11 +321,11 @@ namespace Ixtarex.Engine
 				if (newCommons > maxCommonStartingChars && newCommons == wordsList[retIndex].Length)
 				{
 					maxCommonStartingChars = newCommons;
-					retIndex2 = retIndex;
+					bestIndex = retIndex;
 				}
 				++retIndex;
 			}
-			return retIndex2;
+			return bestIndex;
 		}
 
 		/// <summary>

@@ -74,10 +74,10 @@ namespace Ixtarex.Engine
 				{
 					// Copied to a local so an unsubscribe between the check and the call can't
 					// make it null.
-					var disposing2 = Disposing;
-					if (disposing2 != null)
+					var handlers = Disposing;
+					if (handlers != null)
 					{
-						disposing2();
+						handlers();
 					}
 				}
 				

@@ -154,8 +154,8 @@ namespace Ixtarex.Engine
                 if(disposing) {
                     // Copying to a local before the null check keeps a concurrent unsubscribe from
                     // nulling the field between check and call.
-                    var disposing2 = disposingHandlers;
-                    if(disposing2 != null) disposing2();
+                    var handlers = disposingHandlers;
+                    if(handlers != null) handlers();
                 }
 
                 CloseHandle();

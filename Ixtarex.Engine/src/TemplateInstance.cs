@@ -595,8 +595,8 @@ namespace Ixtarex.Engine
                 if (inTemplateProp == null && Template.GetHierarchyTemplate() != null)
                 {
                     Template.GameObjectRef goRef = Template.GetHierarchyTemplate().FindBaseGameObjectRef(ObjectRefs[go].RidFromThisTemplate);
-                    var prop2 = goRef.Properties.First(x => x.PropertyName == path.Property.Name);
-                    inTemplateProp = prop2;
+                    var baseProp = goRef.Properties.First(x => x.PropertyName == path.Property.Name);
+                    inTemplateProp = baseProp;
                 }
                 
                 if (inTemplateProp != null)
@@ -654,8 +654,8 @@ namespace Ixtarex.Engine
                 var inTemplateProp = ComponentRefs[c].Ref.Properties.FirstOrDefault(x => x.PropertyName == path.Property.Name);
                 if (inTemplateProp == null && Template.GetHierarchyTemplate() != null)
                 {
-                    var prop2 = Template.GetHierarchyTemplate().FindBaseComponentRef(ComponentRefs[c].RidFromThisTemplate).Properties.First(x => x.PropertyName == path.Property.Name);
-                    inTemplateProp = prop2;
+                    var baseProp = Template.GetHierarchyTemplate().FindBaseComponentRef(ComponentRefs[c].RidFromThisTemplate).Properties.First(x => x.PropertyName == path.Property.Name);
+                    inTemplateProp = baseProp;
                 }
                 
                 if (inTemplateProp != null)
@@ -718,28 +718,28 @@ namespace Ixtarex.Engine
                 }
                 else if (value != null && value is GameObject)
                 {
-                    var go1 = value as GameObject;
-                    if (ObjectRefs.ContainsKey(go1))
+                    var gameObject = value as GameObject;
+                    if (ObjectRefs.ContainsKey(gameObject))
                     {
-                        return go1;
+                        return gameObject;
                     }
                     else
                     {
-                        var rid = go1.TemplateInstance.GetRid(go1);
+                        var rid = gameObject.TemplateInstance.GetRid(gameObject);
                         var go = ObjectRefs.FirstOrDefault(x => x.Value.RidFromThisTemplate == rid);
                         return go.Key;
                     }
                 }
                 else if (value != null && value is Component)
                 {
-                    var c1 = value as Component;
-                    if (ComponentRefs.ContainsKey(c1))
+                    var component = value as Component;
+                    if (ComponentRefs.ContainsKey(component))
                     {
-                        return c1;
+                        return component;
                     }
                     else
                     {
-                        var rid = c1.TemplateInstance.GetRid(c1);
+                        var rid = component.TemplateInstance.GetRid(component);
                         var c = ComponentRefs.Where(x => x.Value.RidFromThisTemplate == rid).Select(x => x.Key).FirstOrDefault();
                         return c;
                     }
