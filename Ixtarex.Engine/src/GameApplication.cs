@@ -1222,11 +1222,7 @@ namespace Ixtarex.Engine
 
 		protected int GetPlatformId_private()
 		{
-			Int32 __ret = 0;
-
-			__ret = GameApplication_GetPlatformId_private(((INativeReference)this).Self);
-
-			return __ret;
+			return GameApplication_GetPlatformId_private(((INativeReference)this).Self);
 		}
 		
 
@@ -1249,11 +1245,7 @@ namespace Ixtarex.Engine
 
 		protected int GetReachabilityStatus_private()
 		{
-			Int32 __ret = 0;
-
-			__ret = GameApplication_GetReachabilityStatus_private(((INativeReference)this).Self);
-
-			return __ret;
+			return GameApplication_GetReachabilityStatus_private(((INativeReference)this).Self);
 		}
 		
 

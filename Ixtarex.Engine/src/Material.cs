@@ -357,7 +357,7 @@ namespace Ixtarex.Engine
         protected static unsafe void SetValueVector3_private(IntPtr material, int id, Vector3 value) { System.IntPtr unmanaged_value = (System.IntPtr)(void*)(&value); Material_SetValueVector3_private(material, id, unmanaged_value); }
         protected static unsafe void SetValueColor_private(IntPtr material, int id, Color value) { System.IntPtr unmanaged_value = (System.IntPtr)(void*)(&value); Material_SetValueColor_private(material, id, unmanaged_value); }
         protected static void SetValueColor32_private(IntPtr material, int id, Color32 value) { Material_SetValueColor32_private(material, id, value); }
-        protected static float GetValueFloat_private(IntPtr material, int id) { float __ret = (float)0; __ret = Material_GetValueFloat_private(material, id); return __ret; }
+        protected static float GetValueFloat_private(IntPtr material, int id) { return Material_GetValueFloat_private(material, id); }
         /// <summary>
         /// Native code writes the result into the local struct through its address, and the filled
         /// copy is returned.
@@ -365,17 +365,17 @@ namespace Ixtarex.Engine
         protected static unsafe Vector2 GetValueVector2_private(IntPtr material, int id) { Vector2 __ret = new Vector2(); System.IntPtr unmanaged_ret = (System.IntPtr)(void*)(&__ret); Material_GetValueVector2_private(material, id, unmanaged_ret); return __ret; }
         protected static unsafe Vector3 GetValueVector3_private(IntPtr material, int id) { Vector3 __ret = new Vector3(); System.IntPtr unmanaged_ret = (System.IntPtr)(void*)(&__ret); Material_GetValueVector3_private(material, id, unmanaged_ret); return __ret; }
         protected static unsafe Color GetValueColor_private(IntPtr material, int id) { Color __ret = new Color(); System.IntPtr unmanaged_ret = (System.IntPtr)(void*)(&__ret); Material_GetValueColor_private(material, id, unmanaged_ret); return __ret; }
-        protected static Color32 GetValueColor32_private(IntPtr material, int id) { Color32 __ret = new Color32(); __ret = Material_GetValueColor32_private(material, id); return __ret; }
+        protected static Color32 GetValueColor32_private(IntPtr material, int id) { return Material_GetValueColor32_private(material, id); }
         protected static void SetValueTexture_private(IntPtr material, int id, IntPtr texture) { Material_SetValueTexture_private(material, id, texture); }
-        protected static IntPtr GetValueTexture_private(IntPtr material, int id) { System.IntPtr __ret = new System.IntPtr(); __ret = Material_GetValueTexture_private(material, id); return __ret; }
+        protected static IntPtr GetValueTexture_private(IntPtr material, int id) { return Material_GetValueTexture_private(material, id); }
         protected static void Release_private(IntPtr material) { Material_Release_private(material); }
-        protected static int GetParameterId_private(IntPtr material, string name) { int __ret = 0; __ret = Material_GetParameterId_private(material, name); return __ret; }
-        protected static IntPtr CreateDefaultMaterial_private(glitch.video.E_MATERIAL_TYPE materialType) { System.IntPtr __ret = new System.IntPtr(); __ret = Material_CreateDefaultMaterial_private(materialType); return __ret; }
-        protected static IntPtr CreateMaterialFromFile_private(string fileName, string effectName, string techniqueName, bool forceReload) { System.IntPtr __ret = new System.IntPtr(); __ret = Material_CreateMaterialFromFile_private(fileName, effectName, techniqueName, forceReload); return __ret; }
+        protected static int GetParameterId_private(IntPtr material, string name) { return Material_GetParameterId_private(material, name); }
+        protected static IntPtr CreateDefaultMaterial_private(glitch.video.E_MATERIAL_TYPE materialType) { return Material_CreateDefaultMaterial_private(materialType); }
+        protected static IntPtr CreateMaterialFromFile_private(string fileName, string effectName, string techniqueName, bool forceReload) { return Material_CreateMaterialFromFile_private(fileName, effectName, techniqueName, forceReload); }
         /// <summary>
         /// The returned native string is copied as ANSI. The pointer itself is never freed here.
         /// </summary>
-        protected static string GetMaterialShaders_private(string fileName, string effectName) { string __ret = null; __ret = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(Material_GetMaterialShaders_private(fileName, effectName)); return __ret; }
+        protected static string GetMaterialShaders_private(string fileName, string effectName) { return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(Material_GetMaterialShaders_private(fileName, effectName)); }
     }
 
     /// <summary>
@@ -485,7 +485,7 @@ namespace Ixtarex.Engine
         /// constructor body has run.
         /// </summary>
         protected virtual void ConstructNative(System.IntPtr glitchMaterial) { InitSelf(NativeMaterial_Construct(glitchMaterial)); }
-        public int GetParameterID(string name) { int __ret = 0; __ret = NativeMaterial_GetParameterID(((INativeReference)this).Self, name); return __ret; }
+        public int GetParameterID(string name) { return NativeMaterial_GetParameterID(((INativeReference)this).Self, name); }
         public void SetParameterValue(int parameterID, int value) { NativeMaterial_SetParameterValue(((INativeReference)this).Self, parameterID, value); }
         public void SetParameterValue(int parameterID, float value) { NativeMaterial_SetParameterValue0(((INativeReference)this).Self, parameterID, value); }
         /// <summary>
@@ -496,7 +496,7 @@ namespace Ixtarex.Engine
         /// <summary>
         /// Returns a raw handle. The caller owns it and has to wrap or release it.
         /// </summary>
-        public IntPtr Clone() { System.IntPtr __ret = new System.IntPtr(); __ret = NativeMaterial_Clone(((INativeReference)this).Self); return __ret; }
+        public IntPtr Clone() { return NativeMaterial_Clone(((INativeReference)this).Self); }
 
         public string DebugName
         {

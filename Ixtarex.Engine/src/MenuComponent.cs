@@ -910,37 +910,25 @@ namespace Ixtarex.Engine
         
         protected bool OverrideNativeFunction_private(string packageName, string className, string funcName, int delegateHandle)
         {
-            bool __ret = false;
-            __ret = MenuComponent_OverrideNativeFunction_private(((INativeReference)this).Self, packageName, className, funcName, delegateHandle)
-            ;
-            return __ret;
+            return MenuComponent_OverrideNativeFunction_private(((INativeReference)this).Self, packageName, className, funcName, delegateHandle);
         }
 
         
         protected bool AddEventListener_private(string eventName, int delegateHandle)
         {
-            bool __ret = false;
-            __ret = MenuComponent_AddEventListener_private(((INativeReference)this).Self, eventName, delegateHandle)
-            ;
-            return __ret;
+            return MenuComponent_AddEventListener_private(((INativeReference)this).Self, eventName, delegateHandle);
         }
 
         
         protected bool RemoveEventListener_private(string eventName)
         {
-            bool __ret = false;
-            __ret = MenuComponent_RemoveEventListener_private(((INativeReference)this).Self, eventName)
-            ;
-            return __ret;
+            return MenuComponent_RemoveEventListener_private(((INativeReference)this).Self, eventName);
         }
 
         
         protected IntPtr InvokeStaticMethod_private(string packageName, string className, string methodName, IntPtr args)
         {
-            IntPtr __ret = default(IntPtr);
-            __ret = MenuComponent_InvokeStaticMethod_private(((INativeReference)this).Self, packageName, className, methodName, args)
-            ;
-            return __ret;
+            return MenuComponent_InvokeStaticMethod_private(((INativeReference)this).Self, packageName, className, methodName, args);
         }
 
         
@@ -948,8 +936,7 @@ namespace Ixtarex.Engine
         {
             get
             {
-                bool __ret = MenuComponent_GetLoaded(((INativeReference)this).Self);
-                return __ret;
+                return MenuComponent_GetLoaded(((INativeReference)this).Self);
             }
         }
         
@@ -969,8 +956,7 @@ namespace Ixtarex.Engine
         {
             get
             {
-                int __ret = MenuComponent_GetRenderPriority(((INativeReference)this).Self);
-                return __ret;
+                return MenuComponent_GetRenderPriority(((INativeReference)this).Self);
             }
             set
             {

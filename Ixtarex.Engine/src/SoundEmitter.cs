@@ -273,9 +273,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public bool IsPlaying()
 		{
-			bool __ret = default(bool);
-			__ret = SoundEmitter_IsPlaying(((INativeReference)this).Self);
-			return __ret;
+			return SoundEmitter_IsPlaying(((INativeReference)this).Self);
 		}
 		public unsafe void SetPosition(Vector3 position)
 		{
@@ -288,9 +286,7 @@ namespace Ixtarex.Engine
 		}
 		public bool IsValid()
 		{
-			bool __ret = default(bool);
-			__ret = SoundEmitter_IsValid(((INativeReference)this).Self);
-			return __ret;
+			return SoundEmitter_IsValid(((INativeReference)this).Self);
 		}
 	}
 }

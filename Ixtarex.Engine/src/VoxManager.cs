@@ -219,9 +219,7 @@ namespace Ixtarex.Engine
 			// The address points at this method's by-value copy of position, so it is only valid
 			// during the native call.
 			var IntPtr_position = (IntPtr)(void*)&position;
-			bool __ret = default(bool);
-			__ret = VoxManager_PlaySound_private(label, IntPtr_position, refDistance, maxDistance, group, debugStr);
-			return __ret;
+			return VoxManager_PlaySound_private(label, IntPtr_position, refDistance, maxDistance, group, debugStr);
 		}
 		/// <summary>
 		/// All three vectors are passed by address to stack copies that stay valid only for the
@@ -251,9 +249,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static bool PlayInteractiveMusic(string label, string state)
 		{
-			bool __ret = default(bool);
-			__ret = VoxManager_PlayInteractiveMusic(label, state);
-			return __ret;
+			return VoxManager_PlayInteractiveMusic(label, state);
 		}
 		public static void SetInteractiveMusicState(string state)
 		{
@@ -262,16 +258,12 @@ namespace Ixtarex.Engine
 
 		protected static bool LoadPack_private(string packName)
 		{
-			bool __ret = default(bool);
-			__ret = VoxManager_LoadPack_private(packName);
-			return __ret;
+			return VoxManager_LoadPack_private(packName);
 		}
 
 		protected static bool UnloadPack_private(string packName)
 		{
-			bool __ret = default(bool);
-			__ret = VoxManager_UnloadPack_private(packName);
-			return __ret;
+			return VoxManager_UnloadPack_private(packName);
 		}
 		protected static void SetGroupVolume_private(string label, float volume, float fadeTime)
 		{
@@ -294,18 +286,14 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static bool SetGroupSnapshot(string name)
 		{
-			bool __ret = default(bool);
-			__ret = VoxManager_SetGroupSnapshot(name);
-			return __ret;
+			return VoxManager_SetGroupSnapshot(name);
 		}
 		/// <summary>
 		/// Returns the native result for resetting the named snapshot.
 		/// </summary>
 		public static bool ResetGroupSnapshot(string name)
 		{
-			bool __ret = default(bool);
-			__ret = VoxManager_ResetGroupSnapshot(name);
-			return __ret;
+			return VoxManager_ResetGroupSnapshot(name);
 		}
 	}
 	
