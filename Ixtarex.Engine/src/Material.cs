@@ -43,7 +43,7 @@ namespace Ixtarex.Engine
             public void SetValue(Color value) { }
             public void SetValue(Color32 value) { }
             public void SetValue(Texture value) { }
-            public float GetFloat() { return (float)0; }
+            public float GetFloat() { return 0f; }
             public Vector2 GetVector2() { return new Vector2(); }
             public Vector3 GetVector3() { return new Vector3(); }
             public Color GetColor() { return new Color(); }

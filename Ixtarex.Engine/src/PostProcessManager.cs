@@ -9,7 +9,7 @@ namespace Ixtarex.Engine
     public class PostProcessManager : IDisposable
     {
         private const int targetsCount = 2;
-        private static int updtCount = (int)0;
+        private static int updtCount = 0;
 
         private bool began;
 
