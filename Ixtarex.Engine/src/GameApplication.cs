@@ -52,7 +52,7 @@ namespace Ixtarex.Engine
             /// An explicit LocalPort wins. Otherwise the local PvP server and the normal server use
             /// two fixed default ports.
             /// </summary>
-            public int Port { get { return LocalPort != null ? LocalPort.Value : (LocalPVPServer ? 51737 : 51736); } }
+            public int Port { get { return LocalPort != null ? LocalPort.Value : (LocalPVPServer ? ServerManager.DefaultPVPLocalPort : ServerManager.DefaultLocalPort); } }
 
             public bool Tunneling;
             public String LocalServerIp;

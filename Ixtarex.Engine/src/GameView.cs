@@ -109,7 +109,7 @@ public class GameView: IDisposable, INativeReference {
         return ret;
     } }
 
-   public PhysicsComponent.SceneCollisionResult CollideSceneWithScreenPos(Vector2 screenPos, int layerMask = -1)
+   public PhysicsComponent.SceneCollisionResult CollideSceneWithScreenPos(Vector2 screenPos, int layerMask = PhysicsComponent.AllLayersMask)
     {
         // A layerMask of -1 has every bit set and tests all layers. Unlike Render, this path needs
         // a non-null application and scene.

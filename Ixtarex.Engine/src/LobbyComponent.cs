@@ -469,7 +469,7 @@ namespace Ixtarex.Engine
                 {
                     roomInfo["controller_host"] = new JsonValue(GameApplication.Instance.Args.LocalPVPServerIP);
                 }
-                roomInfo["controller_port"] = new JsonValue(51737);
+                roomInfo["controller_port"] = new JsonValue(ServerManager.DefaultPVPLocalPort);
             }
             else
             {

@@ -57,12 +57,12 @@ namespace Ixtarex.Engine
 			public bool Collided { get { return CollisionResult.Collided; } }
 		}
 
-		public static SceneCollisionResult CollideObjectWithLine(GameObject root, Line3 line, int layerMask = -1)
+		public static SceneCollisionResult CollideObjectWithLine(GameObject root, Line3 line, int layerMask = AllLayersMask)
 		{
 			IEnumerable<ICollider> colliders = root.AllActiveComponents.OfType<ICollider>();
             return CollideObjectsWithLine(colliders, line, layerMask);
         }
-		public static SceneCollisionResult CollideObjectsWithLine(IEnumerable<ICollider> colliders, Line3 line, int layerMask = -1)
+		public static SceneCollisionResult CollideObjectsWithLine(IEnumerable<ICollider> colliders, Line3 line, int layerMask = AllLayersMask)
 		{
             var sceneResult = new SceneCollisionResult();
 			
@@ -125,7 +125,7 @@ namespace Ixtarex.Engine
 			return sceneResult;
 		}
 
-		public static IEnumerable<SceneCollisionResult> CollideAllObjectWithLine(GameObject root, Line3 line, int layerMask = -1)
+		public static IEnumerable<SceneCollisionResult> CollideAllObjectWithLine(GameObject root, Line3 line, int layerMask = AllLayersMask)
 		{
 			IEnumerable<ICollider> colliders = root.AllActiveComponents.OfType<ICollider>();
 			return CollideAllObjectsWithLine(colliders, line, layerMask);

@@ -708,7 +708,7 @@ namespace Ixtarex.Engine
 			{
 				// Runs even on failure so Root never stays uncreated and CurrentLoadingArguments
 				// is always cleared.
-				Root.FinishCreate(ChildProgress.FromParent(progress, progressAfterLoadTemplate, 1 - progressAfterLoadTemplate));
+				Root.FinishCreate(ChildProgress.FromParent(progress, progressAfterLoadTemplate, progressAfterFinishCreate - progressAfterLoadTemplate));
 				CurrentLoadingArguments = null;
 			}
 		}
@@ -1693,13 +1693,13 @@ namespace Ixtarex.Engine
 		}
 
 		#region Collision functions
-		public PhysicsComponent.SceneCollisionResult CollideWithLine(Line3 line, int layerMask = -1)
+		public PhysicsComponent.SceneCollisionResult CollideWithLine(Line3 line, int layerMask = PhysicsComponent.AllLayersMask)
 		{
 			IEnumerable<ICollider> colliders = EnumerateActiveComponents<ICollider>();
 			return PhysicsComponent.CollideObjectsWithLine(colliders, line, layerMask);
 		}
 
-		public PhysicsComponent.SceneCollisionResult CollideWithLine(Line3 line, float maxDist, int layerMask = -1)
+		public PhysicsComponent.SceneCollisionResult CollideWithLine(Line3 line, float maxDist, int layerMask = PhysicsComponent.AllLayersMask)
 		{
 			Vector3 direction = line.End - line.Start;
 			float maxProjection = maxDist * (float)Math.Sqrt(direction.Dot(direction));
@@ -1726,7 +1726,7 @@ namespace Ixtarex.Engine
 			return PhysicsComponent.CollideAllObjectsWithLine(colliders, line, layerMask);
 		}
 
-		public PhysicsComponent.SceneCollisionResult LineIntersectCenterWeighted(Line3 line, int layerMask = -1)
+		public PhysicsComponent.SceneCollisionResult LineIntersectCenterWeighted(Line3 line, int layerMask = PhysicsComponent.AllLayersMask)
 		{
 			IEnumerable<ICollider> colliders = EnumerateActiveComponents<ICollider>();
 			return PhysicsComponent.LineIntersectCenterWeighted(colliders, line, layerMask);

@@ -1120,7 +1120,7 @@ namespace Ixtarex.Engine
 
 		private void RoomServer_ClientDisconnected(object sender, RoomClient client)
 		{
-			if (client.PeerId != -2)
+			if (client.PeerId != RoomClient.InvalidPeerId)
 				network.Disconnect(client.PeerId);
 
             if (Scene.RoomServer.RoomCurrentType == RoomServerComponent.RoomType.PVPDuelRoom)
