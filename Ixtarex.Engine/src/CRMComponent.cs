@@ -501,7 +501,7 @@ namespace Ixtarex.Engine
 			// next eligible tick, and launch uses 15.
 			if (ConfigExpired == false && PointCutsEnabled && IsCRMReady && delayedPointcuts.Any())
 			{
-				bool flag = false;
+				bool firedAny = false;
 				for (int i = 0; i < delayedPointcuts.Count; i++)
 				{
 					var x = delayedPointcuts[i];
@@ -511,7 +511,7 @@ namespace Ixtarex.Engine
 					{
 						PointCut(delayedPointcuts[i].Location, delayedPointcuts[i].Data);
 						delayedPointcuts.RemoveAt(i);
-						flag = true;
+						firedAny = true;
 						// Steps back after RemoveAt so the element that shifted into slot i is not
 						// skipped.
 						--i;
@@ -520,7 +520,7 @@ namespace Ixtarex.Engine
 
 				// Clients send an empty command after firing point cuts, so the fired state passes
 				// through the command path.
-				if (!Scene.IsServer() && flag)
+				if (!Scene.IsServer() && firedAny)
 				{
 					DummyCRMRPC();
 				}
@@ -843,7 +843,7 @@ namespace Ixtarex.Engine
 		{
 			// Only the first condition group named after this location that passes counts. A group
 			// with no conditions matches on the name alone.
-			bool flag = false;
+			bool matched = false;
 			if (pointCutAction.conditions.Count > 0)
 			{
 				foreach (PointCutActionConditions c in from X in pointCutAction.conditions
@@ -856,16 +856,16 @@ namespace Ixtarex.Engine
 						{
 							continue;
 						}
-						flag = true;
+						matched = true;
 					}
 					else
 					{
-						flag = true;
+						matched = true;
 					}
 					break;
 				}
 			}
-			if (!flag)
+			if (!matched)
 			{
 				return false;
 			}
@@ -1274,10 +1274,10 @@ namespace Ixtarex.Engine
 		public void PointCut(string location, object locationValue)
 		{
 			// Nothing is triggered if serialization returns null.
-			string text = JsonWriter.Serialize(locationValue);
-			if (text != null)
+			string json = JsonWriter.Serialize(locationValue);
+			if (json != null)
 			{
-				PointCut(location, text);
+				PointCut(location, json);
 			}
 		}
 
@@ -1721,14 +1721,14 @@ namespace Ixtarex.Engine
 
 		public string GetCRMInfos()
 		{
-			string text = "Ready " + IsCRMReady_private() + "\n";
+			string infos = "Ready " + IsCRMReady_private() + "\n";
 			// The native string is copied into a managed string before DestroyNativeString frees
 			// it, so the order of these steps matters.
-			IntPtr str = Scene.CRM.GetIAPSection();
-			string iapSection = MoreMarshal.NativeStringToString(str);
-			text = text + "IAP : " + iapSection;
-			MoreMarshal.DestroyNativeString(str);
-			return text;
+			IntPtr nativeIapSection = Scene.CRM.GetIAPSection();
+			string iapSection = MoreMarshal.NativeStringToString(nativeIapSection);
+			infos = infos + "IAP : " + iapSection;
+			MoreMarshal.DestroyNativeString(nativeIapSection);
+			return infos;
 		}
 
 		/// <summary>

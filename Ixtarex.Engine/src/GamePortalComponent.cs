@@ -73,10 +73,10 @@ namespace Ixtarex.Engine
         /// </summary>
         private static int AssignInstanceId(GamePortalComponent gamePortalComponent)
         {
-            int num = nextInstanceId;
-            instancesIdMap[num] = gamePortalComponent;
+            int id = nextInstanceId;
+            instancesIdMap[id] = gamePortalComponent;
             nextInstanceId++;
-            return num;
+            return id;
         }
 
         private static void UnassignInstanceId(int instanceId)
