@@ -502,11 +502,11 @@ namespace Ixtarex.Engine
 		// The engine expects the DateTime parameters to be epoch-relative (based on the provided Epoch) rather than some other base date
 		public static string GetLocalizedTimespan(DateTime from, DateTime to)
 		{
-			UInt64? from2 = DatetimeToCTime(from);
-			UInt64? to2 = DatetimeToCTime(to);
+			UInt64? fromCTime = DatetimeToCTime(from);
+			UInt64? toCTime = DatetimeToCTime(to);
 			// Returns an empty string when either date is before the epoch.
-			if (from2 != null && to2 != null)
-				return GetLocalizedTimespan_private((UInt64)from2, (UInt64)to2);
+			if (fromCTime != null && toCTime != null)
+				return GetLocalizedTimespan_private((UInt64)fromCTime, (UInt64)toCTime);
 			else
 				return "";
 		}
