@@ -304,19 +304,19 @@ namespace Game
 
                 foreach (var item in DailyRewards.GroupBy(x => x.Message))
                 {
-                    List<Reward> item2 = item.ToList();
-                    if (!item2.Any(x => x.Infos.IsCard))
+                    List<Reward> groupRewards = item.ToList();
+                    if (!groupRewards.Any(x => x.Infos.IsCard))
                     {
                         //------------
                         // Non-Card Reward
                         //------------
-                        if (item2[0].CanStore(Scene) == false)
+                        if (groupRewards[0].CanStore(Scene) == false)
                             continue;
-                        string flashname = item2[0].GetFlashName();
-                        int quantity = item2[0].GetRealQuantityToReward(Scene);
+                        string flashname = groupRewards[0].GetFlashName();
+                        int quantity = groupRewards[0].GetRealQuantityToReward(Scene);
                         // Only the first reward of a non-card group is shown. Card groups sum the
                         // quantities of all their members.
-                        resultRewardArray.Add(new { message = item.Key, type = flashname, quantity = rune.GetBoostedValue(quantity, out isBoosted), rare = item2[0].Infos.IsRare(Scene) });
+                        resultRewardArray.Add(new { message = item.Key, type = flashname, quantity = rune.GetBoostedValue(quantity, out isBoosted), rare = groupRewards[0].Infos.IsRare(Scene) });
                     }
                     else
                     {
@@ -326,29 +326,29 @@ namespace Game
                         CardManagerComponent cardManager = GameplaySceneExtentions.GetGameplay(Scene).GetComponent<CardManagerComponent>();
                         // A group counts as ultimate only when every card in it is ultimate.
                         // Otherwise it is listed with the plain card type and rare false.
-                        int ultimateCount = item2.Count(x => (x.Infos.Infos as CardRewardInfos).IsUltimateCard(Scene));
-                        if (ultimateCount != item2.Count())
+                        int ultimateCount = groupRewards.Count(x => (x.Infos.Infos as CardRewardInfos).IsUltimateCard(Scene));
+                        if (ultimateCount != groupRewards.Count())
                         {
                             String type = "";
 
-                            switch (item2[0].Infos.Category)
+                            switch (groupRewards[0].Infos.Category)
                             {
                                 case RewardInfos.RewardCategory.Card:                             type = "Card";                     break;
                                 case RewardInfos.RewardCategory.VanguardAtkCard: type = "VanguardCardAtk"; break;
                                 case RewardInfos.RewardCategory.VanguardDefCard: type = "VanguardCardDef"; break;
                             }
-                            resultRewardArray.Add(new { message = item.Key, type = type, quantity = rune.GetBoostedValue(item2.Sum(x=>x.GetRealQuantityToReward(Scene)), out isBoosted), rare = false });
+                            resultRewardArray.Add(new { message = item.Key, type = type, quantity = rune.GetBoostedValue(groupRewards.Sum(x=>x.GetRealQuantityToReward(Scene)), out isBoosted), rare = false });
                         }
                         else
                         {
                             String type = "";
-                            switch (item2[0].Infos.Category)
+                            switch (groupRewards[0].Infos.Category)
                             {
                                 case RewardInfos.RewardCategory.Card: type = "UltimateCard"; break;
                                 case RewardInfos.RewardCategory.VanguardAtkCard: type = "VanguardCardAtkUltimate"; break;
                                 case RewardInfos.RewardCategory.VanguardDefCard: type = "VanguardCardDefUltimate"; break;
                             }
-                            resultRewardArray.Add(new { message = item.Key, type = type, quantity = rune.GetBoostedValue(item2.Sum(x => x.GetRealQuantityToReward(Scene)), out isBoosted), rare = true });
+                            resultRewardArray.Add(new { message = item.Key, type = type, quantity = rune.GetBoostedValue(groupRewards.Sum(x => x.GetRealQuantityToReward(Scene)), out isBoosted), rare = true });
                         }
                     }
                 }

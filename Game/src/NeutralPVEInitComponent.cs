@@ -29,8 +29,8 @@ namespace Game
 		{
 			base.OnStart();
 			GameObject gameplay = GameplaySceneExtentions.GetGameplay(base.Scene);
-			SinglePlayerMapsComponent component = gameplay.GetComponent<SinglePlayerMapsComponent>();
-			SinglePlayerMapsComponent.NeutralPVEMapInfo neutralPVEMapInfo = component.NeutralPVEMapsInfo.FirstOrDefault((SinglePlayerMapsComponent.NeutralPVEMapInfo x) => x.MapFile == base.Scene.CurrentLevelPath);
+			SinglePlayerMapsComponent singlePlayerMaps = gameplay.GetComponent<SinglePlayerMapsComponent>();
+			SinglePlayerMapsComponent.NeutralPVEMapInfo neutralPVEMapInfo = singlePlayerMaps.NeutralPVEMapsInfo.FirstOrDefault((SinglePlayerMapsComponent.NeutralPVEMapInfo x) => x.MapFile == base.Scene.CurrentLevelPath);
 			if (neutralPVEMapInfo == null)
 			{
 				return;

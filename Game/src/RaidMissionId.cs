@@ -28,9 +28,9 @@ namespace Game
             int index = missionId.LastIndexOf('_');
             this.MissionFilePath = missionId.Substring(0, index);
             // A non-numeric suffix leaves MissionIndex at 0.
-            if (int.TryParse(missionId.Substring(index + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out int num2))
+            if (int.TryParse(missionId.Substring(index + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out int missionIndex))
             {
-                this.MissionIndex = num2;
+                this.MissionIndex = missionIndex;
             }
         }
 

@@ -748,11 +748,11 @@ namespace Game
                 if (b != null)
                 {
                     RandomMapObject tuple = new RandomMapObject(GetBuildingInfo(b.Template.RelativePath), go, b);
-                    BuildingIndexAndValid index2 = new BuildingIndexAndValid()
+                    BuildingIndexAndValid indexAndValid = new BuildingIndexAndValid()
                     {
                         Index = index
                     };
-                    tuples.Add(new Tuple<BuildingIndexAndValid, RandomMapObject>(index2, tuple));
+                    tuples.Add(new Tuple<BuildingIndexAndValid, RandomMapObject>(indexAndValid, tuple));
                 }
                 ++index;
             }

@@ -445,7 +445,7 @@ namespace Game
 		public string GetDescription()
 		{
 			string text = LocalizationManager.ResolveStringId(CardDescStr);
-			CardUpgradeComponent component = GetComponent<CardUpgradeComponent>();
+			CardUpgradeComponent cardUpgrade = GetComponent<CardUpgradeComponent>();
 			// Lookarounds capture only the text inside the braces, so each match is the bare key.
 			Regex regex = new Regex("(?<=\\{)[^}]*(?=\\})", RegexOptions.IgnoreCase);
 
@@ -455,9 +455,9 @@ namespace Game
 
 				// With an upgrade component the value comes from the current level, falling back
 				// to 0.
-				if (component != null)
+				if (cardUpgrade != null)
 				{
-					val = component.GetValue<float>(item.ToString(), component.Level, 0f);
+					val = cardUpgrade.GetValue<float>(item.ToString(), cardUpgrade.Level, 0f);
 				}
 				else
 				{

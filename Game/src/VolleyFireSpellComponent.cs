@@ -164,11 +164,11 @@ namespace Game
 					{
 						foreach (GameObject item in list)
 						{
-							HealthComponent component = item.GetComponent<HealthComponent>();
-							BuildingComponent component2 = item.GetComponent<BuildingComponent>();
-							bool flag = component != null && !component.Alive;
-							bool flag2 = component2 != null && (component2.BuildingType == BuildingComponent.Category.Trap || component2.BuildingType == BuildingComponent.Category.Barricade);
-							if (flag && flag2)
+							HealthComponent health = item.GetComponent<HealthComponent>();
+							BuildingComponent building = item.GetComponent<BuildingComponent>();
+							bool killed = health != null && !health.Alive;
+							bool isTrapOrBarricade = building != null && (building.BuildingType == BuildingComponent.Category.Trap || building.BuildingType == BuildingComponent.Category.Barricade);
+							if (killed && isTrapOrBarricade)
 							{
 								trapsDestroyedCounter++;
 								// With TrapsRequirement_Enhanced at 3, every third destroyed trap
@@ -179,7 +179,7 @@ namespace Game
 									trapsDestroyedCounter = 0;
 									if (attackPhase != null)
 									{
-										attackPhase.AddRespawns(BonusFood_Enhanced, false, component2.GameObject.WorldPosition);
+										attackPhase.AddRespawns(BonusFood_Enhanced, false, building.GameObject.WorldPosition);
 									}
 								}
 							}
