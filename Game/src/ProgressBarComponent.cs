@@ -247,18 +247,18 @@ namespace Game
 				minEdge.Y = 0;
 				Vector3 maxEdge = collider.AxisBox.MaxEdge;
 				maxEdge.Y = 0;
-				Vector3 position = Target.WorldPosition + worldDisplacement + minEdge;
-				Vector3 position2 = Target.WorldPosition + worldDisplacement + maxEdge;
-				Vector2 ratio = Scene.MainCamera.WorldToScreenRatio(position);
-				Vector2 ratio2 = Scene.MainCamera.WorldToScreenRatio(position2);
+				Vector3 minCorner = Target.WorldPosition + worldDisplacement + minEdge;
+				Vector3 maxCorner = Target.WorldPosition + worldDisplacement + maxEdge;
+				Vector2 ratio = Scene.MainCamera.WorldToScreenRatio(minCorner);
+				Vector2 maxCornerRatio = Scene.MainCamera.WorldToScreenRatio(maxCorner);
 				// X sits midway between the two projected corners; Y uses the far corner when
 				// selected and the near corner otherwise.
-				ratio.X = (ratio.X + ratio2.X) / 2;
-				ratio.Y = selected ? ratio2.Y : ratio.Y;
+				ratio.X = (ratio.X + maxCornerRatio.X) / 2;
+				ratio.Y = selected ? maxCornerRatio.Y : ratio.Y;
 				Line3 ray = Scene.MainCamera.ScreenRatioToWorld(ratio);
 				// Turns the screen point back into a world point nearest the chosen corner, which
 				// is used to measure scale.
-				Vector3 worldPosition = ray.NearestPointToLine(selected ? position2 : position);
+				Vector3 worldPosition = ray.NearestPointToLine(selected ? maxCorner : minCorner);
 				float worldScaling = selected ? options.SelectedScaling : options.DefaultScaling;
 				// Screen width of a span twice worldScaling wide, divided by 0.1. A span covering
 				// 0.1 of the screen gives scale 1.
