@@ -72,7 +72,7 @@ namespace Game
                 // Recomputed every frame so the bubble follows the camera; the offset comes from
                 // the sibling BuildingComponent.
                 Vector2 pos = Scene.MainCamera.WorldToScreenRatio(GameObject.WorldPosition + GetComponent<BuildingComponent>().BubbleOffset);
-                float scale = (float)hud.GetElementScale(hud.ScaleTLETimerBubble);
+                float scale = hud.GetElementScale(hud.ScaleTLETimerBubble);
 
                 // Created once with the timer text; later frames only move and rescale it, so the
                 // text is set just at creation.

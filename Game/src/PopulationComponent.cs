@@ -171,7 +171,7 @@ namespace Game
                 {
                     float totalProbabilityOfSpawning = x.PopulationRatio / totalRatio;
                     // On the first spawn this divides zero by zero, giving NaN.
-                    float currentPercentageOfSpawns = (float)spawnedPeasants.Count(y => y.Template == x.Template) / (float)spawnedPeasants.Count;
+                    float currentPercentageOfSpawns = (float)spawnedPeasants.Count(y => y.Template == x.Template) / spawnedPeasants.Count;
 
                     return totalProbabilityOfSpawning - currentPercentageOfSpawns;
                 }).Template;

@@ -271,7 +271,7 @@ namespace Game
 					},
 					{
 						"progress",
-						(float)((float)elapsedMilliseconds / Duration.Milliseconds)
+						(float)elapsedMilliseconds / Duration.Milliseconds
 					},
 					{
 						"timeRemaining",

@@ -111,7 +111,7 @@ class RaidScoreManagerComponent : Ixtarex.Engine.Component
 
         // A total raid score of 0 gives NaN or infinity here. With NaN no threshold matches, so
         // the result is zero stars.
-        float starPercent = (float)finalScore / (float)totalRaidScore;
+        float starPercent = (float)finalScore / totalRaidScore;
 
         numberOfStars = 0;
         // The highest threshold is scanned first, so the star count is the largest tier reached.

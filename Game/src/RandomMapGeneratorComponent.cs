@@ -796,7 +796,7 @@ namespace Game
                     }
                 }
 
-                if (((float)validCount / (float)tuples.Count) >= threshold)
+                if (((float)validCount / tuples.Count) >= threshold)
                 {
                     isValid = true;
                 }

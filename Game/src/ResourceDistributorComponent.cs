@@ -257,7 +257,7 @@ namespace Game
 
             count = GameMath.Clamp(count, 0, total);
             // When the total capacity is zero, this divides 0 by 0.
-            float fillAmount = (float)count / (float)total;
+            float fillAmount = (float)count / total;
             int totalResourcesFilled = 0;
 
             // Storages protected against PvE pillage are skipped when filling by fraction, but the

@@ -179,7 +179,7 @@ namespace Game
             {
                 // With zero capacity this is NaN or infinity; NaN fails every threshold and lands
                 // on index 0.
-                float percent = (float)Quantity / (float)Capacity;
+                float percent = (float)Quantity / Capacity;
                 int index = VisualFramesPercent.Count - 1;
                 // Walks down from the highest threshold and stops at the first one reached; index
                 // 0 is the fallback whatever the percent.

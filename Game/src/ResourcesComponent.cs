@@ -659,18 +659,18 @@ namespace Game
                     // Sorts ascending by fill ratio, so the last entry is the fullest storage of
                     // the group. Despite its name, storageWithLowerPercent below holds the highest
                     // ratio. Capacity is greater than zero here, so the division is defined.
-                    sameLevelStorages = sameLevelStorages.OrderBy(x => (float)x.Quantity / (float)x.Capacity).ToList();
+                    sameLevelStorages = sameLevelStorages.OrderBy(x => (float)x.Quantity / x.Capacity).ToList();
 
                     // Balance the storages to have the same percent : loop from the lower percentage to the higher
                     if (sameLevelStorages.Any())
                     {
                         ResourceStorageComponent storageWithLowerPercent = sameLevelStorages[sameLevelStorages.Count - 1];
-                        float lowestPercent = (float)storageWithLowerPercent.Quantity / (float)storageWithLowerPercent.Capacity;
+                        float lowestPercent = (float)storageWithLowerPercent.Quantity / storageWithLowerPercent.Capacity;
 
                         for (int j = 0; j < sameLevelStorages.Count - 1; j++)
                         {
                             ResourceStorageComponent storage = sameLevelStorages[j];
-                            float leveledPercent = (float)storage.Quantity / (float)storage.Capacity;
+                            float leveledPercent = (float)storage.Quantity / storage.Capacity;
 
                             // Tops each emptier storage up to the fullest one's ratio. Example:
                             // the fullest is at 0.8 and this one holds 20 of 100, so (0.8 - 0.2) *
@@ -689,7 +689,7 @@ namespace Game
                     // If resourses remaining, distribute the storages to Have 100% for each, proportional to the capacity of each
                     if (resourceToAdd > 0)
                     {
-                        float balancedResourceToAdd = (float)resourceToAdd;
+                        float balancedResourceToAdd = resourceToAdd;
                         foreach (ResourceStorageComponent storage in sameLevelStorages)
                         {
                             // Splits what is left in proportion to capacity. Example: 90 left,
@@ -751,18 +751,18 @@ namespace Game
 
                     // Sorting by negated ratio puts the fullest first and the emptiest last, so
                     // storageWithHigherPercent actually holds the lowest ratio.
-                    sameLevelStorages = sameLevelStorages.OrderBy(x => (float)(-x.Quantity) / (float)x.Capacity).ToList();
+                    sameLevelStorages = sameLevelStorages.OrderBy(x => (float)(-x.Quantity) / x.Capacity).ToList();
 
                     // Balance the storages to have the same percent : loop from the higher percentage to the lower
                     if (sameLevelStorages.Count > 0)
                     {
                         ResourceStorageComponent storageWithHigherPercent = sameLevelStorages[sameLevelStorages.Count - 1];
-                        float highestPercent = (float)storageWithHigherPercent.Quantity / (float)storageWithHigherPercent.Capacity;
+                        float highestPercent = (float)storageWithHigherPercent.Quantity / storageWithHigherPercent.Capacity;
 
                         for (int j = 0; j < sameLevelStorages.Count - 1; j++)
                         {
                             ResourceStorageComponent storage = sameLevelStorages[j];
-                            float leveledPercent = (float)storage.Quantity / (float)storage.Capacity;
+                            float leveledPercent = (float)storage.Quantity / storage.Capacity;
 
                             // This gives a negative amount that lowers each fuller storage down to
                             // the emptiest one's ratio. Example: the emptiest is at 0.3 and this
@@ -781,7 +781,7 @@ namespace Game
                     // If resourses remaining, distribute the storages to Have 0% for each, proportional to the capacity of each
                     if (resourceToAdd < 0)
                     {
-                        float balancedResourceToAdd = (float)resourceToAdd;
+                        float balancedResourceToAdd = resourceToAdd;
                         foreach (ResourceStorageComponent storage in sameLevelStorages)
                         {
                             // resourceToAdd is negative here, so each share is negative and
@@ -864,7 +864,7 @@ namespace Game
                         int particleCountMin = count < CollectAnimParticleCountMin ? count : CollectAnimParticleCountMin;
                         // CountPerCollectParticle must be non-zero. If it is zero, the float
                         // division yields infinity before the clamp.
-                        int particleCount = GameMath.Clamp(GameMath.CeilInt((float)count / (float)resource.CountPerCollectParticle), particleCountMin, CollectAnimParticleCountMax);
+                        int particleCount = GameMath.Clamp(GameMath.CeilInt((float)count / resource.CountPerCollectParticle), particleCountMin, CollectAnimParticleCountMax);
                         hud.SpawnParticles(new HUDComponent.SpawnInfo
                         {
                             ParticleTemplate = resource.CollectParticle,
@@ -1044,7 +1044,7 @@ namespace Game
                     {
                         type = resource.ToString().ToLower(),
                         amount = GetLootableResources(resource) + distributor.GetLootBonus(resource),
-                        percent = GetLootableResources(resource) > 0 ? (float)GetLootableResources(resource) / (float)(GetLootableResources(resource) + GetLootedResources(resource) + GetLootedStealableResources(resource)) : 0f,
+                        percent = GetLootableResources(resource) > 0 ? (float)GetLootableResources(resource) / (GetLootableResources(resource) + GetLootedResources(resource) + GetLootedStealableResources(resource)) : 0f,
                         lootBonusPercent = lootBonus[(int)resource]
                     });
                 }
@@ -1066,7 +1066,7 @@ namespace Game
             // One particle per CountPerLootParticle units, with the divisor floored at 1. The
             // count is capped per building and then multiplied for the main building. Example: 100
             // at 10 per particle gives 10, or 30 for the main building.
-            int particleCount = GameMath.Min(GameMath.CeilInt((float)count / (float)System.Math.Max(resource.CountPerLootParticle, 1)), MaxLootParticlesPerBuilding) * (isMainBuilding ? MainBuildingLootParticlesMultiplier : 1);
+            int particleCount = GameMath.Min(GameMath.CeilInt((float)count / System.Math.Max(resource.CountPerLootParticle, 1)), MaxLootParticlesPerBuilding) * (isMainBuilding ? MainBuildingLootParticlesMultiplier : 1);
 
             if (!Scene.Headless)
             {
