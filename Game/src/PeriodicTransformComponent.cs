@@ -57,7 +57,7 @@ namespace Game
         /// </summary>
         private float Periodic(float t, float amp, float phase, float delay)
         {
-            return amp * GameMath.Sin(Angle.FromRadians((phase / 6.2831855f) * t + delay));
+            return amp * GameMath.Sin(Angle.FromRadians((phase / Ixtarex.Util.MathHelper.TAU) * t + delay));
         }
     }
 }

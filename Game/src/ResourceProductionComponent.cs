@@ -21,7 +21,7 @@ namespace Game
         private ResourcesComponent resources;
         private ResourceStorageComponent storage;
 
-        private float collectableAt = 0.1f;
+        private float collectableAt = collectableAtDefault;
         private HUDComponent.FloatingElement bubble;
         private int bubbleAvailableCapacity = -1;
 

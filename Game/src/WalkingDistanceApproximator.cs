@@ -14,7 +14,7 @@ namespace Game
 		/// <summary>
 		/// Only OpenZone (1) is walkable.
 		/// </summary>
-		private Func<int, int> costFunc = x => x == 1 ? 0 : -1;
+		private Func<int, int> costFunc = x => x == OpenZone ? 0 : -1;
 
 		public bool ShowDebugMesh { get { if(this.debugMesh != null) return debugMesh.GameObject.Enabled; return false; } set { if(this.debugMesh != null) debugMesh.GameObject.Enabled = value; } }
 
