@@ -191,16 +191,14 @@ namespace Game
 
             // AnimRange is a class, so setting ClipId through the loop variable updates the list
             // entry.
-            foreach (var agg in PossibleTransitionToAttackAnims)
+            foreach (var transition in PossibleTransitionToAttackAnims)
             {
-                var tmp = agg;
-                tmp.ClipId = AddAnim(tmp.AnimName, tmp.IsLooping);
+                transition.ClipId = AddAnim(transition.AnimName, transition.IsLooping);
             }
 
-            foreach (var agg in PossibleTransitionToIdleAnims)
+            foreach (var transition in PossibleTransitionToIdleAnims)
             {
-                var tmp = agg;
-                tmp.ClipId = AddAnim(tmp.AnimName, tmp.IsLooping);
+                transition.ClipId = AddAnim(transition.AnimName, transition.IsLooping);
             }
 
             SetIdle();
@@ -293,16 +291,16 @@ namespace Game
                 // matches, the plain attack clip is used.
                 var time = EmbeddedAnimator != null ? EmbeddedAnimator.Time : 0;
 
-                var tmp = PossibleTransitionToAttackAnims.FirstOrDefault(x => time > x.Start && time <= x.End);
-                return tmp != null ? tmp.ClipId : AttackId;
+                var transition = PossibleTransitionToAttackAnims.FirstOrDefault(x => time > x.Start && time <= x.End);
+                return transition != null ? transition.ClipId : AttackId;
             }
             else
             {
                 // From any other state, the first to-attack transition is used, or the attack clip
                 // when the list is empty.
-                var tmp = PossibleTransitionToAttackAnims.FirstOrDefault();
+                var transition = PossibleTransitionToAttackAnims.FirstOrDefault();
 
-                return tmp != null ? tmp.ClipId : AttackId;
+                return transition != null ? transition.ClipId : AttackId;
             }
         }
 

@@ -97,9 +97,9 @@ namespace Game.Ai.Action
             
             if (target.IsAlive && character.ShouldRotateToFaceTarget)
             {
-                Vector3 temp = target.GameObject.WorldPosition - character.GameObject.WorldPosition;
-                if (temp.Length > 0.01f)
-                    character.GameObject.LocalRotation = Quaternion.FromAngleAxis(Vector3.AngleAroundAxis(Vector3.Front, temp, Vector3.Up), Vector3.Up);
+                Vector3 toTarget = target.GameObject.WorldPosition - character.GameObject.WorldPosition;
+                if (toTarget.Length > 0.01f)
+                    character.GameObject.LocalRotation = Quaternion.FromAngleAxis(Vector3.AngleAroundAxis(Vector3.Front, toTarget, Vector3.Up), Vector3.Up);
             }
             
             // Cooldown is added to, not reset, so any overshoot past zero carries into the next
