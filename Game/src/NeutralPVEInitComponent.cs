@@ -45,9 +45,9 @@ namespace Game
 			// A profile without an entry for this map falls back to KeepLevelOverride, which
 			// defaults to 1.
 			int keepLevel = (neutralPVEInfo != null) ? neutralPVEInfo.KeepLevel : this.KeepLevelOverride;
-			foreach (BuildingUpgradeComponent current in base.Scene.EnumerateActiveComponents<BuildingUpgradeComponent>())
+			foreach (BuildingUpgradeComponent buildingUpgrade in base.Scene.EnumerateActiveComponents<BuildingUpgradeComponent>())
 			{
-				Database.Table table = current.Database.Tables[current.Table];
+				Database.Table table = buildingUpgrade.Database.Tables[buildingUpgrade.Table];
 				int keepLevelRequiredIndex = table.GetFieldIndex("KeepLevelRequired");
 				if (keepLevelRequiredIndex == -1)
 				{
@@ -69,18 +69,18 @@ namespace Game
 				{
 					keepLevelToUse = maxKeepLevel;
 				}
-				List<object[]> list = (from x in table.Rows
+				List<object[]> matchingRows = (from x in table.Rows
 				where Convert.ToInt32(x[keepLevelRequiredIndex], CultureInfo.InvariantCulture) == keepLevelToUse
 				select x).ToList<object[]>();
 				// Uses the highest building level listed for that keep level. A keep level that
 				// falls inside the range but has no matching row gives level 1.
-				if (list.Count > 0)
+				if (matchingRows.Count > 0)
 				{
-					current.Level = list.Max((object[] x) => Convert.ToInt32(x[buildingLevelIndex], CultureInfo.InvariantCulture));
+					buildingUpgrade.Level = matchingRows.Max((object[] x) => Convert.ToInt32(x[buildingLevelIndex], CultureInfo.InvariantCulture));
 				}
 				else
 				{
-					current.Level = 1;
+					buildingUpgrade.Level = 1;
 				}
 			}
 		}

@@ -125,18 +125,18 @@ namespace Game
 		/// </summary>
 		public void ShowWorldMapIfNecessary()
 		{
-			PhaseComponent globalComponent = base.Scene.GetGlobalComponent<PhaseComponent>();
-			if (globalComponent != null && globalComponent.CurrentPhase == PhaseComponent.Phase.Build)
+			PhaseComponent phase = base.Scene.GetGlobalComponent<PhaseComponent>();
+			if (phase != null && phase.CurrentPhase == PhaseComponent.Phase.Build)
 			{
 				if (!this.ReturnToWorldMap.WasScoutingOrVisiting)
 				{
 					GameObject gameplay = base.Scene.GetGameplay();
-					HUDComponent hUDComponent = (gameplay == null) ? null : gameplay.GetComponent<HUDComponent>();
+					HUDComponent hud = (gameplay == null) ? null : gameplay.GetComponent<HUDComponent>();
 					if (this.ReturnToWorldMap.MissionType == PhaseComponent.MissionType.Challenge)
 					{
-						if (hUDComponent != null)
+						if (hud != null)
 						{
-							hUDComponent.DispatchEvent("SHOW_WORLD_MAP", null);
+							hud.DispatchEvent("SHOW_WORLD_MAP", null);
 						}
 					}
 					else if (this.ReturnToWorldMap.MissionType == PhaseComponent.MissionType.PvE)
@@ -145,21 +145,21 @@ namespace Game
 						// with neither set, nothing is shown.
 						if (this.ReturnToWorldMap.WorldMapNodePosition != -1)
 						{
-							if (hUDComponent != null)
+							if (hud != null)
 							{
-								hUDComponent.DispatchEvent("SHOW_WORLD_MAP", new { this.ReturnToWorldMap.WorldMapNodePosition });
+								hud.DispatchEvent("SHOW_WORLD_MAP", new { this.ReturnToWorldMap.WorldMapNodePosition });
 							}
 						}
-						else if (this.ReturnToWorldMap.ChapterId != -1 && this.ReturnToWorldMap.MissionId != -1 && hUDComponent != null)
+						else if (this.ReturnToWorldMap.ChapterId != -1 && this.ReturnToWorldMap.MissionId != -1 && hud != null)
 						{
-							hUDComponent.DispatchEvent("SHOW_WORLD_MAP", new { this.ReturnToWorldMap.ChapterId, this.ReturnToWorldMap.MissionId });
+							hud.DispatchEvent("SHOW_WORLD_MAP", new { this.ReturnToWorldMap.ChapterId, this.ReturnToWorldMap.MissionId });
 						}
 					}
 					else if (this.ReturnToWorldMap.MissionType == PhaseComponent.MissionType.PvP)
 					{
-						if (this.ReturnToWorldMap.WorldMapNodePosition != -1 && hUDComponent != null)
+						if (this.ReturnToWorldMap.WorldMapNodePosition != -1 && hud != null)
 						{
-							hUDComponent.DispatchEvent("SHOW_WORLD_MAP", new { this.ReturnToWorldMap.WorldMapNodePosition });
+							hud.DispatchEvent("SHOW_WORLD_MAP", new { this.ReturnToWorldMap.WorldMapNodePosition });
 						}
 					}
 					else if (this.ReturnToWorldMap.MissionType == PhaseComponent.MissionType.Raid)
@@ -167,16 +167,16 @@ namespace Game
 						// The player object may be null, hence the guarded lookup before reading
 						// the clan.
 						ClanComponent clanComponent = ((base.Scene.GetPlayer(false) == null) ? null : base.Scene.GetPlayer(false).GetComponent<ClanComponent>());
-						if (clanComponent != null && clanComponent.ClanRaidManager.HasActiveRaid && hUDComponent != null)
+						if (clanComponent != null && clanComponent.ClanRaidManager.HasActiveRaid && hud != null)
 						{
-							hUDComponent.DispatchEvent("SHOW_WORLD_MAP", new { clanComponent.ClanRaidManager.ActiveRaid.EventId, ConfigIndex = clanComponent.ClanRaidManager.ActiveRaid.ConfigIndex.ToString() });
+							hud.DispatchEvent("SHOW_WORLD_MAP", new { clanComponent.ClanRaidManager.ActiveRaid.EventId, ConfigIndex = clanComponent.ClanRaidManager.ActiveRaid.ConfigIndex.ToString() });
 						}
 					}
-					else if (globalComponent.CurrentMissionType == PhaseComponent.MissionType.Build)
+					else if (phase.CurrentMissionType == PhaseComponent.MissionType.Build)
 					{
 						base.Scene.CRM.EnterSectionCommand("BuildPhase");
 					}
-					else if (globalComponent.CurrentMissionType == PhaseComponent.MissionType.VanguardBuild)
+					else if (phase.CurrentMissionType == PhaseComponent.MissionType.VanguardBuild)
 					{
 						base.Scene.CRM.EnterSectionCommand("VanguardBuildPhase");
 					}
