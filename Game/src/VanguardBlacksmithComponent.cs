@@ -60,7 +60,7 @@ namespace Game
 
 		public Dictionary<string, int> AssetsLevel {get; set;}
 
-		MultiUpgradeManagerComponent.AssetInfo wasUpgraded;
+		MultiUpgradeManagerComponent.AssetInfo lastUpgradedAsset;
 
 		protected override UpgradeConditions UpgradeConditionsToCheck
 		{
@@ -262,7 +262,7 @@ namespace Game
 			// This records which entry finished upgrading before the base handler runs. The next
 			// troops-info listing flags that entry as lastUpgrade and then clears it, so the flag
 			// is shown once.
-			wasUpgraded = Assets.Where(x => x.Asset.GetComponent<UpgradeComponent>() == args.Source as UpgradeComponent).FirstOrDefault();
+			lastUpgradedAsset = Assets.Where(x => x.Asset.GetComponent<UpgradeComponent>() == args.Source as UpgradeComponent).FirstOrDefault();
 			base.UpgradeCompleted(sender, args);
         }
 
@@ -350,7 +350,7 @@ namespace Game
 					info						= GetFlashTokenObject(upgrade),
 					availableInString			= availableIn,
 					type						= 0,
-					lastUpgrade					= wasUpgraded == asset
+					lastUpgrade					= lastUpgradedAsset == asset
 				}));
 			}
 
@@ -399,7 +399,7 @@ namespace Game
 					info						= GetFlashTokenObject(upgrade),
 					availableInString			= availableIn,
 					type						= 1,
-					lastUpgrade					= wasUpgraded == asset
+					lastUpgrade					= lastUpgradedAsset == asset
 				}));
 			}
 
@@ -442,7 +442,7 @@ namespace Game
 					info						= GetFlashTokenObject(upgrade),
 					availableInString			= availableIn,
 					type						= 1,
-					lastUpgrade					= wasUpgraded == asset
+					lastUpgrade					= lastUpgradedAsset == asset
 				}));
 			}
 			
@@ -487,7 +487,7 @@ namespace Game
 					info						= GetFlashTokenObject(upgrade),
 					availableInString			= availableIn,
 					type						= 2,
-					lastUpgrade					= wasUpgraded == asset
+					lastUpgrade					= lastUpgradedAsset == asset
 				}));
 			}
 			
@@ -504,7 +504,7 @@ namespace Game
 			}
 			
 			// Cleared so the lastUpgrade highlight appears in one listing only.
-			wasUpgraded = null;
+			lastUpgradedAsset = null;
 			
 			return new
 			{
