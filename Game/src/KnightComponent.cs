@@ -149,28 +149,28 @@ namespace Game
         {
             add
             {
-                System.Action a = this.startSpecialAttackEvent;
-                System.Action b;
+                System.Action current = this.startSpecialAttackEvent;
+                System.Action expected;
                 do
                 {
-                    b = a;
-                    System.Action c = (System.Action)System.Delegate.Combine(b, value);
-                    a = System.Threading.Interlocked.CompareExchange<System.Action> (ref this.startSpecialAttackEvent, c, b);
+                    expected = current;
+                    System.Action updated = (System.Action)System.Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<System.Action> (ref this.startSpecialAttackEvent, updated, expected);
                 }
-                while (a != b);
+                while (current != expected);
             }
 
             remove
             {
-                System.Action a = this.startSpecialAttackEvent;
-                System.Action b;
+                System.Action current = this.startSpecialAttackEvent;
+                System.Action expected;
                 do
                 {
-                    b = a;
-                    System.Action c = (System.Action)System.Delegate.Remove(b, value);
-                    a = System.Threading.Interlocked.CompareExchange<System.Action> (ref this.startSpecialAttackEvent, c, b);
+                    expected = current;
+                    System.Action updated = (System.Action)System.Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<System.Action> (ref this.startSpecialAttackEvent, updated, expected);
                 }
-                while (a != b);
+                while (current != expected);
             }
         }
         
@@ -178,28 +178,28 @@ namespace Game
         {
             add
             {
-                System.Action a = this.stopSpecialAttackEvent;
-                System.Action b;
+                System.Action current = this.stopSpecialAttackEvent;
+                System.Action expected;
                 do
                 {
-                    b = a;
-                    System.Action c = (System.Action)System.Delegate.Combine(b, value);
-                    a = System.Threading.Interlocked.CompareExchange<System.Action> (ref this.stopSpecialAttackEvent, c, b);
+                    expected = current;
+                    System.Action updated = (System.Action)System.Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<System.Action> (ref this.stopSpecialAttackEvent, updated, expected);
                 }
-                while (a != b);
+                while (current != expected);
             }
 
             remove
             {
-                System.Action a = this.stopSpecialAttackEvent;
-                System.Action b;
+                System.Action current = this.stopSpecialAttackEvent;
+                System.Action expected;
                 do
                 {
-                    b = a;
-                    System.Action c = (System.Action)System.Delegate.Remove(b, value);
-                    a = System.Threading.Interlocked.CompareExchange<System.Action> (ref this.stopSpecialAttackEvent, c, b);
+                    expected = current;
+                    System.Action updated = (System.Action)System.Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<System.Action> (ref this.stopSpecialAttackEvent, updated, expected);
                 }
-                while (a != b);
+                while (current != expected);
             }
         }
         

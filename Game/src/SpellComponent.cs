@@ -382,15 +382,15 @@ namespace Game
 			// read and the exchange, so no concurrent subscription is lost.
 			add
 			{
-				EventHandler eventHandler = Occurred;
+				EventHandler current = Occurred;
 				while (true)
 				{
-					EventHandler eventHandler2 = eventHandler;
-					EventHandler eventHandler3 = (EventHandler)Delegate.Combine(eventHandler2, value);
-					eventHandler = Interlocked.CompareExchange(ref Occurred, eventHandler3, eventHandler2);
+					EventHandler expected = current;
+					EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
+					current = Interlocked.CompareExchange(ref Occurred, updated, expected);
 					// The exchange succeeded only when the value it returned is the snapshot we
 					// combined from.
-					if (!((object)eventHandler != eventHandler2))
+					if (!((object)current != expected))
 					{
 						break;
 					}
@@ -400,13 +400,13 @@ namespace Game
 			// unchanged.
 			remove
 			{
-				EventHandler eventHandler = Occurred;
+				EventHandler current = Occurred;
 				while (true)
 				{
-					EventHandler eventHandler2 = eventHandler;
-					EventHandler source = (EventHandler)Delegate.Remove(eventHandler2, value);
-					eventHandler = Interlocked.CompareExchange(ref Occurred, source, eventHandler2);
-					if (!((object)eventHandler != eventHandler2))
+					EventHandler expected = current;
+					EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
+					current = Interlocked.CompareExchange(ref Occurred, updated, expected);
+					if (!((object)current != expected))
 					{
 						break;
 					}
