@@ -13,8 +13,8 @@ namespace Game.Ai.Action
 
         public DestroyObstacle(AttackTarget target, IAttacker ai) : base(target, ai)
         {
-            var g = ai.Character.Scene.GetGameplay();
-            pathfinder = g.GetComponent<GamePathfindingComponent>();
+            var gameplay = ai.Character.Scene.GetGameplay();
+            pathfinder = gameplay.GetComponent<GamePathfindingComponent>();
         }
 
         public override void Start()
