@@ -70,8 +70,8 @@ namespace Game
 
         private void ClearTrackedHealthList()
         {
-            foreach (var task in trackedHealth)
-                task.OnDeathEvent -= OnBuildingDeath;
+            foreach (var buildingHealth in trackedHealth)
+                buildingHealth.OnDeathEvent -= OnBuildingDeath;
 
             trackedHealth.Clear();
             NumBuildings = 0;
