@@ -144,9 +144,7 @@ namespace Ixtarex.Engine
 
 		public static int GetMaxTouches()
 		{
-			int result = 0;
-			result = InputManager.InputManager_GetMaxTouches();
-			return result;
+			return InputManager.InputManager_GetMaxTouches();
 		}
 
 		/// <summary>
@@ -237,16 +235,12 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static int GetDownCount(int kc)
 		{
-			int result = 0;
-			result = InputManager.InputManager_GetDownCount(kc);
-			return result;
+			return InputManager.InputManager_GetDownCount(kc);
 		}
 
 		public static int GetUpCount(int kc)
 		{
-			int result = 0;
-			result = InputManager.InputManager_GetUpCount(kc);
-			return result;
+			return InputManager.InputManager_GetUpCount(kc);
 		}
 
 		/// <summary>
@@ -255,16 +249,12 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static bool IsDown(int kc)
 		{
-			bool result = false;
-			result = InputManager.InputManager_IsDown(kc);
-			return result;
+			return InputManager.InputManager_IsDown(kc);
 		}
 
 		public static bool IsUp(int kc)
 		{
-			bool result = false;
-			result = InputManager.InputManager_IsUp(kc);
-			return result;
+			return InputManager.InputManager_IsUp(kc);
 		}
 
 		/// <summary>
@@ -273,23 +263,17 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static bool WasPressed(int kc)
 		{
-			bool result = false;
-			result = InputManager.InputManager_WasPressed(kc);
-			return result;
+			return InputManager.InputManager_WasPressed(kc);
 		}
 
 		public static bool WasReleased(int kc)
 		{
-			bool result = false;
-			result = InputManager.InputManager_WasReleased(kc);
-			return result;
+			return InputManager.InputManager_WasReleased(kc);
 		}
 
 		public static bool IsKeyboardVisible()
 		{
-			bool result = false;
-			result = InputManager.InputManager_IsKeyboardVisible();
-			return result;
+			return InputManager.InputManager_IsKeyboardVisible();
 		}
 
 		public static void ShowKeyboard([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool action)
@@ -343,9 +327,7 @@ namespace Ixtarex.Engine
 
 		public static bool HasMouseMoved()
 		{
-			bool result = false;
-			result = InputManager.InputManager_HasMouseMoved();
-			return result;
+			return InputManager.InputManager_HasMouseMoved();
 		}
 
 		/// <summary>
@@ -353,16 +335,12 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static int GetMouseDownCount(int kc)
 		{
-			int result = 0;
-			result = InputManager.InputManager_GetMouseDownCount(kc);
-			return result;
+			return InputManager.InputManager_GetMouseDownCount(kc);
 		}
 
 		public static int GetMouseUpCount(int kc)
 		{
-			int result = 0;
-			result = InputManager.InputManager_GetMouseUpCount(kc);
-			return result;
+			return InputManager.InputManager_GetMouseUpCount(kc);
 		}
 
 		/// <summary>
@@ -370,37 +348,27 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static float GetMouseWheel()
 		{
-			float result = 0f;
-			result = InputManager.InputManager_GetMouseWheel();
-			return result;
+			return InputManager.InputManager_GetMouseWheel();
 		}
 
 		public static bool IsMouseDown(int kc)
 		{
-			bool result = false;
-			result = InputManager.InputManager_IsMouseDown(kc);
-			return result;
+			return InputManager.InputManager_IsMouseDown(kc);
 		}
 
 		public static bool IsMouseUp(int kc)
 		{
-			bool result = false;
-			result = InputManager.InputManager_IsMouseUp(kc);
-			return result;
+			return InputManager.InputManager_IsMouseUp(kc);
 		}
 
 		public static bool WasMousePressed(int kc)
 		{
-			bool result = false;
-			result = InputManager.InputManager_WasMousePressed(kc);
-			return result;
+			return InputManager.InputManager_WasMousePressed(kc);
 		}
 
 		public static bool WasMouseReleased(int kc)
 		{
-			bool result = false;
-			result = InputManager.InputManager_WasMouseReleased(kc);
-			return result;
+			return InputManager.InputManager_WasMouseReleased(kc);
 		}
 
 		/// <summary>
@@ -471,9 +439,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static bool IsGamePadConected()
 		{
-			bool result = false;
-			result = InputManager.InputManager_IsGamePadConected();
-			return result;
+			return InputManager.InputManager_IsGamePadConected();
 		}
 
 		public static void SetGamePadConected([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool value)
@@ -483,16 +449,12 @@ namespace Ixtarex.Engine
 
 		public static bool IsGamePadButtonDown(int btn)
 		{
-			bool result = false;
-			result = InputManager.InputManager_IsGamePadButtonDown(btn);
-			return result;
+			return InputManager.InputManager_IsGamePadButtonDown(btn);
 		}
 
 		public static bool IsGamePadButtonUp(int btn)
 		{
-			bool result = false;
-			result = InputManager.InputManager_IsGamePadButtonUp(btn);
-			return result;
+			return InputManager.InputManager_IsGamePadButtonUp(btn);
 		}
 
 		/// <summary>
@@ -500,30 +462,22 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static bool IsGamePadButtonWasReleased(int btn)
 		{
-			bool result = false;
-			result = InputManager.InputManager_IsGamePadButtonWasReleased(btn);
-			return result;
+			return InputManager.InputManager_IsGamePadButtonWasReleased(btn);
 		}
 
 		public static bool IsGamePadButtonWasPressed(int btn)
 		{
-			bool result = false;
-			result = InputManager.InputManager_IsGamePadButtonWasPressed(btn);
-			return result;
+			return InputManager.InputManager_IsGamePadButtonWasPressed(btn);
 		}
 
 		public static int GetGamePadButtonDownCount(int kc)
 		{
-			int result = 0;
-			result = InputManager.InputManager_GetGamePadButtonDownCount(kc);
-			return result;
+			return InputManager.InputManager_GetGamePadButtonDownCount(kc);
 		}
 
 		public static int GetGamePadButtonUpCount(int kc)
 		{
-			int result = 0;
-			result = InputManager.InputManager_GetGamePadButtonUpCount(kc);
-			return result;
+			return InputManager.InputManager_GetGamePadButtonUpCount(kc);
 		}
 
 		/// <summary>
@@ -582,16 +536,12 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static System.IntPtr GetVendorName()
 		{
-			System.IntPtr result = System.IntPtr.Zero;
-			result = InputManager.InputManager_GetVendorName();
-			return result;
+			return InputManager.InputManager_GetVendorName();
 		}
 
 		public static bool IsExtended()
 		{
-			bool result = false;
-			result = InputManager.InputManager_IsExtended();
-			return result;
+			return InputManager.InputManager_IsExtended();
 		}
 
 		/// <summary>

@@ -273,9 +273,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static int Start( int argc, string[] argv, int mode, OnStartedFunction onStarted )
 		{
-			int result = 0;
-			result = MainLoop_Start( argc, argv, mode, onStarted );
-			return result;
+			return MainLoop_Start( argc, argv, mode, onStarted );
 		}
 		
 		public static void SetOnEnded( OnEndedFunction onEnded )
@@ -311,9 +309,7 @@ namespace Ixtarex.Engine
 		
 		public static bool IsStarted(  )
 		{
-			bool result = false;
-			result = MainLoop_IsStarted(  );
-			return result;
+			return MainLoop_IsStarted(  );
 		}
 		
 		/// <summary>
@@ -322,9 +318,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static ModeType GetMode(  )
 		{
-			ModeType result = new ModeType();
-			result = MainLoop_GetMode(  );
-			return result;
+			return MainLoop_GetMode(  );
 		}
 		
 		/// <summary>
@@ -333,10 +327,7 @@ namespace Ixtarex.Engine
 		public static string GetTalrolinRootPath(  )
 		{
 			// A zero pointer from native code yields null.
-			string result = null;
-			
-			result = Marshal.PtrToStringAnsi(MainLoop_GetTalrolinRootPath(  ));
-			return result;
+			return Marshal.PtrToStringAnsi(MainLoop_GetTalrolinRootPath(  ));
 		}
 		
         protected static void SetIsEditor_private(bool isEditor )
@@ -347,9 +338,7 @@ namespace Ixtarex.Engine
 		
         protected static bool GetIsEditor_private(  )
 		{
-			bool result = false;
-			result = MainLoop_GetIsEditor_private();
-			return result;
+			return MainLoop_GetIsEditor_private();
 		}
 	}
 }
