@@ -700,9 +700,7 @@ namespace Ixtarex.Engine
 		/// <returns>the Path to the localization data folder</returns>
 		public static string GetLocDataPath()
 		{
-			string result = null;
-			result = Marshal.PtrToStringAnsi(LocalizationManager_GetLocDataPath());
-			return result;
+			return Marshal.PtrToStringAnsi(LocalizationManager_GetLocDataPath());
 		}
 
 		/// <summary>
@@ -711,9 +709,7 @@ namespace Ixtarex.Engine
 		/// <param name="tableID">table ID.</param>
 		public static string ReloadStringTable(string tableID)
 		{
-			string result = null;
-			result = Marshal.PtrToStringAnsi(LocalizationManager_ReloadStringTable(tableID));
-			return result;
+			return Marshal.PtrToStringAnsi(LocalizationManager_ReloadStringTable(tableID));
 		}
 
 		public static void ReloadCreditsNames()
@@ -730,9 +726,7 @@ namespace Ixtarex.Engine
 		/// <param name="stringID">String ID.</param>
 		protected static IntPtr ResolveStringId_private(string stringID)
 		{
-			IntPtr result = new IntPtr();
-			result = LocalizationManager_ResolveStringId_private(stringID);
-			return result;
+			return LocalizationManager_ResolveStringId_private(stringID);
 		}
 
 		/// <summary>
@@ -743,9 +737,7 @@ namespace Ixtarex.Engine
 		/// <param name="stringID">String ID.</param>
 		protected static IntPtr ResolveStringId_private(string tableID, string stringID)
 		{
-			IntPtr result = new IntPtr();
-			result = LocalizationManager_ResolveStringId_private0(tableID, stringID);
-			return result;
+			return LocalizationManager_ResolveStringId_private0(tableID, stringID);
 		}
 		#endregion
 
@@ -756,9 +748,7 @@ namespace Ixtarex.Engine
 		/// <returns>The language name.</returns>
 		public static string GetLanguageName()
 		{
-			string result = null;
-			result = Marshal.PtrToStringAnsi(LocalizationManager_GetLanguageName());
-			return result;
+			return Marshal.PtrToStringAnsi(LocalizationManager_GetLanguageName());
 		}
 
 		/// <summary>
@@ -768,9 +758,7 @@ namespace Ixtarex.Engine
 		/// <param name="i">The index of the language.</param>
 		public static string GetLanguageName(int i)
 		{
-			string result = null;
-			result = Marshal.PtrToStringAnsi(LocalizationManager_GetLanguageName0(i));
-			return result;
+			return Marshal.PtrToStringAnsi(LocalizationManager_GetLanguageName0(i));
 		}
 
 		/// <summary>
@@ -779,9 +767,7 @@ namespace Ixtarex.Engine
 		/// <returns>The language index.</returns>
 		public static int GetLanguageIndex()
 		{
-			int result = 0;
-			result = LocalizationManager_GetLanguageIndex();
-			return result;
+			return LocalizationManager_GetLanguageIndex();
 		}
 
 		/// <summary>
@@ -790,9 +776,7 @@ namespace Ixtarex.Engine
 		/// <returns>The language count.</returns>
 		public static int GetLanguageCount()
 		{
-			int result = 0;
-			result = LocalizationManager_GetLanguageCount();
-			return result;
+			return LocalizationManager_GetLanguageCount();
 		}
 
 		/// <summary>
@@ -822,9 +806,7 @@ namespace Ixtarex.Engine
 		/// <param name="to"> The 2nd day, expressed in seconds-since-epoch</param>
 		protected static string GetLocalizedTimespan_private(UInt64 from, UInt64 to)
 		{
-			string result = null;
-			result = Marshal.PtrToStringAnsi(LocalizationManager_GetLocalizedTimespan_private(from, to));
-			return result;
+			return Marshal.PtrToStringAnsi(LocalizationManager_GetLocalizedTimespan_private(from, to));
 		}
 		#endregion
 
@@ -835,9 +817,7 @@ namespace Ixtarex.Engine
 		/// <param name="str">Unused.</param>
 		public static string SelectFont(string str)
 		{
-			string result = null;
-			result = Marshal.PtrToStringAnsi(LocalizationManager_SelectFont(str));
-			return result;
+			return Marshal.PtrToStringAnsi(LocalizationManager_SelectFont(str));
 		}
 
 		/// <summary>
@@ -849,9 +829,7 @@ namespace Ixtarex.Engine
 		/// <param name="font">The default font.</param>
 		public static string SelectFont(string str, string lang, string font)
 		{
-			string result = null;
-			result = Marshal.PtrToStringAnsi(LocalizationManager_SelectFont0(str, lang, font));
-			return result;
+			return Marshal.PtrToStringAnsi(LocalizationManager_SelectFont0(str, lang, font));
 		}
 
 		/// <summary>
@@ -861,9 +839,7 @@ namespace Ixtarex.Engine
 		/// <param name="i">The integer.</param>
 		public static string FormatNumber(int i)
 		{
-			string result = null;
-			result = Marshal.PtrToStringAnsi(LocalizationManager_FormatNumber(i));
-			return result;
+			return Marshal.PtrToStringAnsi(LocalizationManager_FormatNumber(i));
 		}
 
 		/// <summary>
@@ -873,9 +849,7 @@ namespace Ixtarex.Engine
 		/// <param name="precision">Precision.</param>
 		protected static string FormatFloat_private(float f, int precision)
 		{
-			string result = null;
-			result = Marshal.PtrToStringAnsi(LocalizationManager_FormatFloat_private(f, precision));
-			return result;
+			return Marshal.PtrToStringAnsi(LocalizationManager_FormatFloat_private(f, precision));
 		}
 
 		/// <summary>
@@ -886,9 +860,7 @@ namespace Ixtarex.Engine
 		/// </returns>
 		public static bool IsLanguagePromptNeeded()
 		{
-			bool result = false;
-			result = LocalizationManager_IsLanguagePromptNeeded();
-			return result;
+			return LocalizationManager_IsLanguagePromptNeeded();
 		}
 
 		#endregion

@@ -355,9 +355,7 @@ namespace Ixtarex.Engine
 
 		public static int GetFontCount()
 		{
-			int size = 0;
-			size = MenuManager_GetFontCount();
-			return size;
+			return MenuManager_GetFontCount();
 		}
 
 		public static void ResetMenuTexts( string tableName )

@@ -102,9 +102,7 @@ namespace Ixtarex.Engine
 			// Release the returned pointer with DestroyNativeString, since it comes from the
 			// native allocator rather than the HGlobal heap. The string is marshaled as ANSI by
 			// default.
-			IntPtr retData = new IntPtr ();
-			retData = MoreMarshal_CreateNativeString(data);
-			return retData;
+			return MoreMarshal_CreateNativeString(data);
 		}
 
 		public static void DestroyNativeString(IntPtr nativeString)

@@ -47,9 +47,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static int GetPackOrganizationId()
 		{
-			int retData = 0;
-			retData = PackConfiguration_GetPackOrganizationId();
-			return retData;
+			return PackConfiguration_GetPackOrganizationId();
 		}
 
 		/// <summary>
@@ -93,9 +91,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static bool IsDataVariantDlcEnabled()
 		{
-			bool retData = false;
-			retData = PackConfiguration_IsDataVariantDlcEnabled();
-			return retData;
+			return PackConfiguration_IsDataVariantDlcEnabled();
 		}
 
 		/// <summary>
@@ -110,9 +106,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static bool UpdateDataVariants()
 		{
-			bool retData = false;
-			retData = PackConfiguration_UpdateDataVariants();
-			return retData;
+			return PackConfiguration_UpdateDataVariants();
 		}
           
 		/// <summary>
@@ -169,9 +163,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static MountLocation GetMountLocation(string packName)
 		{
-			MountLocation retData = MountLocation.NOT_FOUND;
-			retData = PackConfiguration_GetMountLocation(packName);
-			return retData;
+			return PackConfiguration_GetMountLocation(packName);
 		}
 	}
 }

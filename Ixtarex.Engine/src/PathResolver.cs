@@ -46,73 +46,55 @@ namespace Ixtarex.Engine
         static extern IntPtr PathResolver_DlcDirName();
         public static string DlcDirName()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_DlcDirName());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_DlcDirName());
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PathResolver_DlcDirAlias();
         public static string DlcDirAlias()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_DlcDirAlias());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_DlcDirAlias());
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PathResolver_TempDlcDirName();
         public static string TempDlcDirName()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_TempDlcDirName());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_TempDlcDirName());
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PathResolver_LocalFileListJsonName();
         public static string LocalFileListJsonName()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_LocalFileListJsonName());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_LocalFileListJsonName());
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PathResolver_TempFileListJsonName();
         public static string TempFileListJsonName()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_TempFileListJsonName());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_TempFileListJsonName());
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PathResolver_CachedServerFileListJsonName();
         public static string CachedServerFileListJsonName()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_CachedServerFileListJsonName());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_CachedServerFileListJsonName());
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PathResolver_IrisServerFileListJsonName();
         public static string IrisServerFileListJsonName()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_IrisServerFileListJsonName());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_IrisServerFileListJsonName());
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PathResolver_DataPackDotedExtension();
         public static string DataPackDotedExtension()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_DataPackDotedExtension());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_DataPackDotedExtension());
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PathResolver_DataPackIndexDotedExtension();
         public static string DataPackIndexDotedExtension()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_DataPackIndexDotedExtension());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_DataPackIndexDotedExtension());
         }
         /// <summary>
         /// Roots and directories below come from the native layer per platform, so no path is built
@@ -122,49 +104,37 @@ namespace Ixtarex.Engine
         static extern IntPtr PathResolver_GetRootPath();
         public static string GetRootPath()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_GetRootPath());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_GetRootPath());
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PathResolver_GetDataPath();
         public static string GetDataPath()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_GetDataPath());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_GetDataPath());
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PathResolver_GetSavePath();
         public static string GetSavePath()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_GetSavePath());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_GetSavePath());
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PathResolver_GetCachePath();
         public static string GetCachePath()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_GetCachePath());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_GetCachePath());
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PathResolver_GetDlcDirPath();
         public static string GetDlcDirPath()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_GetDlcDirPath());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_GetDlcDirPath());
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PathResolver_GetTempDlcDirPath();
         public static string GetTempDlcDirPath()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PathResolver_GetTempDlcDirPath());
-            return result;
+            return Marshal.PtrToStringAnsi(PathResolver_GetTempDlcDirPath());
         }
     }
 }

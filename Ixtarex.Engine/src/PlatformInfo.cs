@@ -12,9 +12,7 @@ namespace Ixtarex.Engine
         static extern IntPtr PlatformInfo_GetPushTransportMode();
         public static string GetPushTransportMode()
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PlatformInfo_GetPushTransportMode());
-            return result;
+            return Marshal.PtrToStringAnsi(PlatformInfo_GetPushTransportMode());
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.U1)]
@@ -24,9 +22,7 @@ namespace Ixtarex.Engine
         /// </summary>
         public static bool HasEnoughDiskSpace()
         {
-            bool result = false;
-            result = PlatformInfo_HasEnoughDiskSpace();
-            return result;
+            return PlatformInfo_HasEnoughDiskSpace();
         }
     }
 }
