@@ -37,9 +37,7 @@ namespace Ixtarex.Engine
         /// </summary>
         public static bool IsDataCenterSet()
         {
-            bool _ret = false;
-            _ret = HttpTrackingRequestManager_IsDataCenterSet();
-            return _ret;
+            return HttpTrackingRequestManager_IsDataCenterSet();
         }
     }
 }

@@ -13,9 +13,7 @@ namespace Ixtarex.Engine
         static extern bool PerformanceProfileManager_Reset();
         public static bool Reset()
         {
-            bool result = false;
-            result = PerformanceProfileManager_Reset();
-            return result;
+            return PerformanceProfileManager_Reset();
         }
         /// <summary>
         /// Check IsEntryExist before reading. The getters return whatever the native side supplies
@@ -30,34 +28,26 @@ namespace Ixtarex.Engine
         /// </summary>
         public static bool IsEntryExist(string key)
         {
-            bool result = false;
-            result = PerformanceProfileManager_IsEntryExist(key);
-            return result;
+            return PerformanceProfileManager_IsEntryExist(key);
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.U1)]
         static extern bool PerformanceProfileManager_GetBool(string key);
         public static bool GetBool(string key)
         {
-            bool result = false;
-            result = PerformanceProfileManager_GetBool(key);
-            return result;
+            return PerformanceProfileManager_GetBool(key);
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern Int32 PerformanceProfileManager_GetInt(string key);
         public static Int32 GetInt(string key)
         {
-            Int32 result = 0;
-            result = PerformanceProfileManager_GetInt(key);
-            return result;
+            return PerformanceProfileManager_GetInt(key);
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern float PerformanceProfileManager_GetFloat(string key);
         public static float GetFloat(string key)
         {
-            float result = 0.0f;
-            result = PerformanceProfileManager_GetFloat(key);
-            return result;
+            return PerformanceProfileManager_GetFloat(key);
         }
         /// <summary>
         /// A null pointer from the native side becomes a null string here.
@@ -66,9 +56,7 @@ namespace Ixtarex.Engine
         static extern IntPtr PerformanceProfileManager_GetString(string key);
         public static string GetString(string key)
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PerformanceProfileManager_GetString(key));
-            return result;
+            return Marshal.PtrToStringAnsi(PerformanceProfileManager_GetString(key));
         }
     }
 }

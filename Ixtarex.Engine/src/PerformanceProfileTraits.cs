@@ -173,34 +173,26 @@ namespace Ixtarex.Engine
         static extern PerformanceProfileTraits.PerformanceProfile PerformanceProfileTraits_FindPerformanceProfileForCurrentDevice();
         public static PerformanceProfileTraits.PerformanceProfile FindPerformanceProfileForCurrentDevice()
         {
-            PerformanceProfileTraits.PerformanceProfile result = default(PerformanceProfileTraits.PerformanceProfile);
-            result = PerformanceProfileTraits_FindPerformanceProfileForCurrentDevice();
-            return result;
+            return PerformanceProfileTraits_FindPerformanceProfileForCurrentDevice();
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.U1)]
         static extern bool PerformanceProfileTraits_IsDeviceSupportingDetailedGraphics();
         public static bool IsDeviceSupportingDetailedGraphics()
         {
-            bool result = false;
-            result = PerformanceProfileTraits_IsDeviceSupportingDetailedGraphics();
-            return result;
+            return PerformanceProfileTraits_IsDeviceSupportingDetailedGraphics();
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PerformanceProfileTraits_GetGraphicsVariantFromId(Int32 whichGraphicsVariantId);
         public static string GetGraphicsVariantFromId(Int32 whichGraphicsVariantId)
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PerformanceProfileTraits_GetGraphicsVariantFromId(whichGraphicsVariantId));
-            return result;
+            return Marshal.PtrToStringAnsi(PerformanceProfileTraits_GetGraphicsVariantFromId(whichGraphicsVariantId));
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern IntPtr PerformanceProfileTraits_GetAudioVariantFromId(Int32 whichAudioVariantId);
         public static string GetAudioVariantFromId(Int32 whichAudioVariantId)
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PerformanceProfileTraits_GetAudioVariantFromId(whichAudioVariantId));
-            return result;
+            return Marshal.PtrToStringAnsi(PerformanceProfileTraits_GetAudioVariantFromId(whichAudioVariantId));
         }
         /// <summary>
         /// The profile is passed by name, not by PerformanceProfile value, so the string must match
@@ -216,9 +208,7 @@ namespace Ixtarex.Engine
         static extern IntPtr PerformanceProfileTraits_GetDescriptionForPerfProfile(string perfProfileName);
         public static string GetDescriptionForPerfProfile(string perfProfileName)
         {
-            string result = null;
-            result = Marshal.PtrToStringAnsi(PerformanceProfileTraits_GetDescriptionForPerfProfile(perfProfileName));
-            return result;
+            return Marshal.PtrToStringAnsi(PerformanceProfileTraits_GetDescriptionForPerfProfile(perfProfileName));
         }
     }
 }

@@ -27,27 +27,21 @@ namespace Ixtarex.Engine
         static extern bool RecordingManager_IsSupported();
         public static bool IsSupported()
         {
-            bool result = false;
-            result = RecordingManager_IsSupported();
-            return result;
+            return RecordingManager_IsSupported();
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.U1)]
         static extern bool RecordingManager_IsRecording();
         public static bool IsRecording()
         {
-            bool result = false;
-            result = RecordingManager_IsRecording();
-            return result;
+            return RecordingManager_IsRecording();
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.U1)]
         static extern bool RecordingManager_IsRecordNextBattle();
         public static bool IsRecordNextBattle()
         {
-            bool result = false;
-            result = RecordingManager_IsRecordNextBattle();
-            return result;
+            return RecordingManager_IsRecordNextBattle();
         }
         [DllImport(Native.DllName, CallingConvention = CallingConvention.Cdecl)]
         static extern void RecordingManager_StartRecording();

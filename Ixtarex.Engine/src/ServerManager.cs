@@ -212,10 +212,7 @@ namespace Ixtarex.Engine
 		/// <param name="tunneling">If set to <c>true</c> tunneling.</param>
 		public static int private_StartServer( string path, OnClientConnectedFunction onClientConnected, OnConnectionClosedFunction onConnectionClosed, int localPort, [MarshalAs(UnmanagedType.U1)] bool tunneling )
 		{
-			int return_value = 0;
-			return_value = ServerManager_private_StartServer( path, onClientConnected, onConnectionClosed, localPort, tunneling );
-			
-			return return_value;
+			return ServerManager_private_StartServer( path, onClientConnected, onConnectionClosed, localPort, tunneling );
 		}
 
         /// <summary>
@@ -232,10 +229,7 @@ namespace Ixtarex.Engine
         /// <returns><c>true</c> if this instance is a local server; otherwise, <c>false</c>.</returns>
 		public static bool IsLocalServer()
 		{
-			bool return_value = false;
-			return_value = ServerManager_IsLocalServer();
-			
-			return return_value;
+			return ServerManager_IsLocalServer();
 		}
 
 		public const int DefaultLocalPort = 51736;

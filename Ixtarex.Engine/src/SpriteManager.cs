@@ -211,18 +211,12 @@ namespace Ixtarex.Engine
 
         protected static int CreateFrameTexture_private(string path)
         {
-            int val = 0;
-            val = SpriteManager_CreateFrameTexture_private(path);
-
-            return val;
+            return SpriteManager_CreateFrameTexture_private(path);
         }
 
         public static int GetFrameTexture(string key)
         {
-            int val = 0;
-            val = SpriteManager_GetFrameTexture(key);
-
-            return val;
+            return SpriteManager_GetFrameTexture(key);
         }
 
         protected static void ApplyFrameTextureToMaterial_private(System.IntPtr glitchMaterial, int frameTextureIndex)
@@ -232,10 +226,7 @@ namespace Ixtarex.Engine
 
         public static int GetFrameTextureSize(int frameTextureIndex)
         {
-            int val = 0;
-            val = SpriteManager_GetFrameTextureSize(frameTextureIndex);
-
-            return val;
+            return SpriteManager_GetFrameTextureSize(frameTextureIndex);
         }
 
         protected static void UnloadAllTextures_private()
@@ -250,10 +241,7 @@ namespace Ixtarex.Engine
 
         public static float GetMipmapBias()
         {
-            float val = 0f;
-            val = SpriteManager_GetMipmapBias();
-
-            return val;
+            return SpriteManager_GetMipmapBias();
         }
 
         public static void SetMipmapBias(float value)
@@ -263,10 +251,7 @@ namespace Ixtarex.Engine
 
         public static float GetDepthOffset()
         {
-            float val = 0f;
-            val = SpriteManager_GetDepthOffset();
-
-            return val;
+            return SpriteManager_GetDepthOffset();
         }
 
         public static void SetDepthOffset(float value)

@@ -216,9 +216,7 @@ namespace Ixtarex.Engine
         /// </summary>
         public int Seek( int pos, int seekOrigin )
         {
-            int result = 0;
-            result = TalrolinStream_private_Seek(((INativeReference)this).Self, pos, seekOrigin);
-            return result;
+            return TalrolinStream_private_Seek(((INativeReference)this).Self, pos, seekOrigin);
         }
         
         public void SetLength( int length )
@@ -229,9 +227,7 @@ namespace Ixtarex.Engine
         
         public int Read( IntPtr buffer, int offset, int count )
         {
-            int result = 0;
-            result = TalrolinStream_private_Read(((INativeReference)this).Self, buffer, offset, count);
-            return result;
+            return TalrolinStream_private_Read(((INativeReference)this).Self, buffer, offset, count);
         }
         
         public void Write( IntPtr buffer, int offset, int count )
@@ -248,9 +244,7 @@ namespace Ixtarex.Engine
         
         public bool CopyFrom( IntPtr srcStream )
         {
-            bool result = false;
-            result = TalrolinStream_private_CopyFrom(((INativeReference)this).Self, srcStream);
-            return result;
+            return TalrolinStream_private_CopyFrom(((INativeReference)this).Self, srcStream);
         }
         
         /// <summary>
@@ -259,16 +253,12 @@ namespace Ixtarex.Engine
         /// </summary>
         public static IntPtr AddZipSearchPath( string relativePath, PathResolver.FileType type )
         {
-            IntPtr result = new IntPtr();
-            result = TalrolinStream_private_AddZipSearchPath( relativePath, type );
-            return result;
+            return TalrolinStream_private_AddZipSearchPath( relativePath, type );
         }
         
         public static bool RemoveZipSearchPath( string relativePath, PathResolver.FileType type )
         {
-            bool result = false;
-            result = TalrolinStream_private_RemoveZipSearchPath( relativePath, type );
-            return result;
+            return TalrolinStream_private_RemoveZipSearchPath( relativePath, type );
         }
         
         public static void PushZipSearchPathFront( string relativePath, PathResolver.FileType type )
@@ -289,16 +279,12 @@ namespace Ixtarex.Engine
         /// </summary>
         public static IntPtr ListZipDir( string relativePath, [MarshalAs(UnmanagedType.I1)] bool isRecursive )
         {
-            IntPtr result = new IntPtr();
-            result = TalrolinStream_private_ListZipDir( relativePath, isRecursive );
-            return result;
+            return TalrolinStream_private_ListZipDir( relativePath, isRecursive );
         }
         
         public static bool Exists( string path )
         {
-            bool result = false;
-            result = TalrolinStream_private_Exists( path );
-            return result;
+            return TalrolinStream_private_Exists( path );
         }
 
         /// <summary>
@@ -317,18 +303,12 @@ namespace Ixtarex.Engine
         /// </summary>
         public static string ListDirAutoMake( string path, string pattern )
         {
-            string result = null;
-           
-            result = Marshal.PtrToStringAnsi(TalrolinStream_private_ListDirAutoMake( path, pattern ));
-
-            return result;
+            return Marshal.PtrToStringAnsi(TalrolinStream_private_ListDirAutoMake( path, pattern ));
         }
         
         public static int GetFreeDiskSpace(  )
         {
-            int result = 0;
-            result = TalrolinStream_private_GetFreeDiskSpace();
-            return result;
+            return TalrolinStream_private_GetFreeDiskSpace();
         }
         
         /// <summary>

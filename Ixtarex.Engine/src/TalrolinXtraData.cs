@@ -120,23 +120,17 @@ namespace Ixtarex.Engine
         /// </summary>
         public bool GetPropertyAsBool( string name )
         {
-            bool result = false;
-            result = TalrolinXtraData_GetPropertyAsBool(((INativeReference)this).Self, name);
-            return result;
+            return TalrolinXtraData_GetPropertyAsBool(((INativeReference)this).Self, name);
         }
         
         public int GetPropertyAsInt( string name )
         {
-            int result = 0;
-            result = TalrolinXtraData_GetPropertyAsInt(((INativeReference)this).Self, name);
-            return result;
+            return TalrolinXtraData_GetPropertyAsInt(((INativeReference)this).Self, name);
         }
         
         public float GetPropertyAsFloat( string name )
         {
-            float result = 0f;
-            result = TalrolinXtraData_GetPropertyAsFloat(((INativeReference)this).Self, name);
-            return result;
+            return TalrolinXtraData_GetPropertyAsFloat(((INativeReference)this).Self, name);
         }
         
         /// <summary>
@@ -145,9 +139,7 @@ namespace Ixtarex.Engine
         /// </summary>
         public IntPtr GetPropertyAsNativeString( string name )
         {
-            IntPtr result = new IntPtr();
-            result = TalrolinXtraData_GetPropertyAsNativeString(((INativeReference)this).Self, name);
-            return result;
+            return TalrolinXtraData_GetPropertyAsNativeString(((INativeReference)this).Self, name);
         }
     }
 }

@@ -198,9 +198,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public static bool Init()
 		{
-			bool _ret = false;
-			_ret = VoxManager_Init();
-			return _ret;
+			return VoxManager_Init();
 		}
 
 		public static void InitializeVolumes()
