@@ -300,9 +300,7 @@ namespace Ixtarex.Engine
 		/// </summary>
 		public int GetVariableIndex(string variableName)
 		{
-			int result = 0;
-			result = AnimatorComponent_GetVariableIndex(((INativeReference)this).Self, variableName);
-			return result;
+			return AnimatorComponent_GetVariableIndex(((INativeReference)this).Self, variableName);
 		}
 
 		public void SetBoolValue(int variableIndex, [MarshalAs(UnmanagedType.U1)] bool value)

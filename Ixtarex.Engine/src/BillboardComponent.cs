@@ -67,9 +67,7 @@ namespace Ixtarex.Engine
 		
 		public int GetBillboardType()
 		{
-			int result = 0;
-			result = BillboardComponent_GetBillboardType(((INativeReference)this).Self);
-			return result;
+			return BillboardComponent_GetBillboardType(((INativeReference)this).Self);
 		}
 		
 		public void SetBillboardType(int type)
@@ -79,9 +77,7 @@ namespace Ixtarex.Engine
 		
 		public int GetBillboardOrientation()
 		{
-			int result = 0;
-			result = BillboardComponent_GetBillboardOrientation(((INativeReference)this).Self);
-			return result;
+			return BillboardComponent_GetBillboardOrientation(((INativeReference)this).Self);
 		}
 		
 		public void SetBillboardOrientation(int orientation)

@@ -1892,9 +1892,7 @@ namespace Ixtarex.Engine
 
 		protected bool IsCRMReady_private()
 		{
-			bool result = false;
-			result = CRMComponent_IsCRMReady_private(((INativeReference)this).Self);
-			return result;
+			return CRMComponent_IsCRMReady_private(((INativeReference)this).Self);
 		}
 
 		[DllImport("nativeengine", EntryPoint = "CRMComponent_AddPointCut_private", CallingConvention = CallingConvention.Cdecl)]
@@ -1946,9 +1944,7 @@ namespace Ixtarex.Engine
 
 		public IntPtr CheckForGameVersionUpdate()
 		{
-			IntPtr result = default(IntPtr);
-			result = CRMComponent_CheckForGameVersionUpdate(((INativeReference)this).Self);
-			return result;
+			return CRMComponent_CheckForGameVersionUpdate(((INativeReference)this).Self);
 		}
 
 		[DllImport("nativeengine", EntryPoint = "CRMComponent_IsVersionUpdateRequired", CallingConvention = CallingConvention.Cdecl)]
@@ -1957,9 +1953,7 @@ namespace Ixtarex.Engine
 
 		public bool IsVersionUpdateRequired()
 		{
-			bool result = false;
-			result = CRMComponent_IsVersionUpdateRequired(((INativeReference)this).Self);
-			return result;
+			return CRMComponent_IsVersionUpdateRequired(((INativeReference)this).Self);
 		}
 
 		[DllImport("nativeengine", EntryPoint = "CRMComponent_IsVersionUpdateOptional", CallingConvention = CallingConvention.Cdecl)]
@@ -1968,9 +1962,7 @@ namespace Ixtarex.Engine
 
 		public bool IsVersionUpdateOptional()
 		{
-			bool result = false;
-			result = CRMComponent_IsVersionUpdateOptional(((INativeReference)this).Self);
-			return result;
+			return CRMComponent_IsVersionUpdateOptional(((INativeReference)this).Self);
 		}
 
 		[DllImport("nativeengine", EntryPoint = "CRMComponent_SetVersionUpdateStatus", CallingConvention = CallingConvention.Cdecl)]

@@ -275,9 +275,7 @@ namespace Ixtarex.Engine
 		public unsafe float GetFrustumWidth(Vector3 pos)
 		{
 			IntPtr pos0 = new IntPtr(&pos);
-			float result = 0f;
-			result = CameraComponent_GetFrustumWidth(((INativeReference)this).Self, pos0);
-			return result;
+			return CameraComponent_GetFrustumWidth(((INativeReference)this).Self, pos0);
 		}
 		
 		public CameraComponent.FOVModeType FOVMode

@@ -2062,9 +2062,7 @@ private static extern void GameObject_OffsetFromCamera(IntPtr self, float offset
 		}
 
 		protected int GetSceneNodes_private(IntPtr nodesPointer, int max) {
-			int ret = 0;
-			ret = GameObject_GetSceneNodes_private(((INativeReference)this).Self, nodesPointer, max);
-			return ret;
+			return GameObject_GetSceneNodes_private(((INativeReference)this).Self, nodesPointer, max);
 		}
 
 		protected IntPtr FindNativeSceneNode_private(string name) {
@@ -2131,9 +2129,7 @@ private static extern void GameObject_OffsetFromCamera(IntPtr self, float offset
 		}
 
 		protected bool IsEnabled_private() {
-			bool ret = false;
-			ret = GameObject_IsEnabled_private(((INativeReference)this).Self);
-			return ret;
+			return GameObject_IsEnabled_private(((INativeReference)this).Self);
 		}
 
 		#region ObjectToWorld/WorldToObject

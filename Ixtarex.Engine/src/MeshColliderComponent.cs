@@ -129,9 +129,7 @@ namespace Ixtarex.Engine
 
         protected static bool CanCreateFrom_private(System.IntPtr sceneNode)
         {
-            bool ret_cs = false;
-            ret_cs = MeshColliderComponent_CanCreateFrom_private(sceneNode);
-            return ret_cs;
+            return MeshColliderComponent_CanCreateFrom_private(sceneNode);
         }
 
 		// Component implementation.

@@ -377,9 +377,7 @@ namespace Ixtarex.Engine
 
 		protected Int32 InitCustomMesh_private()
 		{
-			var ret = default(Int32);
-			ret = MeshComponent_InitCustomMesh_private(Self);
-			return ret;
+			return MeshComponent_InitCustomMesh_private(Self);
 		}
 
 		protected Int32 CreateMeshPart_private(PrimitiveType primitive, Int32 vertexCount, Int32 indexCount, VertexDescriptor vertexDescriptor, IntPtr material)
@@ -389,9 +387,7 @@ namespace Ixtarex.Engine
 				// Passes the address of a by-value copy on the stack; native code can use it only
 				// during this call.
 				var vertexDescriptorPointer = (IntPtr)new IntPtr(&vertexDescriptor);
-				var ret = default(Int32);
-				ret = MeshComponent_CreateMeshPart_private(Self, primitive, vertexCount, indexCount, vertexDescriptorPointer, material);
-				return ret;
+				return MeshComponent_CreateMeshPart_private(Self, primitive, vertexCount, indexCount, vertexDescriptorPointer, material);
 			}
 		}
 
@@ -412,9 +408,7 @@ namespace Ixtarex.Engine
 
 		protected Int32 GetPrimitiveCount_private(Int32 bufferIndex)
 		{
-			var ret = default(Int32);
-			ret = MeshComponent_GetPrimitiveCount_private(Self, bufferIndex);
-			return ret;
+			return MeshComponent_GetPrimitiveCount_private(Self, bufferIndex);
 		}
 
 		protected void SetPrimitiveCount_private(Int32 bufferIndex, Int32 value)
@@ -424,23 +418,17 @@ namespace Ixtarex.Engine
 
 		protected Int32 GetVertexPositionsCount_private()
 		{
-			var ret = default(Int32);
-			ret = MeshComponent_GetVertexPositionsCount_private(Self);
-			return ret;
+			return MeshComponent_GetVertexPositionsCount_private(Self);
 		}
 
 		protected Int32 GetVertexPositions_private(IntPtr data)
 		{
-			var ret = default(Int32);
-			ret = MeshComponent_GetVertexPositions_private(Self, data);
-			return ret;
+			return MeshComponent_GetVertexPositions_private(Self, data);
 		}
 
 		protected IntPtr GetMaterial_private(Int32 bufferIndex)
 		{
-			var ret = default(IntPtr);
-			ret = MeshComponent_GetMaterial_private(Self, bufferIndex);
-			return ret;
+			return MeshComponent_GetMaterial_private(Self, bufferIndex);
 		}
 
 		protected void SetMaterial_private(Int32 bufferIndex, IntPtr handle)

@@ -21,9 +21,7 @@ namespace Ixtarex.Engine
 
 		public bool IsKairosEnabled()
 		{
-			bool result = false;
-			result = MessageComponent_IsKairosEnabled(((INativeReference)this).Self);
-			return result;
+			return MessageComponent_IsKairosEnabled(((INativeReference)this).Self);
 		}
 
 		private static int nextInstanceId = 0;

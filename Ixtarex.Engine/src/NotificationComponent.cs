@@ -247,9 +247,7 @@ namespace Ixtarex.Engine
 
         public bool IsNotificationCategoryAllowed(string category)
         {
-            bool _ret = false;
-            _ret = NotificationComponent_IsNotificationCategoryAllowed(((Ixtarex.Engine.INativeReference)this).Self, category);
-            return _ret;
+            return NotificationComponent_IsNotificationCategoryAllowed(((Ixtarex.Engine.INativeReference)this).Self, category);
         }
 
         public void DisableNotificationCategory(string category)
@@ -274,9 +272,7 @@ namespace Ixtarex.Engine
 
         public int GetIconBadgeNumber()
         {
-            int _ret = 0;
-            _ret = NotificationComponent_GetIconBadgeNumber(((Ixtarex.Engine.INativeReference)this).Self);
-            return _ret;
+            return NotificationComponent_GetIconBadgeNumber(((Ixtarex.Engine.INativeReference)this).Self);
         }
 
         public void SetIconBadgeNumber(int i)
@@ -289,9 +285,7 @@ namespace Ixtarex.Engine
         /// </summary>
         public string ToPrettyString()
         {
-            string _ret = null;
-            _ret = Marshal.PtrToStringAnsi(NotificationComponent_ToPrettyString(((Ixtarex.Engine.INativeReference)this).Self));
-            return _ret;
+            return Marshal.PtrToStringAnsi(NotificationComponent_ToPrettyString(((Ixtarex.Engine.INativeReference)this).Self));
         }
         
     }

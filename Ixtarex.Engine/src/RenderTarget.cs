@@ -267,9 +267,7 @@ namespace Ixtarex.Engine
         #region RenderTarget
         protected static IntPtr CreateGlitchRenderTarget_private(int width, int height, int colorFormat, int depthFormat, [MarshalAsAttribute(UnmanagedType.U1)] bool depthAsTexture)
         {
-            IntPtr result = default(IntPtr);
-            result = RenderTarget_CreateGlitchRenderTarget_private(width, height, colorFormat, depthFormat, depthAsTexture);
-            return result;
+            return RenderTarget_CreateGlitchRenderTarget_private(width, height, colorFormat, depthFormat, depthAsTexture);
         }
         #endregion
         #region DebugName
@@ -287,15 +285,11 @@ namespace Ixtarex.Engine
         #endregion
         protected static int GetWidth_private(IntPtr target)
         {
-            int result = 0;
-            result = RenderTarget_GetWidth_private(target);
-            return result;
+            return RenderTarget_GetWidth_private(target);
         }
         protected static int GetHeight_private(IntPtr target)
         {
-            int result = 0;
-            result = RenderTarget_GetHeight_private(target);
-            return result;
+            return RenderTarget_GetHeight_private(target);
         }
 
         protected static void Release_private(IntPtr target)
@@ -323,15 +317,11 @@ namespace Ixtarex.Engine
 
         protected static IntPtr GetScreenId_private()
         {
-            IntPtr result = default(IntPtr);
-            result = RenderTarget_GetScreenId_private();
-            return result;
+            return RenderTarget_GetScreenId_private();
         }
         protected static IntPtr GetTexture_private(IntPtr target, glitch.video.IRenderTarget.E_ATTACHMENT_TYPE type)
         {
-            IntPtr result = default(IntPtr);
-            result = RenderTarget_GetTexture_private(target, type);
-            return result;
+            return RenderTarget_GetTexture_private(target, type);
         }
 
         #region BlitTexture

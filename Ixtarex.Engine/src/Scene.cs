@@ -1852,9 +1852,7 @@ namespace Ixtarex.Engine
 
         protected bool IsRootVisible_private(IntPtr gameObject)
         {
-            bool rvalue = false;
-            rvalue = Scene_IsRootVisible_private( ((INativeReference)this).Self, gameObject );
-            return rvalue;
+            return Scene_IsRootVisible_private( ((INativeReference)this).Self, gameObject );
         }
 
         [DllImport( "nativeengine", CallingConvention = CallingConvention.Cdecl )]

@@ -179,9 +179,7 @@ namespace Ixtarex.Engine
 		private static extern IntPtr SceneNodeComponent_GetSceneNode_private(IntPtr self);
 
 		protected IntPtr GetSceneNode_private () {
-			System.IntPtr result = new System.IntPtr();
-			result = SceneNodeComponent_GetSceneNode_private(((INativeReference)this).Self);
-			return result;
+			return SceneNodeComponent_GetSceneNode_private(((INativeReference)this).Self);
 		}
 
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]

@@ -103,9 +103,7 @@ namespace Ixtarex.Engine
 
         public IntPtr Get()
         {
-            IntPtr _ret = new IntPtr();
-            _ret = SceneNodeUserData_Get((this as INativeReference).Self);
-            return _ret;
+            return SceneNodeUserData_Get((this as INativeReference).Self);
         }
 
         [DllImport("nativeengine", CallingConvention=CallingConvention.Cdecl)]
@@ -113,9 +111,7 @@ namespace Ixtarex.Engine
 
         public int GetLayerCount()
         {
-            int _ret = 0;
-            _ret = SceneNodeUserData_GetLayerCount((this as INativeReference).Self);
-            return _ret;
+            return SceneNodeUserData_GetLayerCount((this as INativeReference).Self);
         }
 
         [DllImport("nativeengine", CallingConvention=CallingConvention.Cdecl)]
@@ -123,9 +119,7 @@ namespace Ixtarex.Engine
 
         public int GetLayer(int layerIndex)
         {
-            int _ret = 0;
-            _ret = SceneNodeUserData_GetLayer((this as INativeReference).Self, layerIndex);
-            return _ret;
+            return SceneNodeUserData_GetLayer((this as INativeReference).Self, layerIndex);
         }
 
         /// <summary>
@@ -137,9 +131,7 @@ namespace Ixtarex.Engine
 
         public bool AddLayer(int layer)
         {
-            bool _ret = false;
-            _ret = SceneNodeUserData_AddLayer((this as INativeReference).Self, layer);
-            return _ret;
+            return SceneNodeUserData_AddLayer((this as INativeReference).Self, layer);
         }
 
         [DllImport("nativeengine", CallingConvention=CallingConvention.Cdecl)]
@@ -157,9 +149,7 @@ namespace Ixtarex.Engine
 
         public bool SetLayer(int layerIndex, int layer)
         {
-            bool _ret = false;
-            _ret = SceneNodeUserData_SetLayer((this as INativeReference).Self, layerIndex, layer);
-            return _ret;
+            return SceneNodeUserData_SetLayer((this as INativeReference).Self, layerIndex, layer);
         }
 
         [DllImport("nativeengine", CallingConvention=CallingConvention.Cdecl)]
