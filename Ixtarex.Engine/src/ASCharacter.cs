@@ -431,9 +431,7 @@ namespace Ixtarex.Engine
         /// </summary>
         protected IntPtr GetMember_private(string name)
         {
-            IntPtr ret = new IntPtr();
-            ret = ASCharacter_GetMember_private((this as INativeReference).Self, name);
-            return ret;
+            return ASCharacter_GetMember_private((this as INativeReference).Self, name);
         }
 
         protected void SetMember_private(string name, IntPtr value)
@@ -447,9 +445,7 @@ namespace Ixtarex.Engine
         /// </summary>
         protected IntPtr InvokeMethod_private(string methodName, IntPtr arguments)
         {
-            IntPtr ret = new IntPtr();
-            ret = ASCharacter_InvokeMethod_private((this as INativeReference).Self, methodName, arguments);
-            return ret;
+            return ASCharacter_InvokeMethod_private((this as INativeReference).Self, methodName, arguments);
         }
 
         ///-----------------------------------------------------------------------------
@@ -484,9 +480,7 @@ namespace Ixtarex.Engine
         /// </returns>
         public bool GotoAndPlay(string label)
         {
-            bool ret = false;
-            ret = ASCharacter_GotoAndPlay((this as INativeReference).Self, label);
-            return ret;
+            return ASCharacter_GotoAndPlay((this as INativeReference).Self, label);
         }
 
         ///-----------------------------------------------------------------------------
@@ -503,9 +497,7 @@ namespace Ixtarex.Engine
         /// </returns>
         public bool GotoAndStop(string label)
         {
-            bool ret = false;
-            ret = ASCharacter_GotoAndStop((this as INativeReference).Self, label);
-            return ret;
+            return ASCharacter_GotoAndStop((this as INativeReference).Self, label);
         }
 
         ///-----------------------------------------------------------------------------
@@ -520,9 +512,7 @@ namespace Ixtarex.Engine
         public int GetFrameIdFromLabel(string label)
         {
             // The native call reports -1 for an unknown label, per the summary above.
-            int ret = 0;
-            ret = ASCharacter_GetFrameIdFromLabel((this as INativeReference).Self, label);
-            return ret;
+            return ASCharacter_GetFrameIdFromLabel((this as INativeReference).Self, label);
         }
 
         ///-----------------------------------------------------------------------------
@@ -641,9 +631,7 @@ namespace Ixtarex.Engine
         /// </returns>
         public bool HasMissingGlyphs()
         {
-            bool ret = false;
-            ret = ASCharacter_HasMissingGlyphs((this as INativeReference).Self);
-            return ret;
+            return ASCharacter_HasMissingGlyphs((this as INativeReference).Self);
         }
 
         ///-----------------------------------------------------------------------------

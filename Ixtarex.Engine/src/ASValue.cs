@@ -369,9 +369,7 @@ namespace Ixtarex.Engine
 		static extern InternalType ASValue_GetInternalType(IntPtr self);
 		public InternalType GetInternalType()
 		{
-			InternalType _retval = InternalType.Null;
-			_retval = ASValue_GetInternalType(((INativeReference)this).Self);
-			return _retval;
+			return ASValue_GetInternalType(((INativeReference)this).Self);
 		}
 		
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
@@ -393,9 +391,7 @@ namespace Ixtarex.Engine
 		static extern bool ASValue_GetBool(IntPtr self);
 		public bool GetBool()
 		{
-			bool _retval = default(bool);
-			_retval = ASValue_GetBool(((INativeReference)this).Self);
-			return _retval;
+			return ASValue_GetBool(((INativeReference)this).Self);
 		}
 		
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
@@ -409,9 +405,7 @@ namespace Ixtarex.Engine
 		static extern int ASValue_GetInt(IntPtr self);
 		public int GetInt()
 		{
-			int _retval = default(int);
-			_retval = ASValue_GetInt(((INativeReference)this).Self);
-			return _retval;
+			return ASValue_GetInt(((INativeReference)this).Self);
 		}
 		
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
@@ -425,9 +419,7 @@ namespace Ixtarex.Engine
 		static extern uint ASValue_GetUInt(IntPtr self);
 		public uint GetUInt()
 		{
-			uint _retval = default(uint);
-			_retval = ASValue_GetUInt(((INativeReference)this).Self);
-			return _retval;
+			return ASValue_GetUInt(((INativeReference)this).Self);
 		}
 		
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
@@ -441,9 +433,7 @@ namespace Ixtarex.Engine
 		static extern float ASValue_GetFloat(IntPtr self);
 		public float GetFloat()
 		{
-			float _retval = default(float);
-			_retval = ASValue_GetFloat(((INativeReference)this).Self);
-			return _retval;
+			return ASValue_GetFloat(((INativeReference)this).Self);
 		}
 		
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
@@ -482,18 +472,14 @@ namespace Ixtarex.Engine
 		static extern IntPtr ASValue_GetArrayElement_private(IntPtr self, int index);
 		protected IntPtr GetArrayElement_private(int index)
 		{
-			IntPtr _retval = default(IntPtr);
-			_retval = ASValue_GetArrayElement_private(((INativeReference)this).Self, index);
-			return _retval;
+			return ASValue_GetArrayElement_private(((INativeReference)this).Self, index);
 		}
 		
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
 		static extern int ASValue_GetArraySize(IntPtr self);
 		public int GetArraySize()
 		{
-			int _retval = default(int);
-			_retval = ASValue_GetArraySize(((INativeReference)this).Self);
-			return _retval;
+			return ASValue_GetArraySize(((INativeReference)this).Self);
 		}
 		
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
@@ -514,27 +500,21 @@ namespace Ixtarex.Engine
 		static extern IntPtr ASValue_GetDictionaryElement_private(IntPtr self, string key);
 		protected IntPtr GetDictionaryElement_private(string key)
 		{
-			IntPtr _retval = default(IntPtr);
-			_retval = ASValue_GetDictionaryElement_private(((INativeReference)this).Self, key);
-			return _retval;
+			return ASValue_GetDictionaryElement_private(((INativeReference)this).Self, key);
 		}
 		
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
 		static extern int ASValue_GetDictionaryKeyCount(IntPtr self);
 		public int GetDictionaryKeyCount()
 		{
-			int _retval = default(int);
-			_retval = ASValue_GetDictionaryKeyCount(((INativeReference)this).Self);
-			return _retval;
+			return ASValue_GetDictionaryKeyCount(((INativeReference)this).Self);
 		}
 		
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
 		static extern IntPtr ASValue_GetDictionaryKey(IntPtr self, int index);
 		public string GetDictionaryKey(int index)
 		{
-			string _retval = null;
-			_retval = Marshal.PtrToStringAnsi(ASValue_GetDictionaryKey(((INativeReference)this).Self, index));
-			return _retval;
+			return Marshal.PtrToStringAnsi(ASValue_GetDictionaryKey(((INativeReference)this).Self, index));
 		}
 		
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
@@ -548,9 +528,7 @@ namespace Ixtarex.Engine
 		static extern IntPtr ASValue_GetCharacter_private(IntPtr self);
 		protected IntPtr GetCharacter_private()
 		{
-			IntPtr _retval = default(IntPtr);
-			_retval = ASValue_GetCharacter_private(((INativeReference)this).Self);
-			return _retval;
+			return ASValue_GetCharacter_private(((INativeReference)this).Self);
 		}
 		#endregion
 	}

@@ -175,9 +175,7 @@ namespace Ixtarex.Engine
 
         public System.Boolean HasArgument(System.String key)
         {
-            System.Boolean retVal = false;
-            retVal = GamePortalRequest_HasArgument(((INativeReference)this).Self, key);
-            return retVal;
+            return GamePortalRequest_HasArgument(((INativeReference)this).Self, key);
         }
 
         [DllImport("nativeengine", CallingConvention=CallingConvention.Cdecl)]
