@@ -2066,10 +2066,7 @@ private static extern void GameObject_OffsetFromCamera(IntPtr self, float offset
 		}
 
 		protected IntPtr FindNativeSceneNode_private(string name) {
-			IntPtr ret;
-			ret = default(IntPtr);
-			ret = GameObject_FindNativeSceneNode_private(((INativeReference)this).Self, name);
-			return ret;
+			return GameObject_FindNativeSceneNode_private(((INativeReference)this).Self, name);
 		}
 
 		protected static void SetNativeSceneNodePropertyBool_private(IntPtr sceneNode, string name, [MarshalAs(UnmanagedType.U1)] bool value) {
@@ -2107,17 +2104,11 @@ private static extern void GameObject_OffsetFromCamera(IntPtr self, float offset
 		}
 
 		public static IntPtr LoadBDAE(string filePath, [MarshalAs(UnmanagedType.U1)] bool lowDetail) {
-			IntPtr ret;
-			ret = default(IntPtr);
-			ret = GameObject_LoadBDAE(filePath, lowDetail);
-			return ret;
+			return GameObject_LoadBDAE(filePath, lowDetail);
 		}
 
 		protected IntPtr GetSceneNode_private() {
-			IntPtr ret;
-			ret = default(IntPtr);
-			ret = GameObject_GetSceneNode_private(((INativeReference)this).Self);
-			return ret;
+			return GameObject_GetSceneNode_private(((INativeReference)this).Self);
 		}
 
 		public void SetSceneNodeUserData(IntPtr userData) {

@@ -343,26 +343,17 @@ namespace Ixtarex.Engine
 
         protected static IntPtr CreateGlitchTexture_private(string name, int width, int height, E_PIXEL_FORMAT format, [MarshalAs(UnmanagedType.U1)] bool mipMaps)
         {
-            IntPtr call_result;
-            call_result = default(IntPtr);
-            call_result = Texture_CreateGlitchTexture_private(name, width, height, format, mipMaps);
-            return call_result;
+            return Texture_CreateGlitchTexture_private(name, width, height, format, mipMaps);
         }
 
         protected static IntPtr LoadGlitchTexture_private(string fileName, [MarshalAs(UnmanagedType.U1)] bool createMipmaps)
         {
-            IntPtr call_result;
-            call_result = default(IntPtr);
-            call_result = Texture_LoadGlitchTexture_private(fileName, createMipmaps);
-            return call_result;
+            return Texture_LoadGlitchTexture_private(fileName, createMipmaps);
         }
 
         protected static IntPtr GetGlitchTexture_private(string name)
         {
-            IntPtr call_result;
-            call_result = default(IntPtr);
-            call_result = Texture_GetGlitchTexture_private(name);
-            return call_result;
+            return Texture_GetGlitchTexture_private(name);
         }
 
         protected static string GetDebugName_private(IntPtr texture)
