@@ -58,10 +58,10 @@ namespace Game
             {
                 // The target type comes from defaultValue's runtime type, so defaultValue must not
                 // be null.
-                object obj2 = Ixtarex.Engine.Database.ForceConvert(defaultValue.GetType(), cellByFieldValue);
-                if (obj2 != null)
+                object converted = Ixtarex.Engine.Database.ForceConvert(defaultValue.GetType(), cellByFieldValue);
+                if (converted != null)
                 {
-                    return (T)obj2;
+                    return (T)converted;
                 }
             }
             return defaultValue;

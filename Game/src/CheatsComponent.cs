@@ -106,8 +106,8 @@ namespace Game
             // Expects a position normalised to 0..1 on each axis. The index is column + row * 3,
             // which matches the order of the Tap members. Example: (0.5, 0.8) gives column 1, row
             // 2, index 7, BottomCenter.
-            int num = (position.X < 0.33f) ? 0 : ((position.X < 0.66f) ? 1 : 2);
-            return (Tap) (num + (((position.Y < 0.33f) ? 0 : ((position.Y < 0.66f) ? 1 : 2)) * 3));
+            int column = (position.X < 0.33f) ? 0 : ((position.X < 0.66f) ? 1 : 2);
+            return (Tap) (column + (((position.Y < 0.33f) ? 0 : ((position.Y < 0.66f) ? 1 : 2)) * 3));
         }
 
         private void CheckTapSequence()

@@ -34,9 +34,9 @@ namespace Game
         public string ExtractGoblinId(string goblinId)
         {
             if (goblinId == null) return "MONKEY_KINGDOM_GROUND";
-            var tmp = goblinId.IndexOf('_') + 1;
-            if (tmp >= goblinId.Length || tmp <= 0) return "";
-            return goblinId == "Goblin_KingdomGround" ? "MONKEY_KINGDOM_GROUND" : "MONKEY_" + goblinId.Substring(tmp, goblinId.Length - tmp);
+            var suffixStart = goblinId.IndexOf('_') + 1;
+            if (suffixStart >= goblinId.Length || suffixStart <= 0) return "";
+            return goblinId == "Goblin_KingdomGround" ? "MONKEY_KINGDOM_GROUND" : "MONKEY_" + goblinId.Substring(suffixStart, goblinId.Length - suffixStart);
         }
     }
 }

@@ -43,14 +43,14 @@ namespace Game
       {
         // Halves the size until it is at most 128, doubling the factor each time; a 512 texture
         // gives 4, and any size of 128 or less gives 1.
-        int num1 = this.animation2DSet.GetTextureSize();
-        float num2 = 1f;
-        while (num1 > 128)
+        int textureSize = this.animation2DSet.GetTextureSize();
+        float factor = 1f;
+        while (textureSize > 128)
         {
-          num1 >>= 1;
-          num2 *= 2f;
+          textureSize >>= 1;
+          factor *= 2f;
         }
-        return num2;
+        return factor;
       }
       return 1f;
     }

@@ -99,9 +99,9 @@ namespace Game
                 // permutation reachable.
                 var index = random.Next(count + 1);
                 
-                var item2 = array[index];
+                var picked = array[index];
                 array[index] = array[count];
-                array[count] = item2;
+                array[count] = picked;
             }
 
             // Items are yielded only after the whole array is shuffled; the work runs lazily on

@@ -132,13 +132,13 @@ namespace Game
 
         public int ConvertCostAndTimeToGem(List<CurrencyAmount> cost, Ixtarex.Engine.ConstantTime time, ConvertionType type)
         {
-            int num = 0;
+            int gems = 0;
             if (cost != null)
-                num += ConvertCurrencyToGem(cost);
+                gems += ConvertCurrencyToGem(cost);
 
-            num += ConvertTimeToGem(time, type);
+            gems += ConvertTimeToGem(time, type);
 
-            return num;
+            return gems;
         }
 
         public int ConvertInstantBuildCostToGem(List<CurrencyAmount> cost, Ixtarex.Engine.ConstantTime time, IEnumerable<string> boosterCategory)
