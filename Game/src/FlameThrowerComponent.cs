@@ -326,7 +326,7 @@ namespace Game
                     // Turn by at most RotationSpeed * dt * speed degrees per tick, toward the side
                     // given by the sign of the cross product's Y. At 180 deg/s and a 1/30 s tick
                     // that is 6 degrees per tick.
-                    targetDir = (targetDir.Length < (float)0.001) ? Vector3.Front : targetDir.GetNormalized();
+                    targetDir = (targetDir.Length < 0.001f) ? Vector3.Front : targetDir.GetNormalized();
 
                     IsFiring = true;
                     // The next retarget time is uniform in [X, Y) of TargetSwitchMinMaxInterval.

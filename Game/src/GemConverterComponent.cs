@@ -22,7 +22,6 @@ namespace Game
         {
             get
             {
-                int BaseFreeFirstSeconds = this.BaseFreeFirstSeconds;
                 return BaseFreeFirstSeconds;
             }
         }
@@ -31,7 +30,6 @@ namespace Game
         {
             get
             {
-                int BaseFreeFirstSeconds = this.BaseFreeFirstSeconds;
                 return BaseFreeFirstSeconds;
             }
         }

@@ -144,7 +144,7 @@ namespace Game
                 // The guild wait timer is converted from seconds to minutes for the rune boost,
                 // then back into a TimeSpan. For example, 3600 s becomes 60 min, which the
                 // ReduceDonationTimer rune may lower.
-                var actualWaitTime = TimeSpan.FromMinutes(runes.GetBoostedValue(RuneComponent.Type.ReduceDonationTimer, (float)guildCooldown / (float)60, out isBoosted));
+                var actualWaitTime = TimeSpan.FromMinutes(runes.GetBoostedValue(RuneComponent.Type.ReduceDonationTimer, (float)guildCooldown / 60f, out isBoosted));
                 // The remaining cooldown is negative or zero once the wait has passed. Callers
                 // compare it with zero rather than expecting it to clamp.
                 return this.LastTroopsRequestTime + actualWaitTime - this.Scene.Commander.TimeStamp;
