@@ -733,7 +733,7 @@ namespace Game
                 // These are the quadratic-formula terms for x(t) - gptime = 0. With the defaults,
                 // b = 2 * (70 - 30) = 80 and a = 2 * (30 - 140 + 265) = 310, which is twice the t²
                 // coefficient.
-                int b = (int)(2 * (-GpMin + ControlX));
+                int b = 2 * (-GpMin + ControlX);
                 double delta = b * b - 4 * (GpMin - 2 * ControlX + GpMax) * (GpMin - gptime);
                 // A negative discriminant is floored at 0, so the square root never returns NaN.
                 // Worked case with the defaults: gptime = 265 gives delta = 6400 + 4 * 155 * 235 =

@@ -505,7 +505,7 @@ namespace Game
 				int locCount = GameMath.Min((int)(path.Length / spreadDistance), 60);
 				locs = new AttackRing(locCount);
 				for (int i = 0; i < locs.Locations.Length; i++)
-					locs.Locations[i].Position = path.Lerp((float)i / (float)locs.Locations.Length);
+					locs.Locations[i].Position = path.Lerp((float)i / locs.Locations.Length);
 				attackLocations.Add(ringIndex, locs);
 			}
 			return locs;

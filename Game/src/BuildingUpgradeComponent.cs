@@ -858,7 +858,7 @@ namespace Game
 			// A per-level menu icon from the table wins, looked up for the next level.
 			if (this.table.Fields.Contains("Building.MenuIcon"))
 			{
-				menuIcon = this.GetValue<string>("Building.MenuIcon", (int)this.Level + 1, menuIcon);
+				menuIcon = this.GetValue<string>("Building.MenuIcon", this.Level + 1, menuIcon);
 			}
 			else
 			{
@@ -878,12 +878,12 @@ namespace Game
 					{
 						// The set and animation are overridden by a table field ending with the
 						// sprite object's name, read for the next level.
-						set = this.GetValue<string>(s_parameter, (int)this.Level + 1, set);
+						set = this.GetValue<string>(s_parameter, this.Level + 1, set);
 					}
 					string a_parameter = this.table.Fields.FirstOrDefault(z => z.EndsWith(y.GameObject.Name + ":GameSprite.Animation"));
 					if (!string.IsNullOrEmpty(a_parameter))
 					{
-						anim = this.GetValue<string>(a_parameter, (int)this.Level + 1, anim);
+						anim = this.GetValue<string>(a_parameter, this.Level + 1, anim);
 					}
 					// For sprites A and B with offsets 0 and 1 and animation "idle", the string
 					// becomes "B>idle;A>idle;", and the trailing ';' is trimmed below.
@@ -942,14 +942,14 @@ namespace Game
 						{
 							int buildingCount;
 							// Unlocks shown for the next keep level.
-							bool newBuilding = construct.BuildingIsNewAtLevel((int)(this.Level + 1), out buildingCount);
+							bool newBuilding = construct.BuildingIsNewAtLevel(this.Level + 1, out buildingCount);
 							
 							if (!newBuilding)
 							{
 								string buildingName = upgradeComp.BuildingName;
 								// A building that already existed shows only the added count. For
 								// example, 3 allowed now and 5 at the next level show "x2".
-								int newNumber = this.keep.GetValue<int>(buildingName, (int)(this.Level + 1), 0);
+								int newNumber = this.keep.GetValue<int>(buildingName, this.Level + 1, 0);
 								int oldNumber = this.keep.GetValue<int>(buildingName, this.Level, 0);
 								buildingCount = newNumber - oldNumber;
 							}
@@ -974,7 +974,7 @@ namespace Game
 					//walls
 					int currentCount, countLimit, countMaxLimit;
 					GetBuildingCounts("Walls", out currentCount, out countLimit, out countMaxLimit);
-					int newCount = this.GetValue<int>("Walls", (int)(this.Level + 1), 0);
+					int newCount = this.GetValue<int>("Walls", this.Level + 1, 0);
 					// countLimit is the wall limit at the current keep level. For example, going
 					// from 50 to 60 shows "x10".
 					if (newCount > countLimit)
@@ -993,8 +993,8 @@ namespace Game
 					}
 					
 					//AvailableCamps
-					countLimit = this.GetValue<int>("Keep.AvailableCamps", (int)(this.Level), 0);
-					int newAvailableCamps = this.GetValue<int>("Keep.AvailableCamps", (int)(this.Level + 1), 0);
+					countLimit = this.GetValue<int>("Keep.AvailableCamps", this.Level, 0);
+					int newAvailableCamps = this.GetValue<int>("Keep.AvailableCamps", this.Level + 1, 0);
 					if (newAvailableCamps > countLimit)
 					{
 						int nbCamps = newAvailableCamps - countLimit;

@@ -1219,8 +1219,8 @@ namespace Game
             {
                 buildingIdC = GetComponent<IdComponent>().ComponentId,
                 resource = CurrentCraftingPack == (int)CraftingType.Regular ? (int)HUDComponent.ResourceBubbleTypes.CardPackType1 : (int)HUDComponent.ResourceBubbleTypes.CardPackType2,
-                coordX = (float)screenPos.X,
-                coordY = (float)screenPos.Y,
+                coordX = screenPos.X,
+                coordY = screenPos.Y,
                 scale = hud.GetElementScale(hud.ScaleResourceCollectBubble),
                 isBuildingMoving = !(buildPhaseControls != null && buildPhaseControls.Target != null && buildPhaseControls.Target.TargetBuildingPlacement.IsMoving),
                 deckFull = cardDeck != null && cardDeck.CollectionFull,
@@ -1604,7 +1604,7 @@ namespace Game
 
                     bubble = hud.CreateFloatingElement("SHOW_INFO_BUBBLE",
                         cardCraftID,
-                        new { cardCrafterIdC = cardCraftID, vc = CraftBubbleStringId, coordX = (float)screenPos.X, coordY = (float)screenPos.Y, scale = textScale, forwardCommands = true }
+                        new { cardCrafterIdC = cardCraftID, vc = CraftBubbleStringId, coordX = screenPos.X, coordY = screenPos.Y, scale = textScale, forwardCommands = true }
                     );
                 }
                 else

@@ -91,7 +91,7 @@ namespace Game
 				// Rank and rings are taken from the player's own member entry when one matches.
 				if(me != null)
 				{
-					Rank = ((GuildMemberRank)me.Rank).ToInt();
+					Rank = me.Rank.ToInt();
 					Rings = me.RingsCount;
 				}
 
@@ -132,7 +132,7 @@ namespace Game
 						Id = "";
 						Name = "";
 						Emblem = null;
-						Rank = ((GuildMemberRank)GuildMemberRank.Member).ToInt();
+						Rank = GuildMemberRank.Member.ToInt();
 						Rings = 0;
 						
 						// The profile is saved right after clearing so the cleared membership is
@@ -218,7 +218,7 @@ namespace Game
 					string playerCredential = Scene.GetPlayer().GetComponent<PlayerProfileComponent>().Credential;
 					playerCredential = playerCredential.StartsWith("fed_id:") ? playerCredential.Substring("fed_id:".Length) : "" ;
 					ClanMember me = MyGuild.Members.FirstOrDefault(m => m.AccountId == playerCredential);
-					Rank = ((GuildMemberRank)me.Rank).ToInt();
+					Rank = me.Rank.ToInt();
 					Rings = me.RingsCount;
 				}
 
@@ -298,7 +298,7 @@ namespace Game
 				Id = "";
 				Name = "";
 				MyGuild = null;
-				Rank = ((GuildMemberRank)GuildMemberRank.Member).ToInt();
+				Rank = GuildMemberRank.Member.ToInt();
 				Rings = 0;
                 
 				// Any running raid is stopped because it belonged to the clan just left.
@@ -368,7 +368,7 @@ namespace Game
 					string playerCredential = Scene.GetPlayer().GetComponent<PlayerProfileComponent>().Credential;
 					playerCredential = playerCredential.StartsWith("fed_id:") ? playerCredential.Substring("fed_id:".Length) : "" ;
 					ClanMember me = MyGuild.Members.FirstOrDefault(m => m.AccountId == playerCredential);
-					Rank = ((GuildMemberRank)me.Rank).ToInt();
+					Rank = me.Rank.ToInt();
 
 					JoinClanCompleted(request.ResponseCode == (int)GamePortalExceptions.Success,clan,false);
 				}
@@ -541,7 +541,7 @@ namespace Game
 				MyGuild = null;
 				this.ResetRings();
 				ClanRaidManager.StopRaid(true);
-				Rank = ((GuildMemberRank)GuildMemberRank.Member).ToInt();
+				Rank = GuildMemberRank.Member.ToInt();
 			}
 
 			if (hud != null)
@@ -608,7 +608,7 @@ namespace Game
 					string playerCredential = Scene.GetPlayer().GetComponent<PlayerProfileComponent>().Credential;
 					playerCredential = playerCredential.StartsWith("fed_id:") ? playerCredential.Substring("fed_id:".Length) : "" ;
 					ClanMember me = MyGuild.Members.FirstOrDefault(m => m.AccountId == playerCredential);
-					Rank = ((GuildMemberRank)me.Rank).ToInt();
+					Rank = me.Rank.ToInt();
 					Rings = me.RingsCount;
 
 					// Gift and troop refreshes report through their own callbacks; a plain load
@@ -711,7 +711,7 @@ namespace Game
 						string playerCredential = Scene.GetPlayer().GetComponent<PlayerProfileComponent>().Credential;
 						playerCredential = playerCredential.StartsWith("fed_id:") ? playerCredential.Substring("fed_id:".Length) : "" ;
 						ClanMember me = MyGuild.Members.FirstOrDefault(m => m.AccountId == playerCredential);
-						Rank = ((GuildMemberRank)me.Rank).ToInt();
+						Rank = me.Rank.ToInt();
 						Rings = me.RingsCount;
 						
 						if(hud != null && !JoinedGuildNotifShown)

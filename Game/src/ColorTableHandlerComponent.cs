@@ -341,7 +341,7 @@ namespace Game
         {
             // The int argument is compared against the uint id; ids above int.MaxValue would need
             // the cast to wrap back.
-            this.colorTables.RemoveAll(x => (uint)(x as ColorTableComposerEntry).Id == colorValueId);
+            this.colorTables.RemoveAll(x => (x as ColorTableComposerEntry).Id == colorValueId);
             Dirty = true;
         }
 

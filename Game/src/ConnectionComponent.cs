@@ -119,14 +119,14 @@ namespace Game
 			wasVersionPopupOpen = false;
             if (downloadState != DownloadState.None && downloadState != DownloadState.Completed)
             {
-                (Scene.GetGlobalComponent<QAAutomationComponent>() as QAAutomationComponent).DownloadsResumed();
+                Scene.GetGlobalComponent<QAAutomationComponent>().DownloadsResumed();
             }
         }
         void EnterBackground()
         {
             if (downloadState != DownloadState.None && downloadState != DownloadState.Completed)
             {
-                (Scene.GetGlobalComponent<QAAutomationComponent>() as QAAutomationComponent).DownloadsPaused();
+                Scene.GetGlobalComponent<QAAutomationComponent>().DownloadsPaused();
             }
         }
 
@@ -268,7 +268,7 @@ namespace Game
         {
             if (acceptErrorMessage)
             {
-                GlobalTrackingComponent globalTrackingComponent = Scene.GetGlobalComponent<GlobalTrackingComponent>() as GlobalTrackingComponent;
+                GlobalTrackingComponent globalTrackingComponent = Scene.GetGlobalComponent<GlobalTrackingComponent>();
                 if (type == MessageType.Error)
                 {
                     Menu.AddEventListener("RETRY", (Action<Dictionary<string, object>>)Retry);
@@ -375,7 +375,7 @@ namespace Game
 
             if (msRemainingUntilNextRetry > 0)
             {
-                msRemainingUntilNextRetry -= (float) Scene.DeltaTime.Milliseconds;
+                msRemainingUntilNextRetry -= Scene.DeltaTime.Milliseconds;
 
                 if (msRemainingUntilNextRetry <= 0)
                 {
@@ -567,7 +567,7 @@ namespace Game
             if (responseCode != ProfileComponent.GamePortalError.UserBannedFromGame.ToInt() &&
                 responseCode != ProfileComponent.GamePortalError.UserBannedFromGamePermissionRemoved.ToInt())
             {
-                GlobalTrackingComponent globalTrackingComponent = Scene.GetGlobalComponent<GlobalTrackingComponent>() as GlobalTrackingComponent; 
+                GlobalTrackingComponent globalTrackingComponent = Scene.GetGlobalComponent<GlobalTrackingComponent>(); 
                 // For any non-ban error, fedServices is marked as not connected, but only while
                 // the internet is reachable.
                 if(globalTrackingComponent != null && Scene.RoomClient.InternetAvailable) globalTrackingComponent.ConnectedToFedServices = false;
@@ -595,7 +595,7 @@ namespace Game
 
         void ProcessResponse(JsonValue responseJson)
         {
-            GlobalTrackingComponent globalTrackingComponent = Scene.GetGlobalComponent<GlobalTrackingComponent>() as GlobalTrackingComponent; 
+            GlobalTrackingComponent globalTrackingComponent = Scene.GetGlobalComponent<GlobalTrackingComponent>(); 
 
             if (globalTrackingComponent != null) globalTrackingComponent.ConnectedToFedServices = true;
 
@@ -666,7 +666,7 @@ namespace Game
             {
                 if (responseJson.Has("MustDisplaySpecialPromo"))
                 {
-                    ProfileComponent profileComp = Scene.GetGlobalComponent<ProfileComponent>() as ProfileComponent;
+                    ProfileComponent profileComp = Scene.GetGlobalComponent<ProfileComponent>();
 
                     if (profileComp != null)
                     {

@@ -153,7 +153,7 @@ namespace Game
                     }
                 }
 
-                var gateCompo = (go.GetComponent<GateComponent>() as GateComponent);
+                var gateCompo = go.GetComponent<GateComponent>();
                 if (gateCompo != null)
                 {
 

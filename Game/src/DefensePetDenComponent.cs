@@ -469,8 +469,8 @@ namespace Game
 				{
 					objectID = componentId,
 					text = SummonBubbleStringId,
-					posX = (float)ScreenPosition.X,
-					posY = (float)ScreenPosition.Y,
+					posX = ScreenPosition.X,
+					posY = ScreenPosition.Y,
 					scale = scale,
 					visible = buildControls == null || buildControls.Target == null || buildControls.Target.TargetObject != GameObject,
 					isVanguardBuilding = false

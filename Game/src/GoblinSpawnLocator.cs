@@ -389,9 +389,9 @@ namespace Game
 		List<int> GetValidRows()
 		{
 			var list = new List<int>();
-			for(int i = 0; i < ((object[][])monkeysTable.Rows).Count(); ++i)
+			for(int i = 0; i < monkeysTable.Rows.Count(); ++i)
 			{
-				if(IsValidRow(((object[][])monkeysTable.Rows)[i]))
+				if(IsValidRow(monkeysTable.Rows[i]))
 				{
 					list.Add(i);
 				}
@@ -408,7 +408,7 @@ namespace Game
 			
 			foreach(int row in validRows)
 			{
-				weights.Add(Convert.ToInt32(((object[][])monkeysTable.Rows)[row][monkeysColumnIds.Weight], System.Globalization.CultureInfo.InvariantCulture));
+				weights.Add(Convert.ToInt32(monkeysTable.Rows[row][monkeysColumnIds.Weight], System.Globalization.CultureInfo.InvariantCulture));
 			}
 			
 			int total_weight = weights.Sum();
@@ -446,7 +446,7 @@ namespace Game
 				// and then no spawn happens.
 				if (tutoMonkeyTableIndex > 0)
 				{
-					row = Array.FindIndex(((object[][])monkeysTable.Rows), X=> Convert.ToInt32(X[monkeysColumnIds.Id], System.Globalization.CultureInfo.InvariantCulture) == Convert.ToInt32(((object[][])table.Rows)[0][tutoMonkeyTableIndex], System.Globalization.CultureInfo.InvariantCulture));
+					row = Array.FindIndex(monkeysTable.Rows, X=> Convert.ToInt32(X[monkeysColumnIds.Id], System.Globalization.CultureInfo.InvariantCulture) == Convert.ToInt32(table.Rows[0][tutoMonkeyTableIndex], System.Globalization.CultureInfo.InvariantCulture));
 				}
 				else
 				{
@@ -463,7 +463,7 @@ namespace Game
 			//Find a suitable spawn location.
 			if(row >= 0 && goblinGo == null && availableSpawnLocator.Count() > 0)
 			{
-				var monkeyRow = ((object[][])monkeysTable.Rows)[row];
+				var monkeyRow = monkeysTable.Rows[row];
 				var location = monkeyRow[monkeysColumnIds.Location].ToString();
 
 				//Look for a spawn location using the same reward table.

@@ -38,8 +38,8 @@ namespace Game
             // merged run.
             var tris = new List<GridVertex>(GameMath.RoundInt(Area.Width / TileSize * Area.Height / TileSize));
 
-            int xMax = (int)GameMath.RoundInt(Area.Width / TileSize);
-            int yMax = (int)GameMath.RoundInt(Area.Height / TileSize);
+            int xMax = GameMath.RoundInt(Area.Width / TileSize);
+            int yMax = GameMath.RoundInt(Area.Height / TileSize);
             
             for (int y = 0; y < yMax; ++y)
             {

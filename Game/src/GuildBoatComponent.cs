@@ -499,7 +499,7 @@ namespace Game
         {
             // A level has rewards when at least one row of the Siege_Data table carries that Level
             // value.
-            return ((object[][])this.table.Rows).Any((x) => Convert.ToInt32(x[this.table.GetFieldIndex("Level")], CultureInfo.InvariantCulture) == level);
+            return this.table.Rows.Any((x) => Convert.ToInt32(x[this.table.GetFieldIndex("Level")], CultureInfo.InvariantCulture) == level);
         }
 
         /// <summary>
@@ -526,7 +526,7 @@ namespace Game
             var rewardsList = new List<Reward>();
             // Every table row for the current level becomes one reward, so several rows at one
             // level add up in one loot chest.
-            var rewardTable = ((object[][])this.table.Rows).Where(x => Convert.ToInt32(x[this.table.GetFieldIndex("Level")], CultureInfo.InvariantCulture) == this.upgrade.Level);
+            var rewardTable = this.table.Rows.Where(x => Convert.ToInt32(x[this.table.GetFieldIndex("Level")], CultureInfo.InvariantCulture) == this.upgrade.Level);
             foreach (object[] rewardRow in rewardTable)
             {
                 var reward = new RewardTableComponent.RewardRow
@@ -595,7 +595,7 @@ namespace Game
                 int perkDescIndex = guildPerksTable.GetFieldIndex("UnlockPerkDescription");
                 int perkIconIndex = guildPerksTable.GetFieldIndex("UnlockPerkIcon");
 
-                foreach (object[] perk in (object[][])guildPerksTable.Rows)
+                foreach (object[] perk in guildPerksTable.Rows)
                 {
                     // A popup is queued only for perks matching the unlocked level and marked
                     // available. Several matching rows each queue a popup.
@@ -891,7 +891,7 @@ namespace Game
                 int perkDescIndex = guildPerksTable.GetFieldIndex("PerkDescription");
                 int perkIconIndex = guildPerksTable.GetFieldIndex("PerkIcon");
 
-                foreach (object[] perk in (object[][])guildPerksTable.Rows)
+                foreach (object[] perk in guildPerksTable.Rows)
                 {
                     var perkData = new Dictionary<string, object>();
                     perkData["isAvailable"] = Convert.ToBoolean(perk[perkAvailable], CultureInfo.InvariantCulture);
@@ -901,7 +901,7 @@ namespace Game
 
                     if (Convert.ToBoolean(perk[perkAvailable], CultureInfo.InvariantCulture))
                     {
-                        var rewardResult = ((object[][])this.table.Rows).Where(x => Convert.ToInt32(x[this.table.GetFieldIndex("Level")], CultureInfo.InvariantCulture) == Convert.ToInt32(perk[levelIndex], CultureInfo.InvariantCulture)).ToList();
+                        var rewardResult = this.table.Rows.Where(x => Convert.ToInt32(x[this.table.GetFieldIndex("Level")], CultureInfo.InvariantCulture) == Convert.ToInt32(perk[levelIndex], CultureInfo.InvariantCulture)).ToList();
                         if (rewardResult.Count > 0)
                         {
                             // Only the first reward row for the perk's level feeds the amount and

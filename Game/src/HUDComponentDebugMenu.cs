@@ -1245,7 +1245,7 @@ namespace Game
 						TroopsTypeComponent.TroopInfos footman = types.SoldierInfos.FirstOrDefault(x =>x.UnitCodeName.StartsWith("Unit01"));
 						// Takes the first Building02 training ground that is full at the footman's
 						// progress level. Only such a ground may donate.
-						TrainingGroundComponent foot = Scene.EnumerateActiveComponents<BuildingComponent>().Where(x =>x.BuildingName == "Building02").Select(x=> x.GetComponent<TrainingGroundComponent>()).FirstOrDefault(x => (x as TrainingGroundComponent).IsTrainingGroundFull(footman.Level));
+						TrainingGroundComponent foot = Scene.EnumerateActiveComponents<BuildingComponent>().Where(x =>x.BuildingName == "Building02").Select(x=> x.GetComponent<TrainingGroundComponent>()).FirstOrDefault(x => x.IsTrainingGroundFull(footman.Level));
 
 						if (foot != null && clanComponent.HasGuild())
 						{
