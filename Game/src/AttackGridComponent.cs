@@ -139,7 +139,7 @@ namespace Game
 				{
 					islandCount++;
 					int islandSize = this.FloodFillIsland(attackable, islands, width, k, islandCount);
-					if (draw && !attackable[k] && islandSize < 12)
+					if (draw && !attackable[k] && islandSize < MinCannotAttackIsland)
 					{
 						int drawn = 0;
 						for (int l = 0; l < attackable.Length; l++)

@@ -24,7 +24,7 @@ namespace Game
         /// <summary>
         /// Holds the most recent taps, oldest first, and never more than MaxTapSequence (6).
         /// </summary>
-        private readonly List<Tap> lastTaps = new List<Tap>(6);
+        private readonly List<Tap> lastTaps = new List<Tap>(MaxTapSequence);
         private readonly List<Cheat> cheats = new List<Cheat>();
         private TouchStatus currentTouch;
         private Time lastTapTime;
@@ -255,13 +255,13 @@ namespace Game
             this.lastTapTime = base.Scene.TotalTime;
             // Trims the list to at most five entries, so after the Add below it holds no more than
             // six.
-            while (this.lastTaps.Count > 6)
+            while (this.lastTaps.Count > MaxTapSequence)
             {
                 this.lastTaps.RemoveAt(0);
             }
-            if (this.lastTaps.Count >= 6)
+            if (this.lastTaps.Count >= MaxTapSequence)
             {
-                this.lastTaps.RemoveRange(0, (this.lastTaps.Count - 6) + 1);
+                this.lastTaps.RemoveRange(0, (this.lastTaps.Count - MaxTapSequence) + 1);
             }
             this.lastTaps.Add(this.GetTapLocation(position));
             this.CheckTapSequence();
