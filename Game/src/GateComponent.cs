@@ -1,4 +1,4 @@
-#pragma warning disable CS0660 // Tipul defineÈ™te operator == sau operator != dar nu suprascrie Object.Equals(object o)
+#pragma warning disable CS0660 // Type defines operator == or operator != but does not override Object.Equals(object o)
 #pragma warning disable CS0661 // Type defines operator == or operator != but does not override Object.GetHashCode()
 #define USE_ZOOMING
 using System;
