@@ -292,10 +292,10 @@ namespace Game
 			{
 				return component.AcidBurnVfx;
 			}
-			BuildingComponent component2 = go.GetComponent<BuildingComponent>();
-			if (component2 != null)
+			BuildingComponent building = go.GetComponent<BuildingComponent>();
+			if (building != null)
 			{
-				return component2.AcidBurnVfx;
+				return building.AcidBurnVfx;
 			}
 			return null;
 		}
@@ -342,11 +342,11 @@ namespace Game
 					{
 						((ISlowDown)x).SlowDown(SpeedModifier.Acid, SpeedHandicap, ConstantTime.FromSeconds(Duration));
 					});
-					VfxHandlerComponent component2 = affectedObject.GetComponent<VfxHandlerComponent>();
+					VfxHandlerComponent vfxHandler = affectedObject.GetComponent<VfxHandlerComponent>();
 					Template vfx = GetVfx(affectedObject);
-					if (component2 != null && vfx != null)
+					if (vfxHandler != null && vfx != null)
 					{
-						component2.Add(vfx, Time.FromSeconds(Duration));
+						vfxHandler.Add(vfx, Time.FromSeconds(Duration));
 					}
 				}
 				// The list is copied, since killing a target fires health_OnDeathEvent, which

@@ -351,26 +351,26 @@ namespace Game
                             info.UnitIcon = dic.UnitIconOn;
 
                             obj = Scene.Root.AddGameObject(dic.Template);
-                            var upgradeComponent2 = obj.GetComponent<TroopsUpgradeComponent>();
+                            var troopUpgrade = obj.GetComponent<TroopsUpgradeComponent>();
 
 
                             bool isHero = obj.GetComponent<HeroComponent>() != null;
                             bool isPet = obj.GetComponent<AttackPetComponent>() != null;
                             var keepLevelRequired = new Dictionary<int, int>();
-                            for (int i = 1; i <= upgradeComponent2.HighestLevel; ++i)
+                            for (int i = 1; i <= troopUpgrade.HighestLevel; ++i)
                             {
                                 // Heroes read AltarLevelRequired and everything else reads
                                 // BlacksmithLevelRequired. Both are compared against building
                                 // levels, not keep levels, despite the dictionary's name.
-                                keepLevelRequired[i] = upgradeComponent2.GetValue<int>(isHero ? "AltarLevelRequired" : "BlacksmithLevelRequired", i, 1);
+                                keepLevelRequired[i] = troopUpgrade.GetValue<int>(isHero ? "AltarLevelRequired" : "BlacksmithLevelRequired", i, 1);
                             }
                             var barracksLevelRequired = new Dictionary<int, int>();
 
                             if (!(isHero || isPet))
                             {
-                                for (int i = 1; i <= upgradeComponent2.HighestLevel; ++i)
+                                for (int i = 1; i <= troopUpgrade.HighestLevel; ++i)
                                 {
-                                    barracksLevelRequired[i] = upgradeComponent2.GetValue<int>("BarrackLevelRequired", i, 1);
+                                    barracksLevelRequired[i] = troopUpgrade.GetValue<int>("BarrackLevelRequired", i, 1);
                                 }
                             }
 
@@ -405,7 +405,7 @@ namespace Game
                                     var levels = keepLevelRequired.Where(x => x.Value <= (isHero ? altarLevelPerKeepLevel[i - 1] : blacksmithLevelPerKeepLevel[i - 1])).ToArray();
                                     // Pets always take their highest upgrade level, whatever the
                                     // keep level.
-                                    info.LevelPerKeepLevel[i - 1] = isPet ? upgradeComponent2.HighestLevel : levels.Length > 0 ? levels.Max(x => x.Key) : 1;
+                                    info.LevelPerKeepLevel[i - 1] = isPet ? troopUpgrade.HighestLevel : levels.Length > 0 ? levels.Max(x => x.Key) : 1;
                                     info.QuantityPerKeepLevel[i - 1] = (levels.Length > 0 ? ((isHero || isPet) ? 1: trainingGroundSizePerKeepLevel[i - 1] / dic.UnitSize) : 0);
                                 }
                             }
@@ -608,10 +608,10 @@ namespace Game
                             // pets use the slot after the last troop. Every index is cleared to -1
                             // once placement is done.
                             component.NodeIndex = i;
-                            var component2 = go.GetComponent<TroopsUpgradeComponent>();
+                            var troopUpgrade = go.GetComponent<TroopsUpgradeComponent>();
                             // The level the menu chose is applied before FinishCreate, so the unit
                             // is created at that level.
-                            component2.Level = troopLevels[i];
+                            troopUpgrade.Level = troopLevels[i];
                             go.FinishCreate();
                         }
                     }
@@ -628,8 +628,8 @@ namespace Game
                             var go = Scene.Root.AddGameObject(info.Template, null, null, null, CreateOptions.DeferFinishCreate);
                             var component = go.GetComponent<SoldierComponent>();
                             component.NodeIndex = troops.Length;
-                            var component2 = go.GetComponent<TroopsUpgradeComponent>();
-                            component2.Level = t;
+                            var troopUpgrade = go.GetComponent<TroopsUpgradeComponent>();
+                            troopUpgrade.Level = t;
 
                             Database.Table petTable;
                             // The pet respawn time is read from the row whose KeepLevelRequired
@@ -652,8 +652,8 @@ namespace Game
                             var go = Scene.Root.AddGameObject(info.Template, null, null, null, CreateOptions.DeferFinishCreate);
                             var component = go.GetComponent<SoldierComponent>();
                             component.NodeIndex = troops.Length;
-                            var component2 = go.GetComponent<TroopsUpgradeComponent>();
-                            component2.Level = petLevel;
+                            var troopUpgrade = go.GetComponent<TroopsUpgradeComponent>();
+                            troopUpgrade.Level = petLevel;
                             go.FinishCreate();
                         }
                     }

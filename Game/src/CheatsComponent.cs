@@ -46,10 +46,10 @@ namespace Game
             {
                 // Attack controls are switched off before the mass destruction begins, and workers
                 // are killed afterwards.
-                AttackPhaseControlsComponent component2 = base.Scene.GetGameplay().GetComponent<AttackPhaseControlsComponent>();
-                if (component2 != null)
+                AttackPhaseControlsComponent attackControls = base.Scene.GetGameplay().GetComponent<AttackPhaseControlsComponent>();
+                if (attackControls != null)
                 {
-                    component2.Enabled = false;
+                    attackControls.Enabled = false;
                 }
                 this.DestroyEverything();
                 base.Scene.EnumerateActiveComponents<WorkerComponent>().ForEach<WorkerComponent>(x => x.Kill());
