@@ -145,9 +145,9 @@ namespace Game
 							// 10) % 5 = 0.
 							System.Func<Vector3> hop = () =>
 							{
-								int radnomized_index = GameApplication.RandomNumberGenerator.Next( );
-								int x = radnomized_index % ( num_width + 1 );
-								int y = ( radnomized_index / ( num_width + 1 ) ) % ( num_height + 1 );
+								int randomized_index = GameApplication.RandomNumberGenerator.Next( );
+								int x = randomized_index % ( num_width + 1 );
+								int y = ( randomized_index / ( num_width + 1 ) ) % ( num_height + 1 );
 
 								return placement_origin + new Vector3 ( x * placement.TileSize, 0.0f, y * placement.TileSize );
 							};
