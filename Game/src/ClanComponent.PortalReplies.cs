@@ -637,7 +637,7 @@ namespace Game
 						}
 						else if (previousRank < Rank)
 						{
-							string key = (Rank == 2) ?
+							string key = (Rank == (int)GuildMemberRank.Leader) ?
 										"menu.YouArePromotedTxt" : "menu.YouArePromotedGeneralTxt";
 							hud.DispatchEvent("SHOW_GUILD_INFO_POPUP", new { title = LocalizationManager.ResolveStringId("menu.YouArePromotedGeneralTitle"),
 								                                         shortText = LocalizationManager.ResolveStringId("menu.GuildCreatedShortTxt"),
