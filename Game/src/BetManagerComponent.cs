@@ -455,9 +455,7 @@ namespace Game
         /// </summary>
         private bool SuggestBet()
         {
-            int rowIndex = -1;
-
-            rowIndex = PickRandomBet();
+            int rowIndex = PickRandomBet();
             if (rowIndex >= 0)
             {
                 var row = betsTable.Rows[rowIndex];
