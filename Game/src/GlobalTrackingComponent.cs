@@ -140,7 +140,7 @@ namespace Game
             var player = PlayerProfileSceneExtentions.GetPlayer(Scene, false);
             var playerComponent = player != null ? player.GetComponent<PlayerProfileComponent>() : null;
 
-            uint key = 0U;
+            uint connectAction = 0U;
             // The first load picks initial-to-build or initial-to-tutorial from the level path; a
             // banned user is always counted as reaching the build phase. The flag stays set while
             // level index 0 is loaded, so a load that ends on level 0 is again reported as an
@@ -156,11 +156,11 @@ namespace Game
                 // matches if the current level path is also null.
                 if (Scene.CurrentLevelPath == buildScene || GameApplication.Instance.UserBanned)
                 {
-                    key = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "INITIAL_TO_BUILD_PHASE");
+                    connectAction = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "INITIAL_TO_BUILD_PHASE");
                 }
                 else
                 {
-                    key = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "INITIAL_TO_TUTORIAL");
+                    connectAction = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "INITIAL_TO_TUTORIAL");
                 }
                 if (Scene.CurrentLevelIndex != 0)
                 {
@@ -169,58 +169,58 @@ namespace Game
             }
             else if (ConnectAction_MissionType == PhaseComponent.MissionType.Build)
             {
-                key = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "BACK_TO_BUILD_PHASE");
+                connectAction = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "BACK_TO_BUILD_PHASE");
             }
             else if ((ConnectAction_MissionType == PhaseComponent.MissionType.PvP || ConnectAction_MissionType == PhaseComponent.MissionType.FriendPvP) && (ConnectAction_Phase != PhaseComponent.Phase.Visit && ConnectAction_Phase != PhaseComponent.Phase.Scout))
             {
-                key = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "ATTACK_PVP");
+                connectAction = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "ATTACK_PVP");
             }
             else if (ConnectAction_MissionType == PhaseComponent.MissionType.PvP && ConnectAction_Phase == PhaseComponent.Phase.Visit)
             {
-                key = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "VISIT");
+                connectAction = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "VISIT");
             }
             else if (ConnectAction_Phase == PhaseComponent.Phase.Scout)
             {
-                key = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "SCOUT");
+                connectAction = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "SCOUT");
             }
             else if (ConnectAction_MissionType == PhaseComponent.MissionType.PVPDuel)
             {
-                key = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "ATTACK_LIVE_PVP");
+                connectAction = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "ATTACK_LIVE_PVP");
             }
             else if (ConnectAction_MissionType == PhaseComponent.MissionType.VanguardBuild)
             {
-                key = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "VANGUARD_BUILD_PHASE");
+                connectAction = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "VANGUARD_BUILD_PHASE");
             }
             else if (ConnectAction_MissionType == PhaseComponent.MissionType.Raid || (playerComponent != null && !string.IsNullOrEmpty(playerComponent.CurrentTLEId)))
             {
-                key = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "ATTACK_TLE");
+                connectAction = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "ATTACK_TLE");
             }
             else
             {
-                key = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "ATTACK_PVE");
+                connectAction = BITrackingManager.GetTrackingId("TRACKING_CONNECT_ACTION", "ATTACK_PVE");
             }
 
-            uint key2 = 0U;
+            uint connectResult = 0U;
             switch (ConnectError)
             {
                 case ConnectErrorType.Failed:
-                    key2 = BITrackingManager.GetTrackingId("TRACKING_CONNECT_RESULT", "FAILED");
+                    connectResult = BITrackingManager.GetTrackingId("TRACKING_CONNECT_RESULT", "FAILED");
                     break;
                 case ConnectErrorType.ProfileLocked:
-                    key2 = BITrackingManager.GetTrackingId("TRACKING_CONNECT_RESULT", "PROFILE_LOCKED");
+                    connectResult = BITrackingManager.GetTrackingId("TRACKING_CONNECT_RESULT", "PROFILE_LOCKED");
                     break;
                 case ConnectErrorType.Banned:
-                    key2 = BITrackingManager.GetTrackingId("TRACKING_CONNECT_RESULT", "BANNED");
+                    connectResult = BITrackingManager.GetTrackingId("TRACKING_CONNECT_RESULT", "BANNED");
                     break;
                 case ConnectErrorType.None:
                 default:
-                    key2 = BITrackingManager.GetTrackingId("TRACKING_CONNECT_RESULT", "SUCCESS");
+                    connectResult = BITrackingManager.GetTrackingId("TRACKING_CONNECT_RESULT", "SUCCESS");
                     break;
             }
             BITrackingManager.TrackEvent("CONNECT_TO_GAME_SERVICE", new
             {
-                ConnetAction = key,
-                ConnetResult = key2,
+                ConnetAction = connectAction,
+                ConnetResult = connectResult,
                 LoadingMenu_LoadScene_Duration_msec = loadingMenu_LoadScene_Duration_msec,
                 LoadingMenu_InitScene_Duration_msec = loadingMenu_InitScene_Duration_msec,
                 LoadingMenu_FadeOut_Duration_msec = loadingMenu_FadeOut_Duration_msec,
