@@ -1266,13 +1266,13 @@ namespace Game
             PhaseComponent phase = Scene.GetGlobalComponent<PhaseComponent>();
 
             bool isVanguardDeck = isVanguard && phase.CurrentMissionType == PhaseComponent.MissionType.VanguardBuild;
-            bool isStudardDeck = !isVanguard;
+            bool isStandardDeck = !isVanguard;
 
             if (isVanguardDeck)
             {
                 comp = vanguard;
             }
-            else if (isStudardDeck)
+            else if (isStandardDeck)
             {
                 comp = cardDeck;
             }
