@@ -809,7 +809,7 @@ namespace Game
             if (enoughCurrency)
             {
                 PhaseComponent phaseComponent = Scene.GetGlobalComponent<PhaseComponent>();
-                bool isBuildingOrMisionPlacement = phaseComponent.CurrentPhase == PhaseComponent.Phase.Build;
+                bool isBuildingOrMissionPlacement = phaseComponent.CurrentPhase == PhaseComponent.Phase.Build;
                 bool isVanguardMission = phaseComponent.CurrentMissionType == PhaseComponent.MissionType.VanguardBuild;
 
                 // Crafting state is set before the started event is raised, so handlers already
@@ -827,7 +827,7 @@ namespace Game
                     Price = priceCurrencies,
                     Paid = paidCurrencies,
                     PaidGems = paygemCost,
-                    IsVanguardCrafting = isBuildingOrMisionPlacement && isVanguardMission
+                    IsVanguardCrafting = isBuildingOrMissionPlacement && isVanguardMission
                 });
 
                 if (StartCraftingSFX?.Length > 0)
@@ -1485,7 +1485,7 @@ namespace Game
                         break;
                 }
                 PhaseComponent phaseComponent = Scene.GetGlobalComponent<PhaseComponent>();
-                bool isBuildingOrMisionPlacement = phaseComponent.CurrentPhase == PhaseComponent.Phase.Build;
+                bool isBuildingOrMissionPlacement = phaseComponent.CurrentPhase == PhaseComponent.Phase.Build;
                 bool isVanguardMission = phaseComponent.CurrentMissionType == PhaseComponent.MissionType.VanguardBuild;
 
                 RaiseEvent(OnCardsCollectedEvent, new CardCraftingCollectedEventArgs

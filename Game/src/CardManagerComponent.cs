@@ -1155,19 +1155,19 @@ namespace Game
             object instantCost = null;
             bool instantMatch = false;
             bool instantBuildBooster = false;
-            var gemmyComp = GameplaySceneExtentions.GetGameplay(Scene).GetComponent<GemConverterComponent>();
+            var gemConverter = GameplaySceneExtentions.GetGameplay(Scene).GetComponent<GemConverterComponent>();
             // An instant cost is offered only when the next cost can be converted to gems.
-            if (player != null && gemmyComp.CanBeConverted(upgrade.NextCost))
+            if (player != null && gemConverter.CanBeConverted(upgrade.NextCost))
             {
-                var gemComp = player.GetComponent<PlayerProfileComponent>();
+                var playerProfile = player.GetComponent<PlayerProfileComponent>();
 
-                if (gemComp != null && gemmyComp != null)
+                if (playerProfile != null && gemConverter != null)
                 {
                     // instant cost in gems
-                    int instantCostInGems = gemmyComp.ConvertInstantBuildCostToGem(upgrade.NextCost, upgrade.NextUpgradeTime, upgrade.BoosterCategory, out instantBuildBooster);
+                    int instantCostInGems = gemConverter.ConvertInstantBuildCostToGem(upgrade.NextCost, upgrade.NextUpgradeTime, upgrade.BoosterCategory, out instantBuildBooster);
 
                     // has gems
-                    instantMatch = gemComp.Gems >= instantCostInGems;
+                    instantMatch = playerProfile.Gems >= instantCostInGems;
 
                     instantCost = new
                     {

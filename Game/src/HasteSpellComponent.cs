@@ -88,15 +88,15 @@ namespace Game
 
 			// Targets are chosen only once, at start; soldiers entering the radius later are not
 			// hasted.
-			foreach (var effected in this.objectTracker.GetAll(TrackedObject.AttackingSoldier, this.GameObject.WorldPosition, this.SpellRadius))
+			foreach (var affected in this.objectTracker.GetAll(TrackedObject.AttackingSoldier, this.GameObject.WorldPosition, this.SpellRadius))
 			{
-				SoldierComponent sc = effected.GetComponent<SoldierComponent>();
+				SoldierComponent sc = affected.GetComponent<SoldierComponent>();
 				// The soldier carries its own haste duration, so the speed-up is not tied to this
 				// object's lifetime.
 				sc.SpeedUp(this.SpeedFactor, ConstantTime.FromSeconds(this.HasteDuration), SpeedModifier.Haste);
-				this.overlays.Add(effected);
+				this.overlays.Add(affected);
 
-				HealthComponent health = effected.GetComponent<HealthComponent>();
+				HealthComponent health = affected.GetComponent<HealthComponent>();
 				health.OnDeathEvent += health_OnDeathEvent;
 				this.hastingSoldiersHealth.Add(health);
 			}
