@@ -12,7 +12,7 @@ namespace Game
   {
     private static Random random = new Random();
     private float scale;
-    private bool cbc;
+    private bool randomizeTimeOnStart;
 
     public GameSpriteComponent()
     {
@@ -70,7 +70,7 @@ namespace Game
       }
     }
 
-    public bool RandomizeTimeOnStart { get => cbc; set => cbc = value; }
+    public bool RandomizeTimeOnStart { get => randomizeTimeOnStart; set => randomizeTimeOnStart = value; }
 
     public override void OnStart()
     {
