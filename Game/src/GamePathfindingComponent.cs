@@ -82,7 +82,7 @@ namespace Game
 				// static function agents are expected to use.
 				this.pathfinder.InitializeJumpPoints(SmallEmpty);
 				this.pathfinder.InitializeJumpPoints(SmallEmptyAndThroughWalls);
-				this.pathfinder.InitializeJumpPoints(LargeEmpthAndThroughWalls);
+				this.pathfinder.InitializeJumpPoints(LargeEmptyAndThroughWalls);
 				this.pathfinder.InitializeJumpPoints(Flying);
 				this.cacheJumpPoints = false;
 			}
@@ -405,7 +405,7 @@ namespace Game
 		public static readonly Func<int, int> SmallEmpty = MakeCostFunc(0, -1, -1, -1, -1);
 		public static readonly Func<int, int> LargeEmpty = MakeCostFunc(-1, -1, -1, -1, -1);
 		public static readonly Func<int, int> SmallEmptyAndThroughWalls = MakeCostFunc(0, 0, -1, -1, 0);
-		public static readonly Func<int, int> LargeEmpthAndThroughWalls = MakeCostFunc(-1, 0, -1, -1, 0);
+		public static readonly Func<int, int> LargeEmptyAndThroughWalls = MakeCostFunc(-1, 0, -1, -1, 0);
 		public static readonly Func<int, int> Flying = MakeFlyingCostFunc();
 
 		[Browsable(false)]
