@@ -257,8 +257,8 @@ namespace Game
 		/// </summary>
         public event EventHandler OnOldBattleTrackingInfosCleared
         {
-            add { eed += value; }
-            remove { eed -= value; }
+            add { onOldBattleTrackingInfosCleared += value; }
+            remove { onOldBattleTrackingInfosCleared -= value; }
         }
 
         [RPC]
@@ -269,8 +269,8 @@ namespace Game
 
             // On server and client, clear the battle profile
             OldBattlesTrackingInfos.Clear();
-            if (eed != null)
-                eed(this, EventArgs.Empty);
+            if (onOldBattleTrackingInfosCleared != null)
+                onOldBattleTrackingInfosCleared(this, EventArgs.Empty);
 
             return true;
         }

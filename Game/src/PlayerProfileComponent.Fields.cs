@@ -417,32 +417,32 @@ namespace Game
         #endregion
 
         // Backing fields of the events and properties declared in this class's files.
-        private EventHandler<Dictionary<string, int>> ecx;
-        private EventHandler<string> ecy;
-        private EventHandler ecz, eed;
-        private EventHandler<TLEArgs> edp, edq, edr, eds;
-        private EventHandler<JokerCardArgs> edt;
-        private EventHandler<ChapterFinishedArgs> edu;
-        private EventHandler<ChapterMissionEventArgs> edv;
-        private EventHandler<LevelUpEventArgs> edx;
-        private EventHandler<ProgressEventArgs> edy, edz, eea;
-        private EventHandler<WorldMapFeatureUnlockedEventArgs> eeb, eec;
-        private float eej, ejc;
-        private int eek, eel, eem, een, eeo, ees, eeu, eez, efh, efi, efo, ehr, ehu, ehv, ehx, ehy, ehz, eia, eib, eic, eid, eie, eja, ejd, eje, ejf, ejg, ejh, eji, ejj, ejk, ejl;
-        private bool eep, eeq, eer, eet, ehl, ehm, eht, eix, eiy, eiz, ejb;
-        private List<Opponent> eev, eew;
-        private List<string> eex, efc, eiw;
-        private Opponent eey;
-        private Dictionary<string, int> efa, efb;
-        private List<Activity> efd, efe, eff;
-        private DateTime efg, efj;
-        private List<int> efk, efl, eik, eim;
-        private string efm, efn, eho, ehp, ehq, ehs, ehw;
-        private XpResource eif;
-        private WorldMapFeatures eig, eih, eii;
-        private GameTrackingManagerComponent.GameMode eij;
-        private List<BattleRewards> eil;
-        private List<CurrencyAmount> ein;
+        private EventHandler<Dictionary<string, int>> onInventorySet;
+        private EventHandler<string> onUnlockInventoryChanged;
+        private EventHandler startAttack, onOldBattleTrackingInfosCleared;
+        private EventHandler<TLEArgs> onReceivedNewTLE, onJoinedTLE, onProgressTLE, onReachedMilestoneTLE;
+        private EventHandler<JokerCardArgs> onBoughtJokerCard;
+        private EventHandler<ChapterFinishedArgs> onChapterFinishedInLastBattle;
+        private EventHandler<ChapterMissionEventArgs> onChapterMissionUnlock;
+        private EventHandler<LevelUpEventArgs> levelChanged;
+        private EventHandler<ProgressEventArgs> gemsChanged, medalsChanged, xpChanged;
+        private EventHandler<WorldMapFeatureUnlockedEventArgs> onWorldMapFeatureUnlockedBuild, onWorldMapFeatureUnlockedMap;
+        private float pctArmyLost, medalSpreadPower;
+        private int pveVictoryCount, pveDefeatCount, tutorialGameplayTime, totalGameplayTime, nbGoblinsUsed, lastSelectedTabId, targetKeepLevel, numOpponentPositions, currentRevenge, highestRaidScore, xpWonDuringBattle, currentRaidMissionIndex, numberOfFreeNameChangeAvailable, nameChangePrice, profileVersion, replayVersion, gemsGift, gemsExpenses, lifetimeMedals, livePvPWinningStreak, previousNumMedals, matchmakingChannel, medalTrainingMatches, medalBracket, medalStartingKFactor, medalEndingKFactor, minimumNumberOfMedalsWon, minimumNumberOfMedalsLost, maximumNumberOfMedalsWon, maximumNumberOfMedalsLost, minimumNumberOfMedals, maximumNumberOfMedals;
+        private bool isRecording, isRecordingStateUpdateRequired, isReplaying, isPAU, halfFinishedAChapterDuringLastBattle, finishedAChapterDuringLastBattle, isSuggestedToDownloadHdData, disableTroopCheck, isPlaytest, isLocationEnabled, medalSpreadScore;
+        private List<Opponent> opponents, opponentsWaitingList;
+        private List<string> disabledNotificationGroups, unlockInventory, newBuildingNotification;
+        private Opponent lastInWaitingList;
+        private Dictionary<string, int> inventory, pendingCollection;
+        private List<Activity> activityFeed, attackActivityFeed, activityFeedFromPN;
+        private DateTime lastActivityFeedCheck, nextTreasureChestSpawnTime;
+        private List<int> giftedAppsEnhancedGame, pendingAppsToGift, lootedResources, resourceAttackCostPaid;
+        private string buildScene, vanguardScene, currentTLEId, currentRaidId, currentRaidMissionScene, currentRaidMissionType, credential;
+        private XpResource xp;
+        private WorldMapFeatures unlockedFeatures, unlockedFeaturesShownInBuildPhase, unlockedFeaturesShownInWorldMap;
+        private GameTrackingManagerComponent.GameMode lootLocation;
+        private List<BattleRewards> rewardsPerBattle;
+        private List<CurrencyAmount> paidInNonBuildPhase;
 
         /// <summary>
         /// Progress on each campaign map, keyed by map file.

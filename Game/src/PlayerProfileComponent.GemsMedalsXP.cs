@@ -15,8 +15,8 @@ namespace Game
 
     public event EventHandler<ProgressEventArgs> GemsChanged
     {
-      add { edy += value; }
-      remove { edy -= value; }
+      add { gemsChanged += value; }
+      remove { gemsChanged -= value; }
     }
 
     public void DispatchEventNoGems(int missingGems)
@@ -108,8 +108,8 @@ namespace Game
       }
     }
 
-    public int GemsGift { get { return ehz; } private set { ehz = value; } }
-    public int GemsExpenses { get { return eia; } private set { eia = value; } }
+    public int GemsGift { get { return gemsGift; } private set { gemsGift = value; } }
+    public int GemsExpenses { get { return gemsExpenses; } private set { gemsExpenses = value; } }
 
     [RPC]
     public bool ResetGemsCmd()
@@ -171,13 +171,13 @@ namespace Game
       if(Inventory.ContainsKey("Gem"))
         Inventory["Gem"] = 0;
 
-      if(edy != null)
+      if(gemsChanged != null)
       {
         ProgressEventArgs evt = new ProgressEventArgs();
         evt.OldValue = oldGems;
         evt.NewValue = Gems;
 
-        edy(this, evt);
+        gemsChanged(this, evt);
       }
     }
 
@@ -198,7 +198,7 @@ namespace Game
       Scene.CRM.ItemAcquired("Gem");
 
       // No event is raised for a zero change, but the CRM acquisition above is still reported.
-      if(edy != null && gemsToAdd != 0)
+      if(gemsChanged != null && gemsToAdd != 0)
       {
         ProgressEventArgs evt = new ProgressEventArgs();
         evt.OldValue = oldGems;
@@ -207,7 +207,7 @@ namespace Game
         // particles flying from it.
         evt.DelayAnimation = source != null;
 
-        edy(this, evt);
+        gemsChanged(this, evt);
       }
 
       if(source != null && !Scene.Headless)
@@ -246,14 +246,14 @@ namespace Game
           Scene.CRM.ItemEmpty("Gem");
         }
 
-        if(edy != null)
+        if(gemsChanged != null)
         {
           ProgressEventArgs evt = new ProgressEventArgs();
           evt.OldValue = oldGems;
           evt.NewValue = Gems;
           evt.DelayAnimation = false;
 
-          edy(this, evt);
+          gemsChanged(this, evt);
         }
       }
     }
@@ -276,8 +276,8 @@ namespace Game
 
     public event EventHandler<ProgressEventArgs> MedalsChanged
     {
-      add { edz += value; }
-      remove { edz -= value; }
+      add { medalsChanged += value; }
+      remove { medalsChanged -= value; }
     }
 
     public int NumMedals
@@ -298,9 +298,9 @@ namespace Game
           // the new count.
           UpdateLeagueInfo();
 
-          if(edz != null)
+          if(medalsChanged != null)
           {
-            edz(this, new ProgressEventArgs()
+            medalsChanged(this, new ProgressEventArgs()
             {
               OldValue = oldNumMedals,
               NewValue = numMedals
@@ -310,9 +310,9 @@ namespace Game
       }
     }
 
-    public int LifetimeMedals { get { return eib; } private set { eib = value; } }
+    public int LifetimeMedals { get { return lifetimeMedals; } private set { lifetimeMedals = value; } }
 
-    public int LivePvPWinningStreak { get { return eic; } private set { eic = value; } }
+    public int LivePvPWinningStreak { get { return livePvPWinningStreak; } private set { livePvPWinningStreak = value; } }
 
     public float LivePvPWinningStreakMultiplicator
     {
@@ -376,7 +376,7 @@ namespace Game
       return true;
     }
 
-    public int PreviousNumMedals { get { return eid; } set { eid = value; } }
+    public int PreviousNumMedals { get { return previousNumMedals; } set { previousNumMedals = value; } }
 
     [RPC]
     public bool CommandAddNumMedals(int medalsToAdd)
@@ -418,7 +418,7 @@ namespace Game
       return true;
     }
 
-    public int MatchmakingChannel { get { return eie; } set { eie = value; } }
+    public int MatchmakingChannel { get { return matchmakingChannel; } set { matchmakingChannel = value; } }
 
     bool NativeSetPortraitLocation(Dictionary<string, object> location)
     {
@@ -430,12 +430,12 @@ namespace Game
 
     #region XP
 
-    public XpResource XP { get { return eif; } set { eif = value; } }
+    public XpResource XP { get { return xp; } set { xp = value; } }
 
     public event EventHandler<ProgressEventArgs> XPChanged
     {
-      add { eea += value; }
-      remove { eea -= value; }
+      add { xpChanged += value; }
+      remove { xpChanged -= value; }
     }
 
     void PlayerProfileComponent_XPChanged(object sender, ProgressEventArgs e)
@@ -512,9 +512,9 @@ namespace Game
 
       GetComponent<LootChestsComponent>().AddLevelUpLootChest(rewards, rewardGemsWorthPerLevel);
 
-      if(edx != null)
+      if(levelChanged != null)
       {
-        edx(this, new LevelUpEventArgs()
+        levelChanged(this, new LevelUpEventArgs()
         {
           OldValue = oldLevel,
           NewValue = level,
@@ -576,20 +576,20 @@ namespace Game
     [Scriptable]
     public event EventHandler<WorldMapFeatureUnlockedEventArgs> OnWorldMapFeatureUnlockedBuild
     {
-      add { eeb += value; }
-      remove { eeb -= value; }
+      add { onWorldMapFeatureUnlockedBuild += value; }
+      remove { onWorldMapFeatureUnlockedBuild -= value; }
     }
 
     [Scriptable]
     public event EventHandler<WorldMapFeatureUnlockedEventArgs> OnWorldMapFeatureUnlockedMap
     {
-      add { eec += value; }
-      remove { eec -= value; }
+      add { onWorldMapFeatureUnlockedMap += value; }
+      remove { onWorldMapFeatureUnlockedMap -= value; }
     }
-    public WorldMapFeatures UnlockedFeatures { get { return eig; } set { eig = value; } }
+    public WorldMapFeatures UnlockedFeatures { get { return unlockedFeatures; } set { unlockedFeatures = value; } }
 
-    public WorldMapFeatures UnlockedFeaturesShownInBuildPhase { get { return eih; } set { eih = value; } }
-    public WorldMapFeatures UnlockedFeaturesShownInWorldMap { get { return eii; } set { eii = value; } }
+    public WorldMapFeatures UnlockedFeaturesShownInBuildPhase { get { return unlockedFeaturesShownInBuildPhase; } set { unlockedFeaturesShownInBuildPhase = value; } }
+    public WorldMapFeatures UnlockedFeaturesShownInWorldMap { get { return unlockedFeaturesShownInWorldMap; } set { unlockedFeaturesShownInWorldMap = value; } }
 
     public bool IsFeatureUnlocked(WorldMapFeatures feature)
     {
@@ -662,9 +662,9 @@ namespace Game
           {
             unlockedFeaturesShownInBuildPhaseTemporary |= feature;
 
-            if(eeb != null)
+            if(onWorldMapFeatureUnlockedBuild != null)
             {
-              eeb(this, new WorldMapFeatureUnlockedEventArgs(feature));
+              onWorldMapFeatureUnlockedBuild(this, new WorldMapFeatureUnlockedEventArgs(feature));
             }
 
             return;
@@ -697,9 +697,9 @@ namespace Game
           {
             unlockedFeaturesShownInWorldMapTemporary |= feature;
 
-            if(eec != null)
+            if(onWorldMapFeatureUnlockedMap != null)
             {
-              eec(this, new WorldMapFeatureUnlockedEventArgs(feature));
+              onWorldMapFeatureUnlockedMap(this, new WorldMapFeatureUnlockedEventArgs(feature));
             }
             // World map menus stay blocked until the last popup has been shown.
             blockWorldMapMenusOpening = true;
@@ -749,11 +749,11 @@ namespace Game
     #endregion
 
     #region Battle Rewards
-    public GameTrackingManagerComponent.GameMode LootLocation { get { return eij; } set { eij = value; } }
+    public GameTrackingManagerComponent.GameMode LootLocation { get { return lootLocation; } set { lootLocation = value; } }
 
-    public List<int> LootedResources { get { return eik; } private set { eik = value; } }
+    public List<int> LootedResources { get { return lootedResources; } private set { lootedResources = value; } }
 
-    public List<BattleRewards> RewardsPerBattle { get { return eil; } set { eil = value; } }
+    public List<BattleRewards> RewardsPerBattle { get { return rewardsPerBattle; } set { rewardsPerBattle = value; } }
 
     public IEnumerable<Reward> AllBattleRewards
     {
@@ -781,8 +781,8 @@ namespace Game
     #endregion Rewards
 
     #region Attacks
-    public List<int> ResourceAttackCostPaid { get { return eim; } private set { eim = value; } }
-    public List<CurrencyAmount> PaidInNonBuildPhase { get { return ein; } set { ein = value; } }
+    public List<int> ResourceAttackCostPaid { get { return resourceAttackCostPaid; } private set { resourceAttackCostPaid = value; } }
+    public List<CurrencyAmount> PaidInNonBuildPhase { get { return paidInNonBuildPhase; } set { paidInNonBuildPhase = value; } }
     #endregion
 
 

@@ -594,11 +594,11 @@ namespace Game
 		{
 			get
 			{
-				return ehu;
+				return numberOfFreeNameChangeAvailable;
 			}
 			set
 			{
-				ehu = value;
+				numberOfFreeNameChangeAvailable = value;
 			}
 		}
 
@@ -606,11 +606,11 @@ namespace Game
 		{
 			get
 			{
-				return ehv;
+				return nameChangePrice;
 			}
 			set
 			{
-				ehv = value;
+				nameChangePrice = value;
 			}
 		}
 
@@ -783,11 +783,11 @@ namespace Game
 		{
 			get
 			{
-				return ehw;
+				return credential;
 			}
 			set
 			{
-				ehw = value;
+				credential = value;
 			}
 		}
 
@@ -806,11 +806,11 @@ namespace Game
 		{
 			get
 			{
-				return ehx;
+				return profileVersion;
 			}
 			private set
 			{
-				ehx = value;
+				profileVersion = value;
 			}
 		}
 
@@ -818,11 +818,11 @@ namespace Game
 		{
 			get
 			{
-				return ehy;
+				return replayVersion;
 			}
 			private set
 			{
-				ehy = value;
+				replayVersion = value;
 			}
 		}
 
@@ -830,11 +830,11 @@ namespace Game
 		{
 			add
 			{
-				edx += value;
+				levelChanged += value;
 			}
 			remove
 			{
-				edx -= value;
+				levelChanged -= value;
 			}
 		}
 

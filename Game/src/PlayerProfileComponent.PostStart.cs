@@ -376,8 +376,8 @@ namespace Game
 		[Scriptable]
 		public event EventHandler<ChapterMissionEventArgs> OnChapterMissionUnlock
 		{
-			add { edv += value; }
-			remove { edv -= value; }
+			add { onChapterMissionUnlock += value; }
+			remove { onChapterMissionUnlock -= value; }
 		}
 
 		void UnlockBeginningOfChapter( int chapNumber )
@@ -393,8 +393,8 @@ namespace Game
 				{
 					SinglePlayerProgression[mapInfo.MapFile] = new MapProgression();
 					NewlyUnlocked = mapInfo.MapFile;
-					if( edv != null )
-						edv( this, new ChapterMissionEventArgs {
+					if( onChapterMissionUnlock != null )
+						onChapterMissionUnlock( this, new ChapterMissionEventArgs {
 							Chapter = number,
 							Mission = 1
 						} );
@@ -459,7 +459,7 @@ namespace Game
 			int xpBefore = XP.Count;
 			XP.Count += xp;
 			Scene.CRM.ItemAcquired( "Xp" );
-			if( eea != null ) eea( this, new ProgressEventArgs {
+			if( xpChanged != null ) xpChanged( this, new ProgressEventArgs {
 				OldValue = xpBefore,
 				NewValue = XP.Count,
 				DelayAnimation = ( upgradeObj != null )

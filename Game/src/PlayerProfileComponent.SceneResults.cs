@@ -307,8 +307,8 @@ namespace Game
                     totalRings += rewards.Sum(x => x.Infos.Category == RewardInfos.RewardCategory.Ring ? x.GetRealQuantityToReward(this.Scene) : 0);
 
                     lootChestsComponent.AddLootChestWithRewardList(rewards, evt.IsGuildTLE ? GameTrackingManagerComponent.GameMode.TLEForGuildMembers.ToString() : GameTrackingManagerComponent.GameMode.TLE.ToString(), LootChestsComponent.LootChestType.Normal, true, true);
-                    if (eds != null)
-						eds(this, new TLEArgs() { TLE = evt, Rewards = rewards, Milestone = evt_Tier.ProgressionValue });
+                    if (onReachedMilestoneTLE != null)
+						onReachedMilestoneTLE(this, new TLEArgs() { TLE = evt, Rewards = rewards, Milestone = evt_Tier.ProgressionValue });
 
 					rewardsAvailable = true;
                 }
@@ -352,8 +352,8 @@ namespace Game
                     this.Scene.CRM.MissionUnlocked(GetCromMissionId());
                 }
 
-                if (edr != null)
-                    edr(this, new TLEArgs() { TLE = evt });
+                if (onProgressTLE != null)
+                    onProgressTLE(this, new TLEArgs() { TLE = evt });
                 resultScreen.Add("buttonLabel", "menu.ContinueLabel");
             }
             return resultScreen;
@@ -361,8 +361,8 @@ namespace Game
 
         public List<string> NewBuildingNotification
         {
-            get { return eiw; }
-            private set { eiw = value; }
+            get { return newBuildingNotification; }
+            private set { newBuildingNotification = value; }
         }
 
 		[RPC]
@@ -378,8 +378,8 @@ namespace Game
 
 		public bool DisableTroopCheck
 		{
-			get { return eix; }
-			set { eix = value; }
+			get { return disableTroopCheck; }
+			set { disableTroopCheck = value; }
 		}
 
 		public bool HasTroopsCheck(bool scouting, bool showErrorMsg = true)
@@ -526,8 +526,8 @@ namespace Game
 		[DoNotSerialize, Browsable(false)]
 		public bool IsPlaytest
 		{
-			get { return eiy; }
-			set { eiy = value; }
+			get { return isPlaytest; }
+			set { isPlaytest = value; }
 		}
 
 		[RPC]		

@@ -162,13 +162,13 @@ namespace Game
             currencyManager.RemoveCurrency(joker, this.GameObject, false);
             cardManager.AddJokerCard(this.GameObject, id);
 
-            if (edt != null)
+            if (onBoughtJokerCard != null)
             {
                 var info = cardManager.GetCardInfos(id);
 
                 // Purchase tracking reports exactly one card per call, at the card's current
                 // upgrade level.
-                this.edt(this, new PlayerProfileComponent.JokerCardArgs()
+                this.onBoughtJokerCard(this, new PlayerProfileComponent.JokerCardArgs()
                 {
                     Paid = joker,
                     CardTrackingId = info.CardSpellInfos.ItemNameTrackingId,

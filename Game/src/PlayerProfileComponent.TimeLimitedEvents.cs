@@ -713,9 +713,9 @@ namespace Game
 
                 // Fires only on the first start, before SetStarted, so WasStarted still holds the
                 // earlier state.
-                if (!tleStatus.WasStarted && edq != null)
+                if (!tleStatus.WasStarted && onJoinedTLE != null)
                 {
-                    edq(this, new TLEArgs
+                    onJoinedTLE(this, new TLEArgs
                     {
                         TLE = tleStatus.GetEvent(Scene),
                     });

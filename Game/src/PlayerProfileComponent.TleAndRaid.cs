@@ -137,15 +137,15 @@ namespace Game
 		[Scriptable]
 		public event EventHandler<TLEArgs> OnReceivedNewTLE
 		{
-			add { edp += value; }
-			remove { edp -= value; }
+			add { onReceivedNewTLE += value; }
+			remove { onReceivedNewTLE -= value; }
 		}
 
 		[Scriptable]
 		public event EventHandler<TLEArgs> OnJoinedTLE
 		{
-			add { edq += value; }
-			remove { edq -= value; }
+			add { onJoinedTLE += value; }
+			remove { onJoinedTLE -= value; }
 		}
 
 		#endregion
@@ -153,40 +153,40 @@ namespace Game
 		[Scriptable]
 		public event EventHandler<TLEArgs> OnProgressTLE
 		{
-			add { edr += value; }
-			remove { edr -= value; }
+			add { onProgressTLE += value; }
+			remove { onProgressTLE -= value; }
 		}
 
 		[Scriptable]
 		public event EventHandler<TLEArgs> OnReachedMilestoneTLE
 		{
-			add { eds += value; }
-			remove { eds -= value; }
+			add { onReachedMilestoneTLE += value; }
+			remove { onReachedMilestoneTLE -= value; }
 		}
 
 		public event EventHandler<JokerCardArgs> OnBoughtJokerCard
 		{
-			add { this.edt += value; }
-			remove { this.edt -= value; }
+			add { this.onBoughtJokerCard += value; }
+			remove { this.onBoughtJokerCard -= value; }
 		}
 
 		public bool HalfFinishedAChapterDuringLastBattle
 		{
-			get { return ehl; }
-			set { ehl = value; }
+			get { return halfFinishedAChapterDuringLastBattle; }
+			set { halfFinishedAChapterDuringLastBattle = value; }
 		}
 
 		public bool FinishedAChapterDuringLastBattle
 		{
-			get { return ehm; }
-			set { ehm = value; }
+			get { return finishedAChapterDuringLastBattle; }
+			set { finishedAChapterDuringLastBattle = value; }
 		}
 
 		[Scriptable]
 		public event EventHandler<ChapterFinishedArgs> OnChapterFinishedInLastBattle
 		{
-			add { edu += value; }
-			remove { edu -= value; }
+			add { onChapterFinishedInLastBattle += value; }
+			remove { onChapterFinishedInLastBattle -= value; }
 		}
 
 		[Browsable(false)]
@@ -198,39 +198,39 @@ namespace Game
 
 		public string CurrentTLEId
 		{
-			get { return eho; }
-			set { eho = value; }
+			get { return currentTLEId; }
+			set { currentTLEId = value; }
 		}
 
 		public string CurrentRaidId
 		{
-			get { return ehp; }
-			set { ehp = value; }
+			get { return currentRaidId; }
+			set { currentRaidId = value; }
 		}
 
 		public string CurrentRaidMissionScene
 		{
-			get { return ehq; }
-			set { ehq = value; }
+			get { return currentRaidMissionScene; }
+			set { currentRaidMissionScene = value; }
 		}
 
 		public int CurrentRaidMissionIndex
 		{
 			get {
-				return ehr;
+				return currentRaidMissionIndex;
 			}
 			set {
-				ehr = value;
+				currentRaidMissionIndex = value;
 			}
 		}
 
 		public string CurrentRaidMissionType
 		{
 			get {
-				return ehs;
+				return currentRaidMissionType;
 			}
 			set {
-				ehs = value;
+				currentRaidMissionType = value;
 			}
 		}
 
@@ -437,8 +437,8 @@ namespace Game
 		#region Storage tutorial popup + arrow
 		bool IsSuggestedToDownloadHdData
 		{
-			get { return eht; }
-			set { eht = value; }
+			get { return isSuggestedToDownloadHdData; }
+			set { isSuggestedToDownloadHdData = value; }
 		}
 		#endregion
 

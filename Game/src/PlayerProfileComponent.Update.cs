@@ -158,12 +158,12 @@ namespace Game
 					}
 				}
 
-				// Rating is tried after a full or half chapter. If the chapter flag is set but edu
+				// Rating is tried after a full or half chapter. If the chapter flag is set but onChapterFinishedInLastBattle
 				// is null, the else branch runs instead and the full-chapter flag stays set.
-				if (FinishedAChapterDuringLastBattle && edu != null)
+				if (FinishedAChapterDuringLastBattle && onChapterFinishedInLastBattle != null)
 				{
 					FinishedAChapterDuringLastBattle = false;
-					edu(this, new PlayerProfileComponent.ChapterFinishedArgs { FinishedChapter = GetLastCompletedChapter() });
+					onChapterFinishedInLastBattle(this, new PlayerProfileComponent.ChapterFinishedArgs { FinishedChapter = GetLastCompletedChapter() });
 					GameRating.TryTrigger();
 				}
 				else if (HalfFinishedAChapterDuringLastBattle)
@@ -335,23 +335,23 @@ namespace Game
 			}
 		}
 
-		public bool IsLocationEnabled { get { return eiz; } set { eiz = value; } }
+		public bool IsLocationEnabled { get { return isLocationEnabled; } set { isLocationEnabled = value; } }
 
 		#region MedalBehavior
 
-		public int MedalTrainingMatches { get { return eja; } set { eja = value; } }
-		public bool MedalSpreadScore { get { return ejb; } set { ejb = value; } }
-		public float MedalSpreadPower { get { return ejc; } set { ejc = value; } }
-		public int MedalBracket { get { return ejd; } set { ejd = value; } }
-		public int MedalStartingKFactor { get { return eje; } set { eje = value; } }
-		public int MedalEndingKFactor { get { return ejf; } set { ejf = value; } }
-		public int MinimumNumberOfMedalsWon { get { return ejg; } set { ejg = value; } }
-		public int MinimumNumberOfMedalsLost { get { return ejh; } set { ejh = value; } }
-		public int MaximumNumberOfMedalsWon { get { return eji; } set { eji = value; } }
-		public int MaximumNumberOfMedalsLost { get { return ejj; } set { ejj = value; } }
+		public int MedalTrainingMatches { get { return medalTrainingMatches; } set { medalTrainingMatches = value; } }
+		public bool MedalSpreadScore { get { return medalSpreadScore; } set { medalSpreadScore = value; } }
+		public float MedalSpreadPower { get { return medalSpreadPower; } set { medalSpreadPower = value; } }
+		public int MedalBracket { get { return medalBracket; } set { medalBracket = value; } }
+		public int MedalStartingKFactor { get { return medalStartingKFactor; } set { medalStartingKFactor = value; } }
+		public int MedalEndingKFactor { get { return medalEndingKFactor; } set { medalEndingKFactor = value; } }
+		public int MinimumNumberOfMedalsWon { get { return minimumNumberOfMedalsWon; } set { minimumNumberOfMedalsWon = value; } }
+		public int MinimumNumberOfMedalsLost { get { return minimumNumberOfMedalsLost; } set { minimumNumberOfMedalsLost = value; } }
+		public int MaximumNumberOfMedalsWon { get { return maximumNumberOfMedalsWon; } set { maximumNumberOfMedalsWon = value; } }
+		public int MaximumNumberOfMedalsLost { get { return maximumNumberOfMedalsLost; } set { maximumNumberOfMedalsLost = value; } }
 
-		public int MinimumNumberOfMedals { get { return ejk; } set { ejk = value; } }
-		public int MaximumNumberOfMedals { get { return ejl; } set { ejl = value; } }
+		public int MinimumNumberOfMedals { get { return minimumNumberOfMedals; } set { minimumNumberOfMedals = value; } }
+		public int MaximumNumberOfMedals { get { return maximumNumberOfMedals; } set { maximumNumberOfMedals = value; } }
 
 
 		/// <summary>

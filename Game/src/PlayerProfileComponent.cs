@@ -14,69 +14,69 @@ namespace Game
         #region Statistics
         public float PctArmyLost
         {
-            get { return eej; }
-            set { eej = value; }
+            get { return pctArmyLost; }
+            set { pctArmyLost = value; }
         }
 
         public int PVEVictoryCount
         {
-            get { return eek; }
-            set { eek = value; }
+            get { return pveVictoryCount; }
+            set { pveVictoryCount = value; }
         }
 
         public int PVEDefeatCount
         {
-            get { return eel; }
-            set { eel = value; }
+            get { return pveDefeatCount; }
+            set { pveDefeatCount = value; }
         }
 
         public int TutorialGameplayTime
         {
-            get { return eem; }
-            set { eem = value; }
+            get { return tutorialGameplayTime; }
+            set { tutorialGameplayTime = value; }
         }
 
         public int TotalGameplayTime
         {
-            get { return een; }
-            set { een = value; }
+            get { return totalGameplayTime; }
+            set { totalGameplayTime = value; }
         }
 
         public int NbGoblinsUsed
         {
-            get { return eeo; }
-            private set { eeo = value; }
+            get { return nbGoblinsUsed; }
+            private set { nbGoblinsUsed = value; }
         }
 
         public bool IsRecording
         {
-            get { return eep; }
-            set { eep = value; }
+            get { return isRecording; }
+            set { isRecording = value; }
         }
         bool IsRecordingStateUpdateRequired
         {
-            get { return eeq; }
-            set { eeq = value; }
+            get { return isRecordingStateUpdateRequired; }
+            set { isRecordingStateUpdateRequired = value; }
         }
 
         [DoNotSerialize]
         public bool IsReplaying
         {
-            get { return eer; }
-            set { eer = value; }
+            get { return isReplaying; }
+            set { isReplaying = value; }
         }
 
         [DoNotSerialize]
         public int LastSelectedTabId
         {
-            get { return ees; }
-            set { ees = value; }
+            get { return lastSelectedTabId; }
+            set { lastSelectedTabId = value; }
         }
 
         public bool IsPAU
 		{
-			get { return eet; }
-            private set { eet = value; }
+			get { return isPAU; }
+            private set { isPAU = value; }
 		}
 		
 		public bool BlockAds
@@ -88,8 +88,8 @@ namespace Game
 
         public int TargetKeepLevel
         {
-            get { return eeu; }
-            set { eeu = value; }
+            get { return targetKeepLevel; }
+            set { targetKeepLevel = value; }
         }
 
 
@@ -174,33 +174,33 @@ namespace Game
 
         public List<Opponent> Opponents
         {
-            get { return eev; }
-            private set { eev = value; }
+            get { return opponents; }
+            private set { opponents = value; }
         }
 
         public List<Opponent> OpponentsWaitingList
         {
-            get { return eew; }
-            private set { eew = value; }
+            get { return opponentsWaitingList; }
+            private set { opponentsWaitingList = value; }
         }
 
         public List<string> DisabledNotificationGroups
         {
-            get { return eex; }
-            private set { eex = value; }
+            get { return disabledNotificationGroups; }
+            private set { disabledNotificationGroups = value; }
         }
 
         [DoNotSerialize]
         public Opponent LastInWaitingList
         {
-            get { return eey; }
-            set { eey = value; }
+            get { return lastInWaitingList; }
+            set { lastInWaitingList = value; }
         }
 
         public int NumOpponentPositions
         {
-            get { return eez; }
-            set { eez = value; }
+            get { return numOpponentPositions; }
+            set { numOpponentPositions = value; }
         }
 
         private IEnumerable<int> OccupiedPositions
@@ -239,32 +239,32 @@ namespace Game
 
         public Dictionary<string, int> Inventory
         {
-            get { return efa; }
-            private set { efa = value; }
+            get { return inventory; }
+            private set { inventory = value; }
         }
 
         public Dictionary<string, int> PendingCollection
         {
-            get { return efb; }
-            private set { efb = value; }
+            get { return pendingCollection; }
+            private set { pendingCollection = value; }
         }
 
         public List<string> UnlockInventory
         {
-            get { return efc; }
-            private set { efc = value; }
+            get { return unlockInventory; }
+            private set { unlockInventory = value; }
         }
         public event EventHandler<Dictionary<string, int>> OnInventorySet
         {
-            add { ecx += value; }
-            remove { ecx -= value; }
+            add { onInventorySet += value; }
+            remove { onInventorySet -= value; }
         }
 
         #region Unlockables
         public event EventHandler<string> OnUnlockInventoryChanged
         {
-            add { ecy += value; }
-            remove { ecy -= value; }
+            add { onUnlockInventoryChanged += value; }
+            remove { onUnlockInventoryChanged -= value; }
         }
 
         public void AddUnlockKey(string key)
@@ -274,8 +274,8 @@ namespace Game
             if (!UnlockInventory.Contains(key))
             {
                 UnlockInventory.Add(key);
-                if (ecy != null)
-                    ecy(this, key);
+                if (onUnlockInventoryChanged != null)
+                    onUnlockInventoryChanged(this, key);
             }
         }
         #endregion
@@ -493,8 +493,8 @@ namespace Game
                 // guild gifts.
                 PendingCollection[item.Key] = item.Value;
             }
-            if (ecx != null) 
-                ecx(this, Inventory);
+            if (onInventorySet != null) 
+                onInventorySet(this, Inventory);
         }
 
         public string GetCrmTrackersAsJson()
@@ -651,8 +651,8 @@ namespace Game
 
         public event EventHandler StartAttack
         {
-            add { ecz += value; }
-            remove { ecz -= value; }
+            add { startAttack += value; }
+            remove { startAttack -= value; }
         }
 
         void Goblin_OnSendGoblinOnMission(object obj, RoutedEventArgs args)
@@ -693,28 +693,28 @@ namespace Game
         [Browsable( false )]
         public List<Activity> ActivityFeed
         {
-            get { return efd; }
-            private set { efd = value; }
+            get { return activityFeed; }
+            private set { activityFeed = value; }
         }
 
         [Browsable( false )]
         public List<Activity> AttackActivityFeed
         {
-            get { return efe; }
-            private set { efe = value; }
+            get { return attackActivityFeed; }
+            private set { attackActivityFeed = value; }
         }
 
         [Browsable( false )]
         public List<Activity> ActivityFeedFromPN
         {
-            get { return eff; }
-            set { eff = value; }
+            get { return activityFeedFromPN; }
+            set { activityFeedFromPN = value; }
         }
 
         public DateTime LastActivityFeedCheck
         {
-            get { return efg; }
-            private set { efg = value; }
+            get { return lastActivityFeedCheck; }
+            private set { lastActivityFeedCheck = value; }
         }
 
         public event OnActivityFeedRewardCollectedFunction OnActivityFeedRewardCollected
@@ -725,35 +725,35 @@ namespace Game
 
         public int CurrentRevenge
         {
-            get { return efh; }
-            private set { efh = value; }
+            get { return currentRevenge; }
+            private set { currentRevenge = value; }
         }
         #endregion
 
         #region Portal
         public int HighestRaidScore
         {
-            get { return efi; }
-            set { efi = value; }
+            get { return highestRaidScore; }
+            set { highestRaidScore = value; }
         }
 
         public DateTime NextTreasureChestSpawnTime
         {
-            get { return efj; }
-            set { efj = value; }
+            get { return nextTreasureChestSpawnTime; }
+            set { nextTreasureChestSpawnTime = value; }
         }
 
         public List<int> GiftedAppsEnhancedGame
         {
-            get { return efk; }
-            private set { efk = value; }
+            get { return giftedAppsEnhancedGame; }
+            private set { giftedAppsEnhancedGame = value; }
         }
 
         [DoNotSerialize]
         public List<int> PendingAppsToGift
         {
-            get { return efl; }
-            private set { efl = value; }
+            get { return pendingAppsToGift; }
+            private set { pendingAppsToGift = value; }
         }
         #endregion
 
@@ -761,22 +761,22 @@ namespace Game
         /// <summary>The name of the build scene.</summary>
         public string BuildScene
         {
-            get { return efm; }
-            set { efm = value; }
+            get { return buildScene; }
+            set { buildScene = value; }
         }
 
         /// <summary>The name of the vanguard scene.</summary>
         public string VanguardScene
         {
-            get { return efn; }
-            set { efn = value; }
+            get { return vanguardScene; }
+            set { vanguardScene = value; }
         }
 
         /// <summary> XP earned during the battle. </summary>
         public int XPWonDuringBattle
         {
-            get { return efo; }
-            set { efo = value; }
+            get { return xpWonDuringBattle; }
+            set { xpWonDuringBattle = value; }
         }
         #endregion
     }
