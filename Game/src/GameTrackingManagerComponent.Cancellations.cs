@@ -568,10 +568,10 @@ namespace Game
 		{
 			ExtractCCMessage(new List<Reward>() { args.ResetReward });
 
-			var rwInfo = (ResetProfileIRewardnfos)args.ResetReward.Infos.Infos;
+			var rwInfo = (ResetProfileRewardInfos)args.ResetReward.Infos.Infos;
 			// After a full profile reset, the inventory snapshot is deferred until later instead
 			// of being sent now.
-			if (rwInfo.type == ResetProfileIRewardnfos.ResetType.Profile)
+			if (rwInfo.type == ResetProfileRewardInfos.ResetType.Profile)
 			{
 				globalTracking.PendingInventoryEventActive = true;
 				globalTracking.PendingInventoryEventTriggerType = InventoryTriggerType.CCMessage;

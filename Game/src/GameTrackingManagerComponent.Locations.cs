@@ -21,7 +21,7 @@ namespace Game
 				switch (reward.Infos.Category)
 				{
 				case RewardInfos.RewardCategory.Reset:
-					var res = reward.Infos.Infos as ResetProfileIRewardnfos;
+					var res = reward.Infos.Infos as ResetProfileRewardInfos;
 					var itemCategory = BITrackingManager.GetTrackingId("TRACKING_ITEM_CATEGORY", res.TrackingCategoryId);
 					var itemName = BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", res.TrackingItemId);
 					// A name id of 0 is skipped, so rewards with no tracking name add nothing.

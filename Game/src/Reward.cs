@@ -154,7 +154,7 @@ namespace Game
             // Any name starting with "Reset" is caught before splitting, so reset names never
             // reach the underscore-based type switch.
             if (name.StartsWith("Reset"))
-                return new RewardInfos(RewardInfos.RewardCategory.Reset, new ResetProfileIRewardnfos(name));
+                return new RewardInfos(RewardInfos.RewardCategory.Reset, new ResetProfileRewardInfos(name));
 
             // The part before the first underscore selects the category; for example
             // "Card_RandomRare" gives type "Card" and subType "RandomRare".
@@ -488,56 +488,56 @@ namespace Game
             {
 				System.Action<Dictionary<string, object>> signal = null;
                 
-                var resetInfos = (ResetProfileIRewardnfos)Infos.Infos;
+                var resetInfos = (ResetProfileRewardInfos)Infos.Infos;
                 // perform RewardInfos.RewardCategory.Reset type
                 switch (resetInfos.type)
                 {
-                    case ResetProfileIRewardnfos.ResetType.Profile:
+                    case ResetProfileRewardInfos.ResetType.Profile:
                         // A profile reset passes Message to ResetProfile rather than using Qty.
                         scene.GetGlobalComponent<ProfileComponent>().ResetProfile(Message);
                         break;
-                    case ResetProfileIRewardnfos.ResetType.Gem:
+                    case ResetProfileRewardInfos.ResetType.Gem:
                         player.GetComponent<PlayerProfileComponent>().ResetGems(Qty);
                         break;
-                    case ResetProfileIRewardnfos.ResetType.MagicDust:
+                    case ResetProfileRewardInfos.ResetType.MagicDust:
                         player.GetComponent<CardDeckComponent>().ResetMagicDust(Qty);
                         break;
-                    case ResetProfileIRewardnfos.ResetType.ShadowGlue:
+                    case ResetProfileRewardInfos.ResetType.ShadowGlue:
                         player.GetComponent<CardDeckComponent>().ResetShadowGlue(Qty);
                         break; 
-                    case ResetProfileIRewardnfos.ResetType.Orb:
-                        var specificInfos = (Infos.Infos as ResetProfileIRewardnfos);
+                    case ResetProfileRewardInfos.ResetType.Orb:
+                        var specificInfos = (Infos.Infos as ResetProfileRewardInfos);
                         // A negative Qty is clamped to 0 for orbs only; the other reset targets
                         // receive Qty unchanged.
                         player.GetComponent<PetManagerComponent>().ResetOrbs(new CurrencyAmount() { Currency = specificInfos.SubTypeName, Amount = GameMath.Max(Qty, 0) });
                         break;
-                    case ResetProfileIRewardnfos.ResetType.Age:
+                    case ResetProfileRewardInfos.ResetType.Age:
                         player.GetComponent<AdsProfileComponent>().ShowAgeGate();
                         break;
-                    case ResetProfileIRewardnfos.ResetType.VIXP:
+                    case ResetProfileRewardInfos.ResetType.VIXP:
                         VIPComponent vip = scene.GetPlayer().GetComponent<VIPComponent>();
                         vip.ResetVIXP(Qty);
                         break;
-                        case ResetProfileIRewardnfos.ResetType.Crowns:
+                        case ResetProfileRewardInfos.ResetType.Crowns:
                         vip = scene.GetPlayer().GetComponent<VIPComponent>();
                         vip.ResetCrown(Qty);
                         break;
-					case ResetProfileIRewardnfos.ResetType.Map:
+					case ResetProfileRewardInfos.ResetType.Map:
 						var comp = scene.GetPlayer().GetComponent<ClanComponent>();
                        	comp.ResetMapPieces (Qty);
 						break;
-                    case ResetProfileIRewardnfos.ResetType.Medals:
+                    case ResetProfileRewardInfos.ResetType.Medals:
 						player.GetComponent<PlayerProfileComponent>().ResetMedals(Qty);
                         break;
-                    case ResetProfileIRewardnfos.ResetType.VanguardDust:
+                    case ResetProfileRewardInfos.ResetType.VanguardDust:
                         VanguardComponent vanguard = scene.GetPlayer().GetComponent<VanguardComponent>();
                         vanguard.ResetVanguardDustCmd(Qty);
                         break;
-                    case ResetProfileIRewardnfos.ResetType.Rune:
+                    case ResetProfileRewardInfos.ResetType.Rune:
                         RuneComponent rc = scene.GetPlayer().GetComponent<RuneComponent>();
                         rc.ResetRune(resetInfos.SubTypeName, Qty);
                         break;
-                    case ResetProfileIRewardnfos.ResetType.Cards:
+                    case ResetProfileRewardInfos.ResetType.Cards:
                         CardDeckComponent cc = scene.GetPlayer().GetComponent<CardDeckComponent>();
                         // A card reset empties both the collection and the deck and ignores Qty.
                         cc.CardCollection.Clear();

@@ -33,7 +33,7 @@ namespace Game
     /// Built from a reset reward name that starts with "Reset". The remainder picks the reset type
     /// and tracking id.
     /// </summary>
-    public class ResetProfileIRewardnfos : RewardInfosSpecific
+    public class ResetProfileRewardInfos : RewardInfosSpecific
     {
         public enum ResetType
         {
@@ -62,7 +62,7 @@ namespace Game
         public ResourcesComponent.ResourceType resourceType { get { return m_resourceType; } private set { m_resourceType = value; } }
         public string SubTypeName { get { return m_SubTypeName; } private set { m_SubTypeName = value; } }
 
-        public ResetProfileIRewardnfos(string resetName)
+        public ResetProfileRewardInfos(string resetName)
         {
             // Assumes the name starts with "Reset". A name shorter than that throws on Substring.
             string value = resetName.Substring("Reset".Length);
@@ -168,7 +168,7 @@ namespace Game
             }
         }
 
-        public ResetProfileIRewardnfos()
+        public ResetProfileRewardInfos()
         { }
     }
 
