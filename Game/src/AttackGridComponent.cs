@@ -262,8 +262,8 @@ namespace Game
 		{
 			// Draws a box covering one tile, centred on the tile position. Red boxes are taller,
 			// at 100 against 20.
-			Vector3 vector = new Vector3((float)(fieldX * base.TileSize), 0f, (float)(fieldY * base.TileSize)) - (float)base.TileSize / 2f * new Vector3(1f, 0f, 1f);
-			Vector3 to = new Vector3((float)(fieldX * base.TileSize), (float)(canAttack ? 100 : 20), (float)(fieldY * base.TileSize)) + (float)base.TileSize / 2f * new Vector3(1f, 0f, 1f);
+			Vector3 vector = new Vector3(fieldX * base.TileSize, 0f, fieldY * base.TileSize) - TileSize / 2f * new Vector3(1f, 0f, 1f);
+			Vector3 to = new Vector3(fieldX * base.TileSize, canAttack ? 100 : 20, fieldY * base.TileSize) + TileSize / 2f * new Vector3(1f, 0f, 1f);
 			DrawDebug.DrawAABB(vector, to, canAttack ? Color.Red : Color.Orange);
 		}
 

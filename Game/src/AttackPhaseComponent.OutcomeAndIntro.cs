@@ -222,7 +222,7 @@ namespace Game
 				{
 					hud.DispatchEvent("UPDATE_HERO_LIFE_PERCENTAGE",new Dictionary<string, object>() {
 						{"hpLeft", 0f},
-						{"hpLeftString", LocalizationManager.FormatString("menu.PercentageFormat", (int)(0))}
+						{"hpLeftString", LocalizationManager.FormatString("menu.PercentageFormat", 0)}
 					});
 				}
 			}
@@ -355,7 +355,7 @@ namespace Game
 						// An event tier gives a name only when the progression index is inside the
 						// tier list and that tier's opponent name is not empty.
 						PlayerProfileComponent.ActiveTleStatus activeTleStatus = playerProfile.ActiveTles.FirstOrDefault(s => s.GetEvent(Scene) != null);
-						TrialOfChampionsEvent tle = activeTleStatus != null ? activeTleStatus.GetEvent(Scene) as TrialOfChampionsEvent : null;
+						TrialOfChampionsEvent tle = activeTleStatus != null ? activeTleStatus.GetEvent(Scene) : null;
 
 						if (tle != null && activeTleStatus.Progression < tle.Tiers.Count && !string.IsNullOrEmpty(tle.Tiers[activeTleStatus.Progression].OpponentName))
 						{
@@ -552,12 +552,12 @@ namespace Game
 							id = opp.PlayerName,
 							level = opp.Level,
 							medalCount = opp.NumMedals,
-							guildName = (string)oppClanComponent.Name,
+							guildName = oppClanComponent.Name,
 							guildEmblem = new
 							{
-								bg_color = (int)oppClanComponent.Emblem.Color,
-								icon = (int)oppClanComponent.Emblem.Icon,
-								icon_color = (int)oppClanComponent.Emblem.Pattern
+								bg_color = oppClanComponent.Emblem.Color,
+								icon = oppClanComponent.Emblem.Icon,
+								icon_color = oppClanComponent.Emblem.Pattern
 							},
 							vipLevel = defvip.Level,
 							winningStreak = opp.LivePvPWinningStreak,

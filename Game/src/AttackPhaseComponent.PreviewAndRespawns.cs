@@ -274,7 +274,7 @@ namespace Game
                                     viewArgs.ScenePlayed = playerProfile.BuildScene;
                                     viewArgs.OpponentKeepLevel = playerProfile.ActivityFeed[activityId].AttackerKeepLevel;
                                     viewArgs.OpponentMedalCount = playerProfile.ActivityFeed[activityId].AttackerMedals;
-                                    viewArgs.OpponentPlayerLevel = (int)GameMath.FloorInt(playerProfile.GetLevelForXP(playerProfile.ActivityFeed[activityId].AttackerXP));
+                                    viewArgs.OpponentPlayerLevel = GameMath.FloorInt(playerProfile.GetLevelForXP(playerProfile.ActivityFeed[activityId].AttackerXP));
                                 }
                             }
                         }
@@ -530,7 +530,7 @@ namespace Game
                 // Example: with a tolerance of 0.5 at T = 0 the modifier is 0.5, so a cost of 5
                 // rounds to 3 (RoundInt of 2.5). At T = 1 the modifier is 1 and the full cost of 5
                 // is needed. The Max with 1 means a respawn never becomes free.
-                result = numRespawns >= GameMath.Max(1, GameMath.RoundInt(costModifier * (float)respawnCost));
+                result = numRespawns >= GameMath.Max(1, GameMath.RoundInt(costModifier * respawnCost));
             }
             return result;
         }

@@ -95,7 +95,7 @@ namespace Game
                 {
                     // Reads ReviveLifePercentage from the LivePVP row with Index 1. If that table
                     // is missing, the existing value is kept.
-                    ReviveLifePercentage = (float)Convert.ToInt32(pvpTable.GetCellByFieldValue<int>("Index", 1, "ReviveLifePercentage"), CultureInfo.InvariantCulture);
+                    ReviveLifePercentage = Convert.ToInt32(pvpTable.GetCellByFieldValue<int>("Index", 1, "ReviveLifePercentage"), CultureInfo.InvariantCulture);
                 }
 
                 // Caps the frame delta in duels at 0.3 seconds, so a long stall is not replayed as

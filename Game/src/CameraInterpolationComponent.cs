@@ -267,7 +267,7 @@ namespace Game
                 // Seeds the queue with 15 copies of the current position, spread evenly over the
                 // past 0.35 s, so following starts without a jump.
                 for( int i = 0; i < max; ++i )
-                    positionQueue.Enqueue( new KeyValuePair<Vector3, Time>( GameObject.WorldPosition, Scene.TotalTime - (float)( max - i ) * smoothingFollowTime / (float)max ) );
+                    positionQueue.Enqueue( new KeyValuePair<Vector3, Time>( GameObject.WorldPosition, Scene.TotalTime - (max - i) * smoothingFollowTime / max) );
             }
         }
 

@@ -326,7 +326,7 @@ namespace Game
                 if (Crafting)
                 {            
                     if(CheatSkipTimer)
-                        return ConstantTime.FromSeconds((float)SmallTimer.NbSeconds);
+                        return ConstantTime.FromSeconds(SmallTimer.NbSeconds);
                     else
                     {
                         ConstantTime craftingTime = ConstantTime.Zero;

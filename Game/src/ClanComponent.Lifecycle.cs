@@ -171,7 +171,7 @@ namespace Game
 				// Both values are cast to float so the average keeps its fraction: a TotalRank of
 				// 7 over 2 seasons gives 3.5, not 3. The TotalSeasons > 0 check above is what
 				// prevents a division by zero.
-				data.Add("GuildAverageRank", (float)TotalRank / (float)TotalSeasons);
+				data.Add("GuildAverageRank", TotalRank / (float)TotalSeasons);
 			}
 		}
 

@@ -100,7 +100,7 @@ namespace Game
                                 // quantity 3 gives 5400 seconds. This assumes Infos is a
                                 // BoosterRewardInfos for these categories, otherwise booster is
                                 // null.
-                                string timeText = global::Game.Components.Utils.DateTimeUtil.FormatTime(Time.FromSeconds((float)(booster.time * reward.Quantity)), true);
+                                string timeText = global::Game.Components.Utils.DateTimeUtil.FormatTime(Time.FromSeconds(booster.time * reward.Quantity), true);
                                 rewards.Add(new { Item = reward.Item, Quantity = timeText });
                             }
                                 break;
@@ -199,7 +199,7 @@ namespace Game
                                     case RewardInfos.RewardCategory.SkipCost:
                                     {
                                         BoosterRewardInfos booster = (x.Item2.Infos as BoosterRewardInfos);
-                                        string timeText = global::Game.Components.Utils.DateTimeUtil.FormatTime(Time.FromSeconds((float)(booster.time * x.Item2.GetRealQuantityToReward(x.Item1.Quantity, Scene, null))), true);
+                                        string timeText = global::Game.Components.Utils.DateTimeUtil.FormatTime(Time.FromSeconds(booster.time * x.Item2.GetRealQuantityToReward(x.Item1.Quantity, Scene, null)), true);
                                         return new { Item = x.Item2.GetFlashName(x.Item1.Item), Quantity = timeText };
                                     }
                                     default:

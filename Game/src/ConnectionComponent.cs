@@ -433,7 +433,7 @@ namespace Game
                         // example, a total of 10,485,760 bytes with 2,097,152 bytes downloaded
                         // gives 8,388,608 / 1024 = 8192 KB. Math.Abs keeps the value non-negative
                         // if the downloaded count ever exceeds the total.
-                        Int64 remainingSpaceToDLKB = Math.Abs((Int64)downloadInfos.DownloadTotalByte - (Int64)downloadInfos.DownloadedByte) / 1024;
+                        Int64 remainingSpaceToDLKB = Math.Abs(downloadInfos.DownloadTotalByte - (Int64)downloadInfos.DownloadedByte) / 1024;
 
                         if (TalrolinStream.GetFreeDiskSpace() < remainingSpaceToDLKB)
                         {

@@ -313,7 +313,7 @@ namespace Game
                 // starts after roughly TimeBeforeAllReconstructStarted seconds; for example 12
                 // seconds over 4 buildings gives a 3 second step. This only runs when the list is
                 // non-empty, which keeps the division away from zero.
-                reconstructionTimer = reconstructionStartingTimer = ConstantTime.FromSeconds(TimeBeforeAllReconstructStarted) / (float)BuildingsToReconstruct.Count;
+                reconstructionTimer = reconstructionStartingTimer = ConstantTime.FromSeconds(TimeBeforeAllReconstructStarted) / BuildingsToReconstruct.Count;
             }
 
             FillAlreadyUnlockedBuildingsList();
@@ -1092,7 +1092,7 @@ namespace Game
                     }
                 }
 
-                SpawnConstruction(currentBuildingId, step > 0 ? (Vector3?)(maxPosition + delta[maxDirection]) : null);
+                SpawnConstruction(currentBuildingId, step > 0 ? maxPosition + delta[maxDirection] : null);
             }
         }
 

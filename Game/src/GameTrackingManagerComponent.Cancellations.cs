@@ -256,10 +256,10 @@ namespace Game
 		{
 			List<CurrencyAmount> salvagedAmounts = new List<CurrencyAmount>();
 			// Salvage slots are fixed by position: 0 Gold, 1 Wood, 2 Stone, 3 Iron.
-			salvagedAmounts.Add(new CurrencyAmount() { Currency = ResourcesComponent.ResourceType.Gold.ToString(), Amount = (int) args.Salvage[0] });
-			salvagedAmounts.Add(new CurrencyAmount() { Currency = ResourcesComponent.ResourceType.Wood.ToString(), Amount = (int)args.Salvage[1] });
-			salvagedAmounts.Add(new CurrencyAmount() { Currency = ResourcesComponent.ResourceType.Stone.ToString(), Amount = (int)args.Salvage[2] });
-			salvagedAmounts.Add(new CurrencyAmount() { Currency = ResourcesComponent.ResourceType.Iron.ToString(), Amount = (int)args.Salvage[3] });
+			salvagedAmounts.Add(new CurrencyAmount() { Currency = ResourcesComponent.ResourceType.Gold.ToString(), Amount = args.Salvage[0] });
+			salvagedAmounts.Add(new CurrencyAmount() { Currency = ResourcesComponent.ResourceType.Wood.ToString(), Amount = args.Salvage[1] });
+			salvagedAmounts.Add(new CurrencyAmount() { Currency = ResourcesComponent.ResourceType.Stone.ToString(), Amount = args.Salvage[2] });
+			salvagedAmounts.Add(new CurrencyAmount() { Currency = ResourcesComponent.ResourceType.Iron.ToString(), Amount = args.Salvage[3] });
 
 			CurrenciesReceived("RESOURCES_OBJECT_SALVAGE", salvagedAmounts);
 

@@ -278,7 +278,7 @@ namespace Game
 
 			List<int> resourcesHistory = playerProfileComponent.GetLastKnownResourcesAmount();
 			VIPComponent vipComponentForPlayer = ( Scene.GetPlayer() != null ) ? Scene.GetPlayer().GetComponent<VIPComponent>() : null;
-			LootChestsComponent lootChestsComponent = (( Component ) playerProfileComponent).GetComponent<LootChestsComponent>();
+			LootChestsComponent lootChestsComponent = playerProfileComponent.GetComponent<LootChestsComponent>();
 
 			BITrackingManager.TrackEvent( "INVENTORY_STATUS", new
 			{

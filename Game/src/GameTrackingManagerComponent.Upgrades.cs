@@ -71,7 +71,7 @@ namespace Game
 
             if (args.Upgrade is BuildingUpgradeComponent)
             {
-                BuildingComponent buildingComponent = ((Component)args.Upgrade).GetComponent<BuildingComponent>();
+                BuildingComponent buildingComponent = args.Upgrade.GetComponent<BuildingComponent>();
 
                 if (!args.Instant)
                 {
@@ -114,7 +114,7 @@ namespace Game
                 lastUpgradeListBuildingTapped = null;
 
                 //track the upgrade
-                dictUpgradeInfos[(UpgradeComponent)args.Upgrade] = new UpgradeTrackingInfos { Instant = args.Instant };
+                dictUpgradeInfos[args.Upgrade] = new UpgradeTrackingInfos { Instant = args.Instant };
                 TrackBuildPhaseInteraction(actionToTrack, statusToTrack, timerTypeToTrack, buildingComponent.ItemNameTrackingId, buildingComponent.ItemCategoryTrackingId, buildingComponent.BuildingIndex, args.Upgrade.Level + 1, "UNUSED", missionNumber);
             }
             else if (args.Upgrade is HeroUpgradeComponent)

@@ -90,15 +90,15 @@ namespace Game
             {
                 return 0;
             }
-            Ixtarex.Engine.ConstantTime constantTime = Ixtarex.Engine.ConstantTime.FromSeconds((float)BaseFreeFirstSeconds);
+            Ixtarex.Engine.ConstantTime constantTime = Ixtarex.Engine.ConstantTime.FromSeconds(BaseFreeFirstSeconds);
             switch (type)
             {
                 case ConvertionType.Upgrades:
-                    constantTime = Ixtarex.Engine.ConstantTime.FromSeconds((float)UpgradesFreeFirstSeconds);
+                    constantTime = Ixtarex.Engine.ConstantTime.FromSeconds(UpgradesFreeFirstSeconds);
                     break;
                 case ConvertionType.Training:
                 case ConvertionType.Crafting:
-                    constantTime = Ixtarex.Engine.ConstantTime.FromSeconds((float)TrainingAndCraftingFreeFirstSeconds);
+                    constantTime = Ixtarex.Engine.ConstantTime.FromSeconds(TrainingAndCraftingFreeFirstSeconds);
                     break;
             }
 

@@ -963,7 +963,7 @@ namespace Game
                 | UpgradeConditions.UpgradeInProgress
                 , out var upgradeFailedCondition,
                 true,
-                (Scene)null
+                null
                 ); 
 
             // The failure strings differ for building at level 0 and for later upgrades, and they

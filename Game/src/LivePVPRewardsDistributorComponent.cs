@@ -130,8 +130,8 @@ namespace Game
 				// A streak below the first counter gives index -1, and then no reward is given.
 				if ( nextRewardCounterIndex >= 0 && nextRewardCounterIndex < counterSequence.Count )
 				{
-					var nextRewardToUnlockString = Convert.ToString( ( (object[][])counterAchievementTable.Rows )[nextRewardCounterIndex][counterAchievementTable.GetFieldIndex( "WinningStreakRewardType" )] );
-					int rewardAmount = Convert.ToInt32( ( (object[][])counterAchievementTable.Rows )[nextRewardCounterIndex][counterAchievementTable.GetFieldIndex( "WinningStreakRewardAmount" )], CultureInfo.InvariantCulture );
+					var nextRewardToUnlockString = Convert.ToString(counterAchievementTable.Rows[nextRewardCounterIndex][counterAchievementTable.GetFieldIndex( "WinningStreakRewardType" )] );
+					int rewardAmount = Convert.ToInt32(counterAchievementTable.Rows[nextRewardCounterIndex][counterAchievementTable.GetFieldIndex( "WinningStreakRewardAmount" )], CultureInfo.InvariantCulture );
 
 					playerRewards.AddRange( Reward.CreateRewards( rewardAmount, nextRewardToUnlockString, "WinningStreak", Reward.FromType.Loot, Scene, player ) );
 				}

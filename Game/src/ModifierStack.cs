@@ -38,7 +38,7 @@ namespace Game
 			{
 				// If either duration is unlimited, the result is unlimited. Otherwise the longer
 				// one wins, for example 3 s and 5 s give 5 s.
-				mod.Duration = mod.Duration != null && duration != null ? (ConstantTime?)ConstantTime.FromFrames(GameMath.Max(mod.Duration.Value.Frames, duration.Value.Frames)) : null;
+				mod.Duration = mod.Duration != null && duration != null ? ConstantTime.FromFrames(GameMath.Max(mod.Duration.Value.Frames, duration.Value.Frames)) : null;
 			}
 			else
 			{

@@ -78,7 +78,7 @@ namespace Game
                 Unit = pet,
                 OnAMission = false,
                 forcedPosition = forcedGoToPosition.HasValue ?
-                    (Vector3?)RandomWaitPosition(forcedGoToPosition.Value, WaitDistanceForOrderedPosition) : null,
+                    RandomWaitPosition(forcedGoToPosition.Value, WaitDistanceForOrderedPosition) : null,
             };
 
             spawnedUnits.Add(state);

@@ -59,7 +59,7 @@ namespace Game
 			if (table == null)
 				return 0;
 
-			return table.LerpCellByFieldValue("XP", (float)xp, "Level");
+			return table.LerpCellByFieldValue("XP", xp, "Level");
 		}
 
 		public int GetStarsCountForMission(string mapFile)

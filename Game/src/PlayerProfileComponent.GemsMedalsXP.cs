@@ -559,7 +559,7 @@ namespace Game
         return 0;
 
       // XP is interpolated by level, so a level between two rows gets a blended value.
-      return (int)table.LerpCellByFieldValue("Level", (float)level, "XP");
+      return (int)table.LerpCellByFieldValue("Level", level, "XP");
     }
 
     public int GetXPForNextLevel()

@@ -430,7 +430,7 @@ namespace Game
             // Calls GainXp(maxXP) with the full amount, not just xpLeft, and only when the player
             // is still below the maximum.
             int maxXP = GetXPForLevel(MaxLevel);
-            int xpLeft = maxXP - (int)XP.Count;
+            int xpLeft = maxXP - XP.Count;
 
             if (xpLeft > 0)
             {

@@ -598,7 +598,7 @@ namespace Game
             var trialEvent = Scene.TimeLimitedEvents.GetEventById<TrialOfChampionsEvent>(id);
             if (trialEvent != null)
             {
-                return GetTLETimer((HubTimeLimitedEvent)trialEvent);
+                return GetTLETimer(trialEvent);
             }
             var forgottenCityEvent = Scene.TimeLimitedEvents.GetEventById<ForgottenCityEvent>(id);
             if (forgottenCityEvent != null)

@@ -142,13 +142,13 @@ class RaidScoreManagerComponent : Ixtarex.Engine.Component
 
             // The row group used is the largest MinKeepLevel that is at or below the attacker's
             // keep level. Max throws if no row qualifies.
-            int minKeepValue = ((object[][])defenderRewardTable.Rows)
+            int minKeepValue = defenderRewardTable.Rows
                 .Where(x => Convert.ToInt32(x[keepIndex], CultureInfo.InvariantCulture) <= attackerKeepLevel)
                 .Max(x => Convert.ToInt32(x[keepIndex], CultureInfo.InvariantCulture));
 
             // Within that group, the row with the highest MinDestructionPercentage not above the
             // destruction percent is chosen. If none qualifies, the row is null.
-            object[] row = ((object[][])defenderRewardTable.Rows)
+            object[] row = defenderRewardTable.Rows
                 .Where(x => Convert.ToInt32(x[keepIndex], CultureInfo.InvariantCulture) == minKeepValue && Convert.ToInt32(x[destructionIndex], CultureInfo.InvariantCulture) <= percentage)
                 .OrderByDescending(x => Convert.ToInt32(x[destructionIndex], CultureInfo.InvariantCulture))
                 .FirstOrDefault();

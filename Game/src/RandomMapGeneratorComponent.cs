@@ -1036,7 +1036,7 @@ namespace Game
             PlacementGridComponent placement = Scene.GetGameplay().GetComponent<PlacementGridComponent>();
             GridFieldBounds bounds = placement.Field.Bounds;
 
-            Vector3 placementOrigin = new Vector3((float)(bounds.MinX * placement.TileSize), 0, (float)(bounds.MinY * placement.TileSize));
+            Vector3 placementOrigin = new Vector3(bounds.MinX * placement.TileSize, 0, bounds.MinY * placement.TileSize);
             int numWidth = bounds.MaxX - bounds.MinX;
             int numHeight = bounds.MaxY - bounds.MinY;
 

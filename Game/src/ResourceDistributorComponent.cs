@@ -159,7 +159,7 @@ namespace Game
                             // left, so the two always add up to exactly maxRes. Example: storage
                             // 300 of 400 total with maxRes 200 gives storage 150 and production
                             // 50.
-                            storageResourcesCount[(int)type] = (Int32)(GameMath.CeilInt(storageRes * maxRes));
+                            storageResourcesCount[(int)type] = GameMath.CeilInt(storageRes * maxRes);
                             productionResourcesCount[(int)type] = maxRes - storageResourcesCount[(int)type];
                         }
                         else

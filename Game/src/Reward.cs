@@ -169,17 +169,17 @@ namespace Game
                         throw new RewardException("Invalid DataCenter reward format!");
                     return new RewardInfos(RewardInfos.RewardCategory.DataCenter, new DataCenterRewardInfos(parts[1], parts[2]));
                 case "Gem":
-                    return new RewardInfos(RewardInfos.RewardCategory.Gem, (RewardInfosSpecific)null);
+                    return new RewardInfos(RewardInfos.RewardCategory.Gem, null);
                 case "Xp":
                     if (qty < 0)
                         throw new RewardException("Negative qty of Xp is not supported!");
-                    return new RewardInfos(RewardInfos.RewardCategory.XP, (RewardInfosSpecific)null);
+                    return new RewardInfos(RewardInfos.RewardCategory.XP, null);
                 case "Medal":
                     return new RewardInfos(RewardInfos.RewardCategory.Medal, new RewardInfosSpecific("MEDAL", "SOCIAL_CURRENCY"));
                 case "MagicDust":
-                    return new RewardInfos(RewardInfos.RewardCategory.MagicDust, (RewardInfosSpecific)null);
+                    return new RewardInfos(RewardInfos.RewardCategory.MagicDust, null);
                 case "ShadowGlue":
-                    return new RewardInfos(RewardInfos.RewardCategory.ShadowGlue, (RewardInfosSpecific)null);
+                    return new RewardInfos(RewardInfos.RewardCategory.ShadowGlue, null);
                 case "VanguardAtkCard":
                 case "VanguardDefCard":
                 case "VanguardCard":
@@ -245,11 +245,11 @@ namespace Game
                     // range.
                     return new RewardInfos(RewardInfos.RewardCategory.Statue, new StatueRewardInfos(parts[1]));
                 case "RwdHeroSkipTimer":
-                    return new RewardInfos(RewardInfos.RewardCategory.SkipHeroTimer, (RewardInfosSpecific)null);
+                    return new RewardInfos(RewardInfos.RewardCategory.SkipHeroTimer, null);
                 case "GateArchers":
                     return new RewardInfos(RewardInfos.RewardCategory.GateArchers, new RewardInfosSpecific("HIRED_ARCHER", "DEFENSE"));
                 case "ChatWarningMessage":
-                    return new RewardInfos(RewardInfos.RewardCategory.ChatWarningMessage, (RewardInfosSpecific)null);
+                    return new RewardInfos(RewardInfos.RewardCategory.ChatWarningMessage, null);
                 case "CapacityPercentage":
                     {
                         ResourcesComponent.ResourceType resourceType;
@@ -262,14 +262,14 @@ namespace Game
                 case "GuildRing":
                     if (rewardToCheck != null)
                         rewardToCheck.Name = "Ring";
-                    return new RewardInfos(RewardInfos.RewardCategory.Ring, (RewardInfosSpecific)null);
+                    return new RewardInfos(RewardInfos.RewardCategory.Ring, null);
                 case "Map":
-                    return new RewardInfos(RewardInfos.RewardCategory.Map, (RewardInfosSpecific)null);
+                    return new RewardInfos(RewardInfos.RewardCategory.Map, null);
                 case "Crown":
                 case "VipCrown":
                     if (rewardToCheck != null)
                         rewardToCheck.Name = "Crown";
-                    return new RewardInfos(RewardInfos.RewardCategory.Crown, (RewardInfosSpecific)null);
+                    return new RewardInfos(RewardInfos.RewardCategory.Crown, null);
                 case "VIXP":
                 case "VipStar":
                     if (rewardToCheck != null)
@@ -279,7 +279,7 @@ namespace Game
                         rewardToCheck.Qty = GameMath.Max(0, qty);
                         rewardToCheck.Name = "VIXP";
                     }
-                    return new RewardInfos(RewardInfos.RewardCategory.VIXP, (RewardInfosSpecific)null);
+                    return new RewardInfos(RewardInfos.RewardCategory.VIXP, null);
                 case "Orb":
                     {
                         if (rewardToCheck != null)
@@ -312,7 +312,7 @@ namespace Game
                 case "VanguardDust":
                     if (rewardToCheck != null)
                         rewardToCheck.Qty = GameMath.Max(0, qty);
-                    return new RewardInfos(RewardInfos.RewardCategory.VanguardDust, (RewardInfosSpecific)null);
+                    return new RewardInfos(RewardInfos.RewardCategory.VanguardDust, null);
                 case "KingdomBoost":
                     return new RewardInfos(RewardInfos.RewardCategory.KingdomBoost, new KingdomBoostInfos(subType));
                 case "GemsPerDay":

@@ -101,18 +101,18 @@ namespace Game
 					{
 						isBoosted = this._BoostValue != 1f;
 						// Floors after boosting, so 10 with multiplier 0.85 gives 8, not 8.5.
-						return GameMath.FloorInt((float)value * this._BoostValue);
+						return GameMath.FloorInt(value * this._BoostValue);
 					}
 					else
 					{
 						isBoosted = this._BoostValue != 0;
-						return GameMath.FloorInt((float)value + this._BoostValue);
+						return GameMath.FloorInt(value + this._BoostValue);
 					}
 				}
 				else
 				{
 					isBoosted = false;
-					return GameMath.FloorInt((float)value);
+					return GameMath.FloorInt(value);
 				}
 			}
 

@@ -79,7 +79,7 @@ namespace Game
         /// Reads only the first row of the MaxKeepLvl column; the cell comes back as a double, so
         /// it is cast to double before being truncated to int.
         /// </summary>
-        int MaxKeepLevel { get { return (int)((double)((object[])sponsorGiftParameters.Columns[maxKeepLvlCol])[0]); } }
+        int MaxKeepLevel { get { return (int)((double)sponsorGiftParameters.Columns[maxKeepLvlCol][0]); } }
 
         public override void OnStart()
         {

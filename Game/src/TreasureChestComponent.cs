@@ -185,7 +185,7 @@ namespace Game
 
 				int probabilityFieldIndex = table.GetFieldIndex("PercentChance");
 
-				foreach(var row in (object[][]) table.Rows)
+				foreach(var row in table.Rows)
 				{
 					max += Convert.ToDouble(row[probabilityFieldIndex], CultureInfo.InvariantCulture);
 				}

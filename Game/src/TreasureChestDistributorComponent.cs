@@ -26,7 +26,7 @@ namespace Game
 		{
 			base.OnStart();
 			// Settings come from the first table row and override the defaults above.
-			ApplyPropertiesFromRow(((object[][])table.Rows)[0]);
+			ApplyPropertiesFromRow(table.Rows[0]);
 
 			if(Scene.GetGlobalComponent<PhaseComponent>().CurrentPhase == PhaseComponent.Phase.Build)
 			{

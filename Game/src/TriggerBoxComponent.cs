@@ -48,7 +48,7 @@ namespace Game
             if (displayBox == null)
             {
                 GameObject go = this.GameObject.AddGameObject(
-                    (BaseTemplate)null, //template
+                    null, //template
                     this.GameObject.WorldPosition, //position
                     null, //quaternion
                     null, //Name

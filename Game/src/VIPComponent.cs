@@ -694,7 +694,7 @@ namespace Game
 				var progressiveTypeIndex = perksTable.GetFieldIndex("ProgressiveType");
 				var perkIdIndex = perksTable.GetFieldIndex("PerkID");
 
-				var progressionColumnInfo = ((object[][])perksTable.Rows)
+				var progressionColumnInfo = perksTable.Rows
 					.Where(p => p[perkIdIndex].ToString() == perkId)
 					.Select(p => new Tuple<string, Type>(p[progressiveTableColumnIndex] as string,Type.GetType(p[progressiveTypeIndex] as string)))
 					.FirstOrDefault();
@@ -946,7 +946,7 @@ namespace Game
 					// The rune row is taken by position, with level N read at Rows[N], unlike the
 					// lookups elsewhere that go by the Level field. This assumes the table rows
 					// are ordered by level and start at level 0.
-					object[] row = level.Item1 < table.Rows.Length ? ((object[][])table.Rows)[level.Item1] : null;
+					object[] row = level.Item1 < table.Rows.Length ? table.Rows[level.Item1] : null;
 					
 					if(row != null)
 					{

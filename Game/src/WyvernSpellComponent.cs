@@ -234,7 +234,7 @@ namespace Game
                             effectEmitter.PlayVXN("introLoop", -1);
                         }
 
-                        postEffect = (ColorTablePostProcess)GetComponent<ColorTablePostProcess>();
+                        postEffect = GetComponent<ColorTablePostProcess>();
                         // Restarts the fade-in; OnUpdate drives postEffect.Amount from this
                         // transition while it runs.
                         PostEffectTransition.CurrentTime = 0;

@@ -24,7 +24,7 @@ namespace Ixtarex.Engine
 		}
 
 		public ASValue(MenuComponent owner, object obj)
-			: this(owner, (IntPtr)default(IntPtr))
+			: this(owner, default(IntPtr))
 		{
 			SetObject(obj);
 		}

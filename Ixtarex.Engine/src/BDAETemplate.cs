@@ -137,7 +137,7 @@ namespace Ixtarex.Engine
                 componentsById = new Dictionary<string, Component>();
                 templateById = new Dictionary<string, BaseTemplate>();
                 givenGameObjects = new List<GameObject>();
-                instance = null as TemplateInstance;
+                instance = null;
                 return Enumerable.Empty<GameObject>();
             }
             else
@@ -169,7 +169,7 @@ namespace Ixtarex.Engine
                         componentsById = new Dictionary<string, Component>();
                         templateById = new Dictionary<string, BaseTemplate>();
                         givenGameObjects = new List<GameObject>();
-                        instance = null as TemplateInstance;
+                        instance = null;
                         return Enumerable.Empty<GameObject>();
                     }
                     string lowDetailPath = LowDetailPath;

@@ -88,15 +88,15 @@ namespace Ixtarex.Engine
 		/// exception.
 		/// </summary>
 		public static float operator/(ConstantTime a, ConstantTime b) {
-			return (float)a.milliseconds / (float)b.milliseconds;
+			return a.milliseconds / (float)b.milliseconds;
 		}
 
 		public static float operator/(ConstantTime a, Time b) {
-			return (float)a.milliseconds / b.Milliseconds;
+			return a.milliseconds / b.Milliseconds;
 		}
 
 		public static float operator/(Time a, ConstantTime b) {
-			return a.Milliseconds / (float)b.milliseconds;
+			return a.Milliseconds / b.milliseconds;
 		}
 
 		public static ConstantTime operator-(ConstantTime a) {

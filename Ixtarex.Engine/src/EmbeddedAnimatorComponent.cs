@@ -262,7 +262,7 @@ namespace Ixtarex.Engine
 			// pointer gives null.
 			ret = Marshal.PtrToStringAnsi(EmbeddedAnimatorComponent_GetClipName(((INativeReference)this).Self, idx));
 
-			return (string)ret;
+			return ret;
 		}
 
 		public int GetClipIndex(string name)
@@ -270,7 +270,7 @@ namespace Ixtarex.Engine
 			int ret = 0;
 			ret = EmbeddedAnimatorComponent_GetClipIndex(((INativeReference)this).Self, name);
 
-			return (int)ret;
+			return ret;
 		}
 
 		protected void Activate_private()

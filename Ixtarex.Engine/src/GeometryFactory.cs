@@ -35,11 +35,11 @@ namespace Ixtarex.Engine
 			{
 				// Longitude angle from 0 to 2pi inclusive; the last column repeats the first
 				// position.
-				float longitude = (float)i * 3.1415927f * 2f / (float)thetaSegments;
+				float longitude = i * 3.1415927f * 2f / thetaSegments;
 				for (int j = 0; j <= phiSegments; j++)
 				{
 					// Latitude runs from -pi/2 (bottom pole) to +pi/2 (top pole).
-					float latitude = -1.5707964f + (float)j * 3.1415927f / (float)phiSegments;
+					float latitude = -1.5707964f + j * 3.1415927f / phiSegments;
 					// Vertices are stored column by column, each column holding phiSegments + 1
 					// latitude steps.
 					int vertexIndex = i * (phiSegments + 1) + j;
@@ -155,14 +155,14 @@ namespace Ixtarex.Engine
 
 			for (int i = 0; i < thetaSegments; i++)
 			{
-				float angle = (float)i * 3.1415927f * 2f / (float)thetaSegments;
+				float angle = i * 3.1415927f * 2f / thetaSegments;
 				for (int j = 0; j < lengthSegments; j++)
 				{
-					float ringFraction = (float)j / (float)(lengthSegments - 1);
+					float ringFraction = j / (float)(lengthSegments - 1);
 					// Radius is interpolated linearly between the two ends for each ring.
 					float ringRadius = GameMath.Lerp(startRadius, endRadius, ringFraction);
 					int vertexIndex = i * lengthSegments + j;
-					Vector3 position = new Vector3((float)Math.Cos((double)angle) * ringRadius, (float)j / (float)(lengthSegments - 1) * length, (float)Math.Sin((double)angle) * ringRadius);
+					Vector3 position = new Vector3((float)Math.Cos((double)angle) * ringRadius, j / (float)(lengthSegments - 1) * length, (float)Math.Sin((double)angle) * ringRadius);
 					position = GeometryFactory.Transform(position, xBasis, yBasis, zBasis);
 					// Normal slope term from the radius change per unit length; it is zero for a
 					// cylinder, giving purely radial normals.
@@ -186,7 +186,7 @@ namespace Ixtarex.Engine
 				capNormal = GeometryFactory.Transform(capNormal, xBasis, yBasis, zBasis);
 				for (int k = 0; k < thetaSegments; k++)
 				{
-					float angle = (float)k * 3.1415927f * 2f / (float)thetaSegments;
+					float angle = k * 3.1415927f * 2f / thetaSegments;
 					float ringRadius = startRadius;
 					int vertexIndex = startCapVertexOffset + k;
 					Vector3 position = new Vector3((float)Math.Cos((double)angle) * ringRadius, 0f, (float)Math.Sin((double)angle) * ringRadius);
@@ -210,7 +210,7 @@ namespace Ixtarex.Engine
 				capNormal = GeometryFactory.Transform(capNormal, xBasis, yBasis, zBasis);
 				for (int l = 0; l < thetaSegments; l++)
 				{
-					float angle = (float)l * 3.1415927f * 2f / (float)thetaSegments;
+					float angle = l * 3.1415927f * 2f / thetaSegments;
 					float ringRadius = endRadius;
 					int vertexIndex = endCapVertexOffset + l;
 					Vector3 position = new Vector3((float)Math.Cos((double)angle) * ringRadius, length, (float)Math.Sin((double)angle) * ringRadius);

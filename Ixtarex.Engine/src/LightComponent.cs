@@ -82,7 +82,7 @@ namespace Ixtarex.Engine
 					LightComponent_GetSpecularColor(((INativeReference)this).Self, new IntPtr(&ret));
 				}
 
-				return (Color)ret;
+				return ret;
 			}
 			set
 			{
@@ -108,7 +108,7 @@ namespace Ixtarex.Engine
 					LightComponent_GetAttenuation_private(((INativeReference)this).Self, new IntPtr(&ret));
 				}
 
-				return (Vector3)ret;
+				return ret;
 			}
 			set
 			{
@@ -147,7 +147,7 @@ namespace Ixtarex.Engine
 					LightComponent_GetDiffuseColor(((INativeReference)this).Self, new IntPtr(&ret));
 				}
 
-				return (Color)ret;
+				return ret;
 			}
 			set
 			{

@@ -386,7 +386,7 @@ namespace Ixtarex.Engine
 			{
 				// Passes the address of a by-value copy on the stack; native code can use it only
 				// during this call.
-				var vertexDescriptorPointer = (IntPtr)new IntPtr(&vertexDescriptor);
+				var vertexDescriptorPointer = new IntPtr(&vertexDescriptor);
 				return MeshComponent_CreateMeshPart_private(Self, primitive, vertexCount, indexCount, vertexDescriptorPointer, material);
 			}
 		}

@@ -9,7 +9,7 @@ namespace Ixtarex.Engine
         /// Number of bits needed to hold a type id, ceil(log2(typeCount)); with 4 types, log2(4) =
         /// 2 bits.
         /// </summary>
-        static int networkTypeBitCount = (int)Math.Ceiling(Math.Log((double)Enum.GetNames(typeof(NetworkPacketType)).Length) / Math.Log(2));
+        static int networkTypeBitCount = (int)Math.Ceiling(Math.Log(Enum.GetNames(typeof(NetworkPacketType)).Length) / Math.Log(2));
         public BitStream BitStream;
         protected abstract NetworkPacketType PacketType
         {

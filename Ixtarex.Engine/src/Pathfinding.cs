@@ -391,7 +391,7 @@ namespace Ixtarex.Engine
             if (adjacentNode == null) return;
             if (adjacentNode.Status == PathNode.SearchStatus.Investigated) return;
 
-            int extraCost = costFunc((int)adjacentNode.Tile.Zone);
+            int extraCost = costFunc(adjacentNode.Tile.Zone);
             // A negative cost means the tile is blocked; marking it investigated keeps it from
             // being tested again in this search.
             if (extraCost < 0)
@@ -720,7 +720,7 @@ namespace Ixtarex.Engine
             }
             Indices indices = _grid.WorldToTilePosition(pos);
             PathfindingGrid.Tile tile = _grid.GetTile(indices.i, indices.j);
-            return costFunc((int)tile.Zone) == 0;
+            return costFunc(tile.Zone) == 0;
         }
 
         public bool IsAreaValid(Rect area, Func<int, int> costFunc)

@@ -161,7 +161,7 @@ namespace Ixtarex.Engine
                 // Every tile is tested, except the starting tile when considerFirstTile is false.
                 Tile tileAfter = steep ? GetTile(y0, x0) : GetTile(x0, y0);
 
-                if ((considerFirstTile || x0 != startX) && costFunc((int)tileAfter.Zone) != 0)
+                if ((considerFirstTile || x0 != startX) && costFunc(tileAfter.Zone) != 0)
                 {
                     return false;
                 }

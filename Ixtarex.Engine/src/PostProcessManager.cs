@@ -67,8 +67,8 @@ namespace Ixtarex.Engine
             // gives 640x360.
             if (CustomRenderTargetSize3D != 1.0f)
             {
-                targetWidth = (int)((float)screen.Width * CustomRenderTargetSize3D);
-                targetHeight = (int)((float)screen.Height * CustomRenderTargetSize3D);
+                targetWidth = (int)(screen.Width * CustomRenderTargetSize3D);
+                targetHeight = (int)(screen.Height * CustomRenderTargetSize3D);
 
                 // Each side is clamped to at least 1 so a very small scale never asks for a
                 // zero-sized target.

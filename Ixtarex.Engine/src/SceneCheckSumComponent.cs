@@ -288,7 +288,7 @@ namespace Ixtarex.Engine
 			TotalHashCode = CreateHashCode(str.ToString());
 			
 			//Save debugger
-			var debugObject = (JsonValue)Debugger.CreateDebuggerObject();
+			var debugObject = Debugger.CreateDebuggerObject();
 			// Null when the debugger is off, so the FrameId entry is only appended in debug mode.
 			if (debugObject != null)
 			{
@@ -315,7 +315,7 @@ namespace Ixtarex.Engine
 				
 				if (CanCheckSum(componenttoCalculate.GameObject))
 				{
-					json = (JsonValue)Debugger.CreateDebuggerObject();
+					json = Debugger.CreateDebuggerObject();
 					// This overwrites the object created just above with the one built from
 					// properties.
 					CalculateHashCodeObjectFromProperties(componenttoCalculate, out json);
@@ -336,7 +336,7 @@ namespace Ixtarex.Engine
 			{
 				if (CanCheckSum(objectToCalculate))
 				{
-					json = (JsonValue)Debugger.CreateDebuggerObject();
+					json = Debugger.CreateDebuggerObject();
 					
 					// The hashed position text uses the invariant culture, so regional number
 					// formats do not change the hash.
@@ -403,7 +403,7 @@ namespace Ixtarex.Engine
 			
 			if (ObjectType.Equals(stringType) || ObjectType.IsSubclassOf(stringType))
 			{
-				json = (JsonValue)Debugger.CreateDebuggerObject();
+				json = Debugger.CreateDebuggerObject();
 			    SetHashCode( ObjectType.ToString(), (string)objectToCalculate, json);
 				return;
 			}
@@ -427,11 +427,11 @@ namespace Ixtarex.Engine
 			else if (ObjectType.IsArray)
 			{
 				var objectAsArray = (Array)objectToCalculate;
-				json = (JsonValue)Debugger.CreateDebuggerObject();
+				json = Debugger.CreateDebuggerObject();
 				  
 				SetHashCode("ArrayType", ObjectType, json);
 					
-				var arrayJson = (JsonValue)Debugger.CreateDebuggerArray();
+				var arrayJson = Debugger.CreateDebuggerArray();
 				for (int i = 0; i < objectAsArray.Length; ++i)
 			    {
 					JsonValue subJson;
@@ -448,7 +448,7 @@ namespace Ixtarex.Engine
 			{
 				var objectAsEnumerable = (System.Collections.IEnumerable)objectToCalculate;
 				var enumerator = objectAsEnumerable.GetEnumerator();
-				json = (JsonValue)Debugger.CreateDebuggerArray();
+				json = Debugger.CreateDebuggerArray();
 				while (enumerator.MoveNext())
 				{
 					JsonValue subJson;
@@ -459,14 +459,14 @@ namespace Ixtarex.Engine
 			}
 			else if (ObjectType.Equals(typeof(System.DateTime)))
 			{
-				json = (JsonValue)Debugger.CreateDebuggerObject();
+				json = Debugger.CreateDebuggerObject();
 				
 				var dateTime = (System.DateTime)objectToCalculate;
 				SetHashCode(ObjectType.ToString(), (object)dateTime.Ticks, json);
 			}
 			else if (ObjectType.Equals(typeof(System.TimeSpan)))
 			{
-				json = (JsonValue)Debugger.CreateDebuggerObject();
+				json = Debugger.CreateDebuggerObject();
 				
 				var span = (System.TimeSpan)objectToCalculate;
 				SetHashCode(ObjectType.ToString(), (object)span.Ticks, json);
@@ -474,7 +474,7 @@ namespace Ixtarex.Engine
 			//Enums, primitives or value types
 			else if (ObjectType.IsValueType || ObjectType.IsPrimitive || ObjectType.IsEnum || ObjectType == null || ObjectType.Namespace.StartsWith("System"))
 			{
-				json = (JsonValue)Debugger.CreateDebuggerObject();
+				json = Debugger.CreateDebuggerObject();
 				
 				// Primitives hash their ToString text too, via SetHashCode; other values go
 				// straight through ToString.
@@ -497,7 +497,7 @@ namespace Ixtarex.Engine
 		
 		private void CalculateHashCodeObjectFromProperties(object objectToCalculate, out JsonValue json)
 		{
-			json = (JsonValue)Debugger.CreateDebuggerObject();
+			json = Debugger.CreateDebuggerObject();
 			
 			SetHashCode( "_ObjectType", objectToCalculate.GetType().ToString(), json);
 			
@@ -525,7 +525,7 @@ namespace Ixtarex.Engine
 					}
 					else //it's an indexer...
 					{
-						propertyJson = (JsonValue)Debugger.CreateDebuggerArray();
+						propertyJson = Debugger.CreateDebuggerArray();
 						// Reads indexers with the indices 0 up to the number of index parameters
 						// minus 1, not over the real contents.
 						for (int i = 0; i < paramList.Length; ++i)

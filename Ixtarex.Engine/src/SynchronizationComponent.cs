@@ -344,7 +344,7 @@ namespace Ixtarex.Engine
 				if (State == SynchronizationState.Error)
 					State = SynchronizationState.OK;
 
-				Scene.Commander.AddFrame((CommanderComponent.Frame)frame);
+				Scene.Commander.AddFrame(frame);
 
 				if (!ControlsCommandFlow)
 					SendFrame((CommanderComponent.Frame)frame);

@@ -491,13 +491,13 @@ namespace Ixtarex.Engine
                     if (downloadingTask.DownloadFile != null)
                     {
                         currentDownloadSpeed += (float)downloadingTask.DownloadFile.DownloadSpeed;
-                        downloaded += (float)downloadingTask.DownloadFile.DownloadedSize;
+                        downloaded += downloadingTask.DownloadFile.DownloadedSize;
                     }
 
                     if (downloadingTask.DownloadFileIndex != null)
                     {
                         currentDownloadSpeed += (float)downloadingTask.DownloadFileIndex.DownloadSpeed;
-                        downloaded += (float)downloadingTask.DownloadFileIndex.DownloadedSize;
+                        downloaded += downloadingTask.DownloadFileIndex.DownloadedSize;
                     }
                 }
 

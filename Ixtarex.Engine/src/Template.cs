@@ -2582,7 +2582,7 @@ namespace Ixtarex.Engine
 				}
 				if (PropertyType.IsGenericType && PropertyType.GetGenericTypeDefinition() == rangeType)
 				{
-					var range = SuperActivator.CreateInstance(PropertyType) as object;
+					var range = SuperActivator.CreateInstance(PropertyType);
 					PropertyType.GetField("Min").SetValue(range, GetSubProperty("Min").GetValue(del, setters));
 					PropertyType.GetField("Max").SetValue(range, GetSubProperty("Max").GetValue(del, setters));
 					return range;

@@ -1111,7 +1111,7 @@ namespace Ixtarex.Engine
             List<object> allObjects = new List<object>();
             // All known items, old and new, are gathered before any new item is written so
             // references between new items can be turned into ids.
-            allObjects = ((IEnumerable<object>)Enumerable.Empty<object>()).Concat(this.AllObjects).Concat(this.AllComponents).ToList();
+            allObjects = Enumerable.Empty<object>().Concat(this.AllObjects).Concat(this.AllComponents).ToList();
             if (newGos != null)
             {
                 allObjects = Enumerable.Concat(allObjects, newGos).ToList();
