@@ -344,5 +344,30 @@ namespace Tests
 			Assert.Equal(90f, beast.Health);
 		}
 		#endregion
+
+		/// <summary>
+		/// A defending drake's flame wall, lit by an attacker on the ground, burns a flyer beside it
+		/// only when the drake may target flying units.
+		/// </summary>
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void ADrakesFlameWallBurnsFlyersOnlyWhenItMayTargetThem(bool canTargetFlying)
+		{
+			var drake = Soldier<PetDefenseRedDrakeComponent>(At(-40f, -40f), true, 1000f);
+			drake.CanTargetFlyingUnits = canTargetFlying;
+			drake.AttackRange = 20f;
+			drake.Damage = 10f;
+			drake.FlameWallDuration = 1f;
+			drake.DamageTickDelay = 0.5f;
+			drake.CooldownDuration = 10f;
+			var walker = Soldier<SoldierComponent>(At(-40f, -45f), false, 1000f);
+			var flyer = Soldier<SoldierComponent>(At(-45f, -40f), false, 1000f);
+			flyer.Flying = true;
+			Frames(10);
+
+			Assert.True(walker.GetComponent<HealthComponent>().Health < 1000f);
+			Assert.Equal(canTargetFlying, flyer.GetComponent<HealthComponent>().Health < 1000f);
+		}
 	}
 }

@@ -116,7 +116,7 @@ namespace Game
                 // Damage goes to the opposing side of the pet within AttackRange.
                 var targetHealths = objectTracker.GetAll(IsDefensive ? TrackedObject.AttackingSoldier : TrackedObject.DefendingSoldier,
                     GameObject.WorldPosition, AttackRange,
-                    CanTargetFlyingUnits ? ObjectTrackerComponent.ExcludeFilter.Flying : ObjectTrackerComponent.ExcludeFilter.None
+                    CanTargetFlyingUnits ? ObjectTrackerComponent.ExcludeFilter.None : ObjectTrackerComponent.ExcludeFilter.Flying
                     ).Select(x => x.GetComponent<HealthComponent>()).ToList();
 
                 foreach (HealthComponent targetHealth in targetHealths)
