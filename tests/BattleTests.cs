@@ -369,5 +369,28 @@ namespace Tests
 			Assert.True(walker.GetComponent<HealthComponent>().Health < 1000f);
 			Assert.Equal(canTargetFlying, flyer.GetComponent<HealthComponent>().Health < 1000f);
 		}
+
+		/// <summary>
+		/// A defending stag able to target flying units turns from the walker it attacks to a flyer
+		/// that comes closer.
+		/// </summary>
+		[Fact]
+		public void ADefendingStagThatMayTargetFlyersTurnsToACloserFlyer()
+		{
+			var stag = Soldier<PetStagComponent>(At(-40f, -40f), true, 1000f);
+			stag.CanTargetFlyingUnits = true;
+			stag.AttackRange = 30f;
+			var walker = Soldier<SoldierComponent>(At(-40f, -65f), false, 100000f);
+			walker.WaitOrdersToMove = true;
+			Frames(20);
+			Assert.Equal(walker.GameObject, stag.AI.CurrentTarget.GameObject);
+
+			var flyer = Soldier<SoldierComponent>(At(-45f, -40f), false, 100000f);
+			flyer.Flying = true;
+			flyer.WaitOrdersToMove = true;
+			Frames(90);
+
+			Assert.Equal(flyer.GameObject, stag.AI.CurrentTarget.GameObject);
+		}
 	}
 }

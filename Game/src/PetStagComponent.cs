@@ -63,9 +63,8 @@ namespace Game
                     TargetSwitchTimer -= Scene.ConstantDeltaTime * SpeedModifiers.Value;
                     if (TargetSwitchTimer <= ConstantTime.Zero)
                     {
-                        // Air units are excluded only when the pet can target flying units, as the
-                        // flag is passed straight to the tracker's exclude filter.
-                        ObjectTrackerComponent.ExcludeFilter targetFlags = CanTargetFlyingUnits ? ObjectTrackerComponent.ExcludeFilter.Flying : ObjectTrackerComponent.ExcludeFilter.None;
+                        // Air units are excluded unless the pet can target flying units.
+                        ObjectTrackerComponent.ExcludeFilter targetFlags = CanTargetFlyingUnits ? ObjectTrackerComponent.ExcludeFilter.None : ObjectTrackerComponent.ExcludeFilter.Flying;
                         ObjectTrackerComponent.ExcludeFilter excludeSoldiers = ObjectTrackerComponent.ExcludeFilter.None;
                         GameObject newTarget = objectTracker.GetClosest(TrackedObject.AttackingSoldierOrBuilding,
                                                                             GameObject.WorldPosition, 0f, AttackRange,
