@@ -1,4 +1,9 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
+using Ixtarex;
+using Ixtarex.Logs;
 using Game;
 using Ixtarex.Engine;
 using Xunit;
@@ -270,6 +275,60 @@ namespace Tests
 			Assert.Equal(allowed, third.CanUpgrade(UpgradeConditions.BuildingCountLimit));
 			Assert.True(third.CanUpgrade(UpgradeConditions.BuildingCountMaxLimit));
 			Assert.Equal(keepLevelForMore, third.GetKeepLevelRequiredToAddMore());
+		}
+		#endregion
+
+		#region Tracking
+		/// <summary>
+		/// Calls what the HUD has registered under a native function or event name, as the HUD's
+		/// menus do.
+		/// </summary>
+		void CallHud(string name, params object[] args)
+		{
+			var functions = (IDictionary)typeof(MenuComponent).GetField("nativeEventOrFunctions", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Scene.GetGameplay().GetComponent<HUDComponent>());
+			foreach (Delegate handler in (List<Delegate>)functions[name].GetType().GetField("Delegates").GetValue(functions[name]))
+				handler.DynamicInvoke(args);
+		}
+
+		class TrackedEvents : ILogger
+		{
+			public List<string> Names = new List<string>();
+			public void EntryAdded(LogEntry entry)
+			{
+				if (entry.Message.StartsWith("tracked event "))
+					Names.Add(entry.Message.Split(' ')[2]);
+			}
+		}
+
+		/// <summary>
+		/// In a campaign battle, an army preview is tracked when it is left even though the event
+		/// id kept from the last event details shown matches no active event (e.g. it has ended).
+		/// </summary>
+		[Fact]
+		public void APreviewOfAnEventNoLongerActiveIsTracked()
+		{
+			var phase = Scene.GetGlobalComponent<PhaseComponent>();
+			phase.CurrentPhase = PhaseComponent.Phase.Attack;
+			phase.CurrentMissionType = PhaseComponent.MissionType.PvE;
+			NewBase(go => go.AddComponent<HUDComponent>());
+			var player = Scene.GetPlayer();
+			player.GetComponent<PlayerProfileComponent>().SinglePlayerProgression["Scenes/New.scene"] = new PlayerProfileComponent.MapProgression();
+			var tracking = player.AddComponent<GameTrackingManagerComponent>();
+			tracking.SetPreviewTleId("EndedEvent");
+			var tracked = new TrackedEvents();
+			Log.Settings.AddLogger(tracked);
+			try
+			{
+				CallHud("NativeGetArmyPreview", 0, new Dictionary<string, object> { ["type"] = "pve", ["mapId"] = 0f, ["chapterId"] = 0f });
+				CallHud("ON_ARMY_PREVIEW_RESULT", new Dictionary<string, object> { ["result"] = (float)AttackPhaseComponent.OnArmyPreviewResult.Back });
+			}
+			finally
+			{
+				Log.Settings.RemoveLogger(tracked);
+			}
+
+			Assert.Equal(GameTrackingManagerComponent.GameMode.PVE, tracking.CurrentGameMode);
+			Assert.Contains("SCOUT_PRE_BATTLE_DETAILS", tracked.Names);
 		}
 		#endregion
 	}

@@ -82,10 +82,11 @@ namespace Game
             }
             else if (CurrentGameMode == GameMode.PVE && string.IsNullOrEmpty(tleId) == false && playerComp.ActiveTles != null)
             {
-                // FirstOrDefault gives null when no active TLE matches the id, and GetNextMap is
-                // then called on it.
+                // FirstOrDefault gives null when no active TLE matches the id, and the scene from
+                // the preview is then kept.
                 PlayerProfileComponent.ActiveTleStatus tmpTle = playerComp.ActiveTles.FirstOrDefault(it => it.EventId == tleId);
-                armyPreviewArgs.ScenePlayed = tmpTle.GetNextMap(Scene);
+                if (tmpTle != null)
+                    armyPreviewArgs.ScenePlayed = tmpTle.GetNextMap(Scene);
             }
 
             BITrackingManager.TrackEvent("SCOUT_PRE_BATTLE_DETAILS", new
