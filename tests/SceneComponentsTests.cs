@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Game;
 using Ixtarex.Engine;
 using Xunit;
@@ -66,6 +67,27 @@ namespace Tests
 		public void TheHUDStartsInALevel()
 		{
 			Assert.True(NewBase(go => go.AddComponent<HUDComponent>()).GetComponent<HUDComponent>().Active);
+		}
+
+		/// <summary>
+		/// Entering the build phase in a loaded level (the HUD's link to the base) starts the
+		/// level components' build phase music and ambiance.
+		/// </summary>
+		[Fact]
+		public void EnteringTheBuildPhaseStartsItsMusicAndAmbiance()
+		{
+			var music = Scene.GetGlobalComponent<MusicManagerComponent>();
+			var ambiance = Scene.GetGlobalComponent<AmbianceManagerComponent>();
+			music.DefaultBuildPhaseMusic = "BuildMusic";
+			ambiance.DefaultBuildPhaseAmbiance = "BuildAmbiance";
+			NewBase(go => go.AddComponent<HUDComponent>());
+
+			Scene.GetGlobalComponent<PhaseComponent>().SetCurrentPhase(PhaseComponent.Phase.Build);
+			Frames(10);
+
+			Assert.Equal(PhaseComponent.Phase.Build, Scene.GetGlobalComponent<PhaseComponent>().CurrentPhase);
+			Assert.Equal("BuildMusic", typeof(MusicManagerComponent).GetField("currentMusic", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(music));
+			Assert.Equal("BuildAmbiance", typeof(AmbianceManagerComponent).GetField("currentAmbiance", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ambiance));
 		}
 	}
 }

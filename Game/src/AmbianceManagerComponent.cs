@@ -28,6 +28,8 @@ namespace Game
 
             // get Phase
             phase = GetComponent<PhaseComponent>();
+            if (phase != null)
+                phase.EnterPhase += this.EnteringPhase;
 
             Scene.LoadingScene += this.SceneLoading;
             Scene.LoadedScene += this.SceneLoaded;
@@ -55,6 +57,8 @@ namespace Game
             }
 
             // unsubscribe to delegates
+            if (phase != null)
+                phase.EnterPhase -= this.EnteringPhase;
             Scene.LoadedScene -= this.SceneLoaded;
             Scene.LoadingScene -= this.SceneLoading;
         }

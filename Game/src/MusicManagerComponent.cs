@@ -97,6 +97,8 @@ namespace Game
             lastBattlePhase = AttackPhaseComponent.BattlePhase.None;
 
             phase = GetComponent<PhaseComponent>();
+            if (phase != null)
+                phase.EnterPhase += EnteringPhase;
 
             Scene.LoadingScene += SceneLoading;
             Scene.LoadedScene += SceneLoaded;
@@ -132,6 +134,8 @@ namespace Game
             }
             currentMusic = null;
 
+            if (phase != null)
+                phase.EnterPhase -= EnteringPhase;
             Scene.LoadedScene -= SceneLoaded;
             Scene.LoadingScene -= SceneLoading;
 
