@@ -392,5 +392,31 @@ namespace Tests
 
 			Assert.Equal(flyer.GameObject, stag.AI.CurrentTarget.GameObject);
 		}
+
+		/// <summary>
+		/// A defender's order fakes a hold of 1 s on the spawner's waiting command arrow: when the
+		/// time is up the hold is complete, so the arrow bumps and its head takes the waiting look.
+		/// </summary>
+		[Fact]
+		public void AFakeHoldOnACommandArrowEndsComplete()
+		{
+			var part = NewTemplate("Part", """{ "Rid": "2", "ComponentType": "ColorOverlayHandlerComponent", "GameObject": "1" }""");
+			var arrow = NewObject(null, At(0f, 0f), go =>
+			{
+				var c = go.AddComponent<CommandArrowComponent>();
+				c.LineTemplate = part;
+				c.ArrowHeadTemplate = part;
+			}).GetComponent<CommandArrowComponent>();
+			Frames(1);
+			arrow.SetPosition(At(0f, 0f), At(0f, 40f));
+			arrow.Valid = true;
+			arrow.Visible = true;
+			arrow.SetLowProfile();
+
+			arrow.FakeHoldProgress(Time.FromSeconds(1f));
+			Frames(45);
+
+			Assert.True(arrow.HoldProgress >= 1f);
+		}
 	}
 }

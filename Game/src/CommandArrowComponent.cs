@@ -243,8 +243,8 @@ namespace Game
 			// runs out.
 			if (fakeHoldProgressTotal > Time.Zero)
 			{
-				HoldProgress = fakeHoldProgress / fakeHoldProgressTotal;
 				fakeHoldProgress += Scene.DeltaTime;
+				HoldProgress = fakeHoldProgress / fakeHoldProgressTotal;
 				if (fakeHoldProgress > fakeHoldProgressTotal)
 				{
 					fakeHoldProgressTotal = Time.FromSeconds(-1);
