@@ -418,5 +418,26 @@ namespace Tests
 
 			Assert.True(arrow.HoldProgress >= 1f);
 		}
+
+		/// <summary>
+		/// An ice blast with 1 s before impact freezes for 1 s: halfway through the freeze its
+		/// progress is halfway, and at 2.5 s the freeze is over and the spell is gone.
+		/// </summary>
+		[Fact]
+		public void AnIceBlastEndsWithItsFreeze()
+		{
+			var blast = NewObject(null, At(-40f, -40f), go =>
+			{
+				var spell = go.AddComponent<IceBlastSpellComponent>();
+				spell.BlastRadius = 10f;
+				spell.FreezeDuration = 1f;
+				spell.TimeBeforeImpact = ConstantTime.FromSeconds(1f);
+			}).GetComponent<IceBlastSpellComponent>();
+			Frames(45);
+			Assert.InRange(blast.Progress, 0.3f, 0.7f);
+
+			Frames(30);
+			Assert.Empty(Scene.EnumerateActiveComponents<IceBlastSpellComponent>());
+		}
 	}
 }

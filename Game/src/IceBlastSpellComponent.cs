@@ -108,12 +108,12 @@ namespace Game
 			ConstantTime oldTimer = this.timer;
             this.timer += this.Scene.ConstantDeltaTime;
 			// Fires on the update where the timer reaches TimeBeforeImpact; frozen stops it from
-			// firing again once the timer is reset below the threshold.
+			// firing again once the timer is set back to the threshold below.
 			if( this.frozen == false && oldTimer <= this.TimeBeforeImpact == true && this.timer >= this.TimeBeforeImpact == true)
 			{
-                // Restarting the timer at impact means the end check below measures
-                // TimeBeforeImpact plus FreezeDuration from impact, not from cast.
-                this.timer = ConstantTime.Zero;
+                // Setting the timer back to TimeBeforeImpact at impact means the end check below
+                // and Progress measure FreezeDuration from impact.
+                this.timer = this.TimeBeforeImpact;
 
 				// Soldiers that have not been deployed are left out, matching the
 				// GetAffectedObjects preview.
