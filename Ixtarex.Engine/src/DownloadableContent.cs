@@ -729,7 +729,7 @@ namespace Ixtarex.Engine
                 var client_id = FileSystemDLC.GetClientId();
 
                 MoreWebClient wc = new MoreWebClient();
-				string server_jsonString = await wc.GetRequestAsync("http://config-service.example:20001/config/" + client_id + "/datacenters/" + m_dataCenter + "/urls");
+				string server_jsonString = await wc.GetRequestAsync("https://config-service.example:20001/config/" + client_id + "/datacenters/" + m_dataCenter + "/urls");
                 if (server_jsonString == null) {
                     error = true;
                     return;
