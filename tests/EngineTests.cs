@@ -88,6 +88,18 @@ namespace Tests
 
 			Assert.Equal(canSave, go.CanSave);
 		}
+
+		// An array read from its parent by key or index grows in the parent too.
+		[Fact]
+		public void AValueAddedToAnArrayReadFromItsParentIsKeptInTheParent()
+		{
+			var root = JsonValue.FromJSONString("{\"items\":[1],\"rows\":[[]]}");
+
+			root["items"].Add(new JsonValue(2));
+			root["rows"][0].Add((object)"a");
+
+			Assert.Equal("{\"items\":[1,2],\"rows\":[[\"a\"]]}", root.ToString());
+		}
 	}
 
 	/// <summary>

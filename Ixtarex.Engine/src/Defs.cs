@@ -984,6 +984,8 @@ namespace Ixtarex.Engine
 		Object jsonObject = null;
 		string jsonString = null;
 		string jsonPrettyString = null;
+		// Stores a new value in the object or array this value was read from, if any.
+		Action<object> storeInParent = null;
 
 		/// <summary>
 		/// Wraps the given object.
@@ -1084,7 +1086,7 @@ namespace Ixtarex.Engine
 			object result;
 			
 			if(TryGetValue<Dictionary<string, object>>(out dictionary) && dictionary.TryGetValue(Key, out result))
-				return new JsonValue(result);
+				return new JsonValue(result) { storeInParent = value => dictionary[Key] = value };
 			
 			// Missing keys and non-object values return the shared Empty instance. Has relies on a
 			// reference comparison with it.
@@ -1158,7 +1160,7 @@ namespace Ixtarex.Engine
 			Array array;
 			
 			if(TryGetValue<Array>(out array))
-				return new JsonValue(array.GetValue(index));
+				return new JsonValue(array.GetValue(index)) { storeInParent = value => array.SetValue(value, index) };
 			
 			return Empty;
 		}
@@ -1201,10 +1203,12 @@ namespace Ixtarex.Engine
 			{
 				List<object> list = array.Cast<object>().ToList();
 				list.Add(value != null ? value.jsonObject : null);
-				// Only this wrapper is rebound to a new object[]. A parent dictionary or array
-				// that holds the old array keeps the old contents. Null entries already in the
-				// array are carried over.
+				// This wrapper is rebound to a new object[], which is also stored in the parent
+				// object or array it was read from. Null entries already in the array are carried
+				// over.
 				jsonObject = list.ToArray();
+				if(storeInParent != null)
+					storeInParent(jsonObject);
 				ResetInternalStrings();
 			}
 			else
@@ -1222,6 +1226,8 @@ namespace Ixtarex.Engine
 				List<object> list = array.Cast<object>().ToList();
 				list.Add(value);
 				jsonObject = list.ToArray();
+				if(storeInParent != null)
+					storeInParent(jsonObject);
 				ResetInternalStrings();
 			}
 			else
