@@ -120,6 +120,16 @@ namespace Tests
 		}
 	}
 
+	[KeepInHeadlessMode(true)]
+	public class IndexedComponent : Component
+	{
+		readonly List<int> values = new List<int>();
+
+		public int this[int index] { get { return values[index]; } }
+		public string this[string key] { get { return key; } }
+		public int this[int x, int y] { get { return x + y; } }
+	}
+
 	public class EngineJobTests : GameFixture
 	{
 		[Fact]
@@ -261,6 +271,16 @@ namespace Tests
 				Scene.Synchronization.SendClientPingTimeOffset();
 			}
 			Assert.Empty(RoomClient.AllClients);
+		}
+
+		// Indexers keyed by a string, by two ints, or by an int over no contents hash without reading
+		// made-up indices.
+		[Fact]
+		public void TheSceneChecksumHashesAComponentWithIndexers()
+		{
+			var checksum = NewObject(build: go => { go.AddComponent<SceneCheckSumComponent>(); go.AddComponent<IndexedComponent>(); }).GetComponent<SceneCheckSumComponent>();
+
+			Assert.Equal(checksum.Calculate(false), checksum.Calculate(false));
 		}
 
 		static Stream Text(string text)

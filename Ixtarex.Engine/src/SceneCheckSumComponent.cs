@@ -526,9 +526,10 @@ namespace Ixtarex.Engine
 					else //it's an indexer...
 					{
 						propertyJson = Debugger.CreateDebuggerArray();
-						// Reads indexers with the indices 0 up to the number of index parameters
-						// minus 1, not over the real contents.
-						for (int i = 0; i < paramList.Length; ++i)
+						// Reads an indexer taking one int at each index of the object's contents; other
+						// indexers, and objects that are not collections, give no entries.
+						var contents = paramList.Length == 1 && paramList[0].ParameterType == typeof(int) ? objectToCalculate as System.Collections.ICollection : null;
+						for (int i = 0; i < (contents != null ? contents.Count : 0); ++i)
 						{
 							JsonValue subJson = null;
 							
