@@ -103,6 +103,15 @@ namespace Tests
 			Near(Vector3.Right, (Vector3)(fixedYaw * FixedVector3.Front));
 		}
 
+		// The fixed-point 2D directions point as the engine's other vectors do.
+		[Fact]
+		public void FixedVector2DirectionsMatchTheOtherVectors()
+		{
+			Assert.Equal(new FixedVector2(FixedVector3.Right), FixedVector2.Right);
+			Assert.Equal((FixedVector2)new Vector2(Vector3.Left.X, Vector3.Left.Y), FixedVector2.Left);
+			Assert.Equal(new FixedVector2(FixedVector3.Up), FixedVector2.Up);
+		}
+
 		[Theory]
 		[InlineData(30f, 20f)]
 		[InlineData(-120f, -45f)]

@@ -24,8 +24,8 @@ namespace Ixtarex.Engine
 			One		= new FixedVector2(Fix.One, Fix.One);
 			Up		= new FixedVector2(Fix.Zero, Fix.One);
 			Down	= new FixedVector2(Fix.Zero, -Fix.One);
-			Right	= new FixedVector2(-Fix.One, Fix.Zero);
-			Left	= new FixedVector2(Fix.One, Fix.Zero);
+			Right	= new FixedVector2(Fix.One, Fix.Zero);
+			Left	= new FixedVector2(-Fix.One, Fix.Zero);
 		}
 		public Fix Length { get { return GameMath.Sqrt(X * X + Y * Y); } }
 		public Fix LengthSq { get { return X * X + Y * Y; } }
