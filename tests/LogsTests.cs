@@ -42,6 +42,27 @@ namespace Tests
 		}
 
 		[Fact]
+		public void AStreamLoggerWritesTextThatReadsBackAsUtf8()
+		{
+			var stream = new MemoryStream();
+			var logger = new StreamLogger(stream);
+			Log.Settings.AddLogger(logger);
+			try
+			{
+				Log.DisableAllLogCategoryFilter();
+				Log.SetLogCategoryFilter("warning");
+				Log.Warning("Grüße, château");
+
+				Assert.Contains("Grüße, château", new StreamReader(new MemoryStream(stream.ToArray())).ReadToEnd());
+			}
+			finally
+			{
+				Log.Settings.RemoveLogger(logger);
+				Log.EnableAllLogCategoryFilter();
+			}
+		}
+
+		[Fact]
 		public void FilterRules()
 		{
 			var memory = new MemoryLogger();

@@ -35,11 +35,11 @@ namespace Ixtarex.Logs
         }
 
         /// <summary>
-        /// Create a file logger that output to <see cref="StreamWriter"/> using <see cref="Encoding.UTF7"/>.
+        /// Create a file logger that output to <see cref="StreamWriter"/> using <see cref="Encoding.UTF8"/>.
         /// </summary>
         /// <param name="stream">The <see cref="Stream"/> used to output message (<see cref="StreamWriter.WriteLine(string)"/>).</param>
         public StreamLogger(Stream stream)
-            : this(stream, Encoding.UTF7)
+            : this(stream, Encoding.UTF8)
         {
         }
 
