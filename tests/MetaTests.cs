@@ -176,5 +176,26 @@ namespace Tests
 			Assert.Single(Scene.TimeLimitedEvents.Events);
 			Assert.Equal(closed, MaintenanceEvent.IsInMaintenance(Scene, MaintenanceEvent.Maintenancable.Vanguard));
 		}
+
+		/// <summary>
+		/// The player's guild as the server's answer to the gift menu brings it: the player and a
+		/// gem gift from a member who has since left.
+		/// The gift is listed to the HUD, and is still the player's to claim.
+		/// </summary>
+		[Fact]
+		public void AGiftFromAMemberWhoLeftIsStillListed()
+		{
+			Scene.GetGameplay().AddComponent<UpgradeListComponent>();   // a joined guild refreshes the HUD badge, which reads it
+			var clan = Player.GetComponent<ClanComponent>();
+			clan.SetValue("Id", "g1");
+			Player.GetComponent<PlayerProfileComponent>().Credential = "fed_id:me";
+			string expires = Scene.Commander.TimeStamp.AddDays(1).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'");
+			string guild = "{ \"Id\": \"g1\", \"MemberInfos\": { \"Members\": { \"me\": { \"UserInfo\": { \"Rank\": \"Leader\" } } } }, \"Gifts\": { \"gift1\": { \"From\": \"gone\", \"Expires\": \"" + expires + "\", \"Reward\": [\"Gem\", 5] } } }";
+
+			new RPC("GetClanCompleted", clan, true, guild, "", true, (int)ClanComponent.GuildRequest.GiftsRequest, false, false).Execute();
+			Frames(10);
+
+			Assert.Equal("gift1", Assert.Single(clan.GetGuildGifts()).Id);
+		}
 	}
 }

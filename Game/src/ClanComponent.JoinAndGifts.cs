@@ -269,8 +269,8 @@ namespace Game
                     {
                         foreach (var gift in gifts)
                         {
-                            // Assumes every gift sender is still a member; a sender who has left
-                            // gives null, and the anonymous object below throws.
+                            // A sender who has since left the guild gives null; the gift is still
+                            // listed, with no level, name or rank.
                             ClanMember sender = MyGuild.Members.FirstOrDefault(a => a.AccountId == gift.From);
                             // The time left is measured against the commander's timestamp, so an
                             // expired gift gives a negative span.
@@ -352,7 +352,7 @@ namespace Game
                                     break;
 
                             }
-                            resultGiftList.Add(new { id = gift.Id, item = itemName, qty = rewardQty, level = sender.PlayerLevel, name = sender.Name, rank = GetLocalizedRank(sender.Rank), expires = expires });
+                            resultGiftList.Add(new { id = gift.Id, item = itemName, qty = rewardQty, level = sender != null ? sender.PlayerLevel : 0, name = sender != null ? sender.Name : string.Empty, rank = GetLocalizedRank(sender != null ? sender.Rank : GuildMemberRank.Not_Member), expires = expires });
                         }
                     }
                     // The HUD gets either "giftList" or "giftMessage", never both.
