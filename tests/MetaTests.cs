@@ -178,6 +178,19 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// The player ("me") as a member of guild "g1", as the saved profile brings it; the
+		/// gameplay's upgrade list is there for the HUD's badge that a guild member refreshes.
+		/// </summary>
+		ClanComponent GuildMember()
+		{
+			Scene.GetGameplay().AddComponent<UpgradeListComponent>();
+			Player.GetComponent<PlayerProfileComponent>().Credential = "fed_id:me";
+			var clan = Player.GetComponent<ClanComponent>();
+			clan.SetValue("Id", "g1");
+			return clan;
+		}
+
+		/// <summary>
 		/// The player's guild as the server's answer to the gift menu brings it: the player and a
 		/// gem gift from a member who has since left.
 		/// The gift is listed to the HUD, and is still the player's to claim.
@@ -185,10 +198,7 @@ namespace Tests
 		[Fact]
 		public void AGiftFromAMemberWhoLeftIsStillListed()
 		{
-			Scene.GetGameplay().AddComponent<UpgradeListComponent>();   // a joined guild refreshes the HUD badge, which reads it
-			var clan = Player.GetComponent<ClanComponent>();
-			clan.SetValue("Id", "g1");
-			Player.GetComponent<PlayerProfileComponent>().Credential = "fed_id:me";
+			var clan = GuildMember();
 			string expires = Scene.Commander.TimeStamp.AddDays(1).ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'");
 			string guild = "{ \"Id\": \"g1\", \"MemberInfos\": { \"Members\": { \"me\": { \"UserInfo\": { \"Rank\": \"Leader\" } } } }, \"Gifts\": { \"gift1\": { \"From\": \"gone\", \"Expires\": \"" + expires + "\", \"Reward\": [\"Gem\", 5] } } }";
 
@@ -196,6 +206,22 @@ namespace Tests
 			Frames(10);
 
 			Assert.Equal("gift1", Assert.Single(clan.GetGuildGifts()).Id);
+		}
+
+		/// <summary>
+		/// Leave pressed while the player's own guild is not loaded and the guild last shown is
+		/// another one (looked at from the guild list), of which the player is no member: the
+		/// leave goes on.
+		/// </summary>
+		[Fact]
+		public void LeavingWhileAnotherGuildWasShownLastGoesOn()
+		{
+			var clan = GuildMember();
+			string other = "{ \"Id\": \"g2\", \"MemberInfos\": { \"Members\": { \"m1\": { \"UserInfo\": { \"Rank\": \"Leader\" } }, \"m2\": { \"UserInfo\": { } } } } }";
+			new RPC("GetClanCompleted", clan, true, other, "", false, 0, false, false).Execute();
+
+			clan.NativeLeaveGuild();
+			Frames(10);
 		}
 	}
 }

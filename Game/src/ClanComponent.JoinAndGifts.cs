@@ -545,8 +545,8 @@ namespace Game
             {
                 ClanMember rankingMe = currentClan.Members.FirstOrDefault(c => c.AccountId == myCredential);
                 // A leader may leave only if alone in the guild; otherwise a warning is shown.
-                // rankingMe is assumed to be found; if not, this throws.
-                if (rankingMe.Rank == GuildMemberRank.Leader && currentClan.Members.Count > 1)
+                // A player not among its members (another guild was shown last) leaves without the warning.
+                if (rankingMe != null && rankingMe.Rank == GuildMemberRank.Leader && currentClan.Members.Count > 1)
                 {
                     //sory you are a leader you need to pomote co before
                     if (hud != null)
