@@ -223,5 +223,26 @@ namespace Tests
 			clan.NativeLeaveGuild();
 			Frames(10);
 		}
+
+		/// <summary>
+		/// The map's "find new opponent" (the HUD's NativeFindNewOpponent) for an opponent no longer
+		/// among the active ones, as after a refresh of the list: nothing is replaced, and the
+		/// waiting list keeps its opponent.
+		/// </summary>
+		[Fact]
+		public void FindingANewOpponentForOneNoLongerActiveReplacesNothing()
+		{
+			var profile = Player.GetComponent<PlayerProfileComponent>();
+			var active = new PlayerProfileComponent.Opponent { Name = "Active", Credential = "a", Position = 0 };
+			var waiting = new PlayerProfileComponent.Opponent { Name = "Waiting", Credential = "w" };
+			profile.Opponents.Add(active);
+			profile.OpponentsWaitingList.Add(waiting);
+
+			Call(profile, "NativeFindNewOpponent", "stale");
+			Frames(10);
+
+			Assert.Same(active, Assert.Single(profile.Opponents));
+			Assert.Same(waiting, Assert.Single(profile.OpponentsWaitingList));
+		}
 	}
 }

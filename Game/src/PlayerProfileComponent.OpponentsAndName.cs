@@ -380,6 +380,13 @@ namespace Game
 				return true;
 			}
 
+			// A credential no longer among the active opponents (the list was refreshed since)
+			// has no slot to give, so nothing is replaced.
+			if (oldOpponent == null)
+			{
+				return true;
+			}
+
 			// LastInWaitingList marks the end of one pass through the waiting list. The first
 			// replacement records the current last entry; when that entry is drawn again, the
 			// marker is cleared and a refresh of the waiting list is requested.
@@ -393,8 +400,7 @@ namespace Game
 				Scene.GetPlayer().GetComponent<PlayerProfileComponent>().RefreshOpponentsWaitingList();
 			}
 
-			// This assumes the credential matched an active opponent. The new opponent takes over
-			// the old map slot, and its one-day expiry starts now.
+			// The new opponent takes over the old map slot, and its one-day expiry starts now.
 			newOpponent.Position = oldOpponent.Position;
 			newOpponent.ExpirationDate = Scene.Commander.TimeStamp + OpponentExpirationDelay();
 
