@@ -244,5 +244,30 @@ namespace Tests
 			Assert.Same(active, Assert.Single(profile.Opponents));
 			Assert.Same(waiting, Assert.Single(profile.OpponentsWaitingList));
 		}
+
+		/// <summary>
+		/// The cross promotion's matched apps, handled twice on a first launch (gifted at once),
+		/// then a new app outside it, gifted when the CRM reports the gift mission finished (here
+		/// twice): each app is gifted once and none stays pending.
+		/// </summary>
+		[Fact]
+		public void MatchedAppsAreGiftedOnce()
+		{
+			var profile = Player.GetComponent<PlayerProfileComponent>();
+
+			Call(profile, "ProcessMatchedList", new List<int> { 7 }, true);
+			Frames(10);
+			Call(profile, "ProcessMatchedList", new List<int> { 7 }, true);
+			Frames(10);
+			Call(profile, "ProcessMatchedList", new List<int> { 8 }, false);
+			Frames(10);
+			Call(profile, "SetGiftedAppsEnhancedGame");
+			Frames(10);
+			Call(profile, "SetGiftedAppsEnhancedGame");
+			Frames(10);
+
+			Assert.Equal(new[] { 7, 8 }, profile.GiftedAppsEnhancedGame);
+			Assert.Empty(profile.PendingAppsToGift);
+		}
 	}
 }

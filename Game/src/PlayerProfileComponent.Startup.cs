@@ -468,6 +468,7 @@ namespace Game
 				else if (PendingAppsToGift.Count > 0 && isFirstLaunch)
 				{
 					GiftedAppsEnhancedGame.AddRange(PendingAppsToGift);
+					PendingAppsToGift.Clear();
 				}
 				return true;
 			}
@@ -494,9 +495,10 @@ namespace Game
 			}
 			else
 			{
-				// Pending apps are copied across, not cleared, so PendingAppsToGift keeps its
-				// entries after this call.
+				// Pending apps are moved across, so a later finish of the mission gifts nothing
+				// twice.
 				GiftedAppsEnhancedGame.AddRange(PendingAppsToGift);
+				PendingAppsToGift.Clear();
 				return true;
 			}
 		}
