@@ -537,7 +537,7 @@ namespace Game
 
                 if (hudComp != null)
                 {
-                    hudComp.DispatchEvent("ON_SPONSOR_CODE_SET", new { error = true });
+                    hudComp.DispatchEvent("ON_SPONSOR_CODE_SET", new { error = false });
                     GameTrackingManagerComponent gameTracker = Scene.GetPlayer().GetComponent<GameTrackingManagerComponent>();
                     if (gameTracker != null)
                     {
@@ -549,7 +549,7 @@ namespace Game
             {
                 if (hudComp != null)
                 {
-                    hudComp.DispatchEvent("ON_SPONSOR_CODE_SET", new { error = false });
+                    hudComp.DispatchEvent("ON_SPONSOR_CODE_SET", new { error = true });
                 }
             }
             // Cleared on both outcomes so that a rejected code can be tried again.
