@@ -401,6 +401,33 @@ namespace Tests
 			Assert.Equal(50, Profile.Gems);
 			Assert.False(gemsPerDay.NativeIsGemsPerDayActive());
 		}
+
+		/// <summary>
+		/// A duel won where both players bet, at a bet multiplier of 2: the 100 gems bet for are
+		/// stored for the player at 200, while the bet offered keeps its 100.
+		/// </summary>
+		[Fact]
+		public void AWonBetOnBothSidesStoresTheMultipliedReward()
+		{
+			var opponent = NewObject("Opponent", null, go =>
+			{
+				go.TemplateLayer = "BuildProfile";
+				go.AddComponent<PlayerProfileComponent>().XP = new PlayerProfileComponent.XpResource();
+				go.AddComponent<CardDeckComponent>().Table = "CardDeck";
+				go.AddComponent<ClanComponent>().DatabasePath = "Design/Siege_Data.xls";
+				go.AddComponent<BetManagerComponent>();
+			});
+			opponent.GetComponent<BetManagerComponent>().IsBetActive = true;
+			var bets = Scene.GetPlayer().GetComponent<BetManagerComponent>();
+			bets.SetValue("BetMultiplier", 2f);
+			bets.SuggestedBet = new BetManagerComponent.BetInfo(new CurrencyAmount(), new List<Reward>(Reward.CreateRewards(100, "Gem", "", Reward.FromType.Loot, Scene)));
+			bets.IsBetActive = true;
+
+			bets.OnAttackResults(true);
+
+			Assert.Equal(200, Assert.Single(bets.AllBetRewards).Qty);
+			Assert.Equal(100, Assert.Single(bets.SuggestedBet.Rewards).Qty);
+		}
 		#endregion
 	}
 }

@@ -432,17 +432,19 @@ namespace Game
                 foreach (var reward in SuggestedBet.Rewards)
                 {
                     // Qty is scaled for this battle and then restored, so SuggestedBet keeps its
-                    // base amounts for display and for any later result call.
+                    // base amounts for display and for any later result call; the rewards stored
+                    // and displayed are made anew at the scaled amount.
                     var backupQty = reward.Qty;
 
                     reward.Qty = (int)(reward.Qty * streakMultiplier);
+                    var wonRewards = Reward.CreateRewards(reward.Qty, reward.Name, reward.Message, reward.From, Scene, GameObject).ToList();
                     // A win pays out only when this player actually bet, but the possible payout
                     // is still queued for display either way.
                     if (IsBetActive)
                     {
-                        battleReward.Rewards.Add(reward);
+                        battleReward.Rewards.AddRange(wonRewards);
                     }
-                    pendingRewardsToDisplay.Add(reward);
+                    pendingRewardsToDisplay.AddRange(wonRewards);
 
                     reward.Qty = backupQty;
                 }
