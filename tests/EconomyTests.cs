@@ -1,7 +1,5 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 using Game;
 using Ixtarex.Engine;
 using Xunit;
@@ -267,10 +265,7 @@ namespace Tests
 			Scene.Commander.SetTimeStampAfterReconnect(Scene.Commander.TimeStamp.AddSeconds(30));
 			Frames(2);
 
-			var functions = (IDictionary)typeof(MenuComponent).GetField("nativeEventOrFunctions", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Scene.GetGameplay().GetComponent<HUDComponent>());
-			var released = functions["NativeRessourceButtonReleased"];
-			foreach (Delegate handler in (List<Delegate>)released.GetType().GetField("Delegates").GetValue(released))
-				handler.DynamicInvoke(production.GetComponent<IdComponent>().ComponentId);
+			CallHud("NativeRessourceButtonReleased", production.GetComponent<IdComponent>().ComponentId);
 			RunCommands();
 
 			Assert.Equal(30, (int)Gold.Count);

@@ -1,7 +1,4 @@
-using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 using Ixtarex;
 using Ixtarex.Logs;
 using Game;
@@ -279,17 +276,6 @@ namespace Tests
 		#endregion
 
 		#region Tracking
-		/// <summary>
-		/// Calls what the HUD has registered under a native function or event name, as the HUD's
-		/// menus do.
-		/// </summary>
-		void CallHud(string name, params object[] args)
-		{
-			var functions = (IDictionary)typeof(MenuComponent).GetField("nativeEventOrFunctions", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Scene.GetGameplay().GetComponent<HUDComponent>());
-			foreach (Delegate handler in (List<Delegate>)functions[name].GetType().GetField("Delegates").GetValue(functions[name]))
-				handler.DynamicInvoke(args);
-		}
-
 		class TrackedEvents : ILogger
 		{
 			public List<string> Names = new List<string>();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using Game;
 using System.IO;
@@ -78,6 +79,17 @@ namespace Tests
 				build(go);
 			go.FinishCreate();
 			return go;
+		}
+
+		/// <summary>
+		/// Calls what the HUD has registered under a native function or event name, as the HUD's
+		/// menus do.
+		/// </summary>
+		protected void CallHud(string name, params object[] args)
+		{
+			var functions = (IDictionary)typeof(MenuComponent).GetField("nativeEventOrFunctions", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Scene.GetGameplay().GetComponent<HUDComponent>());
+			foreach (Delegate handler in (List<Delegate>)functions[name].GetType().GetField("Delegates").GetValue(functions[name]))
+				handler.DynamicInvoke(args);
 		}
 
 		bool loadingLevel;
