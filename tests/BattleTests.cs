@@ -318,7 +318,8 @@ namespace Tests
 				soldier.AttackRange = 20f;
 				soldier.WalkingRange = 50f;
 			}).GetComponent<SoldierComponent>();
-			Frames(20);
+			// Its first scan comes at a random point of its first second.
+			Frames(30);
 
 			var target = defender.AI.CurrentTarget;
 			Assert.Equal(targeted, target != null && target.GameObject == hero);
@@ -382,7 +383,9 @@ namespace Tests
 			stag.AttackRange = 30f;
 			var walker = Soldier<SoldierComponent>(At(-40f, -65f), false, 100000f);
 			walker.WaitOrdersToMove = true;
-			Frames(20);
+			// A defender first scans at a random point of its first second, drawn before the fixture's
+			// seed applies, so the wait is a whole second.
+			Frames(30);
 			Assert.Equal(walker.GameObject, stag.AI.CurrentTarget.GameObject);
 
 			var flyer = Soldier<SoldierComponent>(At(-45f, -40f), false, 100000f);
