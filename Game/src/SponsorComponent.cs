@@ -587,23 +587,21 @@ namespace Game
         {
             if (request.Request == "GSSetSponsor")
             {
+                string sponsor = "";
                 if (request.ResponseCode == 0)
                 {
-                    string sponsor = "";
                     var data = request.ResponseJson["response"]["data"];
                     if(data.Has("sponsor"))
                     {
                         sponsor = data["sponsor"].AsString();
                     }
-
-                    // Runs even when the response has no sponsor field; the empty string makes
-                    // SetSponsorCodeCmd report the failure to the HUD.
-                    this.ServerCommand("SetSponsorCodeCmd", sponsor);
                 }
 
-                // Unsubscribing happens even when the response code is non-zero. In that case
-                // SetSponsorCodeCmd is never sent, so isRequestPending stays true and later
-                // attempts do nothing.
+                // Runs even when the response code is non-zero or the response has no sponsor
+                // field; the empty string makes SetSponsorCodeCmd report the failure to the HUD
+                // and clear isRequestPending.
+                this.ServerCommand("SetSponsorCodeCmd", sponsor);
+
                 Scene.GamePortal.RequestCompleted -= SetSponsorCodeResponse;
             }
         }
