@@ -390,7 +390,7 @@ namespace Game
             {
                 // Each rune type becomes its own reward entry, with the amount collected as its
                 // item amount.
-                var reward = collector.NewRewardForItem(0, BITrackingManager.GetTrackingId("ITEM_NAME", $"RUNE_{rune.Key}"));
+                var reward = collector.NewRewardForItem(0, BITrackingManager.GetTrackingId("TRACKING_ITEM_NAME", $"RUNE_{rune.Key.ToUpper()}"));
                 reward.ItemAmount = rune.Value;
             }
             RewardsAndCurrenciesReceived("RUNE_SHOP", collector, null, GameTrackingManagerComponent.RewardStatus.Reward_Received);
