@@ -283,6 +283,19 @@ namespace Tests
 			Assert.Equal(checksum.Calculate(false), checksum.Calculate(false));
 		}
 
+		// Data/Game.game lists one level, so the loaded level is the last one; the next is the first.
+		[Fact]
+		public void TheNextLevelAfterTheLastIsTheFirst()
+		{
+			var old = NewObject("Old");
+
+			Scene.LoadNextLevel();
+			Frames(1);
+
+			Assert.Equal(0, Scene.CurrentLevelIndex);
+			Assert.DoesNotContain(old, Scene.Root.Children);
+		}
+
 		static Stream Text(string text)
 		{
 			return new MemoryStream(Encoding.UTF8.GetBytes(text));

@@ -491,8 +491,8 @@ namespace Ixtarex.Engine
 		public void LoadNextLevel()
 		{
 			// Returns -1 from CurrentLevelIndex when the current path is not in the level list, in
-			// which case this loads index 0.
-			LoadLevelFromIndex(CurrentLevelIndex + 1);
+			// which case this loads index 0; after the last level it wraps to index 0 too.
+			LoadLevelFromIndex((CurrentLevelIndex + 1) % GameApplication.Instance.GameDefinition.GetComponent<LevelsComponent>().Levels.Count);
 		}
 
         private static IEnumerable<GameObject> EnumerateKeepOnLoadRoots(GameObject go)
