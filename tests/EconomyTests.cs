@@ -236,6 +236,35 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// A kingdom boost won for the keep level the keep already has boosts nothing, so a
+		/// building's running upgrade goes on.
+		/// </summary>
+		[Fact]
+		public void AKingdomBoostToTheKeepsOwnLevelLeavesRunningUpgrades()
+		{
+			Scene.GetGameplay().AddComponent<KingdomBoostComponent>();
+			NewGoldBuilding<GoldStorageComponent>(true, 1000, 600);
+			var upgrade = NewObject(null, At(5f, 5f), go =>
+			{
+				go.AddComponent<HealthComponent>();
+				var building = go.AddComponent<BuildingComponent>();
+				building.BuildingName = "Building5";
+				building.IsBuilt = true;
+				var component = go.AddComponent<BuildingUpgradeComponent>();
+				component.Table = "Building5";
+				component.Level = 1;
+			}).GetComponent<BuildingUpgradeComponent>();
+			upgrade.StartUpgrade();
+			RunCommands();
+
+			foreach (var reward in Reward.CreateRewards(1, "KingdomBoost_1", "", Reward.FromType.Loot, Scene))
+				reward.Claim(Scene);
+
+			Assert.True(upgrade.Upgrading);
+			Assert.Equal(200, (int)Gold.Count);
+		}
+
+		/// <summary>
 		/// Under the build phase's camera, a placed mine shows its collect bubble on the HUD while
 		/// frames run (made in one frame, moved to the mine's place in the next); the tap on it (the
 		/// HUD's NativeRessourceButtonReleased with the mine's id) collects and shows a "+30" text;

@@ -204,34 +204,33 @@ namespace Game
 
 			this.startLevel = playerProfile.Level;
 
-			// cancel when there is already upgrading elements
-
-			Scene.EnumerateActiveComponents<UpgradeComponent>().Where( x => x.Upgrading ).ForEach( x =>
-			{
-				// Guild boats keep their upgrade; only a guild boat still at level 0 has its timer
-				// skipped, every other running upgrade is cancelled.
-				if ( x.GetComponent<GuildBoatComponent>() == null )
-				{
-					x.CancelUpgradeImmediately( true );
-				}
-				else if ( x.Level == 0 ) //new building under construction from push ad
-				{
-					x.SkipTimerFromSkipGift();
-				}
-			} );
-
 			var keep = Scene.EnumerateActiveComponents<KeepComponent>().FirstOrDefault();
 			if ( keep != null )
 			{
 				var keepBuilding = keep.GetComponent<BuildingUpgradeComponent>();
 				if ( keepBuilding != null )
 				{
-					// This return comes after the running upgrades above were already cancelled.
 					if ( !force && keepBuilding.Level >= keepLevel )
 					{
 						HideLoadingIfShown( showLoading );
 						return;
 					}
+
+					// cancel when there is already upgrading elements
+
+					Scene.EnumerateActiveComponents<UpgradeComponent>().Where( x => x.Upgrading ).ForEach( x =>
+					{
+						// Guild boats keep their upgrade; only a guild boat still at level 0 has its timer
+						// skipped, every other running upgrade is cancelled.
+						if ( x.GetComponent<GuildBoatComponent>() == null )
+						{
+							x.CancelUpgradeImmediately( true );
+						}
+						else if ( x.Level == 0 ) //new building under construction from push ad
+						{
+							x.SkipTimerFromSkipGift();
+						}
+					} );
 
 					int keepStartLevel = keepBuilding.Level;
 					targetKeepLevel = keepLevel;
