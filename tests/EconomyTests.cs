@@ -265,6 +265,34 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// A troop upgrade (priced as Building5's level 2: 400 gold and an hour) asked for with no
+		/// gold while no player's object is active has no one to pay it, so it neither starts nor
+		/// completes, paid with resources or instantly with gems.
+		/// </summary>
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void ATroopUpgradeWithNoPlayerToPayDoesNotProceed(bool instant)
+		{
+			var upgrade = NewObject(null, null, go =>
+			{
+				var component = go.AddComponent<TroopsUpgradeComponent>();
+				component.Table = "Building5";
+				component.Level = 1;
+			}).GetComponent<TroopsUpgradeComponent>();
+			Scene.GetPlayer().Enabled = false;
+
+			if (instant)
+				upgrade.InstantUpgrade();
+			else
+				upgrade.StartUpgrade();
+			RunCommands();
+
+			Assert.False(upgrade.Upgrading);
+			Assert.Equal(1, upgrade.Level);
+		}
+
+		/// <summary>
 		/// Under the build phase's camera, a placed mine shows its collect bubble on the HUD while
 		/// frames run (made in one frame, moved to the mine's place in the next); the tap on it (the
 		/// HUD's NativeRessourceButtonReleased with the mine's id) collects and shows a "+30" text;

@@ -441,6 +441,11 @@ namespace Game
 							return false;
 						}
 					}
+					else
+					{
+						StopUpgrade();
+						return false;
+					}
 				}
 
 			}
@@ -474,6 +479,11 @@ namespace Game
 					// AssetUpgradePaid report only gems in Paid, while Cost still carries the full
 					// NextCost.
 					cost = new List<CurrencyAmount>();
+				}
+				else
+				{
+					StopUpgrade();
+					return false;
 				}
 			}
 			

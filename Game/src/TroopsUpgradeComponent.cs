@@ -88,6 +88,11 @@ namespace Game
 							return false;
 						}
 					}
+					else
+					{
+						StopUpgrade();
+						return false;
+					}
 				}
 				else if (!currencyManager.RemoveCurrency(paid))
 				{
@@ -112,6 +117,11 @@ namespace Game
 						return false;
 					}
 					playerProfile.RemoveGems(gemsPaid);
+				}
+				else
+				{
+					StopUpgrade();
+					return false;
 				}
 			}
 
