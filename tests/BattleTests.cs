@@ -442,5 +442,21 @@ namespace Tests
 			Frames(30);
 			Assert.Empty(Scene.EnumerateActiveComponents<IceBlastSpellComponent>());
 		}
+
+		/// <summary>
+		/// A knight (a special attacker) whose animator is given no sprite starts with the sprite on
+		/// its object, playing the idle clip.
+		/// </summary>
+		[Fact]
+		public void AKnightsAnimatorWithNoSpriteGivenFindsItsSprite()
+		{
+			var knight = Soldier<KnightComponent>(At(-40f, -40f), false, 100f).GameObject;
+			var sprite = knight.AddComponent<SpriteComponent>();
+			knight.AddComponent<SoldierAnimatorComponent>();
+			Frames(1);
+
+			Assert.Same(sprite, knight.GetComponent<SoldierAnimatorComponent>().SoldierSprite);
+			Assert.Equal("idle", sprite.Animation);
+		}
 	}
 }

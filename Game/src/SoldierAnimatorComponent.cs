@@ -79,14 +79,15 @@ namespace Game
 
             stateAnims.Clear();
 
+            if (SoldierSprite == null)
+                SoldierSprite = GetComponent<SpriteComponent>();
+
             soldier = GetComponent<SoldierComponent>();
             if (soldier != null)
             {
                 soldier.DoVisualAttackNEvent += DoVisualAttackN;
 
                 special = soldier.GameObject.Components.FirstOrDefault(x => x is IAnimatedSpecialAttacker) as IAnimatedSpecialAttacker;
-                // Reads SoldierSprite before the fallback lookup below, so this needs the sprite
-                // to be assigned already whenever a SoldierComponent is present.
                 if (special != null && SoldierSprite.Animation_Values.ContainsKey(specialAnim))
                 {
                     stateAnims.Add(CurrentState.AttackSpecial, new List<string> { specialAnim });
@@ -94,9 +95,6 @@ namespace Game
                     special.StopSpecialAttackEvent += StopAttackSpecial;
                 }
             }
-
-            if (SoldierSprite == null)
-                SoldierSprite = GetComponent<SpriteComponent>();
 
             agent = GetComponent<ReadOnlyPathfindingAgentComponent>();
 
