@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using Game;
 using Ixtarex.Engine;
@@ -88,6 +89,29 @@ namespace Tests
 			Assert.Equal(PhaseComponent.Phase.Build, Scene.GetGlobalComponent<PhaseComponent>().CurrentPhase);
 			Assert.Equal("BuildMusic", typeof(MusicManagerComponent).GetField("currentMusic", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(music));
 			Assert.Equal("BuildAmbiance", typeof(AmbianceManagerComponent).GetField("currentAmbiance", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ambiance));
+		}
+
+		/// <summary>
+		/// In the build phase, dialogues wait in the player's popup queue. When the first of two
+		/// ends (the menu calls every listener of its end event), the second is shown.
+		/// </summary>
+		[Fact]
+		public void EndingOneOfTwoQueuedDialoguesShowsTheOther()
+		{
+			var hud = NewBase(go =>
+			{
+				go.AddComponent<HUDComponent>();
+				Scene.Root.GetChildByName("Player").AddComponent<UnlockNotificationComponent>();
+			}).GetComponent<HUDComponent>();
+			Scene.GetGlobalComponent<PhaseComponent>().SetCurrentPhase(PhaseComponent.Phase.Build);
+			Frames(10);
+			hud.ShowDialogs("First", "", 0, "", 5, null);
+			hud.ShowDialogs("Second", "", 0, "", 5, null);
+			Frames(1);
+
+			CallHud("ON_DIALOGUE_END", new Dictionary<string, object> { ["id"] = 0f });
+
+			Assert.True(Scene.GetPlayer().GetComponent<UnlockNotificationComponent>().ShowingPopups);
 		}
 	}
 }

@@ -96,19 +96,18 @@ namespace Game {
     /// </summary>
     private void HUDComponent_DialogEnded(Dictionary<string, object> data) {
 
-      // If the Hud supports the unlock notif and we received an end-of-dialogue
-      // event, it means we are currently in the Build Phase.
-      if (unlockNotif != null) {
-        // The popup queue is told that the dialogue has ended, so it can move on to its next
-        // popup.
-        unlockNotif.DialogEnded();
-      }
-
       // The payload must carry "id". Without it the indexer throws.
       int id = Convert.ToInt32(data["id"], CultureInfo.InvariantCulture);
-      // Unknown or already handled ids are ignored, so a repeated end event does not trigger the
-      // block twice.
+      // Unknown or already handled ids are ignored, so a repeated end event (the handler runs
+      // once per registered listener) neither triggers the block twice nor ends a later dialogue.
       if (dialogEndedSeqEventOutById.ContainsKey(id)) {
+        // If the Hud supports the unlock notif and we received an end-of-dialogue
+        // event, it means we are currently in the Build Phase.
+        if (unlockNotif != null) {
+          // The popup queue is told that the dialogue has ended, so it can move on to its next
+          // popup.
+          unlockNotif.DialogEnded();
+        }
         // A dialogue may be registered with no end block. Such an entry is still removed below.
         if (dialogEndedSeqEventOutById[id] != null)
           dialogEndedSeqEventOutById[id].Trigger();
