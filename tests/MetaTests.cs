@@ -225,6 +225,30 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// On the server, a guild gift claim and a leave are both sent to the game portal before
+		/// either is answered, then answered in that order: the leave's answer is handled too, and
+		/// the player is out of the guild.
+		/// </summary>
+		[Fact]
+		public void TwoGuildRequestsInFlightAreBothAnswered()
+		{
+			var clan = GuildMember();
+			// The native stand-in opens no sockets, so the server runs without its network part.
+			Scene.Network.Enabled = false;
+			Scene.Synchronization.StartServer(32, 0);
+			// The server's save as the scene closes is not this test's (the phase is gone by then).
+			Scene.GetGlobalComponent<ProfileComponent>().DontSaveOnDisconnect = true;
+			clan.ClaimGuildGift("gift1");
+			clan.LeaveCurrentClan();
+			Frames(10);
+
+			foreach (var name in new[] { "GSClaimGuildGift", "GSLeaveCurrentClan" })
+				Scene.GamePortal.OnRequestCompleted(new GamePortalRequest("") { Request = name });
+
+			Assert.Equal("", clan.Id);
+		}
+
+		/// <summary>
 		/// The map's "find new opponent" (the HUD's NativeFindNewOpponent) for an opponent no longer
 		/// among the active ones, as after a refresh of the list: nothing is replaced, and the
 		/// waiting list keeps its opponent.

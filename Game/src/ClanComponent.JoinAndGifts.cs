@@ -477,7 +477,7 @@ namespace Game
         public bool ClaimGuildGift(string giftId)
         {
             // The request goes to the backend only on the server. The handler is added on every
-            // send, so GamePortal_RequestCompleted must handle each completion it receives.
+            // send, and GamePortal_RequestCompleted handles each completion once.
             if (!Ixtarex.Engine.ComponentExtentions.Command(this, "ClaimGuildGift", new object[] { giftId } ))
 	        {
                 return false;

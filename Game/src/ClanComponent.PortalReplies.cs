@@ -14,9 +14,8 @@ namespace Game
 		//Merge read request handling
 		void OnGetClanByIdOrEditClan(GamePortalRequest request)
 		{
-			// Each handler detaches GamePortal_RequestCompleted first, so a reply is handled once;
-			// a follow-up request must re-attach it before sending, as the troop request below
-			// does.
+			// Each handler detaches the subscription made for its request; a follow-up request
+			// must re-attach it before sending, as the troop request below does.
 			Scene.GamePortal.RequestCompleted -= GamePortal_RequestCompleted;
 
 			JsonValue data = request.ResponseJson["response"]["data"];

@@ -518,6 +518,12 @@ namespace Game
 
         private void GamePortal_RequestCompleted(GamePortalRequest request)
         {
+            // The handler is subscribed once per request in flight, so one completion calls it
+            // once per subscription with the same request; only the first call handles it.
+            if (request == lastCompletedRequest)
+                return;
+            lastCompletedRequest = request;
+
             // Requests are routed by name. Each handler removes the subscription made when its
             // request was sent; names not listed here leave the subscription in place.
             if (request.Request == "GSCreateClan" || request.Request == "GSJoinClan")
@@ -629,8 +635,7 @@ namespace Game
 
         private void OnCreateClanOrJoinClan(GamePortalRequest request)
         {
-            // Removes the subscription first, so later requests are not handled twice by this
-            // instance.
+            // Removes the subscription made when this request was sent.
             Scene.GamePortal.RequestCompleted -= GamePortal_RequestCompleted;
 
             var clanJson = "";

@@ -103,9 +103,8 @@ namespace Game
             {
                 GamePortalRequest gamePortalRequest = new GamePortalRequest("GSSearchClans");
                 gamePortalRequest.AddArgument("limit", "10");
-                // Each search adds GamePortal_RequestCompleted to RequestCompleted again, and this
-                // method never removes it; whether that handler unsubscribes itself decides if
-                // repeated searches produce repeated callbacks.
+                // Each search adds GamePortal_RequestCompleted to RequestCompleted again; the
+                // reply's handler removes one subscription, and each completion is handled once.
                 Scene.GamePortal.RequestCompleted += GamePortal_RequestCompleted;
                 Scene.GamePortal.SendRequest(gamePortalRequest);
             }

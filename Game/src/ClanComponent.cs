@@ -20,6 +20,7 @@ namespace Game
 		private Table donatorLevelTable;
 		private Table clanCreationTable;
 		private GamePortalComponent.RequestCompletedFunction GamePortal_RequestCompleted_Delegate;
+		private GamePortalRequest lastCompletedRequest;
 		private HUDComponent hud;
 
 		[Scriptable]

@@ -445,6 +445,12 @@ namespace Game
 
 		void GamePortal_RequestCompleted(GamePortalRequest request)
 		{
+			// The handler is subscribed once per request in flight, so one completion calls it
+			// once per subscription with the same request; only the first call handles it.
+			if (request == lastCompletedRequest)
+				return;
+			lastCompletedRequest = request;
+
 			// Replies are handled only on the server. Each reply is sent to the clients as an RPC
 			// and then applied locally.
 			if (this.Scene.Synchronization.IsServer)

@@ -63,6 +63,7 @@ namespace Game
         /// </summary>
         private OnActivityFeedRewardCollectedFunction onActivityFeedRewardCollected;
         private object goOfflineListener;
+        private GamePortalRequest lastCompletedRequest;
 
         #region Serializable Fields
 
