@@ -195,6 +195,23 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// A built "Building5" at level 1, at (x, 5).
+		/// </summary>
+		BuildingUpgradeComponent NewBuilding5(float x)
+		{
+			return NewObject(null, At(x, 5f), go =>
+			{
+				go.AddComponent<HealthComponent>();
+				var building = go.AddComponent<BuildingComponent>();
+				building.BuildingName = "Building5";
+				building.IsBuilt = true;
+				var component = go.AddComponent<BuildingUpgradeComponent>();
+				component.Table = "Building5";
+				component.Level = 1;
+			}).GetComponent<BuildingUpgradeComponent>();
+		}
+
+		/// <summary>
 		/// Level 1 of "Building5" goes to level 2 for 400 gold in an hour. Half an hour later the
 		/// rest is skipped for gems: 1800 s lie between the SkipTimeInGems rows (60 s, 1) and
 		/// (3600 s, 20), so the price is 11; a player short of gems keeps them and the upgrade runs on.
@@ -210,16 +227,7 @@ namespace Tests
 			BuildingUpgradeComponent upgrade = null;
 			foreach (float x in new[] { 5f, 8f })
 			{
-				upgrade = NewObject(null, At(x, 5f), go =>
-				{
-					go.AddComponent<HealthComponent>();
-					var building = go.AddComponent<BuildingComponent>();
-					building.BuildingName = "Building5";
-					building.IsBuilt = true;
-					var component = go.AddComponent<BuildingUpgradeComponent>();
-					component.Table = "Building5";
-					component.Level = 1;
-				}).GetComponent<BuildingUpgradeComponent>();
+				upgrade = NewBuilding5(x);
 			}
 
 			upgrade.StartUpgrade();
@@ -244,16 +252,7 @@ namespace Tests
 		{
 			Scene.GetGameplay().AddComponent<KingdomBoostComponent>();
 			NewGoldBuilding<GoldStorageComponent>(true, 1000, 600);
-			var upgrade = NewObject(null, At(5f, 5f), go =>
-			{
-				go.AddComponent<HealthComponent>();
-				var building = go.AddComponent<BuildingComponent>();
-				building.BuildingName = "Building5";
-				building.IsBuilt = true;
-				var component = go.AddComponent<BuildingUpgradeComponent>();
-				component.Table = "Building5";
-				component.Level = 1;
-			}).GetComponent<BuildingUpgradeComponent>();
+			var upgrade = NewBuilding5(5f);
 			upgrade.StartUpgrade();
 			RunCommands();
 
